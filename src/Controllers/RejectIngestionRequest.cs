@@ -1,0 +1,6 @@
+namespace Talnomex.Dashboard.Backend.Controllers;
+
+public class RejectIngestionRequest
+{
+    public string? Reason { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace Talnomex.Dashboard.Backend.Services;
+
+public partial class AutoReportPdfService : IAutoReportPdfService
+{
+}

@@ -1,0 +1,6 @@
+namespace Talnomex.Dashboard.Backend.Services
+{
+    public partial class GeminiDocumentExtractionService : IGeminiDocumentExtractionService
+    {
+    }
+}

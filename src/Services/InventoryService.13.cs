@@ -1,0 +1,8 @@
+using Talnomex.Dashboard.Backend.Models;
+using MySqlConnector;
+
+namespace Talnomex.Dashboard.Backend.Services;
+
+public partial class InventoryService : IInventoryService
+{
+}
