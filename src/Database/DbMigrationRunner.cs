@@ -232,6 +232,14 @@ namespace Talnomex.Dashboard.Backend.Database
                     ";
                     await connection.ExecuteAsync(shotBlastMasterProcessSql);
 
+                    await EnsureDieselMessageTemplatesAndColumnsAsync(connection);
+                    await EnsureMaintenanceProcurementAndHoldSchemaAsync(connection);
+                    await EnsureTrailerBlowerFuelingFieldsAsync(connection);
+                    await EnsureJobCostDescFuelWashReportFlagAsync(connection);
+                    await EnsureMaintenanceGroupsAndColumnsAsync(connection);
+                    await EnsureClientEmailAddressBookAsync(connection);
+                    await EnsureStandardSingleLoadInvoiceTemplateAsync(connection);
+
                     // Perform universal auto-self-healing for older deployments
                     await SelfHealLegacyCompatibilityAsync(connection);
                     Console.WriteLine("[INFO] Universal idempotent schema schema enforcement completed successfully.");

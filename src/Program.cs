@@ -1,0 +1,79 @@
+using MySqlConnector;
+using Talnomex.Dashboard.Backend.Database;
+using Talnomex.Dashboard.Backend.Services;
+
+var builder = WebApplication.CreateBuilder(args);
+
+builder.Services.AddControllers();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddMemoryCache();
+builder.Services.AddHttpClient();
+builder.Services.AddSingleton<DbConnectionFactory>();
+builder.Services.AddSingleton<ISessionTokenService, SessionTokenService>();
+
+// Each area registers its own services between its two markers.
+// <platform>
+builder.Services.AddSingleton<ISupportDailyPasswordService, SupportDailyPasswordService>();
+// </platform>
+// <messaging>
+builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
+builder.Services.AddHttpClient<IWhatsAppGatewayService, WhatsAppGatewayService>();
+// </messaging>
+// <washbays>
+// </washbays>
+// <maintenance-invoicing>
+// </maintenance-invoicing>
+// <maintenance-planning>
+builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService>();
+// </maintenance-planning>
+// <assets-fleet>
+// </assets-fleet>
+// <non-conformance>
+// </non-conformance>
+// <intercompany-intake>
+// </intercompany-intake>
+// <intercompany-api>
+// </intercompany-api>
+// <diesel>
+// </diesel>
+// <fuel-tfn-pulls>
+// </fuel-tfn-pulls>
+// <fuel-providers>
+// </fuel-providers>
+// <fuel-depots>
+// </fuel-depots>
+// <loads>
+// </loads>
+// <contracts-invoicing>
+builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
+// </contracts-invoicing>
+// <customers>
+// </customers>
+// <suppliers>
+// </suppliers>
+// <procurement-stock>
+// </procurement-stock>
+// <finance>
+builder.Services.AddScoped<IBankManagerService, BankManagerService>();
+// </finance>
+// <ops-reports>
+// </ops-reports>
+// <employees>
+// </employees>
+
+var app = builder.Build();
+
+// Request pipeline: each area adds its middleware between its markers.
+// <platform-pipeline>
+// </platform-pipeline>
+
+// The schema is brought up to date on the default company database before the app listens.
+using (var migrationConnection = (MySqlConnection)app.Services.GetRequiredService<DbConnectionFactory>().CreateConnection())
+{
+    await DbMigrationRunner.MigrateAsync(migrationConnection.ConnectionString);
+}
+
+app.MapControllers();
+app.Run();
+
+public partial class Program { }
