@@ -1,15 +1,19 @@
 #!/usr/bin/env bash
-# Starts the dashboard backend on http://127.0.0.1:5000: MariaDB up with the schema loaded, the
-# stand-in outside services of stubs/ExternalApis on http://127.0.0.1:5081, and every
-# "ExternalApis:*" base URL of src/appsettings.json pointed at them.
+# Starts the dashboard backend on http://127.0.0.1:${PORT:-5000}: MariaDB up with the schema loaded
+# into the company database ${TALNOMEX_DB:-talnomex}, the stand-in outside services of
+# stubs/ExternalApis on http://127.0.0.1:${STUBS_PORT:-5081}, and every "ExternalApis:*" base URL
+# of src/appsettings.json pointed at them.
 set -euo pipefail
 cd "$(dirname "$0")"
+PORT=${PORT:-5000} STUBS_PORT=${STUBS_PORT:-5081} DB=${TALNOMEX_DB:-talnomex}
 bash .ci/services-up
+mariadb -e "CREATE DATABASE IF NOT EXISTS \`$DB\`" && mariadb "$DB" < src/Database/schema.sql
+export ConnectionStrings__DefaultConnection="Server=127.0.0.1;Port=3306;Database=$DB;User ID=talnomex;Password=talnomex;"
 dotnet build stubs/ExternalApis -v q -nologo
-(dotnet run --no-build --project stubs/ExternalApis -- --urls http://127.0.0.1:5081 >/tmp/talnomex-stubs.log 2>&1 &)
-eval "$(python3 -c '
-import json
+(dotnet run --no-build --project stubs/ExternalApis -- --urls "http://127.0.0.1:$STUBS_PORT" >"/tmp/talnomex-stubs-$STUBS_PORT.log" 2>&1 &)
+eval "$(STUBS_PORT=$STUBS_PORT python3 -c '
+import json, os
 for k in json.load(open("src/appsettings.json")).get("ExternalApis", {}):
-    print(f"export ExternalApis__{k}=http://127.0.0.1:5081/{k}")
+    print(f"export ExternalApis__{k}=http://127.0.0.1:{os.environ[\"STUBS_PORT\"]}/{k}")
 ')"
-exec dotnet run --project src --urls http://127.0.0.1:5000
+exec dotnet run --project src --urls "http://127.0.0.1:$PORT"
