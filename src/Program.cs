@@ -14,6 +14,14 @@ builder.Services.AddSingleton<ISessionTokenService, SessionTokenService>();
 // Each area registers its own services between its two markers.
 // <platform>
 builder.Services.AddSingleton<ISupportDailyPasswordService, SupportDailyPasswordService>();
+builder.Services.AddAuthentication(Talnomex.Dashboard.Backend.Middleware.SessionAuthenticationHandler.SchemeName)
+    .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, Talnomex.Dashboard.Backend.Middleware.SessionAuthenticationHandler>(Talnomex.Dashboard.Backend.Middleware.SessionAuthenticationHandler.SchemeName, null);
+builder.Services.AddScoped<Talnomex.Dashboard.Backend.Controllers.IAuthService, AuthService>();
+builder.Services.AddScoped<IAuditService, AuditService>();
+builder.Services.AddScoped<IApiErrorLogger, ApiErrorLogger>();
+builder.Services.AddScoped<IProcessRunLogService, ProcessRunLogService>();
+builder.Services.AddScoped<ICompanySuspensionService, CompanySuspensionService>();
+builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 // </platform>
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();

@@ -20,6 +20,157 @@ CREATE TABLE IF NOT EXISTS cmm_entries (
     created_at DATETIME DEFAULT CURRENT_TIMESTAMP,
     updated_at DATETIME DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
 );
+
+-- The staff users: sign-in (AuthService), permissions (UserPermissionHelper), audit names.
+CREATE TABLE IF NOT EXISTS workemail (
+    SLNCODE VARCHAR(20) NOT NULL PRIMARY KEY,
+    SLNNAME VARCHAR(100) NULL,
+    EMAIL VARCHAR(255) NULL,
+    PASSWORD VARCHAR(255) NULL,
+    password_hash VARCHAR(255) NULL,
+    access_user_management TINYINT(1) DEFAULT 0,
+    access_audit_logs TINYINT(1) DEFAULT 0,
+    access_delete_load_documents TINYINT(1) DEFAULT 0,
+    access_subcontractor_verification TINYINT(1) DEFAULT 0,
+    maxorderconfirmamount DECIMAL(18,2) DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS audit_logs (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    entity_name VARCHAR(100) NULL,
+    entity_id VARCHAR(100) NULL,
+    action VARCHAR(20) NULL,
+    changed_by_user_code VARCHAR(100) NULL,
+    changed_by_user_name VARCHAR(255) NULL,
+    pre_change_values LONGTEXT NULL,
+    post_change_values LONGTEXT NULL,
+    details TEXT NULL,
+    ip_address VARCHAR(64) NULL,
+    created_at DATETIME NULL
+);
+
+-- One error table per outside API (ApiErrorLogger).
+CREATE TABLE IF NOT EXISTS bbsoft_api_errors (autono INT AUTO_INCREMENT PRIMARY KEY, logdatetime DATETIME NULL, endpoint VARCHAR(500) NULL, httpmethod VARCHAR(10) NULL, statuscode INT NULL, errorcode VARCHAR(100) NULL, errormessage TEXT NULL, requestpayload LONGTEXT NULL, responsepayload LONGTEXT NULL, usercode VARCHAR(100) NULL);
+CREATE TABLE IF NOT EXISTS depotflow_api_errors LIKE bbsoft_api_errors;
+CREATE TABLE IF NOT EXISTS fuelu2_api_errors LIKE bbsoft_api_errors;
+CREATE TABLE IF NOT EXISTS rps_api_errors LIKE bbsoft_api_errors;
+CREATE TABLE IF NOT EXISTS tungsten_api_errors LIKE bbsoft_api_errors;
+CREATE TABLE IF NOT EXISTS tfn_api_errors LIKE bbsoft_api_errors;
+CREATE TABLE IF NOT EXISTS talnomexfms_api_errors LIKE bbsoft_api_errors;
+CREATE TABLE IF NOT EXISTS ftp_documentstore_api_errors LIKE bbsoft_api_errors;
+CREATE TABLE IF NOT EXISTS melnezo_api_errors LIKE bbsoft_api_errors;
+CREATE TABLE IF NOT EXISTS fms_api_errors LIKE bbsoft_api_errors;
+CREATE TABLE IF NOT EXISTS tffl_api_errors LIKE bbsoft_api_errors;
+
+CREATE TABLE IF NOT EXISTS companyinfo (
+    AUTONO INT AUTO_INCREMENT PRIMARY KEY,
+    companyname VARCHAR(255) NULL,
+    emailaddress VARCHAR(255) NULL,
+    compemail VARCHAR(255) NULL,
+    AUTOMAILSYSTEM VARCHAR(1) NULL DEFAULT 'N',
+    MAILSERVER VARCHAR(255) NULL,
+    MAILSERVERPORT INT NULL,
+    MAILSERVERAUTH VARCHAR(1) NULL,
+    MAILSERVERUSER VARCHAR(255) NULL,
+    MAILSERVERPASS VARCHAR(255) NULL,
+    MAILSERVERSSL VARCHAR(1) NULL
+);
+
+-- In-app report inbox and staff memos (NotificationsController, auto-mailing).
+CREATE TABLE IF NOT EXISTS usernotification (
+    AUTONO INT AUTO_INCREMENT PRIMARY KEY,
+    UNDATE DATE NULL,
+    UNTIME TIME NULL,
+    UNUSER VARCHAR(100) NULL,
+    UNVIEWED VARCHAR(1) NULL DEFAULT 'N',
+    UNVDATE DATE NULL,
+    UNVTIME TIME NULL,
+    UNDESCRIPTION VARCHAR(255) NULL,
+    UNREPORT LONGBLOB NULL
+);
+
+CREATE TABLE IF NOT EXISTS usermessages (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    from_user VARCHAR(100) NULL,
+    to_user VARCHAR(100) NULL,
+    subject VARCHAR(255) NULL,
+    message TEXT NULL,
+    priority VARCHAR(10) NULL DEFAULT 'NORMAL',
+    reference_no VARCHAR(100) NULL,
+    is_read TINYINT(1) NOT NULL DEFAULT 0,
+    is_deleted_by_sender TINYINT(1) NOT NULL DEFAULT 0,
+    is_deleted_by_recipient TINYINT(1) NOT NULL DEFAULT 0,
+    created_at DATETIME NULL,
+    read_at DATETIME NULL
+);
+
+CREATE TABLE IF NOT EXISTS jobcostdesc (
+    autono INT AUTO_INCREMENT PRIMARY KEY,
+    name VARCHAR(45) NULL,
+    SUSPENDED VARCHAR(1) NULL DEFAULT 'N',
+    use_in_fuel_wash_report VARCHAR(1) NULL DEFAULT 'N'
+);
+
+CREATE TABLE IF NOT EXISTS main_locations (
+    CODE INT AUTO_INCREMENT PRIMARY KEY,
+    DESCRIPTION VARCHAR(100) NULL,
+    SUSPENDED VARCHAR(1) NULL DEFAULT 'N'
+);
+
+-- Scheduled report mailing (AutoMailingController, AutoMailingBackgroundService).
+CREATE TABLE IF NOT EXISTS reportingsystem (
+    AUTONO INT NOT NULL PRIMARY KEY,
+    DESCRIPTION VARCHAR(255) NULL
+);
+
+CREATE TABLE IF NOT EXISTS automailing (
+    SLNCODE VARCHAR(20) NOT NULL,
+    REPORTSYSTEM INT NOT NULL,
+    COMPANY VARCHAR(20) NOT NULL,
+    PERIODNO INT NOT NULL DEFAULT 1,
+    PERIODTYPE INT NOT NULL DEFAULT 1,
+    LASTDATE DATE NULL,
+    NEXTDATE DATE NULL,
+    RUNTIME TIME NULL,
+    CHANGEDATE DATE NULL,
+    USERNOTICE VARCHAR(1) NULL DEFAULT 'N',
+    USEREMAIL VARCHAR(1) NULL DEFAULT 'N'
+);
+
+CREATE TABLE IF NOT EXISTS automailing_logs (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    slncode VARCHAR(20) NULL,
+    reportsystem INT NULL,
+    company VARCHAR(20) NULL,
+    recipient_email VARCHAR(500) NULL,
+    status VARCHAR(20) NULL,
+    error_message TEXT NULL,
+    dispatched_at DATETIME NULL
+);
+
+-- Debtors transactions and clients (stores sales analysis).
+CREATE TABLE IF NOT EXISTS audittrans (
+    AUTONO INT AUTO_INCREMENT PRIMARY KEY,
+    TRANTYPE VARCHAR(5) NULL,
+    TRANNO VARCHAR(30) NULL,
+    ACCOUNT VARCHAR(20) NULL,
+    TRANDATE DATETIME NULL,
+    TRANPERIOD INT NULL,
+    LINKEDINVNO VARCHAR(30) NULL,
+    LOADDIESELORDER INT NULL DEFAULT 0,
+    REASON VARCHAR(255) NULL,
+    QTY DECIMAL(18,3) NULL,
+    UNITPRICE DECIMAL(18,4) NULL,
+    SUBTOTAL DECIMAL(18,2) NULL,
+    VATAMOUNT DECIMAL(18,2) NULL,
+    DEBITAMOUNT DECIMAL(18,2) NULL,
+    CREDITAMOUNT DECIMAL(18,2) NULL
+);
+
+CREATE TABLE IF NOT EXISTS clients (
+    DEB_CODE VARCHAR(20) NOT NULL PRIMARY KEY,
+    DEB_NAME VARCHAR(255) NULL
+);
 -- end area: platform
 
 -- area: messaging
@@ -104,6 +255,17 @@ CREATE TABLE IF NOT EXISTS commodities (
 -- ===== Part 2: columns added to other areas' tables =====
 
 -- area: platform
+-- load status chart (MetricsController) and stores sales analysis
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS LOADCONNO INT NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS CINVOICENO VARCHAR(30) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS REGNO VARCHAR(20) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS FLEETNO VARCHAR(20) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS ALLOCATED VARCHAR(1) NULL DEFAULT 'N';
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS LOADED VARCHAR(1) NULL DEFAULT 'N';
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS OFFLOADED VARCHAR(1) NULL DEFAULT 'N';
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS COMPLETED VARCHAR(1) NULL DEFAULT 'N';
+ALTER TABLE commodities ADD COLUMN IF NOT EXISTS ITEMCODE VARCHAR(30) NULL;
+ALTER TABLE commodities ADD COLUMN IF NOT EXISTS STORE INT NULL;
 -- end area: platform
 
 -- area: messaging

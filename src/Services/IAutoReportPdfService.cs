@@ -8,10 +8,10 @@ using MySqlConnector;
 namespace Talnomex.Dashboard.Backend.Services
 {
     /// <summary>
-    /// Builds a report PDF and returns the bytes together with a file name and content type.
+    /// Builds a report PDF and returns the bytes together with the report name and a file name.
     /// </summary>
     public interface IAutoReportPdfService
     {
-        Task<(byte[] PdfBytes, string FileName, string ContentType)> GenerateReportPdfAsync(int reportSystemId, string companyCode);
+        Task<(byte[] pdfBytes, string reportName, string fileName)> GenerateReportPdfAsync(int reportSystemId, string companyCode);
     }
 }

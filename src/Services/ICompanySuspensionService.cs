@@ -14,7 +14,7 @@ namespace Talnomex.Dashboard.Backend.Services
         /// <summary>
         /// Returns whether the requested company is suspended.
         /// </summary>
-        Task<(bool IsSuspended, string UserMessage, string Reason)> CheckSuspensionAsync(string? companyDb = null);
+        Task<(bool IsSuspended, string? AccountName, string ErrorMessage)> CheckSuspensionAsync(string? companyDb = null);
         
         /// <summary>
         /// Fast helper to check only suspended status.

@@ -133,12 +133,12 @@ namespace Talnomex.Dashboard.Backend.Services
                     _logger.LogDebug(localEx, "[SUPPORT-DAILY-PASSWORD] Primary stdbserver not available locally; trying central stdbserver.");
                 }
 
-                // 2. Fallback to the central server on port 3306 if record was NOT found locally
+                // 2. Fallback to the central server (ConnectionStrings:StdbServerConnection) if record was NOT found locally
                 if (record == null)
                 {
                     try
                     {
-                        using (var conn = _dbConnectionFactory.CreateConnectionWithCustomSettings("203.0.113.10", 3306, null, null, "stdbserver"))
+                        using (var conn = _dbConnectionFactory.CreateCentralStdbConnection())
                         {
                             record = await QueryTodayRecordAsync(conn, todayDate, sastNow);
                         }

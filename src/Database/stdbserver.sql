@@ -1,0 +1,41 @@
+-- MariaDB schema of the central stdbserver database (the second database on the same server),
+-- in its plainest working form: the tables the jobs read there.
+-- Loaded with: mariadb stdbserver < src/Database/stdbserver.sql
+
+-- Company databases and the customer accounts that own them (CompanySuspensionService, discovery).
+CREATE TABLE IF NOT EXISTS customers (
+    accountno VARCHAR(20) NOT NULL PRIMARY KEY,
+    accountname VARCHAR(255) NULL
+);
+
+CREATE TABLE IF NOT EXISTS dbserverconfig (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    `database` VARCHAR(64) NULL,
+    databasename VARCHAR(64) NULL,
+    customeraccount VARCHAR(20) NULL,
+    suspended VARCHAR(1) NULL DEFAULT 'N'
+);
+
+-- Mobile app activation keys (DiscoveryController).
+CREATE TABLE IF NOT EXISTS mobile_activation_keys (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    activation_key VARCHAR(64) NOT NULL,
+    company_db VARCHAR(64) NULL,
+    company_name VARCHAR(255) NULL,
+    server_url VARCHAR(255) NULL,
+    user_code VARCHAR(20) NULL,
+    user_email VARCHAR(255) NULL,
+    is_active TINYINT(1) NOT NULL DEFAULT 1,
+    created_at DATETIME NULL,
+    redeemed_at DATETIME NULL
+);
+
+-- Today's support password (SupportDailyPasswordService creates it too when missing).
+CREATE TABLE IF NOT EXISTS support_daily_password (
+    password_date DATE NOT NULL PRIMARY KEY,
+    daily_password VARCHAR(255) NULL,
+    password_hash VARCHAR(255) NULL,
+    generated_by VARCHAR(100) NOT NULL DEFAULT 'TALNOMEX_SUPPORT',
+    created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    expires_at DATETIME NOT NULL
+);
