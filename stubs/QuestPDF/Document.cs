@@ -113,12 +113,13 @@ namespace QuestPDF.Fluent
                 gfx.DrawRectangle(new XSolidBrush(ToColor(spec.Color)), 0, 0, spec.PageSize.Width, spec.PageSize.Height);
 
             float x = spec.MarginPoints, y = spec.MarginPoints;
-            DrawLines(gfx, page.Header, x, y, number, total);
-            DrawLines(gfx, page.Content, x, y + page.Header.Sum(l => l.Height), number, total);
-            DrawLines(gfx, page.Footer, x, spec.PageSize.Height - spec.MarginPoints - page.Footer.Sum(l => l.Height), number, total);
+            float footerTop = spec.PageSize.Height - spec.MarginPoints - page.Footer.Sum(l => l.Height);
+            DrawLines(gfx, page.Header, x, y, y + page.Header.Sum(l => l.Height), number, total);
+            DrawLines(gfx, page.Content, x, y + page.Header.Sum(l => l.Height), footerTop, number, total);
+            DrawLines(gfx, page.Footer, x, footerTop, spec.PageSize.Height - spec.MarginPoints, number, total);
         }
 
-        private static void DrawLines(XGraphics gfx, List<Line> lines, float left, float top, int number, int total)
+        private static void DrawLines(XGraphics gfx, List<Line> lines, float left, float top, float bottom, int number, int total)
         {
             float y = top;
             foreach (var line in lines)
@@ -140,6 +141,16 @@ namespace QuestPDF.Fluent
                         case ImageFrag i:
                             using (var image = XImage.FromStream(new MemoryStream(i.Bytes)))
                                 gfx.DrawImage(image, left + i.X, y, i.Width, i.Height);
+                            break;
+                        case BoxFrag b:
+                            // A box that runs on past the page is cut at the bottom of the area.
+                            float h = Math.Min(b.Height, bottom - y), bx = left + b.X;
+                            if (b.Fill != null) gfx.DrawRectangle(new XSolidBrush(ToColor(b.Fill)), bx, y, b.Width, h);
+                            var stroke = new XSolidBrush(ToColor(b.Stroke));
+                            if (b.Top > 0) gfx.DrawRectangle(stroke, bx, y, b.Width, b.Top);
+                            if (b.Bottom > 0) gfx.DrawRectangle(stroke, bx, y + h - b.Bottom, b.Width, b.Bottom);
+                            if (b.Left > 0) gfx.DrawRectangle(stroke, bx, y, b.Left, h);
+                            if (b.Right > 0) gfx.DrawRectangle(stroke, bx + b.Width - b.Right, y, b.Right, h);
                             break;
                         case RuleFrag r when r.Width > 0 && r.Thickness > 0:
                             gfx.DrawRectangle(new XSolidBrush(ToColor(r.Color)), left + r.X, y, r.Width, r.Thickness);

@@ -181,14 +181,24 @@ namespace QuestPDF.Fluent
         public static IContainer AlignTop(this IContainer c) => c;
         public static IContainer AlignMiddle(this IContainer c) => c;
 
-        // Backgrounds and borders are not drawn by the stand-in.
-        public static IContainer Background(this IContainer c, Color color) => c;
-        public static IContainer Border(this IContainer c, float value, Unit unit = Unit.Point) => c;
-        public static IContainer BorderTop(this IContainer c, float value, Unit unit = Unit.Point) => c;
-        public static IContainer BorderBottom(this IContainer c, float value, Unit unit = Unit.Point) => c;
-        public static IContainer BorderLeft(this IContainer c, float value, Unit unit = Unit.Point) => c;
-        public static IContainer BorderRight(this IContainer c, float value, Unit unit = Unit.Point) => c;
-        public static IContainer BorderColor(this IContainer c, Color color) => c;
+        public static IContainer Background(this IContainer c, Color color) => Nest(c, x => x.Fill = color.Hex);
+
+        private static IContainer Border(IContainer c, Action<Container> set) => Nest(c, x => { x.BorderColor = ((Container)c).BorderColor; set(x); });
+        public static IContainer Border(this IContainer c, float value, Unit unit = Unit.Point)
+        {
+            var v = Units.ToPoints(value, unit);
+            return Border(c, x => { x.BorderTop = x.BorderBottom = x.BorderLeft = x.BorderRight = v; });
+        }
+        public static IContainer BorderTop(this IContainer c, float value, Unit unit = Unit.Point) => Border(c, x => x.BorderTop = Units.ToPoints(value, unit));
+        public static IContainer BorderBottom(this IContainer c, float value, Unit unit = Unit.Point) => Border(c, x => x.BorderBottom = Units.ToPoints(value, unit));
+        public static IContainer BorderLeft(this IContainer c, float value, Unit unit = Unit.Point) => Border(c, x => x.BorderLeft = Units.ToPoints(value, unit));
+        public static IContainer BorderRight(this IContainer c, float value, Unit unit = Unit.Point) => Border(c, x => x.BorderRight = Units.ToPoints(value, unit));
+
+        public static IContainer BorderColor(this IContainer c, Color color)
+        {
+            ((Container)c).BorderColor = color.Hex;
+            return c;
+        }
 
         public static IContainer DefaultTextStyle(this IContainer c, Func<TextStyle, TextStyle> style) => Nest(c, x => x.DefaultStyle = style(TextStyle.Default));
 

@@ -28,6 +28,12 @@ namespace QuestPDF.Fluent
         internal override Frag Shift(float dx) => this with { X = X + dx };
     }
 
+    /// <summary>A filled and/or bordered box drawn behind the lines it spans.</summary>
+    internal sealed record BoxFrag(float X, float Width, float Height, string? Fill, float Top, float Bottom, float Left, float Right, string Stroke) : Frag(X, Width)
+    {
+        internal override Frag Shift(float dx) => this with { X = X + dx };
+    }
+
     /// <summary>One horizontal band of the output: its height and what is drawn in it.</summary>
     internal sealed class Line
     {
@@ -86,6 +92,9 @@ namespace QuestPDF.Fluent
         public Align Align;
         public TextStyle? DefaultStyle;
         public float? Width, Height, MaxHeight, MaxWidth;
+        public string? Fill;
+        public float BorderTop, BorderBottom, BorderLeft, BorderRight;
+        public string? BorderColor;
 
         internal T Set<T>(T child) where T : Element
         {
@@ -104,13 +113,15 @@ namespace QuestPDF.Fluent
             if (MaxWidth != null) w = Math.Min(w, MaxWidth.Value);
             float inner = Math.Max(0, w - PadLeft - PadRight);
 
-            var lines = Child?.Layout(ctx, inner) ?? new List<Line>();
-            if (!ctx.Measuring && Align is Align.Center or Align.Right && lines.Count > 0)
+            List<Line> lines;
+            if (Child != null && Align != Align.None && !ctx.Measuring)
             {
-                float extent = lines.Max(l => l.Extent);
-                float dx = Align == Align.Right ? inner - extent : (inner - extent) / 2;
-                if (dx > 0) lines = lines.Select(l => l.Shifted(dx)).ToList();
+                // An aligned child gets its natural width and is moved right or to the middle.
+                float childWidth = Math.Min(Child.NaturalWidth(ctx), inner);
+                float dx = Align == Align.Right ? inner - childWidth : (inner - childWidth) / 2;
+                lines = Child.Layout(ctx, childWidth).Select(l => l.Shifted(dx)).ToList();
             }
+            else lines = Child?.Layout(ctx, inner) ?? new List<Line>();
             if (PadLeft > 0) lines = lines.Select(l => l.Shifted(PadLeft)).ToList();
             if (PadTop > 0) lines.Insert(0, Line.Gap(PadTop));
             if (PadBottom > 0) lines.Add(Line.Gap(PadBottom));
@@ -119,6 +130,11 @@ namespace QuestPDF.Fluent
             {
                 float total = lines.Sum(l => l.Height);
                 if (total < Height.Value) lines.Add(Line.Gap(Height.Value - total));
+            }
+            if ((Fill != null || BorderTop + BorderBottom + BorderLeft + BorderRight > 0) && lines.Count > 0)
+            {
+                float boxWidth = ctx.Measuring ? lines.Max(l => l.Extent) : w;
+                lines[0].Frags.Insert(0, new BoxFrag(0, boxWidth, lines.Sum(l => l.Height), Fill, BorderTop, BorderBottom, BorderLeft, BorderRight, BorderColor ?? "#000000"));
             }
             return lines;
         }
@@ -316,11 +332,23 @@ namespace QuestPDF.Fluent
 
         public ImageElement(byte[] bytes)
         {
-            Bytes = bytes;
             // Reading the image here makes bytes that are no image fail where the element is built.
-            using var image = XImage.FromStream(new MemoryStream(bytes));
-            pixelWidth = Math.Max(1, image.PixelWidth);
-            pixelHeight = Math.Max(1, image.PixelHeight);
+            XImage image;
+            try
+            {
+                image = XImage.FromStream(new MemoryStream(bytes));
+            }
+            catch (InvalidOperationException) when (PngToRgb.Convert(bytes) is { } rgb)
+            {
+                bytes = rgb;
+                image = XImage.FromStream(new MemoryStream(bytes));
+            }
+            using (image)
+            {
+                pixelWidth = Math.Max(1, image.PixelWidth);
+                pixelHeight = Math.Max(1, image.PixelHeight);
+            }
+            Bytes = bytes;
         }
 
         internal override List<Line> Layout(LayoutContext ctx, float width)
