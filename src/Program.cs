@@ -22,6 +22,7 @@ builder.Services.AddScoped<IApiErrorLogger, ApiErrorLogger>();
 builder.Services.AddScoped<IProcessRunLogService, ProcessRunLogService>();
 builder.Services.AddScoped<ICompanySuspensionService, CompanySuspensionService>();
 builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
+builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
 // </platform>
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();

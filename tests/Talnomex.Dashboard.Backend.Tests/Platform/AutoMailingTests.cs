@@ -1,0 +1,49 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+
+namespace Talnomex.Dashboard.Backend.Tests.Platform;
+
+/// <summary>Mail goes to the SMTP sink that .ci/services-up starts on 127.0.0.1:2525 (Maildir /tmp/talnomex-smtp).</summary>
+[Collection("app")]
+public class AutoMailingTests(TestApp app)
+{
+    [Fact]
+    public async Task A_scheduled_report_is_mailed_as_pdf_logged_and_put_in_the_inbox()
+    {
+        var recipient = $"am{Guid.NewGuid():N}@example.com";
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"DELETE FROM automailing; DELETE FROM automailing_logs; DELETE FROM usernotification; DELETE FROM companyinfo;
+                DELETE FROM reportingsystem; DELETE FROM subgeneralinfo; DELETE FROM workemail WHERE SLNCODE = 'AM1';");
+            await db.ExecuteAsync(@"INSERT INTO workemail (SLNCODE, SLNNAME, EMAIL) VALUES ('AM1', 'Mail Reader', @Recipient);
+                INSERT INTO companyinfo (companyname, emailaddress, AUTOMAILSYSTEM, MAILSERVER, MAILSERVERPORT, MAILSERVERSSL)
+                    VALUES ('Mailing Haulage', 'ops@mailing.example', 'Y', '127.0.0.1', 2525, 'N');
+                INSERT INTO reportingsystem (AUTONO, DESCRIPTION) VALUES (219, 'DIESEL STATEMENTS');
+                INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, DIESELALLOW, CURRENTBALANCE) VALUES ('S100', 'Swift Subbies', 'Y', 1234.5), ('S200', 'Idle Subbies', 'N', 0);",
+                new { Recipient = recipient });
+        }
+        var client = app.CreateClient();
+
+        await client.PostAsJsonAsync("/api/automailing", new { reportSystemId = 219, userCode = "AM1", company = "ALL", periodNo = 2, periodType = 2 });
+        var schedule = JsonDocument.Parse(await client.GetStringAsync("/api/automailing?userCode=AM1")).RootElement.GetProperty("items")[0];
+        Assert.Equal("Every 2 Weeks", schedule.GetProperty("scheduleLabel").GetString());
+        Assert.Equal("DIESEL STATEMENTS", schedule.GetProperty("reportName").GetString());
+
+        var sent = await client.PostAsJsonAsync("/api/automailing/send-test", new { reportSystemId = 219, userCode = "AM1", company = "ALL", deliverInAppNotice = true });
+        Assert.True(JsonDocument.Parse(await sent.Content.ReadAsStringAsync()).RootElement.GetProperty("emailDelivered").GetBoolean());
+
+        var mail = Directory.GetFiles("/tmp/talnomex-smtp/new").Select(f => File.ReadAllText(f).Replace("\r\n", "\n")).Single(m => m.Contains(recipient));
+        Assert.Contains("Subject: Mailing Haulage - DIESEL STATEMENTS", mail);
+        var pdfBase64 = mail[(mail.IndexOf("Content-Type: application/pdf", StringComparison.Ordinal))..].Split("\n\n", 2)[1].Split("\n--", 2)[0];
+        var text = PdfText.Extract(Convert.FromBase64String(pdfBase64.Replace("\n", "")));
+        Assert.Contains("Swift Subbies", text);
+        Assert.Contains("Balance: R 1,234.50", text);
+        Assert.DoesNotContain("Idle Subbies", text);
+
+        var log = JsonDocument.Parse(await client.GetStringAsync("/api/automailing/logs?userCode=AM1")).RootElement.GetProperty("items")[0];
+        Assert.Equal("SUCCESS", log.GetProperty("status").GetString());
+        await using (var db = app.Db())
+            Assert.Equal("DIESEL STATEMENTS (ALL)", await db.ExecuteScalarAsync<string>("SELECT UNDESCRIPTION FROM usernotification WHERE UNUSER = 'AM1'"));
+    }
+}
