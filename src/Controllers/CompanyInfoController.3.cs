@@ -218,62 +218,6 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
         }
 
-        [HttpPut("sites/{code:int}")]
-        public async Task<IActionResult> UpdateSite(int code, [FromBody] SiteSaveDto request)
-        {
-            if (request == null || string.IsNullOrWhiteSpace(request.Description))
-                return BadRequest(new { message = "Site description / name is required." });
-
-            var desc = request.Description.Trim();
-            // Same 50-character cut and Y/N normalisation as on create. Update does not check for
-            // duplicate names, so a rename can match another site's description.
-            if (desc.Length > 50)
-                desc = desc.Substring(0, 50);
-
-            var suspended = string.Equals(request.Suspended?.Trim(), "Y", StringComparison.OrdinalIgnoreCase)
-                ? "Y"
-                : "N";
-
-            try
-            {
-                using var connection = _dbConnectionFactory.CreateConnection();
-
-                // The prior row is read first so a missing code returns 404 before any write, and
-                // so the audit entry can record the old values.
-                var preChange = await connection.QueryFirstOrDefaultAsync<dynamic>(
-                    "SELECT CODE, DESCRIPTION, COALESCE(SUSPENDED, 'N') AS SUSPENDED FROM sites WHERE CODE = @Code LIMIT 1",
-                    new { Code = code });
-
-                if (preChange == null)
-                    return NotFound(new { message = $"Site #{code} not found." });
-
-                var updated = await connection.ExecuteAsync(
-                    "UPDATE sites SET DESCRIPTION = @Description, SUSPENDED = @Suspended WHERE CODE = @Code",
-                    new { Code = code, Description = desc, Suspended = suspended });
-
-                // This second 404 covers a row removed between the read and the update.
-                if (updated == 0)
-                    return NotFound(new { message = $"Site #{code} not found." });
-
-                await _auditService.LogAsync(
-                    "Site",
-                    code.ToString(),
-                    "UPDATE",
-                    HttpContext,
-                    preChange,
-                    new { CODE = code, DESCRIPTION = desc, SUSPENDED = suspended },
-                    details: $"Updated site #{code}: '{desc}'");
-
-                return Ok(new { message = $"Site #{code} updated." });
-            }
-            catch (Exception ex)
-            {
-                return StatusCode(
-                    500,
-                    new { message = "Failed to update site: " + ex.Message });
-            }
-        }
-
         [HttpDelete("sites/{code:int}")]
         public async Task<IActionResult> DeleteSite(int code)
         {

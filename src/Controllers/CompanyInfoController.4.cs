@@ -18,11 +18,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
     public partial class CompanyInfoController : ControllerBase
     {
         /// <summary>
-        /// PUT /api/CompanyInfo/site/{code} — Update an existing site's name and suspended
+        /// PUT /api/CompanyInfo/site/{code} (and sites/{code}) — Update an existing site's name and suspended
         /// status. The site code (PK) is immutable, so it comes from the route.
         /// Suspended is normalised to "Y" or "N".
         /// </summary>
         [HttpPut("site/{code}")]
+        [HttpPut("sites/{code:int}")]
         public async Task<IActionResult> UpdateSite(int code, SiteSaveDto request)
         {
             if (request == null || string.IsNullOrWhiteSpace(request.Description))

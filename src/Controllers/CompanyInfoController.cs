@@ -35,6 +35,20 @@ namespace Talnomex.Dashboard.Backend.Controllers
             return defaultVal;
         }
 
+        /// <summary>
+        /// The tfn pull rules for one source: trimmed "Y" enables, blank keeps the stored state, and
+        /// the interval defaults to 15 minutes with a minimum of 1.
+        /// </summary>
+        private static (string Enabled, int IntervalMinutes) ResolvePullConfig(string? incomingEnabled, int? incomingInterval, string? existingEnabled, int? existingInterval)
+        {
+            var enabled = !string.IsNullOrWhiteSpace(incomingEnabled)
+                ? (incomingEnabled.Trim().ToUpperInvariant() == "Y" ? "Y" : "N")
+                : (existingEnabled == "Y" ? "Y" : "N");
+            var interval = incomingInterval ?? existingInterval ?? 15;
+            if (interval < 1) interval = 1;
+            return (enabled, interval);
+        }
+
         private static string MaskSecret(string? value)
         {
             return string.IsNullOrWhiteSpace(value) ? string.Empty : "********";
