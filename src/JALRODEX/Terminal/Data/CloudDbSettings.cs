@@ -20,6 +20,9 @@ namespace JALRODEX.Terminal.Data
         private Func<string> _activeDatabaseResolver;
 
         public int DepotCode { get; set; } = 12;
+
+        /// <summary>Host of the last-resort stdbserver lookup (setting "StdbFallbackServer").</summary>
+        public string FallbackStdbServer { get; set; } = "203.0.113.10";
         public global::JALRODEX.Terminal.Core.Models.WashbayDepot DepotPolicies { get; } = new global::JALRODEX.Terminal.Core.Models.WashbayDepot();
 
         /// <summary>

@@ -1,6 +1,5 @@
 using Dapper;
 using MySqlConnector;
-using JALRODEX.Terminal.Core.Utilities;
 
 namespace JALRODEX.Terminal.Data;
 

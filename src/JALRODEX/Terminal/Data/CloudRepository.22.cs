@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Dapper;
 using MySqlConnector;
 using JALRODEX.Terminal.Core.Models;
-using JALRODEX.Terminal.Extensions;
 
 namespace JALRODEX.Terminal.Data;
 

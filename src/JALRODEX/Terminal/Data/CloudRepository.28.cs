@@ -3,7 +3,6 @@ using Dapper;
 using MySqlConnector;
 using JALRODEX.Terminal.Core.Engines;
 using JALRODEX.Terminal.Core.Models;
-using JALRODEX.Terminal.Core.Printing;
 
 namespace JALRODEX.Terminal.Data;
 

@@ -200,7 +200,7 @@ public partial class CloudRepository
                     case "WASH_COMPLETE":
                         var wComplete = System.Text.Json.JsonSerializer.Deserialize<CompleteWashOrderRequest>(item.PayloadJson, jsonOpts) ?? new CompleteWashOrderRequest();
                         if (wComplete.OrderNo < 0 && tempToLiveOrderMap.TryGetValue(wComplete.OrderNo, out var mwoc)) { wComplete.OrderNo = mwoc; wComplete.JobId = 0; }
-                        var wResult = await CompleteWashOrderAsync(wComplete, useNewGrnBase: true, offlineInvoiceNo: item.TempInvoiceNo);
+                        var wResult = await CompleteWashOrderAsync(wComplete, skipThermalPrint: true, offlineSlipRef: item.TempInvoiceNo);
                         itemResult.LiveOrderNo = wResult.OrderNo;
                         itemResult.LiveInvoiceNo = wResult.InvoiceNo;
                         itemResult.LiveReceiptNo = wResult.ReceiptNo;
@@ -300,7 +300,7 @@ public partial class CloudRepository
                         var existingOpen = await GetCurrentShiftAsync(depotCode);
                         if (existingOpen == null || existingOpen.Status != "OPEN")
                         {
-                            var openShift = await OpenShiftAsync(reqOpen, defaultToday: false);
+                            var openShift = await OpenShiftAsync(reqOpen, requireUserAuth: false);
                             itemResult.LiveOrderNo = openShift.ShiftNumber;
                         }
                         else
@@ -315,7 +315,7 @@ public partial class CloudRepository
                         var existingClose = await GetCurrentShiftAsync(depotCode);
                         if (existingClose != null && existingClose.Status == "OPEN")
                         {
-                            var closeShift = await CloseShiftAsync(reqClose, defaultToday: false);
+                            var closeShift = await CloseShiftAsync(reqClose, requireUserAuth: false);
                             itemResult.LiveOrderNo = closeShift.ShiftNumber;
                         }
                         itemResult.Message = "Synced Shift Close & 4-Way Reconciliation.";

@@ -10,7 +10,7 @@ namespace JALRODEX.Terminal.Data
         /// <summary>
         /// Aggregates real-time totals for the current open washbay shift.
         /// </summary>
-        public async Task<ShiftReconciliation?> GetWashbayReconciliationAsync()
+        public async Task<ShiftReconciliation?> GetShiftReconciliationAsync()
         {
             // The connection is disposed when the method returns, which also covers the tank and
             // pump lookup that reuses it.
@@ -34,7 +34,7 @@ namespace JALRODEX.Terminal.Data
             }
             
             // 2. Fetch payments associated with shift period
-            var transactions = await GetWashbayDepotPaymentsAsync(depotCode, windowToOpenOpenShift: true);
+            var transactions = await GetWashbayDepotPaymentsAsync(depotCode, uncashedOnly: true);
 
             // 3. Compute totals per payment type
             var accTrans = transactions.Where(p => string.Equals(p.PaymentType, "ACCOUNT", StringComparison.OrdinalIgnoreCase) && !string.Equals(p.SubCode?.Trim(), "999999", StringComparison.OrdinalIgnoreCase)).ToList();

@@ -2,7 +2,6 @@ using System.Data.Common;
 using Dapper;
 using MySqlConnector;
 using JALRODEX.Terminal.Core.Models;
-using JALRODEX.Terminal.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Data.SqlClient;
 using System.Linq;

@@ -13,9 +13,7 @@ using Dapper;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using JALRODEX.Terminal.Core.Models;
-using JALRODEX.Terminal.Core.Interfaces;
 using MySqlConnector;
-using Wagon_Terminal_Api;
 
 namespace JALRODEX.Terminal.Data
 {

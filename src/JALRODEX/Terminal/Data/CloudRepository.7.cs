@@ -27,7 +27,7 @@ using Microsoft.Data.Sqlite;
 
 namespace JALRODEX.Terminal.Data
 {
-    public class CloudRepository
+    public partial class CloudRepository
     {
         public async Task EnrichDebtorsWithCheckBalanceAsync(IDbConnection conn, List<WashbayDebtorLookup> debtors)
         {

@@ -504,5 +504,17 @@ namespace JALRODEX.Terminal.Data
                 conn.Dispose();
             }
         }
+
+        /// <summary>The first non-blank value among the named columns of a row (names in any case), trimmed; "" when none.</summary>
+        private static string GetVal(IDictionary<string, object> row, params string[] keys)
+        {
+            foreach (var key in keys)
+            {
+                var match = row.Keys.FirstOrDefault(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase));
+                var text = match == null ? null : row[match]?.ToString()?.Trim();
+                if (!string.IsNullOrWhiteSpace(text)) return text;
+            }
+            return string.Empty;
+        }
     }
 }

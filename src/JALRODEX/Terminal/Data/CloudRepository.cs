@@ -81,12 +81,12 @@ namespace JALRODEX.Terminal.Data
                 catch { /* Move to fallback 2 */ }
             }
 
-            // 3. Fallback 2: Query stdbserver on a fixed host
+            // 3. Fallback 2: Query stdbserver on the configured fallback host
             if (record == null)
             {
                 try
                 {
-                    using var conn = (MySqlConnection)_settings.CreateConnectionWithCustomSettings("203.0.113.10", 3306, null, null, "stdbserver");
+                    using var conn = (MySqlConnection)_settings.CreateConnectionWithCustomSettings(_settings.FallbackStdbServer, 3306, null, null, "stdbserver");
                     await conn.OpenAsync();
                     record = await QueryTodaySupportRecordAsync(conn, todayDate, sastNow);
                 }

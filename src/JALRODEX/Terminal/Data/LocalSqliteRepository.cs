@@ -1,6 +1,5 @@
 using System.Data.Common;
 using Dapper;
-using JALRODEX.Terminal.Core.Interfaces;
 using JALRODEX.Terminal.Core.Models;
 
 namespace JALRODEX.Terminal.Data;

@@ -82,8 +82,8 @@ public class ShopController : ControllerBase
                 request.PurchaseOrder,
                 request.CashTendered,
                 itemTuples,
-                isPending: !_syncService.IsOnline,
-                printReceipt: true);
+                isOffline: !_syncService.IsOnline,
+                enqueueOutbox: true);
 
             return Ok(sale);
         }

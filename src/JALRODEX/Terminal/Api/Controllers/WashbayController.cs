@@ -34,12 +34,12 @@ public class WashbayController : ControllerBase
         try
         {
             var tariffs = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     var list = await _cloudRepo.GetActiveWashTypesForDepotAsync(_dbSettings.DepotCode);
                     return list.ToList();
                 },
-                offlineAction: () => _localRepo.GetActiveWashTypesOfflineAsync()
+                offlineFunc: () => _localRepo.GetActiveWashTypesOfflineAsync()
             );
 
             var washTypes = tariffs.Select(t => new WashbayServiceType
@@ -69,40 +69,40 @@ public class WashbayController : ControllerBase
         try
         {
             var washTypes = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     var list = await _cloudRepo.GetActiveWashTypesForDepotAsync(_dbSettings.DepotCode);
                     return list.ToList();
                 },
-                offlineAction: () => _localRepo.GetActiveWashTypesOfflineAsync()
+                offlineFunc: () => _localRepo.GetActiveWashTypesOfflineAsync()
             );
 
             var debtors = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     var list = await _cloudRepo.GetWashbayDebtorsAsync(true);
                     return list.ToList();
                 },
-                offlineAction: () => _localRepo.GetWashbayDebtorsOfflineAsync()
+                offlineFunc: () => _localRepo.GetWashbayDebtorsOfflineAsync()
             );
 
             var attendants = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     var list = await _cloudRepo.GetAttendantsAsync();
                     return list.ToList();
                 },
-                offlineAction: () => _localRepo.GetAttendantsOfflineAsync()
+                offlineFunc: () => _localRepo.GetAttendantsOfflineAsync()
             );
 
             var depot = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: () => _cloudRepo.GetDepotSettingsAsync(_dbSettings.DepotCode),
-                offlineAction: () => _localRepo.GetDepotSettingsOfflineAsync()
+                onlineFunc: () => _cloudRepo.GetDepotSettingsAsync(_dbSettings.DepotCode),
+                offlineFunc: () => _localRepo.GetDepotSettingsOfflineAsync()
             );
 
             var companyInfo = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: () => _cloudRepo.GetCompanyInfoAsync(),
-                offlineAction: () => _localRepo.GetCompanyInfoOfflineAsync()
+                onlineFunc: () => _cloudRepo.GetCompanyInfoAsync(),
+                offlineFunc: () => _localRepo.GetCompanyInfoOfflineAsync()
             );
 
             var printCopies = depot.SlipPrintCount > 0 ? depot.SlipPrintCount : 1;
@@ -133,12 +133,12 @@ public class WashbayController : ControllerBase
         try
         {
             var vehicles = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     var list = await _cloudRepo.GetDebtorVehiclesAsync(subCode);
                     return list.ToList();
                 },
-                offlineAction: () => _localRepo.GetDebtorVehiclesOfflineAsync(subCode)
+                offlineFunc: () => _localRepo.GetDebtorVehiclesOfflineAsync(subCode)
             );
             return Ok(vehicles);
         }
@@ -156,12 +156,12 @@ public class WashbayController : ControllerBase
         try
         {
             var orders = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     var list = await _cloudRepo.SearchPendingWashbayOrdersAsync(searchRef, vehicleReg);
                     return list.ToList();
                 },
-                offlineAction: () => _localRepo.SearchPendingWashbayOrdersOfflineAsync(searchRef, vehicleReg)
+                offlineFunc: () => _localRepo.SearchPendingWashbayOrdersOfflineAsync(searchRef, vehicleReg)
             );
             return Ok(orders);
         }
@@ -177,8 +177,8 @@ public class WashbayController : ControllerBase
         try
         {
             var job = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: () => _cloudRepo.AuthorizeWashPerOrderAsync(request),
-                offlineAction: () => _localRepo.AuthorizeWashPerOrderOfflineAsync(request, true)
+                onlineFunc: () => _cloudRepo.AuthorizeWashPerOrderAsync(request),
+                offlineFunc: () => _localRepo.AuthorizeWashPerOrderOfflineAsync(request, true)
             );
             return Ok(job);
         }
@@ -194,8 +194,8 @@ public class WashbayController : ControllerBase
         try
         {
             var job = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: () => _cloudRepo.AuthorizeWashPerNonOrderAsync(request),
-                offlineAction: () => _localRepo.AuthorizeWashPerNonOrderOfflineAsync(request, true)
+                onlineFunc: () => _cloudRepo.AuthorizeWashPerNonOrderAsync(request),
+                offlineFunc: () => _localRepo.AuthorizeWashPerNonOrderOfflineAsync(request, true)
             );
             return Ok(job);
         }
@@ -211,7 +211,7 @@ public class WashbayController : ControllerBase
         try
         {
             var queue = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     var cloudQueue = await _cloudRepo.GetActiveWashQueueAsync();
                     var onlineQueue = cloudQueue.ToList();
@@ -226,7 +226,7 @@ public class WashbayController : ControllerBase
                     }
                     return onlineQueue;
                 },
-                offlineAction: () => _localRepo.GetActiveWashQueueOfflineAsync()
+                offlineFunc: () => _localRepo.GetActiveWashQueueOfflineAsync()
             );
             return Ok(queue);
         }
@@ -251,12 +251,12 @@ public class WashbayController : ControllerBase
             }
 
             await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     await _cloudRepo.UpdateWashbayStageAsync(request.JobId, request.OrderNo, request.Status);
                     return true;
                 },
-                offlineAction: async () =>
+                offlineFunc: async () =>
                 {
                     await _localRepo.UpdateWashbayStageOfflineAsync(request.JobId, request.OrderNo, request.Status, true);
                     return true;
@@ -264,12 +264,12 @@ public class WashbayController : ControllerBase
             );
             
             var updatedQueue = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     var list = await _cloudRepo.GetActiveWashQueueAsync();
                     return list.ToList();
                 },
-                offlineAction: () => _localRepo.GetActiveWashQueueOfflineAsync()
+                offlineFunc: () => _localRepo.GetActiveWashQueueOfflineAsync()
             );
             var updatedJob = updatedQueue.FirstOrDefault(j => j.JobId == request.JobId || (request.OrderNo != 0 && j.OrderNo == request.OrderNo));
             return Ok(updatedJob);
@@ -292,12 +292,12 @@ public class WashbayController : ControllerBase
             else
             {
                 await _syncService.ExecuteWithOfflineFallbackAsync(
-                    onlineAction: async () =>
+                    onlineFunc: async () =>
                     {
                         await _cloudRepo.CancelWashAuthorizationAsync(request);
                         return true;
                     },
-                    offlineAction: async () =>
+                    offlineFunc: async () =>
                     {
                         await _localRepo.CancelWashAuthorizationOfflineAsync(request, true);
                         return true;
@@ -324,8 +324,8 @@ public class WashbayController : ControllerBase
             }
             
             var result = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: () => _cloudRepo.CompleteWashOrderAsync(request, false),
-                offlineAction: () => _localRepo.CompleteWashOrderOfflineAsync(request, true)
+                onlineFunc: () => _cloudRepo.CompleteWashOrderAsync(request, false),
+                offlineFunc: () => _localRepo.CompleteWashOrderOfflineAsync(request, true)
             );
             return Ok(result);
         }
@@ -343,7 +343,7 @@ public class WashbayController : ControllerBase
         try
         {
             var slips = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     var onlineSlips = (await _cloudRepo.GetCompletedWashbaySlipsAsync(search, limit)).ToList();
                     var offlineSlips = await _localRepo.GetCompletedWashbaySlipsOfflineAsync(search, limit);
@@ -356,7 +356,7 @@ public class WashbayController : ControllerBase
                     }
                     return onlineSlips.Take(limit).ToList();
                 },
-                offlineAction: () => _localRepo.GetCompletedWashbaySlipsOfflineAsync(search, limit)
+                offlineFunc: () => _localRepo.GetCompletedWashbaySlipsOfflineAsync(search, limit)
             );
             return Ok(slips);
         }
@@ -378,7 +378,7 @@ public class WashbayController : ControllerBase
             }
             
             var result = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     try
                     {
@@ -389,7 +389,7 @@ public class WashbayController : ControllerBase
                         return await _localRepo.ReprintWashOrderSlipOfflineAsync(request.OrderNo, request.InvoiceNo);
                     }
                 },
-                offlineAction: () => _localRepo.ReprintWashOrderSlipOfflineAsync(request.OrderNo, request.InvoiceNo)
+                offlineFunc: () => _localRepo.ReprintWashOrderSlipOfflineAsync(request.OrderNo, request.InvoiceNo)
             );
             return Ok(result);
         }
@@ -405,12 +405,12 @@ public class WashbayController : ControllerBase
         try
         {
             var payments = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: async () =>
+                onlineFunc: async () =>
                 {
                     var list = await _cloudRepo.GetWashbayDepotPaymentsAsync(_dbSettings.DepotCode, uncashedOnly);
                     return list.ToList();
                 },
-                offlineAction: () => _localRepo.GetWashbayDepotPaymentsOfflineAsync(uncashedOnly)
+                offlineFunc: () => _localRepo.GetWashbayDepotPaymentsOfflineAsync(uncashedOnly)
             );
             return Ok(payments);
         }
@@ -436,8 +436,8 @@ public class WashbayController : ControllerBase
             };
 
             var job = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineAction: () => _cloudRepo.AuthorizeWashPerNonOrderAsync(nonOrderReq),
-                offlineAction: () => _localRepo.AuthorizeWashPerNonOrderOfflineAsync(nonOrderReq, true)
+                onlineFunc: () => _cloudRepo.AuthorizeWashPerNonOrderAsync(nonOrderReq),
+                offlineFunc: () => _localRepo.AuthorizeWashPerNonOrderOfflineAsync(nonOrderReq, true)
             );
             return Ok(job);
         }

@@ -65,9 +65,9 @@ public class YardController : ControllerBase
                 PurposeDescription = v.PurposeDescription,
                 ArrivalTime = v.ArrivalTime.ToString("yyyy-MM-dd HH:mm:ss"),
                 TotalStayHours = Math.Round(v.TotalStayHours, 1),
-                FacilityFee = feeCalc.FacilityFee,
-                RiskLevel = feeCalc.RiskLevel,
-                TotalAmountDue = feeCalc.TotalDue,
+                FacilityFee = feeCalc.amount,
+                RiskLevel = feeCalc.descriptor,
+                TotalAmountDue = feeCalc.amount + v.PenaltyFee,
                 UrgencyColor = urgency,
                 v.BreakdownTargetReg,
                 v.BreakdownNature,
@@ -97,7 +97,7 @@ public class YardController : ControllerBase
             BreakdownNature = req.BreakdownNature?.Trim() ?? ""
         };
 
-        var createdVisit = await _localRepo.CheckInYardVisitAsync(visit, runPreflight: true);
+        var createdVisit = await _localRepo.CheckInYardVisitAsync(visit, enqueueOutbox: true);
         return Ok(new { Success = true, VisitId = createdVisit.VisitId, Message = $"Checked in {createdVisit.VehicleReg} at {createdVisit.ArrivalTime:HH:mm}." });
     }
 
@@ -113,7 +113,7 @@ public class YardController : ControllerBase
             ArrivalTime = DateTime.Now
         };
 
-        var createdVisit = await _localRepo.CheckInYardVisitAsync(visit, runPreflight: true);
+        var createdVisit = await _localRepo.CheckInYardVisitAsync(visit, enqueueOutbox: true);
         return Ok(new { Success = true, VisitId = createdVisit.VisitId, Message = "Walk-in customer checked in." });
     }
 
@@ -122,7 +122,7 @@ public class YardController : ControllerBase
     {
         try
         {
-            var (visit, slipText, qrBase64) = await _localRepo.CheckoutYardVisitAsync(req.VisitId, req.PaymentMethod ?? "CASH", offlineMode: !_syncService.IsOnline, runPostflight: true);
+            var (visit, slipText, qrBase64) = await _localRepo.CheckoutYardVisitAsync(req.VisitId, req.PaymentMethod ?? "CASH", isOffline: !_syncService.IsOnline, enqueueOutbox: true);
             var depot = await _localRepo.GetDepotSettingsOfflineAsync();
             
             bool isOfflineTicket = visit.ReceiptNumber.StartsWith("OFF-", StringComparison.OrdinalIgnoreCase);

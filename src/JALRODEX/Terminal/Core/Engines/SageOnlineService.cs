@@ -17,6 +17,9 @@ namespace JALRODEX.Terminal.Core.Engines
         /// </summary>
         private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
 
+        /// <summary>Setting "ExternalApis:SageOnline": when set, it replaces the company's [LINKURL] base.</summary>
+        public static string BaseUrl { get; set; } = string.Empty;
+
         public class SageConfig
         {
             public bool Enabled { get; set; }
@@ -131,7 +134,7 @@ namespace JALRODEX.Terminal.Core.Engines
                     return storedSageBalance;
                 }
 
-                string base_url = config.Url.TrimEnd('/');
+                string base_url = (string.IsNullOrWhiteSpace(BaseUrl) ? config.Url : BaseUrl).TrimEnd('/');
                 string endpoint = $"{base_url}/CustomerAgeing/GetSummary?apikey={Uri.EscapeDataString(config.ApiKey)}&CompanyId={Uri.EscapeDataString(config.CompanyId)}";
 
                 var bodyObj = new
