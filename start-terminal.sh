@@ -20,7 +20,8 @@ dotnet build stubs/ExternalApis -v q -nologo
 (dotnet run --no-build --project stubs/ExternalApis -- --urls "http://127.0.0.1:$STUBS_PORT" >"/tmp/talnomex-stubs-$STUBS_PORT.log" 2>&1 &)
 eval "$(STUBS_PORT=$STUBS_PORT python3 -c '
 import json, os
+port = os.environ["STUBS_PORT"]
 for k in json.load(open("src/JALRODEX/Terminal/appsettings.json")).get("ExternalApis", {}):
-    print(f"export ExternalApis__{k}=http://127.0.0.1:{os.environ[\"STUBS_PORT\"]}/{k}")
+    print(f"export ExternalApis__{k}=http://127.0.0.1:{port}/{k}")
 ')"
 exec dotnet run --project src/JALRODEX/Terminal --urls "http://127.0.0.1:$PORT"

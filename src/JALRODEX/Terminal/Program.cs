@@ -11,7 +11,8 @@ using Talnomex.Dashboard.Backend.Services;
 var builder = WebApplication.CreateBuilder(args);
 var config = builder.Configuration;
 
-builder.Services.AddControllers();
+// Request fields the client leaves out stay null (e.g. OpenShiftRequest.TankReadings), as the models say.
+builder.Services.AddControllers(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddSingleton<ISessionTokenService, SessionTokenService>();
 
