@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
 using Microsoft.AspNetCore.Builder;
@@ -59,7 +60,26 @@ public class TerminalApp : WebApplicationFactory<Program>, IAsyncLifetime
                 Environment.SetEnvironmentVariable($"ExternalApis__{api.Name}", $"{StubsUrl}/{api.Name}");
         }
         _ = Services;
+
+        // The company (with its Sage Online link), the terminal's depot 12 and its diesel price.
+        await using var seed = Db();
+        await seed.ExecuteAsync(@"
+            INSERT INTO companyinfo (COMPANYCODE, COMPANYNAME, ADDRESS1, COMPANYTEL, COMPANYVAT, getsageonlinebalance, FINDBSETUP)
+            VALUES (1, 'Karoo Truck Stop', '12 Depot Rd', '011 555 0101', '4012345678', 'Y',
+                    '[LINKURL] https://sage.invalid/api\n[LINKCOMPANY] 55\n[LINKUSER] ktsapi\n[LINKPASSWORD] pw\n[LINKAPIKEY] key1');
+            INSERT INTO washbay_depots VALUES (12, 'Karoo Main Depot', '011 555 0102', 'depot@karoo.test', 'N');
+            INSERT INTO depot_price_list (depotcode, fromdate, price, stdprice, costprice) VALUES (12, '2020-01-01', 10.00, 10.00, 9.00);");
     }
+
+    public async Task<(int Status, JsonElement Body)> PostAsync(string url, object body, HttpClient? client = null)
+    {
+        var response = await (client ?? CreateClient()).PostAsJsonAsync(url, body);
+        var text = await response.Content.ReadAsStringAsync();
+        var json = response.Content.Headers.ContentType?.MediaType?.Contains("json") == true;
+        return ((int)response.StatusCode, json ? JsonDocument.Parse(text).RootElement : default);
+    }
+
+    public async Task<JsonElement> GetAsync(string url) => await CreateClient().GetFromJsonAsync<JsonElement>(url);
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

@@ -1,0 +1,34 @@
+using Dapper;
+
+namespace JALRODEX.Terminal.Tests;
+
+[Collection("terminal")]
+public class ShiftsTests(TerminalApp app)
+{
+    [Fact]
+    public async Task AShiftOpenedAndClosedByAWorkEmailUserReconcilesTheDrawer()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync("INSERT INTO workemail (SLNCODE, SLNNAME, EMAIL, PASSWORD) VALUES ('SHIFT1', 'Nomsa Dube', 'nomsa@karoo.test', 'shift-pass')");
+
+        var (status, body) = await app.PostAsync("/api/shifts/open", new { openingCashFloat = 500, userIdentifier = "nomsa@karoo.test", password = "wrong" });
+        Assert.Equal(400, status);
+        Assert.Equal("Invalid email address / user code or password.", body.GetProperty("error").GetString());
+
+        (status, body) = await app.PostAsync("/api/shifts/open", new { openingCashFloat = 500, userIdentifier = "nomsa@karoo.test", password = "shift-pass" });
+        Assert.Equal(200, status);
+        Assert.Equal("Nomsa Dube (SHIFT1)", body.GetProperty("attendantName").GetString());
+        var current = await app.GetAsync("/api/shifts/current");
+        Assert.Equal("OPEN", current.GetProperty("status").GetString());
+        Assert.StartsWith("$pbkdf2-sha256$", await db.ExecuteScalarAsync<string>("SELECT password_hash FROM workemail WHERE SLNCODE = 'SHIFT1'"));
+
+        (status, body) = await app.PostAsync("/api/shifts/close", new { countedCashInDrawer = 480, countedCardSlipsTotal = 0, userIdentifier = "SHIFT1", password = "shift-pass" });
+        Assert.Equal(200, status);
+        Assert.Equal("CLOSED", body.GetProperty("status").GetString());
+        Assert.Equal(500m, body.GetProperty("openingFloat").GetDecimal());
+        Assert.Equal(-20m, body.GetProperty("cashVariance").GetDecimal());
+        Assert.False(body.GetProperty("isBalanced").GetBoolean());
+        Assert.Contains("NOMSA", body.GetProperty("thermalCashupSlipText").GetString()!.ToUpperInvariant());
+        Assert.Equal("CLOSED", await db.ExecuteScalarAsync<string>("SELECT status FROM truckstop_shifts WHERE shift_id = @id", new { id = body.GetProperty("shiftNumber").GetInt32() }));
+    }
+}
