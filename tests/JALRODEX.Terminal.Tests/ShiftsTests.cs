@@ -22,7 +22,10 @@ public class ShiftsTests(TerminalApp app)
         Assert.Equal("OPEN", current.GetProperty("status").GetString());
         Assert.StartsWith("$pbkdf2-sha256$", await db.ExecuteScalarAsync<string>("SELECT password_hash FROM workemail WHERE SLNCODE = 'SHIFT1'"));
 
-        (status, body) = await app.PostAsync("/api/shifts/close", new { countedCashInDrawer = 480, countedCardSlipsTotal = 0, userIdentifier = "SHIFT1", password = "shift-pass" });
+        var recon = await app.GetAsync("/api/shifts/reconciliation");
+        var expectedCash = recon.GetProperty("expectedCashInDrawer").GetDecimal();
+        Assert.Equal(500m + recon.GetProperty("cashSalesTotal").GetDecimal(), expectedCash);
+        (status, body) = await app.PostAsync("/api/shifts/close", new { countedCashInDrawer = expectedCash - 20, countedCardSlipsTotal = recon.GetProperty("cardSalesTotal").GetDecimal(), userIdentifier = "SHIFT1", password = "shift-pass" });
         Assert.Equal(200, status);
         Assert.Equal("CLOSED", body.GetProperty("status").GetString());
         Assert.Equal(500m, body.GetProperty("openingFloat").GetDecimal());

@@ -51,6 +51,7 @@ public class TerminalApp : WebApplicationFactory<Program>, IAsyncLifetime
         Environment.SetEnvironmentVariable("MasterFuelConnection__Database", MasterFuelDb);
         Environment.SetEnvironmentVariable("StdbFallbackServer", "127.0.0.1");
         Environment.SetEnvironmentVariable("AppsServerSync__SiteApiKey", SiteApiKey);
+        Environment.SetEnvironmentVariable("AppsServerSync__OutboxPushIntervalSeconds", "5");
         Environment.SetEnvironmentVariable("Security__TokenSigningKey", TokenSigningKey);
         Environment.SetEnvironmentVariable("THERMAL_PRINT_SPOOL", Path.Combine(ContentRoot, "print-spool"));
         using var settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(ProjectDir, "appsettings.json")));

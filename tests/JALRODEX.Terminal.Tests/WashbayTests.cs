@@ -1,0 +1,36 @@
+using Dapper;
+
+namespace JALRODEX.Terminal.Tests;
+
+[Collection("terminal")]
+public class WashbayTests(TerminalApp app)
+{
+    [Fact]
+    public async Task AWalkInWashIsQueuedThenInvoicedWithVatAndChange()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"INSERT INTO washtypes VALUES (31, 'Superlink Wash');
+            INSERT INTO washbay_pricelist (WASHTYPE, DEPOTCODE, FROMDATE, COSTPRICE, STDPRICE, DEBSUBPRICE) VALUES (31, 12, '2020-01-01', 300, 400, 380);");
+
+        var (status, job) = await app.PostAsync("/api/washbay/authorize-non-order", new { subCode = "CASH", horseRegNo = "wb 31-gp", washTypeIds = new[] { 31 }, bayNumber = 2, attendantName = "Bay Two" });
+        Assert.Equal(200, status);
+        Assert.Equal(400m, job.GetProperty("price").GetDecimal());
+        var jobId = job.GetProperty("jobId").GetInt32();
+        var orderNo = job.GetProperty("orderNo").GetInt32();
+        Assert.Contains((await app.GetAsync("/api/washbay/queue")).EnumerateArray(), j => j.GetProperty("jobId").GetInt32() == jobId);
+
+        var (shortStatus, shortBody) = await app.PostAsync("/api/washbay/complete", new { jobId, orderNo, paymentMethod = "CASH", amountTendered = 450, driverName = "Thabo" });
+        Assert.Equal(400, shortStatus);
+        Assert.Equal("Amount paid (R 450.00) cannot be less than the invoice total (R 460.00).", shortBody.GetProperty("error").GetString());
+
+        var (doneStatus, done) = await app.PostAsync("/api/washbay/complete", new { jobId, orderNo, paymentMethod = "CASH", amountTendered = 500, driverName = "Thabo", attendantName = "Bay Two" });
+        Assert.Equal(200, doneStatus);
+        Assert.Equal(460m, done.GetProperty("amountIncl").GetDecimal());
+        Assert.Equal(40m, done.GetProperty("changeGiven").GetDecimal());
+        Assert.StartsWith("OWI", done.GetProperty("invoiceNo").GetString());
+        Assert.Contains(done.GetProperty("invoiceNo").GetString()!, done.GetProperty("thermalSlipText").GetString());
+        Assert.Equal("Y", await db.ExecuteScalarAsync<string>("SELECT ORDERCOMP FROM washbaytrans WHERE ORDERNO = @orderNo", new { orderNo }));
+        Assert.DoesNotContain((await app.GetAsync("/api/washbay/queue")).EnumerateArray(), j => j.GetProperty("jobId").GetInt32() == jobId);
+        Assert.Contains((await app.GetAsync("/api/washbay/completed-slips?search=WB 31")).EnumerateArray(), s => s.GetProperty("orderNo").GetInt32() == orderNo);
+    }
+}
