@@ -61,6 +61,8 @@ public class TerminalApp : WebApplicationFactory<Program>, IAsyncLifetime
                 Environment.SetEnvironmentVariable($"ExternalApis__{api.Name}", $"{StubsUrl}/{api.Name}");
         }
         _ = Services;
+        // Waits for the background service's start-up sync cycle, so it does not run beside the first tests.
+        await CreateClient().PostAsync("/api/sync/trigger?forceSnapshot=false", null);
 
         // The company (with its Sage Online link), the terminal's depot 12 and its diesel price.
         await using var seed = Db();
