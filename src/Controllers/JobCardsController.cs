@@ -34,7 +34,7 @@ public partial class JobCardsController : ControllerBase
     /// counts come from its detail lines; the header order is used only when no detail line links a
     /// live purchase order.
     /// </summary>
-    private async Task<(bool Exists, bool Completed, bool Invoiced, int TotalOrders, int InvoicedOrders)> GetJobCardLockStateAsync(IDbConnection connection, int id, IDbTransaction? tx = null)
+    private async Task<(bool Exists, bool IsCompleted, bool IsInvoiced, int TotalOrders, int InvoicedOrders)> GetJobCardLockStateAsync(IDbConnection connection, int id, IDbTransaction? tx = null)
     {
         // The INVOICED column is read only if the table has it, so the query still runs on schemas
         // without it.

@@ -391,11 +391,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 return Ok(new
                 {
                     targetDatabase = targetDb,
-                    success = false,
+                    success = true,
                     dateScope,
                     minDate = minDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                     maxDate = maxDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                    uniqueJobCardsCount = targetDatesSet.Count,
+                    uniqueJobCardsCount = filteredRecords.Select(r => (int)r.JobCardNo).Distinct().Count(),
                     totalLinesCount = filteredRecords.Count,
                     records = filteredRecords
                 });
