@@ -5,8 +5,6 @@ using Dapper;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class JobCardQuotationsController : ControllerBase
 {
     /// <summary>

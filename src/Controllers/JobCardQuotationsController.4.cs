@@ -11,16 +11,6 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
     public partial class JobCardQuotationsController : ControllerBase
     {
-        // Request payload for multi-supplier RFQ
-        public class RequestQuotationsPayload
-        {
-            public int JobCardNo { get; set; }
-            public List<string> SupplierCodes { get; set; } = new List<string>();
-            public List<QuotationLineDto> Lines { get; set; } = new List<QuotationLineDto>();
-            public string? Notes { get; set; }
-            public string? UserCode { get; set; }
-        }
-
         [HttpPost("request")]
         public async Task<IActionResult> RequestQuotations([FromBody] RequestQuotationsPayload request)
         {

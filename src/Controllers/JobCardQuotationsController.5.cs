@@ -272,7 +272,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     qId.ToString(),
                     "UPLOAD_QUOTE",
                     HttpContext,
-                    description: $"Uploaded quotation #{qId} (Supplier {supplierName}, Total Incl {totalIncl:N2}) on Job Card #{jobCardNo}"
+                    details: $"Uploaded quotation #{qId} (Supplier {supplierName}, Total Incl {totalIncl:N2}) on Job Card #{jobCardNo}"
                 );
 
                 return Ok(new { message = "Quotation uploaded (" + status + ").", id = qId, status });

@@ -39,6 +39,7 @@ public partial class MaintenanceInvoicingController : ControllerBase
         bool hasSuppFilter = !string.IsNullOrWhiteSpace(supplierCode) && supplierCode != "all";
         bool hasInvFilter = !string.IsNullOrWhiteSpace(invoiceNo);
         bool hasOrderFilter = !string.IsNullOrWhiteSpace(orderNo);
+        var q = new SupplierInvoicesSearchParams { hasSuppFilter = hasSuppFilter, hasInvFilter = hasInvFilter, hasOrderFilter = hasOrderFilter, dateFrom = dateFrom, dateTo = dateTo };
 
         try
         {
@@ -126,32 +127,32 @@ public partial class MaintenanceInvoicingController : ControllerBase
                 // UNION removes duplicates, so an invoice reached through more than one of the
                 // three sources is counted once.
                 dataSourceSql = $@"
-                        SELECT {SourceSelectColumns("a1")}
+                        SELECT {BuildSupplierInvoicesJsonCols("a1", ref q)}
                         FROM audittrans a1
-                        WHERE {BuildSourceWhere("a1", hasSuppFilter, dateFrom, dateTo)}
+                        WHERE {BuildSupplierInvoicesWhereClause("a1", ref q)}
                           AND a1.LINKEDINVNO LIKE 'PO-%'
                         UNION
-                        SELECT {SourceSelectColumns("a2")}
+                        SELECT {BuildSupplierInvoicesJsonCols("a2", ref q)}
                         FROM (
                             SELECT DISTINCT po.ACCOUNTCODE, po.INVOICENO
                             FROM purchorder po
                             WHERE po.INVOICENO IS NOT NULL AND po.INVOICENO != '' AND po.INVOICENO != '0'
-                              {BuildOrderExistsSql(hasSuppFilter, dateFrom, dateTo)}
+                              {BuildSupplierInvoiceDetailsNestedFilter(ref q)}
                         ) po
                         INNER JOIN audittrans a2
                           ON a2.TRANNO = po.INVOICENO AND a2.ACCOUNT = po.ACCOUNTCODE
-                        WHERE {BuildSourceWhere("a2", hasSuppFilter, dateFrom, dateTo)}
+                        WHERE {BuildSupplierInvoicesWhereClause("a2", ref q)}
                         UNION
-                        SELECT {SourceSelectColumns("a3")}
+                        SELECT {BuildSupplierInvoicesJsonCols("a3", ref q)}
                         FROM (
                             SELECT DISTINCT st.ACCOUNTCODE, st.TRANNO
                             FROM stocktrans st
                             WHERE st.TRANTYPE = 'CI' AND st.ORDERNO > 0
-                              {BuildStockTransExistsSql("st", hasSuppFilter, dateFrom, dateTo)}
+                              {BuildSupplierInvoicesDetailsFilter("st", ref q)}
                         ) st
                         INNER JOIN audittrans a3
                           ON a3.TRANNO = st.TRANNO AND a3.ACCOUNT = st.ACCOUNTCODE
-                        WHERE {BuildSourceWhere("a3", hasSuppFilter, dateFrom, dateTo)}
+                        WHERE {BuildSupplierInvoicesWhereClause("a3", ref q)}
                           AND a3.SYSTEMTYPE = 4
                           AND COALESCE(a3.LINKEDINVNO, '') NOT LIKE 'JC-%'
                           AND COALESCE(a3.LOADDIESELORDER, 0) = 0";
@@ -159,59 +160,59 @@ public partial class MaintenanceInvoicingController : ControllerBase
             else if (normMode == "jobcard")
             {
                 dataSourceSql = $@"
-                        SELECT {SourceSelectColumns("a1")}
+                        SELECT {BuildSupplierInvoicesJsonCols("a1", ref q)}
                         FROM audittrans a1
-                        WHERE {BuildSourceWhere("a1", hasSuppFilter, dateFrom, dateTo)}
+                        WHERE {BuildSupplierInvoicesWhereClause("a1", ref q)}
                           AND a1.LINKEDINVNO LIKE 'JC-%'
                         UNION
-                        SELECT {SourceSelectColumns("a2")}
+                        SELECT {BuildSupplierInvoicesJsonCols("a2", ref q)}
                         FROM audittrans a2
-                        WHERE {BuildSourceWhere("a2", hasSuppFilter, dateFrom, dateTo)}
+                        WHERE {BuildSupplierInvoicesWhereClause("a2", ref q)}
                           AND a2.SYSTEMTYPE = 4
                           AND a2.LOADDIESELORDER > 0
                         UNION
-                        SELECT {SourceSelectColumns("a3")}
+                        SELECT {BuildSupplierInvoicesJsonCols("a3", ref q)}
                         FROM (
                             SELECT DISTINCT st.ACCOUNTCODE, st.TRANNO
                             FROM stocktrans st
                             WHERE st.TRANTYPE = 'CI' AND st.REFNO LIKE 'JC-%'
-                              {BuildStockTransExistsSql("st", hasSuppFilter, dateFrom, dateTo)}
+                              {BuildSupplierInvoicesDetailsFilter("st", ref q)}
                         ) st
                         INNER JOIN audittrans a3
                           ON a3.TRANNO = st.TRANNO AND a3.ACCOUNT = st.ACCOUNTCODE
-                        WHERE {BuildSourceWhere("a3", hasSuppFilter, dateFrom, dateTo)}";
+                        WHERE {BuildSupplierInvoicesWhereClause("a3", ref q)}";
             }
             else
             {
                 // Direct Maintenance
                 dataSourceSql = $@"
-                        SELECT {SourceSelectColumns("a1")}
+                        SELECT {BuildSupplierInvoicesJsonCols("a1", ref q)}
                         FROM (
                             SELECT DISTINCT stm.ACCOUNTCODE, stm.TRANNO
                             FROM stocktransmisc stm
                             WHERE stm.TRANTYPE = 'CI'
-                              {BuildStockTransExistsSql("stm", hasSuppFilter, dateFrom, dateTo)}
+                              {BuildSupplierInvoicesDetailsFilter("stm", ref q)}
                         ) stm
                         INNER JOIN audittrans a1
                           ON a1.TRANNO = stm.TRANNO AND a1.ACCOUNT = stm.ACCOUNTCODE
-                        WHERE {BuildSourceWhere("a1", hasSuppFilter, dateFrom, dateTo)}
-                          AND {BuildDirectMaintenanceSql("a1")}
+                        WHERE {BuildSupplierInvoicesWhereClause("a1", ref q)}
+                          AND {BuildSupplierInvoiceLegacyMatchSql("a1")}
                         UNION
-                        SELECT {SourceSelectColumns("a2")}
+                        SELECT {BuildSupplierInvoicesJsonCols("a2", ref q)}
                         FROM (
                             SELECT DISTINCT sth.ACCOUNTCODE, sth.TRANNO
                             FROM stocktransheader sth
                             WHERE sth.TRANTYPE = 'CI' AND sth.TRANCODE = 'CIN'
-                              {BuildStockTransExistsSql("sth", hasSuppFilter, dateFrom, dateTo)}
+                              {BuildSupplierInvoicesDetailsFilter("sth", ref q)}
                         ) sth
                         INNER JOIN audittrans a2
                           ON a2.TRANNO = sth.TRANNO AND a2.ACCOUNT = sth.ACCOUNTCODE
-                        WHERE {BuildSourceWhere("a2", hasSuppFilter, dateFrom, dateTo)}
-                          AND {BuildDirectMaintenanceSql("a2")}
+                        WHERE {BuildSupplierInvoicesWhereClause("a2", ref q)}
+                          AND {BuildSupplierInvoiceLegacyMatchSql("a2")}
                         UNION
-                        SELECT {SourceSelectColumns("a3")}
+                        SELECT {BuildSupplierInvoicesJsonCols("a3", ref q)}
                         FROM audittrans a3
-                        WHERE {BuildSourceWhere("a3", hasSuppFilter, dateFrom, dateTo)}
+                        WHERE {BuildSupplierInvoicesWhereClause("a3", ref q)}
                           AND a3.SYSTEMTYPE IN (4, 6)
                           AND COALESCE(a3.LOADDIESELORDER, 0) <= 0
                           AND (a3.LINKEDINVNO = 'DIRECT' OR a3.LINKEDINVNO LIKE 'VEH-%')";

@@ -116,10 +116,10 @@ public partial class MaintenanceInvoicingController : ControllerBase
 
             await _supplierInvoiceValidator.EnforceUniqueSupplierInvoiceAsync(
                 supplierCode, invoiceNo,
-                jobCardNo: request.JobCardNo,
-                orderNo: request.OrderNo,
-                conn: conn,
-                ignorePurchId: request.Id);
+                excludeJobCardNo: request.JobCardNo,
+                excludeOrderNo: request.OrderNo,
+                existingConn: conn,
+                excludeDraftId: request.Id);
 
             var invDate = request.InvoiceDate ?? DateTime.Today;
             var finPeriod = await ResolveValidMaintenancePeriodAsync(conn, null, invDate, request.FinPeriod);

@@ -68,7 +68,7 @@ public partial class MaintenanceInvoicingController : ControllerBase
         invoiceRequest.BypassBalanceHold = true;
         invoiceRequest.UserCode = user;
 
-        var invokeResult = await InvoiceSupplierOrder(invoiceRequest);
+        var invokeResult = await InvoiceOrder(invoiceRequest);
         if (invokeResult is ObjectResult objectResult && objectResult.StatusCode is >= 400)
             return invokeResult;
 

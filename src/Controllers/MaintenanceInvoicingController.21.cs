@@ -9,8 +9,6 @@ using QuestPDF.Helpers;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class MaintenanceInvoicingController : ControllerBase
     {
         [HttpPut("holds/{id:int}/fix")]
@@ -91,7 +89,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             // Balanced! Resubmit and mark as FIXED
             origRequest.BypassBalanceHold = true;
-            var submitResult = await InvoiceSupplierOrder(origRequest);
+            var submitResult = await InvoiceOrder(origRequest);
 
             if (submitResult is ObjectResult objRes && objRes.StatusCode >= 400)
             {
@@ -120,7 +118,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 User = user
             });
 
-            return Ok(new { success = false, holdId = id, message = $"Invoice hold #{id} fixed and posted to Order #{hold.order_no}." });
+            return Ok(new { success = true, holdId = id, message = $"Invoice hold #{id} fixed and posted to Order #{hold.order_no}." });
         }
     }
 }

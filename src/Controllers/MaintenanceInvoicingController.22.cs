@@ -438,7 +438,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             public string BranchName { get; set; } = string.Empty;
             public string BranchCode { get; set; } = string.Empty;
             public string AccountNo { get; set; } = string.Empty;
-            public List<object> AvailableTemplates { get; set; } = [];
+            public List<dynamic> AvailableTemplates { get; set; } = [];
             public object? SelectedTemplate { get; set; }
         }
 

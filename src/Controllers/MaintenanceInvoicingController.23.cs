@@ -15,8 +15,6 @@ using Sql = Talnomex.Fleetwise.Classes.Sql;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class MaintenanceInvoicingController : ControllerBase
 {
     private string getSessionTenantID() { return Fleetwise.Classes.System.getSessionTenantID(); }

@@ -114,7 +114,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }, tx);
 
                 // 5. RESOLVE VALID MAINTENANCE PERIOD VIA HELPER
-                int validPeriod = await ResolveValidMaintenancePeriodAsync(conn, tx, invoiceDate);
+                int validPeriod = await ResolveValidMaintenancePeriodAsync(conn, tx, invoiceDate, null);
 
                 // 6. RECORD FINANCIAL AUDIT ENTRY (DI TRANSACTION TYPE)
                 await RecordFinancialAuditAsync(

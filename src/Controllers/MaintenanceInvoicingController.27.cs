@@ -8,8 +8,6 @@ using System.Data;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class MaintenanceInvoicingController : ControllerBase
     {
         /// <summary>
@@ -17,7 +15,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// On success, sets jobcards.CNVOICED='Y'.
         /// </summary>
         [HttpPost("job-card/{jobcardNo}/link-supplier-invoice")]
-        public async Task<IActionResult> LinkSupplierInvoice(int jobcardNo, [FromBody] LinkSupplierInvoiceRequest request)
+        public async Task<IActionResult> LinkSupplierInvoice(int jobcardNo, [FromBody] SupplierJobcardInvoiceRequest request)
         {
             if (request == null || request.JobCardNo <= 0)
                 return BadRequest(new { error = "Job Card number is required." });
@@ -46,10 +44,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 await _supplierInvoiceValidator.EnforceUniqueSupplierInvoiceAsync(
                     accountCode,
                     request.InvoiceNo.Trim(),
-                    excludeJobcardNo: request.JobCardNo,
-                    connection: conn,
-                    transaction: tx,
-                    draftId: request.DraftId);
+                    excludeJobCardNo: request.JobCardNo,
+                    existingConn: conn,
+                    existingTran: tx,
+                    excludeDraftId: request.DraftId);
 
                 // 2. Compute totals
                 decimal totalExcl = 0m, totalVat = 0m, totalIncl = 0m;

@@ -10,8 +10,6 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class MaintenanceInvoicingController : ControllerBase
 {
     [HttpGet("supplier-invoices")]
