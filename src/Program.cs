@@ -22,6 +22,7 @@ builder.Services.AddHttpClient<IWhatsAppGatewayService, WhatsAppGatewayService>(
 // <washbays>
 // </washbays>
 // <maintenance-invoicing>
+Talnomex.Fleetwise.Classes.Sql.ConnectionString = builder.Configuration.GetConnectionString("Fleetwise") ?? builder.Configuration.GetConnectionString("DefaultConnection") ?? "";
 // </maintenance-invoicing>
 // <maintenance-planning>
 builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService>();

@@ -595,7 +595,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 : "direct";
 
             AiIngestionFeature requiredFeature = normalizedMode == "jobcard"
-                ? AiIngestionFeature.SupplierInvoicesJobcard
+                ? AiIngestionFeature.SupplierInvoicesFromJobcards
                 : AiIngestionFeature.SupplierInvoicesMisc;
 
             string companyDb = _dbConnectionFactory.DatabaseName;
@@ -715,7 +715,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     string targetName = extracted.SupplierName.Trim();
                     string normTargetName = NormalizeAlphanumeric(targetName);
-                    string coreTargetName = RemoveLegalEntitySuffix(targetName);
+                    string coreTargetName = NormalizeSupplierName(targetName);
 
                     // 3a. Exact name match
                     matchedSupplier = suppliers.FirstOrDefault(s => string.Equals(s.Name, targetName, StringComparison.OrdinalIgnoreCase));
@@ -735,13 +735,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // 3c. Core name match (after removing legal entity suffixes)
                     if (matchedSupplier == null)
                     {
-                        // Names are compared again after RemoveLegalEntitySuffix, using equality
+                        // Names are compared again after NormalizeSupplierName, using equality
                         // or containment in either direction. Both core names must have at least 4
                         // characters.
                         matchedSupplier = suppliers.FirstOrDefault(s =>
                         {
                             if (string.IsNullOrWhiteSpace(coreTargetName) || coreTargetName.Length < 4) return false;
-                            var coreDbName = RemoveLegalEntitySuffix(s.Name);
+                            var coreDbName = NormalizeSupplierName(s.Name);
                             if (string.IsNullOrWhiteSpace(coreDbName) || coreDbName.Length < 4) return false;
 
                             return coreDbName.Equals(coreTargetName, StringComparison.OrdinalIgnoreCase) ||

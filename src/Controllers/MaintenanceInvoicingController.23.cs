@@ -59,36 +59,6 @@ public partial class MaintenanceInvoicingController : ControllerBase
         public double Balance { get; set; }
     }
 
-    // Internal Document Container State
-    public class MaintenanceDocumentBundle
-    {
-        public string DocType { get; set; } = ""; // "ALL", "QUOTES", "ORDERS", "DOCKETS", "INVOICES", "CREDITS", "PURCHASESINVOICE", "PURCHASESCREDIT"
-        public string DocTitle { get; set; } = "";
-        public int DocNo { get; set; }
-        public DateTime DocDate { get; set; }
-        public string OrderNo { get; set; } = "";
-        public string DocketNo { get; set; } = "";
-        public string Reason { get; set; } = "";
-        public string OriginalInvNo { get; set; } = "";
-        public int EntityID { get; set; }
-        public string EntityCode { get; set; } = "";
-        public string EntityName { get; set; } = "";
-        public string EntityAddress { get; set; } = "";
-        public string EntityVatNo { get; set; } = "";
-        public string EntityContact { get; set; } = "";
-        public string VehicleReg { get; set; } = "";
-        public string FleetNo { get; set; } = "";
-        public string TrailerReg { get; set; } = "";
-        public int KmReading { get; set; }
-        public string RefNo { get; set; } = "";
-        public int? FinPeriod { get; set; }
-        public int? JobCardNo { get; set; }
-        public List<BillableRow> Lines { get; set; } = new();
-        public double Subtotal { get; set; }
-        public double VatAmount { get; set; }
-        public double TotalAmountDue { get; set; }
-    }
-
     // The request schema for invoicing/filtering
     public class FilterRequest
     {
@@ -472,13 +442,13 @@ public partial class MaintenanceInvoicingController : ControllerBase
         string accentColor = "#2563eb";
         string entityHeading = "CUSTOMER DETAILS:";
 
-        if (b.DocType == "WorkshopPurchaseInvoice" || b.DocType == "WorkshopPurchaseInvoicecn")
+        if (b.NormDocType == "WorkshopPurchaseInvoice" || b.NormDocType == "WorkshopPurchaseInvoicecn")
         {
             badgeBg = "#f1f5f9";
             accentColor = "#475569";
             entityHeading = "SUPPLIER DETAILS:";
         }
-        else if (b.DocType == "MaintenanceCreditNote" || b.DocType == "WorkshopPurchaseInvoicecn")
+        else if (b.NormDocType == "MaintenanceCreditNote" || b.NormDocType == "WorkshopPurchaseInvoicecn")
         {
             badgeBg = "#fff1f2";
             accentColor = "#be123c";
@@ -513,7 +483,7 @@ public partial class MaintenanceInvoicingController : ControllerBase
                             {
                                 row.ConstantItem(160).AlignRight().Column(lc =>
                                 {
-                                    var layout = Fleetwise.Services.InvoiceLayout.LoadForBranch(b.EntityID > 0 ? 0 : 0);
+                                    var layout = Fleetwise.Services.InvoiceLayout.LoadForBranch(0);
                                     if (!string.IsNullOrEmpty(layout.LogoLeftUrl))
                                     {
                                         try { lc.Item().MaxHeight(45).AlignRight().Image(layout.LogoLeftUrl); } catch { }
@@ -615,17 +585,17 @@ public partial class MaintenanceInvoicingController : ControllerBase
 
                         foreach (var r in b.Lines)
                         {
-                            double lPrice = (r.Quantity > 0) ? (r.LineTotal / r.Quantity) : r.LineTotal;
-                            string lPartNo = !string.IsNullOrWhiteSpace(r.PartNo) ? $"{r.PartNo} - " : "";
-                            string lDesc = r.MaintenanceCategory != "" ? $"[{r.MaintenanceCategory}] {lPartNo}{r.Description}" : $"{lPartNo}{r.Description}";
+                            decimal lPrice = (r.Qty > 0) ? (r.Total / r.Qty) : r.Total;
+                            string lPartNo = !string.IsNullOrWhiteSpace(r.StockCode) ? $"{r.StockCode} - " : "";
+                            string lDesc = r.Category != "" ? $"[{r.Category}] {lPartNo}{r.Description}" : $"{lPartNo}{r.Description}";
 
-                            t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).Text(r.DocDate.ToString("yyyy-MM-dd")).FontSize(8);
-                            t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).Text(r.RefNo).FontSize(8);
+                            t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).Text(b.DocDate.ToString("yyyy-MM-dd")).FontSize(8);
+                            t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).Text(b.RefNo).FontSize(8);
                             t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).Text(lDesc).FontSize(8);
-                            t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).AlignRight().Text($"{r.Quantity:N2}").FontSize(8);
+                            t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).AlignRight().Text($"{r.Qty:N2}").FontSize(8);
                             t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).AlignRight().Text($"R {lPrice:N2}").FontSize(8);
                             t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).AlignCenter().Text("15%").FontSize(8);
-                            t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).AlignRight().Text($"R {r.LineTotal:N2}").FontSize(8).Bold();
+                            t.Cell().BorderBottom(0.5f).BorderColor("#e2e8f0").Padding(4).AlignRight().Text($"R {r.Total:N2}").FontSize(8).Bold();
                         }
                     });
 
@@ -637,7 +607,7 @@ public partial class MaintenanceInvoicingController : ControllerBase
                             sumC.Item().Row(rowS =>
                             {
                                 rowS.ConstantItem(120).Text("Subtotal:").FontSize(8.5f).FontColor("#475569");
-                                rowS.ConstantItem(90).AlignRight().Text($"R {b.Subtotal:N2}").FontSize(8.5f).Bold();
+                                rowS.ConstantItem(90).AlignRight().Text($"R {b.SubtotalExcl:N2}").FontSize(8.5f).Bold();
                             });
                             sumC.Item().Row(rowS =>
                             {
@@ -646,8 +616,8 @@ public partial class MaintenanceInvoicingController : ControllerBase
                             });
                             sumC.Item().Row(rowS =>
                             {
-                                rowS.ConstantItem(120).PaddingTop(6).Text($"DOCUMENT TOTAL ({b.DocType.ToUpper()}):").FontSize(10).Bold().FontColor(accentColor);
-                                rowS.ConstantItem(90).PaddingTop(6).AlignRight().Text($"R {b.TotalAmountDue:N2}").FontSize(10).ExtraBold().FontColor(accentColor);
+                                rowS.ConstantItem(120).PaddingTop(6).Text($"DOCUMENT TOTAL ({b.NormDocType.ToUpper()}):").FontSize(10).Bold().FontColor(accentColor);
+                                rowS.ConstantItem(90).PaddingTop(6).AlignRight().Text($"R {b.TotalIncl:N2}").FontSize(10).ExtraBold().FontColor(accentColor);
                             });
                         });
                     });
