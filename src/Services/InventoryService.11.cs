@@ -11,8 +11,6 @@ namespace Talnomex.Dashboard.Backend.Services
 {
     public partial class InventoryService : IInventoryService
     {
-        private readonly DbConnectionFactory _dbConnectionFactory;
-        private readonly IAuditService _auditService;
 
         public async Task<bool> SaveMasterItemAsync(string stockCode, SaveStockMainRequest request, HttpContext? httpContext = null)
         {

@@ -6,7 +6,6 @@ namespace Talnomex.Dashboard.Backend.Services;
 
 public partial class InventoryService : IInventoryService
 {
-    private readonly DbConnectionFactory _dbConnectionFactory;
 
     /// <summary>
     /// Returns one page of stock items with quantities summed over every site, plus the total count

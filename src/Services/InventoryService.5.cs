@@ -5,8 +5,6 @@ namespace Talnomex.Dashboard.Backend.Services;
 
 public partial class InventoryService : IInventoryService
 {
-    private readonly DbConnectionFactory _dbConnectionFactory;
-    private readonly IAuditService _auditService;
 
     /// <summary>
     /// POST a new Goods Received Note (GRN) for a stock item.
@@ -217,13 +215,13 @@ public partial class InventoryService : IInventoryService
 
             // 5. Write audit trail
             await _auditService.LogAsync(
-                recordType: "stock",
-                recordId: $"{request.StockCode.Trim()}_{request.SiteCode}_{request.Warehouse}",
-                actionType: "GRN_POST",
+                entityName: "stock",
+                entityId: $"{request.StockCode.Trim()}_{request.SiteCode}_{request.Warehouse}",
+                action: "GRN_POST",
                 httpContext: httpContext,
-                oldValues: null,
-                newValues: request,
-                summary: $"Posted GRN for '{request.StockCode.Trim()}': Qty {request.QtyReceived} @ R{request.UnitCost:F2} at Site {request.SiteCode}, WH {request.Warehouse}"
+                preChangeValues: null,
+                postChangeValues: request,
+                details: $"Posted GRN for '{request.StockCode.Trim()}': Qty {request.QtyReceived} @ R{request.UnitCost:F2} at Site {request.SiteCode}, WH {request.Warehouse}"
             );
 
             return new GrnPostResult

@@ -5,8 +5,6 @@ namespace Talnomex.Dashboard.Backend.Services;
 
 public partial class InventoryService : IInventoryService
 {
-    private readonly DbConnectionFactory _dbConnectionFactory;
-    private readonly IAuditService _auditService;
 
     /// <summary>
     /// Returns one page of site inventory plus the total count, so the caller can build a pager.
@@ -310,13 +308,13 @@ public partial class InventoryService : IInventoryService
         // The audit entry is written only after the upsert succeeds; it records no old values, so
         // the entry does not show what the balance was before.
         await _auditService.LogAsync(
-            tableName: "stock",
-            recordKey: $"{request.StockCode.Trim()}_{request.SiteCode}_{request.Warehouse}",
-            actionType: "UPSERT",
+            entityName: "stock",
+            entityId: $"{request.StockCode.Trim()}_{request.SiteCode}_{request.Warehouse}",
+            action: "UPSERT",
             httpContext: httpContext,
-            oldValues: null,
-            newValues: request,
-            eventDescription: $"Updated site stock balance for '{request.StockCode.Trim()}' at Site: {request.SiteCode}, WH: {request.Warehouse} Qty: {request.StockQty}");
+            preChangeValues: null,
+            postChangeValues: request,
+            details: $"Updated site stock balance for '{request.StockCode.Trim()}' at Site: {request.SiteCode}, WH: {request.Warehouse} Qty: {request.StockQty}");
 
         return true;
     }

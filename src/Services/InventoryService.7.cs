@@ -16,8 +16,6 @@ namespace Talnomex.Dashboard.Backend.Services
     /// </summary>
     public partial class InventoryService : IInventoryService
     {
-        private readonly DbConnectionFactory _dbConnectionFactory;
-        private readonly IAuditService _auditService;
 
         // ==== 1. MASTER STOCK ITEMS (stockmain) CRUD ====
 
@@ -71,12 +69,12 @@ namespace Talnomex.Dashboard.Backend.Services
             await connection.ExecuteAsync(sql, param);
 
             await _auditService.LogAsync(
-                tableName: "stockmain",
-                recordId: request.StockCode.Trim(),
-                eventType: "INSERT",
+                entityName: "stockmain",
+                entityId: request.StockCode.Trim(),
+                action: "INSERT",
                 httpContext: httpContext,
-                afterJson: request,
-                functionalData: $"Created master stock item '{request.StockCode.Trim()}' - {request.StockDesc.Trim()}"
+                postChangeValues: request,
+                details: $"Created master stock item '{request.StockCode.Trim()}' - {request.StockDesc.Trim()}"
             );
 
             return true;
@@ -123,12 +121,12 @@ namespace Talnomex.Dashboard.Backend.Services
             if (rows > 0)
             {
                 await _auditService.LogAsync(
-                    tableName: "stockmain",
-                    recordId: stockCode,
-                    eventType: "UPDATE",
+                    entityName: "stockmain",
+                    entityId: stockCode,
+                    action: "UPDATE",
                     httpContext: httpContext,
-                    afterJson: request,
-                    functionalData: $"Updated master stock item '{stockCode}'"
+                    postChangeValues: request,
+                    details: $"Updated master stock item '{stockCode}'"
                 );
                 return true;
             }
@@ -158,11 +156,11 @@ namespace Talnomex.Dashboard.Backend.Services
             if (rows > 0)
             {
                 await _auditService.LogAsync(
-                    tableName: "stockmain",
-                    recordId: stockCode.Trim(),
-                    eventType: "DELETE",
+                    entityName: "stockmain",
+                    entityId: stockCode.Trim(),
+                    action: "DELETE",
                     httpContext: httpContext,
-                    functionalData: $"Deleted master stock item '{stockCode.Trim()}'"
+                    details: $"Deleted master stock item '{stockCode.Trim()}'"
                 );
                 return true;
             }
@@ -324,12 +322,12 @@ namespace Talnomex.Dashboard.Backend.Services
                 transaction.Commit();
 
                 await _auditService.LogAsync(
-                    tableName: "stock_serials",
-                    recordId: newId.ToString(),
-                    eventType: "INSERT",
+                    entityName: "stock_serials",
+                    entityId: newId.ToString(),
+                    action: "INSERT",
                     httpContext: httpContext,
-                    afterJson: request,
-                    functionalData: $"Added serial '{request.SerialNumber.Trim()}' for '{request.StockCode.Trim()}' at Site {request.SiteCode}"
+                    postChangeValues: request,
+                    details: $"Added serial '{request.SerialNumber.Trim()}' for '{request.StockCode.Trim()}' at Site {request.SiteCode}"
                 );
 
                 return newId;
@@ -422,12 +420,12 @@ namespace Talnomex.Dashboard.Backend.Services
             await connection.ExecuteAsync(sql, param);
 
             await _auditService.LogAsync(
-                tableName: "stock_supplier_costs",
-                recordId: $"{request.StockCode.Trim()}_{request.SiteCode}_{request.SupplierId}",
-                eventType: "UPSERT",
+                entityName: "stock_supplier_costs",
+                entityId: $"{request.StockCode.Trim()}_{request.SiteCode}_{request.SupplierId}",
+                action: "UPSERT",
                 httpContext: httpContext,
-                afterJson: request,
-                functionalData: $"Updated site supplier cost for '{request.StockCode.Trim()}' at Site: {request.SiteCode}, Supplier: {request.SupplierId} - R{request.PurchaseCost:F2}"
+                postChangeValues: request,
+                details: $"Updated site supplier cost for '{request.StockCode.Trim()}' at Site: {request.SiteCode}, Supplier: {request.SupplierId} - R{request.PurchaseCost:F2}"
             );
 
             return true;

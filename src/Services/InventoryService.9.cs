@@ -10,8 +10,6 @@ namespace Talnomex.Dashboard.Backend.Services;
 /// </summary>
 public partial class InventoryService : IInventoryService
 {
-    private readonly DbConnectionFactory _dbConnectionFactory;
-    private readonly IAuditService _auditService;
 
     /// <summary>
     /// Updates multi-site location registry links for a specific stock item.

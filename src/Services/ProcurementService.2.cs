@@ -9,10 +9,8 @@ using Talnomex.Dashboard.Backend.Database;
 
 namespace Talnomex.Dashboard.Backend.Services
 {
-    public class ProcurementService : IProcurementService
+    public partial class ProcurementService : IProcurementService
     {
-        private readonly DbConnectionFactory _dbConnectionFactory;
-        private readonly IAuditService _auditService;
 
         public async Task<ProcurementActionResult<bool>> UpdateOrderAsync(int orderNo, SavePurchaseOrderRequest request, HttpContext? httpContext = null)
         {

@@ -30,7 +30,7 @@ namespace Talnomex.Dashboard.Backend.Services
             try
             {
                 // 1. Duplicate Validation
-                var dupResult = await _supplierInvoiceValidator.CheckDuplicateSupplierInvoiceAsync(request.AccountCode.Trim(), request.InvoiceNo.Trim(), conn: connection, transaction: transaction);
+                var dupResult = await _supplierInvoiceValidator.CheckDuplicateSupplierInvoiceAsync(request.AccountCode.Trim(), request.InvoiceNo.Trim(), existingConn: connection, existingTran: transaction);
                 // A duplicate invoice number for the same supplier account stops the posting
                 // before any row is touched.
                 if (dupResult != null && dupResult.IsDuplicate)

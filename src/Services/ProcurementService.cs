@@ -345,13 +345,13 @@ public partial class ProcurementService : IProcurementService
             transaction.Commit();
 
             await _auditService.LogAsync(
-                entityType: "purchorder",
+                entityName: "purchorder",
                 entityId: orderNo.ToString(),
-                actionType: "CREATE_PURCHASE_ORDER",
+                action: "CREATE_PURCHASE_ORDER",
                 httpContext: httpContext,
-                beforeData: null,
-                afterData: request,
-                description: $"Created Purchase Order #{orderNo} for supplier {request.AccountCode} totaling R {totalIncl:F2}");
+                preChangeValues: null,
+                postChangeValues: request,
+                details: $"Created Purchase Order #{orderNo} for supplier {request.AccountCode} totaling R {totalIncl:F2}");
 
             return new ProcurementActionResult<int> { Success = true, Message = $"Purchase Order #{orderNo} created successfully.", Data = orderNo };
         }

@@ -227,9 +227,9 @@ public partial class StockAssemblyService : IStockAssemblyService
                 assemblyId.ToString(),
                 "CREATE",
                 httpContext,
-                oldValue: null,
-                newValue: createdOrder,
-                description: $"Created Assembly Order #{createdOrder.AssemblyNo} for stock '{createdOrder.FinishedStockCode}' (Qty: {createdOrder.QtyProduced:N2}).");
+                preChangeValues: null,
+                postChangeValues: createdOrder,
+                details: $"Created Assembly Order #{createdOrder.AssemblyNo} for stock '{createdOrder.FinishedStockCode}' (Qty: {createdOrder.QtyProduced:N2}).");
             return createdOrder;
         }
         catch

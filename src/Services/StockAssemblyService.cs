@@ -262,25 +262,25 @@ namespace Talnomex.Dashboard.Backend.Services
                 if (existingBom != null)
                 {
                     await _auditService.LogAsync(
-                        entityType: "BomRecipe",
+                        entityName: "BomRecipe",
                         entityId: bomId.ToString(),
                         action: "UPDATE",
                         httpContext: httpContext,
-                        oldValue: existingBom,
-                        newValue: savedBom,
-                        note: $"Updated Recipe / BOM #{bomId} '{savedBom.BomName}' for stock code '{savedBom.FinishedStockCode}' with {savedBom.Lines.Count} component lines."
+                        preChangeValues: existingBom,
+                        postChangeValues: savedBom,
+                        details: $"Updated Recipe / BOM #{bomId} '{savedBom.BomName}' for stock code '{savedBom.FinishedStockCode}' with {savedBom.Lines.Count} component lines."
                     );
                 }
                 else
                 {
                     await _auditService.LogAsync(
-                        entityType: "BomRecipe",
+                        entityName: "BomRecipe",
                         entityId: bomId.ToString(),
                         action: "CREATE",
                         httpContext: httpContext,
-                        oldValue: null,
-                        newValue: savedBom,
-                        note: $"Created Recipe / BOM #{bomId} '{savedBom.BomName}' for stock code '{savedBom.FinishedStockCode}' with {savedBom.Lines.Count} component lines."
+                        preChangeValues: null,
+                        postChangeValues: savedBom,
+                        details: $"Created Recipe / BOM #{bomId} '{savedBom.BomName}' for stock code '{savedBom.FinishedStockCode}' with {savedBom.Lines.Count} component lines."
                     );
                 }
 
@@ -312,13 +312,13 @@ namespace Talnomex.Dashboard.Backend.Services
                 if (rows > 0)
                 {
                     await _auditService.LogAsync(
-                        entityType: "BomRecipe",
+                        entityName: "BomRecipe",
                         entityId: bomId.ToString(),
                         action: "DELETE",
                         httpContext: httpContext,
-                        oldValue: existingBom,
-                        newValue: null,
-                        note: $"Deleted Recipe / BOM #{bomId} '{existingBom.BomName}' for stock code '{existingBom.FinishedStockCode}'."
+                        preChangeValues: existingBom,
+                        postChangeValues: null,
+                        details: $"Deleted Recipe / BOM #{bomId} '{existingBom.BomName}' for stock code '{existingBom.FinishedStockCode}'."
                     );
                 }
 

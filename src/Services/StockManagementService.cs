@@ -154,6 +154,29 @@ namespace Talnomex.Dashboard.Backend.Services
         public bool ServiceItem { get; set; } = false;
         public bool Suspended { get; set; } = false;
         public bool Serialized { get; set; } = false;
+        // Fields of the master item form that SaveMasterItemAsync writes.
+        public string? Description { get; set; }
+        public string? StockUnit { get; set; }
+        public string? StockGroup { get; set; }
+        public decimal? OrdQty { get; set; }
+        public decimal? ReorderLevel { get; set; }
+        public decimal? AverageCost { get; set; }
+        public decimal? AverageSellingPrice { get; set; }
+        public decimal? RetailPrice { get; set; }
+        public decimal? CorpPriceA { get; set; }
+        public decimal? CorpPriceB { get; set; }
+        public decimal? CorpPriceC { get; set; }
+        public decimal? CorpPriceD { get; set; }
+        public decimal? GProfit { get; set; }
+        public int? SystemNo { get; set; }
+        public string? SubSystem { get; set; }
+        public string? Barcode { get; set; }
+        public string? SpareCode { get; set; }
+        public int? SiteCode { get; set; }
+        public int? Location { get; set; }
+        public string? StockTaking { get; set; }
+        public decimal? TaxRate { get; set; }
+        public string? VAT { get; set; }
     }
 
     public class SaveStockBalanceRequest

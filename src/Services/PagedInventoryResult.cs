@@ -1,0 +1,13 @@
+namespace Talnomex.Dashboard.Backend.Services;
+
+/// <summary>
+/// One page of inventory rows with the total count of matching rows.
+/// </summary>
+public class PagedInventoryResult<T>
+{
+    public int Total { get; set; }
+    public int Page { get; set; }
+    public int PageSize { get; set; }
+    public int TotalPages { get; set; }
+    public IEnumerable<T> Data { get; set; } = new List<T>();
+}
