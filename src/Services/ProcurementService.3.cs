@@ -139,8 +139,8 @@ namespace Talnomex.Dashboard.Backend.Services
 
                     string updateDetSql = @"
                         UPDATE purchorderdetail 
-                        SET DELQTY = DELQTY + @ReceivedQty,
-                            COMPLETED = CASE WHEN (DELQTY + @ReceivedQty) >= STOCKQTY THEN 'Y' ELSE 'N' END
+                        SET COMPLETED = CASE WHEN (DELQTY + @ReceivedQty) >= STOCKQTY THEN 'Y' ELSE 'N' END,
+                            DELQTY = DELQTY + @ReceivedQty
                         WHERE AUTONO = @AutoNo AND ORDERNO = @OrderNo;";
 
                     await connection.ExecuteAsync(updateDetSql, new

@@ -35,7 +35,7 @@ public partial class StockAssemblyService : IStockAssemblyService
         // 2. Resolve Finished Stock Selling Price (Dual-layer: Site -> Global)
         const string sitePriceSql = @"
                 SELECT STDPRICE FROM stockprices 
-                WHERE STOCKCODE = @Code AND SITECODE = @SiteCode AND WAREHOUSENO = @Warehouse AND STDPRICE > 0 LIMIT 1;";
+                WHERE STOCKCODE = @Code AND SITECODE = @SiteCode AND WAREHOUSE = @Warehouse AND STDPRICE > 0 LIMIT 1;";
         var sitePrice = await connection.ExecuteScalarAsync<decimal?>(sitePriceSql, new { Code = result.FinishedStockCode, SiteCode = request.SiteCode, Warehouse = request.Warehouse });
 
         // The site price wins only when positive; otherwise the global row (SITECODE 0) is tried,
