@@ -43,6 +43,7 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // <fuel-depots>
 // </fuel-depots>
 // <loads>
+builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
 // </loads>
 // <contracts-invoicing>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();

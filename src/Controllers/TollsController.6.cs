@@ -10,11 +10,12 @@ namespace Talnomex.Dashboard.Backend.Controllers;
 
 public partial class TollsController : ControllerBase
 {
-    // POST /api/tolls/transaction
+    // POST /api/tolls and POST /api/tolls/transaction
     // Inserts a row into tolltrans, looking up fleet details from truckinfo.
     // Also resolves merchantno from tollmerchant if not provided but merchantname is.
+    [HttpPost]
     [HttpPost("transaction")]
-    public async Task<IActionResult> CreateTransaction([FromBody] TollTransactionRequest request)
+    public async Task<IActionResult> CreateTransaction([FromBody] CreateTollTransactionRequest request)
     {
         if (request == null) return BadRequest(new { error = "Transaction payload is required." });
 

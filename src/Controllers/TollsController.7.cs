@@ -5,8 +5,6 @@ using Dapper;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class TollsController : ControllerBase
 {
     /// PUT api/tolls/{orderNo} - Updates a toll transaction (business fields only).

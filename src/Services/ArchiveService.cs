@@ -15,6 +15,7 @@ public class CompanyFtpConfig
     public int? ftpport { get; set; }
     public string? ftpuser { get; set; }
     public string? ftppassword { get; set; }
+    public string? basescanfolder { get; set; }
 }
 
 public class ScanItemToArchive

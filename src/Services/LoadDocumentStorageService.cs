@@ -37,7 +37,7 @@ public class LoadDocumentStorageService : ILoadDocumentStorageService
 
         try
         {
-            var config = await connection.QueryFirstOrDefaultAsync<DriverFtpConfig>(
+            var config = await connection.QueryFirstOrDefaultAsync<CompanyFtpConfig>(
                 @"SELECT ftpserver, ftpport, ftpuser, ftppassword, basescanfolder, usenewscan FROM companyinfo LIMIT 1;");
 
             string ext = Path.GetExtension(displayName);
@@ -142,7 +142,7 @@ public class LoadDocumentStorageService : ILoadDocumentStorageService
     {
         byte[]? fileBytes = null;
         using var connection = _dbConnectionFactory.CreateConnection();
-        var config = await connection.QueryFirstOrDefaultAsync<DriverFtpConfig>(
+        var config = await connection.QueryFirstOrDefaultAsync<CompanyFtpConfig>(
             @"SELECT ftpserver, ftpport, ftpuser, ftppassword, basescanfolder, usenewscan FROM companyinfo LIMIT 1;");
 
         // 1. Download from FTP
@@ -187,7 +187,7 @@ public class LoadDocumentStorageService : ILoadDocumentStorageService
                 {
                     if (await ftpClient.FileExists(path))
                     {
-                        fileBytes = await ftpClient.DownloadBytes(path);
+                        fileBytes = await ftpClient.DownloadBytes(path, CancellationToken.None);
                         if (fileBytes != null && fileBytes.Length > 0)
                         {
                             _logger.LogInformation(
@@ -290,7 +290,7 @@ public class LoadDocumentStorageService : ILoadDocumentStorageService
         try
         {
             using var connection = _dbConnectionFactory.CreateConnection();
-            var config = await connection.QueryFirstOrDefaultAsync<DriverFtpConfig>(
+            var config = await connection.QueryFirstOrDefaultAsync<CompanyFtpConfig>(
                 @"SELECT ftpserver, ftpport, ftpuser, ftppassword, basescanfolder FROM companyinfo LIMIT 1;");
 
             // 1. FTP Deletion
