@@ -9,8 +9,6 @@ using Talnomex.Dashboard.Backend.Models;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class NonConformanceController : ControllerBase
     {
         [HttpGet("review-report")]
@@ -344,7 +342,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         AutoNo = Convert.ToInt32(r.AutoNo),
                         NcrNo = (string?)r.NcrNo ?? "",
                         AiDate = r.AiDate == null ? null : Convert.ToDateTime(r.AiDate),
-                        AiTime = (string?)r.AiTime,
+                        AiTime = r.AiTime == null ? null : r.AiTime.ToString(),
                         Title = (string?)r.Title,
                         Place = (string?)r.Place,
                         NcrIncident = (string?)r.NcrIncident,

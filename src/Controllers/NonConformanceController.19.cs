@@ -6,8 +6,6 @@ using System.Data;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class NonConformanceController : ControllerBase
     {
         /// <summary>A/I Register report: filter/lookup lists.</summary>

@@ -9,8 +9,6 @@ using Talnomex.Dashboard.Backend.Models;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class NonConformanceController : ControllerBase
     {
         /// <summary>Pull full A/I register (NCR) data for report generation.</summary>

@@ -306,10 +306,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
         {
             try
             {
-                // The body is read dynamically, so any JSON value under subPrinciple is stored as
+                // The body arrives as a JSON element, so any JSON value under subPrinciple is stored as
                 // its string form. A missing body or a missing or null property falls back to "N",
                 // which is the same default AddCompany and UpdateCompany use.
-                string status = body?.subPrinciple?.ToString() ?? "N";
+                string status = body is System.Text.Json.JsonElement el && el.ValueKind == System.Text.Json.JsonValueKind.Object && el.TryGetProperty("subPrinciple", out System.Text.Json.JsonElement sp) && sp.ValueKind != System.Text.Json.JsonValueKind.Null ? sp.ToString() : "N";
                 using var connection = _dbConnectionFactory.CreateConnection();
                 // Filtering on both AUTONO and AINO means a company row only changes when it
                 // belongs to the report in the route. A mismatched pair updates nothing and still

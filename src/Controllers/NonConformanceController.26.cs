@@ -10,12 +10,8 @@ using Talnomex.Dashboard.Backend.Models;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    public class NonConformanceController : ControllerBase
+    public partial class NonConformanceController : ControllerBase
     {
-        private readonly DbConnectionFactory _dbConnectionFactory;
-
         [HttpPost("assessors/{assessorId:int}/files")]
         public async Task<IActionResult> UploadAssessorFile(int assessorId, [FromForm] IFormFile file, [FromForm] string displayName, [FromForm] int? fileType = 2)
         {

@@ -6,8 +6,6 @@ using Talnomex.Dashboard.Backend.Models;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class NonConformanceController : ControllerBase
     {
         [HttpGet("types-cost-report")]
