@@ -36,7 +36,7 @@ public partial class AssetRegisterController : ControllerBase
     /// without overwriting the registry data.
     /// </summary>
     [HttpPut("vehicles/{regNo}/service-info")]
-    public async Task<IActionResult> UpdateServiceInfo(string regNo, [FromBody] VehicleServiceInfoDto dto)
+    public async Task<IActionResult> UpdateVehicleServiceInfo(string regNo, [FromBody] VehicleServiceInfoDto dto)
     {
         if (string.IsNullOrWhiteSpace(regNo))
         {
@@ -104,7 +104,7 @@ public partial class AssetRegisterController : ControllerBase
             // time of day is dropped.
             if (!nextServiceDate.HasValue && !string.IsNullOrWhiteSpace(scheduledHistory.DateService))
             {
-                var raw = scheduledHistory.DateService.ToString();
+                string raw = scheduledHistory.DateService.ToString();
                 if (!string.IsNullOrWhiteSpace(raw) &&
                     DateTime.TryParse(raw, System.Globalization.CultureInfo.GetCultureInfo("en-ZA"), System.Globalization.DateTimeStyles.AssumeLocal, out var historyDate))
                 {
@@ -178,5 +178,81 @@ public partial class AssetRegisterController : ControllerBase
         });
 
         return Ok(items);
+    }
+
+    /// <summary>
+    /// Adds the service columns that vehmaster and vehservicehistory rows are updated with, where
+    /// an older database lacks them.
+    /// </summary>
+    private static async Task EnsureServiceHistoryColumnsAsync(System.Data.IDbConnection connection)
+    {
+        await connection.ExecuteAsync(@"
+                ALTER TABLE IF EXISTS vehmaster
+                    ADD COLUMN IF NOT EXISTS SERVICETYPE VARCHAR(50) NULL,
+                    ADD COLUMN IF NOT EXISTS KILOSSERVICE INT NULL,
+                    ADD COLUMN IF NOT EXISTS DATESERVICE DATETIME NULL,
+                    ADD COLUMN IF NOT EXISTS SERVICEDATE DATETIME NULL,
+                    ADD COLUMN IF NOT EXISTS SERVICEKILOS INT NULL,
+                    ADD COLUMN IF NOT EXISTS JOBCARDNO VARCHAR(50) NULL,
+                    ADD COLUMN IF NOT EXISTS INPROGRESS VARCHAR(1) NULL;
+                ALTER TABLE IF EXISTS vehservicehistory
+                    ADD COLUMN IF NOT EXISTS JOBCARDNO INT NULL,
+                    ADD COLUMN IF NOT EXISTS INPROGRESS VARCHAR(1) NULL DEFAULT 'N',
+                    ADD COLUMN IF NOT EXISTS COMPLETED VARCHAR(1) NULL DEFAULT 'Y';");
+    }
+
+    /// <summary>
+    /// Creates vehservicehistory where it does not exist yet.
+    /// </summary>
+    private static async Task EnsureServiceHistoryTableAsync(System.Data.IDbConnection connection)
+    {
+        await connection.ExecuteAsync(@"
+                CREATE TABLE IF NOT EXISTS vehservicehistory (
+                    AUTONO INT AUTO_INCREMENT PRIMARY KEY,
+                    REGNO VARCHAR(50) NULL,
+                    DATESERVICE DATETIME NULL,
+                    KILOSSERVICE INT NULL,
+                    SERVICETYPE INT NULL,
+                    SERVICEDATE DATETIME NULL,
+                    SERVICEKILOS INT NULL,
+                    JOBCARDNO INT NULL,
+                    INPROGRESS VARCHAR(1) NULL DEFAULT 'N',
+                    COMPLETED VARCHAR(1) NULL DEFAULT 'Y'
+                );");
+    }
+
+    /// <summary>
+    /// The latest history row of the vehicle that is not completed yet (a scheduled service),
+    /// matched on the registration, fleet number or tracker registration; null when there is none.
+    /// </summary>
+    private static async Task<dynamic?> GetLatestScheduledHistoryAsync(System.Data.IDbConnection connection, string regNo, string? fleetNo, string? trackersRegNo)
+    {
+        return await connection.QueryFirstOrDefaultAsync<dynamic>(@"
+                SELECT
+                    AUTONO as AutoNo,
+                    CAST(DATESERVICE AS CHAR) as DateService,
+                    KILOSSERVICE as KilosService,
+                    SERVICEKILOS as TargetServiceKilos
+                FROM vehservicehistory
+                WHERE COALESCE(COMPLETED, 'N') != 'Y'
+                  AND (UPPER(TRIM(REGNO)) = UPPER(TRIM(@RegNo))
+                       OR (COALESCE(@FleetNo, '') != '' AND UPPER(TRIM(REGNO)) = UPPER(TRIM(@FleetNo)))
+                       OR (COALESCE(@TrackersRegNo, '') != '' AND UPPER(TRIM(REGNO)) = UPPER(TRIM(@TrackersRegNo))))
+                ORDER BY COALESCE(SERVICEDATE, DATESERVICE) DESC, AUTONO DESC
+                LIMIT 1",
+            new { RegNo = regNo, FleetNo = fleetNo?.Trim(), TrackersRegNo = trackersRegNo?.Trim() });
+    }
+
+    private static int? ParseNullableInt(object? val)
+    {
+        if (val == null || val == DBNull.Value) return null;
+        try
+        {
+            return Convert.ToInt32(val);
+        }
+        catch
+        {
+            return null;
+        }
     }
 }

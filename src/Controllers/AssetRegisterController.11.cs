@@ -11,11 +11,8 @@ using MySqlConnector;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    public class AssetRegisterController : ControllerBase
+    public partial class AssetRegisterController : ControllerBase
     {
-        private readonly DbConnectionFactory _dbConnectionFactory;
 
         // Log Vehicle/Trailer Service Record
         [HttpPost("vehicles/{regNo}/service-history")]
@@ -51,7 +48,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             using var connection = _dbConnectionFactory.CreateConnection();
             // The factory may hand back an already open connection, so it is only opened when it
             // is not.
-            if (connection.State != ConnectionState.Open) await ((DbConnection)connection).OpenAsync();
+            if (connection.State != ConnectionState.Open) await ((System.Data.Common.DbConnection)connection).OpenAsync();
 
             // The history insert and the asset update share this transaction, so a failure in
             // either leaves neither row written.

@@ -3,24 +3,6 @@ using Dapper;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    public record TrailerCompartmentItemDto(int Compartment, decimal? CompWeight, decimal? CompVol);
-    public record TrailerCompartmentsSaveDto(int? CompartmentQty, List<TrailerCompartmentItemDto>? Compartments);
-    public record VehicleServiceInfoDto(
-        bool? IsTrailer,
-        string? AssetType,
-        int? ServiceInterval,
-        int? ServiceGrace,
-        int? ServiceIntervalTime,
-        string? ServiceIntervalPeriod,
-        int? LastServiceKm,
-        DateTime? LastServiceDate,
-        int? NextServiceKm,
-        DateTime? NextServiceDate,
-        int? CurrentKilos,
-        string? LastServiceType,
-        decimal? ServiceCost
-    );
-
     /// <summary>
     /// Controller for Trailer Compartments and Vehicle Service updates.
     /// </summary>

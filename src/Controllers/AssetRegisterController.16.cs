@@ -9,8 +9,6 @@ using Dapper;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class AssetRegisterController : ControllerBase
     {
     }
@@ -267,6 +265,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public decimal PurchPrice { get; set; }
         public string Buyer { get; set; } = string.Empty;
         public string BuyContact { get; set; } = string.Empty;
+        public string SellRef { get; set; } = string.Empty;
         public DateTime? SellDate { get; set; }
         public decimal SellPrice { get; set; }
 

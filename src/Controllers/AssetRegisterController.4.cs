@@ -6,8 +6,6 @@ using Dapper;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class AssetRegisterController : ControllerBase
     {
         [HttpPost("vehicle")]
@@ -439,8 +437,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     regNo,
                     dto.IsEdit ? "UPDATE" : "CREATE",
                     HttpContext,
-                    newValues: dto,
-                    description: $"{(dto.IsEdit ? "Updated" : "Created")} {(isTruck ? "truck" : "trailer")} {dto.FleetNo ?? regNo} ({regNo})"
+                    postChangeValues: dto,
+                    details: $"{(dto.IsEdit ? "Updated" : "Created")} {(isTruck ? "truck" : "trailer")} {dto.FleetNo ?? regNo} ({regNo})"
                 );
 
                 return Ok(new { success = true, registrationNo = regNo });

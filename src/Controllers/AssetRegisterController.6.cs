@@ -101,7 +101,7 @@ public partial class AssetRegisterController : ControllerBase
         var newReg = dto.NewRegNo.Trim().ToUpper();
 
         using var connection = _dbConnectionFactory.CreateConnection();
-        if (connection.State != ConnectionState.Open) await ((DbConnection)connection).OpenAsync();
+        if (connection.State != ConnectionState.Open) await ((System.Data.Common.DbConnection)connection).OpenAsync();
         using var tx = connection.BeginTransaction();
 
         try

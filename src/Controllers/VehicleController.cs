@@ -66,6 +66,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public int? CurrentKilos { get; set; }
         public string? LastServiceType { get; set; }
         public decimal? ServiceCost { get; set; }
+        public string? ServiceType { get; set; }
+        public int? KilosService { get; set; }
+        public DateTime? DateService { get; set; }
+        public DateTime? ServiceDate { get; set; }
+        public int? ServiceKilos { get; set; }
+        public string? JobCardNo { get; set; }
+        public string? InProgress { get; set; }
     }
 
     /// <summary>
