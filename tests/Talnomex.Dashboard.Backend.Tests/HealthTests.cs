@@ -17,3 +17,16 @@ public class HealthTests(TestApp app)
         Assert.Equal(TestApp.DatabaseName, body.RootElement.GetProperty("databaseName").GetString());
     }
 }
+
+[Collection("app")]
+public class MigrationTests(TestApp app)
+{
+    [Fact]
+    public async Task The_start_runs_every_schema_step_through_to_the_standard_invoice_template()
+    {
+        await using var db = app.Db();
+        Assert.Equal(1, await Dapper.SqlMapper.ExecuteScalarAsync<int>(db,
+            "SELECT COUNT(*) FROM document_templates WHERE template_code = 'STD-SINGLE-LOAD-INV' AND is_active = 'Y'"));
+        Assert.True(await Dapper.SqlMapper.ExecuteScalarAsync<int>(db, "SELECT COUNT(*) FROM diesel_message_templates") > 0);
+    }
+}
