@@ -158,7 +158,7 @@ public class TelegramWebhookController : ControllerBase
         [HttpPost("diesel/{orderNo}/dispatch-tfn-failure-driver")]
         public async Task<IActionResult> DispatchDieselTfnFailureDriver(int orderNo, [FromQuery] string? companyDb = null, [FromQuery] string? errorMessage = null)
         {
-            var result = await _telegramBotService.DispatchTfnFailureToControllersAsync(ResolveCompanyDb(companyDb), orderNo, errorMessage);
+            var result = await _telegramBotService.DispatchTfnFailureToDriverAsync(ResolveCompanyDb(companyDb), orderNo, errorMessage);
             return Ok(result);
         }
 

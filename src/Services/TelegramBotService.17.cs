@@ -60,63 +60,6 @@ public partial class TelegramBotService : ITelegramBotService
         }
     }
 
-    public async Task<Comp?> GetTruckCabSessionAsync(string companyDb, string regno)
-    {
-        string dbName = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;
-        var (botToken, _, _) = await ResolveBotCredentialsAsync(dbName);
-
-        using var conn = _dbConnectionFactory.CreateConnectionForDatabase(dbName);
-        // Folds away spaces and hyphens and uppercases, so "ab-12 cd" and "AB12CD" both become
-        // "AB12CD". The SQL applies the same folding to the stored regno so either spelling
-        // matches.
-        string cleanReg = regno.Replace(" ", "").Replace("-", "").Trim().ToUpperInvariant();
-
-        // 1. Check database session
-        var dbSession = await conn.QueryFirstOrDefaultAsync<(long TelegramChatId, string DriverName, string? DriverPhone, string RegNo, int IsConfirmed)>(
-            @"SELECT telegram_chat_id AS TelegramChatId, driver_name AS DriverName, driver_phone AS DriverPhone, regno AS RegNo, is_confirmed AS IsConfirmed
-              FROM telegram_truck_sessions 
-              WHERE UPPER(REPLACE(REPLACE(regno, ' ', ''), '-', '')) = @CleanReg 
-                 OR UPPER(TRIM(regno)) = UPPER(TRIM(@RegNo))
-              LIMIT 1",
-            new { CleanReg = cleanReg, RegNo = regno });
-
-        // A missing row leaves the tuple at its default, so a chat id of 0 is what "no session"
-        // looks like here. A real session is assumed never to have chat id 0.
-        if (dbSession.TelegramChatId != 0)
-        {
-            return new TelegramTruckSessionDto
-            {
-                TelegramChatId = dbSession.TelegramChatId,
-                DriverName = dbSession.DriverName,
-                DriverPhone = dbSession.DriverPhone,
-                RegNo = dbSession.RegNo,
-                IsConfirmed = dbSession.IsConfirmed == 1
-            };
-        }
-
-        // 2. Fallback to in-memory cabSessions cache
-        try
-        {
-            long inMemoryKey = GetCombinedKey(dbName, cleanReg);
-            // The in-memory lookup is consulted only when the database has no row, so a stored
-            // session always takes precedence over the cached one.
-            if (cabSessions.TryGetValue(inMemoryKey, out var session))
-            {
-                return new TelegramTruckSessionDto
-                {
-                    TelegramChatId = session.ChatId,
-                    DriverName = session.DriverName,
-                    DriverPhone = session.Phone,
-                    RegNo = session.RegNo,
-                    IsConfirmed = session.IsConfirmed
-                };
-            }
-        }
-        catch { /* Ignore if structure in-memory doesn't match properties */ }
-
-        return null;
-    }
-
     public async Task<bool> SignOutTruckCabAsync(string companyDb, string regno, string? reason = null)
     {
         string db = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;

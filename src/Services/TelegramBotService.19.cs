@@ -13,7 +13,7 @@ namespace Talnomex.Dashboard.Backend.Services
             if (string.IsNullOrWhiteSpace(botToken) || chatId == 0) return false;
             try
             {
-                var url = $"https://api.telegram.org/bot{botToken}/sendMessage";
+                var url = $"{TelegramApiBase}/bot{botToken}/sendMessage";
                 var payload = new { chat_id = chatId, text, parse_mode = "Markdown", reply_markup = replyMarkup };
                 var content = new StringContent(JsonSerializer.Serialize(payload, _jsonOptions), Encoding.UTF8, "application/json");
                 var response = await _httpClient.PostAsync(url, content);
@@ -59,7 +59,7 @@ namespace Talnomex.Dashboard.Backend.Services
             if (string.IsNullOrWhiteSpace(botToken) || photoBytes == null || photoBytes.Length == 0) return false;
             try
             {
-                var url = $"https://api.telegram.org/bot{botToken}/sendPhoto";
+                var url = $"{TelegramApiBase}/bot{botToken}/sendPhoto";
                 using var formData = new MultipartFormDataContent();
                 formData.Add(new StringContent(chatId.ToString()), "chat_id");
                 if (!string.IsNullOrWhiteSpace(caption))
@@ -126,7 +126,7 @@ namespace Talnomex.Dashboard.Backend.Services
             if (string.IsNullOrWhiteSpace(botToken) || string.IsNullOrWhiteSpace(callbackId)) return false;
             try
             {
-                var url = $"https://api.telegram.org/bot{botToken}/answerCallbackQuery";
+                var url = $"{TelegramApiBase}/bot{botToken}/answerCallbackQuery";
                 // Telegram expects every callback query to be answered so the client stops its
                 // loading spinner; text is the short toast shown to the user.
                 var payload = new { callback_query_id = callbackId, text = text };
@@ -159,7 +159,7 @@ namespace Talnomex.Dashboard.Backend.Services
             {
                 // Two steps: getFile turns the id into a server path, and the bytes come from the
                 // separate file/ endpoint. The id is placed in the query unescaped.
-                var url = $"https://api.telegram.org/bot{botToken}/getFile?file_id={fileId}";
+                var url = $"{TelegramApiBase}/bot{botToken}/getFile?file_id={fileId}";
                 var response = await _httpClient.GetAsync(url);
                 var content = await response.Content.ReadAsStringAsync();
                 var getFileResponse = JsonSerializer.Deserialize<TelegramApiResponse<TelegramFile>>(content, _jsonOptions);
@@ -169,7 +169,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 if (getFileResponse?.Ok != true || string.IsNullOrWhiteSpace(getFileResponse.Result?.FilePath))
                     return null;
 
-                var downloadUrl = $"https://api.telegram.org/file/bot{botToken}/{getFileResponse.Result.FilePath}";
+                var downloadUrl = $"{TelegramApiBase}/file/bot{botToken}/{getFileResponse.Result.FilePath}";
                 return await _httpClient.GetByteArrayAsync(downloadUrl);
             }
             catch (Exception ex)

@@ -157,7 +157,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             try
             {
-                string url = $"https://api.telegram.org/bot{token}/getMe";
+                string url = $"{TelegramApiBase}/bot{token}/getMe";
                 var response = await _httpClient.GetAsync(url);
                 string raw = await response.Content.ReadAsStringAsync();
 
@@ -215,7 +215,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             try
             {
-                string url = $"https://api.telegram.org/bot{token}/getWebhookInfo";
+                string url = $"{TelegramApiBase}/bot{token}/getWebhookInfo";
                 var response = await _httpClient.GetAsync(url);
                 string raw = await response.Content.ReadAsStringAsync();
 

@@ -17,7 +17,7 @@ namespace Talnomex.Dashboard.Backend.Services
 {
     public partial class TelegramBotService : ITelegramBotService
     {
-        public async Task<TelegramDispatchResult> DispatchFuelOrderFailureAlertAsync(string? companyDb, int orderNo, string? errorMessage = null)
+        public async Task<TelegramDispatchResult> DispatchTfnFailureToControllersAsync(string? companyDb, int orderNo, string? errorMessage = null)
         {
             // A blank company database falls back to the connection factory's default database.
             // The same name is used for credentials, queries and the deep link.

@@ -9,7 +9,7 @@ namespace Talnomex.Dashboard.Backend.Services;
 
 public partial class TelegramBotService : ITelegramBotService
 {
-    public async Task<TelegramDispatchResult> SendWashbayOrderVoucherAsync(int orderNo, string? companyDb = null)
+    public async Task<TelegramDispatchResult> DispatchWashbayOrderToControllersAsync(string companyDb, int orderNo)
     {
         var tenant = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;
         var (botToken, fbId, baseUrl) = await ResolveBotCredentialsAsync(tenant);

@@ -12,7 +12,7 @@ public partial class TelegramBotService : ITelegramBotService
     /// Returns the paired chat for a truck, or null when no row is found or the matched row has no
     /// chat id.
     /// </summary>
-    public async Task<TelegramTruckSessionDto?> GetTruckSessionAsync(
+    public async Task<TelegramTruckSessionDto?> GetTruckCabSessionAsync(
         string? companyDb, 
         string regno)
     {

@@ -29,7 +29,7 @@ public partial class TelegramBotService : ITelegramBotService
 
         try
         {
-            var url = $"https://api.telegram.org/bot{token}/setWebhook";
+            var url = $"{TelegramApiBase}/bot{token}/setWebhook";
             var payload = new
             {
                 url = fullWebhookUrl,
@@ -59,7 +59,7 @@ public partial class TelegramBotService : ITelegramBotService
 
         try
         {
-            var url = $"https://api.telegram.org/bot{token}/deleteWebhook";
+            var url = $"{TelegramApiBase}/bot{token}/deleteWebhook";
             var response = await _httpClient.PostAsync(url, null);
             var contentString = await response.Content.ReadAsStringAsync();
             using var json = JsonDocument.Parse(contentString);

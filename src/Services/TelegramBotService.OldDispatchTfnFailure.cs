@@ -16,7 +16,7 @@ public partial class TelegramBotService : ITelegramBotService
     /// missing token, disabled integration, unknown order or unresolved chat; each of those returns
     /// Success = false with a Message.
     /// </summary>
-    private async Task<TelegramDispatchResult> OldDispatchTfnFailureToDriverAsync(string companyDb, int orderNo, string? errorMessage = null, long? targetChatId = null)
+    public async Task<TelegramDispatchResult> DispatchTfnFailureToDriverAsync(string companyDb, int orderNo, string? errorMessage = null, long? targetChatId = null)
     {
         string db = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;
         var (token, _, _) = await ResolveBotCredentialsAsync(db);

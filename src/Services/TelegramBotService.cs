@@ -15,7 +15,7 @@ namespace Talnomex.Dashboard.Backend.Services;
 /// Handles the per-company bot setup: token cleanup, per-database table creation, and credential
 /// lookup from companyinfo.
 /// </summary>
-public class TelegramBotService : ITelegramBotService
+public partial class TelegramBotService : ITelegramBotService
 {
     private readonly DbConnectionFactory _dbConnectionFactory;
     private readonly HttpClient _httpClient;
@@ -25,13 +25,8 @@ public class TelegramBotService : ITelegramBotService
     private readonly IIntercompanyLoadService _intercompanyLoadService;
     private readonly IQrCodeService _qrCodeService;
     private readonly IServiceProvider _serviceProvider;
-    /// <summary>
-    /// Case-insensitive matching lets the snake_case or lowercase JSON property names returned by
-    /// the API bind to the model properties.
-    /// </summary>
-    private static readonly JsonSerializerOptions _jsonOptions = new() { PropertyNameCaseInsensitive = true };
+    private string TelegramApiBase => _configuration["ExternalApis:Telegram"] ?? "https://api.telegram.org";
 
-    private static bool _userStatesTableEnsured = false;
     private async Task EnsureTelegramUserStatesTableAsync(IDbConnection conn)
     {
         // The flag is static and set only after the CREATE succeeds, so a failed attempt is
@@ -129,8 +124,6 @@ public class TelegramBotService : ITelegramBotService
         // whitespace characters that the first trim could not reach.
         return token.Trim('"', '\'', '`', ' ', '\t', '\r', '\n');
     }
-
-    private static readonly ConcurrentDictionary<string, bool> _ensuredTelegramDbs = new();
 
     /// <summary>
     /// Creates all bot tables for one company database at most once per process, unless creation
@@ -276,7 +269,7 @@ public class TelegramBotService : ITelegramBotService
     /// company database. It creates the bot tables first and fills in a missing username from
     /// getMe.
     /// </summary>
-    private async Task<(string Token, string Username, string Secret)> ResolveBotCredentialsAsync(string companyDb)
+    private async Task<(string botToken, string Username, string Secret)> ResolveBotCredentialsAsync(string companyDb)
     {
         // A blank company database falls back to the factory's default database name, and that
         // same name keys the table-creation cache.
@@ -312,7 +305,7 @@ public class TelegramBotService : ITelegramBotService
                 {
                     try
                     {
-                        string meUrl = $"https://api.telegram.org/bot{token}/getMe";
+                        string meUrl = $"{TelegramApiBase}/bot{token}/getMe";
                         using var meResponse = await _httpClient.GetAsync(meUrl);
                         if (meResponse.IsSuccessStatusCode)
                         {

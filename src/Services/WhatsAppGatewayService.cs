@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Talnomex.Dashboard.Backend.Models;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Configuration;
 
 namespace Talnomex.Dashboard.Backend.Services
 {
@@ -16,16 +17,18 @@ namespace Talnomex.Dashboard.Backend.Services
     {
         private readonly HttpClient _httpClient;
         private readonly ILogger<WhatsAppGatewayService> _logger;
+        private readonly IConfiguration _configuration;
 
         /// <summary>
         /// Every request this service sends, including the Meta media upload and the text retry,
         /// shares the 15-second timeout set here. A timeout surfaces as an exception and is turned
         /// into a failed result by SendMessageAsync.
         /// </summary>
-        public WhatsAppGatewayService(HttpClient httpClient, ILogger<WhatsAppGatewayService> logger)
+        public WhatsAppGatewayService(HttpClient httpClient, ILogger<WhatsAppGatewayService> logger, IConfiguration configuration)
         {
             _httpClient = httpClient;
             _logger = logger;
+            _configuration = configuration;
             _httpClient.Timeout = TimeSpan.FromSeconds(15);
         }
 
@@ -100,7 +103,7 @@ namespace Talnomex.Dashboard.Backend.Services
         private async Task<WhatsAppSendResult> SendViaMetaCloudApiAsync(WhatsAppGatewayConfig config, WhatsAppSendRequest request, string toPhone)
         {
             string phoneNumberId = !string.IsNullOrWhiteSpace(config.PhoneNumberId) ? config.PhoneNumberId.Trim() : "";
-            string apiUrl = !string.IsNullOrWhiteSpace(config.ApiUrl) ? config.ApiUrl.Trim() : $"https://graph.facebook.com/v18.0/{phoneNumberId}/messages";
+            string apiUrl = !string.IsNullOrWhiteSpace(config.ApiUrl) ? config.ApiUrl.Trim() : $"{_configuration["ExternalApis:WhatsApp"] ?? "https://graph.facebook.com"}/v18.0/{phoneNumberId}/messages";
 
             // With no phone number ID the default URL ends in "//messages", which is how a missing
             // ID is detected. A configured ApiUrl skips this check.
@@ -124,7 +127,7 @@ namespace Talnomex.Dashboard.Backend.Services
             {
                 try
                 {
-                    string mediaUploadUrl = $"https://graph.facebook.com/v18.0/{phoneNumberId}/media";
+                    string mediaUploadUrl = $"{_configuration["ExternalApis:WhatsApp"] ?? "https://graph.facebook.com"}/v18.0/{phoneNumberId}/media";
                     using var uploadReq = new HttpRequestMessage(HttpMethod.Post, mediaUploadUrl);
                     if (!string.IsNullOrWhiteSpace(config.ApiToken))
                     {
@@ -298,7 +301,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             string url = !string.IsNullOrWhiteSpace(config.ApiUrl) 
                 ? config.ApiUrl.Trim() 
-                : $"https://api.twilio.com/2010-04-01/Accounts/{accountSid}/Messages.json";
+                : $"{_configuration["ExternalApis:Twilio"] ?? "https://api.twilio.com"}/2010-04-01/Accounts/{accountSid}/Messages.json";
 
             using var httpRequest = new HttpRequestMessage(HttpMethod.Post, url);
             var authBytes = Encoding.ASCII.GetBytes($"{accountSid}:{authToken}");
