@@ -27,6 +27,7 @@ builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
 builder.Services.AddHttpClient<IWhatsAppGatewayService, WhatsAppGatewayService>();
+builder.Services.AddScoped<IDieselNotificationService, DieselNotificationService>();
 // </messaging>
 // <washbays>
 // </washbays>
@@ -54,7 +55,6 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
-builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
 // </loads>
 // <contracts-invoicing>
