@@ -356,6 +356,49 @@ CREATE TABLE IF NOT EXISTS subgeneralinfo (CRNUMBER VARCHAR(20) PRIMARY KEY);
 -- end area: platform
 
 -- area: messaging
+-- Tables of other areas that no section creates yet: their key here, their columns in part 2.
+CREATE TABLE IF NOT EXISTS apiservers (apino INT PRIMARY KEY);
+CREATE TABLE IF NOT EXISTS apiserverschild (autono INT AUTO_INCREMENT PRIMARY KEY);
+
+-- Messages sent to a driver or controller, per company (DieselNotificationService).
+CREATE TABLE IF NOT EXISTS smslog (
+    smslogNO INT AUTO_INCREMENT PRIMARY KEY,
+    DRIVERNO VARCHAR(20) NULL,
+    SMSDATE DATE NULL,
+    SMSTIME TIME NULL,
+    DRIVERCELL VARCHAR(50) NULL,
+    SMSMESSAGE TEXT NULL,
+    USERCODE VARCHAR(20) NULL,
+    SENDCELLPHONE VARCHAR(20) NULL
+);
+
+-- The central billing log of every WhatsApp/SMS attempt lives in the shared stdbserver database.
+CREATE DATABASE IF NOT EXISTS stdbserver;
+CREATE TABLE IF NOT EXISTS stdbserver.diesel_notification_log (
+    autono INT AUTO_INCREMENT PRIMARY KEY,
+    companydb VARCHAR(100) NULL,
+    customeraccount INT NULL,
+    companyname VARCHAR(255) NULL,
+    channel VARCHAR(20) NULL,
+    provider VARCHAR(50) NULL,
+    orderno INT NULL,
+    depotcode INT NULL,
+    depotname VARCHAR(100) NULL,
+    vehiclereg VARCHAR(50) NULL,
+    controller_code VARCHAR(20) NULL,
+    controller_name VARCHAR(100) NULL,
+    recipient_cell VARCHAR(50) NULL,
+    template_type VARCHAR(50) NULL,
+    has_qrcode VARCHAR(1) NULL,
+    message_body TEXT NULL,
+    cost_amount DECIMAL(18,4) NULL,
+    currency VARCHAR(3) NULL,
+    status VARCHAR(20) NULL,
+    response_payload TEXT NULL,
+    error_reason TEXT NULL,
+    sent_datetime DATETIME NULL,
+    billing_period VARCHAR(7) NULL
+);
 -- end area: messaging
 
 -- area: washbays
@@ -1737,6 +1780,57 @@ ALTER TABLE diesel_depots
 -- end area: platform
 
 -- area: messaging
+ALTER TABLE companyinfo ADD COLUMN IF NOT EXISTS COMPANYNAME VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS diesel_dispatch_channel VARCHAR(20) NULL DEFAULT 'NONE',
+    ADD COLUMN IF NOT EXISTS whatsapp_enabled VARCHAR(1) NULL DEFAULT 'N',
+    ADD COLUMN IF NOT EXISTS whatsapp_provider VARCHAR(30) NULL,
+    ADD COLUMN IF NOT EXISTS whatsapp_api_url VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS whatsapp_api_token VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS whatsapp_phone_number_id VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS whatsapp_business_account_id VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS whatsapp_cost_per_msg DECIMAL(18,4) NULL DEFAULT 0.3500,
+    ADD COLUMN IF NOT EXISTS smsdiesel VARCHAR(1) NULL DEFAULT 'N',
+    ADD COLUMN IF NOT EXISTS smsdieselurl VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS smsdieseluser VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS smsdieselpassword VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS telegram_enabled VARCHAR(1) NULL DEFAULT 'N';
+ALTER TABLE workemail ADD COLUMN IF NOT EXISTS SLNNAME VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS cellnumber VARCHAR(50) NULL;
+ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS HORSEREGNO VARCHAR(20) NULL,
+    ADD COLUMN IF NOT EXISTS FLEETNO VARCHAR(20) NULL,
+    ADD COLUMN IF NOT EXISTS ORDERLITER DECIMAL(18,2) NULL,
+    ADD COLUMN IF NOT EXISTS ORDERDATE DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS ORDERTIME TIME NULL,
+    ADD COLUMN IF NOT EXISTS DEPOTCODE INT NULL,
+    ADD COLUMN IF NOT EXISTS SUBCODE VARCHAR(20) NULL,
+    ADD COLUMN IF NOT EXISTS PASTELREF VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS controllernotification VARCHAR(50) NULL DEFAULT '',
+    ADD COLUMN IF NOT EXISTS acontrollernotification VARCHAR(50) NULL DEFAULT '',
+    ADD COLUMN IF NOT EXISTS externalorderno VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS tfnorderno VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS tfnvirtualcardnumber VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS xfuelspinno VARCHAR(30) NULL DEFAULT '',
+    ADD COLUMN IF NOT EXISTS tdnotp VARCHAR(50) NULL DEFAULT '';
+ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS DEPOTNAME VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS DEPOTTEL VARCHAR(50) NULL,
+    ADD COLUMN IF NOT EXISTS depot_address TEXT NULL,
+    ADD COLUMN IF NOT EXISTS google_maps_link VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS diesel_msg_template VARCHAR(50) NULL DEFAULT 'STANDARD',
+    ADD COLUMN IF NOT EXISTS custom_msg_template TEXT NULL,
+    ADD COLUMN IF NOT EXISTS include_qrcode VARCHAR(1) NULL DEFAULT 'N',
+    ADD COLUMN IF NOT EXISTS no_send_message VARCHAR(1) NULL DEFAULT 'N',
+    ADD COLUMN IF NOT EXISTS FMSonlinelink VARCHAR(1) NULL,
+    ADD COLUMN IF NOT EXISTS fmssupplier VARCHAR(20) NULL;
+-- The provider link flags that DbMigrationRunner maps to a message template at the start.
+ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS tfnonlinelink VARCHAR(1) NULL, ADD COLUMN IF NOT EXISTS xfuelsonlinelink VARCHAR(1) NULL,
+    ADD COLUMN IF NOT EXISTS melnezoonlinelink VARCHAR(1) NULL, ADD COLUMN IF NOT EXISTS fuelu2Link VARCHAR(1) NULL,
+    ADD COLUMN IF NOT EXISTS depotflowLink VARCHAR(1) NULL, ADD COLUMN IF NOT EXISTS tungstenLink VARCHAR(1) NULL,
+    ADD COLUMN IF NOT EXISTS tfflonlinelink VARCHAR(1) NULL, ADD COLUMN IF NOT EXISTS RPSLink VARCHAR(1) NULL,
+    ADD COLUMN IF NOT EXISTS tdnlink VARCHAR(1) NULL, ADD COLUMN IF NOT EXISTS bbsoftlink VARCHAR(1) NULL;
+ALTER TABLE apiservers ADD COLUMN IF NOT EXISTS apiorderprefix VARCHAR(20) NULL;
+ALTER TABLE apiserverschild ADD COLUMN IF NOT EXISTS apiserverno INT NULL,
+    ADD COLUMN IF NOT EXISTS subcontractorno VARCHAR(20) NULL,
+    ADD COLUMN IF NOT EXISTS subsregno VARCHAR(20) NULL;
 -- end area: messaging
 
 -- area: washbays
