@@ -29,4 +29,20 @@ public class LoadDocumentStorageTests(TestApp app)
         Assert.True(await storage.DeleteLoadDocumentAsync(990001, 4711, "delivery-note.pdf"));
         Assert.False(File.Exists(remote));
     }
+
+    [Fact]
+    public async Task A_scan_on_neither_the_ftp_server_nor_disk_is_read_from_its_database_row()
+    {
+        var bytes = "%PDF-1.4 legacy scan"u8.ToArray();
+        int autoNo;
+        await using (var db = app.Db())
+        {
+            autoNo = await db.ExecuteScalarAsync<int>("INSERT INTO scancsloads (LOADCONNO, FILENAME) VALUES (0, @bytes); SELECT LAST_INSERT_ID();", new { bytes });
+        }
+        using var scope = app.Services.CreateScope();
+
+        var read = await scope.ServiceProvider.GetRequiredService<ILoadDocumentStorageService>().DownloadLoadDocumentAsync(autoNo, 0, "", "N");
+
+        Assert.Equal(bytes, read);
+    }
 }
