@@ -1430,24 +1430,9 @@ CREATE TABLE IF NOT EXISTS tollmerchant (
     merchantname VARCHAR(30) NULL
 );
 
--- Master and transaction tables of other areas that the loads jobs read: created here with their
--- key only when no earlier section did, their columns added in part 2.
-CREATE TABLE IF NOT EXISTS truckinfo (REGISTRATIONO VARCHAR(20) PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS trailerainfo (REGISTRATIONNO VARCHAR(20) PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS subgeneralinfo (CRNUMBER VARCHAR(20) PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS clients (DEB_CODE VARCHAR(20) PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS drivers (DRIVERNO VARCHAR(20) PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS sites (CODE INT PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS vehgroups (CODE INT PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS vehcategories (CODE INT PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS costgroups (CODE INT PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS system_monthend (SYSTEMTYPE VARCHAR(1) PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS budgets_ownfleet (autono INT AUTO_INCREMENT PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS dieseltrans (ODERNO INT AUTO_INCREMENT PRIMARY KEY);
+-- Tables of other areas that the loads jobs read and that no earlier section creates: their key
+-- here, their columns in part 2 (as for the tables the earlier sections create).
 CREATE TABLE IF NOT EXISTS diesel_depots (DEPOTCODE INT PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS maintenance_schedules (autono INT AUTO_INCREMENT PRIMARY KEY);
-CREATE TABLE IF NOT EXISTS companyinfo (COMPANYNAME VARCHAR(100) NULL);
-CREATE TABLE IF NOT EXISTS clients_info (DEB_CODE VARCHAR(20) PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS city (NO INT AUTO_INCREMENT PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS loadinginfo (LOADINGNO INT AUTO_INCREMENT PRIMARY KEY);
 -- end area: loads
