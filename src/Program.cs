@@ -48,6 +48,8 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
 // </contracts-invoicing>
 // <customers>
+builder.Services.AddScoped<ReceiptDeliveryService>();
+builder.Services.AddScoped<CustomerComplaintReportService>();
 // </customers>
 // <suppliers>
 // </suppliers>

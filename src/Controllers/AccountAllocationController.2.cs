@@ -10,10 +10,7 @@ using Talnomex.Dashboard.Backend.Infrastructure;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/account-allocations")]
-    [Authorize]
-    public class AccountAllocationController : ControllerBase
+    public partial class AccountAllocationController : ControllerBase
     {
         /// <summary>
         /// Resolves an account code to its display name, a type label and the list of codes in its

@@ -44,7 +44,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             {
                 // Every lookup below is limited to scope.Accs, so sources and invoices outside the
                 // resolved account set are reported as not found.
-                var scope = await ResolveAccountScopeAsync(conn, tran, request.AccountCode, isCustomer);
+                var resolvedScope = await ResolveAccountScopeAsync(conn, tran, request.AccountCode, isCustomer);
+                var scope = (Accs: resolvedScope.Links, PrimaryAccount: resolvedScope.Code, PrimaryName: resolvedScope.Name);
                 int processedCount = 0;
                 decimal totalAllocated = 0;
                 var touchedInvoiceAutoNos = new HashSet<int>();

@@ -46,7 +46,8 @@ public partial class AccountAllocationController : ControllerBase
         try
         {
             // Resolve the account scope (primary code and related account codes)
-            var scope = await ResolveAccountScopeAsync(conn, tran, request.AccountCode, isCustomer);
+            var resolvedScope = await ResolveAccountScopeAsync(conn, tran, request.AccountCode, isCustomer);
+            var scope = (Accounts: resolvedScope.Links, PrimaryCode: resolvedScope.Code, ResolvedName: resolvedScope.Name);
 
             int unallocatedCount = 0;
             decimal totalUnallocated = 0;

@@ -5,15 +5,12 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/account-allocations")]
-    [Authorize]
     public partial class AccountAllocationController : ControllerBase
     {
         /// <summary>
         /// One allocation already applied to an invoice, shown under that invoice.
         /// </summary>
-        public class InvoiceLinkedAllocationDto
+        public partial class InvoiceLinkedAllocationDto
         {
             /// <summary>
             /// Defaults to "AUDIT" when the source is not set, so a row with no source still

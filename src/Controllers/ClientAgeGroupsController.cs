@@ -258,15 +258,13 @@ public class ClientAgeGroupsController : ControllerBase
             }
 
             await _auditService.LogAsync(
-                subject: "ClientAgeGroup",
-                subjectId: newId.ToString(),
+                entityName: "ClientAgeGroup",
+                entityId: newId.ToString(),
                 action: "CREATE",
-                http: HttpContext,
-                after: null,
-                before: null,
-                notes: $"Created Client Age Analysis Group '{cleanCode}' ({cleanName}).",
-                keyVals: null,
-                changes: null);
+                httpContext: HttpContext,
+                preChangeValues: null,
+                postChangeValues: null,
+                details: $"Created Client Age Analysis Group '{cleanCode}' ({cleanName}).");
 
             return CreatedAtAction(nameof(GetAgeGroup), new { id = newId }, new
             {
@@ -335,15 +333,13 @@ public class ClientAgeGroupsController : ControllerBase
             }
 
             await _auditService.LogAsync(
-                subject: "ClientAgeGroup",
-                subjectId: id.ToString(),
+                entityName: "ClientAgeGroup",
+                entityId: id.ToString(),
                 action: "UPDATE",
-                http: HttpContext,
-                after: null,
-                before: null,
-                notes: $"Updated Client Age Analysis Group '{existing.GroupCode}' name to '{cleanName}', active: {request.IsActive}.",
-                keyVals: null,
-                changes: null);
+                httpContext: HttpContext,
+                preChangeValues: null,
+                postChangeValues: null,
+                details: $"Updated Client Age Analysis Group '{existing.GroupCode}' name to '{cleanName}', active: {request.IsActive}.");
 
             return Ok(new { message = "Client Age Analysis Group updated successfully." });
         }
@@ -402,15 +398,13 @@ public class ClientAgeGroupsController : ControllerBase
             }
 
             await _auditService.LogAsync(
-                subject: "ClientAgeGroup",
-                subjectId: id.ToString(),
+                entityName: "ClientAgeGroup",
+                entityId: id.ToString(),
                 action: "DELETE",
-                http: HttpContext,
-                after: null,
-                before: null,
-                notes: $"Deleted Client Age Analysis Group '{existing.GroupCode}' ({existing.GroupName}).",
-                keyVals: null,
-                changes: null);
+                httpContext: HttpContext,
+                preChangeValues: null,
+                postChangeValues: null,
+                details: $"Deleted Client Age Analysis Group '{existing.GroupCode}' ({existing.GroupName}).");
 
             return Ok(new { message = $"Client Age Analysis Group '{existing.GroupCode}' deleted successfully." });
         }

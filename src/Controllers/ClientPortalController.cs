@@ -520,7 +520,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }
 
                 // Download bytes
-                var bytes = await ftpClient.DownloadBytes(foundPath);
+                var bytes = await ftpClient.DownloadBytes(foundPath, CancellationToken.None);
                 // An empty download is reported as a server error rather than sent as a zero-byte
                 // PDF.
                 if (bytes == null || bytes.Length == 0)

@@ -268,12 +268,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                     // Audit Log for creation
                     await _auditService.LogAsync(
-                        entityType: "Client",
+                        entityName: "Client",
                         entityId: cleanCode,
                         action: "CREATE_CLIENT",
-                        context: HttpContext,
+                        httpContext: HttpContext,
                         details: $"Created Client Account '{cleanCode}' ({cleanName}).",
-                        payload: request
+                        postChangeValues: request
                     );
 
                     // The Location header points at GetClient with the cleaned code, not the code
@@ -329,10 +329,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         new { Code = cleanCode });
 
                     await _auditService.LogAsync(
-                        entityType: "Client",
+                        entityName: "Client",
                         entityId: cleanCode,
                         action: "SUSPEND_CLIENT",
-                        context: HttpContext,
+                        httpContext: HttpContext,
                         details: $"Suspended Client Account '{cleanCode}' ({client.DEB_NAME})."
                     );
 

@@ -9,6 +9,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
     public partial class ClientsController : ControllerBase
     {
         [HttpPut("account/{code}")]
+        [HttpPut("{code}")]
         public async Task<IActionResult> UpdateClient(string code, [FromBody] SaveClientRequest request)
         {
             // Whitespace-only codes are rejected before any database work, since the trimmed code

@@ -77,15 +77,15 @@ public partial class ClientsController : ControllerBase
             await SyncLegacyClientEmailColumnsFromAddressBookAsync(conn, normalizedCode);
             // The list is read after the legacy sync, so the response reflects the state after
             // both writes.
-            var updatedContacts = await GetClientEmailContactsWithFallbackAsync(conn, normalizedCode);
+            var updatedContacts = await GetClientEmailContactsWithFallbackAsync(conn, normalizedCode, null, null, null, null);
             
             await _auditService.LogAsync(
                 "Client",
                 normalizedCode,
                 "UPSERT_EMAIL_CONTACT",
                 HttpContext,
-                newState: new { Email = normalizedEmail, Name = normalizedName, RoleLabel = normalizedRoleLabel, RecipientType = normalizedRecipientType, IsDefault = normalizedIsDefault },
-                notes: $"Saved email contact '{normalizedEmail}' ({normalizedRecipientType}, Auto-Invoice: {normalizedIsDefault}) to Client Address Book '{normalizedCode}'.");
+                postChangeValues: new { Email = normalizedEmail, Name = normalizedName, RoleLabel = normalizedRoleLabel, RecipientType = normalizedRecipientType, IsDefault = normalizedIsDefault },
+                details: $"Saved email contact '{normalizedEmail}' ({normalizedRecipientType}, Auto-Invoice: {normalizedIsDefault}) to Client Address Book '{normalizedCode}'.");
 
             return Ok(new { Code = normalizedCode, Contacts = updatedContacts, Message = $"Saved {normalizedEmail} to client address book." });
         }

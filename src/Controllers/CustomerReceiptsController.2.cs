@@ -384,7 +384,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // When the current month is not yet in tranperiods, it is put first. CurrentPeriod
                 // then resolves to it.
-                if (!periodList.Any(IsCurrentPeriod))
+                if (!periodList.Any(p => IsCurrentPeriod(p, currentYearMonth)))
                 {
                     periodList.Insert(0, new PeriodLookupDto { Period = currentYearMonth, Label = FormatPeriodLabel(currentYearMonth) });
                 }

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Dapper;
+using MySqlConnector;
 using System.Data;
 using Talnomex.Dashboard.Backend.Database;
 using Talnomex.Dashboard.Backend.Services;
@@ -106,6 +107,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         catch { }
 
                         int postedLinesCount = 0;
+                        var upfrontScope = new UpfrontPostingScope(conn, tran, receiptNo, receiptDate, period, userCode, bankCode);
+                        async Task InsertAllocationLineAsync(SaveDraftLineDto line, int sysType, string fallbackAccount) =>
+                            postedLinesCount = await SaveDraftLinesAsync((MySqlConnection)conn, (MySqlTransaction)tran, new List<SaveDraftLineDto> { line }, receiptNo, receiptDate, period, userCode, bankCode, sysType, fallbackAccount, postedLinesCount);
+                        Task InsertUpfrontLineAsync(decimal amount, string? accountCode, int sysType, string? ledgerSide) =>
+                            upfrontScope.PostUpfrontEntryAsync(amount, accountCode, sysType, ledgerSide);
 
                         // 1. Insert Allocations Lines
                         // Insert Loads Lines

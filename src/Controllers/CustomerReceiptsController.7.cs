@@ -8,10 +8,7 @@ using Talnomex.Dashboard.Backend.Repositories;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Authorize]
-[Route("api/customer-receipts")]
-public partial class CustomerReceiptsController(IDb db) : ControllerBase
+public partial class CustomerReceiptsController : ControllerBase
 {
     /// <summary>
     /// Posts each draft allocation line inside the caller's transaction and returns the caller's

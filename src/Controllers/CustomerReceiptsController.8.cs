@@ -1,3 +1,4 @@
+using System.Data;
 using Dapper;
 using Microsoft.AspNetCore.Mvc;
 
@@ -5,7 +6,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 {
     public partial class CustomerReceiptsController : ControllerBase
     {
-        private sealed partial class UpfrontPostingScope
+        private sealed partial class UpfrontPostingScope(IDbConnection conn, IDbTransaction tran, string receiptNo, DateTime receiptDate, int period, string userCode, string bankCode)
         {
             /// <summary>
             /// Posts one upfront ledger line and its audit row. Both inserts run on the same

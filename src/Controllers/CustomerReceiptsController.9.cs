@@ -9,10 +9,7 @@ namespace Talnomex.Dashboard.Backend.Controllers;
 /// Staff-facing receipt endpoints. Every route needs an authenticated caller, and every database
 /// read opens its own connection per request.
 /// </summary>
-[ApiController]
-[Route("api/customer-receipts")]
-[Authorize]
-public class CustomerReceiptsController : ControllerBase
+public partial class CustomerReceiptsController : ControllerBase
 {
     /// <summary>
     /// Builds one WHERE string and one parameter list that both the count query and the page query
@@ -107,7 +104,7 @@ LEFT JOIN terminal t ON cr.terminal_id = t.terminal_id";
         var whereString = whereClauses.Count > 0 ? " WHERE " + string.Join(" AND ", whereClauses) : "";
         var resultList = new List<object>();
 
-        using var connection = DbConnectionFactory.CreateReportReadConnection(TimeSpan.FromSeconds(15));
+        using var connection = (MySqlConnection)_dbConnectionFactory.CreateConnection();
         connection.Open();
 
         // The member_registration join must stay in the count query even though no member column
@@ -193,7 +190,7 @@ LIMIT @pageSize OFFSET @offset";
     [HttpGet("detail/{id}")]
     public IActionResult GetReceiptDetail(string id)
     {
-        using var connection = DbConnectionFactory.CreateReportReadConnection(TimeSpan.FromSeconds(15));
+        using var connection = (MySqlConnection)_dbConnectionFactory.CreateConnection();
         connection.Open();
 
         var header = new Dictionary<string, object?>();
@@ -375,9 +372,9 @@ ORDER BY p.customer_receipt_payment_id ASC";
     /// Returns null when no receipt has this id, and callers turn that into 404. The member columns
     /// are null when the receipt has no matching member.
     /// </summary>
-    private static ReceiptRecipient? GetReceiptHeader(string id)
+    private ReceiptRecipient? GetReceiptHeader(string id)
     {
-        using var connection = DbConnectionFactory.CreateReportReadConnection(TimeSpan.FromSeconds(15));
+        using var connection = (MySqlConnection)_dbConnectionFactory.CreateConnection();
         connection.Open();
 
         const string sql = @"

@@ -10,7 +10,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         // ─── Balance summary helpers ─────────────────────────────────────────
         // Totals the balance rows of one account that pass the system type filter
         // and, when given, the DEBTOR (DI/DD) or CREDITOR (CI/CD) side filter.
-        private static (decimal OpenBalance, int InvoiceCount, bool HasDrafts) SummarizeBalances(
+        private static (decimal OpenBalance, int InvoiceCount, bool HasDrafts) GetBalDetails(
             List<dynamic> rawBalances, string code, Func<int, bool> sysFilter, string sideFilter = null)
         {
             var matches = rawBalances.Where(b =>

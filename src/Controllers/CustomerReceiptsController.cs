@@ -20,17 +20,20 @@ public partial class CustomerReceiptsController : ControllerBase
     private readonly IDocumentSequenceService _docSeqService;
     private readonly IAuditService _auditService;
     private readonly ILogger<CustomerReceiptsController> _logger;
+    private ReceiptDeliveryService ReceiptDeliveryService { get; }
 
     public CustomerReceiptsController(
         DbConnectionFactory dbConnectionFactory,
         IDocumentSequenceService docSeqService,
         IAuditService auditService,
-        ILogger<CustomerReceiptsController> logger)
+        ILogger<CustomerReceiptsController> logger,
+        ReceiptDeliveryService receiptDeliveryService)
     {
         _dbConnectionFactory = dbConnectionFactory;
         _docSeqService = docSeqService;
         _auditService = auditService;
         _logger = logger;
+        ReceiptDeliveryService = receiptDeliveryService;
     }
 
     private string GetCurrentUserCode()

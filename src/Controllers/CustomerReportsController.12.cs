@@ -5,9 +5,6 @@ using Talnomex.Dashboard.Backend.Utils;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/reports/customers")]
-[Route("api/customer-reports")]
 public partial class CustomerReportsController : ControllerBase
 {
     /// <summary>

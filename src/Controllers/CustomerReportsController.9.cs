@@ -25,7 +25,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             [FromQuery] string? search = null,
             [FromQuery] int? systemType = null,
             [FromQuery] string? tranType = null,
-            [FromQuery] string? customerType = null)
+            [FromQuery] int? customerType = null)
         {
             // The code is trimmed before every lookup, so surrounding spaces in the query string
             // do not cause a not-found result.

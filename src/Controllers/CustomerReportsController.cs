@@ -11,10 +11,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
     public partial class CustomerReportsController : ControllerBase
     {
         private readonly DbConnectionFactory _dbConnectionFactory;
+        private readonly Services.CustomerComplaintReportService _reportService;
 
-        public CustomerReportsController(DbConnectionFactory dbConnectionFactory)
+        public CustomerReportsController(DbConnectionFactory dbConnectionFactory, Services.CustomerComplaintReportService reportService)
         {
             _dbConnectionFactory = dbConnectionFactory;
+            _reportService = reportService;
         }
 
         private static string FormatPeriodLabel(int period)
