@@ -14,6 +14,15 @@ builder.Services.AddSingleton<ISessionTokenService, SessionTokenService>();
 // Each area registers its own services between its two markers.
 // <platform>
 builder.Services.AddSingleton<ISupportDailyPasswordService, SupportDailyPasswordService>();
+builder.Services.AddAuthentication(Talnomex.Dashboard.Backend.Middleware.SessionAuthenticationHandler.SchemeName)
+    .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, Talnomex.Dashboard.Backend.Middleware.SessionAuthenticationHandler>(Talnomex.Dashboard.Backend.Middleware.SessionAuthenticationHandler.SchemeName, null);
+builder.Services.AddScoped<Talnomex.Dashboard.Backend.Controllers.IAuthService, AuthService>();
+builder.Services.AddScoped<IAuditService, AuditService>();
+builder.Services.AddScoped<IApiErrorLogger, ApiErrorLogger>();
+builder.Services.AddScoped<IProcessRunLogService, ProcessRunLogService>();
+builder.Services.AddScoped<ICompanySuspensionService, CompanySuspensionService>();
+builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
+builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
 // </platform>
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
@@ -22,6 +31,7 @@ builder.Services.AddHttpClient<IWhatsAppGatewayService, WhatsAppGatewayService>(
 // <washbays>
 // </washbays>
 // <maintenance-invoicing>
+Talnomex.Fleetwise.Classes.Sql.ConnectionString = builder.Configuration.GetConnectionString("Fleetwise") ?? builder.Configuration.GetConnectionString("DefaultConnection") ?? "";
 // </maintenance-invoicing>
 // <maintenance-planning>
 builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService>();
@@ -43,6 +53,9 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // <fuel-depots>
 // </fuel-depots>
 // <loads>
+builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
+builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
+builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
 // </loads>
 // <contracts-invoicing>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
