@@ -61,6 +61,8 @@ builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
 // </contracts-invoicing>
 // <customers>
+builder.Services.AddScoped<ReceiptDeliveryService>();
+builder.Services.AddScoped<CustomerComplaintReportService>();
 // </customers>
 // <suppliers>
 // </suppliers>
