@@ -72,11 +72,11 @@ public partial class AssetRegisterController : ControllerBase
 
         // 1. Check if any trucks are linked to this finance house
         var trucksCount = await connection.ExecuteScalarAsync<int>(
-            "SELECT COUNT(1) FROM trucks WHERE finhouseno = @Id",
+            "SELECT COUNT(1) FROM truckinfo WHERE finhouseno = @Id",
             new { Id = id });
 
         var trailersCount = await connection.ExecuteScalarAsync<int>(
-            "SELECT COUNT(1) FROM trailers WHERE finhouseno = @Id",
+            "SELECT COUNT(1) FROM trailerainfo WHERE finhouseno = @Id",
             new { Id = id });
 
         if (trucksCount > 0 || trailersCount > 0)

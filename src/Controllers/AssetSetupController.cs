@@ -328,8 +328,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             // The usage counts run outside the transaction, before it starts. A vehicle assigned
             // between the check and the delete is not seen.
-            int truckRefs = await connection.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM truckinfo WHERE VEHGROUPCODE = @Code", new { Code = code });
-            int trailerRefs = await connection.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM trailerinfo WHERE VEHGROUPCODE = @Code", new { Code = code });
+            int truckRefs = await connection.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM truckinfo WHERE COSTGROUP = @Code", new { Code = code });
+            int trailerRefs = await connection.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM trailerainfo WHERE COSTGROUP = @Code", new { Code = code });
 
             // A group still referenced by any truck or trailer is never deleted. The message gives
             // both counts, for example "assigned to 3 truck(s) and 0 trailer(s)", and points the
@@ -624,10 +624,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // UPPER on both sides makes the match case-insensitive, so "Volvo" and "VOLVO" count
             // as the same make.
             int truckCount = await connection.ExecuteScalarAsync<int>(
-                "SELECT COUNT(*) FROM tbl_truck WHERE UPPER(MAKE) = UPPER(@Name)",
+                "SELECT COUNT(*) FROM truckinfo WHERE UPPER(MAKE) = UPPER(@Name)",
                 new { Name = makeName });
             int trailerCount = await connection.ExecuteScalarAsync<int>(
-                "SELECT COUNT(*) FROM tbl_trailer WHERE UPPER(MAKE) = UPPER(@Name)",
+                "SELECT COUNT(*) FROM trailerainfo WHERE UPPER(MAKE) = UPPER(@Name)",
                 new { Name = makeName });
 
             // The two counts are summed into one figure for the message. For example, 2 trucks and
@@ -742,10 +742,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // Models are matched by name only, ignoring make. A vehicle of a different make whose
             // model text is the same still blocks this delete.
             int truckCount = await connection.ExecuteScalarAsync<int>(
-                "SELECT COUNT(*) FROM tbl_truck WHERE UPPER(model) = UPPER(@Name)",
+                "SELECT COUNT(*) FROM truckinfo WHERE UPPER(model) = UPPER(@Name)",
                 new { Name = modelName });
             int trailerCount = await connection.ExecuteScalarAsync<int>(
-                "SELECT COUNT(*) FROM tbl_trailer WHERE UPPER(model) = UPPER(@Name)",
+                "SELECT COUNT(*) FROM trailerainfo WHERE UPPER(model) = UPPER(@Name)",
                 new { Name = modelName });
 
             if (truckCount + trailerCount > 0)

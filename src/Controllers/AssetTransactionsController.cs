@@ -1043,7 +1043,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     'TRAILER' as AssetType,
                     COALESCE(MAKE, '') as Make,
                     COALESCE(model, '') as Model
-                FROM trailerinfo
+                FROM trailerainfo
                 WHERE COALESCE(SUSPENDED, 'N') != 'Y'
                   AND (@AssetType IS NULL OR @AssetType = 'ALL' OR @AssetType = 'TRAILER')
                 ORDER BY FleetNo ASC, RegNo ASC";
