@@ -56,6 +56,10 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
+// The archive job keeps its status in the service, so one instance serves every request; it gets its
+// own audit writer, as the shared one is registered per request.
+builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>
+    ActivatorUtilities.CreateInstance<ArchiveTransportDocsService>(sp, ActivatorUtilities.CreateInstance<AuditService>(sp)));
 // </loads>
 // <contracts-invoicing>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
