@@ -34,10 +34,10 @@ public class LoadDocumentStorageTests(TestApp app)
     public async Task A_scan_on_neither_the_ftp_server_nor_disk_is_read_from_its_database_row()
     {
         var bytes = "%PDF-1.4 legacy scan"u8.ToArray();
-        int autoNo;
+        const int autoNo = 990002;
         await using (var db = app.Db())
         {
-            autoNo = await db.ExecuteScalarAsync<int>("INSERT INTO scancsloads (LOADCONNO, FILENAME) VALUES (0, @bytes); SELECT LAST_INSERT_ID();", new { bytes });
+            await db.ExecuteAsync("DELETE FROM scancsloads WHERE AUTONO = @autoNo; INSERT INTO scancsloads (AUTONO, LOADCONNO, FILENAME) VALUES (@autoNo, 0, @bytes);", new { autoNo, bytes });
         }
         using var scope = app.Services.CreateScope();
 
