@@ -12,9 +12,6 @@ using System.Threading.Tasks;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    [Route("api/loadcons")]
     public partial class LoadConfirmationsController : ControllerBase
     {
         [HttpPost("{id:int}/email")]

@@ -29,9 +29,6 @@ using QRCoder;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    [Route("api/loadcons")]
     public partial class LoadConfirmationsController : ControllerBase
     {
         /// <summary>
@@ -47,10 +44,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
         /// <summary>
         /// Resolution order is override, company type, marked default, first active, built-in.
-        /// Source says which step won so callers can report it. Only built_in returns null Content,
-        /// LayoutConfig and TemplateId.
+        /// TemplateSource says which step won so callers can report it. Only built_in returns null
+        /// TemplateHtml, LayoutConfigJson and TemplateId.
         /// </summary>
-        private static async Task<(string Name, string? Content, string Source, string? LayoutConfig, int? TemplateId)> ResolveLoadconTemplateAsync(
+        private static async Task<(string TemplateName, string? TemplateHtml, string TemplateSource, string? LayoutConfigJson, int? TemplateId)> ResolveLoadconTemplateAsync(
             IDbConnection conn, string? templateOverride, string? companyLoadconType)
         {
             // Explicitly requested template

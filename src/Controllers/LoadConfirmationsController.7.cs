@@ -9,9 +9,6 @@ using System.Net.Mail;
 using System.Net.Mime;
 
 namespace Talnomex.Dashboard.Backend.Controllers {
-    [ApiController]
-    [Route("api/[controller]")]
-    [Route("api/loadcons")]
     public partial class LoadConfirmationsController : ControllerBase {
     }
     /// <summary>
