@@ -19,9 +19,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
         {
             try
             {
-                // The body is read dynamically, so a missing body, a missing "code" property or a
-                // whitespace-only value all end as an empty string and get a 400.
-                string code = payload?.code?.ToString()?.Trim() ?? "";
+                // The body arrives as a JSON element, so a missing body, a missing "code" property
+                // or a whitespace-only value all end as an empty string and get a 400.
+                string code = payload is System.Text.Json.JsonElement body && body.ValueKind == System.Text.Json.JsonValueKind.Object && body.TryGetProperty("code", out System.Text.Json.JsonElement codeValue) ? codeValue.ToString().Trim() : "";
                 if (string.IsNullOrWhiteSpace(code))
                 {
                     return BadRequest(new { exists = false, message = "Code is required" });

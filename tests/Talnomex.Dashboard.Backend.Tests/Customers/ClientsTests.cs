@@ -32,6 +32,7 @@ public class ClientsTests(TestApp app)
         });
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("/api/clients", new { debCode = "CL100", debName = "Again" })).StatusCode);
+        Assert.Contains("already exists", await (await client.PostAsJsonAsync("/api/clients/check-code", new { code = " CL100 " })).Content.ReadAsStringAsync());
 
         using (var detail = JsonDocument.Parse(await client.GetStringAsync("/api/clients/CL100")))
         {
