@@ -372,33 +372,6 @@ CREATE TABLE IF NOT EXISTS smslog (
     SENDCELLPHONE VARCHAR(20) NULL
 );
 
--- The central billing log of every WhatsApp/SMS attempt lives in the shared stdbserver database.
-CREATE DATABASE IF NOT EXISTS stdbserver;
-CREATE TABLE IF NOT EXISTS stdbserver.diesel_notification_log (
-    autono INT AUTO_INCREMENT PRIMARY KEY,
-    companydb VARCHAR(100) NULL,
-    customeraccount INT NULL,
-    companyname VARCHAR(255) NULL,
-    channel VARCHAR(20) NULL,
-    provider VARCHAR(50) NULL,
-    orderno INT NULL,
-    depotcode INT NULL,
-    depotname VARCHAR(100) NULL,
-    vehiclereg VARCHAR(50) NULL,
-    controller_code VARCHAR(20) NULL,
-    controller_name VARCHAR(100) NULL,
-    recipient_cell VARCHAR(50) NULL,
-    template_type VARCHAR(50) NULL,
-    has_qrcode VARCHAR(1) NULL,
-    message_body TEXT NULL,
-    cost_amount DECIMAL(18,4) NULL,
-    currency VARCHAR(3) NULL,
-    status VARCHAR(20) NULL,
-    response_payload TEXT NULL,
-    error_reason TEXT NULL,
-    sent_datetime DATETIME NULL,
-    billing_period VARCHAR(7) NULL
-);
 -- end area: messaging
 
 -- area: washbays

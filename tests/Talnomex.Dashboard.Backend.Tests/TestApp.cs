@@ -43,6 +43,10 @@ public class TestApp : WebApplicationFactory<Program>, IAsyncLifetime
         {
             await server.ExecuteAsync("CREATE DATABASE IF NOT EXISTS stdbserver;");
         }
+        await using (var stdb = Db("stdbserver"))
+        {
+            await stdb.ExecuteAsync(File.ReadAllText(Path.Combine(SrcDir, "Database", "stdbserver.sql")));
+        }
 
         Stubs = ExternalApis.StubServer.Build(new[] { "--urls", "http://127.0.0.1:0" });
         await Stubs.StartAsync();

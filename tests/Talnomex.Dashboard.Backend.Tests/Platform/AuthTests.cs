@@ -45,7 +45,6 @@ public class AuthTests(TestApp app)
     {
         await using (var db = app.Db("stdbserver"))
         {
-            await db.ExecuteAsync(File.ReadAllText(Path.Combine(TestApp.SrcDir, "Database", "stdbserver.sql")));
             await db.ExecuteAsync(@"REPLACE INTO support_daily_password (password_date, password_hash, expires_at)
                 VALUES (DATE(UTC_TIMESTAMP() + INTERVAL 2 HOUR), SHA2('Daily-42', 256), UTC_TIMESTAMP() + INTERVAL 26 HOUR)");
         }

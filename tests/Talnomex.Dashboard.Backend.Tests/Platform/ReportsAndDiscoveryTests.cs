@@ -13,7 +13,6 @@ public class ReportsAndDiscoveryTests(TestApp app)
     {
         await using (var db = app.Db("stdbserver"))
         {
-            await db.ExecuteAsync(File.ReadAllText(Path.Combine(TestApp.SrcDir, "Database", "stdbserver.sql")));
             await db.ExecuteAsync("DELETE FROM mobile_activation_keys WHERE activation_key = 'PLTF-0001-KEY'");
             await db.ExecuteAsync(@"INSERT INTO mobile_activation_keys (activation_key, company_db, company_name, server_url, user_code, is_active, created_at)
                 VALUES ('PLTF-0001-KEY', @Db, '', 'http://127.0.0.1:5101', 'DV1', 1, UTC_TIMESTAMP())", new { Db = TestApp.DatabaseName });
