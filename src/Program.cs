@@ -65,6 +65,8 @@ builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
 // <suppliers>
 // </suppliers>
 // <procurement-stock>
+builder.Services.AddScoped<IInventoryService, InventoryService>();
+builder.Services.AddScoped<IStockAssemblyService, StockAssemblyService>();
 // </procurement-stock>
 // <finance>
 builder.Services.AddScoped<IBankManagerService, BankManagerService>();
