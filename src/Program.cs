@@ -27,6 +27,7 @@ builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
 builder.Services.AddHttpClient<IWhatsAppGatewayService, WhatsAppGatewayService>();
+builder.Services.AddScoped<IDieselNotificationService, DieselNotificationService>();
 // </messaging>
 // <washbays>
 // </washbays>
@@ -54,13 +55,14 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
-builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
 // </loads>
 // <contracts-invoicing>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
 // </contracts-invoicing>
 // <customers>
+builder.Services.AddScoped<ReceiptDeliveryService>();
+builder.Services.AddScoped<CustomerComplaintReportService>();
 // </customers>
 // <suppliers>
 // </suppliers>
