@@ -4,7 +4,8 @@ using Talnomex.Dashboard.Backend.Services;
 
 var builder = WebApplication.CreateBuilder(args);
 
-builder.Services.AddControllers();
+// Parameters and body fields the code treats as optional stay optional (nullable annotations aside).
+builder.Services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddMemoryCache();
 builder.Services.AddHttpClient();
@@ -55,6 +56,7 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
+builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
 // </loads>
 // <contracts-invoicing>
