@@ -105,6 +105,27 @@ public class AssetRegisterTests(TestApp app)
     }
 
     [Fact]
+    public async Task Service_info_updates_the_master_and_closes_the_latest_scheduled_history_of_the_fleet_number()
+    {
+        await ResetAsync(@"DELETE FROM vehservicehistory; DELETE FROM vehmaster;
+            INSERT INTO vehmaster (REGNO, FLEETNUMBER) VALUES ('VM1GP', 'F77');
+            INSERT INTO vehservicehistory (REGNO, SERVICEDATE, SERVICEKILOS, COMPLETED) VALUES ('F77', '2024-04-01', 130000, 'N'), ('F77', '2023-04-01', 110000, 'Y');");
+        var client = app.CreateClient();
+
+        Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsJsonAsync($"{Api}/vehicles/NONE1GP/service-info", new { serviceKilos = 1 })).StatusCode);
+        var updated = await client.PutAsJsonAsync($"{Api}/vehicles/vm1gp/service-info", new { serviceType = "2", serviceKilos = 150000, serviceDate = "2024-10-01", jobCardNo = "77" });
+        Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
+
+        await using var db = app.Db();
+        Assert.Equal(150000, await db.ExecuteScalarAsync<int>("SELECT SERVICEKILOS FROM vehmaster WHERE REGNO = 'VM1GP'"));
+        var closed = await db.QuerySingleAsync("SELECT DATESERVICE, KILOSSERVICE, SERVICEKILOS, COMPLETED FROM vehservicehistory WHERE SERVICEKILOS != 110000");
+        Assert.Equal(new DateTime(2024, 4, 1), (DateTime)closed.DATESERVICE);
+        Assert.Equal(130000, (int)closed.KILOSSERVICE);
+        Assert.Equal(150000, (int)closed.SERVICEKILOS);
+        Assert.Equal("Y", (string)closed.COMPLETED);
+    }
+
+    [Fact]
     public async Task Recalculated_installments_keep_closed_periods_and_continue_the_month_after_them()
     {
         await ResetAsync(@"DELETE FROM truckinfoinstallments;
