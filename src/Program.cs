@@ -56,6 +56,7 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
+builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
 // The archive job keeps its status in the service, so one instance serves every request; it gets its
 // own audit writer, as the shared one is registered per request.
@@ -72,6 +73,8 @@ builder.Services.AddScoped<CustomerComplaintReportService>();
 // <suppliers>
 // </suppliers>
 // <procurement-stock>
+builder.Services.AddScoped<IInventoryService, InventoryService>();
+builder.Services.AddScoped<IStockAssemblyService, StockAssemblyService>();
 // </procurement-stock>
 // <finance>
 builder.Services.AddScoped<IBankManagerService, BankManagerService>();
