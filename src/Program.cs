@@ -64,6 +64,8 @@ builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>
 // </loads>
 // <contracts-invoicing>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
+builder.Services.AddScoped<IDocumentPdfService, DocumentPdfService>();
+builder.Services.AddScoped<ITaxInvoicePdfService, TaxInvoicePdfService>();
 // </contracts-invoicing>
 // <customers>
 builder.Services.AddScoped<ReceiptDeliveryService>();

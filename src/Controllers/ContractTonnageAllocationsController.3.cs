@@ -98,12 +98,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
             });
 
             await _auditService.LogAsync(
-                doc: "ContractTonnageAllocation",
-                docNo: newId.ToString(),
+                entityName: "ContractTonnageAllocation",
+                entityId: newId.ToString(),
                 action: "CREATE",
-                context: HttpContext,
-                newObj: dto,
-                comment: $"Allocated {dto.TargetTonnage} tons for contract #{dto.ContractNo} ({dto.StartDate:yyyy-MM-dd} to {dto.EndDate:yyyy-MM-dd})"
+                httpContext: HttpContext,
+                postChangeValues: dto,
+                details: $"Allocated {dto.TargetTonnage} tons for contract #{dto.ContractNo} ({dto.StartDate:yyyy-MM-dd} to {dto.EndDate:yyyy-MM-dd})"
             );
 
             return CreatedAtAction(nameof(GetById), new { id = newId }, new
@@ -201,13 +201,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
             });
 
             await _auditService.LogAsync(
-                doc: "ContractTonnageAllocation",
-                docNo: id.ToString(),
+                entityName: "ContractTonnageAllocation",
+                entityId: id.ToString(),
                 action: "UPDATE",
-                context: HttpContext,
-                oldObj: existing,
-                newObj: dto,
-                comment: $"Updated allocation (#{id}) for contract #{dto.ContractNo}"
+                httpContext: HttpContext,
+                preChangeValues: existing,
+                postChangeValues: dto,
+                details: $"Updated allocation (#{id}) for contract #{dto.ContractNo}"
             );
 
             return Ok(new
@@ -249,12 +249,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
             });
 
             await _auditService.LogAsync(
-                doc: "ContractTonnageAllocation",
-                docNo: id.ToString(),
+                entityName: "ContractTonnageAllocation",
+                entityId: id.ToString(),
                 action: "CANCEL",
-                context: HttpContext,
-                oldObj: existing,
-                comment: $"Cancelled allocation (#{id}) for contract #{existing.ContractNo}"
+                httpContext: HttpContext,
+                preChangeValues: existing,
+                details: $"Cancelled allocation (#{id}) for contract #{existing.ContractNo}"
             );
 
             return Ok(new

@@ -8,8 +8,6 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/contract-allocations")]
     public partial class ContractTonnageAllocationsController : ControllerBase
     {
         /// <summary>

@@ -153,39 +153,25 @@ namespace Talnomex.Dashboard.Backend.Controllers
             public int FleetRemainingLoads { get; set; }
         }
 
-        // ─────────────── Delete ───────────────
-
-        [HttpDelete("{id}")]
-        public async Task<IActionResult> DeleteAllocation(int id)
+        /// <summary>
+        /// One contract_tonnage_allocations row as read with SELECT *, under its column names;
+        /// ContractNo is the contract number the cancel comment prints.
+        /// </summary>
+        public class ContractTonnageAllocationDto
         {
-            using var conn = _dbConnectionFactory.CreateConnection();
-
-            // The row is read before deleting so its values can be written to the audit record,
-            // and so a missing id can return 404 instead of silently succeeding.
-            dynamic? existing = await conn.QueryFirstOrDefaultAsync(
-                "SELECT * FROM contract_tonnage_allocations WHERE allocation_id = @Id",
-                new { Id = id });
-
-            if (existing == null)
-                return NotFound(new { message = $"Allocation #{id} not found." });
-
-            // The delete and the audit write are separate calls with no transaction, so a failing
-            // audit call leaves the row already deleted.
-            await conn.ExecuteAsync(
-                "DELETE FROM contract_tonnage_allocations WHERE allocation_id = @Id",
-                new { Id = id });
-
-            // Reached only after the delete has run, and it records the values the row held
-            // beforehand.
-            await _auditService.LogAsync(
-                entityName: "ContractTonnageAllocation",
-                entityId: id.ToString(),
-                action: "DELETE",
-                httpContext: HttpContext,
-                preChangeValues: existing,
-                details: $"Deleted allocation #{id}");
-
-            return Ok(new { message = "Allocation deleted successfully." });
+            public int allocation_id { get; set; }
+            public string? deb_code { get; set; }
+            public int contract_no { get; set; }
+            public DateTime? start_date { get; set; }
+            public DateTime? end_date { get; set; }
+            public decimal? target_tonnage { get; set; }
+            public decimal? own_fleet_tons { get; set; }
+            public decimal? subs_fleet_tons { get; set; }
+            public int? subs_target_loads { get; set; }
+            public decimal? avg_tons_per_load { get; set; }
+            public string? status { get; set; }
+            public string? notes { get; set; }
+            public int ContractNo => contract_no;
         }
     }
 }

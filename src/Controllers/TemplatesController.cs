@@ -239,10 +239,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             entityName: "DocumentTemplate",
                             entityId: savedTemplateId.ToString(),
                             action: "UPDATE_LAYOUT_CONFIG",
-                            context: HttpContext,
-                            oldValue: null,
-                            newValue: config,
-                            reason: $"Updated dynamic layout configuration for template '{typeUpper}' (ID: {savedTemplateId})"
+                            httpContext: HttpContext,
+                            preChangeValues: null,
+                            postChangeValues: config,
+                            details: $"Updated dynamic layout configuration for template '{typeUpper}' (ID: {savedTemplateId})"
                         );
 
                         var finalResponse = new TemplateConfigResponse
