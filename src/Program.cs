@@ -66,6 +66,7 @@ builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
 builder.Services.AddScoped<IDocumentPdfService, DocumentPdfService>();
 builder.Services.AddScoped<ITaxInvoicePdfService, TaxInvoicePdfService>();
+Talnomex.Dashboard.Backend.Services.Sql.SqlService.ConnectionString = builder.Configuration.GetConnectionString("TransportSqlServer");
 // </contracts-invoicing>
 // <customers>
 builder.Services.AddScoped<ReceiptDeliveryService>();

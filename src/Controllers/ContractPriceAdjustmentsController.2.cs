@@ -215,13 +215,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // Log to regular audit trail
                 await _auditService.LogAsync(
-                    module: "ContractPriceAdjustment",
-                    entity: request.DebCode,
-                    actionType: "UPDATE",
+                    entityName: "ContractPriceAdjustment",
+                    entityId: request.DebCode,
+                    action: "UPDATE",
                     httpContext: HttpContext,
-                    oldData: null,
-                    newData: request,
-                    description: $"Applied contract price adjustments for customer '{request.DebCode}'. {updatedContractsCount} contract rates updated.");
+                    preChangeValues: null,
+                    postChangeValues: request,
+                    details: $"Applied contract price adjustments for customer '{request.DebCode}'. {updatedContractsCount} contract rates updated.");
 
                 return Ok(new { Success = true, Message = $"Successfully updated {updatedContractsCount} contract prices.", Updated = updatedContractsCount });
             }

@@ -10,20 +10,9 @@ using Talnomex.Dashboard.Backend.Services.Sql;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class ContractPriceAdjustmentsController : ControllerBase
     {
         #region ========== Модели запроса/ответа ==========
-
-        // Клиент + вилка договоров
-        private class CustomerDto
-        {
-            public string CODE { get; set; }
-            public string NAME { get; set; }
-            public string STARTDATE { get; set; }   // "yyyy-MM"
-            public string ENDDATE { get; set; }     // "yyyy-MM"
-        }
 
         // Договоры в фильтре
         public class ContractItemDto
@@ -35,7 +24,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         }
 
         // Метрика за месяц
-        public class MonthMetricDto
+        public class PlanFactMonthMetricDto
         {
             public string yearMonth { get; set; }
             public decimal plan { get; set; }
@@ -47,7 +36,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         }
 
         // Строка матрицы по 1 договору
-        public class ContractMatrixRowDto
+        public class PlanFactMatrixRowDto
         {
             public string agrnum { get; set; }
             public string code { get; set; }                  // может отсутствовать — тогда фронт покажет agrnum
@@ -58,71 +47,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public class ContractMonthsMetricDto
         {
             public string agrnum { get; set; }
-            public List<MonthMetricDto> monthMetrics { get; set; }
+            public List<PlanFactMonthMetricDto> monthMetrics { get; set; }
         }
 
-        #endregion
-
-        #region ========== 1) Список клиентов с договорной вилкой ==========
-
-        [HttpGet("customers")]
-        public async Task<IActionResult> GetCustomersWithContractRange(
-            [FromQuery] string? outputType = "json")
-        {
-            using var con = SqlService.Instance.CreateConnection();
-
-            // 1) договора -> (CUGNAME, STARTDATE, ENDDATE) по agrnum
-            const string sqlAgr =
-            @"select AGRNUM, CUGNAME,
-                    cast(DATEOFSIGNING as date) as STARTDATE,
-                    isnull(END_DATE, '2099-12-31') as ENDDATE
-            from AGRTABLE_KontrActExpCalc_ViewList with (nolock)
-            where CUGNAME is not null and rtrim(cast(AGRNUM as varchar(50))) <> '';";
-            // A missing END_DATE is replaced in SQL by 2099-12-31, so an open-ended contract
-            // stretches the range up to 2099-12.
-            var agreements = await con.QueryAsync<(string AGRNUM, string CUGNAME, DateTime STARTDATE, DateTime ENDDATE)>(sqlAgr);
-
-            // 2) клиенты из БД транспорта
-            const string sqlCu =
-            @"select CUG.abbrname as CODE, CUG.[NAME] as NAME
-            from Transport.dbo.CUGTABLE as CUG with (nolock);";
-            var cust = await con.QueryAsync<(string CODE, string NAME)>(sqlCu);
-            // The first entry wins for codes that repeat after trimming. A null CODE would give a
-            // null key, and ToDictionary throws on that.
-            var custIdx = cust.GroupBy(x => x.CODE?.Trim()).ToDictionary(g => g.Key!, g => g.First());
-
-            // 3) группировка диапазонов по customer.CODE
-            var grouped = agreements
-                .Where(x => !string.IsNullOrWhiteSpace(x.CUGNAME))
-                .Select(x => new
-                {
-                    CODE = x.CUGNAME.Trim(),
-                    x.STARTDATE,
-                    x.ENDDATE
-                })
-                .GroupBy(x => x.CODE)
-                .Select(g => new CustomerDto
-                {
-                    CODE = g.Key,
-                    NAME = custIdx.TryGetValue(g.Key, out var n) ? n.NAME : null,
-                    STARTDATE = g.Min(t => t.STARTDATE).ToString("yyyy-MM",
-                        System.Globalization.CultureInfo.InvariantCulture),
-                    ENDDATE   = g.Max(t => t.ENDDATE).ToString("yyyy-MM",
-                        System.Globalization.CultureInfo.InvariantCulture)
-                })
-                .OrderBy(e => e.CODE)
-                .ToList();
-
-            // Any outputType other than "json", including an empty one, gets the table-style
-            // envelope.
-            if (string.Equals(outputType, "json", StringComparison.OrdinalIgnoreCase))
-                return new OkObjectResult(grouped);
-
-            var tbl = FormQuery.SortToTable(grouped);
-            // draw is always 1 and both counts are the full list size, because no paging or
-            // filtering is applied on the server.
-            return new OkObjectResult(new { draw = 1, recordsTotal = grouped.Count, recordsFiltered = grouped.Count, data = tbl });
-        }
         #endregion
 
         #region ========== 2) Список договоров клиента ==========
@@ -251,7 +178,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 decimal sumFact = fact * 1.0m;
                 decimal sumDelta = delta * 1.0m;
 
-                return new MonthMetricDto
+                return new PlanFactMonthMetricDto
                 {
                     yearMonth = ym,
                     plan = plan,
@@ -309,7 +236,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             var byAgr = flat
                 .GroupBy(r => (string)r.agrnum)
-                .Select(g => new ContractMatrixRowDto
+                .Select(g => new PlanFactMatrixRowDto
                 {
                     agrnum = g.Key,
                     code = null,
@@ -448,7 +375,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         decimal fact = r.fact == null ? 0m : Convert.ToDecimal(r.fact, System.Globalization.CultureInfo.InvariantCulture);
                         decimal delta = plan - fact;
 
-                        return new MonthMetricDto
+                        return new PlanFactMonthMetricDto
                         {
                             yearMonth = ym,
                             plan = plan,
@@ -633,7 +560,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }
 
                 // 2) Фолбэк — коэффициент по клиенту (через deb→rdb и ключ клиента)
-                if (k == null && r.code != null && debCodeToRdbId.TryGetValue(((string)r.code).Trim(), out var clientId))
+                if (k == null && (object)r.code != null && debCodeToRdbId.TryGetValue(((string)r.code).Trim(), out var clientId))
                 {
                     if (clientAnyLatestK.TryGetValue(clientId, out var clientK))
                         k = clientK;
@@ -700,6 +627,20 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
 
             return ym.ToString();
+        }
+
+        /// <summary>
+        /// A month as SQL Server returns it in text ("2021-12-01", "202112", "2021-12") as
+        /// "yyyy-MM"; null when the text is not a month.
+        /// </summary>
+        private static string? TryFormatSqlYearMonthToIso(string? ym)
+        {
+            if (string.IsNullOrWhiteSpace(ym)) return null;
+            var s = ym.Trim();
+            if (s.Length == 6 && int.TryParse(s, out _)) return $"{s.Substring(0, 4)}-{s.Substring(4, 2)}";
+            return DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)
+                ? d.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture)
+                : null;
         }
 
         /// <summary>

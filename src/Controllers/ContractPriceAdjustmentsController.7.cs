@@ -6,9 +6,7 @@ using Talnomex.Dashboard.Backend.Models;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    public class ContractPriceAdjustmentsController : ControllerBase
+    public partial class ContractPriceAdjustmentsController : ControllerBase
     {
         [HttpPost("add")]
         public async Task<IActionResult> AddAdjustment([FromBody] AdjustmentRequest request)
