@@ -47,6 +47,7 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // <intercompany-api>
 // </intercompany-api>
 // <diesel>
+builder.Services.AddHttpClient<IGeminiDocumentExtractionService, GeminiDocumentExtractionService>();
 // </diesel>
 // <fuel-tfn-pulls>
 // </fuel-tfn-pulls>

@@ -1292,6 +1292,65 @@ CREATE TABLE IF NOT EXISTS assessor (
 -- end area: intercompany-api
 
 -- area: diesel
+-- Documents waiting for, or back from, the AI extraction (DocumentIngestionWorker) and their verification.
+CREATE TABLE IF NOT EXISTS document_ingestion_queue (
+    id BIGINT AUTO_INCREMENT PRIMARY KEY,
+    source VARCHAR(50) NULL,
+    subcode VARCHAR(20) NULL,
+    loadconno INT NULL,
+    document_type VARCHAR(50) NULL,
+    original_filename VARCHAR(255) NULL,
+    raw_file_path VARCHAR(500) NULL,
+    status VARCHAR(30) NULL,
+    loadingst DATETIME NULL,
+    loadinget DATETIME NULL,
+    offloadingst DATETIME NULL,
+    offloadinget DATETIME NULL,
+    load_gross_mass DECIMAL(18,3) NULL,
+    load_tare_mass DECIMAL(18,3) NULL,
+    load_net_mass DECIMAL(18,3) NULL,
+    off_gross_mass DECIMAL(18,3) NULL,
+    off_tare_mass DECIMAL(18,3) NULL,
+    off_net_mass DECIMAL(18,3) NULL,
+    calculated_invoice_mass DECIMAL(18,3) NULL,
+    ticket_no VARCHAR(100) NULL,
+    pod_no VARCHAR(100) NULL,
+    docket_no VARCHAR(100) NULL,
+    sub_invoice_no VARCHAR(100) NULL,
+    sub_invoice_date DATETIME NULL,
+    sub_invoice_rate DECIMAL(18,2) NULL,
+    sub_invoice_tons DECIMAL(18,3) NULL,
+    sub_invoice_subtotal DECIMAL(18,2) NULL,
+    sub_invoice_vat DECIMAL(18,2) NULL,
+    sub_invoice_total DECIMAL(18,2) NULL,
+    confidence_score DECIMAL(5,2) NULL,
+    ai_extracted_json TEXT NULL,
+    rejection_reason TEXT NULL,
+    verified_by VARCHAR(100) NULL,
+    verified_at DATETIME NULL,
+    created_at DATETIME NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+-- The central log of every AI document scan (GeminiDocumentExtractionService) in the shared stdbserver database.
+CREATE DATABASE IF NOT EXISTS stdbserver;
+CREATE TABLE IF NOT EXISTS stdbserver.documentscanlog (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    accountno INT NULL,
+    companyname VARCHAR(100) NULL,
+    companydb VARCHAR(50) NULL,
+    scandatetime DATETIME NULL,
+    documenttype VARCHAR(50) NULL,
+    filename VARCHAR(255) NULL,
+    loadconno INT NULL,
+    pagecount INT NULL,
+    tokencount INT NULL,
+    source VARCHAR(50) NULL,
+    status VARCHAR(20) NULL,
+    billable VARCHAR(1) NULL,
+    billed_month VARCHAR(7) NULL,
+    direct_cost_zar DECIMAL(18,4) NULL,
+    billable_amount_zar DECIMAL(18,4) NULL
+);
 -- end area: diesel
 
 -- area: fuel-tfn-pulls

@@ -129,7 +129,7 @@ Rules:
                     }
                 };
 
-                string geminiUrl = "https://generativelanguage.googleapis.com/v1beta/models/" + model + ":generateContent?key=" + apiKey;
+                string geminiUrl = GeminiApiBase + "/v1beta/models/" + model + ":generateContent?key=" + apiKey;
                 var content = new StringContent(JsonSerializer.Serialize(requestPayload), Encoding.UTF8, "application/json");
                 var response = await _httpClient.PostAsync(geminiUrl, content);
                 string responseString = await response.Content.ReadAsStringAsync();

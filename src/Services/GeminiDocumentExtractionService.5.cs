@@ -146,7 +146,7 @@ CRITICAL RULES:
 
                 // The API key goes in the query string, so the full URL must not be written to
                 // logs.
-                var url = $"https://generativelanguage.googleapis.com/v1beta/models/{model}:generateContent?key={apiKey}";
+                var url = $"{GeminiApiBase}/v1beta/models/{model}:generateContent?key={apiKey}";
                 var content = new StringContent(JsonSerializer.Serialize(requestBody), Encoding.UTF8, "application/json");
 
                 var response = await _httpClient.PostAsync(url, content);
@@ -288,7 +288,7 @@ Rules:
                     }
                 };
 
-                var url = $"https://generativelanguage.googleapis.com/v1beta/models/{model}:generateContent?key={apiKey}";
+                var url = $"{GeminiApiBase}/v1beta/models/{model}:generateContent?key={apiKey}";
                 var content = new StringContent(JsonSerializer.Serialize(requestBody), Encoding.UTF8, "application/json");
 
                 var response = await _httpClient.PostAsync(url, content);
@@ -458,7 +458,7 @@ Rules:
         /// discount. Example: qty -2, price 50, disc 30 gives gross 100, net 70, result -70.00. A
         /// discount above gross clamps the net to zero instead of flipping the sign.
         /// </summary>
-        internal static decimal ComputeNetLineAmount(decimal qty, decimal unitPrice, decimal discAmt)
+        internal static decimal SignedLineNet(decimal qty, decimal unitPrice, decimal discAmt)
         {
             var grossAmount = Math.Abs(qty * unitPrice);
             var netAmount = Math.Max(0m, grossAmount - Math.Abs(discAmt));
