@@ -48,6 +48,8 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // </intercompany-api>
 // <diesel>
 builder.Services.AddHttpClient<IGeminiDocumentExtractionService, GeminiDocumentExtractionService>();
+builder.Services.AddScoped<ISupplierInvoiceValidator, SupplierInvoiceValidator>();
+builder.Services.AddHostedService<DocumentIngestionWorker>();
 // </diesel>
 // <fuel-tfn-pulls>
 // </fuel-tfn-pulls>

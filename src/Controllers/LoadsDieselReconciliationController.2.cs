@@ -11,13 +11,11 @@ using System;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/management-reports/loads-diesel-reconciliation")]
     public partial class LoadsDieselReconciliationController : ControllerBase
     {
         private async Task LoadDieselOrdersAsync(
             MySqlConnection connection,
-            DieselReconciliationResponseDto response,
+            Talnomex.Dashboard.Backend.Models.LoadsDieselReconciliationResponse response,
             string perspective,
             string entityCode,
             DateTime start,

@@ -20,7 +20,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// </summary>
         private async Task PopulateLoadsReconciliationAsync(
             MySqlConnection connection,
-            RevenueDieselReconciliationResponse response,
+            Talnomex.Dashboard.Backend.Models.LoadsDieselReconciliationResponse response,
             string perspective,
             string? entityCode,
             DateTime start,
@@ -191,8 +191,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // Both maps share one key space. Invoice numbers are stored as they are. Load links
             // use the key "L_" followed by the load number. Keys ignore case, which matches the
             // case-insensitive Distinct used on invoiceNos.
-            var creditNotesMap = new Dictionary<string, List<LinkedCreditNoteDto>>(StringComparer.OrdinalIgnoreCase);
-            var paymentsMap = new Dictionary<string, List<LinkedPaymentDto>>(StringComparer.OrdinalIgnoreCase);
+            var creditNotesMap = new Dictionary<string, List<Models.LinkedCreditNoteDto>>(StringComparer.OrdinalIgnoreCase);
+            var paymentsMap = new Dictionary<string, List<Models.LinkedPaymentDto>>(StringComparer.OrdinalIgnoreCase);
 
             // 1. Fetch linked Credit Notes and payments from audittrans,
             // linked directly by invoice number or by load number (loaddieselorder)
@@ -233,7 +233,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // Amounts are stored as absolute values, so a signed audittrans row always
                     // reduces the balance. AmountIncl takes DEBITAMOUNT first and then
                     // CREDITAMOUNT.
-                    var dto = new LinkedCreditNoteDto
+                    var dto = new Models.LinkedCreditNoteDto
                     {
                         AutoNo = Convert.ToInt32(cn.AutoNo),
                         CreditNoteNo = cn.CreditNoteNo?.ToString()?.Trim() ?? "",
@@ -255,7 +255,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // The per-load assembly below removes the duplicate by AutoNo.
                         if (!creditNotesMap.TryGetValue(linkedInv, out var cnList))
                         {
-                            cnList = new List<LinkedCreditNoteDto>();
+                            cnList = new List<Models.LinkedCreditNoteDto>();
                             creditNotesMap[linkedInv] = cnList;
                         }
                         cnList.Add(dto);
@@ -267,7 +267,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         var loadKey = $"L_{linkedLoad}";
                         if (!creditNotesMap.TryGetValue(loadKey, out var loadCnList))
                         {
-                            loadCnList = new List<LinkedCreditNoteDto>();
+                            loadCnList = new List<Models.LinkedCreditNoteDto>();
                             creditNotesMap[loadKey] = loadCnList;
                         }
                         // This keeps one entry per AutoNo under each load key.
@@ -298,7 +298,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     // As with credit notes, the amount is an absolute value. CREDITAMOUNT is tried
                     // before DEBITAMOUNT here, the reverse of the credit note query.
-                    var dto = new LinkedPaymentDto
+                    var dto = new Models.LinkedPaymentDto
                     {
                         AutoNo = Convert.ToInt32(p.AutoNo),
                         PaymentNo = p.PaymentNo?.ToString()?.Trim() ?? "",
@@ -315,7 +315,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         if (!paymentsMap.TryGetValue(linkedInv, out var pList))
                         {
-                            pList = new List<LinkedPaymentDto>();
+                            pList = new List<Models.LinkedPaymentDto>();
                             paymentsMap[linkedInv] = pList;
                         }
                         pList.Add(dto);
@@ -327,7 +327,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         var loadKey = $"L_{linkedLoad}";
                         if (!paymentsMap.TryGetValue(loadKey, out var loadPList))
                         {
-                            loadPList = new List<LinkedPaymentDto>();
+                            loadPList = new List<Models.LinkedPaymentDto>();
                             paymentsMap[loadKey] = loadPList;
                         }
                         if (!loadPList.Any(x => x.AutoNo == dto.AutoNo))
@@ -372,7 +372,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 int loadNo = item.LoadConNo;
 
                 // Gather linked Credit Notes (from both invoice number and load key to prevent duplicates)
-                var crditNotesList = new List<LinkedCreditNoteDto>();
+                var crditNotesList = new List<Models.LinkedCreditNoteDto>();
                 // Invoice-key matches come first. Load-key matches are then added only if their
                 // AutoNo is not already present, so a note linked both ways is counted once in the
                 // totals.
@@ -396,7 +396,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 item.TotalCreditNotesIncl = crditNotesList.Sum(c => c.AmountIncl);
 
                 // Gather linked payments (from both invoice number and load key to prevent duplicates)
-                var paymentsList = new List<LinkedPaymentDto>();
+                var paymentsList = new List<Models.LinkedPaymentDto>();
                 if (!string.IsNullOrEmpty(invNo) && paymentsMap.TryGetValue(invNo, out var invPys))
                 {
                     paymentsList.AddRange(invPys);
@@ -423,7 +423,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // SPAYMENT 500 with REMITTANCE "R7" gives PaymentNo "REMIT-R7" and Amount 500.
                     if (recordedPayment > 0 && paymentsList.Count == 0)
                     {
-                        paymentsList.Add(new LinkedPaymentDto
+                        paymentsList.Add(new Models.LinkedPaymentDto
                         {
                             PaymentNo = !string.IsNullOrEmpty(recordedRemit) ? $"REMIT-{recordedRemit}" : $"LOAD-{loadNo}",
                             PaymentDate = item.InvoiceDate ?? item.LoadDate,

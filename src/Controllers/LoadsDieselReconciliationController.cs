@@ -8,7 +8,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 {
     [ApiController]
     [Route("api/management-reports/loads-diesel-reconciliation")]
-    public class LoadsDieselReconciliationController : ControllerBase
+    public partial class LoadsDieselReconciliationController : ControllerBase
     {
         private readonly DbConnectionFactory _dbConnectionFactory;
 

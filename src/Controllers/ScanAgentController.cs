@@ -554,8 +554,7 @@ public class ScanAgentController : ControllerBase
                 SourceBatchFileName = sourceBatchFileName,
                 PageRange = pageRange
             },
-            entityCode: null,
-            initialUserCode: userCode);
+            overrideUserCode: userCode);
 
         return Ok(new
         {
@@ -714,8 +713,7 @@ public class ScanAgentController : ControllerBase
                 SourceBatchFileName = sourceBatchFileName,
                 PageRange = pageRange
             },
-            entityCode: null,
-            initialUserCode: userCode);
+            overrideUserCode: userCode);
 
         return Ok(new
         {
@@ -808,8 +806,7 @@ public class ScanAgentController : ControllerBase
                 SourceBatchFileName = sourceBatchFileName,
                 PageRange = pageRange
             },
-            entityCode: null,
-            initialUserCode: userCode);
+            overrideUserCode: userCode);
 
         // Queue load document for AI processing when enabled (Gemini PDF extraction)
         var aiQueued = false;
@@ -994,8 +991,7 @@ public class ScanAgentController : ControllerBase
                 SourceBatchFileName = sourceBatchFileName,
                 PageRange = pageRange
             },
-            entityCode: null,
-            initialUserCode: userCode);
+            overrideUserCode: userCode);
 
         return Ok(new
         {

@@ -66,3 +66,29 @@ CREATE TABLE IF NOT EXISTS diesel_notification_log (
     sent_datetime DATETIME NULL,
     billing_period VARCHAR(7) NULL
 );
+
+-- Per-account switches: dogeminiprocess turns AI document scanning on or off (GeminiDocumentExtractionService).
+CREATE TABLE IF NOT EXISTS customerconfig (
+    accountno VARCHAR(20) NOT NULL PRIMARY KEY,
+    dogeminiprocess VARCHAR(1) NULL
+);
+
+-- The central log of every AI document scan, billed per month (GeminiDocumentExtractionService).
+CREATE TABLE IF NOT EXISTS documentscanlog (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    accountno INT NULL,
+    companyname VARCHAR(100) NULL,
+    companydb VARCHAR(50) NULL,
+    scandatetime DATETIME NULL,
+    documenttype VARCHAR(50) NULL,
+    filename VARCHAR(255) NULL,
+    loadconno INT NULL,
+    pagecount INT NULL,
+    tokencount INT NULL,
+    source VARCHAR(50) NULL,
+    status VARCHAR(20) NULL,
+    billable VARCHAR(1) NULL,
+    billed_month VARCHAR(7) NULL,
+    direct_cost_zar DECIMAL(18,4) NULL,
+    billable_amount_zar DECIMAL(18,4) NULL
+);
