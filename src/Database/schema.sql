@@ -1265,6 +1265,155 @@ CREATE TABLE IF NOT EXISTS assessor (
 -- end area: intercompany-api
 
 -- area: diesel
+-- Documents waiting for, or back from, the AI extraction (DocumentIngestionWorker) and their verification.
+CREATE TABLE IF NOT EXISTS document_ingestion_queue (
+    id BIGINT AUTO_INCREMENT PRIMARY KEY,
+    source VARCHAR(50) NULL,
+    subcode VARCHAR(20) NULL,
+    loadconno INT NULL,
+    document_type VARCHAR(50) NULL,
+    original_filename VARCHAR(255) NULL,
+    raw_file_path VARCHAR(500) NULL,
+    status VARCHAR(30) NULL,
+    loadingst DATETIME NULL,
+    loadinget DATETIME NULL,
+    offloadingst DATETIME NULL,
+    offloadinget DATETIME NULL,
+    load_gross_mass DECIMAL(18,3) NULL,
+    load_tare_mass DECIMAL(18,3) NULL,
+    load_net_mass DECIMAL(18,3) NULL,
+    off_gross_mass DECIMAL(18,3) NULL,
+    off_tare_mass DECIMAL(18,3) NULL,
+    off_net_mass DECIMAL(18,3) NULL,
+    calculated_invoice_mass DECIMAL(18,3) NULL,
+    ticket_no VARCHAR(100) NULL,
+    pod_no VARCHAR(100) NULL,
+    docket_no VARCHAR(100) NULL,
+    sub_invoice_no VARCHAR(100) NULL,
+    sub_invoice_date DATETIME NULL,
+    sub_invoice_rate DECIMAL(18,2) NULL,
+    sub_invoice_tons DECIMAL(18,3) NULL,
+    sub_invoice_subtotal DECIMAL(18,2) NULL,
+    sub_invoice_vat DECIMAL(18,2) NULL,
+    sub_invoice_total DECIMAL(18,2) NULL,
+    confidence_score DECIMAL(5,2) NULL,
+    ai_extracted_json TEXT NULL,
+    rejection_reason TEXT NULL,
+    verified_by VARCHAR(100) NULL,
+    verified_at DATETIME NULL,
+    created_at DATETIME NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+-- Loads and diesel statement reconciliation (LoadsDieselReconciliationController).
+CREATE TABLE IF NOT EXISTS clidata (
+    AUTONO INT AUTO_INCREMENT PRIMARY KEY,
+    TMBCONNO INT NULL,
+    tmbLoadDate DATETIME NULL,
+    LOADREF VARCHAR(100) NULL,
+    DebCode VARCHAR(20) NULL,
+    CRNUMBER VARCHAR(20) NULL,
+    TMBINVOICE VARCHAR(50) NULL,
+    TMBSALEVLAEX DECIMAL(18,2) NULL,
+    TMBVATAMOUNT DECIMAL(18,2) NULL,
+    TMBSALEVLAINC DECIMAL(18,2) NULL,
+    TMBRETURN VARCHAR(20) NULL,
+    TMBTOTTMS DECIMAL(18,3) NULL
+);
+
+CREATE TABLE IF NOT EXISTS subconhaulierdata (
+    AUTONO INT AUTO_INCREMENT PRIMARY KEY,
+    TMBCONNO INT NULL,
+    tmbLoadDate DATETIME NULL,
+    LOADREF VARCHAR(100) NULL,
+    DebCode VARCHAR(20) NULL,
+    CRNUMBER VARCHAR(20) NULL,
+    TMBINVOICE VARCHAR(50) NULL,
+    SCRAmountExc DECIMAL(18,2) NULL,
+    SCRTotVatAmount DECIMAL(18,2) NULL,
+    SCRAmountInc DECIMAL(18,2) NULL,
+    SCRreturn VARCHAR(20) NULL,
+    SCRTonnages DECIMAL(18,3) NULL
+);
+
+CREATE TABLE IF NOT EXISTS creditnote (
+    AutoNo INT AUTO_INCREMENT PRIMARY KEY,
+    CnDate DATETIME NULL,
+    ConNumber INT NULL,
+    DebCode VARCHAR(20) NULL,
+    SubCrNumber VARCHAR(20) NULL,
+    OriginalInvoiceNo VARCHAR(50) NULL,
+    OriginalInvDate DATETIME NULL,
+    AmountExcl DECIMAL(18,2) NULL,
+    AmountIncl DECIMAL(18,2) NULL
+);
+
+CREATE TABLE IF NOT EXISTS Fifo (
+    AutoNo INT AUTO_INCREMENT PRIMARY KEY,
+    EntityType VARCHAR(20) NULL,
+    EntityCode VARCHAR(20) NULL,
+    TransNo INT NULL,
+    InvoiceSalesSettDate DATETIME NULL,
+    PaymentAmount DECIMAL(18,2) NULL,
+    TotalSalesAmount DECIMAL(18,2) NULL
+);
+
+CREATE TABLE IF NOT EXISTS payments (
+    AutoNo INT AUTO_INCREMENT PRIMARY KEY,
+    DEBCODE VARCHAR(20) NULL,
+    ReceiptReferenceNo VARCHAR(50) NULL,
+    paymd DATETIME NULL,
+    amount DECIMAL(18,2) NULL,
+    noOfInvoices INT NULL
+);
+
+CREATE TABLE IF NOT EXISTS dieselconsumption (
+    ID INT AUTO_INCREMENT PRIMARY KEY,
+    TransactionNo VARCHAR(50) NULL,
+    DTADATE DATETIME NULL,
+    RegistrationNo VARCHAR(20) NULL,
+    CRNUMBER VARCHAR(20) NULL,
+    IDCODE VARCHAR(20) NULL,
+    VQUANTITY DECIMAL(18,2) NULL,
+    DSETTLQTY DECIMAL(18,2) NULL,
+    collecteddieselcost DECIMAL(18,2) NULL,
+    loadref VARCHAR(100) NULL,
+    FUELPRICE DECIMAL(18,2) NULL,
+    vatrate DECIMAL(5,2) NULL,
+    DEPOT VARCHAR(20) NULL,
+    TransactionStatus VARCHAR(30) NULL,
+    tanktoloads VARCHAR(20) NULL
+);
+
+CREATE TABLE IF NOT EXISTS fleetspecs (
+    RegistrationNo VARCHAR(20) NOT NULL PRIMARY KEY,
+    FleetNumber VARCHAR(20) NULL,
+    VehicleReg VARCHAR(20) NULL,
+    SubContractor TINYINT NULL
+);
+
+CREATE TABLE IF NOT EXISTS driversdetail (
+    ID VARCHAR(20) NOT NULL PRIMARY KEY,
+    drivername VARCHAR(100) NULL
+);
+
+CREATE TABLE IF NOT EXISTS suppliercreditnote (
+    ID INT AUTO_INCREMENT PRIMARY KEY,
+    DeliveryDate DATETIME NULL,
+    debitnoteno VARCHAR(50) NULL,
+    Depotcode VARCHAR(20) NULL,
+    OriginalInvoiceNo VARCHAR(50) NULL,
+    AmountExcl DECIMAL(18,2) NULL,
+    AmountIncl DECIMAL(18,2) NULL,
+    fuelprice DECIMAL(18,2) NULL
+);
+
+CREATE TABLE IF NOT EXISTS diesel_depots_payments (
+    AUTONO INT AUTO_INCREMENT PRIMARY KEY,
+    DEPOTCODE VARCHAR(20) NULL,
+    SettlementReferenceNo VARCHAR(50) NULL,
+    Fueldespatchedfrom DATETIME NULL,
+    Amount DECIMAL(18,2) NULL
+);
 -- end area: diesel
 
 -- area: fuel-tfn-pulls
@@ -2443,6 +2592,23 @@ ALTER TABLE drivers ADD COLUMN IF NOT EXISTS DRIVERSUSPENDED VARCHAR(1) NULL DEF
 -- end area: intercompany-api
 
 -- area: diesel
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS INVLOADING VARCHAR(1) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS INVOFFLOADING VARCHAR(1) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS SINVRATE DECIMAL(18,2) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS SINVTONS DECIMAL(18,3) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS SINVSUBT DECIMAL(18,2) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS SINVVAT DECIMAL(18,2) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS SINVTOTAL DECIMAL(18,2) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS SINVOICEDDATE DATETIME NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS LOADGROSS DECIMAL(18,3) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS LOADTARE DECIMAL(18,3) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS LOADMASS DECIMAL(18,3) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS OFFGROSS DECIMAL(18,3) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS OFFTARE DECIMAL(18,3) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS OFFMASS DECIMAL(18,3) NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS RECEIVEDDATE DATE NULL;
+ALTER TABLE loadcons ADD COLUMN IF NOT EXISTS MLREADY VARCHAR(1) NULL;
+ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS suspended VARCHAR(1) NULL;
 -- end area: diesel
 
 -- area: fuel-tfn-pulls
