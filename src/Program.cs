@@ -43,6 +43,7 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // <non-conformance>
 // </non-conformance>
 // <intercompany-intake>
+builder.Services.AddHttpClient<IIntercompanyLoadService, IntercompanyLoadService>();
 // </intercompany-intake>
 // <intercompany-api>
 // </intercompany-api>

@@ -139,7 +139,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     // The set ignores case, so the log lists each partner once even when it has
                     // many loads.
                     partnerNames.Add(item.Partner.PartnerName);
-                    var dispatch = await DispatchClientInvoiceAsync(item.LoadConNo, item.InvoiceNo, item.InvoiceDate, triggeredBy, isTestPush: false);
+                    var dispatch = await DispatchClientInvoiceAsync(item.LoadConNo, item.InvoiceNo, item.InvoiceDate, triggeredBy, logProcessRun: false);
                     if (dispatch.Success)
                     {
                         result.ProcessedCount++;

@@ -226,7 +226,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 using var clientConn = _dbConnectionFactory.CreateConnectionForDatabase(targetDb);
 
                 // Retrieve Target Carrier SubCode via token validation helper
-                var tokenResult = await ValidateTargetDatabaseTokenAsync(clientConn, partner.ApiKey, targetDb, "loads", partner);
+                (bool Valid, string Error, string? PartnerSubCode) tokenResult = await ValidateTargetDatabaseTokenAsync(clientConn, partner.ApiKey, targetDb, "loads", partner);
                 // The key check runs against the target database and may also supply the sub code
                 // that database expects.
                 if (!tokenResult.Valid)

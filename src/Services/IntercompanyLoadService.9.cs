@@ -313,7 +313,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
                     // The partner's ApiKey must pass the target database's own token check before
                     // anything is written there.
-                    var tokenValidation = await ValidateTargetDatabaseTokenAsync(
+                    (bool IsValid, string Message, string? CarrierCode) tokenValidation = await ValidateTargetDatabaseTokenAsync(
                         clientConn,
                         partner.ApiKey,
                         targetDb,

@@ -43,5 +43,11 @@ namespace Talnomex.Dashboard.Backend.Services
             _logger = logger;
             _processRunLogService = processRunLogService;
         }
+
+        private static string Truncate(string? value, int maxLen)
+        {
+            var v = (value ?? string.Empty).Trim();
+            return v.Length <= maxLen ? v : v.Substring(0, maxLen);
+        }
     }
 }
