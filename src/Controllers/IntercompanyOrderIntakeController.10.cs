@@ -3,8 +3,6 @@ using System.Text.Json;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/intercompany/order-intake")]
 public partial class IntercompanyOrderIntakeController : ControllerBase
 {
 }

@@ -79,7 +79,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             var orderByCode = await ResolveSafeOrderByCodeAsync(localConn);
 
             // 3. Load Local Fuel Depots for matching fallback
-            var localDepots = await LoadLocalDieselDepotsForOnboardingAsync(localConn);
+            List<dynamic> localDepots = await LoadLocalDieselDepotsForOnboardingAsync(localConn);
 
             var results = new List<object>();
             int createdCount = 0;

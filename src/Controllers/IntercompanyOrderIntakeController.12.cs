@@ -9,8 +9,6 @@ using Microsoft.Data.SqlClient;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/intercompany/order-intake")]
     public partial class IntercompanyOrderIntakeController : ControllerBase
     {
         private static string StripLeadingSupplierPrefix(string depotName)

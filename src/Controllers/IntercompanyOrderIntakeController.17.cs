@@ -5,8 +5,6 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/intercompany/order-intake")]
 public partial class IntercompanyOrderIntakeController : ControllerBase
 {
     /// <summary>

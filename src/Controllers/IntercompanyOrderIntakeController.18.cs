@@ -16,8 +16,6 @@ using Polly.Extensions.Http;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/intercompany/order-intake")]
     public partial class IntercompanyOrderIntakeController : ControllerBase
     {
         [HttpPost("washbay-onboarding/create-orders")]

@@ -5,9 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/intercompany/order-intake")]
-    public class IntercompanyOrderIntakeController : ControllerBase
+    public partial class IntercompanyOrderIntakeController : ControllerBase
     {
         // Group the rows by order number in memory so one request shows with its item lines.
         private Dictionary<object, List<object>> GroupOrderRows(IEnumerable<dynamic> rows)

@@ -7,8 +7,6 @@ using static Talnomex.Dashboard.Backend.Controllers.IntercompanyOrderIntakeContr
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/intercompany/order-intake")]
     public partial class IntercompanyOrderIntakeController : ControllerBase
     {
         /// <summary>

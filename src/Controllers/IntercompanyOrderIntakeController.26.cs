@@ -17,7 +17,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// Preview remote diesel orders from supplier for onboarding assistance.
         /// </summary>
         [HttpPost("preview-diesel")]
-        public async Task<IActionResult> PreviewDieselOrdersAsync([FromBody] PreviewDieselRequest request)
+        public async Task<IActionResult> PreviewDieselOrdersAsync([FromBody] DieselOnboardingPreviewRequestDto request)
         {
             if (request == null) return BadRequest(new { error = "Request payload is required." });
 

@@ -9,7 +9,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
     {
         // Previews supplier washbay transactions against local orders, trucks, depot/washtype links and washbay pricing
         [HttpPost("onboard-washbay")]
-        public async Task<IActionResult> OnboardWashbayTransactions([FromBody] OnboardWashbayRequest request)
+        public async Task<IActionResult> OnboardWashbayTransactions([FromBody] WashbayOnboardingPreviewRequestDto request)
         {
             // Default range is the first of the current month through today. Dates are truncated
             // to midnight, so the filter below uses day boundaries.
@@ -83,7 +83,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }
 
                 (bool Ok, string Error, string BaseUrl, List<RemoteSupplierWashbayTx> Transactions) remoteRows =
-                    await FetchSupplierWashbayTransactionsAsync(partnerRow, localCName, minDate, maxDate);
+                    await GetSupplierWashbayTransactionsAsync(partnerRow, localCName, minDate, maxDate);
                 // Fetch failures are returned as a bad request with the error the fetch produced.
                 if (!remoteRows.Ok)
                 {

@@ -7,8 +7,6 @@ using System.Security.Claims;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/intercompany/order-intake")]
 public partial class IntercompanyOrderIntakeController : ControllerBase
 {
     private static string GetPriceTypeLabel(int priceType) => priceType switch

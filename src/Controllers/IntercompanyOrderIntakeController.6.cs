@@ -12,8 +12,6 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/intercompany/order-intake")]
     public partial class IntercompanyOrderIntakeController : ControllerBase
     {
         // Resolves the local depot that stands for the remote supplier's depot. It matches on

@@ -15,8 +15,6 @@ using System.Security.Claims;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/intercompany/order-intake")]
     public partial class IntercompanyOrderIntakeController : ControllerBase
     {
         [HttpGet("diesel-onboarding/lookups")]
