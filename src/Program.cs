@@ -70,6 +70,8 @@ builder.Services.AddScoped<CustomerComplaintReportService>();
 // <suppliers>
 // </suppliers>
 // <procurement-stock>
+builder.Services.AddScoped<IInventoryService, InventoryService>();
+builder.Services.AddScoped<IStockAssemblyService, StockAssemblyService>();
 // </procurement-stock>
 // <finance>
 builder.Services.AddScoped<IBankManagerService, BankManagerService>();
