@@ -1262,8 +1262,7 @@ CREATE TABLE IF NOT EXISTS assessor (
 -- Partner companies (other company databases of this backend, reached by database or by their
 -- token API) and the pairing tokens this company hands out; the diesel depot price list and the
 -- per-subcontractor depot prices that intake orders are priced from; the external API
--- credentials a partner code may also resolve to; the contract price list a client load is
--- priced from.
+-- credentials a partner code may also resolve to.
 CREATE TABLE IF NOT EXISTS intercompany_partners (
     id INT AUTO_INCREMENT PRIMARY KEY,
     partner_name VARCHAR(150) NOT NULL,
@@ -1327,7 +1326,6 @@ CREATE TABLE IF NOT EXISTS subsdepotprice (
     customprice DECIMAL(18,4) NULL DEFAULT 0
 );
 
-CREATE TABLE IF NOT EXISTS contract_price_list (AUTONO INT AUTO_INCREMENT PRIMARY KEY);
 -- end area: intercompany-intake
 
 -- area: intercompany-api
@@ -2506,9 +2504,6 @@ ALTER TABLE drivers ADD COLUMN IF NOT EXISTS DRIVERSUSPENDED VARCHAR(1) NULL DEF
 -- end area: non-conformance
 
 -- area: intercompany-intake
-ALTER TABLE contract_price_list ADD COLUMN IF NOT EXISTS CONTRACTNO INT NULL, ADD COLUMN IF NOT EXISTS STARTDATE DATE NULL,
-    ADD COLUMN IF NOT EXISTS ENDDATE DATE NULL, ADD COLUMN IF NOT EXISTS COSTPRICE DECIMAL(18,4) NULL DEFAULT 0,
-    ADD COLUMN IF NOT EXISTS SUBPRICE DECIMAL(18,4) NULL DEFAULT 0;
 -- partner lookups and the supplier fallback lists
 ALTER TABLE clients ADD COLUMN IF NOT EXISTS webdbserver VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS senddocauto VARCHAR(1) NULL DEFAULT 'N';
 ALTER TABLE subgeneralinfo ADD COLUMN IF NOT EXISTS supplierapiaccess VARCHAR(1) NULL DEFAULT 'N',
