@@ -78,6 +78,7 @@ builder.Services.AddScoped<IBankManagerService, BankManagerService>();
 // <ops-reports>
 // </ops-reports>
 // <employees>
+builder.Services.AddScoped<IDriverDocumentStorageService, DriverDocumentStorageService>();
 // </employees>
 
 var app = builder.Build();

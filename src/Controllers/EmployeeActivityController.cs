@@ -328,13 +328,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             // Audit logging
             await auditService.LogAsync(
-                tableName: "employeeactivity",
-                recordId: newId.ToString(),
-                operation: "CREATE",
+                entityName: "employeeactivity",
+                entityId: newId.ToString(),
+                action: "CREATE",
                 httpContext: HttpContext,
-                oldData: null,
-                newData: parameters,
-                notes: $"Created Employee Activity #{newId} for driver {request.EmployeeNo}, vehicle {request.RegNo}"
+                preChangeValues: null,
+                postChangeValues: parameters,
+                details: $"Created Employee Activity #{newId} for driver {request.EmployeeNo}, vehicle {request.RegNo}"
             );
 
             // Re-reading the row returns it with the same joined names and defaults that the list

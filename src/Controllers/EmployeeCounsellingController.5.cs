@@ -8,13 +8,8 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class EmployeeCounsellingController : ControllerBase
 {
-    private readonly DbConnectionFactory _dbConnectionFactory;
-    private readonly IAuditService _auditService;
-
     [HttpPost]
     public async Task<IActionResult> CreateCounselling([FromBody] CreateCounsellingRequest request)
     {

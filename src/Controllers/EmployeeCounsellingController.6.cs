@@ -11,10 +11,6 @@ namespace Talnomex.Dashboard.Backend.Controllers
 {
     public partial class EmployeeCounsellingController : ControllerBase
     {
-        private readonly DbConnectionFactory _dbConnectionFactory;
-        private readonly IAuditService _auditService;
-        private readonly IDriverDocumentStorageService _driverDocStorage;
-
         /// <summary>
         /// Rejects a missing or empty file before any database work is done.
         /// </summary>
@@ -110,7 +106,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             await _auditService.LogAsync(
                 "scancsdrivers", autoNo.ToString(), "UPLOAD", HttpContext,
-                newValue: new { ScanType = targetScanType, LinkNo = counselNo, FileName = displayDocName, FileSize = fileBytes.Length },
+                postChangeValues: new { ScanType = targetScanType, LinkNo = counselNo, FileName = displayDocName, FileSize = fileBytes.Length },
                 details: $"Uploaded signed {scanLabel} slip for Session #{counselNo} (Employee {driverNo}) to FTP & scancsdrivers");
 
             return Ok(new

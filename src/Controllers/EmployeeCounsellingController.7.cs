@@ -8,10 +8,6 @@ namespace Talnomex.Dashboard.Backend.Controllers;
 
 public partial class EmployeeCounsellingController : ControllerBase
 {
-    private readonly DbConnectionFactory _dbConnectionFactory;
-    private readonly IAuditService _auditService;
-    private readonly IDriverDocumentStorageService _driverDocStorage;
-
     // GET api/EmployeeCounselling/{counselNo}/document
     [HttpGet("{counselNo:int}/document")]
     public async Task<IActionResult> GetCounsellingDocument(int counselNo)
@@ -97,13 +93,11 @@ public partial class EmployeeCounsellingController : ControllerBase
 
         // Log the deletion action
         await _auditService.LogAsync(
-            tableName: "scancsdrivers",
-            recordKey: autoNo.ToString(),
+            entityName: "scancsdrivers",
+            entityId: autoNo.ToString(),
             action: "DELETE",
             httpContext: HttpContext,
-            empCode: null,
-            driverUsername: null,
-            description: $"Removed signed document from Counselling/Briefing Session #{counselNo} (FTP /drivers/{autoNo}.pdf deleted)"
+            details: $"Removed signed document from Counselling/Briefing Session #{counselNo} (FTP /drivers/{autoNo}.pdf deleted)"
         );
 
         return Ok(new { message = $"Attached document for Session #{counselNo} removed successfully from FTP and database." });

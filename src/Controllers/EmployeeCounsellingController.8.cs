@@ -7,16 +7,8 @@ using System.Data;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class EmployeeCounsellingController : ControllerBase
     {
-        /// <summary>
-        /// The factory is only read here, so each request opens its own connection rather than
-        /// sharing one.
-        /// </summary>
-        private readonly DbConnectionFactory _dbConnectionFactory;
-
         // 1. GET lookups (Drivers, Managers, Vehicles, Loads, and Preset Templates)
         [HttpGet("lookups")]
         public async Task<IActionResult> GetLookups()
@@ -51,7 +43,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 ORDER BY SLNNAME;")).ToList();
 
             // 3. Get Vehicles from truckinfo
-            var vehicles = (await connection.QueryAsync<VehicleLookupDto>(@"
+            var vehicles = (await connection.QueryAsync<Models.VehicleLookupDto>(@"
                 SELECT 
                     REGISTRATIONO AS RegNo,
                     COALESCE(FLEETNO, '') AS FleetNo,

@@ -121,7 +121,7 @@ public partial class EmployeeWarningsController : ControllerBase
             { 
                 message = $"Disciplinary Progressive Rule Violation: This employee currently has an active {activeLabel} (Level {highestActiveType}) expiring on {expiryLabel}. Statutory progressive discipline does not permit issuing a lower warning ({GetWarningTypeLabel(request.WarningType)} - Level {request.WarningType}) while a higher warning is active.",
                 activeHighestType = highestActiveType,
-                requestedType = highestActiveType,
+                requestedType = request.WarningType,
                 expiryDate = maxActiveExpiryDate
             });
         }
@@ -190,9 +190,9 @@ public partial class EmployeeWarningsController : ControllerBase
             entityId: newWarningNo.ToString(),
             action: "CREATE",
             httpContext: HttpContext,
-            oldValues: null,
-            newValues: request,
-            changeNotes: $"Issued {GetWarningTypeLabel(request.WarningType)} #{newWarningNo} for Employee {request.DriverNo.Trim()} ({request.ShortDesc})"
+            preChangeValues: null,
+            postChangeValues: request,
+            details: $"Issued {GetWarningTypeLabel(request.WarningType)} #{newWarningNo} for Employee {request.DriverNo.Trim()} ({request.ShortDesc})"
         );
 
         // The Location header points at GetWarning for the newly created number.

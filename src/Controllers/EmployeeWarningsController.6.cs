@@ -5,14 +5,8 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
-public class EmployeeWarningsController : ControllerBase
+public partial class EmployeeWarningsController : ControllerBase
 {
-    private readonly DbConnectionFactory _dbConnectionFactory;
-    private readonly IAuditService _auditService;
-    private readonly IDriverDocumentStorageService _driverDocStorage;
-
     [HttpPost("{warningNo:int}/upload-document")]
     public async Task<IActionResult> UploadWarningDocument(int warningNo, [FromForm] IFormFile file)
     {

@@ -309,7 +309,7 @@ public class DriverDocumentStorageService : IDriverDocumentStorageService
                     bool exists = await ftpClient.FileExists(remotePath);
                     if (exists)
                     {
-                        fileBytes = await ftpClient.DownloadBytes(remotePath);
+                        fileBytes = await ftpClient.DownloadBytes(remotePath, CancellationToken.None);
                         if (fileBytes != null && fileBytes.Length > 0)
                         {
                             _logger.LogInformation("Downloaded driver scan #{AutoNo} from FTP path {Path} ({Bytes} bytes)", autoNo, remotePath, fileBytes.Length);
