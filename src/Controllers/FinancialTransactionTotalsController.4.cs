@@ -46,7 +46,7 @@ public partial class FinancialTransactionTotalsController : ControllerBase
         catch (Exception ex)
         {
             Console.WriteLine("[FinancialTransactionTotals] GetPeriods error: " + ex.Message);
-            return StatusCode(500, new ApiError<string>("Failed to load financial periods: " + ex.Message));
+            return StatusCode(500, new ApiResponse<string>("Failed to load financial periods: " + ex.Message));
         }
     }
 }

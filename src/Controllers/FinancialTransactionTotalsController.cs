@@ -100,35 +100,6 @@ namespace Talnomex.Dashboard.Backend.Controllers
             return period.ToString();
         }
 
-        [HttpGet("periods")]
-        public async Task<IActionResult> GetPeriods()
-        {
-            try
-            {
-                using var connection = _dbConnectionFactory.CreateConnection();
-                if (connection.State != ConnectionState.Open) connection.Open();
-
-                // Periods come only from debtortrantotals, so a period holding no debtor totals is
-                // never listed; newest periods come first.
-                var query = @"SELECT DISTINCT period as PeriodRaw, CONCAT(period, ' - ', COALESCE(periodname, '')) AS PeriodLabel FROM debtortrantotals WHERE period IS NOT NULL AND period > 0 ORDER BY period DESC";
-                var rows = (await connection.QueryAsync(query)).ToList();
-
-                var result = rows.Select(r => new
-                {
-                    value = Convert.ToString(r.PeriodRaw) ?? "",
-                    label = Convert.ToString(r.PeriodLabel) ?? Convert.ToString(r.PeriodRaw) ?? ""
-                }).ToList();
-
-                return Ok(result);
-            }
-            catch (Exception)
-            {
-                // Any failure, including a connection error, returns an empty list with status
-                // 200, so callers cannot tell it apart from having no periods.
-                return Ok(new List<object>());
-            }
-        }
-
         [HttpGet("available-systems")]
         public async Task<IActionResult> GetAvailableSystems(
             [FromQuery] int? period = null)

@@ -5,11 +5,21 @@ using System.Threading.Tasks;
 using Dapper;
 using Microsoft.AspNetCore.Mvc;
 using Talnomex.Dashboard.Backend.Models;
+using Talnomex.Dashboard.Backend.Database;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
+    [ApiController]
+    [Route("api/management-reports/provisions-report")]
     public partial class ProvisionsReportController : ControllerBase
     {
+        private readonly DbConnectionFactory _dbConnectionFactory;
+
+        public ProvisionsReportController(DbConnectionFactory dbConnectionFactory)
+        {
+            _dbConnectionFactory = dbConnectionFactory;
+        }
+
         /// <summary>
         /// Builds the provisions summary for the period. It returns the transport, diesel, washbay
         /// and jobcard sections, a consolidated master section with four fleet/timeframe rows and a
