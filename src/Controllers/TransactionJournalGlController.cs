@@ -188,7 +188,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // A short timeout limits how long the dashboard waits when the bridge is down. Any
                 // failure yields an empty list.
                 client.Timeout = TimeSpan.FromSeconds(3);
-                var mockResp = await client.GetAsync($"http://127.0.0.1:5050/api/gl-accounts?tranPeriod={period}");
+                var mockResp = await client.GetAsync($"{_configuration["ExternalApis:EvolutionBridge"]}/api/gl-accounts?tranPeriod={period}");
                 if (mockResp.IsSuccessStatusCode)
                 {
                     var mockJson = await mockResp.Content.ReadAsStringAsync();
