@@ -140,7 +140,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             new[] { request.Email.Trim() },
                             subject,
                             htmlBody,
-                            timeoutMilliseconds: 25000);
+                            timeoutMs: 25000);
                     }
                 }
                 catch (Exception emailEx)

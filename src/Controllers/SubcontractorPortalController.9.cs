@@ -8,8 +8,6 @@ using Talnomex.Dashboard.Backend.Data;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/subcontractor")]
     public partial class SubcontractorPortalController : ControllerBase
     {
         [HttpGet("portal/vehicle-detail")]

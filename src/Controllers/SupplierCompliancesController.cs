@@ -643,7 +643,7 @@ public class SupplierCompliancesController : ControllerBase
                     bool fileExists = await ftpClient.FileExists(path);
                     if (fileExists)
                     {
-                        fileBytes = await ftpClient.DownloadBytes(path);
+                        fileBytes = await ftpClient.DownloadBytes(path, CancellationToken.None);
                         break;
                     }
                 }

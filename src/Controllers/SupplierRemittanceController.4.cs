@@ -79,11 +79,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     request.RemittanceNo.ToString(),
                     "CANCEL_SUPPLIER_REMITTANCE",
                     HttpContext,
-                    oldValues: null,
-                    newValues: null,
-                    remarks: $"Cancelled in-progress Supplier Remittance #{request.RemittanceNo} and released all invoice and credit note allocations.",
-                    user: user,
-                    userCode: user
+                    preChangeValues: null,
+                    postChangeValues: null,
+                    details: $"Cancelled in-progress Supplier Remittance #{request.RemittanceNo} and released all invoice and credit note allocations.",
+                    overrideUserCode: user,
+                    overrideUserName: user
                 );
 
                 return Ok(new

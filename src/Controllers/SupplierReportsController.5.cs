@@ -254,7 +254,7 @@ public partial class SupplierReportsController : ControllerBase
         catch (Exception ex)
         {
             // The exception message is passed back to the client in the 500 body.
-            return StatusCode(500, new ApiResponse<string>("Failed to load supplier ledger detail payload.", ex.Message));
+            return StatusCode(500, new ApiResponse<string>($"Failed to load supplier ledger detail payload. {ex.Message}"));
         }
     }
 

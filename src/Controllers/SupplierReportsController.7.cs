@@ -9,9 +9,6 @@ using Talnomex.Dashboard.Backend.Helpers;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/reports/suppliers")]
-    [Route("api/supplier-reports")]
     public partial class SupplierReportsController : ControllerBase
     {
         /// <summary>
@@ -345,10 +342,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // When no start date is given, the period's earliest transaction date is used.
                 // Without a period, the window opens one month before today. If the period has no
                 // rows, the scalar is null and the date filter falls away.
-                var startDt = startDate ?? (period.HasValue ? connection.ExecuteScalar<DateTime?>("SELECT MIN(TranDate) FROM AllSupplierMovements WHERE Period = @period", new { period }) : DateTime.Today.AddMonths(-1));
+                var startDt = startDate ?? (period.HasValue ? connection.ExecuteScalar<DateTime?>($"WITH {GetSupplierTransactionsCte()} SELECT MIN(TranDate) FROM AllSupplierMovements WHERE Period = @period", new { period, crNumber }) : DateTime.Today.AddMonths(-1));
                 // The end date is resolved the same way: the period's latest transaction date, or
                 // else today.
-                var endDt = endDate ?? (period.HasValue ? connection.ExecuteScalar<DateTime?>("SELECT MAX(TranDate) FROM AllSupplierMovements WHERE Period = @period", new { period }) : DateTime.Today);
+                var endDt = endDate ?? (period.HasValue ? connection.ExecuteScalar<DateTime?>($"WITH {GetSupplierTransactionsCte()} SELECT MAX(TranDate) FROM AllSupplierMovements WHERE Period = @period", new { period, crNumber }) : DateTime.Today);
                 // The search text is trimmed and wrapped in wildcards for a contains-match. Blank
                 // or whitespace-only input becomes null, which turns the text filter off.
                 var searchPattern = string.IsNullOrWhiteSpace(search) ? null : $"%{search.Trim()}%";

@@ -5,9 +5,6 @@ using Talnomex.Dashboard.Backend.Infrastructure;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/reports/suppliers")]
-[Route("api/supplier-reports")]
 public partial class SupplierReportsController : ControllerBase
 {
     /// <summary>

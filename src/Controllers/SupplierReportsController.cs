@@ -14,10 +14,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
     public partial class SupplierReportsController : ControllerBase
     {
         private readonly DbConnectionFactory _dbConnectionFactory;
+        private readonly IConfiguration _config;
 
-        public SupplierReportsController(DbConnectionFactory dbConnectionFactory)
+        public SupplierReportsController(DbConnectionFactory dbConnectionFactory, IConfiguration config)
         {
             _dbConnectionFactory = dbConnectionFactory;
+            _config = config;
         }
 
         /// <summary>

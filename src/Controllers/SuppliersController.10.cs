@@ -137,10 +137,10 @@ public partial class SuppliersController : ControllerBase
 
             // Audit log the update
             await _auditService.LogAsync(
-                entityType: "SubcontractorForecourt",
+                entityName: "SubcontractorForecourt",
                 entityId: cleanCode,
                 action: "UPDATE",
-                context: HttpContext,
+                httpContext: HttpContext,
                 details: $"Updated forecourt access settings for subcontractor {cleanCode}: Process={request.FuelmanProcess}, PrintSlipPrices={printSlipVal}, ExtraCreditLimit=R{request.ExtraCreditLimit:N2}."
             );
 

@@ -7,7 +7,7 @@ namespace Talnomex.Dashboard.Backend.Controllers;
 
 public partial class SuppliersController : ControllerBase
 {
-    public class SavePortalUserRequest
+    public partial class SavePortalUserRequest
     {
         public string ContactName { get; set; }
         public string CellNo { get; set; }
@@ -328,8 +328,8 @@ public partial class SuppliersController : ControllerBase
             // The audit record id joins code and API type, e.g. code "ABC" with type 3 gives
             // "ABC_api_3". It is written only after the upsert succeeds.
             await _auditService.LogAsync(
-                tableName:    "supplierapiaccessinfo",
-                recordId:     $"{normalizedCode}_api_{request.ApiType}",
+                entityName:   "supplierapiaccessinfo",
+                entityId:     $"{normalizedCode}_api_{request.ApiType}",
                 action:       "UPSERT",
                 httpContext:  HttpContext,
                 details:      $"Saved API access credentials (API Type {request.ApiType}) for supplier {normalizedCode}.");

@@ -15,7 +15,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// the record keeps its old bank values.
         /// </summary>
         [HttpPut("{code}")]
-        public async Task<IActionResult> UpdateSupplier(string code, [FromBody] CreateSupplierRequest request)
+        public async Task<IActionResult> UpdateSupplier(string code, [FromBody] SaveSupplierRequest request)
         {
             if (string.IsNullOrWhiteSpace(code)) return BadRequest(new { message = "Account Code is required" });
             // Codes are matched in upper case. The SQL below trims the stored CRNUMBER, so stored

@@ -382,13 +382,13 @@ public partial class SuppliersController : ControllerBase
 
             var entityType = request.SubTypes == 0 ? "Subcontractor" : "Supplier";
             await _auditService.LogAsync(
-                entityType: entityType,
+                entityName: entityType,
                 entityId: cleanCode,
                 action: "CREATE",
                 httpContext: HttpContext,
-                oldValue: null,
-                newValue: insertParams,
-                description: $"Created new {entityType}: {request.CrName.Trim().ToUpper()} ({cleanCode})" + (bankStagedForApproval ? " with banking details pending approval." : ".")
+                preChangeValues: null,
+                postChangeValues: insertParams,
+                details: $"Created new {entityType}: {request.CrName.Trim().ToUpper()} ({cleanCode})" + (bankStagedForApproval ? " with banking details pending approval." : ".")
             );
 
             return Ok(new

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Net.Mail;
-using BankAccountProofStorage = Talnomex.Dashboard.Backend.Services.BankAccountProofStorage;
 using FluentValidation;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
@@ -9,7 +8,6 @@ using MySqlConnector;
 using Talnomex.Dashboard.Backend.Database;
 using Talnomex.Dashboard.Backend.Models;
 using Talnomex.Dashboard.Backend.Services;
-using DocumentFile = Talnomex.Dashboard.Backend.Models.DocumentFile;
 using Talnomex.Dashboard.Backend.Validators;
 using Dapper;
 using System.Security.Claims;
