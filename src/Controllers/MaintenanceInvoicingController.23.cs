@@ -393,7 +393,7 @@ public partial class MaintenanceInvoicingController : ControllerBase
                         MaintenanceCategoryID = int.Parse(row["MaintenanceCategoryID"]?.ToString() ?? "0"),
                         MaintenanceCategory = row["MaintenanceCategory"]?.ToString() ?? "",
                         PartNo = row["PartNo"]?.ToString() ?? "",
-                        RefNo = row["DocOrderNo"]?.ToString() ?? "", // Aliased from subquery
+                        RefNo = row["RefNo"]?.ToString() ?? "", // Aliased in the outer select
                         WorkOrderRef = int.Parse(row["WorkOrderRef"]?.ToString() ?? "0"),
                         TechnicianID = int.Parse(row["TechnicianID"]?.ToString() ?? "0"),
                         TechnicianName = row["TechnicianName"]?.ToString() ?? "",
