@@ -4,7 +4,8 @@ using Talnomex.Dashboard.Backend.Services;
 
 var builder = WebApplication.CreateBuilder(args);
 
-builder.Services.AddControllers();
+// Parameters and body fields the code treats as optional stay optional (nullable annotations aside).
+builder.Services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddMemoryCache();
 builder.Services.AddHttpClient();
@@ -27,6 +28,7 @@ builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
 builder.Services.AddHttpClient<IWhatsAppGatewayService, WhatsAppGatewayService>();
+builder.Services.AddScoped<IDieselNotificationService, DieselNotificationService>();
 // </messaging>
 // <washbays>
 // </washbays>
@@ -54,13 +56,14 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
-builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
 // </loads>
 // <contracts-invoicing>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
 // </contracts-invoicing>
 // <customers>
+builder.Services.AddScoped<ReceiptDeliveryService>();
+builder.Services.AddScoped<CustomerComplaintReportService>();
 // </customers>
 // <suppliers>
 // </suppliers>
