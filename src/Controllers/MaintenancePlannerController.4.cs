@@ -88,12 +88,12 @@ public partial class MaintenancePlannerController : ControllerBase
 
         // Log the creation
         await _auditService.LogAsync(
-            entityType: "MaintenanceSchedule",
+            entityName: "MaintenanceSchedule",
             entityId: id.ToString(),
             action: "CREATE",
-            context: HttpContext,
-            newValue: request,
-            description: $"Scheduled maintenance '{request.ServiceTypeName}' for vehicle '{request.FleetNo}'"
+            httpContext: HttpContext,
+            postChangeValues: request,
+            details: $"Scheduled maintenance '{request.ServiceTypeName}' for vehicle '{request.FleetNo}'"
         );
 
         return Ok(new 
@@ -167,7 +167,7 @@ public partial class MaintenancePlannerController : ControllerBase
     }
 
     [HttpPut("schedule/{id}")]
-    public async Task<IActionResult> UpdateSchedule(int id, [FromBody] UpdateMaintenanceScheduleRequest request)
+    public async Task<IActionResult> UpdateSchedule(int id, [FromBody] CreateMaintenanceScheduleRequest request)
     {
         if (request == null)
             return BadRequest("Invalid schedule payload");
@@ -252,12 +252,12 @@ public partial class MaintenancePlannerController : ControllerBase
 
         // Log the update
         await _auditService.LogAsync(
-            entityType: "MaintenanceSchedule",
+            entityName: "MaintenanceSchedule",
             entityId: id.ToString(),
             action: "UPDATE",
-            context: HttpContext,
-            newValue: request,
-            description: $"Updated maintenance '{request.ServiceTypeName}' for vehicle '{request.FleetNo}'"
+            httpContext: HttpContext,
+            postChangeValues: request,
+            details: $"Updated maintenance '{request.ServiceTypeName}' for vehicle '{request.FleetNo}'"
         );
 
         return Ok(new 
@@ -287,11 +287,11 @@ public partial class MaintenancePlannerController : ControllerBase
 
         // Log the deletion
         await _auditService.LogAsync(
-            entityType: "MaintenanceSchedule",
+            entityName: "MaintenanceSchedule",
             entityId: id.ToString(),
             action: "DELETE",
-            context: HttpContext,
-            description: $"Deleted maintenance schedule item with ID {id}"
+            httpContext: HttpContext,
+            details: $"Deleted maintenance schedule item with ID {id}"
         );
 
         return Ok(new 

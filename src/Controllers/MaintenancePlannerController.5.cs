@@ -48,7 +48,7 @@ public partial class MaintenancePlannerController : ControllerBase
     }
 
     [HttpPost("service-types")]
-    public async Task<IActionResult> SaveServiceType([FromBody] Models.ServiceTypeRequest request)
+    public async Task<IActionResult> SaveServiceType([FromBody] ServiceTypeRequest request)
     {
         if (request == null || string.IsNullOrWhiteSpace(request.Name))
         {

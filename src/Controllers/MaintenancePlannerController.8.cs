@@ -8,8 +8,6 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/maintenance-planner")]
     public partial class MaintenancePlannerController : ControllerBase
     {
         [HttpPut("{id:int}")]

@@ -130,11 +130,13 @@ public partial class MaintenancePlannerController : ControllerBase
             {
                 FleetNo = ((string)v.FleetNo ?? "").Trim().ToUpperInvariant(),
                 VehicleType = ((string)v.VehicleType ?? "").Trim().ToUpperInvariant(),
-                HighestKm = maxKmMap.TryGetValue(((string)v.FleetNo ?? "").Trim(), out var dist) ? dist : 0m
+                HighestKm = maxKmMap.TryGetValue(((string)v.FleetNo ?? "").Trim(), out var dist) ? dist : 0m,
+                Row = (object)BuildVehiclePermitRow(v, maxKmMap, permitsMap)
             })
             .GroupBy(v => new { v.FleetNo, v.VehicleType })
             .Select(g => g.OrderByDescending(x => Convert.ToInt64(x.HighestKm)).First())
             .OrderBy(v => v.FleetNo)
+            .Select(v => v.Row)
             .ToList();
 
         return Ok(mergedVehicles);

@@ -574,6 +574,126 @@ CREATE TABLE IF NOT EXISTS invoicenumber (TRANTYPE VARCHAR(20) PRIMARY KEY);
 -- end area: maintenance-invoicing
 
 -- area: maintenance-planning
+-- Service types of the maintenance planner (pre-trip repairs get one of their own).
+CREATE TABLE IF NOT EXISTS maintenance_service_types (
+    autono INT AUTO_INCREMENT PRIMARY KEY,
+    name VARCHAR(100) NULL,
+    intervaldays INT NULL DEFAULT 0,
+    intervalkilos INT NULL DEFAULT 0,
+    color VARCHAR(30) NULL,
+    description VARCHAR(255) NULL,
+    createddate DATETIME NULL
+);
+
+-- Dashboard odometer readings per truck (start and end kilometres of a period).
+CREATE TABLE IF NOT EXISTS dashkilos (
+    autono INT AUTO_INCREMENT PRIMARY KEY,
+    truckreg VARCHAR(20) NULL,
+    startdate DATETIME NULL,
+    startkilo INT NULL DEFAULT 0,
+    endkilo INT NULL DEFAULT 0
+);
+
+-- Pre-trip checklists: templates, their questions and trucks, the daily inspections and answers,
+-- and uploaded paper sheets.
+CREATE TABLE IF NOT EXISTS pretrip_templates (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    template_name VARCHAR(100) NULL,
+    description VARCHAR(255) NULL,
+    is_active VARCHAR(1) NULL DEFAULT 'Y',
+    dispatch_time TIME NULL,
+    driver_auth_method VARCHAR(20) NULL,
+    require_trailer_reg TINYINT NULL DEFAULT 1,
+    require_odometer TINYINT NULL DEFAULT 1,
+    created_by VARCHAR(100) NULL,
+    created_at DATETIME NULL,
+    updated_at DATETIME NULL
+);
+
+CREATE TABLE IF NOT EXISTS pretrip_template_questions (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    template_id INT NOT NULL,
+    sequence_order INT NULL DEFAULT 0,
+    category VARCHAR(100) NULL,
+    question_text VARCHAR(500) NULL,
+    pass_answer VARCHAR(20) NULL,
+    problem_trigger_answer VARCHAR(20) NULL,
+    require_more_info_on VARCHAR(20) NULL,
+    driver_must_type_info TINYINT NULL DEFAULT 0,
+    require_photo VARCHAR(20) NULL,
+    is_critical_defect TINYINT NULL DEFAULT 0,
+    created_at DATETIME NULL,
+    updated_at DATETIME NULL
+);
+
+CREATE TABLE IF NOT EXISTS pretrip_template_trucks (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    template_id INT NOT NULL,
+    fleetno VARCHAR(20) NULL,
+    regno VARCHAR(20) NOT NULL,
+    is_active TINYINT NULL DEFAULT 1,
+    UNIQUE KEY uq_pretrip_template_truck (template_id, regno)
+);
+
+CREATE TABLE IF NOT EXISTS pretrip_inspections (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    template_id INT NULL,
+    source_channel VARCHAR(20) NULL,
+    inspection_date DATE NULL,
+    fleetno VARCHAR(20) NULL,
+    regno VARCHAR(20) NULL,
+    trailer_reg_1 VARCHAR(20) NULL,
+    trailer_reg_2 VARCHAR(20) NULL,
+    driver_id VARCHAR(20) NULL,
+    driver_name VARCHAR(100) NULL,
+    driver_license_no VARCHAR(50) NULL,
+    driver_phone VARCHAR(30) NULL,
+    odometer_reading INT NULL,
+    has_problems TINYINT NULL DEFAULT 0,
+    problem_count INT NULL DEFAULT 0,
+    status VARCHAR(20) NULL,
+    maintenance_schedule_id INT NULL,
+    telegram_chat_id BIGINT NULL,
+    dispatched_at DATETIME NULL,
+    started_at DATETIME NULL,
+    completed_at DATETIME NULL,
+    uploaded_document_id INT NULL,
+    uploaded_document_path VARCHAR(500) NULL,
+    notes TEXT NULL,
+    created_at DATETIME NULL
+);
+
+CREATE TABLE IF NOT EXISTS pretrip_inspection_answers (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    inspection_id INT NOT NULL,
+    question_id INT NULL,
+    category VARCHAR(100) NULL,
+    question_text VARCHAR(500) NULL,
+    answer VARCHAR(50) NULL,
+    is_problem TINYINT NULL DEFAULT 0,
+    driver_comment TEXT NULL,
+    telegram_file_id VARCHAR(255) NULL,
+    photo_url VARCHAR(500) NULL,
+    photo_blob LONGBLOB NULL,
+    photo_captured_at DATETIME NULL,
+    answered_at DATETIME NULL
+);
+
+CREATE TABLE IF NOT EXISTS pretrip_uploaded_documents (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    inspection_id INT NULL,
+    fleetno VARCHAR(20) NULL,
+    regno VARCHAR(20) NULL,
+    file_name VARCHAR(255) NULL,
+    file_path VARCHAR(500) NULL,
+    file_bytes LONGBLOB NULL,
+    file_type VARCHAR(100) NULL,
+    file_size_bytes INT NULL,
+    ocr_raw_text TEXT NULL,
+    uploaded_by VARCHAR(100) NULL,
+    uploaded_at DATETIME NULL,
+    status VARCHAR(20) NULL
+);
 -- end area: maintenance-planning
 
 -- area: assets-fleet
@@ -2250,6 +2370,15 @@ ALTER TABLE invoicenumber
 -- end area: maintenance-invoicing
 
 -- area: maintenance-planning
+ALTER TABLE maintenance_schedules ADD COLUMN IF NOT EXISTS updateddate DATETIME NULL;
+-- The budget screen writes who saved a month's budget and when.
+ALTER TABLE maintbudget ADD COLUMN IF NOT EXISTS addedby VARCHAR(50) NULL,
+    ADD COLUMN IF NOT EXISTS dateadded DATETIME NULL;
+-- A staff member's right to set and to delete maintenance budgets (NULL: allowed).
+ALTER TABLE workemail ADD COLUMN IF NOT EXISTS access_setup_maint_budget TINYINT NULL,
+    ADD COLUMN IF NOT EXISTS access_delete_maint_budget TINYINT NULL;
+-- The pre-trip truck lookups describe a truck by its type.
+ALTER TABLE truckinfo ADD COLUMN IF NOT EXISTS TRUCKTYPE VARCHAR(50) NULL;
 -- end area: maintenance-planning
 
 -- area: assets-fleet

@@ -1,0 +1,55 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+
+namespace Talnomex.Dashboard.Backend.Tests.MaintenancePlanning;
+
+[Collection("app")]
+public class MaintenanceBudgetTests(TestApp app)
+{
+    [Fact]
+    public async Task A_months_budget_is_saved_then_changed_and_measured_against_approved_order_spend()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM maintbudget; DELETE FROM purchorder; DELETE FROM jobcards;
+                INSERT INTO purchorder (ORDERNO, approved, approveddate, TOTALCOSTEXCL) VALUES (1, 'Y', '2025-01-15', 900), (2, 'Y', '2025-01-20', 400), (3, 'N', '2025-01-20', 5000), (4, 'Y', '2025-02-01', 50);
+                INSERT INTO jobcards (JOBCARDNO, ORDERNO, JOBCARDDATE, JOBCARDCANCEL) VALUES (10, 4, '2025-02-28', 'N');");
+        var client = app.CreateClient();
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/maintenance-budget", new { period = 202501, budget = 1000m, addedBy = "U1" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/maintenance-budget", new { period = 202501, budget = 1200m, addedBy = "U1" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/maintenance-budget", new { period = 202502, budget = 100m })).StatusCode);
+
+        var budgets = (await client.GetFromJsonAsync<JsonElement>("/api/maintenance-budget")).EnumerateArray().ToList();
+        Assert.Equal(new[] { 202502, 202501 }, budgets.Select(b => b.GetProperty("period").GetInt32()));
+        var january = budgets[1];
+        Assert.Equal(1200m, january.GetProperty("budget").GetDecimal());
+        Assert.Equal(1300m, january.GetProperty("totalSpent").GetDecimal());
+        Assert.Equal(-100m, january.GetProperty("remaining").GetDecimal());
+        Assert.Equal("OVER BUDGET", january.GetProperty("status").GetString());
+        Assert.Equal("U1", january.GetProperty("addedBy").GetString());
+        Assert.Equal(50m, budgets[0].GetProperty("totalSpent").GetDecimal());
+        Assert.Equal("UNDER BUDGET", budgets[0].GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Saving_and_deleting_need_a_valid_period_and_the_users_budget_rights()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM maintbudget; DELETE FROM workemail;
+                INSERT INTO maintbudget (period, budget) VALUES (202503, 500);
+                INSERT INTO workemail (SLNCODE, access_setup_maint_budget, access_delete_maint_budget) VALUES ('NOSET', 0, NULL), ('NODEL', 1, 0);");
+        var client = app.CreateClient();
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/maintenance-budget", new { period = 202513, budget = 1m })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/maintenance-budget", new { period = 202503, budget = -1m })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync("/api/maintenance-budget", new { period = 202503, budget = 1m, addedBy = "NOSET" })).StatusCode);
+        // Deleting falls back to the right to set budgets.
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.DeleteAsync("/api/maintenance-budget/202503?userKey=NOSET")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.DeleteAsync("/api/maintenance-budget/202503?userKey=NODEL")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync("/api/maintenance-budget/202503")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync("/api/maintenance-budget/202503")).StatusCode);
+    }
+}
