@@ -38,7 +38,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             // A missing or inactive partner stops the whole batch, because depot and wash-type
             // matching depend on its supplier codes.
-            var partner = await ResolvePartnerForWashbayOnboardingAsync(localConn, request.PartnerId, request.PartnerCode);
+            dynamic partner = await ResolvePartnerForWashbayOnboardingAsync(localConn, request.PartnerId, request.PartnerCode);
 
             if (partner == null)
             {
