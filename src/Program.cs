@@ -48,6 +48,9 @@ builder.Services.AddHttpClient<IIntercompanyLoadService, IntercompanyLoadService
 // <intercompany-api>
 // </intercompany-api>
 // <diesel>
+builder.Services.AddHttpClient<IGeminiDocumentExtractionService, GeminiDocumentExtractionService>();
+builder.Services.AddScoped<ISupplierInvoiceValidator, SupplierInvoiceValidator>();
+builder.Services.AddHostedService<DocumentIngestionWorker>();
 // </diesel>
 // <fuel-tfn-pulls>
 // </fuel-tfn-pulls>
@@ -65,6 +68,8 @@ builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>
 // </loads>
 // <contracts-invoicing>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
+builder.Services.AddScoped<IDocumentPdfService, DocumentPdfService>();
+builder.Services.AddScoped<ITaxInvoicePdfService, TaxInvoicePdfService>();
 // </contracts-invoicing>
 // <customers>
 builder.Services.AddScoped<ReceiptDeliveryService>();
@@ -82,6 +87,7 @@ builder.Services.AddScoped<IBankManagerService, BankManagerService>();
 // <ops-reports>
 // </ops-reports>
 // <employees>
+builder.Services.AddScoped<IDriverDocumentStorageService, DriverDocumentStorageService>();
 // </employees>
 
 var app = builder.Build();
