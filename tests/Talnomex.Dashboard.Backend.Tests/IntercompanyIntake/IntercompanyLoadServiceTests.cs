@@ -1,8 +1,6 @@
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Talnomex.Dashboard.Backend.Controllers;
-using Talnomex.Dashboard.Backend.Database;
 using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Tests.IntercompanyIntake;
@@ -34,12 +32,7 @@ public class IntercompanyLoadServiceTests(TestApp app) : IAsyncLifetime
 
     public Task DisposeAsync() => Task.CompletedTask;
 
-    // Built from the program's own services; the tax-invoice PDF service it also takes belongs to
-    // contracts-invoicing (not in the build yet) and is only used when an invoice is sent.
-    private static IntercompanyLoadService Service(IServiceProvider sp) => new(
-        sp.GetRequiredService<DbConnectionFactory>(), sp.GetRequiredService<IHttpClientFactory>().CreateClient(), null!,
-        sp.GetRequiredService<ILoadDocumentStorageService>(), sp.GetRequiredService<ILogger<IntercompanyLoadService>>(),
-        sp.GetService<IProcessRunLogService>());
+    private static IIntercompanyLoadService Service(IServiceProvider sp) => sp.GetRequiredService<IIntercompanyLoadService>();
 
     [Fact]
     public async Task A_load_on_a_linked_contract_is_created_at_the_client_priced_from_its_contract()
