@@ -43,10 +43,14 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // <non-conformance>
 // </non-conformance>
 // <intercompany-intake>
+builder.Services.AddHttpClient<IIntercompanyLoadService, IntercompanyLoadService>();
 // </intercompany-intake>
 // <intercompany-api>
 // </intercompany-api>
 // <diesel>
+builder.Services.AddHttpClient<IGeminiDocumentExtractionService, GeminiDocumentExtractionService>();
+builder.Services.AddScoped<ISupplierInvoiceValidator, SupplierInvoiceValidator>();
+builder.Services.AddHostedService<DocumentIngestionWorker>();
 // </diesel>
 // <fuel-tfn-pulls>
 // </fuel-tfn-pulls>
@@ -64,6 +68,8 @@ builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>
 // </loads>
 // <contracts-invoicing>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
+builder.Services.AddScoped<IDocumentPdfService, DocumentPdfService>();
+builder.Services.AddScoped<ITaxInvoicePdfService, TaxInvoicePdfService>();
 // </contracts-invoicing>
 // <customers>
 builder.Services.AddScoped<ReceiptDeliveryService>();
