@@ -43,10 +43,14 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // <non-conformance>
 // </non-conformance>
 // <intercompany-intake>
+builder.Services.AddHttpClient<IIntercompanyLoadService, IntercompanyLoadService>();
 // </intercompany-intake>
 // <intercompany-api>
 // </intercompany-api>
 // <diesel>
+builder.Services.AddHttpClient<IGeminiDocumentExtractionService, GeminiDocumentExtractionService>();
+builder.Services.AddScoped<ISupplierInvoiceValidator, SupplierInvoiceValidator>();
+builder.Services.AddHostedService<DocumentIngestionWorker>();
 // </diesel>
 // <fuel-tfn-pulls>
 // </fuel-tfn-pulls>
@@ -84,6 +88,7 @@ builder.Services.AddScoped<IBankManagerService, BankManagerService>();
 // <ops-reports>
 // </ops-reports>
 // <employees>
+builder.Services.AddScoped<IDriverDocumentStorageService, DriverDocumentStorageService>();
 // </employees>
 
 var app = builder.Build();
