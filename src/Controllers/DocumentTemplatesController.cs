@@ -1,6 +1,8 @@
 using Dapper;
 using Talnomex.Dashboard.Backend.Database;
 using Talnomex.Dashboard.Backend.Services;
+using Talnomex.Dashboard.Backend.Models;
+using DocumentTemplateDto = Talnomex.Dashboard.Backend.Models.DocumentTemplate;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using System;

@@ -1,0 +1,40 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+
+namespace Talnomex.Dashboard.Backend.Tests.ContractsInvoicing;
+
+[Collection("app")]
+public class DocumentTemplatesTests(TestApp app)
+{
+    [Fact]
+    public async Task One_template_per_type_is_the_default()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM document_templates WHERE template_type = 'WAYBILL'");
+        var client = app.CreateClient();
+
+        async Task<int> Create(string name, string isDefault) =>
+            (await (await client.PostAsJsonAsync("/api/document-templates", new { name, templateType = "waybill", content = "<p>{{DocNo}}</p>", isDefault }))
+                .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("autoNo").GetInt32();
+        int first = await Create("Plain waybill", "Y");
+        int second = await Create("Branded waybill", "Y");
+
+        async Task<Dictionary<string, string>> Defaults() =>
+            (await client.GetFromJsonAsync<JsonElement>("/api/documenttemplates?templateType=waybill")).EnumerateArray()
+                .ToDictionary(t => t.GetProperty("name").GetString()!, t => t.GetProperty("isDefault").GetString()!);
+        Assert.Equal(new Dictionary<string, string> { ["Branded waybill"] = "Y", ["Plain waybill"] = "N" }, await Defaults());
+
+        (await client.PostAsync($"/api/document-templates/{first}/set-default", null)).EnsureSuccessStatusCode();
+        Assert.Equal("Y", (await Defaults())["Plain waybill"]);
+
+        (await client.PutAsJsonAsync($"/api/document-templates/{second}", new { name = "Branded waybill v2", templateType = "WAYBILL", content = "<h1>{{DocNo}}</h1>" })).EnsureSuccessStatusCode();
+        var updated = await client.GetFromJsonAsync<JsonElement>($"/api/document-templates/{second}");
+        Assert.Equal("<h1>{{DocNo}}</h1>", updated.GetProperty("content").GetString());
+
+        (await client.DeleteAsync($"/api/document-templates/{second}")).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/document-templates/{second}")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/document-templates", new { name = "No type" })).StatusCode);
+    }
+}
