@@ -42,7 +42,7 @@ public partial class TransportContractsController : ControllerBase
             // A positive CommoditiesNo wins and overwrites request.Commodity with the stored name.
             // Only when no number is sent is the name matched case-insensitively and trimmed to
             // find the number. An unmatched name leaves commoditiesNo null or as sent.
-            var commodities = await FetchCommoditiesDynamicAsync(connection);
+            var commodities = await FetchCommoditiesDynamicAsync(connection, transaction);
             if (commoditiesNo.HasValue && commoditiesNo.Value > 0)
             {
                 var match = commodities.FirstOrDefault(c => c.No == commoditiesNo.Value);
@@ -223,12 +223,12 @@ public partial class TransportContractsController : ControllerBase
 
             // 4. Register to Unified SYS_AUDIT_LOG
             await _auditService.LogAsync(
-                moduleName: "TransportContract",
-                recordId: newContractNo.ToString(),
+                entityName: "TransportContract",
+                entityId: newContractNo.ToString(),
                 action: "CREATE",
                 httpContext: HttpContext,
-                newValues: request,
-                comment: $"Created {request.ContractType} transport contract #{newContractNo} ('{request.ContractName}') for customer {request.DebCode} with {linesToInsert.Count} route line(s)."
+                postChangeValues: request,
+                details: $"Created {request.ContractType} transport contract #{newContractNo} ('{request.ContractName}') for customer {request.DebCode} with {linesToInsert.Count} route line(s)."
             );
 
             return Ok(new { success = true, contractNo = newContractNo, message = $"Transport contract #{newContractNo} created successfully with {linesToInsert.Count} route line(s)." });
@@ -264,7 +264,7 @@ public partial class TransportContractsController : ControllerBase
 
             // Resolve Commodity Name to its dynamic NO
             int? commoditiesNo = request.CommoditiesNo;
-            var commodities = await FetchCommoditiesDynamicAsync(connection);
+            var commodities = await FetchCommoditiesDynamicAsync(connection, transaction);
             if (commoditiesNo.HasValue && commoditiesNo.Value > 0)
             {
                 var match = commodities.FirstOrDefault(c => c.No == commoditiesNo.Value);
@@ -440,13 +440,13 @@ public partial class TransportContractsController : ControllerBase
 
             // 4. Register to Unified SYS_AUDIT_LOG
             await _auditService.LogAsync(
-                moduleName: "TransportContract",
-                recordId: contractNo.ToString(),
+                entityName: "TransportContract",
+                entityId: contractNo.ToString(),
                 action: "UPDATE",
                 httpContext: HttpContext,
-                oldValues: oldValues,
-                newValues: request,
-                comment: $"Updated {request.ContractType} transport contract #{contractNo} ('{request.ContractName}') for customer {request.DebCode} with {linesToInsert.Count} route line(s)."
+                preChangeValues: oldValues,
+                postChangeValues: request,
+                details: $"Updated {request.ContractType} transport contract #{contractNo} ('{request.ContractName}') for customer {request.DebCode} with {linesToInsert.Count} route line(s)."
             );
 
             return Ok(new { success = true, contractNo = contractNo, message = $"Transport contract #{contractNo} updated successfully." });
@@ -649,12 +649,12 @@ public partial class TransportContractsController : ControllerBase
 
             // Register to Unified SYS_AUDIT_LOG
             await _auditService.LogAsync(
-                moduleName: "TransportContract",
-                recordId: contractNo.ToString(),
+                entityName: "TransportContract",
+                entityId: contractNo.ToString(),
                 action: "DELETE",
                 httpContext: HttpContext,
-                newValues: new { ContractNo = contractNo, Message = "Transport contract deleted" },
-                comment: $"Deleted transport contract #{contractNo} from the system."
+                postChangeValues: new { ContractNo = contractNo, Message = "Transport contract deleted" },
+                details: $"Deleted transport contract #{contractNo} from the system."
             );
 
             return Ok(new { success = true, message = $"Contract #{contractNo} deleted successfully." });
@@ -662,60 +662,6 @@ public partial class TransportContractsController : ControllerBase
         catch (Exception ex)
         {
             return StatusCode(500, new { error = "Error deleting contract: " + ex.Message });
-        }
-    }
-
-    /// <summary>
-    /// The route answers both POST and PUT with the same behaviour.
-    /// </summary>
-    [HttpPost("{contractNo}/unsuspend")]
-    [HttpPut("{contractNo}/unsuspend")]
-    public async Task<IActionResult> Unsuspend(int contractNo)
-    {
-        using var connection = _dbConnectionFactory.CreateConnection();
-        if (connection.State != ConnectionState.Open) connection.Open();
-
-        try
-        {
-            // Capture current state
-            var oldValues = await connection.QueryFirstOrDefaultAsync<dynamic>(
-                "SELECT * FROM transport_contract WHERE contractNo = @ContractNo LIMIT 1;",
-                new { ContractNo = contractNo });
-
-            if (oldValues == null)
-                return NotFound(new { error = $"Transport contract #{contractNo} not found." });
-
-            // The cast assumes ID maps to a 32-bit int. A wider database type throws here and ends
-            // up as a 500.
-            int tcId = (int)oldValues.ID;
-
-            // Activate contract
-            string updateSql = @"
-                UPDATE transport_contract 
-                SET isDeleted = 'N', 
-                    active = 'PENDING', 
-                    updatedAt = NOW() 
-                WHERE ID = @ContractId;";
-            await connection.ExecuteAsync(updateSql, new { ContractId = tcId });
-
-            // Fetch new state
-            var updatedValues = await connection.QueryFirstOrDefaultAsync<dynamic>(
-                "SELECT * FROM transport_contract WHERE ID = @ContractId LIMIT 1;",
-                new { ContractId = tcId });
-
-            // No audit entry is written for unsuspend, unlike create, update and delete.
-            return Ok(new
-            {
-                success = true,
-                contractNo = contractNo,
-                id = tcId,
-                message = $"Transport contract #{contractNo} has been unsuspended and activated.",
-                contract = updatedValues
-            });
-        }
-        catch (Exception ex)
-        {
-            return StatusCode(500, new { error = "Error unsuspending transport contract: " + ex.Message });
         }
     }
 }

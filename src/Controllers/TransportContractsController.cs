@@ -23,14 +23,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// <summary>
         /// Inspects the columns of each commodity row against candidate names to build the commodity lookup list.
         /// </summary>
-        private static async Task<List<CommodityLookupDto>> FetchCommoditiesDynamicAsync(System.Data.IDbConnection connection)
+        private static async Task<List<CommodityLookupDto>> FetchCommoditiesDynamicAsync(System.Data.IDbConnection connection, System.Data.IDbTransaction? transaction = null)
         {
             var commodities = new List<CommodityLookupDto>();
 
             try
             {
                 // 1. Try reading directly from 'commodities' table independent of column-case or names
-                var rawRows = (await connection.QueryAsync("SELECT * FROM commodities;")).ToList();
+                var rawRows = (await connection.QueryAsync("SELECT * FROM commodities;", transaction: transaction)).ToList();
                 if (rawRows.Any())
                 {
                     // Dump keys to log console diagnostic schema
@@ -134,7 +134,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         FROM transport_contract_lines 
                         WHERE linename IS NOT NULL AND linename != '' 
                         ORDER BY linename ASC;";
-                    var fallbackList = (await connection.QueryAsync<string>(fallbackQuery)).ToList();
+                    var fallbackList = (await connection.QueryAsync<string>(fallbackQuery, transaction: transaction)).ToList();
                     int counter = 1;
                     foreach (var c in fallbackList)
                     {
