@@ -201,9 +201,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     await _supplierInvoiceValidator.EnforceUniqueSupplierInvoiceAsync(
                         subCode,
                         suppInvNo,
-                        currentLoadconNo: request.LoadconNo,
-                        connection: conn,
-                        transaction: tran);
+                        excludeLoadconNo: request.LoadconNo,
+                        existingConn: conn,
+                        existingTran: tran);
                 }
 
                 // The column list depends on the schema. CINVVAT and CINVTOTAL are skipped when
@@ -367,8 +367,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         request.LoadconNo,
                         invoiceNo,
                         invDate,
-                        createdBy,
-                        enforceSegregationOfDuties: true);
+                        createdBy);
                 }
                 catch (Exception exIc)
                 {
@@ -383,7 +382,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         invoiceNo,
                         "INVOICE_MULTILINE",
                         HttpContext,
-                        note: $"Generated multi-line invoice {invoiceNo} for load #{request.LoadconNo} with {request.Lines.Count} line items");
+                        details: $"Generated multi-line invoice {invoiceNo} for load #{request.LoadconNo} with {request.Lines.Count} line items");
                 }
                 catch { /* audit failure should not break the response */ }
 

@@ -245,11 +245,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // The audit entry records recipients, CC and the proof outcome; a logging
                         // failure is swallowed so it never reports a sent email as failed.
                         await _auditService.LogAsync(
-                            entityType: "TransportInvoicing",
+                            entityName: "TransportInvoicing",
                             entityId: docNo.Trim(),
-                            actionType: "EMAIL_DOCUMENT",
+                            action: "EMAIL_DOCUMENT",
                             httpContext: HttpContext,
-                            description: $"Emailed {friendlyTitle} {docNo.Trim()} to {string.Join(", ", toRecipients)}{(ccRecipients.Count > 0 ? " (CC: " + string.Join(", ", ccRecipients) + ")" : "")}.{proofNote}");
+                            details: $"Emailed {friendlyTitle} {docNo.Trim()} to {string.Join(", ", toRecipients)}{(ccRecipients.Count > 0 ? " (CC: " + string.Join(", ", ccRecipients) + ")" : "")}.{proofNote}");
                     }
                     catch
                     {
@@ -504,6 +504,39 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     IsDefaultInvoice = isDefault
                 });
             }
+        }
+
+        /// <summary>
+        /// The columns a document save may write, and the SET clauses and parameters built for them.
+        /// </summary>
+        private struct SaveDocumentFilterContext
+        {
+            public HashSet<string> existingCols;
+            public HashSet<string> generatedCols;
+            public List<string> setClauses;
+            public DynamicParameters parameters;
+        }
+
+        /// <summary>
+        /// The debtor whose invoice contacts are being gathered, and the contacts so far.
+        /// </summary>
+        private struct InvoiceHeaderGenerationContext
+        {
+            public List<DocEmailContactItem> contacts;
+            public string cleanCode;
+        }
+
+        /// <summary>
+        /// State shared across the email fields of one debtor: separators, addresses already taken,
+        /// the primary contact name (given once) and the next synthetic contact id.
+        /// </summary>
+        private struct InvoiceHeaderEmailSeenContext
+        {
+            public char[] sep;
+            public HashSet<string> seen;
+            public bool usedName;
+            public string? primaryName;
+            public int syntheticId;
         }
 
         public class UninvoicedLoadDto

@@ -245,8 +245,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         var dupCheck = await _supplierInvoiceValidator.CheckDuplicateSupplierInvoiceAsync(
                             subCodeStr,
                             request.SubInvoiceNo.Trim(),
-                            currentLoadNo: request.LoadconNo,
-                            connection: conn);
+                            excludeLoadconNo: request.LoadconNo,
+                            existingConn: conn);
 
                         if (dupCheck != null && dupCheck.IsDuplicate)
                         {

@@ -77,7 +77,7 @@ public partial class TransportInvoicingController : ControllerBase
             // "ML" is logged for allocate and "MU" for unallocate.
             var action = newStatus == "Y" ? "ML" : "MU";
             await _auditService.LogAsync("LoadConfirmation", loadconNo.ToString(), action, HttpContext,
-                description: $"Multi-load status changed to {(newStatus == "Y" ? "Allocated (MLREADY = 'Y')" : "Unallocated (MLREADY = 'N')")} for Load #{loadconNo}");
+                details: $"Multi-load status changed to {(newStatus == "Y" ? "Allocated (MLREADY = 'Y')" : "Unallocated (MLREADY = 'N')")} for Load #{loadconNo}");
 
             return Ok(new
             {

@@ -64,9 +64,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 await _supplierInvoiceValidator.EnforceUniqueSupplierInvoiceAsync(
                     subCode,
                     request.SupplierInvoiceNo.Trim(),
-                    requestContainer: request.LoadconNo,
-                    conn: conn,
-                    tran: tran);
+                    excludeLoadconNo: request.LoadconNo,
+                    existingConn: conn,
+                    existingTran: tran);
 
                 // With no date supplied, today's date is used for both the stored invoice date and
                 // the 30-day payment due date in the audit entry.
@@ -116,13 +116,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // The trimmed invoice number is what gets stored and audited, matching the value
                 // checked for uniqueness.
                 await RecordFinancialAuditAsync(conn, tran,
-                    invoiceType: "CI", invoiceNo: request.SupplierInvoiceNo.Trim(), customer: subCode,
-                    invoiceDate: suppInvDate, vatRate: 0m,
-                    totalValue: suppTotal, subTotal: suppSubtotal, vat: suppVat,
-                    totalTon: request.SupplierTons, tonRate: request.SupplierRate,
-                    containerNo: (string)(load.CINVOICENO ?? ""), loadcontNo: request.LoadconNo,
-                    description: $"Subcontractor Supplier Invoice for Load #{request.LoadconNo}",
-                    paymentDue: suppInvDate.AddDays(30), updatedBy: "EXPCNTRL");
+                    tranType: "CI", tranNo: request.SupplierInvoiceNo.Trim(), account: subCode,
+                    tranDate: suppInvDate, debitAmount: 0m,
+                    creditAmount: suppTotal, subtotal: suppSubtotal, vatAmount: suppVat,
+                    qty: request.SupplierTons, unitPrice: request.SupplierRate,
+                    linkedInvNo: (string)(load.CINVOICENO ?? ""), loadconNo: request.LoadconNo,
+                    reason: $"Subcontractor Supplier Invoice for Load #{request.LoadconNo}",
+                    dueDate: suppInvDate.AddDays(30), fincode: "EXPCNTRL");
 
                 // Archiving happens before commit so the load update, audit entry and history copy
                 // succeed or fail together.

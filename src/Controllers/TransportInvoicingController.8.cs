@@ -423,10 +423,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // Pro-Forma requests these are the PF numbers.
                     await _auditService.LogAsync(
                         entityName: "TransportInvoicing",
-                        entityKeys: string.Join(",", generatedInvoices.Select(x => (string)x.GetType().GetProperty("invoiceNo")!.GetValue(x)!)),
+                        entityId: string.Join(",", generatedInvoices.Select(x => (string)x.GetType().GetProperty("invoiceNo")!.GetValue(x)!)),
                         action: "INVOICE_SINGLE",
                         httpContext: HttpContext,
-                        description: $"Generated {generatedInvoices.Count} single-load invoices (1-to-1 mode)");
+                        details: $"Generated {generatedInvoices.Count} single-load invoices (1-to-1 mode)");
                 }
                 catch { /* Non-blocking audit write */ }
 

@@ -244,21 +244,21 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Record Financial Audit Snapshot (Sales Ledger Audit log)
                 await RecordFinancialAuditAsync(
                     conn, tran,
-                    source: "DI",
-                    invoiceNo: invoiceNo,
-                    debCode: request.DebCode.Trim(),
-                    invoiceDate: invDate,
-                    gross: finalTotal,
-                    disc: 0.00m,
-                    net: finalExcl,
-                    vat: finalVat,
-                    weight: grandTons,
-                    cost: grandTons > 0 ? Math.Round(finalExcl / grandTons, 2) : 0m,
-                    drvnam: "",
-                    loadNo: request.LoadconNos.FirstOrDefault(),
-                    notes: $"Consolidated Tax Invoice ({request.LoadconNos.Count} Loads)",
+                    tranType: "DI",
+                    tranNo: invoiceNo,
+                    account: request.DebCode.Trim(),
+                    tranDate: invDate,
+                    debitAmount: finalTotal,
+                    creditAmount: 0.00m,
+                    subtotal: finalExcl,
+                    vatAmount: finalVat,
+                    qty: grandTons,
+                    unitPrice: grandTons > 0 ? Math.Round(finalExcl / grandTons, 2) : 0m,
+                    linkedInvNo: "",
+                    loadconNo: request.LoadconNos.FirstOrDefault(),
+                    reason: $"Consolidated Tax Invoice ({request.LoadconNos.Count} Loads)",
                     dueDate: invDate.AddDays(30),
-                    catalogType: "SALECNTRL"
+                    fincode: "SALECNTRL"
                 );
 
                 // Committing here makes the invoice, load updates, header, balance and audit rows
@@ -299,9 +299,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         invoiceNo,
                         "INVOICE_CONSOLIDATED",
                         HttpContext,
-                        oldValues: null,
-                        newValues: null,
-                        notes: $"Generated consolidated invoice {invoiceNo} for client {request.DebCode} covering {request.LoadconNos.Count} loads");
+                        preChangeValues: null,
+                        postChangeValues: null,
+                        details: $"Generated consolidated invoice {invoiceNo} for client {request.DebCode} covering {request.LoadconNos.Count} loads");
                 }
                 catch { }
 

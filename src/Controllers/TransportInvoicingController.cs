@@ -87,13 +87,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     LIMIT 1;", new { DocDate = docDate.Date }, transaction: tran);
 
                 // With no matching period, or a NULL VATPERC, the 0.15 default applies.
-                return activeVat ?? 0.15m; // Default to 15% standard rate
+                return activeVat ?? 15.00m; // Default to 15% standard rate
             }
             catch
             {
                 // Any query failure also yields 0.15, so a broken vattable never blocks the
                 // caller.
-                return 0.15m; // Safe fallback to 15%
+                return 15.00m; // Safe fallback to 15%
             }
         }
 

@@ -1,0 +1,95 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+
+namespace Talnomex.Dashboard.Backend.Tests.ContractsInvoicing;
+
+[Collection("app")]
+public class TransportInvoicingTests(TestApp app)
+{
+    private const string Base = "/api/transportinvoicing";
+
+    private async Task SeedAsync()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"
+            DELETE FROM companyinfo; DELETE FROM vattable;
+            DELETE FROM loadcons WHERE DEBCODE = 'TIN01'; DELETE FROM loadconshist WHERE DEBCODE = 'TIN01';
+            DELETE FROM multiloadinvoices WHERE CLIENTCODE = 'TIN01'; DELETE FROM audittrans WHERE ACCOUNT = 'TIN01';
+            DELETE FROM invoice_adjustments WHERE deb_code = 'TIN01'; DELETE FROM clients WHERE DEB_CODE = 'TIN01';
+            DELETE FROM contracts WHERE CONTRACTNO = '7401'; DELETE FROM document_templates WHERE template_type = 'CREDIT_NOTE';
+            INSERT INTO companyinfo (COMPANYNAME, COMPANYVAT) VALUES ('Lowveld Haulage', '4110001111');
+            INSERT INTO vattable (VATPERC, STARTDATE) VALUES (15, '2018-04-01');
+            INSERT INTO clients (DEB_CODE, DEB_NAME, INVOICEBALANCE, ORDERBALANCE) VALUES ('TIN01', 'Invoiced Minerals', 0, 50000);
+            INSERT INTO contracts (CONTRACTNO, CONTRACTNAME, DEBCODE, INVVAT) VALUES ('7401', 'Magnetite Run', 'TIN01', 'N');
+            INSERT INTO loadcons (LOADCONNO, DEBCODE, CONTRACTNO, REGNO, LOADED, OFFLOADED, CANCEL, CINVOICED, MLREADY, INVOFFLOADING,
+                                  LOADMASS, OFFMASS, CINVRATE, LOADEDDATE, OFFLOADEDDATE) VALUES
+                (74001, 'TIN01', '7401', 'LH01GP', 'Y', 'Y', 'N', 'N', 'N', 'Y', 35, 34, 400, '2026-03-02', '2026-03-03'),
+                (74002, 'TIN01', '7401', 'LH02GP', 'Y', 'Y', 'N', 'N', 'N', 'Y', 30, 30, 400, '2026-03-04', '2026-03-05');");
+    }
+
+    [Fact]
+    public async Task A_load_invoice_posts_the_ledger_and_a_full_credit_note_reopens_the_load()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+
+        var open = await client.GetFromJsonAsync<JsonElement>($"{Base}/uninvoiced-loads?debCode=TIN01");
+        Assert.Equal(2, open.GetProperty("items").GetArrayLength());
+
+        var single = await client.PostAsJsonAsync($"{Base}/invoice-single", new { loadconNos = new[] { 74001 }, invoiceDate = "2026-03-10" });
+        single.EnsureSuccessStatusCode();
+        string invoiceNo = (await single.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("invoices")[0].GetProperty("invoiceNo").GetString()!;
+
+        await using (var db = app.Db())
+        {
+            var load = await db.QuerySingleAsync("SELECT CINVOICED, CINVOICENO, CINVSUBT, CINVVAT, CINVTOTAL FROM loadcons WHERE LOADCONNO = 74001");
+            Assert.Equal(("Y", invoiceNo), ((string)load.CINVOICED, (string)load.CINVOICENO));
+            Assert.Equal((13600m, 2040m, 15640m), ((decimal)load.CINVSUBT, (decimal)load.CINVVAT, (decimal)load.CINVTOTAL)); // 34 t offloaded x R400 + 15%
+            Assert.Equal(15640m, await db.ExecuteScalarAsync<decimal>("SELECT DEBITAMOUNT FROM audittrans WHERE TRANTYPE = 'DI' AND TRANNO = @invoiceNo", new { invoiceNo }));
+            Assert.Equal(15640m, await db.ExecuteScalarAsync<decimal>("SELECT INVOICEBALANCE FROM clients WHERE DEB_CODE = 'TIN01'"));
+        }
+
+        var invoices = await client.GetFromJsonAsync<JsonElement>($"{Base}/invoices?debCode=TIN01");
+        var listed = Assert.Single(invoices.GetProperty("items").EnumerateArray());
+        Assert.Equal(15640m, listed.GetProperty("TotalIncl").GetDecimal());
+
+        var pdf = PdfText.Extract(await client.GetByteArrayAsync($"{Base}/document/INVOICE/{invoiceNo}/pdf"));
+        Assert.Contains("Lowveld Haulage", pdf);
+        Assert.Contains("LH01GP", pdf);
+        Assert.Contains("15,640.00", pdf);
+
+        var credit = await client.PostAsJsonAsync($"{Base}/credit-note", new { invoiceNo, creditType = "FULL", reason = "Wrong weight", creditDate = "2026-03-12" });
+        credit.EnsureSuccessStatusCode();
+        string creditNo = (await credit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("creditDocNo").GetString()!;
+
+        await using (var db = app.Db())
+        {
+            Assert.Equal("N", await db.ExecuteScalarAsync<string>("SELECT CINVOICED FROM loadcons WHERE LOADCONNO = 74001"));
+            Assert.Equal(15640m, await db.ExecuteScalarAsync<decimal>("SELECT CREDITAMOUNT FROM audittrans WHERE TRANTYPE = 'DC' AND TRANNO = @creditNo", new { creditNo }));
+        }
+        var creditPdf = PdfText.Extract(await client.GetByteArrayAsync($"{Base}/document/CREDIT_NOTE/{creditNo}/pdf"));
+        Assert.Contains("CREDIT NOTE", creditPdf);
+        Assert.Contains("Wrong weight", creditPdf);
+        Assert.Equal(2, (await client.GetFromJsonAsync<JsonElement>($"{Base}/uninvoiced-loads?debCode=TIN01")).GetProperty("items").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task A_consolidated_invoice_covers_several_loads_less_its_discount()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+
+        var res = await client.PostAsJsonAsync($"{Base}/invoice-consolidated", new
+        {
+            loadconNos = new[] { 74001, 74002 }, debCode = "TIN01", invoiceDate = "2026-03-31", discountAmount = 600
+        });
+        res.EnsureSuccessStatusCode();
+        string invoiceNo = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("invoiceNo").GetString()!;
+
+        await using var db = app.Db();
+        Assert.Equal(2, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM loadcons WHERE CINVOICENO = @invoiceNo AND CINVOICED = 'Y'", new { invoiceNo }));
+        var header = await db.QuerySingleAsync("SELECT TOTALEXCL, TOTALVAT, TOTALINCL FROM multiloadinvoices WHERE INVOICENO = @invoiceNo", new { invoiceNo });
+        Assert.Equal((25000m, 3750m, 28750m), ((decimal)header.TOTALEXCL, (decimal)header.TOTALVAT, (decimal)header.TOTALINCL)); // (34 + 30) t x R400 - R600
+    }
+}
