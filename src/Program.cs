@@ -28,6 +28,7 @@ builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
 builder.Services.AddHttpClient<IWhatsAppGatewayService, WhatsAppGatewayService>();
 builder.Services.AddScoped<IDieselNotificationService, DieselNotificationService>();
+builder.Services.AddHttpClient<ITelegramBotService, TelegramBotService>();
 // </messaging>
 // <washbays>
 // </washbays>
