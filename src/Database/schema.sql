@@ -694,6 +694,19 @@ CREATE TABLE IF NOT EXISTS pretrip_uploaded_documents (
     uploaded_at DATETIME NULL,
     status VARCHAR(20) NULL
 );
+
+-- The truck cab a driver's Telegram chat is signed in to (TelegramBotService creates the same table
+-- on first use; the pre-trip lookups and dispatches read it before that).
+CREATE TABLE IF NOT EXISTS telegram_truck_sessions (
+    session_id INT AUTO_INCREMENT PRIMARY KEY,
+    regno VARCHAR(50) NOT NULL,
+    telegram_chat_id BIGINT NOT NULL,
+    driver_name VARCHAR(100) NULL,
+    driver_phone VARCHAR(50) NULL,
+    paired_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    last_active_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    UNIQUE KEY uq_truck_session (regno)
+);
 -- end area: maintenance-planning
 
 -- area: assets-fleet

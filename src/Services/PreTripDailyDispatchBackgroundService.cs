@@ -198,7 +198,7 @@ namespace Talnomex.Dashboard.Backend.Services
                             };
 
                             using var http = new HttpClient();
-                            var url = $"https://api.telegram.org/bot{botToken}/sendMessage";
+                            var url = $"{scope.ServiceProvider.GetRequiredService<IConfiguration>()["ExternalApis:Telegram"] ?? "https://api.telegram.org"}/bot{botToken}/sendMessage";
                             var payload = new
                             {
                                 chat_id = chatId.Value,
