@@ -43,10 +43,14 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // <non-conformance>
 // </non-conformance>
 // <intercompany-intake>
+builder.Services.AddHttpClient<IIntercompanyLoadService, IntercompanyLoadService>();
 // </intercompany-intake>
 // <intercompany-api>
 // </intercompany-api>
 // <diesel>
+builder.Services.AddHttpClient<IGeminiDocumentExtractionService, GeminiDocumentExtractionService>();
+builder.Services.AddScoped<ISupplierInvoiceValidator, SupplierInvoiceValidator>();
+builder.Services.AddHostedService<DocumentIngestionWorker>();
 // </diesel>
 // <fuel-tfn-pulls>
 // </fuel-tfn-pulls>
@@ -56,11 +60,16 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
-builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
+// The archive job keeps its status in the service, so one instance serves every request; it gets its
+// own audit writer, as the shared one is registered per request.
+builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>
+    ActivatorUtilities.CreateInstance<ArchiveTransportDocsService>(sp, ActivatorUtilities.CreateInstance<AuditService>(sp)));
 // </loads>
 // <contracts-invoicing>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
+builder.Services.AddScoped<IDocumentPdfService, DocumentPdfService>();
+builder.Services.AddScoped<ITaxInvoicePdfService, TaxInvoicePdfService>();
 // </contracts-invoicing>
 // <customers>
 builder.Services.AddScoped<ReceiptDeliveryService>();
@@ -78,6 +87,7 @@ builder.Services.AddScoped<IBankManagerService, BankManagerService>();
 // <ops-reports>
 // </ops-reports>
 // <employees>
+builder.Services.AddScoped<IDriverDocumentStorageService, DriverDocumentStorageService>();
 // </employees>
 
 var app = builder.Build();
