@@ -110,4 +110,48 @@ public class PreTripTests(TestApp app)
                 messages[0].GetProperty("reply_markup").GetProperty("inline_keyboard")[0][0].GetProperty("callback_data").GetString());
         }
     }
+
+    [Fact]
+    public async Task An_uploaded_sheet_is_matched_to_its_truck_confirmed_and_its_defects_scheduled()
+    {
+        await SeedFleetAsync(@" DELETE FROM pretrip_uploaded_documents; DELETE FROM maintenance_schedules;
+            INSERT INTO truckinfo (REGISTRATIONO, FLEETNO) VALUES ('ND123GP', 'T05');
+            INSERT INTO pretrip_templates (id, template_name, is_active) VALUES (4, 'Retired', 'N'), (5, 'Paper sheet', 'Y');
+            INSERT INTO pretrip_template_questions (template_id, sequence_order, category, question_text, pass_answer) VALUES (5, 2, 'Cab & Safety', 'Horn ok?', 'YES'), (5, 1, 'Tyres & Wheels', 'Tyres ok?', 'YES');");
+        var client = app.CreateClient();
+        var pdf = new byte[] { 0x25, 0x50, 0x44, 0x46, 0x2D };
+
+        var form = new MultipartFormDataContent { { new ByteArrayContent(pdf) { Headers = { ContentType = new("application/pdf") } }, "file", "pretrip ND 123 GP.pdf" } };
+        var uploaded = await (await client.PostAsync("/api/pretrip/upload", form)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("ND123GP", uploaded.GetProperty("detected").GetProperty("regNo").GetString());
+        Assert.Equal("T05", uploaded.GetProperty("detected").GetProperty("fleetNo").GetString());
+        Assert.Equal(5, uploaded.GetProperty("templateId").GetInt32());
+        var questions = uploaded.GetProperty("questions").EnumerateArray().ToList();
+        Assert.Equal(new[] { "Tyres ok?", "Horn ok?" }, questions.Select(q => q.GetProperty("questionText").GetString()));
+        int docId = uploaded.GetProperty("documentId").GetInt32();
+
+        var confirmed = await (await client.PostAsJsonAsync($"/api/pretrip/upload/{docId}/confirm", new
+        {
+            regNo = "nd123gp", driverId = "D1", odometerReading = 88000, inspectionDate = "2026-05-04", templateId = 5,
+            answers = new[] { new { questionId = questions[0].GetProperty("questionId").GetInt32(), questionText = "Tyres ok?", answer = "NO", isProblem = true, driverComment = "Cut in sidewall" }, new { questionId = 0, questionText = "Horn ok?", answer = "YES", isProblem = false, driverComment = (string?)null } }
+        })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(1, confirmed.GetProperty("problemCount").GetInt32());
+        int scheduleId = confirmed.GetProperty("maintenanceScheduleId").GetInt32();
+        await using (var db = app.Db())
+        {
+            var inspection = await db.QuerySingleAsync("SELECT fleetno, driver_name, status, source_channel, maintenance_schedule_id FROM pretrip_inspections WHERE id = @Id", new { Id = confirmed.GetProperty("inspectionId").GetInt32() });
+            Assert.Equal("T05", (string)inspection.fleetno);
+            Assert.Equal("Sam Moyo", (string)inspection.driver_name);
+            Assert.Equal("MANUAL_UPLOAD", (string)inspection.source_channel);
+            Assert.Equal(scheduleId, (int)inspection.maintenance_schedule_id);
+            Assert.Contains("Cut in sidewall", await db.ExecuteScalarAsync<string>("SELECT notes FROM maintenance_schedules WHERE autono = @Id", new { Id = scheduleId }));
+        }
+
+        var doc = Assert.Single((await client.GetFromJsonAsync<JsonElement>("/api/pretrip/upload/documents?status=APPROVED")).EnumerateArray());
+        Assert.Equal(scheduleId, doc.GetProperty("maintenanceScheduleId").GetInt32());
+        var file = await client.GetAsync($"/api/pretrip/upload/documents/{docId}/file");
+        Assert.Equal("application/pdf", file.Content.Headers.ContentType!.MediaType);
+        Assert.Equal(pdf, await file.Content.ReadAsByteArrayAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsJsonAsync("/api/pretrip/upload/999/confirm", new { regNo = "X" })).StatusCode);
+    }
 }
