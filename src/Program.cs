@@ -38,6 +38,7 @@ Talnomex.Fleetwise.Classes.Sql.ConnectionString = builder.Configuration.GetConne
 // </maintenance-invoicing>
 // <maintenance-planning>
 builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService>();
+builder.Services.AddHostedService<PreTripDailyDispatchBackgroundService>();
 // </maintenance-planning>
 // <assets-fleet>
 // </assets-fleet>

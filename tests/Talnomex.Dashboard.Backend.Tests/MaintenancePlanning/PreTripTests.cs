@@ -11,8 +11,6 @@ namespace Talnomex.Dashboard.Backend.Tests.MaintenancePlanning;
 [Collection("app")]
 public class PreTripTests(TestApp app)
 {
-    private const string Blocked = "PreTripTemplatesController and PreTripDailyDispatchBackgroundService wait for TelegramBotService (area messaging-telegram)";
-
     private async Task SeedFleetAsync(string extraSql = "")
     {
         await using var db = app.Db();
@@ -24,7 +22,7 @@ public class PreTripTests(TestApp app)
             INSERT INTO telegram_truck_sessions (regno, telegram_chat_id, driver_name) VALUES ('R1', 555, 'Sam Moyo');" + extraSql);
     }
 
-    [Fact(Skip = Blocked)]
+    [Fact]
     public async Task A_template_is_built_with_questions_and_trucks_edited_dispatched_and_its_inspections_read_back()
     {
         await SeedFleetAsync();
@@ -77,7 +75,7 @@ public class PreTripTests(TestApp app)
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/api/pretrip/templates/999/dispatch-now", null)).StatusCode);
     }
 
-    [Fact(Skip = Blocked)]
+    [Fact]
     public async Task The_daily_dispatch_opens_todays_inspections_and_sends_paired_cabs_the_start_button()
     {
         await SeedFleetAsync(@" DELETE FROM companyinfo; INSERT INTO companyinfo (COMPANYCODE, telegram_enabled, telegram_bot_token) VALUES (1, 'N', '123:BOT');
