@@ -13,12 +13,12 @@ public class CommodityReportTests(TestApp app)
         {
             await db.ExecuteAsync("DELETE FROM loadcons; DELETE FROM contracts; DELETE FROM commodities;");
             await db.ExecuteAsync("INSERT INTO commodities (NO, NAME) VALUES (1, 'Coal'), (2, 'Maize')");
-            await db.ExecuteAsync("INSERT INTO contracts (CONTRACTNO, COMMODITIESNO) VALUES ('C1', 1)");
+            await db.ExecuteAsync("INSERT INTO contracts (CONTRACTNO, COMMODITIESNO) VALUES (11, 1)");
             await db.ExecuteAsync(@"INSERT INTO loadcons (LOADEDDATE, CONTRACTNO, COMMODITIESNO, CINVTONS, SUBCODE, CANCEL) VALUES
-                ('2026-03-05', 'C1', NULL, 34.5, '999999', 'N'),
-                ('2026-03-20', 'C1', NULL, 30, 'SUB01', 'N'),
+                ('2026-03-05', 11, NULL, 34.5, '999999', 'N'),
+                ('2026-03-20', 11, NULL, 30, 'SUB01', 'N'),
                 ('2026-04-02', NULL, 2, 12.25, 'SUB01', 'N'),
-                ('2026-04-03', 'C1', NULL, 99, '999999', 'Y')");
+                ('2026-04-03', 11, NULL, 99, '999999', 'Y')");
         }
 
         var json = await app.CreateClient().GetStringAsync("/api/reports/commodity-monthly?startDate=2026-03-01&endDate=2026-04-30");

@@ -77,7 +77,7 @@ public class ProfitReportsTests(TestApp app)
         Assert.DoesNotContain(42, codes);
     }
 
-    [Fact(Skip = "blocked by loads: loadcons.CONTRACTNO (and contracts.CONTRACTNO) is VARCHAR(30), the report reads it as an int")]
+    [Fact]
     public async Task Sub_profit_loss_sets_customer_revenue_against_subcontractor_cost_per_contract()
     {
         await SeedAsync();

@@ -53,9 +53,9 @@ public class ReportsAndDiscoveryTests(TestApp app)
         {
             await db.ExecuteAsync("DELETE FROM audittrans; DELETE FROM loadcons; DELETE FROM contracts; DELETE FROM commodities; DELETE FROM clients;");
             await db.ExecuteAsync(@"INSERT INTO commodities (NO, NAME, ITEMCODE, STORE) VALUES (7, 'Maize', 'MZ', 2);
-                INSERT INTO contracts (CONTRACTNO, COMMODITIESNO) VALUES ('SC1', 7);
+                INSERT INTO contracts (CONTRACTNO, COMMODITIESNO) VALUES (61, 7);
                 INSERT INTO clients (DEB_CODE, DEB_NAME) VALUES ('CL1', 'Client One');
-                INSERT INTO loadcons (LOADCONNO, CONTRACTNO, REGNO, CANCEL) VALUES (801, 'SC1', 'ABC123', 'N');
+                INSERT INTO loadcons (LOADCONNO, CONTRACTNO, REGNO, CANCEL) VALUES (801, 61, 'ABC123', 'N');
                 INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, LOADDIESELORDER, QTY, SUBTOTAL, VATAMOUNT, DEBITAMOUNT, CREDITAMOUNT) VALUES
                     ('DI', 'IN1', 'CL1', '2026-05-10', 202605, 801, 30, 3000, 450, 3450, NULL),
                     ('DC', 'CN1', 'CL1', '2026-05-12', 202605, 801, 5, 500, 75, NULL, 575),
