@@ -9,9 +9,6 @@ namespace Talnomex.Dashboard.Backend.Tests;
 [Collection("app")]
 public class SubcontractorPortalTests(TestApp app)
 {
-    // The portal is out of the build until diesel's IGeminiDocumentExtractionService is in; set to null then.
-    private const string Blocked = "blocked by diesel: IGeminiDocumentExtractionService";
-
     private async Task<HttpClient> SignedInAsync(string code, string email, string password)
     {
         await SuppliersTests.ResetSupplierAsync(app, code);
@@ -31,7 +28,7 @@ public class SubcontractorPortalTests(TestApp app)
         return client;
     }
 
-    [Fact(Skip = Blocked)]
+    [Fact]
     public async Task A_signed_in_subcontractor_sees_its_own_balance_and_no_one_elses()
     {
         var client = await SignedInAsync("SUBP1", "p1@portal.test", "secret1");
@@ -48,7 +45,7 @@ public class SubcontractorPortalTests(TestApp app)
         Assert.Equal(HttpStatusCode.Forbidden, (await app.CreateClient().GetAsync("/api/subcontractor/portal/loads?subCode=SUBP1")).StatusCode);
     }
 
-    [Fact(Skip = Blocked)]
+    [Fact]
     public async Task A_reset_link_sets_a_new_password_once()
     {
         await SignedInAsync("SUBP2", "p2@portal.test", "secret1");
@@ -64,7 +61,7 @@ public class SubcontractorPortalTests(TestApp app)
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/subcontractor/auth/login", new { email = "p2@portal.test", password = "fresh99" })).StatusCode);
     }
 
-    [Fact(Skip = Blocked)]
+    [Fact]
     public async Task A_document_is_queued_only_for_the_subcontractors_own_load()
     {
         var client = await SignedInAsync("SUBP3", "p3@portal.test", "secret1");

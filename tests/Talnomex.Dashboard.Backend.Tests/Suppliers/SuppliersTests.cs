@@ -75,6 +75,24 @@ public class SuppliersTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_depot_price_arrangement_is_replaced_not_repeated_and_charges_cost_plus_the_custom_price()
+    {
+        await SuppliersTests.ResetSupplierAsync(app, "SUPT3");
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM subsdepotprice WHERE crnumber = 'SUPT3'; DELETE FROM depot_price_list WHERE DEPOTCODE = 9071; DELETE FROM diesel_depots WHERE DEPOTCODE = 9071;
+                INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME) VALUES (9071, 'Test Depot');
+                INSERT INTO depot_price_list (DEPOTCODE, FROMDATE, COSTPRICE) VALUES (9071, '2026-01-01', 20.50), (9071, '2026-06-01', 21.75);
+                INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, SUBTYPES) VALUES ('SUPT3', 'Depot Haulage', 0);");
+        var client = app.CreateClient();
+
+        await client.PostAsJsonAsync("/api/suppliers/SUPT3/depot-arrangements", new { depotCode = 9071, priceType = 2, customPrice = 0.25m });
+        var response = await client.PostAsJsonAsync("/api/suppliers/SUPT3/depot-arrangements", new { depotCode = 9071, priceType = 2, customPrice = 0.50m });
+        var arrangement = Assert.Single(JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.EnumerateArray());
+        Assert.Equal(21.75m, arrangement.GetProperty("costPrice").GetDecimal());
+        Assert.Equal(22.25m, arrangement.GetProperty("effectiveChargePrice").GetDecimal());
+    }
+
+    [Fact]
     public async Task A_portal_user_is_linked_to_the_supplier_and_switches_portal_access_on()
     {
         await ResetSupplierAsync(app, "SUPT2");
