@@ -2293,6 +2293,29 @@ CREATE TABLE IF NOT EXISTS subremittancedetail (
     TRANNO VARCHAR(30) NULL,
     AMOUNT DECIMAL(18,2) NULL
 );
+-- The subcontractor portal: legacy web logins, password reset links and the wash types of washbay orders.
+CREATE TABLE IF NOT EXISTS subwebaccessinfo (
+    autono INT AUTO_INCREMENT PRIMARY KEY,
+    emailaddress VARCHAR(255) NULL,
+    password VARCHAR(255) NULL,
+    subcode VARCHAR(20) NULL
+);
+CREATE TABLE IF NOT EXISTS subwebaccess_resets (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    email VARCHAR(255) NULL,
+    token VARCHAR(64) NULL,
+    expires_at DATETIME NULL,
+    created_at DATETIME NULL,
+    used_at DATETIME NULL
+);
+CREATE TABLE IF NOT EXISTS washtypes (
+    NO INT NOT NULL PRIMARY KEY,
+    NAME VARCHAR(100) NULL
+);
+CREATE TABLE IF NOT EXISTS washordertypes (
+    ORDERNO INT NOT NULL,
+    WASHTYPE INT NOT NULL
+);
 -- end area: suppliers
 
 -- area: procurement-stock
@@ -3682,6 +3705,10 @@ ALTER TABLE loadcons
     ADD COLUMN IF NOT EXISTS SAMOUNTDUE DECIMAL(18,2) NULL,
     ADD COLUMN IF NOT EXISTS DUEDATE DATE NULL;
 ALTER TABLE workemail ADD COLUMN IF NOT EXISTS access_approve_banking_details TINYINT(1) NULL DEFAULT 0;
+ALTER TABLE subsdepotprice ADD UNIQUE INDEX IF NOT EXISTS ux_subsdepotprice (crnumber, depotcode);
+ALTER TABLE washbaytrans ADD COLUMN IF NOT EXISTS DOCKET VARCHAR(30) NULL, ADD COLUMN IF NOT EXISTS CAPTUREDATETIME DATETIME NULL;
+ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS MERCHANTNAME VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS INVOICEDATE DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS CRE_DATE DATETIME NULL;
 -- end area: suppliers
 
 -- area: procurement-stock
