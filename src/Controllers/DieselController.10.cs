@@ -4,8 +4,6 @@ using Talnomex.Dashboard.Backend.Models;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class DieselController : ControllerBase
 {
     [HttpGet("monthly-report")]

@@ -7,8 +7,6 @@ using Dapper;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class DieselController : ControllerBase
 {
     /// <summary>

@@ -12,8 +12,6 @@ using Talnomex.Dashboard.Backend.Services.Interfaces;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class DieselController : ControllerBase
     {
         [ActionName("cancel")]

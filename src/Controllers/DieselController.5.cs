@@ -9,8 +9,6 @@ using System.Text.Json;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class DieselController : ControllerBase
     {
         /// <summary>

@@ -13,7 +13,6 @@ namespace Talnomex.Dashboard.Backend.Services;
 
 public partial class DieselInvoicingService : IDieselInvoicingService
 {
-    private readonly ILogger<DieselInvoicingService> _logger;
     /// <summary>
     /// Returns true only when this call itself cancelled the order and the whole transaction
     /// committed; false when the order was already cancelled or invoiced, or when any step failed.

@@ -8,7 +8,7 @@ using Talnomex.Dashboard.Backend.Security;
 
 namespace Talnomex.Dashboard.Backend.Services
 {
-    public class DieselInvoicingService : IDieselInvoicingService
+    public partial class DieselInvoicingService : IDieselInvoicingService
     {
         /// <summary>
         /// Settles or cancels local intercompany diesel orders from each partner's own records,
