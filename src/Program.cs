@@ -43,6 +43,7 @@ builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService
 // <non-conformance>
 // </non-conformance>
 // <intercompany-intake>
+builder.Services.AddHttpClient<IIntercompanyLoadService, IntercompanyLoadService>();
 // </intercompany-intake>
 // <intercompany-api>
 // </intercompany-api>
@@ -59,11 +60,16 @@ builder.Services.AddHostedService<DocumentIngestionWorker>();
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
-builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
+// The archive job keeps its status in the service, so one instance serves every request; it gets its
+// own audit writer, as the shared one is registered per request.
+builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>
+    ActivatorUtilities.CreateInstance<ArchiveTransportDocsService>(sp, ActivatorUtilities.CreateInstance<AuditService>(sp)));
 // </loads>
 // <contracts-invoicing>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
+builder.Services.AddScoped<IDocumentPdfService, DocumentPdfService>();
+builder.Services.AddScoped<ITaxInvoicePdfService, TaxInvoicePdfService>();
 // </contracts-invoicing>
 // <customers>
 builder.Services.AddScoped<ReceiptDeliveryService>();
@@ -81,6 +87,7 @@ builder.Services.AddScoped<IBankManagerService, BankManagerService>();
 // <ops-reports>
 // </ops-reports>
 // <employees>
+builder.Services.AddScoped<IDriverDocumentStorageService, DriverDocumentStorageService>();
 // </employees>
 
 var app = builder.Build();
