@@ -14,63 +14,6 @@ namespace Talnomex.Dashboard.Backend.Services
 {
     public partial class DieselInvoicingService : IDieselInvoicingService
     {
-        /// <summary>
-        /// Creates a Supplier Invoice for external Backweigh tickets (Mode 2).
-        /// </summary>
-        public async Task<InvoicingOperationResult> PostSingleSupplierInvoiceAsync(SingleSupplierInvoiceRequestDto request)
-        {
-            try
-            {
-                // 1. Fetch Custom Rate
-                decimal rate = 0;
-                using (var cmd = new MySqlCommand(@"
-                    SELECT Value FROM tblNepCustomFieldControl 
-                    WHERE Customer = @Cust AND Seq = 20097", _conn))
-                {
-                    cmd.Parameters.AddWithValue("@Cust", request.Customer);
-                    var res = await cmd.ExecuteScalarAsync();
-                    // If parsing fails, rate is left at 0, which makes unitPrice 0 and ends the
-                    // method early with no remote posting and no local row.
-                    decimal.TryParse(AppUtils.ToDecimalSafe(res.ToString()), out rate);
-                }
-
-                // MarkupPrice multiplies the rate rather than adding to it, e.g. rate 1.50 with
-                // markup 1.10 gives a unit price of 1.65.
-                decimal unitPrice = rate * request.MarkupPrice;
-                // A zero or negative price counts as success, not failure, so callers cannot tell
-                // a skipped posting from a sent one except by the "0 sent" text.
-                if (unitPrice <= 0) return InvoicingOperationResult.SuccessResult("0 sent");
-
-                // 2. Post to ICASubCon
-                var ica = new ICASubConSoapClient(ICASubConSoapClient.EndpointConfiguration.ICASubConSoap);
-                string remoteInvoice = await ica.PostSupplierInvoiceAsync(
-                    request.Supplier, request.Litres, unitPrice);
-
-                // 3. Insert into local shadow table
-                using var sync = new MySqlCommand(@"
-                    INSERT INTO tblOrderPostsOut (PostTime, OrderNo, Litres, Price, Pos, Posted, InvoiceNo, LoadID) 
-                    VALUES (NOW(), @OrderNo, @Litres, @Price, @Pos, 0, @Inv, @LoadID)", _conn);
-
-                sync.Parameters.AddWithValue("@OrderNo", request.OrderNo);
-                sync.Parameters.AddWithValue("@Litres", request.Litres);
-                sync.Parameters.AddWithValue("@Price", unitPrice);
-                sync.Parameters.AddWithValue("@Pos", request.Pos);
-                sync.Parameters.AddWithValue("@Inv", remoteInvoice);
-                sync.Parameters.AddWithValue("@LoadID", request.LoadId);
-
-                // This runs after the remote invoice exists; if the insert throws, the remote
-                // invoice stays posted but the catch reports failure.
-                await sync.ExecuteNonQueryAsync();
-
-                return InvoicingOperationResult.SuccessResult(remoteInvoice);
-            }
-            catch (Exception ex)
-            {
-                return InvoicingOperationResult.FailureResult(ex.Message);
-            }
-        }
-      
-
         public async Task<InvoicingOperationResult> CompleteIntercompanySettlementAndEmailAsync(
             int orderNo,
             string remoteInvoiceNo,

@@ -8,7 +8,7 @@ namespace Talnomex.Dashboard.Backend.Services
 {
     public partial class DieselInvoicingService : IDieselInvoicingService
     {
-        public async Task<InvoicingOperationResult> PostManualSupplierInvoiceAsync(ManualSupplierInvoiceRequestDto request)
+        public async Task<InvoicingOperationResult> PostSingleSupplierInvoiceAsync(SingleSupplierInvoiceRequestDto request)
         {
             // Validation happens before any connection is opened, so bad input costs no database
             // work.
