@@ -29,6 +29,7 @@ builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
 builder.Services.AddHttpClient<IWhatsAppGatewayService, WhatsAppGatewayService>();
 builder.Services.AddScoped<IDieselNotificationService, DieselNotificationService>();
+builder.Services.AddHttpClient<ITelegramBotService, TelegramBotService>();
 // </messaging>
 // <washbays>
 // </washbays>
@@ -37,6 +38,7 @@ Talnomex.Fleetwise.Classes.Sql.ConnectionString = builder.Configuration.GetConne
 // </maintenance-invoicing>
 // <maintenance-planning>
 builder.Services.AddScoped<IPreTripMaintenanceService, PreTripMaintenanceService>();
+builder.Services.AddHostedService<PreTripDailyDispatchBackgroundService>();
 // </maintenance-planning>
 // <assets-fleet>
 // </assets-fleet>
