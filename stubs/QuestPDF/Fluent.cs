@@ -243,6 +243,8 @@ namespace QuestPDF.Fluent
             return new ImageDescriptor();
         }
 
+        public static ImageDescriptor Image(this IContainer c, string filePath) => c.Image(File.ReadAllBytes(filePath));
+
         public static LineDescriptor LineHorizontal(this IContainer c, float thickness, Unit unit = Unit.Point)
         {
             var descriptor = new LineDescriptor();

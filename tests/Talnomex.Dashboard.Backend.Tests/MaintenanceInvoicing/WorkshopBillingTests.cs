@@ -7,7 +7,7 @@ namespace Talnomex.Dashboard.Backend.Tests.MaintenanceInvoicing;
 [Collection("app")]
 public class WorkshopBillingTests(TestApp app)
 {
-    [Fact(Skip = "MaintenanceInvoicingController.23.cs stays out until the QuestPDF stand-in has Image(string filePath)")]
+    [Fact]
     public async Task The_workshop_link_ages_posted_invoices_and_lists_job_card_lines_and_invoices()
     {
         await using (var db = app.Db())
