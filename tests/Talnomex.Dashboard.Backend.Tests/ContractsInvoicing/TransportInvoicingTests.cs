@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Tests.ContractsInvoicing;
 
@@ -58,6 +60,14 @@ public class TransportInvoicingTests(TestApp app)
         Assert.Contains("Lowveld Haulage", pdf);
         Assert.Contains("LH01GP", pdf);
         Assert.Contains("15,640.00", pdf);
+
+        using (var scope = app.Services.CreateScope())
+        {
+            var taxInvoice = PdfText.Extract(await scope.ServiceProvider.GetRequiredService<ITaxInvoicePdfService>().GenerateTaxInvoicePdfAsync(invoiceNo));
+            Assert.Contains($"Invoice #: {invoiceNo}", taxInvoice);
+            Assert.Contains("Invoiced Minerals", taxInvoice);
+            Assert.Contains("15640.00", taxInvoice);
+        }
 
         var credit = await client.PostAsJsonAsync($"{Base}/credit-note", new { invoiceNo, creditType = "FULL", reason = "Wrong weight", creditDate = "2026-03-12" });
         credit.EnsureSuccessStatusCode();
