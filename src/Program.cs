@@ -82,6 +82,7 @@ builder.Services.AddScoped<CustomerComplaintReportService>();
 // <procurement-stock>
 builder.Services.AddScoped<IInventoryService, InventoryService>();
 builder.Services.AddScoped<IStockAssemblyService, StockAssemblyService>();
+builder.Services.AddScoped<IProcurementService, ProcurementService>();
 // </procurement-stock>
 // <finance>
 builder.Services.AddScoped<IBankManagerService, BankManagerService>();

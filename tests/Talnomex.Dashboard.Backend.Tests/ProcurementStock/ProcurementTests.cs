@@ -11,7 +11,7 @@ public class ProcurementTests(TestApp app)
     private static async Task<JsonElement> Json(HttpResponseMessage response) =>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
 
-    [Fact(Skip = "blocked by diesel: ISupplierInvoiceValidator (ProcurementService and ProcurementController out of the build)")]
+    [Fact]
     public async Task Order_is_received_invoiced_and_partly_returned_to_the_supplier()
     {
         await using (var db = app.Db())
@@ -75,7 +75,7 @@ public class ProcurementTests(TestApp app)
         }
     }
 
-    [Fact(Skip = "blocked by diesel: ISupplierInvoiceValidator (ProcurementService and ProcurementController out of the build)")]
+    [Fact]
     public async Task Site_price_overrides_the_global_price_until_it_is_reverted()
     {
         await using (var db = app.Db())
