@@ -8,6 +8,7 @@ cd "$(dirname "$0")"
 PORT=${PORT:-5000} STUBS_PORT=${STUBS_PORT:-5081} DB=${TALNOMEX_DB:-talnomex}
 bash .ci/services-up
 mariadb -e "CREATE DATABASE IF NOT EXISTS \`$DB\`" && mariadb "$DB" < src/Database/schema.sql
+python3 -c "import sqlite3; sqlite3.connect('src/uploadsdb.db').executescript(open('src/Database/uploadsdb.sql').read())"
 export ConnectionStrings__DefaultConnection="Server=127.0.0.1;Port=3306;Database=$DB;User ID=talnomex;Password=talnomex;"
 dotnet build stubs/ExternalApis -v q -nologo
 (dotnet run --no-build --project stubs/ExternalApis -- --urls "http://127.0.0.1:$STUBS_PORT" >"/tmp/talnomex-stubs-$STUBS_PORT.log" 2>&1 &)

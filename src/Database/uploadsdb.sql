@@ -1,6 +1,6 @@
 -- SQLite tables of uploadsdb.db, the file (in the program's working directory) that the
 -- account-holder adjustment endpoints of ContractPriceAdjustmentsController.7.cs open.
--- Create it with: sqlite3 uploadsdb.db < src/Database/uploadsdb.sql
+-- start-backend.sh creates it (src/uploadsdb.db).
 CREATE TABLE IF NOT EXISTS ExcelUploads (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     UploadDateTime TEXT,
