@@ -57,6 +57,10 @@ builder.Services.AddHostedService<DocumentIngestionWorker>();
 // <fuel-tfn-pulls>
 // </fuel-tfn-pulls>
 // <fuel-providers>
+builder.Services.AddScoped<IMelnezoService, MelnezoService>();
+builder.Services.AddHttpClient<ITungstenService, TungstenService>();
+builder.Services.AddHttpClient<IRpsService, RpsService>();
+builder.Services.AddHttpClient<ITdnService, TdnService>();
 // </fuel-providers>
 // <fuel-depots>
 // </fuel-depots>

@@ -22,15 +22,18 @@ namespace Talnomex.Dashboard.Backend.Controllers
         private readonly IMelnezoService _melnezoService;
         private readonly IHttpClientFactory _httpClientFactory;
         private static readonly HttpClient _fallbackHttpClient = new HttpClient();
+        private readonly IConfiguration _configuration;
 
         public MelnezoController(
             DbConnectionFactory dbConnectionFactory,
             IMelnezoService melnezoService,
-            IHttpClientFactory httpClientFactory = null)
+            IHttpClientFactory httpClientFactory = null,
+            IConfiguration configuration = null)
         {
             _dbConnectionFactory = dbConnectionFactory;
             _melnezoService = melnezoService;
             _httpClientFactory = httpClientFactory;
+            _configuration = configuration;
         }
 
         private static string DecryptIfNeeded(string raw)
@@ -145,7 +148,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
         private async Task<(string apiUrl, string apiKey)> ResolveTfflCredentialsAsync(IDbConnection connection, string supplierCode = null)
         {
-            var apiUrl = "https://tffl-api.co.za/api/external";
+            var apiUrl = _configuration?["ExternalApis:Tffl"] ?? "";
             var apiKey = string.Empty;
 
             // 1. Master Server Credentials (apiservers row where apino = 6)

@@ -59,7 +59,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
 
             var result = await _tdnService.ProvisionVehicleAsync(regNo, organisationId);
-            return result ? Ok(new ApiResponse<bool, string>(true, "Vehicle provisioned successfully")) : BadRequest(new ApiResponse<bool, string>(false, "Failed to provision vehicle"));
+            return result ? Ok(ApiResponse<bool>.Success(true, "Vehicle provisioned successfully")) : BadRequest(ApiResponse<bool>.Error("Failed to provision vehicle"));
         }
 
         [HttpPost("provision-driver")]
@@ -71,7 +71,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
 
             var result = await _tdnService.ProvisionDriverAsync(driverCode, cellNumber ?? "", organisationId);
-            return result ? Ok(new ApiResponse<bool, string>(true, "Driver provisioned successfully")) : BadRequest(new ApiResponse<bool, string>(false, "Failed to provision driver"));
+            return result ? Ok(ApiResponse<bool>.Success(true, "Driver provisioned successfully")) : BadRequest(ApiResponse<bool>.Error("Failed to provision driver"));
         }
     }
 }

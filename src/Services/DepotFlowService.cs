@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Dapper;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Talnomex.Dashboard.Backend.Database;
 
@@ -17,13 +18,15 @@ public class DepotFlowService : IDepotFlowService
     private readonly HttpClient _httpClient;
     private readonly ILogger<DepotFlowService> _logger;
     private readonly IApiErrorLogger? _apiErrorLogger;
+    private readonly IConfiguration _configuration;
 
-    public DepotFlowService(DbConnectionFactory dbConnectionFactory, HttpClient httpClient, ILogger<DepotFlowService> logger, IApiErrorLogger? apiErrorLogger = null)
+    public DepotFlowService(DbConnectionFactory dbConnectionFactory, HttpClient httpClient, ILogger<DepotFlowService> logger, IConfiguration configuration, IApiErrorLogger? apiErrorLogger = null)
     {
         _dbConnectionFactory = dbConnectionFactory;
         _httpClient = httpClient;
         _logger = logger;
         _apiErrorLogger = apiErrorLogger;
+        _configuration = configuration;
     }
 
     private async Task<(string BaseUrl, string ApiKey)> GetApiCredentialsAsync(IDbConnection connection)
@@ -31,7 +34,7 @@ public class DepotFlowService : IDepotFlowService
         // Row 12 of apiservers holds the depot service settings; when the row or its columns are
         // missing, the default URL and an empty key are used, so no Authorization header is sent.
         var apiServer = await connection.QueryFirstOrDefaultAsync<dynamic>("SELECT * FROM apiservers WHERE apino = 12");
-        string baseUrl = Convert.ToString(apiServer?.apiurl ?? "https://api.depotflow.co.za");
+        string baseUrl = Convert.ToString(apiServer?.apiurl ?? _configuration["ExternalApis:DepotFlow"]);
         string apiKey = Convert.ToString(apiServer?.apikey ?? "");
         return (baseUrl, apiKey);
     }

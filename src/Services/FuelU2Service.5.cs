@@ -24,7 +24,7 @@ namespace Talnomex.Dashboard.Backend.Services
         /// log row is written on every exit path, including the disabled and missing-service early
         /// returns.
         /// </summary>
-        public async Task<FuelU2PullResultDto> PullPendingInvoicesAsync(string triggerType, string? triggeredBy, CancellationToken cancellationToken = default)
+        public async Task<FuelU2PullResultDto> PullAndFinalizeOrdersAsync(string triggerType, string? triggeredBy, CancellationToken cancellationToken = default)
         {
             var started = DateTime.Now;
             var result = new FuelU2PullResultDto();

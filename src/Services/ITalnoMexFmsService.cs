@@ -28,29 +28,29 @@ public interface ITalnoMexFmsService
     Task<List<JalroDexRemoteDepotDto>> GetRemoteDepotsAsync(object depot);
 
     // ─── Local SOS (inter-company) FMS push / cancel ─────────────────────────
-    Task<(bool Success, string? FmsOrderNo, string Error)> PushFmsFuelSystemOrderAsync(
+    Task<(bool success, string? apiRef, string? errorMessage)> PushFmsFuelSystemOrderAsync(
         System.Data.IDbConnection connection, int orderNo, string horseRegNo, string subCode,
         DateTime orderDate, decimal orderLiter, object depot);
     /// <summary>
     /// Cancel takes a nullable FMS order number, so an order whose push returned none can still be
     /// cancelled.
     /// </summary>
-    Task<(bool Success, string Error)> CancelFmsFuelSystemOrderAsync(
+    Task<(bool Success, string ErrorMessage)> CancelFmsFuelSystemOrderAsync(
         System.Data.IDbConnection connection, int orderNo, string horseRegNo, string subCode,
         string? fmsOrderNo, object depot);
 
     // ─── TFfL SOS (inter-company) push / cancel ─────
-    Task<(bool Success, string? TfflRef, string? ErrorMessage, string? RawJson)> PushTfflOrderAsync(
+    Task<(bool Ok, string Message, string? RefNo, string RequestXml)> PushTfflOrderAsync(
         System.Data.IDbConnection connection, int orderNo, string horseRegNo,
         decimal orderLiter, object depot);
     /// <summary>
     /// Needs the reference returned by PushTfflOrderAsync.
     /// </summary>
-    Task<(bool Success, string Error)> CancelTfflOrderAsync(
+    Task<(bool Ok, string Message)> CancelTfflOrderAsync(
         System.Data.IDbConnection connection, int orderNo, string tfflRef, object depot);
 
     // ─── MelneZo SOS (inter-company) push / cancel ─────
-    Task<(bool Success, string? MelnezoRef, string Error, string RawJson)> PushMelnezoOrderAsync(
+    Task<(bool Success, string ReferenceNo, string RequestBody, string ResponseBody)> PushMelnezoOrderAsync(
         System.Data.IDbConnection connection,
         int orderNo,
         string horseRegNo,
@@ -61,7 +61,7 @@ public interface ITalnoMexFmsService
     /// <summary>
     /// Takes the same order fields as the push, instead of a remote reference.
     /// </summary>
-    Task<(bool Success, string Error)> CancelMelnezoOrderAsync(
+    Task<(bool Ok, string Note)> CancelMelnezoOrderAsync(
         System.Data.IDbConnection connection,
         int orderNo,
         string horseRegNo,

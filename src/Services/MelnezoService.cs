@@ -38,23 +38,23 @@ namespace Talnomex.Dashboard.Backend.Services
         /// </summary>
         private static readonly HttpClient _httpClient = new HttpClient();
         private readonly IApiErrorLogger? _apiErrorLogger;
+        private readonly IConfiguration? _configuration;
 
-        private const string LiveBaseUrl = "https://otr.melnezo.co.za";
-        private const string TestBaseUrl = "https://otrsup.melnezo.co.za";
 
         /// <summary>
         /// The logger is optional and isn't called anywhere in this class.
         /// </summary>
-        public MelnezoService(IApiErrorLogger? apiErrorLogger = null)
+        public MelnezoService(IApiErrorLogger? apiErrorLogger = null, IConfiguration? configuration = null)
         {
             _apiErrorLogger = apiErrorLogger;
+            _configuration = configuration;
         }
 
         private string GetBaseUrl(string environment)
         {
             // Only "TEST" in any casing selects the test host. Null, empty or any other value,
             // such as "QA", falls through to live, so a typo sends real orders.
-            return environment?.Equals("TEST", StringComparison.OrdinalIgnoreCase) == true ? TestBaseUrl : LiveBaseUrl;
+            return environment?.Equals("TEST", StringComparison.OrdinalIgnoreCase) == true ? _configuration?["ExternalApis:MelnezoTest"] ?? "" : _configuration?["ExternalApis:Melnezo"] ?? "";
         }
 
         // Standard Melnezo error codes mapping

@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Dapper;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Talnomex.Dashboard.Backend.Database;
 
@@ -18,6 +19,7 @@ namespace Talnomex.Dashboard.Backend.Services
         private readonly HttpClient _httpClient;
         private readonly ILogger<RpsService> _logger;
         private readonly IApiErrorLogger _apiErrorLogger;
+        private readonly IConfiguration _configuration;
 
         /// <summary>
         /// apiErrorLogger is optional and is stored even when null.
@@ -26,12 +28,14 @@ namespace Talnomex.Dashboard.Backend.Services
             DbConnectionFactory dbConnectionFactory,
             HttpClient httpClient,
             ILogger<RpsService> logger,
+            IConfiguration configuration,
             IApiErrorLogger? apiErrorLogger = null)
         {
             _dbConnectionFactory = dbConnectionFactory;
             _httpClient = httpClient;
             _logger = logger;
             _apiErrorLogger = apiErrorLogger!;
+            _configuration = configuration;
         }
 
         /// <summary>
@@ -41,7 +45,7 @@ namespace Talnomex.Dashboard.Backend.Services
         /// </summary>
         private async Task<(string BaseUrl, string ApiKey, string ContractorAccountNo)> GetApiCredentialsAsync(IDbConnection connection, string? rpsSupplier = null)
         {
-            string baseUrl = "https://dieselrps.fueltronic.co.za/api/v1";
+            string baseUrl = _configuration["ExternalApis:Rps"] ?? "";
             string apiKey = "";
             string contractorAccountNo = "";
 

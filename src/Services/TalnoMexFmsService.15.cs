@@ -12,7 +12,7 @@ using Talnomex.Dashboard.Backend.Utility;
 
 namespace Talnomex.Dashboard.Backend.Services
 {
-    public class TalnoMexFmsService : ITalnoMexFmsService
+    public partial class TalnoMexFmsService : ITalnoMexFmsService
     {
         public async Task<(bool Success, string Message, string? Lpon, string? StatusCode)> PushOrderAsync(
             IDbConnection connection,

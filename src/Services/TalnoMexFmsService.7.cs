@@ -18,7 +18,7 @@ namespace Talnomex.Dashboard.Backend.Services
     /// Every result carries the URL, login, account, registration number and prefix resolved so
     /// far, even on failure; the message is null only on success.
     /// </summary>
-    public class TalnoMexFmsService : ITalnoMexFmsService
+    public partial class TalnoMexFmsService : ITalnoMexFmsService
     {
         /// <summary>
         /// Resolve FMS Fuel System (apino = 2) credentials and SubCode-accountno mapping.

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Net.Http;
 using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Configuration;
 
 namespace Talnomex.Dashboard.Backend.Services;
 
@@ -17,12 +18,14 @@ public class TdnService : ITdnService
     private readonly IMemoryCache _memoryCache;
     private readonly ILogger<TdnService> _logger;
     private readonly IApiErrorLogger? _apiErrorLogger;
+    private readonly IConfiguration _configuration;
 
     public TdnService(
         DbConnectionFactory dbConnectionFactory,
         HttpClient httpClient,
         IMemoryCache memoryCache,
         ILogger<TdnService> logger,
+        IConfiguration configuration,
         IApiErrorLogger? apiErrorLogger = null)
     {
         _dbConnectionFactory = dbConnectionFactory;
@@ -30,6 +33,7 @@ public class TdnService : ITdnService
         _memoryCache = memoryCache;
         _logger = logger;
         _apiErrorLogger = apiErrorLogger;
+        _configuration = configuration;
     }
 
     private async Task<(string ApiUrl, string AccessTokenUrl, string ClientId, string ClientSecret, string OrgId)> GetApiCredentialsAsync(IDbConnection connection)
@@ -37,7 +41,7 @@ public class TdnService : ITdnService
         // Credentials come from the apiservers row with apino 8. Without that row the default URL
         // is used with empty client id, secret and organisation id.
         var row = await connection.QueryFirstOrDefaultAsync("SELECT * FROM apiservers WHERE apino = 8");
-        string apiUrl = row?.apiurl?.ToString() ?? "https://api.tdn.co.za";
+        string apiUrl = row?.apiurl?.ToString() ?? _configuration["ExternalApis:Tdn"];
         // With no separate token URL configured, the token endpoint is derived from the API URL,
         // giving ".../token".
         string accessTokenUrl = row?.accesstokenurl?.ToString() ?? apiUrl.TrimEnd('/');

@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Dapper;
 using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Talnomex.Dashboard.Backend.Database;
@@ -21,12 +22,14 @@ namespace Talnomex.Dashboard.Backend.Services
         private readonly IMemoryCache _memoryCache;
         private readonly ILogger<TungstenService> _logger;
         private readonly IApiErrorLogger? _apiErrorLogger;
+        private readonly IConfiguration _configuration;
 
         public TungstenService(
             DbConnectionFactory dbConnectionFactory,
             HttpClient httpClient,
             IMemoryCache memoryCache,
             ILogger<TungstenService> logger,
+            IConfiguration configuration,
             IApiErrorLogger? apiErrorLogger = null)
         {
             _dbConnectionFactory = dbConnectionFactory;
@@ -34,6 +37,7 @@ namespace Talnomex.Dashboard.Backend.Services
             _memoryCache = memoryCache;
             _logger = logger;
             _apiErrorLogger = apiErrorLogger;
+            _configuration = configuration;
         }
 
         private async Task<(string apiUrl, string stId, string username, string password)> GetApiCredentialsAsync(System.Data.IDbConnection connection)
@@ -41,7 +45,7 @@ namespace Talnomex.Dashboard.Backend.Services
             // Only the first matching row is read. Without a row the default URL and empty
             // credentials are used, and the x-api-key header is then left out.
             var apiServer = await connection.QueryFirstOrDefaultAsync("SELECT * FROM apiservers WHERE apino = 13");
-            string apiUrl = Convert.ToString(apiServer?.apiurl ?? "https://api.tungsten.co.za");
+            string apiUrl = Convert.ToString(apiServer?.apiurl ?? _configuration["ExternalApis:Tungsten"]);
             string stId = Convert.ToString(apiServer?.apikey ?? "");
             string username = Convert.ToString(apiServer?.apiuser ?? "");
             string password = Convert.ToString(apiServer?.apipassword ?? "");

@@ -1,0 +1,39 @@
+// Stand-in for the Diesel RPS virtual-card API of dieselrps.fueltronic.co.za/api/v1 ("ExternalApis:Rps")
+// that RpsService calls. Depots are read from "Rps/depots" (items {"id", "name"}, put in the Store by
+// the person or test running it); orders are kept in "Rps/orders" with an RPS id and order number, and
+// a cancel (PATCH) marks a stored open order cancelled and refuses any other.
+using System.Text.Json.Nodes;
+
+namespace ExternalApis;
+
+public class RpsApi : IStubApi
+{
+    public void Map(IEndpointRouteBuilder app)
+    {
+        app.MapGet("/Rps/depots", (Store store) =>
+            Results.Json(new JsonObject { ["data"] = new JsonArray(store.List("Rps/depots").Select(d => (JsonNode)new JsonObject { ["id"] = d["id"]?.DeepClone(), ["name"] = d["name"]?.ToString() }).ToArray()) }));
+
+        app.MapPost("/Rps/orders", async (HttpRequest request, Store store) =>
+        {
+            var body = await JsonNode.ParseAsync(request.Body) as JsonObject ?? new JsonObject();
+            if (string.IsNullOrWhiteSpace(body["account_number"]?.ToString()))
+                return Results.Json(new JsonObject { ["message"] = "account_number is required" }, statusCode: 422);
+            var order = store.Add("Rps/orders", new JsonObject { ["request"] = body, ["status"] = "open" });
+            var id = order["id"]!.GetValue<int>();
+            order["order_number"] = "RPS" + id.ToString("D6");
+            return Results.Json(new JsonObject
+            {
+                ["data"] = new JsonObject { ["id"] = id, ["order_number"] = order["order_number"]!.ToString(), ["reference_number"] = body["reference_number"]?.ToString() }
+            }, statusCode: 201);
+        });
+
+        app.MapMethods("/Rps/orders/{id:int}/cancel", new[] { "PATCH" }, (int id, Store store) =>
+        {
+            var order = store.List("Rps/orders").FirstOrDefault(o => o["id"]?.GetValue<int>() == id);
+            if (order == null) return Results.Json(new JsonObject { ["message"] = "Order not found" }, statusCode: 404);
+            if (order["status"]?.ToString() != "open") return Results.Json(new JsonObject { ["message"] = "Order is not open" }, statusCode: 409);
+            order["status"] = "cancelled";
+            return Results.Json(new JsonObject { ["data"] = new JsonObject { ["id"] = id, ["status"] = "cancelled" } });
+        });
+    }
+}

@@ -1,0 +1,35 @@
+// Stand-in for the TFFL external orders API of tffl-api.co.za/api/external ("ExternalApis:Tffl") that
+// the Melnezo controller's TFFL branch and the FMS link call. Orders posted with an x-api-key are kept
+// in "Tffl/orders" and answered with their id and order number; cancelling (POST .../cancel or DELETE)
+// marks a stored open order cancelled and refuses any other.
+using System.Text.Json.Nodes;
+
+namespace ExternalApis;
+
+public class TfflApi : IStubApi
+{
+    public void Map(IEndpointRouteBuilder app)
+    {
+        app.MapPost("/Tffl/orders", async (HttpRequest request, Store store) =>
+        {
+            if (string.IsNullOrWhiteSpace(request.Headers["x-api-key"])) return Results.Json(new JsonObject { ["detail"] = "Invalid API key" }, statusCode: 401);
+            var body = await JsonNode.ParseAsync(request.Body) as JsonObject ?? new JsonObject();
+            var order = store.Add("Tffl/orders", new JsonObject { ["apiKey"] = request.Headers["x-api-key"].ToString(), ["body"] = body, ["status"] = "OPEN" });
+            order["orderNumber"] = "TF" + order["id"]!.GetValue<int>().ToString("D6");
+            return Results.Json(new JsonObject { ["id"] = order["id"]!.GetValue<int>(), ["orderNumber"] = order["orderNumber"]!.ToString() }, statusCode: 201);
+        });
+
+        app.MapPost("/Tffl/orders/{reference}/cancel", (string reference, HttpRequest request, Store store) => Cancel(reference, request, store));
+        app.MapDelete("/Tffl/orders/{reference}", (string reference, HttpRequest request, Store store) => Cancel(reference, request, store));
+    }
+
+    private static IResult Cancel(string reference, HttpRequest request, Store store)
+    {
+        if (string.IsNullOrWhiteSpace(request.Headers["x-api-key"])) return Results.Json(new JsonObject { ["detail"] = "Invalid API key" }, statusCode: 401);
+        var order = store.List("Tffl/orders").FirstOrDefault(o => o["id"]?.ToString() == reference || o["orderNumber"]?.ToString() == reference);
+        if (order == null) return Results.Json(new JsonObject { ["detail"] = "Order not found" }, statusCode: 404);
+        if (order["status"]?.ToString() != "OPEN") return Results.Json(new JsonObject { ["detail"] = "Order is not open" }, statusCode: 409);
+        order["status"] = "CANCELLED";
+        return Results.Json(new JsonObject { ["id"] = order["id"]!.GetValue<int>(), ["status"] = "CANCELLED" });
+    }
+}
