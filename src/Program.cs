@@ -55,6 +55,7 @@ builder.Services.AddScoped<ISupplierInvoiceValidator, SupplierInvoiceValidator>(
 builder.Services.AddHostedService<DocumentIngestionWorker>();
 // </diesel>
 // <fuel-tfn-pulls>
+builder.Services.AddHttpClient<ITfnService, TfnService>();
 // </fuel-tfn-pulls>
 // <fuel-providers>
 // </fuel-providers>

@@ -3499,6 +3499,9 @@ ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS suspended VARCHAR(1) NULL;
 -- end area: diesel
 
 -- area: fuel-tfn-pulls
+ALTER TABLE apiservers ADD COLUMN IF NOT EXISTS apidescription VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS apiurl VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS apiuser VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS apipassword VARCHAR(255) NULL,
+    ADD COLUMN IF NOT EXISTS apikey VARCHAR(255) NULL, ADD COLUMN IF NOT EXISTS apiaccount VARCHAR(100) NULL;
 -- end area: fuel-tfn-pulls
 
 -- area: fuel-providers

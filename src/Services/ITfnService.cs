@@ -64,12 +64,12 @@ public interface ITfnService
     /// <summary>
     /// Get transactions with their associated utilised order details.
     /// </summary>
-    Task<(bool Success, int Count, string? Message, string? DataType, List<TfnTransactionDetailsDto> Data)> GetTransactionsWithUtilisedOrdersDetailsAsync(string environment, string username, string password, string customerNumber, DateTime capturedDateAfter, DateTime? capturedDateUntil = null);
+    Task<(bool Success, int HttpStatusCode, string ErrorMessage, string RawPayload, List<TfnTransactionDetailsDto> Transactions)> GetTransactionsWithUtilisedOrdersDetailsAsync(string environment, string username, string password, string customerNumber, DateTime capturedDateAfter, DateTime? capturedDateUntil = null);
 
     /// <summary>
     /// Fetches transactions captured after a date together with their details.
     /// </summary>
-    Task<(bool Success, int Count, string? Message, string? DataType, List<TfnTransactionDetailsDto> Data)> FetchTransactionsDetailsAsync(string environment, string username, string password, string customerNumber, DateTime capturedDateAfter);
+    Task<(bool Success, int HttpStatusCode, string ErrorMessage, string RawPayload, List<TfnTransactionDetailsDto> Transactions)> FetchTransactionsDetailsAsync(string environment, string username, string password, string customerNumber, DateTime capturedDateAfter);
 
     /// <summary>Returns the virtual fuel-card number assigned to a specific vehicle registration.</summary>
     Task<string?> GetVirtualCardNumberAsync(string environment, string username, string password, string customerNumber, string vehicleRegistration);

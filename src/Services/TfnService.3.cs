@@ -282,7 +282,7 @@ public partial class TfnService : ITfnService
         }
     }
 
-    public async Task<(bool Success, int StatusCode, string Message, string RawResponse, List<TfnTransactionDetailsDto> TransactionData)> GetUtilisedTransactionsAsync(
+    public async Task<(bool Success, int HttpStatusCode, string ErrorMessage, string RawPayload, List<TfnTransactionDetailsDto> Transactions)> GetTransactionsWithUtilisedOrdersDetailsAsync(
         string environment,
         string username,
         string password,

@@ -176,7 +176,7 @@ namespace Talnomex.Dashboard.Backend.Services
         /// Returns a tuple instead of throwing. Every failure path yields Success false and an
         /// empty, non-null Items list.
         /// </summary>
-        public async Task<(bool Success, int StatusCode, string Message, string RawJson, List<TfnTransactionDetailsDto> Items)> FetchTransactionsDetailsAsync(string environment, string username, string password, string customerNumber, DateTime capturedDateAfter)
+        public async Task<(bool Success, int HttpStatusCode, string ErrorMessage, string RawPayload, List<TfnTransactionDetailsDto> Transactions)> FetchTransactionsDetailsAsync(string environment, string username, string password, string customerNumber, DateTime capturedDateAfter)
         {
             try
             {
