@@ -59,6 +59,7 @@ builder.Services.AddHostedService<DocumentIngestionWorker>();
 // <fuel-providers>
 // </fuel-providers>
 // <fuel-depots>
+builder.Services.AddScoped<ISupplyDataService, SupplyDataService>();
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();

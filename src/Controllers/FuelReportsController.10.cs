@@ -2,7 +2,6 @@ using Dapper;
 using Microsoft.AspNetCore.Mvc;
 using MySqlConnector;
 using Talnomex.Dashboard.Backend.Services;
-using DapperUtils = Talnomex.Dashboard.Backend.Services.DapperUtils;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 

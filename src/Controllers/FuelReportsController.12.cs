@@ -5,9 +5,6 @@ using MySqlConnector;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
-[Route("api/fuel-reports")]
 public partial class FuelReportsController(IConfiguration config) : ControllerBase
 {
     /// <summary>
@@ -32,7 +29,7 @@ public partial class FuelReportsController(IConfiguration config) : ControllerBa
     {
         const string sql = "SELECT Code as Value, Description as Text FROM admindef WHERE code1 = 'EMPTYPE' ORDER By Code";
         using var conn = new MySqlConnection(GetConn());
-        var departments = await conn.QueryAsync<LookupItemDto>(sql);
+        var departments = await conn.QueryAsync(sql);
 
         return Ok(departments);
     }
@@ -64,6 +61,31 @@ public partial class FuelReportsController(IConfiguration config) : ControllerBa
         var results = (await conn.QueryAsync(sql, parameters)).ToList();
 
         return Ok(results);
+    }
+
+    /// <summary>
+    /// The SQL and parameters of one report type of GetReportTypes. employee_gallons ranks the
+    /// employees by the fuel issued to them in the range, optionally of one employee type.
+    /// </summary>
+    private static (string Sql, object Parameters) BuildReportQuery(string reportType, DateTime start, DateTime end, int? employeeType)
+    {
+        switch (reportType)
+        {
+            case "employee_gallons":
+                var sql = @"
+                    SELECT dr.DRIVERNO AS EmployeeNo,
+                           COALESCE(NULLIF(TRIM(dr.FULLNAMES), ''), CONCAT(dr.DRIVERNAMES, ' ', dr.DRIVERSURENAME)) AS EmployeeName,
+                           COUNT(d.ODERNO) AS Issues,
+                           SUM(d.ORDERLITER) AS Gallons
+                    FROM dieseltrans d
+                    INNER JOIN drivers dr ON d.DRIVERNUMBER = dr.DRIVERNO
+                    WHERE d.CANCELORDER != 'Y' AND d.ORDERDATE >= @Start AND d.ORDERDATE <= @End";
+                if (employeeType.HasValue) sql += " AND dr.EMPLOYEETYPE = @EmployeeType";
+                sql += " GROUP BY dr.DRIVERNO, EmployeeName ORDER BY Gallons DESC";
+                return (sql, new { Start = start, End = end, EmployeeType = employeeType });
+            default:
+                throw new ArgumentOutOfRangeException(nameof(reportType), reportType, "Unknown report type.");
+        }
     }
 
     /// <summary>

@@ -10,10 +10,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
     /// Both routes reach the same actions: "api/FuelReports" comes from the class name, so renaming
     /// the class changes it, while "api/fuel-reports" stays fixed.
     /// </summary>
-    [ApiController]
-    [Route("api/[controller]")]
-    [Route("api/fuel-reports")]
-    public class FuelReportsController : ControllerBase
+    public partial class FuelReportsController : ControllerBase
     {
         [HttpGet("reports")]
         public IActionResult GetReports()

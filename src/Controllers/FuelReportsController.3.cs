@@ -5,9 +5,6 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    [Route("api/fuel-reports")]
     public partial class FuelReportsController : ControllerBase
     {
         /// <summary>

@@ -7,9 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    [Route("api/fuel-reports")]
     public partial class FuelReportsController : ControllerBase
     {
         [HttpGet("vehicle-consumption-loads-washes")]
@@ -193,7 +190,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // fleetToRegMap is passed by ref, so this call may change the map seen by the wash
                 // loop that follows.
-                string matched = NormalizeVehicleReg(laneLoadReg, laneLoadFleet, ref fleetToRegMap);
+                string matched = ResolveCanonicalRegistration(laneLoadReg, laneLoadFleet, ref laneLoadReg, ref regSet, ref fleetToRegMap);
 
                 // Loads that resolve to no registration are dropped and count toward no vehicle.
                 if (!string.IsNullOrEmpty(matched))
@@ -233,7 +230,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 string laneWashReg = ((string)(wr.RegNo?.ToString()));
                 string laneWashFleet = ((string)(wr.FleetNo?.ToString()));
                 
-                string matched = NormalizeVehicleReg(laneWashReg, laneWashFleet, ref fleetToRegMap);
+                string matched = ResolveCanonicalRegistration(laneWashReg, laneWashFleet, ref laneWashReg, ref regSet, ref fleetToRegMap);
 
                 if (!string.IsNullOrEmpty(matched))
                 {

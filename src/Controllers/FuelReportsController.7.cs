@@ -4,9 +4,6 @@ using MySqlConnector;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/fuel-reports")]
-[Route("api/[controller]")]
 public partial class FuelReportsController : ControllerBase
 {
     [HttpPut("orders/{orderNo}")]
@@ -135,7 +132,7 @@ public partial class FuelReportsController : ControllerBase
         // invoiced, matching what was written.
         DateTime orderDate = isCompletedOrInvoiced ? oldOrderDate : (dto.OrderDate.HasValue ? dto.OrderDate.Value.Date : oldOrderDate);
         TimeSpan orderTime = existing.ORDERTIME is TimeSpan tsTime ? tsTime : 
-                             (TimeSpan.TryParse(Convert.ToString(existing.ORDERTIME ?? ""), out var tsParsed) ? tsParsed : TimeSpan.Zero);
+                             (TimeSpan.TryParse(Convert.ToString(existing.ORDERTIME ?? ""), out TimeSpan tsParsed) ? tsParsed : TimeSpan.Zero);
 
         // The previous reading is the latest earlier non-cancelled order for the same vehicle with
         // a positive odometer. Order date, then time, then order number break ties, so two orders

@@ -15,10 +15,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
         private readonly DbConnectionFactory _dbConnectionFactory;
         private readonly IAuditService _auditService;
 
-        public FuelReportsController(DbConnectionFactory dbConnectionFactory, IAuditService auditService)
+        [Microsoft.Extensions.DependencyInjection.ActivatorUtilitiesConstructor]
+        public FuelReportsController(DbConnectionFactory dbConnectionFactory, IAuditService auditService, ISupplyDataService supplyDataService, ILogger<FuelReportsController> logger, IConfiguration config) : this(config)
         {
             _dbConnectionFactory = dbConnectionFactory;
             _auditService = auditService;
+            _supplyDataService = supplyDataService;
+            _logger = logger;
         }
 
         /// <summary>

@@ -1717,6 +1717,7 @@ CREATE TABLE IF NOT EXISTS diesel_depots_payments (
 -- end area: fuel-providers
 
 -- area: fuel-depots
+CREATE TABLE IF NOT EXISTS admindef (CODE INT, DESCRIPTION VARCHAR(100), code1 VARCHAR(20));
 -- end area: fuel-depots
 
 -- area: loads
@@ -3505,6 +3506,8 @@ ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS suspended VARCHAR(1) NULL;
 -- end area: fuel-providers
 
 -- area: fuel-depots
+ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS asset_type VARCHAR(20), ADD COLUMN IF NOT EXISTS burn_rate_lh DECIMAL(18,4), ADD COLUMN IF NOT EXISTS externaldocket VARCHAR(50);
+ALTER TABLE jobcardtypes ADD COLUMN IF NOT EXISTS washcost CHAR(1);
 -- end area: fuel-depots
 
 -- area: loads
