@@ -3508,6 +3508,8 @@ ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS suspended VARCHAR(1) NULL;
 -- area: fuel-depots
 ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS asset_type VARCHAR(20), ADD COLUMN IF NOT EXISTS burn_rate_lh DECIMAL(18,4), ADD COLUMN IF NOT EXISTS externaldocket VARCHAR(50);
 ALTER TABLE jobcardtypes ADD COLUMN IF NOT EXISTS washcost CHAR(1);
+ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS canceldate DATETIME, ADD COLUMN IF NOT EXISTS tfnpushed VARCHAR(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS tfnerrormsg TEXT;
+ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS tfnsuppliercode VARCHAR(20), ADD COLUMN IF NOT EXISTS tfndepotcode INT;
 -- end area: fuel-depots
 
 -- area: loads
