@@ -64,6 +64,7 @@ builder.Services.AddHttpClient<IRpsService, RpsService>();
 builder.Services.AddHttpClient<ITdnService, TdnService>();
 // </fuel-providers>
 // <fuel-depots>
+builder.Services.AddScoped<ISupplyDataService, SupplyDataService>();
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();

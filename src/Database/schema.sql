@@ -1724,6 +1724,7 @@ CREATE TABLE IF NOT EXISTS tffl_depots (tffl_depot_id INT PRIMARY KEY, tffl_depo
 -- end area: fuel-providers
 
 -- area: fuel-depots
+CREATE TABLE IF NOT EXISTS admindef (CODE INT, DESCRIPTION VARCHAR(100), code1 VARCHAR(20));
 -- end area: fuel-depots
 
 -- area: loads
@@ -3682,6 +3683,10 @@ ALTER TABLE truckinfo ADD COLUMN IF NOT EXISTS TDNvehicleId VARCHAR(50) NULL;
 -- end area: fuel-providers
 
 -- area: fuel-depots
+ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS asset_type VARCHAR(20), ADD COLUMN IF NOT EXISTS burn_rate_lh DECIMAL(18,4), ADD COLUMN IF NOT EXISTS externaldocket VARCHAR(50);
+ALTER TABLE jobcardtypes ADD COLUMN IF NOT EXISTS washcost CHAR(1);
+ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS canceldate DATETIME, ADD COLUMN IF NOT EXISTS tfnpushed VARCHAR(1) DEFAULT 'N', ADD COLUMN IF NOT EXISTS tfnerrormsg TEXT;
+ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS tfnsuppliercode VARCHAR(20), ADD COLUMN IF NOT EXISTS tfndepotcode INT;
 -- end area: fuel-depots
 
 -- area: loads
