@@ -7,8 +7,6 @@ using Microsoft.AspNetCore.Http;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/transport/reports/fixed-variable-cost")]
     public partial class FixedVariableCostReportController : ControllerBase
     {
         /// <summary>

@@ -8,8 +8,6 @@ using MySqlConnector;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/transport/reports/fixed-variable-cost")]
     public partial class FixedVariableCostReportController : ControllerBase
     {
         /// <summary>

@@ -7,12 +7,29 @@ using MySqlConnector;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/transport/reports/fixed-variable-cost")]
     public partial class FixedVariableCostReportController : ControllerBase
     {
+        private static (decimal SlotRate, decimal KmRate, decimal KgRate) ResolveContractRates(
+            List<dynamic> priceRows,
+            int contractNo,
+            DateTime loadDt)
+            => new ClientPriceLookup(priceRows).GetRates(contractNo, loadDt);
+
         private sealed partial class ClientPriceLookup
         {
+            private readonly List<dynamic> clientPriceRows;
+            private readonly decimal defaultSlotRate;
+            private readonly decimal defaultKmRate;
+
+            // The rows come newest start date first, so the defaults are the client's most
+            // recent positive slot and km prices, as in GetReport.
+            internal ClientPriceLookup(List<dynamic> priceRows)
+            {
+                clientPriceRows = priceRows;
+                defaultSlotRate = priceRows.Select(p => (decimal)Convert.ToDecimal(p.CostPrice)).FirstOrDefault(r => r > 0);
+                defaultKmRate = priceRows.Select(p => (decimal)Convert.ToDecimal(p.KmsPrice)).FirstOrDefault(r => r > 0);
+            }
+
             internal (decimal SlotRate, decimal KmRate, decimal KgRate) GetRates(
                 int contractNo,
                 DateTime loadDt)
