@@ -177,14 +177,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         TotalTons = g.Sum(x => x.TotalTons),
                         LoadCount = g.Sum(x => x.LoadCount)
                     })
-                    .OrderBy(x => x.Category == "JALDAZO" ? 0 : 1)
+                    .OrderBy(x => x.Category == "IDWALA" ? 0 : 1)
                     .ThenBy(x => x.Operation)
                     .ThenBy(x => x.Vehicle)
                     .ToList();
 
                 // ── Category totals ──────────────────────────────────────
-                var jaldazoRows = summaryList2.Where(x => x.Category == "JALDAZO").ToList();
-                // Rows are totalled only if their category is exactly "JALDAZO" or "OTHER"; any
+                var jaldazoRows = summaryList2.Where(x => x.Category == "IDWALA").ToList();
+                // Rows are totalled only if their category is exactly "IDWALA" or "OTHER"; any
                 // other category value from the classifier would appear in the cross tab and
                 // operation summary but in neither total.
                 var otherRows  = summaryList2.Where(x => x.Category == "OTHER").ToList();
@@ -195,7 +195,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // and 1450 give ActualKm 450 even if TOTALKILO is 500.
                 var jaldazoTotals = new VehicleOpsRowDto
                 {
-                    Vehicle   = "TOTAL JALDAZO", Operation = "JALDAZO OPERATIONS", Category = "JALDAZO",
+                    Vehicle   = "TOTAL JALDAZO", Operation = "JALDAZO OPERATIONS", Category = "IDWALA",
                     Revenue   = jaldazoRows.Sum(x => x.Revenue),  ActualKm  = jaldazoRows.Sum(x => x.ActualKm),
                     ControlKm = jaldazoRows.Sum(x => x.ControlKm), TollFees  = jaldazoRows.Sum(x => x.TollFees),
                     TotalTons = jaldazoRows.Sum(x => x.TotalTons), LoadCount = jaldazoRows.Sum(x => x.LoadCount)
