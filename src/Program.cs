@@ -24,6 +24,7 @@ builder.Services.AddScoped<IProcessRunLogService, ProcessRunLogService>();
 builder.Services.AddScoped<ICompanySuspensionService, CompanySuspensionService>();
 builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
+builder.Services.AddSingleton<IAntiBruteForceService, AntiBruteForceService>();
 // </platform>
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
@@ -104,6 +105,7 @@ var app = builder.Build();
 
 // Request pipeline: each area adds its middleware between its markers.
 // <platform-pipeline>
+app.UseMiddleware<Talnomex.Dashboard.Backend.Middleware.AntiBruteForceMiddleware>();
 // </platform-pipeline>
 
 // The schema is brought up to date on the default company database before the app listens.
