@@ -1140,7 +1140,7 @@ public class ApiConnectionsController : ControllerBase
             request.apiurl,
             !string.IsNullOrWhiteSpace(loginEmail) ? loginEmail : null,
             loginPassword,
-            testCentral: true);
+            syncCatalog: true);
 
         if (!result.Status)
             return Ok(new { apino = 11, success = false, message = result.Msg, testedAt });
