@@ -32,6 +32,7 @@ builder.Services.AddScoped<IDieselNotificationService, DieselNotificationService
 builder.Services.AddHttpClient<ITelegramBotService, TelegramBotService>();
 // </messaging>
 // <washbays>
+builder.Services.AddHttpClient<IWashbayInvoicingService, WashbayInvoicingService>();
 // </washbays>
 // <maintenance-invoicing>
 Talnomex.Fleetwise.Classes.Sql.ConnectionString = builder.Configuration.GetConnectionString("Fleetwise") ?? builder.Configuration.GetConnectionString("DefaultConnection") ?? "";

@@ -323,13 +323,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // 5. Write System Audit Log
                 await _auditService.LogAsync(
-                    module: "washbay_credit_note",
-                    recordKey: creditNoteNo,
+                    entityName: "washbay_credit_note",
+                    entityId: creditNoteNo,
                     action: "CREATE_WASHBAY_CREDIT_NOTE",
                     httpContext: HttpContext,
-                    beforeData: null,
-                    afterData: null,
-                    reason: $"Created Washbay Credit Note #{creditNoteNo} for account {request.Account} totaling R {totalCreditIncl:F2} across {allocatedLines.Count} line(s)"
+                    preChangeValues: null,
+                    postChangeValues: null,
+                    details: $"Created Washbay Credit Note #{creditNoteNo} for account {request.Account} totaling R {totalCreditIncl:F2} across {allocatedLines.Count} line(s)"
                 );
 
                 // The totals are the sums of per-line incl, vat and excl as booked, so they match

@@ -114,7 +114,7 @@ public partial class WashbaysController : ControllerBase
                         LIMIT 1;", new { SupplierCode = supplierCode });
                 }
 
-                string targetDatabase = "";
+                string targetDatabase = Convert.ToString(conn?.TargetDatabase ?? "").Trim();
                 // Any mode other than REST_API, including the DIRECT_DB default and a missing row,
                 // is normalised to TOKEN_API.
                 string mode = Convert.ToString(conn?.ConnectionMode ?? "TOKEN_API").Trim();

@@ -3,8 +3,6 @@ using Dapper;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class WashbaysController : ControllerBase
 {
     /// <summary>

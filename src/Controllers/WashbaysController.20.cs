@@ -16,9 +16,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
 {
     public partial class WashbaysController : ControllerBase
     {
-        private async Task<List<(string product_code, string product_title, bool is_washbay_related)>> FetchLiveTfnDepotProductsAsync(IDbConnection connection, int depotNumber)
+        private async Task<List<(string ProductCode, string ProductTitle, bool IsWashbayRelated)>> FetchLiveTfnDepotProductsAsync(IDbConnection connection, int depotNumber)
         {
-            var result = new List<(string product_code, string product_title, bool is_washbay_related)>();
+            var result = new List<(string ProductCode, string ProductTitle, bool IsWashbayRelated)>();
             try
             {
                 var auth = await GetTfnAuthContextAsync(connection);
@@ -28,9 +28,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 httpClient.Timeout = TimeSpan.FromSeconds(30);
 
                 // Query depots filtered by the customer number
-                string url = $"{auth.Value.apiUrl}/api/Depots?customerNumber={Uri.EscapeDataString(auth.Value.customerNumber)}&api-version=3";
+                string url = $"{auth.Value.BaseUrl}/api/Depots?customerNumber={Uri.EscapeDataString(auth.Value.CustomerNumber)}&api-version=3";
                 using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, url);
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.Value.token);
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.Value.AccessToken);
                 var response = await httpClient.SendAsync(request);
 
                 string json = string.Empty;
@@ -41,9 +41,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 else
                 {
                     // Fallback to all depots if customer number parameter is unsupported
-                    string url2 = $"{auth.Value.apiUrl}/api/Depots?api-version=3";
+                    string url2 = $"{auth.Value.BaseUrl}/api/Depots?api-version=3";
                     using var fallbackReq = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, url2);
-                    fallbackReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.Value.token);
+                    fallbackReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.Value.AccessToken);
                     var fallbackResp = await httpClient.SendAsync(fallbackReq);
                     if (fallbackResp.IsSuccessStatusCode)
                     {

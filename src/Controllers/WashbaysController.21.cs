@@ -473,8 +473,8 @@ public partial class WashbaysController : ControllerBase
                 {
                     foreach (var dt in item.Types)
                     {
-                        dt.CostPrice = await GetWashbayTariffPriceAsync(connection, item.SubCode ?? "", item.LocalDepot, dt.LocalWashType, item.OrderDate ?? DateTime.Today, isSupplier: true);
-                        dt.SubPrice = await GetWashbayTariffPriceAsync(connection, item.SubCode ?? "", item.LocalDepot, dt.LocalWashType, item.OrderDate ?? DateTime.Today, isSupplier: false);
+                        dt.CostPrice = await GetWashbayTariffPriceAsync(connection, item.SubCode ?? "", item.LocalDepot, dt.LocalWashType, item.OrderDate ?? DateTime.Today, isCostPrice: true);
+                        dt.SubPrice = await GetWashbayTariffPriceAsync(connection, item.SubCode ?? "", item.LocalDepot, dt.LocalWashType, item.OrderDate ?? DateTime.Today, isCostPrice: false);
 
                         // Totals are tariff price times quantity, summed over the lines. For
                         // example, 2 × 150 plus 1 × 80 gives 380.

@@ -393,7 +393,6 @@ public partial class WashbaysController : ControllerBase
         return defaultPrefix;
     }
 
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _histColListsByDb = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Accepts three shapes: {"result":[ "&lt;json string&gt;" ]}, {"result":[ {object} ]}, or the
@@ -432,8 +431,6 @@ public partial class WashbaysController : ControllerBase
         }
     }
 
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Collections.Generic.HashSet<string>> _washbayDepotsColsByDb = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> _washbayCtrlColsEnsuredByDb = new(StringComparer.OrdinalIgnoreCase);
     private static readonly string[] ExpectedWashbayDepotCols =
         { "owndepot", "tfn_onlinelink", "tfn_autocreate", "tfn_depotcode", "tfn_supplier", "no_send_message" };
 
@@ -569,16 +566,6 @@ public partial class WashbaysController : ControllerBase
     {
         public string? CInvNo { get; set; }
         public string? SInvNo { get; set; }
-    }
-
-    public class InvoiceCustomerRequest
-    {
-        public DateTime? CInvDate { get; set; }
-        public int? CInvPeriod { get; set; }
-        public decimal? CInvExcl { get; set; }
-        public decimal? CVatPerc { get; set; }
-        public decimal? CInvVat { get; set; }
-        public decimal? CInvIncl { get; set; }
     }
 
     public class InvoiceSupplierRequest

@@ -11,8 +11,6 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class WashbaysController : ControllerBase
     {
         /// <summary>
@@ -21,7 +19,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// partner system to drop it and writes an audit entry, in that order.
         /// </summary>
         [HttpPost("cancel-order/{orderNo}")]
-        public async Task<IActionResult> CancelWashbayOrder(int orderNo, [FromBody] WashbayCancelOrderRequest? request = null)
+        public async Task<IActionResult> CancelWashbayOrder(int orderNo, [FromBody] CancelWashbayOrderRequest? request = null)
         {
             try
             {

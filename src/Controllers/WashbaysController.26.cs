@@ -14,8 +14,6 @@ using MySqlConnector;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class WashbaysController : ControllerBase
 {
     /// <summary>

@@ -6,17 +6,15 @@ using Microsoft.Data.SqlClient;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class WashbaysController : ControllerBase
     {
         // =====================================================================
         // NEW ENDPOINT: Invoice Customer During Wash
         // =====================================================================
         [HttpPost("InvoiceCustomer")]
-        public async Task<IActionResult> InvoiceCustomer([FromQuery] int orderNo, [FromBody] InvoiceCustomerRequest request)
+        public async Task<IActionResult> InvoiceCustomerDuringWash([FromQuery] int orderNo, [FromBody] InvoiceCustomerRequest request)
         {
-            using IDbConnection connection = new SqlConnection("Server=<server>;Database=TUNDRA_URBAN;User ID=<user>;Password=<password>;TrustServerCertificate=True;");
+            using IDbConnection connection = new SqlConnection(HttpContext.RequestServices.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>().GetConnectionString("TundraUrban"));
 
             // ── 1. Get order metadata to determine service type and vehicle class ──
             var orderInfo = await connection.QueryFirstOrDefaultAsync<dynamic>(@"
@@ -210,7 +208,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     LSONo = "0"
                 };
 
-                await InsertPayment(payment);
+                await InsertPayment(connection, payment);
 
                 // If credit customer opted out, close the job card immediately
                 if (servType == "Credit" && !request.creditAccountYes)
@@ -239,7 +237,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     LSONo = "0"
                 };
 
-                await InsertPayment(payment);
+                await InsertPayment(connection, payment);
 
                 // Close the job card immediately for cash payments
                 await connection.ExecuteAsync(
@@ -268,7 +266,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         // PRIVATE HELPER METHODS
         // =====================================================================
 
-        private static async Task<(string FleetNo, int VehTypes, int CostGroup, int VehGroup)> GetTruckInfo(IDbConnection connection, string regNo)
+        private static async Task<(string FleetNo, int VehType, int CostGroup, int VehGroup)> GetTruckInfoDetailsAsync(IDbConnection connection, string regNo)
         {
             if (string.IsNullOrWhiteSpace(regNo))
                 return ("", 0, 0, 0);
@@ -384,7 +382,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// <summary>
         /// Inserts a payment record for the invoice.
         /// </summary>
-        private async Task InsertPayment(Payment payment)
+        private async Task InsertPayment(IDbConnection _context, Payment payment)
         {
             string sql = @"
                 INSERT INTO payment (
@@ -439,6 +437,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
             public int driversContect { get; set; }         // Driver number
             public bool creditAccountYes { get; set; }  // beacuse there is account charge or admin charge option which if you check you wont get charged.
             public int orderNo { get; set; }               // Order number being invoiced
+            public DateTime? CInvDate { get; set; }
+            public int? CInvPeriod { get; set; }
+            public decimal? CInvExcl { get; set; }
+            public decimal? CVatPerc { get; set; }
+            public decimal? CInvVat { get; set; }
+            public decimal? CInvIncl { get; set; }
         }
     }
 }

@@ -10,8 +10,6 @@ using System.IO.Compression;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class WashbaysController : ControllerBase
     {
         [HttpPost("{orderNo}/invoice")]

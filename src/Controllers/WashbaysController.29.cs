@@ -14,8 +14,6 @@ using Microsoft.Data.SqlClient;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class WashbaysController : ControllerBase
 {
     // -------------------------------------------------------------------

@@ -9,7 +9,7 @@ namespace Talnomex.Dashboard.Backend.Controllers;
 public partial class WashbaysController : ControllerBase
 {
     [HttpPost("sync-depots")]
-    public async Task<IActionResult> SyncDepots([FromBody] SyncDepotsRequest? requestParams)
+    public async Task<IActionResult> SyncDepots([FromBody] SyncTfnDepotsRequest? requestParams)
     {
         try
         {

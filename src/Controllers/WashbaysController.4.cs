@@ -150,9 +150,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // own supplier invoice as a duplicate.
                 var duplicateCheck = await _supplierInvoiceValidator.CheckDuplicateSupplierInvoiceAsync(
                     supplierCode, 
-                    supplierInvoiceNumber: sinvNo, 
+                    invoiceNo: sinvNo, 
                     excludeWashbayOrderNo: orderNo, 
-                    connection: connection);
+                    existingConn: connection);
                 
                 if (duplicateCheck != null && duplicateCheck.IsDuplicate)
                 {

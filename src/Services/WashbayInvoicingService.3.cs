@@ -11,9 +11,6 @@ namespace Talnomex.Dashboard.Backend.Services;
 
 public partial class WashbayInvoicingService : IWashbayInvoicingService
 {
-    private readonly ILogger<WashbayInvoicingService> _logger;
-    private readonly IProcessRunLogService _processRunLogService;
-
     private async Task<bool> CancelLocalIntercompanyWashbayOrderAsync(System.Data.IDbConnection conn, int localOrderNo, DateTime? cancelDateTimeRaw)
     {
         if (conn.State != System.Data.ConnectionState.Open)

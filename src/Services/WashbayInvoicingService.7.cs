@@ -188,7 +188,7 @@ public partial class WashbayInvoicingService : IWashbayInvoicingService
             async Task<string> CompanyOpTokenAsync(string customerCode, string forPayDoc)
             {
                 var url = $"http://127.0.0.1:8082/wh-webhook/api/invoice-company-token?customercode={Uri.EscapeDataString(customerCode ?? "")}";
-                var res = await _intercompanyHttpClient.GetAsync(url);
+                var res = await _httpClient.GetAsync(url);
                 var body = await res.Content.ReadAsStringAsync();
                 if (!res.IsSuccessStatusCode || string.IsNullOrWhiteSpace(body))
                     throw new InvalidOperationException("Unable to get intercompany token");
@@ -388,7 +388,7 @@ public partial class WashbayInvoicingService : IWashbayInvoicingService
             // payment lines travel as a JSON string nested inside the body.
             var requestJson = JsonSerializer.Serialize(requestBody, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
             using var content = new StringContent(requestJson, System.Text.Encoding.UTF8, "application/json");
-            var res = await _intercompanyHttpClient.PostAsync("http://127.0.0.1:8082/wh-webhook/api/logsaleinvoicepaymentline1", content);
+            var res = await _httpClient.PostAsync("http://127.0.0.1:8082/wh-webhook/api/logsaleinvoicepaymentline1", content);
             // The response body is read and then discarded.
             _ = await res.Content.ReadAsStringAsync();
         }

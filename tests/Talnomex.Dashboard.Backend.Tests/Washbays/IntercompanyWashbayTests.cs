@@ -1,0 +1,64 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+
+namespace Talnomex.Dashboard.Backend.Tests.Washbays;
+
+[Collection("app")]
+public class IntercompanyWashbayTests(TestApp app)
+{
+    [Fact]
+    public async Task An_order_at_a_sister_depot_is_placed_with_the_sister_and_settled_from_its_invoice()
+    {
+        var sisterDb = TestApp.DatabaseName + "_wbsister";
+        await app.CreateCompanyDatabaseAsync(sisterDb);
+        await using (var sister = app.Db(sisterDb))
+            await sister.ExecuteAsync(@"
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (7, 'Sister Bay');
+                INSERT INTO washtypes (`NO`, NAME) VALUES (5, 'Sister Superlink');
+                INSERT INTO intercompany_tokens (token_value, supplier_code) VALUES ('wb-token', 'MAINCO');");
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"
+                DELETE FROM intercompany_partners WHERE partner_name = 'Sister Wash';
+                DELETE FROM washbay_depots WHERE DEPOTCODE = 9102; DELETE FROM washtypes WHERE `NO` = 9102;
+                DELETE FROM washbay_washtypes_link WHERE depotcode = 9102; DELETE FROM subgeneralinfo WHERE CRNUMBER = 'WBSIS';
+                INSERT INTO intercompany_partners (partner_name, washbay_supplier_code, connection_mode, target_database, api_key)
+                    VALUES ('Sister Wash', 'WBSIS', 'DIRECT_DB', @sisterDb, 'wb-token');
+                INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, CRE_VAT_NO) VALUES ('WBSIS', 'Sister Wash', '4999');
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME, st_onlinelink, st_supplier, st_depotcode) VALUES (9102, 'Sister Link', 'Y', 'WBSIS', '7');
+                INSERT INTO washtypes (`NO`, NAME) VALUES (9102, 'Superlink');
+                INSERT INTO washbay_washtypes_link (depotcode, washtype, suppliercode, supplier_washtype, supplier_depotcode) VALUES (9102, 9102, 'WBSIS', 5, 7);",
+                new { sisterDb });
+        var client = await WashbayOrderTests.SignedInAsync(app);
+
+        var orderNo = await WashbayOrderTests.CreateOrderAsync(client, new { horseRegNo = "IC01GP", orderDate = "2025-06-01", depotCode = 9102, amount = 520, orderCostPrice = 400, subCode = "WBSUB1", washTypes = new[] { 9102 } });
+
+        await using var check = app.Db();
+        var remoteNo = int.Parse(await check.ExecuteScalarAsync<string>("SELECT PASTELREF FROM washbaytrans WHERE ORDERNO = @orderNo", new { orderNo }) ?? "0");
+        await using (var sister = app.Db(sisterDb))
+        {
+            var placed = await sister.QuerySingleAsync("SELECT DEPOTCODE, AMOUNT, SUBCODE, stsuborderno FROM washbaytrans WHERE ORDERNO = @remoteNo", new { remoteNo });
+            Assert.Equal(7, (int)placed.DEPOTCODE);
+            Assert.Equal(400m, (decimal)placed.AMOUNT);
+            Assert.Equal("MAINCO", (string)placed.SUBCODE);
+            Assert.Equal(orderNo, (int)placed.stsuborderno);
+            Assert.Equal(5, await sister.ExecuteScalarAsync<int>("SELECT WASHTYPE FROM washordertypes WHERE ORDERNO = @remoteNo", new { remoteNo }));
+        }
+
+        var notYet = await (await client.PostAsync($"/api/washbays/intercompany/sync/{orderNo}", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.False(notYet.GetProperty("success").GetBoolean());
+
+        var sisterClient = app.CreateClient();
+        sisterClient.DefaultRequestHeaders.Add("X-Company-Database", sisterDb);
+        var sisterInvoice = await (await sisterClient.PostAsJsonAsync($"/api/washbays/{remoteNo}/invoice", new { })).Content.ReadFromJsonAsync<JsonElement>();
+        var sisterInvNo = sisterInvoice.GetProperty("cInvNo").GetString();
+
+        var settled = await (await client.PostAsync($"/api/washbays/intercompany/sync/{orderNo}", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(settled.GetProperty("success").GetBoolean(), settled.ToString());
+        var order = await check.QuerySingleAsync("SELECT SINVOICED, SINVNO, SINVINCL, SUPPLIERCODE FROM washbaytrans WHERE ORDERNO = @orderNo", new { orderNo });
+        Assert.Equal("Y", (string)order.SINVOICED);
+        Assert.Equal(sisterInvNo, (string)order.SINVNO);
+        Assert.Equal(460m, (decimal)order.SINVINCL);
+        Assert.Equal("WBSIS", (string)order.SUPPLIERCODE);
+    }
+}

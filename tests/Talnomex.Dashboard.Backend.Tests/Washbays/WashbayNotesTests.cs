@@ -1,0 +1,58 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+
+namespace Talnomex.Dashboard.Backend.Tests.Washbays;
+
+[Collection("app")]
+public class WashbayNotesTests(TestApp app)
+{
+    private async Task<int> InvoiceAsync(string tranNo)
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"
+            DELETE FROM subgeneralinfo WHERE CRNUMBER = 'WBSUB2'; DELETE FROM audittrans WHERE ACCOUNT = 'WBSUB2';
+            INSERT INTO subgeneralinfo (CRNUMBER, CRNAME) VALUES ('WBSUB2', 'Bravo Transport');");
+        return await db.ExecuteScalarAsync<int>(@"
+            INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, SUBTOTAL, VATAMOUNT, DEBITAMOUNT, CREDITAMOUNT, SYSTEMTYPE, LOADDIESELORDER)
+            VALUES ('DI', @tranNo, 'WBSUB2', '2025-03-10', 202503, 520, 78, 598, 0, 7, 1);
+            SELECT LAST_INSERT_ID();", new { tranNo });
+    }
+
+    [Fact]
+    public async Task A_credit_note_credits_an_invoice_and_is_reprinted_but_not_beyond_its_balance()
+    {
+        var autoNo = await InvoiceAsync("WBINV-C");
+        var client = app.CreateClient();
+        var line = new { autoNo, tranNo = "WBINV-C", loadDieselOrder = 1, cnAmount = 115m, subtotal = 100m, vatAmount = 15m };
+        var request = new { selectionType = 0, account = "WBSUB2", tranDate = "2025-03-20", tranPeriod = 202503, reason1 = "Double wash billed", lines = new[] { line } };
+
+        var done = await (await client.PostAsJsonAsync("/api/washbay-credit-notes/process", request)).Content.ReadFromJsonAsync<JsonElement>();
+        var noteNo = done.GetProperty("creditNoteNo").GetString();
+        var reprint = await client.GetFromJsonAsync<JsonElement>($"/api/washbay-credit-notes/{noteNo}/reprint?account=WBSUB2");
+        Assert.Equal(115m, reprint.GetProperty("header").GetProperty("totalIncl").GetDecimal());
+        await using (var db = app.Db())
+            Assert.Equal(115m, await db.ExecuteScalarAsync<decimal>("SELECT CNAMOUNT FROM audittrans WHERE AUTONO = @autoNo", new { autoNo }));
+
+        var tooMuch = new { selectionType = 0, account = "WBSUB2", tranDate = "2025-03-21", tranPeriod = 202503, reason1 = "Again", lines = new[] { line with { cnAmount = 500m } } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/washbay-credit-notes/process", tooMuch)).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_debit_note_adds_to_an_invoice_and_is_reprinted()
+    {
+        var autoNo = await InvoiceAsync("WBINV-D");
+        var client = app.CreateClient();
+        var request = new { selectionType = 0, account = "WBSUB2", tranDate = "2025-03-21", tranPeriod = 202503, reason1 = "Extra rinse",
+            lines = new[] { new { autoNo, tranNo = "WBINV-D", loadDieselOrder = 1, dnAmount = 57.5m, subtotal = 50m, vatAmount = 7.5m } } };
+
+        var done = await (await client.PostAsJsonAsync("/api/washbay-debit-notes/process", request)).Content.ReadFromJsonAsync<JsonElement>();
+        var noteNo = done.GetProperty("debitNoteNo").GetString();
+        var reprint = await client.GetFromJsonAsync<JsonElement>($"/api/washbay-debit-notes/{noteNo}/reprint?account=WBSUB2");
+        Assert.Equal(57.5m, reprint.GetProperty("header").GetProperty("totalIncl").GetDecimal());
+        await using var db = app.Db();
+        Assert.Equal(57.5m, await db.ExecuteScalarAsync<decimal>("SELECT DNAMOUNT FROM audittrans WHERE AUTONO = @autoNo", new { autoNo }));
+        Assert.Equal("DD", await db.ExecuteScalarAsync<string>("SELECT TRANTYPE FROM audittrans WHERE TRANNO = @noteNo", new { noteNo }));
+    }
+}

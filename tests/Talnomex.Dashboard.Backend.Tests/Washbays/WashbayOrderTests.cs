@@ -1,0 +1,84 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dapper;
+
+namespace Talnomex.Dashboard.Backend.Tests.Washbays;
+
+[Collection("app")]
+public class WashbayOrderTests(TestApp app)
+{
+    internal static async Task<HttpClient> SignedInAsync(TestApp app)
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM workemail WHERE SLNCODE = 'WBU';
+                INSERT INTO workemail (SLNCODE, SLNNAME, PASSWORD) VALUES ('WBU', 'Wash User', 'pw');");
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await Platform.AuthTests.LoginAsync(client, "WBU", "pw"));
+        client.DefaultRequestHeaders.Add("X-User-Code", "WBU");
+        return client;
+    }
+
+    internal static async Task<int> CreateOrderAsync(HttpClient client, object order)
+    {
+        var response = await client.PostAsJsonAsync("/api/washbays/create", order);
+        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(response.IsSuccessStatusCode, body.ToString());
+        return body.GetProperty("orderNo").GetInt32();
+    }
+
+    [Fact]
+    public async Task An_order_is_captured_invoiced_to_the_customer_booked_and_printed()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"
+                DELETE FROM washbay_depots WHERE DEPOTCODE = 9101; DELETE FROM washtypes WHERE `NO` = 9101;
+                DELETE FROM subgeneralinfo WHERE CRNUMBER = 'WBSUB1'; DELETE FROM washbaytrans WHERE DOCKET = 'WB-D1';
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (9101, 'Karoo Wash');
+                INSERT INTO washtypes (`NO`, NAME) VALUES (9101, 'Superlink Wash');
+                INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, CRE_VAT_NO) VALUES ('WBSUB1', 'Acme Haulage', '4001');");
+        var client = await SignedInAsync(app);
+
+        var orderNo = await CreateOrderAsync(client, new { horseRegNo = "ab12cd gp", orderDate = "2025-03-10", depotCode = 9101, amount = 520, orderCostPrice = 400, subCode = "WBSUB1", docket = "WB-D1", washTypes = new[] { 9101 }, trailers = new[] { "TR1" } });
+        var duplicate = await client.PostAsJsonAsync("/api/washbays/create", new { horseRegNo = "XX1", depotCode = 9101, amount = 1, docket = "WB-D1" });
+        Assert.Equal(HttpStatusCode.BadRequest, duplicate.StatusCode);
+
+        var invoice = await (await client.PostAsJsonAsync($"/api/washbays/{orderNo}/invoice", new { })).Content.ReadFromJsonAsync<JsonElement>();
+        var invNo = invoice.GetProperty("cInvNo").GetString()!;
+        Assert.Equal(598m, invoice.GetProperty("cInvIncl").GetDecimal());
+
+        await using (var db = app.Db())
+        {
+            var booked = await db.QuerySingleAsync("SELECT TRANTYPE, ACCOUNT, DEBITAMOUNT, VATAMOUNT FROM audittrans WHERE TRANNO = @invNo", new { invNo });
+            Assert.Equal("DI", (string)booked.TRANTYPE);
+            Assert.Equal(598m, (decimal)booked.DEBITAMOUNT);
+            Assert.Equal(78m, (decimal)booked.VATAMOUNT);
+            Assert.Equal(1, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM autoemailwashbay WHERE InvoiceNo = @invNo", new { invNo }));
+            Assert.True(await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM washbaytranshist WHERE ORDERNO = @orderNo AND CINVNO = @invNo", new { orderNo, invNo }) > 0);
+        }
+
+        var pdf = PdfText.Extract(await client.GetByteArrayAsync($"/api/washbays/transactions/{orderNo}/tax-invoice-pdf"));
+        Assert.Contains(invNo, pdf);
+        Assert.Contains("Acme Haulage", pdf);
+        Assert.Contains("Superlink Wash", pdf);
+        Assert.Contains("598.00", pdf);
+    }
+
+    [Fact]
+    public async Task A_cancelled_order_is_archived_and_can_no_longer_be_invoiced()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM washbaytrans WHERE DOCKET = 'WB-D2';");
+        var client = await SignedInAsync(app);
+        var orderNo = await CreateOrderAsync(client, new { horseRegNo = "CX1", orderDate = "2025-03-11", depotCode = 9101, amount = 300, docket = "WB-D2" });
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"/api/washbays/cancel-order/{orderNo}", new { reason = "Driver left" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"/api/washbays/cancel-order/{orderNo}", new { })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"/api/washbays/{orderNo}/invoice", new { })).StatusCode);
+
+        await using var check = app.Db();
+        Assert.Equal("Y", await check.ExecuteScalarAsync<string>("SELECT CANCELORDER FROM washbaytrans WHERE ORDERNO = @orderNo", new { orderNo }));
+        Assert.Equal("Y", await check.ExecuteScalarAsync<string>("SELECT CANCELORDER FROM washbaytranshist WHERE ORDERNO = @orderNo ORDER BY AUTONO DESC LIMIT 1", new { orderNo }));
+    }
+}
