@@ -63,6 +63,7 @@ builder.Services.AddHostedService<DocumentIngestionWorker>();
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
+builder.Services.AddScoped<IFtpDocumentStoreService, FtpDocumentStoreService>();
 // The archive job keeps its status in the service, so one instance serves every request; it gets its
 // own audit writer, as the shared one is registered per request.
 builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>

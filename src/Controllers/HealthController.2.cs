@@ -99,6 +99,95 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// Requests that omit Status are captured as "Planned".
         /// </summary>
         public string Status { get; set; } = "Planned"; 
+
+        // Planner consignment fields (api/loads/planner/update)
+        public int Authorised { get; set; }
+        public string? ServiceCode { get; set; }
+        public DateTime? PrefetchDate { get; set; }
+        public DateTime? DateDue { get; set; }
+        public DateTime? AtCompDate { get; set; }
+        public string? UnitNo { get; set; }
+        public string? TrailerNo1 { get; set; }
+        public string? TrailerNo2 { get; set; }
+        public string? RfIdTag { get; set; }
+        public string? Mawb { get; set; }
+        public string? Awb { get; set; }
+        public string? Hawb { get; set; }
+        public string? HawbOther { get; set; }
+        public string? LoadType { get; set; }
+        public string? LoadArea { get; set; }
+        public string? CargoDescription { get; set; }
+        public string? FlightNo { get; set; }
+        public DateTime? FlightDate { get; set; }
+        public DateTime? InspLeave { get; set; }
+        public DateTime? AgentLeave { get; set; }
+        public DateTime? ActualDeparture { get; set; }
+        public DateTime? ConsComplete { get; set; }
+        public string? Clerky { get; set; }
+        public string? Plates { get; set; }
+        public string? TrailerType { get; set; }
+        public int? WtPal { get; set; }
+        public int? PhysPal { get; set; }
+        public string? WhUserCode { get; set; }
+        public string? TransferAcc { get; set; }
+        public decimal? CostHandlingAtComp { get; set; }
+        public string? ForeignTrailNo { get; set; }
+        public int? NoManifestsReq { get; set; }
+        public string? Rebilled { get; set; }
+        public decimal? SnetDiscPercentage { get; set; }
+        public string? SafeNet { get; set; }
+        public decimal? FixedDisc { get; set; }
+        public decimal? AgreedDisc { get; set; }
+        public string? CustomManifestAdded { get; set; }
+        public string? CustomManifestCode { get; set; }
+        public int? ConsAttempts { get; set; }
+        public string? DebtorType { get; set; }
+        // Movements 1 to 5: collection (P) and delivery (D) points, their dates and times, and the leg's km
+        public string? P1Code { get; set; }
+        public string? P1Name { get; set; }
+        public string? D1Code { get; set; }
+        public string? D1Name { get; set; }
+        public DateTime? P1Date { get; set; }
+        public DateTime? P1Time { get; set; }
+        public DateTime? D1Date { get; set; }
+        public DateTime? D1Time { get; set; }
+        public decimal? Km1 { get; set; }
+        public string? P2Code { get; set; }
+        public string? P2Name { get; set; }
+        public string? D2Code { get; set; }
+        public string? D2Name { get; set; }
+        public DateTime? P2Date { get; set; }
+        public DateTime? P2Time { get; set; }
+        public DateTime? D2Date { get; set; }
+        public DateTime? D2Time { get; set; }
+        public decimal? Km2 { get; set; }
+        public string? P3Code { get; set; }
+        public string? P3Name { get; set; }
+        public string? D3Code { get; set; }
+        public string? D3Name { get; set; }
+        public DateTime? P3Date { get; set; }
+        public DateTime? P3Time { get; set; }
+        public DateTime? D3Date { get; set; }
+        public DateTime? D3Time { get; set; }
+        public decimal? Km3 { get; set; }
+        public string? P4Code { get; set; }
+        public string? P4Name { get; set; }
+        public string? D4Code { get; set; }
+        public string? D4Name { get; set; }
+        public DateTime? P4Date { get; set; }
+        public DateTime? P4Time { get; set; }
+        public DateTime? D4Date { get; set; }
+        public DateTime? D4Time { get; set; }
+        public decimal? Km4 { get; set; }
+        public string? P5Code { get; set; }
+        public string? P5Name { get; set; }
+        public string? D5Code { get; set; }
+        public string? D5Name { get; set; }
+        public DateTime? P5Date { get; set; }
+        public DateTime? P5Time { get; set; }
+        public DateTime? D5Date { get; set; }
+        public DateTime? D5Time { get; set; }
+        public decimal? Km5 { get; set; }
     }
     
     public class OperationGroupUpdateRequest
@@ -116,6 +205,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public DateTime NewDate { get; set; }
         public string? RegNo { get; set; }
         public string? FleetNo { get; set; }
+        public string? Reason { get; set; }
     }
 
     public class UpdateTruckTrailersRequest

@@ -95,7 +95,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 autoNo.ToString(),
                 "DELETE",
                 HttpContext,
-                description: $"Deleted document #{autoNo} from /loads and scancsloads for Load #{loadConNo}"
+                details: $"Deleted document #{autoNo} from /loads and scancsloads for Load #{loadConNo}"
             );
 
             return Ok(new { message = $"Document #{autoNo} deleted successfully." });

@@ -9,8 +9,6 @@ using System.Data;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class LoadsController : ControllerBase
     {
         [HttpPut("{id}")]
@@ -98,11 +96,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Fire-and-forget: the task is discarded, so a failure in the partner sync never
                 // fails this request and is not awaited. Offloaded implies loaded, so both flags
                 // go across; with no offload date, the current server time is sent.
-                _ = _intercompanyLoadService.SyncClientLoadStatusAsync(id, loaded: true, offloaded: true, offloadedDate: item.OFFLOADEDDATE ?? DateTime.Now);
+                _ = _intercompanyLoadService.SyncClientLoadStatusAsync(id, isLoaded: true, isOffloaded: true, offloadedDate: item.OFFLOADEDDATE ?? DateTime.Now);
             }
             else if (item.LOADED == "Y")
             {
-                _ = _intercompanyLoadService.SyncClientLoadStatusAsync(id, loaded: true, offloaded: false);
+                _ = _intercompanyLoadService.SyncClientLoadStatusAsync(id, isLoaded: true, isOffloaded: false);
             }
 
             // The pre-change snapshot is the row read before the update, including the joined link

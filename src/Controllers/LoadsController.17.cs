@@ -132,7 +132,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 await connection.ExecuteAsync(sql, new { Id = id });
                 // The sync runs after the local UPDATE; if it throws, the row stays changed and no
                 // audit entry is written.
-                await _intercompanyLoadService.SyncClientLoadStatusAsync(id, isDispatch: true);
+                await _intercompanyLoadService.SyncClientLoadStatusAsync(id, isLoaded: true, isOffloaded: false);
             }
             else if (statusLower == "delivered" || statusLower == "offloaded")
             {
@@ -145,7 +145,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         OFFLOADEDDATE = @OffloadedDate
                     WHERE LOADCONNO = @Id";
                 await connection.ExecuteAsync(sql, new { Id = id, OffloadedDate = System.DateTime.Now });
-                await _intercompanyLoadService.SyncClientLoadStatusAsync(id, isDispatch: true, isDelivered: true, deliveryDate: System.DateTime.Now);
+                await _intercompanyLoadService.SyncClientLoadStatusAsync(id, isLoaded: true, isOffloaded: true, offloadedDate: System.DateTime.Now);
             }
             else if (statusLower == "completed")
             {
@@ -158,7 +158,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         OFFLOADEDDATE = COALESCE(OFFLOADEDDATE, @OffloadedDate)
                     WHERE LOADCONNO = @Id";
                 await connection.ExecuteAsync(sql, new { Id = id, OffloadedDate = System.DateTime.Now });
-                await _intercompanyLoadService.SyncClientLoadStatusAsync(id, isDispatch: true, isDelivered: true, deliveryDate: System.DateTime.Now);
+                await _intercompanyLoadService.SyncClientLoadStatusAsync(id, isLoaded: true, isOffloaded: true, offloadedDate: System.DateTime.Now);
             }
             else
             {

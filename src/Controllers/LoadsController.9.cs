@@ -262,264 +262,19 @@ public partial class LoadsController : ControllerBase
             new { VehGroup = request.OperationGroup, Id = id });
 
         await _auditService.LogAsync(
-            entityType: "Load",
+            entityName: "Load",
             entityId: id.ToString(),
             action: "UPDATE_OPERATION_GROUP",
             httpContext: HttpContext,
-            oldValues: new { OperationGroup = existing.VEHGROUP },
-            newValues: new { OperationGroup = request.OperationGroup },
-            remarks: $"Updated load #{id} operation group to {request.OperationGroup}");
+            preChangeValues: new { OperationGroup = existing.VEHGROUP },
+            postChangeValues: new { OperationGroup = request.OperationGroup },
+            details: $"Updated load #{id} operation group to {request.OperationGroup}");
 
         return Ok(new { success = true, loadId = id, operationGroup = request.OperationGroup });
     }
 
-    [HttpPut("{id}/status")]
-    public async Task<IActionResult> UpdateStatus(int id, [FromBody] StatusUpdateRequest request)
-    {
-        using var connection = _dbConnectionFactory.CreateConnection();
-        
-        // 0. Get existing data for audit & status check
-        var existingRaw = await connection.QueryFirstOrDefaultAsync<dynamic>(
-            "SELECT LoadConNo, REGNO AS VehicleRegNo, PlanningStatus, AUTHORISED AS Authorised FROM loadcons WHERE LoadConNo = @Id", new { Id = id });
-
-        if (existingRaw == null)
-            return NotFound(new { message = "Load not found" });
-
-        int currentStatus = (int)(existingRaw.PlanningStatus ?? 0);
-        int currentAuth = (int)(existingRaw.Authorised ?? 0);
-        int requestedStatus = request.PlanningStatus;
-        var vehRegNo = existingRaw.VehicleRegNo?.ToString();
-
-        // Helper function to update planning status and authorisation
-        Task UpdateStatusOnlyAsync(int authValue)
-        {
-            var sql = "UPDATE loadcons SET PlanningStatus = @Status, AUTHORISED = @Authorised WHERE LoadConNo = @Id";
-            return connection.ExecuteAsync(sql, new { Id = id, Status = requestedStatus, Authorised = authValue });
-        }
-
-        // 1. Handle Authorization Toggling
-        if (request.Authorised != currentAuth)
-        {
-            if (request.Authorised == 1 && currentAuth == 0)
-            {
-                // AUTHORISE LOAD
-                var userCode = request.UserCode ?? "Planner";
-
-                // Generate New Authorization Number using Stored Procedure
-                using var commandAuth = (System.Data.Common.DbCommand)connection.CreateCommand();
-                commandAuth.CommandText = "GetNextOrganisationNumber";
-                commandAuth.CommandType = System.Data.CommandType.StoredProcedure;
-
-                var p1 = commandAuth.CreateParameter();
-                p1.ParameterName = "tabletype"; p1.Value = "J"; p1.DbType = System.Data.DbType.String;
-                commandAuth.Parameters.Add(p1);
-
-                var p2 = commandAuth.CreateParameter();
-                p2.ParameterName = "prefixlen"; p2.Value = 1; p2.DbType = System.Data.DbType.String;
-                commandAuth.Parameters.Add(p2);
-
-                var p3 = commandAuth.CreateParameter();
-                p3.ParameterName = "suffixlen"; p3.Value = 29; p3.DbType = System.Data.DbType.String;
-                commandAuth.Parameters.Add(p3);
-
-                var p4 = commandAuth.CreateParameter();
-                p4.ParameterName = "value"; p4.Value = "0"; p4.DbType = System.Data.DbType.String;
-                commandAuth.Parameters.Add(p4);
-
-                var p5 = commandAuth.CreateParameter();
-                p5.ParameterName = "operatorcode"; p5.Value = userCode; p5.DbType = System.Data.DbType.String;
-                commandAuth.Parameters.Add(p5);
-
-                var p6 = commandAuth.CreateParameter();
-                p6.ParameterName = "tabletype2"; p6.Value = "J"; p6.DbType = System.Data.DbType.String;
-                commandAuth.Parameters.Add(p6);
-
-                var p7 = commandAuth.CreateParameter();
-                p7.ParameterName = "prefixlen2"; p7.Value = 1; p7.DbType = System.Data.DbType.String;
-                commandAuth.Parameters.Add(p7);
-
-                var p8 = commandAuth.CreateParameter();
-                p8.ParameterName = "suffixlen2"; p8.Value = 29; p8.DbType = System.Data.DbType.String;
-                commandAuth.Parameters.Add(p8);
-
-                var resultValue = await commandAuth.ExecuteScalarAsync();
-                string authNo = (resultValue != null && resultValue != DBNull.Value) ? resultValue.ToString() : "0";
-
-                var toUpdate = await connection.QueryFirstOrDefaultAsync<dynamic>(
-                    "SELECT REGNO, unitno, AUTODT, DEBCODE, trailertype, Trailerno, Trailerno2 FROM loadcons WHERE LoadConNo = @Id",
-                    new { Id = id });
-
-                string regNo = string.IsNullOrWhiteSpace(toUpdate?.REGNO?.ToString()) ? "NEW" : toUpdate.REGNO.ToString();
-                string fleetNo = string.IsNullOrWhiteSpace(request.FleetNo) ? (string.IsNullOrWhiteSpace(toUpdate?.unitno?.ToString()) ? "TBA" : toUpdate.unitno.ToString()) : request.FleetNo;
-                string debtorType = string.IsNullOrWhiteSpace(toUpdate?.AUTODT?.ToString()) ? "S" : toUpdate.AUTODT.ToString();
-                string debCode = string.IsNullOrWhiteSpace(toUpdate?.DEBCODE?.ToString()) ? "" : toUpdate.DEBCODE.ToString();
-
-                // Multi-trailer support (max 3)
-                string trailerNo = !string.IsNullOrWhiteSpace(request.TrailerNo1) ? request.TrailerNo1 : (toUpdate?.Trailerno?.ToString() ?? "TBA");
-                string trailerType = !string.IsNullOrWhiteSpace(request.TrailerType) ? request.TrailerType : (toUpdate?.trailertype?.ToString() ?? "C");
-                string trailerNo2 = (request.TrailerNo2 ?? toUpdate?.Trailerno2?.ToString() ?? "").Trim();
-                string trailer3 = (request.TrailerNo3 ?? "").Trim();
-                // Pack trailers 2 and 3 into STATUSREASON, formatted as "trailer2;trailer3".
-                string statusReason = (trailerNo2.Length > 0 || trailer3.Length > 0) ? (trailerNo2 + ";" + trailer3) : null;
-
-                await connection.ExecuteAsync(@"
-                    UPDATE loadcons SET 
-                        PlanningStatus = 2,
-                        AUTHORISED = 1,
-                        loadauthno = @AuthNo,
-                        timeauthorised = @AuthTime,
-                        REGNO = @RegNo,
-                        unitno = @FleetNo,
-                        Trailerno = @TrailerNo,
-                        Trailerno2 = @TrailerNo2,
-                        trailertype = @TrailerType,
-                        authorisedby = @UserCode,
-                        AUTODT = @DebtorType,
-                        DEBCODE = @DebCode,
-                        DRIVERCODE = '',
-                        VOLTYPE = '4',
-                        LOADCONBASE = '01',
-                        INVENTCODE = COALESCE(NULLIF(INVENTCODE, ''), 'VR'),
-                        INVENTNAME = COALESCE(NULLIF(INVENTNAME, ''), 'Volume'),
-                        statusreason = @StatusReason
-                    WHERE LoadConNo = @Id", new { 
-                    Id = id, AuthNo = authNo, 
-                    AuthTime = DateTime.Now.TimeOfDay,
-                    RegNo = regNo, FleetNo = fleetNo,
-                    TrailerNo = trailerNo,
-                    TrailerNo2 = trailerNo2,
-                    TrailerType = trailerType,
-                    UserCode = userCode,
-                    DebtorType = debtorType,
-                    DebCode = debCode,
-                    StatusReason = statusReason
-                });
-
-                // Ensure Logistics records exist for authorisation using raw SQL
-                var exists = await connection.QueryFirstOrDefaultAsync<int>("SELECT AUTONO FROM logisticsinvoice WHERE LOADCONNO = @Id AND ISNULL(SLOTNO, 0) = 0", new { Id = id });
-                if (exists == 0)
-                {
-                    var typeCode = string.IsNullOrWhiteSpace(toUpdate?.TYPECODE) ? "VR" : toUpdate.TYPECODE.ToString();
-                    var cbrCode = string.IsNullOrWhiteSpace(toUpdate?.CABRBRANCH) ? "1" : toUpdate.CABRBRANCH.ToString();
-
-                    /* logisticsinvoice is maintained by SalesCaptureController (with its
-                       real typecode / net / vat / total). Creating the row here with
-                       typecode 'VR' label and wrong values caused the first user capture
-                       on an authorised load to collide on the AUTONO PK and blank the
-                       Sales page. Only touch transactions in this update step. */
-                    await connection.ExecuteAsync(@"
-                        INSERT IGNORE INTO transactions (autono, typecode, cbrcode, debcode, ivprefix, ivnumber, ivdate, SLOTNO, LOADCONNO)
-                        VALUES (
-                            (SELECT ifnull(max(AUTONO),0) + 1 from transactions t),
-                            @TypeCode, @CbrCode, @DEBCODE, 
-                            0, 0, CURDATE(), 
-                            0, @Id)", new { Id = id, TypeCode = typeCode, CbrCode = cbrCode, DEBCODE = debCode });
-                }
-            }
-            else if (request.Authorised == 0 && currentAuth == 1)
-            {
-                // UNAUTHORISE LOAD
-                var toUpdate = await connection.QueryFirstOrDefaultAsync<dynamic>(
-                    "SELECT loadauthno, unitno, WhUserCode FROM loadcons WHERE LoadConNo = @Id",
-                    new { Id = id });
-
-                var loadAuthNo = toUpdate?.loadauthno?.ToString() ?? "0";
-
-                if (!string.IsNullOrWhiteSpace(loadAuthNo) && loadAuthNo != "0")
-                {
-                    // Check if exists using raw SQL
-                    var existsSlot0 = await connection.QueryFirstOrDefaultAsync<int>(
-                        "SELECT AUTONO FROM logisticsinvoice WHERE LOADCONNO = @Id AND ISNULL(SLOTNO, 0) = 0 AND (load_auth_no = @LoadAuthNo OR IfNull(load_auth_no,0) = 0)",
-                        new { Id = id, LoadAuthNo = loadAuthNo });
-
-                    if (existsSlot0 > 0)
-                    {
-                        var existingTransactions = await connection.ExecuteAsync(
-                            "DELETE FROM transactions WHERE LOADCONNO = @Id AND ISNULL(SLOTNO, 0) = 0 AND (load_auth_no = @LoadAuthNo OR IfNull(load_auth_no,0) = 0)",
-                            new { Id = id, LoadAuthNo = loadAuthNo });
-                    }
-                }
-
-                var fleetNo = !string.IsNullOrWhiteSpace(toUpdate?.unitno?.ToString()) ? toUpdate?.unitno?.ToString() : request.FleetNo;
-                var whUserCode = toUpdate?.WhUserCode?.ToString();
-
-                await connection.ExecuteAsync(@"
-                    UPDATE loadcons SET 
-                        PlanningStatus = @Status,
-                        AUTHORISED = 0,
-                        loadauthno = '0',
-                        unitno = @FleetNo,
-                        authorisedby = '',
-                        AUTODT = 'C',
-                        CABRBRANCH = null,
-                        FLEETNAME = ''
-                    WHERE loadconno = @Id", new { Id = id, FleetNo = fleetNo, Status = requestedStatus });
-
-                if (!string.IsNullOrWhiteSpace(fleetNo))
-                {
-                    await connection.ExecuteAsync(
-                        @"UPDATE vehmaster
-                          SET status = 'A'
-                          WHERE TRIM(FLEETNO) = TRIM(@FleetNo)
-                            AND status = 'L'",
-                        new { FleetNo = fleetNo });
-                }
-
-                if (!string.IsNullOrWhiteSpace(whUserCode))
-                {
-                    await connection.ExecuteAsync(
-                        @"UPDATE wrinstructions
-                          SET Status = 'P'
-                          WHERE TRIM(LinkedActioncode) = TRIM(@WhUserCode)",
-                        new { WhUserCode = whUserCode });
-                }
-
-                // If status is Completed (5) or Processed (6), this is the final stage (Unprocess/Reactivate)
-                if (requestedStatus >= 5)
-                {
-                    await connection.ExecuteAsync(
-                        "DELETE FROM logisticsinvoice WHERE LOADCONNO = @Id AND ISNULL(SLOTNO, 0) = 0 AND (load_auth_no = normalized_load_auth_no(@LoadAuthNo) OR ISNULL(load_auth_no, 0) = 0)",
-                        new { Id = id, LoadAuthNo = loadAuthNo });
-                }
-                else
-                {
-                    // Revert back to Open Load state
-                    await connection.ExecuteAsync(
-                        "DELETE FROM logisticsinvoice WHERE LOADCONNO = @Id AND ISNULL(SLOTNO, 0) = 0 AND load_auth_no = normalized_load_auth_no(@LoadAuthNo)",
-                        new { Id = id, LoadAuthNo = loadAuthNo });
-                }
-            }
-
-            // Now set the specific status if it was different (e.g. returning to PreCapture or Captured vs Loading)
-            if (request.PlanningStatus != requestedStatus)
-            {
-                await UpdateStatusOnlyAsync(request.Authorised);
-            }
-        }
-        else
-        {
-            // Standard status update without auth change
-            if (requestedStatus >= 5 && currentStatus < 5) 
-            {
-                var loadAuthNo = existingRaw.load_auth_no?.ToString() ?? "0";
-                await connection.ExecuteAsync(
-                    "DELETE FROM logisticsinvoice WHERE LOADCONNO = @Id AND ISNULL(SLOTNO, 0) = 0 AND (load_auth_no = normalized_load_auth_no(@LoadAuthNo) OR ISNULL(load_auth_no, 0) = 0)",
-                    new { Id = id, LoadAuthNo = loadAuthNo });
-            }
-            
-            await UpdateStatusOnlyAsync(request.Authorised);
-        }
-
-        await _auditService.LogAsync("Load", id.ToString(), requestedStatus >= 5 ? "STATUS_COMPLETED" : "STATUS_UPDATE", HttpContext,
-            oldValues: new { existingRaw.PlanningStatus },
-            newValues: new { PlanningStatus = requestedStatus },
-            vehicleRegNo: vehRegNo);
-            
-        return Ok(new { success = true, oldStatus = currentStatus, newStatus = requestedStatus });
-    }
-
     [HttpPut("{id}/date")]
-    public async Task<IActionResult> UpdateLoadDate(int id, [FromBody] DateUpdateRequest request)
+    public async Task<IActionResult> UpdatePlannerLoadDate(int id, [FromBody] DateUpdateRequest request)
     {
         if (request == null || request.NewDate == default)
             return BadRequest(new { message = "Target date is required." });
@@ -540,13 +295,13 @@ public partial class LoadsController : ControllerBase
             new { Id = id, NewDate = request.NewDate });
 
         await _auditService.LogAsync(
-            entityType: "LoadConfirmation",
+            entityName: "LoadConfirmation",
             entityId: id.ToString(),
             action: "UPDATE_DATE",
             httpContext: HttpContext,
-            oldValues: new { consdate = oldDate },
-            newValues: new { consdate = request.NewDate.Date, Reason = request.Reason },
-            remarks: $"Postponed/changed preload date to {request.NewDate.Date:yyyy-MM-dd}. Reason: {request.Reason ?? "None"}"
+            preChangeValues: new { consdate = oldDate },
+            postChangeValues: new { consdate = request.NewDate.Date, Reason = request.Reason },
+            details: $"Postponed/changed preload date to {request.NewDate.Date:yyyy-MM-dd}. Reason: {request.Reason ?? "None"}"
         );
 
         return Ok(new { success = true, message = "Load date updated successfully." });
@@ -602,6 +357,10 @@ public partial class LoadsController : ControllerBase
         var min = totalMin % 60;
         return hours > 0 ? $"{hours}h {min}m" : $"{min}m";
     }
+
+    // Unset dates (year 1900 or before, as FormatDuration reads them) are stored as NULL.
+    private static DateTime? SafeDateTime(DateTime? value) =>
+        value.HasValue && value.Value.Year > 1900 ? value : null;
 
     private static async Task<bool> IsLoadconslotsAutonoStringAsync(System.Data.IDbConnection connection)
     {
@@ -772,7 +531,7 @@ public partial class LoadsController : ControllerBase
         await _loadDocStorage.UploadLoadDocumentAsync(autoNo, id, finalDisplayName, fileBytes);
 
         await _auditService.LogAsync("scancsloads", autoNo.ToString(), "UPLOAD", HttpContext,
-            remarks: $"Uploaded load document #{autoNo} ({finalDisplayName}) for Load #{id} under /loads");
+            details: $"Uploaded load document #{autoNo} ({finalDisplayName}) for Load #{id} under /loads");
 
         return Ok(new
         {

@@ -176,7 +176,7 @@ public partial class LoadsController : ControllerBase
         await connection.ExecuteAsync(sql, item);
         
         await _auditService.LogAsync("Load", item.LOADCONNO.ToString(), "CREATE", HttpContext, 
-            newValues: item, details: $"Created load #{item.LOADCONNO} for vehicle {(item.FLEETNO ?? item.REGNO)}");
+            postChangeValues: item, details: $"Created load #{item.LOADCONNO} for vehicle {(item.FLEETNO ?? item.REGNO)}");
 
         // Auto-trigger intercompany dispatch if the load has a contract number but no order number (CORDERNO)
         if (item.CONTRACTNO > 0 && string.IsNullOrWhiteSpace(item.CORDERNO))
@@ -211,83 +211,6 @@ public partial class LoadsController : ControllerBase
     }
 
     /// <summary>
-    /// Updates an existing load transaction (e.g. completing or editing delivery details).
-    /// Mirrors the legacy CreateLoadTrans flow with rate locking, INVTONS recompute, and audit trail.
-    /// </summary>
-    [HttpPut("{id}")]
-    public async Task<IActionResult> Update(int id, [FromBody] LoadCons item)
-    {
-        using var connection = _dbConnectionFactory.CreateConnection();
-
-        var existing = await connection.QueryFirstOrDefaultAsync<LoadCons>(
-            "SELECT * FROM loadcons WHERE LOADCONNO = @Id AND CANCEL != 'Y'",
-            new { Id = id });
-
-        if (existing == null)
-        {
-            return NotFound(new { message = "Logistics load transaction not found" });
-        }
-        
-        // Auto-provision missing external subcontractor truck for legacy Logistics PUT compatibility
-        await VehicleProvisioningHelper.EnsureSubcontractorVehicleExistsAsync(connection,
-            item.REGNO, item.FLEETNO, item.SUBCODE);
-
-        // Rate locking per contract unit type
-        decimal cinvRate = item.CINVRATE;
-        if (item.CONTRACTNO > 0)
-        {
-            var contract = await connection.QueryFirstOrDefaultAsync<Contract>(
-                "SELECT UNIT, RATE, RATE20FT, RATE40FT, TRIPRATE FROM contracts WHERE CONTRACTNO = @CONTRACTNO",
-                new { item.CONTRACTNO });
-            if (contract != null)
-            {
-                string unit = contract.UNIT ?? "";
-                if (unit.Contains("LOADED TON", StringComparison.OrdinalIgnoreCase))
-                    cinvRate = contract.RATE;
-                else if (unit.Contains("20FT", StringComparison.OrdinalIgnoreCase))
-                    cinvRate = contract.RATE20FT;
-                else if (unit.Contains("40FT", StringComparison.OrdinalIgnoreCase))
-                    cinvRate = contract.RATE40FT;
-                else if (unit.Contains("LOADED TRIP", StringComparison.OrdinalIgnoreCase)
-                      || unit.Contains("PROPERTY LOSS", StringComparison.OrdinalIgnoreCase))
-                    cinvRate = contract.TRIPRATE;
-            }
-        }
-
-        // INVTONS recalculation
-        // Only unloaded tons are valid, if exists, use OFFLOADED else LOADED
-        decimal invTons = item.CINVTONS;
-        if (item.OFFLOADED > 0)
-            invTons = item.OFFLOADED;
-        else if (item.LOADED > 0)
-            invTons = item.LOADED;
-
-        decimal invSubt = Math.Round(invTons * cinvRate, 2);
-
-        string sql = @"UPDATE loadcons SET 
-            AMOUNT = @AMOUNT, LOADED = @LOADED, OFFLOADED = @OFFLOADED, RECEIVED = @RECEIVED,
-            CINVTONS = @CINVTONS, CINVRATE = @CINVRATE, CINVSUBT = @CINVSUBT, CINVTOTAL = @CINVTOTAL,
-            LOADEDDATE = @LOADEDDATE, OFFLOADEDDATE = @OFFLOADEDDATE, REGNO = @REGNO,
-            TARE = @TARE, MASS = @MASS, LOADWEIGHT = @LOADWEIGHT, OFFLOADWEIGHT = @OFFLOADWEIGHT,
-            WDU = @WDU, PORTFEE = @PORTFEE, TMSFEE = @TMSFEE, COMPLETED = @COMPLETED,
-            WBOUTNO = @WBOUTNO, ALTREGNO = @ALTREGNO, DRIVER = @DRIVER, CONTROLLER = @CONTROLLER,
-            DEPARTMENT = @DEPARTMENT, FLEETNO = @FLEETNO, TRAILERA = @TRAILERA, TRAILERB = @TRAILERB,
-            REMARKS = @REMARKS, SIZE = @SIZE, SUBCODE = @SUBCODE, CORDERNO = @CORDERNO, PRODUCT = @PRODUCT
-            WHERE LOADCONNO = @LOADCONNO";
-
-        item.CINVRATE = cinvRate;
-        item.CINVSUBT = invSubt;
-        item.CINVTONS = invTons;
-        item.LOADCONNO = id; 
-        await connection.ExecuteAsync(sql, item);
-
-        await _auditService.LogAsync("Load", id.ToString(), "UPDATE",
-            HttpContext, existing, item);
-
-        return NoContent();
-    }
-
-    /// <summary>
     /// Soft-deletes a load transaction by setting CANCEL = 'Y' and capturing CANCELBY/CANCELREASON.
     /// </summary>
     [HttpDelete("{id}")]
@@ -308,7 +231,7 @@ public partial class LoadsController : ControllerBase
             new { By = cancelBy, Reason = reason ?? "Cancelled", Id = id });
 
         await _auditService.LogAsync("Load", id.ToString(), "CANCEL", HttpContext,
-            oldValues: existing, details: $"Load {id} cancelled by {cancelBy}. Reason: {reason ?? "None"}");
+            preChangeValues: existing, details: $"Load {id} cancelled by {cancelBy}. Reason: {reason ?? "None"}");
 
         // Clean up uploaded document if any
         _loadDocStorage.Delete(id);

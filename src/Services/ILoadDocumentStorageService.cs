@@ -32,5 +32,10 @@ namespace Talnomex.Dashboard.Backend.Services
         /// Deletes the physical file.
         /// </summary>
         Task<bool> DeleteLoadDocumentAsync(int autoNo, int loadConNo, string displayName);
+
+        /// <summary>
+        /// Deletes the physical files of every document of a load.
+        /// </summary>
+        void Delete(int loadConNo);
     }
 }

@@ -377,4 +377,16 @@ public class LoadDocumentStorageService : ILoadDocumentStorageService
             return false;
         }
     }
+
+    public void Delete(int loadConNo)
+    {
+        using var connection = _dbConnectionFactory.CreateConnection();
+        var docs = connection.Query(
+            "SELECT AUTONO, FILEDISPLAYNAME FROM scancsloads WHERE LOADCONNO = @LoadConNo",
+            new { LoadConNo = loadConNo });
+        foreach (var doc in docs)
+        {
+            DeleteLoadDocumentAsync(Convert.ToInt32(doc.AUTONO), loadConNo, (string?)doc.FILEDISPLAYNAME ?? "").GetAwaiter().GetResult();
+        }
+    }
 }
