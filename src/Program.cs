@@ -55,10 +55,16 @@ builder.Services.AddScoped<ISupplierInvoiceValidator, SupplierInvoiceValidator>(
 builder.Services.AddHostedService<DocumentIngestionWorker>();
 // </diesel>
 // <fuel-tfn-pulls>
+builder.Services.AddHttpClient<ITfnService, TfnService>();
 // </fuel-tfn-pulls>
 // <fuel-providers>
+builder.Services.AddScoped<IMelnezoService, MelnezoService>();
+builder.Services.AddHttpClient<ITungstenService, TungstenService>();
+builder.Services.AddHttpClient<IRpsService, RpsService>();
+builder.Services.AddHttpClient<ITdnService, TdnService>();
 // </fuel-providers>
 // <fuel-depots>
+builder.Services.AddScoped<ISupplyDataService, SupplyDataService>();
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
