@@ -96,6 +96,7 @@ builder.Services.AddScoped<IProcurementService, ProcurementService>();
 // </procurement-stock>
 // <finance>
 builder.Services.AddScoped<IBankManagerService, BankManagerService>();
+builder.Services.AddScoped<IFlexCelReportService, FlexCelReportService>();
 // </finance>
 // <ops-reports>
 // </ops-reports>

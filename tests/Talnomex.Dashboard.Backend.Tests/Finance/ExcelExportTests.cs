@@ -1,0 +1,25 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace Talnomex.Dashboard.Backend.Tests;
+
+[Collection("app")]
+public class ExcelExportTests(TestApp app)
+{
+    [Fact]
+    public async Task Saved_export_fields_replace_the_users_earlier_ones_and_come_back_renumbered()
+    {
+        var client = app.CreateClient();
+        await client.PostAsJsonAsync("/api/excelexport/fields", new { userCode = "XL1", systemCode = 3, fields = new[] { new { fieldName = "OLD" } } });
+        var save = await client.PostAsJsonAsync("/api/excelexport/fields", new
+        {
+            userCode = "XL1", systemCode = 3,
+            fields = new[] { new { fieldName = "REGNO", sortOrder = 9 }, new { fieldName = "LITRES", sortOrder = 4 } }
+        });
+        save.EnsureSuccessStatusCode();
+
+        using var fields = JsonDocument.Parse(await client.GetStringAsync("/api/excelexport/fields?userCode=XL1&systemCode=3"));
+        Assert.Equal(new[] { "REGNO:1", "LITRES:2" }, fields.RootElement.EnumerateArray()
+            .Select(f => $"{f.GetProperty("fieldName").GetString()}:{f.GetProperty("sortOrder").GetInt32()}"));
+    }
+}
