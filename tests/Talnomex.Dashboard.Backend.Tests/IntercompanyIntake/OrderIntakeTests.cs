@@ -130,6 +130,35 @@ public class OrderIntakeTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_supplier_washbay_order_is_created_once_at_the_price_of_the_trucks_price_type()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"
+                DELETE FROM truckinfo WHERE REGISTRATIONO = 'IC300GP'; DELETE FROM subgeneralinfo WHERE CRNUMBER = 'ICSUB9';
+                DELETE FROM washbaytrans WHERE PASTELREF = 'SUPWB-77'; DELETE FROM washbay_depots WHERE DEPOTCODE = 9301; DELETE FROM washbay_pricelist WHERE DEPOTCODE = 9301;
+                INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, MAINPRICETYPE) VALUES ('ICSUB9', 'Sub Nine', 3);
+                INSERT INTO truckinfo (REGISTRATIONO, FLEETNO, CRNUMBER) VALUES ('IC300GP', 'F300', 'ICSUB9');
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (9301, 'Local Wash');
+                INSERT INTO washbay_pricelist (DEPOTCODE, WASHTYPE, FROMDATE, TODATE, COSTPRICE, STDPRICE, DEBSUBPRICE, SPECIALPRICE)
+                VALUES (9301, 4, '2026-01-01', '2026-12-31', 80, 100, 90, 85);");
+        int partnerId = await AddPartnerAsync("Sister Wash Orders", "INSERT INTO intercompany_partners (partner_name, supplier_code, washbay_supplier_code) VALUES (@name, 'ICSUP6', 'ICWB6');");
+        var order = new { partnerId, orders = new[] { new { remoteOrderNo = "SUPWB-77", selectedRegNo = "ic 300 gp", orderDate = "2026-06-01", depotCode = 9301, washTypes = new[] { new { localWashType = 4 } } } } };
+        var client = app.CreateClient();
+
+        var first = await (await client.PostAsJsonAsync($"{Base}/washbay-onboarding/create-orders", order)).Content.ReadFromJsonAsync<JsonElement>();
+        var again = await (await client.PostAsJsonAsync($"{Base}/washbay-onboarding/create-orders", order)).Content.ReadFromJsonAsync<JsonElement>();
+
+        Assert.Equal(1, first.GetProperty("count").GetInt32());
+        Assert.Equal(0, again.GetProperty("count").GetInt32());
+        Assert.StartsWith("Skipped", again.GetProperty("results")[0].GetProperty("message").GetString());
+        await using var check = app.Db();
+        var row = await check.QuerySingleAsync("SELECT DEPOTPRICE, ORDERCOSTPRICE, SUPPLIERCODE FROM washbaytrans WHERE PASTELREF = 'SUPWB-77'");
+        Assert.Equal(85m, (decimal)row.DEPOTPRICE);
+        Assert.Equal(80m, (decimal)row.ORDERCOSTPRICE);
+        Assert.Equal("ICWB6", (string)row.SUPPLIERCODE);
+    }
+
+    [Fact]
     public async Task Previews_say_why_the_supplier_could_not_be_read()
     {
         int unreachable = await AddPartnerAsync("Sister Offline", "INSERT INTO intercompany_partners (partner_name, supplier_code, api_url, api_key) VALUES (@name, 'ICSUP3', 'http://127.0.0.1:9', 'tok-3');");
