@@ -54,6 +54,7 @@ builder.Services.AddHttpClient<IIntercompanyLoadService, IntercompanyLoadService
 builder.Services.AddHttpClient<IGeminiDocumentExtractionService, GeminiDocumentExtractionService>();
 builder.Services.AddScoped<ISupplierInvoiceValidator, SupplierInvoiceValidator>();
 builder.Services.AddHostedService<DocumentIngestionWorker>();
+builder.Services.AddScoped<IDieselInvoicingService, DieselInvoicingService>();
 // </diesel>
 // <fuel-tfn-pulls>
 builder.Services.AddHttpClient<ITfnService, TfnService>();

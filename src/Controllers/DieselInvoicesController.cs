@@ -430,14 +430,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                  $"Driver: '{(string.IsNullOrEmpty(oldDriverNo) ? "None" : oldDriverNo)}' -> '{(string.IsNullOrEmpty(newDriverNo) ? "None" : newDriverNo)}'";
 
                 await _auditService.LogAsync(
-                    recordType: "DieselOrder",
-                    recordId: orderNo.ToString(),
-                    actionType: "UPDATE",
-                    request: HttpContext,
-                    oldData: oldData,
-                    newData: newData,
-                    notes: $"Updated operational info for Order #{orderNo} ({regNo}): {details}",
-                    performedBy: userCode);
+                    entityName: "DieselOrder",
+                    entityId: orderNo.ToString(),
+                    action: "UPDATE",
+                    httpContext: HttpContext,
+                    preChangeValues: oldData,
+                    postChangeValues: newData,
+                    details: $"Updated operational info for Order #{orderNo} ({regNo}): {details}",
+                    overrideUserCode: userCode);
 
                 return Ok(new
                 {

@@ -86,24 +86,24 @@ namespace Talnomex.Dashboard.Backend.Services
                         );
 
                         // 4. Archive to hist tables
-                        await ArchiveDieselOrderToHistAsync(connection, transaction, orderNo, stage: 2);
+                        await ArchiveDieselOrderToHistAsync(connection, transaction, orderNo, histType: 2);
 
                         // 5. Write DIESELTRANSAUDIT stamp
                         await UpsertDieselAuditTrailAsync(
                             connection,
                             transaction,
                             orderNo,
-                            stage: "CI",
-                            creInvNo: invoiceNo.Trim(),
-                            creCode: supplierCode.Trim(),
-                            creDate: invoiceDate,
-                            period: period,
-                            user: resolvedUser,
-                            amount: 0m,
-                            invoiceAmount: amount,
-                            sInvoiceAmount: amount,
-                            deviationAmount: 0m,
-                            quantity: liters,
+                            tranType: "CI",
+                            invoiceNo: invoiceNo.Trim(),
+                            accountCode: supplierCode.Trim(),
+                            tranDate: invoiceDate,
+                            tranPeriod: period,
+                            userCode: resolvedUser,
+                            debitAmount: 0m,
+                            creditAmount: amount,
+                            subTotal: amount,
+                            vatAmount: 0m,
+                            qty: liters,
                             unitPrice: unitPrice
                         );
 

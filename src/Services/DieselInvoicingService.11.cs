@@ -129,29 +129,29 @@ namespace Talnomex.Dashboard.Backend.Services
 
                 // A standalone invoice has no source invoice id, so 0 is passed.
                 await UpsertDieselAuditTrailAsync(connection, transaction,
-                    invoiceId: 0,
-                    invoiceType: auditInvoiceType,
+                    orderNo: 0,
+                    tranType: auditInvoiceType,
                     invoiceNo: request.InvoiceNo.Trim(),
                     accountCode: request.AccountCode.Trim(),
-                    trnDate: request.InvoiceDate,
-                    actP: activePeriod,
+                    tranDate: request.InvoiceDate,
+                    tranPeriod: activePeriod,
                     userCode: resolvedUser,
-                    debit: debitAmt,
-                    credit: creditAmt,
+                    debitAmount: debitAmt,
+                    creditAmount: creditAmt,
                     subTotal: request.SubTotal,
-                    vatamt: request.VatAmount,
+                    vatAmount: request.VatAmount,
                     qty: request.Liters,
-                    price: request.PricePerLiter);
+                    unitPrice: request.PricePerLiter);
 
                 // 5. Register into Syslogs system audit
                 await LogDieselSystemAuditAsync(connection, transaction,
-                    transType: "I",
-                    affinity: isDebtor ? "C" : "S",
-                    invoiceId: 0,
+                    tranType: "I",
+                    processType: isDebtor ? "C" : "S",
+                    orderNo: 0,
                     userCode: resolvedUser,
-                    primaryKeysValues: request.InvoiceNo.Trim(),
-                    posted: "Y",
-                    resultText: "Manual Standalone Diesel Invoice " + request.InvoiceNo.Trim() + " posted for account " + request.AccountCode.Trim());
+                    invoiceNo: request.InvoiceNo.Trim(),
+                    tranSuccess: "Y",
+                    logText: "Manual Standalone Diesel Invoice " + request.InvoiceNo.Trim() + " posted for account " + request.AccountCode.Trim());
 
                 transaction.Commit();
 
@@ -325,30 +325,30 @@ namespace Talnomex.Dashboard.Backend.Services
                 var activePeriod = await GetValidDieselPeriodAsync(connection, transaction, request.NoteDate);
 
                 await UpsertDieselAuditTrailAsync(connection, transaction,
-                    invoiceId: parseRefOrder,
-                    invoiceType: noteType,
+                    orderNo: parseRefOrder,
+                    tranType: noteType,
                     invoiceNo: noteNo,
                     accountCode: request.AccountCode.Trim(),
-                    trnDate: request.NoteDate,
-                    actP: activePeriod,
+                    tranDate: request.NoteDate,
+                    tranPeriod: activePeriod,
                     userCode: resolvedUser,
-                    debit: debitAmount,
-                    credit: creditAmount,
+                    debitAmount: debitAmount,
+                    creditAmount: creditAmount,
                     subTotal: request.SubTotal,
-                    vatamt: request.VatAmount,
+                    vatAmount: request.VatAmount,
                     qty: request.Liters,
-                    price: request.PricePerLiter,
-                    currRec: request.RefOrderNo ?? "");
+                    unitPrice: request.PricePerLiter,
+                    linkedInvNo: request.RefOrderNo ?? "");
 
                 // 5. Register into Syslogs system audit
                 await LogDieselSystemAuditAsync(connection, transaction,
-                    transType: "I",
-                    affinity: noteType == "DC" || noteType == "DD" ? "C" : "S",
-                    invoiceId: parseRefOrder,
+                    tranType: "I",
+                    processType: noteType == "DC" || noteType == "DD" ? "C" : "S",
+                    orderNo: parseRefOrder,
                     userCode: resolvedUser,
-                    primaryKeysValues: noteNo,
-                    posted: "Y",
-                    resultText: $"{noteType} Note {noteNo} posted for account {request.AccountCode.Trim()}");
+                    invoiceNo: noteNo,
+                    tranSuccess: "Y",
+                    logText: $"{noteType} Note {noteNo} posted for account {request.AccountCode.Trim()}");
 
                 transaction.Commit();
 

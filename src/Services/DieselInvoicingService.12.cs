@@ -7,6 +7,7 @@ using Dapper;
 using Microsoft.Extensions.Configuration;
 using Talnomex.Dashboard.Backend.Data.Repositories;
 using Talnomex.Dashboard.Backend.Models;
+using Talnomex.Dashboard.Backend.Controllers;
 
 namespace Talnomex.Dashboard.Backend.Services
 {

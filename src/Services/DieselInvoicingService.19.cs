@@ -13,23 +13,23 @@ public partial class DieselInvoicingService : IDieselInvoicingService
     /// Settles the intercompany leg of an order by updating its matching dieseltrans row
     /// and raising a Supplier Invoice on the issuing company's supplier account.
     /// </summary>
-    public async Task<InvoicingOperationResult> CompleteIntercompanyOrderAndEmailAsync(
+    public async Task<InvoicingOperationResult> CompleteIntercompanySettlementAndEmailAsync(
         int orderNo,
-        string? user,
+        string remoteInvoiceNo,
         decimal litres,
         decimal amount,
-        string remoteInvoiceNo,
-        DateTime? supplierInvoiceDate,
-        string? targetSubCode,
-        string? supplierCode,
         decimal unitPrice,
-        DateTime? supplierOrderDate,
-        string? driverNumber,
-        int? odoReading,
-        string? docketNo,
-        string? slipPath,
+        string? supplierCode = null,
+        string? targetSubCode = null,
+        string? user = "SUPPORT",
         IDbConnection? externalConn = null,
-        IDbTransaction? externalTran = null)
+        IDbTransaction? externalTran = null,
+        int? odoReading = null,
+        string? docketNo = null,
+        string? slipPath = null,
+        DateTime? supplierOrderDate = null,
+        DateTime? supplierInvoiceDate = null,
+        string? driverNumber = null)
     {
         int localOrderNo = 0;
         string subCode = "";

@@ -34,10 +34,10 @@ namespace Talnomex.Dashboard.Backend.Services
                     // so the duplicate check compares the same values that get stored.
                     var duplicateCheck = await _supplierInvoiceValidator.CheckDuplicateSupplierInvoiceAsync(
                         supplierCode: request.SupplierCode.Trim(),
-                        supplierInvoiceNo: request.SupplierInvoiceNo.Trim(),
-                        transNo: request.OrderNo,
-                        connection: connection,
-                        transaction: transaction
+                        invoiceNo: request.SupplierInvoiceNo.Trim(),
+                        excludeDieselOrderNo: request.OrderNo,
+                        existingConn: connection,
+                        existingTran: transaction
                     );
 
                     // A null result from the validator is treated as not a duplicate.
@@ -196,36 +196,36 @@ namespace Talnomex.Dashboard.Backend.Services
                     // 9. LOG FINANCIAL AUDIT TRAIL ENTRY INTO audittrans
                     await UpsertDieselAuditTrailAsync(
                         conn: connection,
-                        transaction: transaction,
-                        transno: request.OrderNo,
-                        trantype: "CI",
-                        tranno: request.SupplierInvoiceNo.Trim(),
-                        account: request.SupplierCode.Trim(),
-                        trandate: request.SupplierInvoiceDate,
-                        period: resolvedPeriod,
-                        user: userCode,
-                        debit: 0M,
-                        credit: totalCostIncl,
-                        exclusive: totalExcl,
-                        vat: totalVat,
-                        liters: liters,
-                        costPrice: headerCostPrice,
-                        header: "",
-                        detail1: "",
-                        detail2: ""
+                        tran: transaction,
+                        orderNo: request.OrderNo,
+                        tranType: "CI",
+                        invoiceNo: request.SupplierInvoiceNo.Trim(),
+                        accountCode: request.SupplierCode.Trim(),
+                        tranDate: request.SupplierInvoiceDate,
+                        tranPeriod: resolvedPeriod,
+                        userCode: userCode,
+                        debitAmount: 0M,
+                        creditAmount: totalCostIncl,
+                        subTotal: totalExcl,
+                        vatAmount: totalVat,
+                        qty: liters,
+                        unitPrice: headerCostPrice,
+                        linkedInvNo: "",
+                        finCodeOverride: "",
+                        reason: ""
                     );
 
                     // 10. LOG SYSTEM AUDIT TRACE
                     await LogDieselSystemAuditAsync(
                         conn: connection,
-                        transaction: transaction,
-                        type: "I",
-                        action: "S",
-                        transNo: request.OrderNo,
-                        user: userCode,
-                        value: request.SupplierInvoiceNo.Trim(),
-                        invoiced: "Y",
-                        remarks: $"Manual Supplier Invoice {request.SupplierInvoiceNo.Trim()} posted for Order #{request.OrderNo}"
+                        tran: transaction,
+                        tranType: "I",
+                        processType: "S",
+                        orderNo: request.OrderNo,
+                        userCode: userCode,
+                        invoiceNo: request.SupplierInvoiceNo.Trim(),
+                        tranSuccess: "Y",
+                        logText: $"Manual Supplier Invoice {request.SupplierInvoiceNo.Trim()} posted for Order #{request.OrderNo}"
                     );
 
                     // Commit comes after every write, so the order update, archive, kilometres and

@@ -31,9 +31,9 @@ namespace Talnomex.Dashboard.Backend.Services
                 {
                     var duplicateCheck = await _supplierInvoiceValidator.CheckDuplicateSupplierInvoiceAsync(
                         supplierCode: request.SupplierCode,
-                        supplierInvoiceNo: request.SupplierInvoiceNo,
-                        conn: connection,
-                        tx: transaction);
+                        invoiceNo: request.SupplierInvoiceNo,
+                        existingConn: connection,
+                        existingTran: transaction);
                         
                     // A null result from the validator counts as "not a duplicate", so posting
                     // carries on.
@@ -182,23 +182,23 @@ namespace Talnomex.Dashboard.Backend.Services
                         await connection.ExecuteAsync(updateSql, new { InvoiceNo = request.SupplierInvoiceNo.Trim(), SupplierCode = supplierCode, InvoiceDate = request.InvoiceDate, Amount = amount, UnitPrice = unitPrice, PostUser = resolvedUser, OrderNo = orderNo }, transaction);
 
                         // 2. Archive checked/verified order into dieselhist before removing from live trans
-                        await ArchiveDieselOrderToHistAsync(connection, transaction, orderNo, postingState: 2);
+                        await ArchiveDieselOrderToHistAsync(connection, transaction, orderNo, histType: 2);
 
                         // 3. Update AUDIT TRANS
                         await UpsertDieselAuditTrailAsync(
-                            connection: connection,
-                            transaction: transaction,
+                            conn: connection,
+                            tran: transaction,
                             orderNo: orderNo,
                             tranType: "CI",
-                            tranNo: request.SupplierInvoiceNo.Trim(),
-                            account: supplierCode,
+                            invoiceNo: request.SupplierInvoiceNo.Trim(),
+                            accountCode: supplierCode,
                             tranDate: request.InvoiceDate,
-                            period: period,
+                            tranPeriod: period,
                             userCode: resolvedUser,
+                            debitAmount: 0,
+                            creditAmount: amount,
+                            subTotal: amount,
                             vatAmount: 0,
-                            valueAmount: amount,
-                            balance: amount,
-                            discountVat: 0,
                             qty: liters,
                             unitPrice: unitPrice
                         );

@@ -298,20 +298,17 @@ namespace Talnomex.Dashboard.Backend.Services
                                     // date is used.
                                     var res = await CompleteIntercompanySettlementAndEmailAsync(
                                         localOrderNo,
-                                        finalInvoiceNumber: remoteInvNo,
-                                        fuelingLiters: finalFuelingLiters,
-                                        fuelingAmount: finalInvoiceAmount,
+                                        remoteInvoiceNo: remoteInvNo,
+                                        litres: finalFuelingLiters,
+                                        amount: finalInvoiceAmount,
                                         unitPrice: finalUnitPrice,
                                         supplierCode: settlementSupplierCode,
-                                        invoiceDate: null,
-                                        changedBy: "APIUSER",
-                                        realDepotName: null,
-                                        sStationName: null,
+                                        user: "APIUSER",
                                         odoReading: peerOdoReading,
-                                        kwsOrder: peerKwsOrder,
-                                        telegramSlipPath: peerTelegramSlipPath,
-                                        orderDate: peerOrderDate,
-                                        invoiceDateParsed: peerInvDate ?? peerOrderDate,
+                                        docketNo: peerKwsOrder,
+                                        slipPath: peerTelegramSlipPath,
+                                        supplierOrderDate: peerOrderDate,
+                                        supplierInvoiceDate: peerInvDate ?? peerOrderDate,
                                         driverNumber: peerDriverNumber
                                     );
 
@@ -518,20 +515,17 @@ namespace Talnomex.Dashboard.Backend.Services
                                     string settlementSupplierCode = !string.IsNullOrWhiteSpace(depotSupplier) ? depotSupplier : suppCode;
                                     var res = await CompleteIntercompanySettlementAndEmailAsync(
                                         localOrderNo,
-                                        finalInvoiceNumber: peerInvNo,
-                                        fuelingLiters: finalFuelingLiters,
-                                        fuelingAmount: finalInvoiceAmount,
+                                        remoteInvoiceNo: peerInvNo,
+                                        litres: finalFuelingLiters,
+                                        amount: finalInvoiceAmount,
                                         unitPrice: finalUnitPrice,
                                         supplierCode: settlementSupplierCode,
-                                        invoiceDate: null,
-                                        changedBy: "APIUSER",
-                                        realDepotName: null,
-                                        sStationName: null,
+                                        user: "APIUSER",
                                         odoReading: peerOdoReading,
-                                        kwsOrder: peerKwsOrder,
-                                        telegramSlipPath: peerTelegramSlipPath,
-                                        orderDate: peerOrderDate,
-                                        invoiceDateParsed: peerInvoiceDate ?? peerOrderDate,
+                                        docketNo: peerKwsOrder,
+                                        slipPath: peerTelegramSlipPath,
+                                        supplierOrderDate: peerOrderDate,
+                                        supplierInvoiceDate: peerInvoiceDate ?? peerOrderDate,
                                         driverNumber: peerDriverNumber
                                     );
 

@@ -31,8 +31,8 @@ namespace Talnomex.Dashboard.Backend.Services
         public DieselInvoicingService(
             DbConnectionFactory dbConnectionFactory,
             ILogger<DieselInvoicingService> logger,
-            ITalnoMexFmsService talnoMexFmsService,
             IDocumentSequenceService documentSequenceService,
+            ITalnoMexFmsService? talnoMexFmsService = null,
             ISupplierInvoiceValidator? supplierInvoiceValidator = null,
             IHttpClientFactory? httpClientFactory = null,
             IProcessRunLogService? processRunLogService = null)

@@ -1,0 +1,38 @@
+using System.Net;
+using System.Net.Http.Json;
+using Dapper;
+
+namespace Talnomex.Dashboard.Backend.Tests.Diesel;
+
+[Collection("app")]
+public class DieselInvoicingTests(TestApp app)
+{
+    [Fact]
+    public async Task A_supplier_invoice_is_posted_on_the_order_once()
+    {
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"DELETE FROM dieseltrans WHERE ODERNO = 88101; DELETE FROM dieseltranshist WHERE ODERNO = 88101;
+                DELETE FROM audittrans WHERE TRANNO = 'SUPINV-77'; DELETE FROM diesel_depots WHERE DEPOTCODE = 881;
+                INSERT INTO diesel_depots (DEPOTCODE, depotname, CONTROLSTOCK) VALUES (881, 'Vaal Depot', 'N');
+                INSERT INTO dieseltrans (ODERNO, DEPOTCODE, SUBCODE, HORSEREGNO, ORDERLITER, INVOICELITERS) VALUES (88101, 881, 'SB9', 'HX101GP', 450, 400);");
+        }
+
+        var invoice = new { orderNo = 88101, supplierCode = "SUPX", supplierInvoiceNo = "SUPINV-77", supplierInvoiceDate = "2026-03-10", costPrice = 20m };
+        var client = app.CreateClient();
+        var first = await client.PostAsJsonAsync("/api/invoices/order-supplier-invoice", invoice);
+        Assert.Equal(HttpStatusCode.OK, first.StatusCode);
+
+        await using (var db = app.Db())
+        {
+            var order = await db.QuerySingleAsync("SELECT SINVOICED, CRE_INVNO, SINVOICEAMOUNT FROM dieseltrans WHERE ODERNO = 88101");
+            Assert.Equal("Y", (string)order.SINVOICED);
+            Assert.Equal(8000m, (decimal)order.SINVOICEAMOUNT);
+            Assert.Equal(8000m, await db.ExecuteScalarAsync<decimal>("SELECT CREDITAMOUNT FROM audittrans WHERE TRANNO = 'SUPINV-77' AND TRANTYPE = 'CI' AND ACCOUNT = 'SUPX'"));
+            Assert.Equal("SUPINV-77", await db.ExecuteScalarAsync<string>("SELECT CRE_INVNO FROM dieseltranshist WHERE ODERNO = 88101"));
+        }
+
+        var again = await client.PostAsJsonAsync("/api/invoices/order-supplier-invoice", invoice);
+        Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+    }
+}
