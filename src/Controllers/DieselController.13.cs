@@ -241,11 +241,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 aiExt.TokenCount,
                                 "DIESEL_SLIP_DASHBOARD",
                                 aiExt.Success,
-                                pages: aiExt.PageCount,
+                                pageCount: aiExt.PageCount,
                                 promptTokens: aiExt.PromptTokens,
                                 outputAndThinkingTokens: aiExt.OutputAndThinkingTokens,
-                                model: aiExt.ModelUsed,
-                                apiUsed: aiExt.UsedGeminiAi
+                                modelName: aiExt.ModelUsed,
+                                usedGeminiAi: aiExt.UsedGeminiAi
                             );
                         }
 

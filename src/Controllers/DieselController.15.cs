@@ -341,12 +341,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // best effort
                     }
                     await _dieselInvoicingService.LogDieselSystemAuditAsync(conn, tx,
-                        actionStatus: "C", actionCode: "O",
-                        invId: id,
-                        adminName: cancelByDb,
+                        tranType: "C", processType: "O",
+                        orderNo: id,
+                        userCode: cancelByDb,
                         invoiceNo: TruncateValue(FirstNonEmptyValue(creInvNo, pastelRef, id.ToString()), 20),
-                        cancelled: "Y",
-                        description: $"Order #{id} cancelled/voided locally by {cancelByDb}" + xmlNote);
+                        tranSuccess: "Y",
+                        logText: $"Order #{id} cancelled/voided locally by {cancelByDb}" + xmlNote);
                 }
 
                 tx.Commit();
