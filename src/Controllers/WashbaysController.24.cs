@@ -28,7 +28,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // Validate order exists, is not cancelled, and check if invoiced
                 var orderInfo = await db.QueryFirstOrDefaultAsync<dynamic>(
-                    "SELECT ORDERNO, HORSEREGNO, FLEETNO, SUBCODE, AMOUNT, CINVOICED, CINVNO, SINVOICED, SINVNO, CANCELORDER FROM washbaytrans WHERE ORDERNO = @OrderNo;", new { OrderNo = orderNo });
+                    "SELECT ORDERNO, HORSEREGNO, FLEETNO, SUBCODE, AMOUNT, CINVOICED, CINVNO, SINVOICED, SINVNO, CANCELORDER, tfnorderno, externalorderno FROM washbaytrans WHERE ORDERNO = @OrderNo;", new { OrderNo = orderNo });
 
                 if (orderInfo == null)
                     return NotFound(new { message = $"Washbay order #{orderNo} was not found." });

@@ -1,0 +1,39 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Talnomex.Dashboard.Backend.Tests.Washbays;
+
+[Collection("app")]
+public class WashbayTfnTests(TestApp app)
+{
+    [Fact]
+    public async Task An_order_at_a_TFN_linked_depot_is_authorised_on_TFN_and_withdrawn_there_when_cancelled()
+    {
+        var store = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
+        store.Add("Tfn/users", new JsonObject { ["username"] = "wb-tfn", ["password"] = "pw" });
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"
+                DELETE FROM apiservers WHERE apino = 1; DELETE FROM washbay_depots WHERE DEPOTCODE = 9103;
+                DELETE FROM truckinfo WHERE REGISTRATIONO = 'TW 10 GP';
+                INSERT INTO apiservers (apino, apiurl, apiuser, apipassword, apiaccount) VALUES (1, 'https://api.tfn.co.za', 'wb-tfn', 'pw', '01/9103');
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME, tfn_onlinelink, tfn_depotcode, tfn_supplier) VALUES (9103, 'TFN Wash', 'Y', '501', '01/9103');
+                INSERT INTO truckinfo (REGISTRATIONO, FLEETNO, tanksize) VALUES ('TW 10 GP', 'F10', 600);");
+        var client = await WashbayOrderTests.SignedInAsync(app);
+
+        var response = await client.PostAsJsonAsync("/api/washbays/create", new { horseRegNo = "TW 10 GP", orderDate = "2025-07-01", depotCode = 9103, amount = 520, orderCostPrice = 400 });
+        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(body.GetProperty("tfnPushed").GetBoolean(), body.ToString());
+        var orderNo = body.GetProperty("orderNo").GetInt32();
+        var tfnOrderNo = body.GetProperty("tfnOrderNumber").GetString();
+        var sent = store.List("Tfn/orders").Single(o => o["OrderNumber"]?.ToString() == tfnOrderNo);
+        Assert.Equal(orderNo.ToString(), sent["CustomerReference"]?.ToString());
+        Assert.Equal(400, sent["Entries"]![0]!["MaxAllocation"]!.GetValue<double>());
+        Assert.Equal("W", sent["Entries"]![0]!["ProductCode"]!.ToString());
+
+        (await client.PostAsJsonAsync($"/api/washbays/cancel-order/{orderNo}", new { reason = "No show" })).EnsureSuccessStatusCode();
+        Assert.True(sent["IsDeleted"]?.GetValue<bool>());
+    }
+}
