@@ -25,6 +25,7 @@ builder.Services.AddScoped<ICompanySuspensionService, CompanySuspensionService>(
 builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
 builder.Services.AddSingleton<IAntiBruteForceService, AntiBruteForceService>();
+builder.Services.AddHostedService<AutoMailingBackgroundService>();
 // </platform>
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();

@@ -129,7 +129,7 @@ public class ProcessRunLogsController : ControllerBase
         {
             case "TALNOMEX_DIESEL_PULL":
             {
-                var dieselResult = await _dieselInvoicingService.SyncAllPendingIntercompanyOrdersFromSupplierAsync(triggerType: "MANUAL", userCode: userCode);
+                var dieselResult = await _dieselInvoicingService.SyncAllPendingIntercompanyOrdersFromSupplierAsync(triggerType: "MANUAL", triggeredBy: userCode);
                 return Ok(new
                 {
                     success = dieselResult.Success,
@@ -141,7 +141,7 @@ public class ProcessRunLogsController : ControllerBase
 
             case "TALNOMEX_WASHBAY_PULL":
             {
-                var washbayResult = await _washbayInvoicingService.SyncAllPendingIntercompanyWashbayOrdersFromSupplierAsync(triggerType: "MANUAL", userCode: userCode);
+                var washbayResult = await _washbayInvoicingService.SyncAllPendingIntercompanyWashbayOrdersFromSupplierAsync(triggerType: "MANUAL", triggeredBy: userCode);
                 return Ok(new
                 {
                     success = washbayResult.Success,

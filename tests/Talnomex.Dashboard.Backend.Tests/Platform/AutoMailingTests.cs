@@ -1,6 +1,9 @@
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace Talnomex.Dashboard.Backend.Tests.Platform;
 
@@ -45,5 +48,26 @@ public class AutoMailingTests(TestApp app)
         Assert.Equal("SUCCESS", log.GetProperty("status").GetString());
         await using (var db = app.Db())
             Assert.Equal("DIESEL STATEMENTS (ALL)", await db.ExecuteScalarAsync<string>("SELECT UNDESCRIPTION FROM usernotification WHERE UNUSER = 'AM1'"));
+    }
+
+    [Fact]
+    public async Task The_daemon_mails_a_due_schedule_and_moves_its_next_date_on_by_its_period()
+    {
+        var recipient = $"amd{Guid.NewGuid():N}@example.com";
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM automailing; DELETE FROM automailing_logs; DELETE FROM companyinfo; DELETE FROM workemail WHERE SLNCODE = 'AM2';
+                INSERT INTO workemail (SLNCODE, SLNNAME, EMAIL) VALUES ('AM2', 'Daemon Reader', @Recipient);
+                INSERT INTO companyinfo (companyname, emailaddress, AUTOMAILSYSTEM, MAILSERVER, MAILSERVERPORT, MAILSERVERSSL)
+                    VALUES ('Mailing Haulage', 'ops@mailing.example', 'Y', '127.0.0.1', 2525, 'N');
+                INSERT INTO automailing (SLNCODE, REPORTSYSTEM, COMPANY, PERIODNO, PERIODTYPE, NEXTDATE, RUNTIME, USEREMAIL)
+                    VALUES ('AM2', 214, 'ALL', 3, 1, CURRENT_DATE() - INTERVAL 1 DAY, '00:00:00', 'Y');", new { Recipient = recipient });
+        var daemon = app.Services.GetServices<IHostedService>().Single(s => s.GetType().Name == "AutoMailingBackgroundService");
+
+        await (Task)daemon.GetType().GetMethod("ProcessDueSchedulesAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(daemon, null)!;
+
+        Assert.Contains(Directory.GetFiles("/tmp/talnomex-smtp/new").Select(File.ReadAllText), m => m.Contains(recipient));
+        await using var check = app.Db();
+        Assert.Equal("SUCCESS", await check.ExecuteScalarAsync<string>("SELECT status FROM automailing_logs WHERE slncode = 'AM2'"));
+        Assert.Equal(DateTime.Today.AddDays(3), await check.ExecuteScalarAsync<DateTime>("SELECT NEXTDATE FROM automailing WHERE SLNCODE = 'AM2'"));
     }
 }
