@@ -65,6 +65,12 @@ builder.Services.AddHttpClient<ITdnService, TdnService>();
 // </fuel-providers>
 // <fuel-depots>
 builder.Services.AddScoped<ISupplyDataService, SupplyDataService>();
+builder.Services.AddAuthorization(options =>
+{
+    options.AddPolicy(nameof(Talnomex.Dashboard.Backend.Constants.Permissions.Configuration.EditDepotFuel), policy => policy.RequireRole("staff"));
+    options.AddPolicy("diesel_depot.access", policy => policy.RequireRole("staff"));
+});
+Talnomex.Dashboard.Backend.Services.SqlServerHelpers.SqlServerHelpers.Configuration = builder.Configuration;
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();

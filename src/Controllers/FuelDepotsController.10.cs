@@ -22,7 +22,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             try
             {
                 // 1. Retrieve Premi Point Security Token dynamically from apiserverschild or supplierapiaccessinfo
-                string baseUrl = "https://otr.melnezo.co.za";
+                string baseUrl = _config["ExternalApis:Melnezo"] ?? "https://otr.melnezo.co.za";
                 string token = string.Empty;
 
                 // Without a supplier code, both per-supplier lookups are skipped and only the

@@ -21,7 +21,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         {
             using var connection = _dbConnectionFactory.CreateConnection();
             
-            var baseUrl = "https://tffl-api.co.za/api/external";
+            var baseUrl = _config["ExternalApis:Tffl"] ?? "https://tffl-api.co.za/api/external";
             var apiKey = string.Empty;
 
             // 1. Lookup target subcontractor apikey if supplierCode is provided

@@ -18,7 +18,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public async Task<IActionResult> SyncRpsDepots([FromQuery] string? supplierCode = null)
         {
             var connection = _dbConnectionFactory.CreateConnection();
-            var baseUrl = "https://depots-api.example/api/v1";
+            var baseUrl = _config["ExternalApis:Rps"] ?? "https://depots-api.example/api/v1";
             var apiKey = string.Empty;
 
             try
@@ -36,7 +36,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         SELECT * FROM apiserverschild
                         WHERE apiserverno = 10 AND TRIM(subcontractorno) = @SubCode
                         LIMIT 1;", new { SubCode = supplierCode.Trim() });
-                        if (childRow != null && childRow is IDictionary<string, object> d)
+                        if (childRow is IDictionary<string, object> d)
                         {
                             // Column names are tried in this order and the first whose decrypted
                             // value is non-blank wins; a value that decrypts to blank lets the
@@ -62,7 +62,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             SELECT * FROM supplierapiaccessinfo
                             WHERE apitype = 10 AND TRIM(crnumber) = @SubCode
                             LIMIT 1;", new { SubCode = supplierCode.Trim() });
-                            if (crRow != null && crRow is IDictionary<string, object> d)
+                            if (crRow is IDictionary<string, object> d)
                             {
                                 var keys = new[] { "apikey", "ApiKey", "token", "password" };
                                 foreach (var k in keys)

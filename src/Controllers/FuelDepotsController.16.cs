@@ -23,7 +23,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             var connection = _dbConnectionFactory.CreateConnection();
 
             // 1. Resolve configured Depot Flow API connection/credentials
-            string baseUrl = "https://api.depotflow.co.za";
+            string baseUrl = _config["ExternalApis:DepotFlow"] ?? "https://api.depotflow.co.za";
             string apiKey = string.Empty;
 
             try

@@ -214,257 +214,9 @@ public partial class FuelDepotsController : ControllerBase
         // Audit Log
         await _auditService.LogAsync("diesel_depots", newDepotCode.ToString(), "INSERT", HttpContext, null, request, $"Created new fuel depot '{request.DepotName}' (ID: {newDepotCode})");
 
-        // This points the Location header at GetDepotById using the DEPOTCODE returned by the
+        // This points the Location header at GetFuelDepotById using the DEPOTCODE returned by the
         // insert.
-        return CreatedAtAction(nameof(GetDepotById), new { id = newDepotCode }, new { id = newDepotCode, message = "Fuel Depot created successfully" });
-    }
-
-    [HttpPut("{id}")]
-    public async Task<IActionResult> UpdateDepot(int id, [FromBody] SaveDepotRequest request)
-    {
-        using var connection = _dbConnectionFactory.CreateConnection();
-
-        // Verify existence
-        var existingDepot = await connection.QueryFirstOrDefaultAsync<dynamic>(
-            "SELECT * FROM diesel_depots WHERE DEPOTCODE = @Id",
-            new { Id = id }
-        );
-
-        // The lookup happens before any write, so an unknown id returns 404 and changes nothing,
-        // including supplier credentials.
-        if (existingDepot == null)
-        {
-            return NotFound(new { message = $"Fuel Depot with ID {id} was not found." });
-        }
-
-        // Prepare params
-        int stDepoCodeInt = int.TryParse(request.StDepoCode, out int sdCode) ? sdCode : 0;
-        // The parse rules match CreateDepot, so one request body gives the same column values on
-        // create and on update.
-        int? xfDepotCodeInt = int.TryParse(request.XFuelsDepotCode, out int xfCode) ? xfCode : (int?)null;
-        int tfflDepotCodeInt = int.TryParse(request.TfflDepotCode, out int tfCode) ? tfCode : 0;
-        int? rpsDepotInt = int.TryParse(request.RpsDepot, out int rpsCode) ? rpsCode : (int?)null;
-        int depotFlowDepotInt = int.TryParse(request.DepotFlowDepot, out int dfCode) ? dfCode : 0;
-
-        string updateSql = @"
-                UPDATE diesel_depots
-                SET 
-                    DEPOTNAME = @DepotName,
-                    DELVADDRESS1 = @Delv1,
-                    DELVADDRESS2 = @Delv2,
-                    DELVADDRESS3 = @Delv3,
-                    DELVADDRESS4 = @Delv4,
-                    DELVADDRESSCODE = @DelvCode,
-
-                    google_maps_link = @GoogleMapsLink,
-                    DEPOTCONTACTPERSONE = @ContactPerson,
-                    DEPOTTEL = @ContactNo,
-
-                    CRECODE = @MasterAccountCode,
-                    wholesalelic = @WholesaleLicense,
-                    region = @FuelZoneId,
-                    autocanceldays = @AutoCancelTimeout,
-
-                    CARDSYSTEM = @CardSystem,
-                    CONTROLSTOCK = @StockControl,
-                    fuelonlinesystem = @OnlineSystem,
-                    fuelmanmanualorders = @AllowManualOrders,
-                    fuelmancardpayments = @AllowCardPayments,
-                    fuelmancashpayments = @AllowCashPayments,
-
-                    stonlinelink = @StOnlineLink,
-                    tfnonlinelink = @TfnOnlineLink,
-                    FMSonlinelink = @FmsOnlineLink,
-                    xfuelsonlinelink = @XFuelOnlineLink,
-                    bbsoftlink = @BbSoftLink,
-                    tfflonlinelink = @TfflSoftLink,
-                    RPSLink = @RpsLink,
-                    fuelu2Link = @Fuelu2Link,
-                    depotflowLink = @DepotFlowLink,
-                    tungstenLink = @TungstenLink,
-                    melnezoonlinelink = @MelnezoOnlineLink,
-                    melnezotoken = @MelnezoToken,
-                    melnezodepotcode = @MelnezoDepotCode,
-                    melnezoenvironment = @MelnezoEnvironment,
-
-                    stautocreateorder = @StAutoCreateOrder,
-                    splitownfleet = @SplitOwnFleet,
-                    ownfleetaccount = @StSplitSupplier,
-                    talnomexfueltype = @StFuelType,
-                    stsupplier = @StSupplier,
-                    stdepotcode = @StDepoCode,
-                    stremoteurl = @StRemoteUrl,
-                    stapikey = @StApiKey,
-                    stapisecret = @StApiSecret,
-                    stsubcode = @StSubCode,
-
-                    tfnsuppliercode = @TfnSupplierCode,
-                    tfndepotcode = @TfnDepotCode,
-                    tfnproduct = @TfnProduct,
-                    tfnuseinvoice = @TfnUseInvoice,
-                    tfninternalproduct = @TfnInternalProduct,
-                    tfnusername = @TfnUsername,
-                    tfnpassword = @TfnPassword,
-                    tfncustomernumber = @TfnCustomerNumber,
-                    tfnenvironment = @TfnEnvironment,
-
-                    fmssupplier = @FmsSupplier,
-                    fmsdepotcode = @FmsDepotCode,
-                    fmsfueltype = @FmsFuelType,
-
-                    xfuelssuppliers = @XFuelsSupplier,
-                    xfuelsdepotcode = @XFuelsDepotCode,
-                    xfuelfueltype = @XFuelsFuelType,
-
-                    bbsoftsupplier = @BbSoftSupplier,
-                    bbsoftfueltype = @BbSoftFuelType,
-                    bbsoftAPIKey = @BbSoftApiKey,
-                    bbsoftAccountNo = @BbSoftAccountNo,
-
-                    tfflsupplier = @TfflSupplier,
-                    tffldepotcode = @TfflDepotCode,
-                    tfflfueltype = @TfflFuelType,
-
-                    RPSSupplier = @RpsSupplier,
-                    RPSDepot = @RpsDepot,
-
-                    fuelu2Supplier = @Fuelu2Supplier,
-                    fuelu2Depot = @Fuelu2Depot,
-                    fuelu2Product = @Fuelu2Product,
-
-                    depotflowSupplier = @DepotFlowSupplier,
-                    depotflowDepot = @DepotFlowDepot,
-
-                    tungstenSupplier = @TungstenSupplier,
-                    tungstenDepot = @TungstenDepot,
-
-                    sendexternalsms = @SendExternalSms,
-                    diesel_msg_template = @DieselMsgTemplate,
-                    include_qrcode = @IncludeQrCode,
-                    custom_msg_template = @CustomMsgTemplate,
-
-                    no_send_message = @NoSendMessage,
-                    autocancelorders = @AutoCancelOrders
-                WHERE DEPOTCODE = @Id;";
-
-        // Every column is rewritten from the request, so fields left out of the body are stored as
-        // empty, "N", or the parse defaults.
-        var updateParams = new
-        {
-            Id = id,
-            DepotName = request.DepotName?.Trim() ?? "",
-            Delv1 = request.DelvAddress1?.Trim() ?? "",
-            Delv2 = request.DelvAddress2?.Trim() ?? "",
-            Delv3 = request.DelvAddress3?.Trim() ?? "",
-            Delv4 = request.DelvAddress4?.Trim() ?? "",
-            DelvCode = request.DelvAddressCode?.Trim() ?? "",
-
-            GoogleMapsLink = request.GoogleMapsLink?.Trim() ?? "",
-            ContactPerson = request.ContactPerson?.Trim() ?? "",
-            ContactNo = request.ContactNo?.Trim() ?? "",
-
-            MasterAccountCode = request.MasterAccountCode?.Trim() ?? "",
-            WholesaleLicense = request.WholesaleLicense?.Trim() ?? "",
-            FuelZoneId = request.FuelZoneId,
-            AutoCancelTimeout = request.AutoCancelTimeout,
-
-            CardSystem = request.CardSystem ? "Y" : "N",
-            StockControl = request.StockControl ? "Y" : "N",
-            OnlineSystem = request.OnlineSystem ? "Y" : "N",
-            AllowManualOrders = request.AllowManualOrders ? "Y" : "N",
-            AllowCardPayments = request.AllowCardPayments ? "Y" : "N",
-            AllowCashPayments = request.AllowCashPayments ? "Y" : "N",
-
-            StOnlineLink = request.StOnlineLink ? "Y" : "N",
-            TfnOnlineLink = request.TfnOnlineLink ? "Y" : "N",
-            FmsOnlineLink = request.FmsOnlineLink ? "Y" : "N",
-            XFuelOnlineLink = request.XFuelOnlineLink ? "Y" : "N",
-            BbSoftLink = request.BbSoftLink ? "Y" : "N",
-            TfflSoftLink = request.TfflSoftLink ? "Y" : "N",
-            RpsLink = request.RpsLink ? "Y" : "N",
-            Fuelu2Link = request.Fuelu2Link ? "Y" : "N",
-            DepotFlowLink = request.DepotFlowLink ? "Y" : "N",
-            TungstenLink = request.TungstenLink ? "Y" : "N",
-            MelnezoOnlineLink = request.MelnezoOnlineLink ? "Y" : "N",
-            MelnezoToken = request.MelnezoToken?.Trim() ?? "",
-            MelnezoDepotCode = request.MelnezoDepotCode?.Trim() ?? "",
-            MelnezoEnvironment = request.MelnezoEnvironment?.Trim() ?? "LIVE",
-
-            StAutoCreateOrder = request.StAutoCreateOrder ? "Y" : "N",
-            SplitOwnFleet = request.SplitOwnFleet ? "Y" : "N",
-            StSplitSupplier = request.StSplitSupplier?.Trim() ?? "",
-            StFuelType = request.StFuelType,
-            StSupplier = request.StSupplier?.Trim() ?? "",
-            StDepoCode = stDepoCodeInt,
-            StRemoteUrl = request.StRemoteUrl?.Trim() ?? "",
-            StApiKey = request.StApiKey?.Trim() ?? "",
-            StApiSecret = request.StApiSecret?.Trim() ?? "",
-            StSubCode = request.StSubCode?.Trim() ?? "",
-
-            TfnSupplierCode = request.TfnSupplierCode?.Trim() ?? "",
-            TfnDepotCode = request.TfnDepotCode,
-            TfnProduct = request.TfnProduct?.Trim() ?? "",
-            TfnUseInvoice = request.TfnUseInvoice ? "Y" : "N",
-            TfnInternalProduct = request.TfnInternalProduct.ToString(),
-            TfnUsername = "",
-            TfnPassword = "",
-            TfnCustomerNumber = "",
-            TfnEnvironment = "LIVE",
-
-            FmsSupplier = request.FmsSupplier?.Trim() ?? "",
-            FmsDepotCode = request.FmsDepotCode,
-            FmsFuelType = request.FmsFuelType,
-
-            XFuelsSupplier = request.XFuelsSupplier?.Trim() ?? "",
-            XFuelsDepotCode = xfDepotCodeInt,
-            XFuelsFuelType = request.XFuelsFuelType,
-
-            BbSoftSupplier = request.BbSoftSupplier?.Trim() ?? "",
-            BbSoftFuelType = request.BbSoftFuelType,
-            BbSoftApiKey = request.BbSoftApiKey?.Trim() ?? "",
-            BbSoftAccountNo = request.BbSoftAccountNo?.Trim() ?? "",
-
-            TfflSupplier = request.TfflSupplier?.Trim() ?? "",
-            TfflDepotCode = tfflDepotCodeInt,
-            TfflFuelType = request.TfflFuelType,
-
-            RpsSupplier = request.RpsSupplier?.Trim() ?? "",
-            RpsDepot = rpsDepotInt,
-
-            Fuelu2Supplier = request.Fuelu2Supplier?.Trim() ?? "",
-            Fuelu2Depot = request.Fuelu2Depot?.Trim() ?? "",
-            Fuelu2Product = request.Fuelu2Product?.Trim() ?? "",
-
-            DepotFlowSupplier = request.DepotFlowSupplier?.Trim() ?? "",
-            DepotFlowDepot = depotFlowDepotInt,
-
-            TungstenSupplier = request.TungstenSupplier?.Trim() ?? "",
-            TungstenDepot = request.TungstenDepot?.Trim() ?? "",
-
-            SendExternalSms = request.SendExternalSms ? "Y" : "N",
-            DieselMsgTemplate = string.IsNullOrWhiteSpace(request.DieselMsgTemplate) ? "STANDARD" : request.DieselMsgTemplate.Trim(),
-            IncludeQrCode = request.IncludeQrCode ? "Y" : "N",
-            CustomMsgTemplate = request.CustomMsgTemplate?.Trim() ?? "",
-
-            NoSendMessage = request.NoSendMessage ? "Y" : "N",
-            AutoCancelOrders = request.AutoCancelOrders ? "Y" : "N"
-        };
-
-        try
-        {
-            // The TFN username, password and customer number are always written as "", and the
-            // environment as "LIVE", on every save, whatever is in the request.
-            await connection.ExecuteAsync(updateSql, updateParams);
-            await SaveSupplierApiAccessInfoAsync(connection, request.StSupplier, request.StSubCode, request.StRemoteUrl, request.StApiKey, request.StApiSecret);
-            // The audit entry receives the row as it was before the update and the request as the
-            // new state, so the log can show both.
-            await _auditService.LogAsync("diesel_depots", id.ToString(), "UPDATE", HttpContext, (object)existingDepot, request, $"Updated details for fuel depot '{request.DepotName}' (ID: {id})");
-            return Ok(new { message = "Fuel Depot updated successfully" });
-        }
-        finally
-        {
-            connection?.Dispose();
-        }
+        return CreatedAtAction(nameof(GetFuelDepotById), new { id = newDepotCode }, new { id = newDepotCode, message = "Fuel Depot created successfully" });
     }
 
     private async Task SaveSupplierApiAccessInfoAsync(
@@ -581,6 +333,7 @@ public partial class FuelDepotsController : ControllerBase
     }
 
     [HttpPut("{id}/suspend")]
+    [HttpPatch("{id}/suspend")]
     public async Task<IActionResult> SuspendDepot(int id, [FromBody] SuspendDepotRequest request)
     {
         using var connection = _dbConnectionFactory.CreateConnection();
@@ -600,14 +353,14 @@ public partial class FuelDepotsController : ControllerBase
         // still writes and audits.
         await connection.ExecuteAsync(
             "UPDATE diesel_depots SET suspended = @Suspended WHERE DEPOTCODE = @Id",
-            new { Id = id, Suspended = request.Suspended ? "Y" : "N" }
+            new { Id = id, Suspended = request.Suspend ? "Y" : "N" }
         );
 
         // The audit action is "SUSPEND" or "ACTIVATE", depending on the requested flag rather than
         // the previous state.
-        await _auditService.LogAsync("diesel_depots", id.ToString(), request.Suspended ? "SUSPEND" : "ACTIVATE", HttpContext, existing, new { Suspended = request.Suspended }, $"{(request.Suspended ? "Suspended" : "Reactivated")} fuel depot '{existing.DEPOTNAME}' (ID: {id})");
+        await _auditService.LogAsync("diesel_depots", id.ToString(), request.Suspend ? "SUSPEND" : "ACTIVATE", HttpContext, existing, new { Suspended = request.Suspend }, $"{(request.Suspend ? "Suspended" : "Reactivated")} fuel depot '{existing.DEPOTNAME}' (ID: {id})");
 
-        return Ok(new { message = $"Fuel Depot {(request.Suspended ? "suspended" : "activated")} successfully" });
+        return Ok(new { message = $"Fuel Depot {(request.Suspend ? "suspended" : "activated")} successfully" });
     }
 
     [HttpGet("lookups/master-accounts")]

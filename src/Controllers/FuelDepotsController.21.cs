@@ -7,15 +7,6 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-public record SaveDepotPriceRequest(
-    int FuelTypeId,
-    decimal Price,
-    decimal CostPrice,
-    decimal SpecialPrice,
-    decimal DedSubPrice,
-    string StartDate,
-    string? EndDate);
-
 public partial class FuelDepotsController : ControllerBase
 {
     [HttpPost("{depotId}/prices")]
@@ -73,99 +64,6 @@ public partial class FuelDepotsController : ControllerBase
         await _auditService.LogAsync("depot_price_list", newAutoNo.ToString(), "INSERT", HttpContext, null, parameters, $"Created unconfirmed price entry {request.Price:C} for Depot ID {depotId}, Fuel Type {request.FuelTypeId} starting {startDate:yyyy-MM-dd}");
 
         return Ok(new { autoNo = newAutoNo, message = "Depot price created successfully (Unconfirmed)" });
-    }
-
-    [HttpPut("{depotId}/prices/{priceId}")]
-    public async Task<IActionResult> UpdateDepotPrice(int depotId, int priceId, [FromBody] SaveDepotPriceRequest request)
-    {
-        if (request.Price <= 0)
-            return BadRequest(new { message = "Price must be greater than zero." });
-
-        if (!DateTime.TryParse(request.StartDate, out var startDate))
-            return BadRequest(new { message = "Valid Start Date is required." });
-
-        // Same end-date rule as on insert: a blank or unparsable EndDate falls back to 9999-12-31
-        // rather than being rejected, so an entry with no end date stays open-ended.
-        var endDate = new DateTime(9999, 12, 31);
-        if (!string.IsNullOrWhiteSpace(request.EndDate) && DateTime.TryParse(request.EndDate, out var parsedEndDate))
-            endDate = parsedEndDate;
-
-        var currentUser = GetCurrentUserCode();
-
-        using var connection = _dbConnectionFactory.CreateConnection();
-        
-        // Match the legacy table columns (depot_price_list)
-        const string sql = @"
-                UPDATE depot_price_list
-                SET 
-                    fueltype = @FuelTypeId,
-                    FROMDATE = @StartDate,
-                    TODATE = @EndDate,
-                    STDPRICE = @Price,
-                    COSTPRICE = @CostPrice,
-                    SPECIALPRICE = @SpecialPrice,
-                    DEDSUBPRICE = @DedSubPrice,
-                    PRICELOADDATE = @LoadDate,
-                    PRICELOADBY = @LoadBy
-                WHERE autoNo = @PriceId AND DEPOTCODE = @DepotId";
-        
-        var parameters = new 
-        {
-            DepotId = depotId,
-            PriceId = priceId,
-            FuelTypeId = request.FuelTypeId,
-            StartDate = startDate,
-            EndDate = endDate,
-            Price = request.Price,
-            CostPrice = request.CostPrice > 0 ? request.CostPrice : request.Price,
-            SpecialPrice = request.SpecialPrice,
-            DedSubPrice = request.DedSubPrice,
-            LoadDate = DateTime.UtcNow.Date,
-            LoadBy = currentUser
-        };
-
-        var rows = await connection.ExecuteAsync(sql, parameters);
-        
-        // Zero affected rows covers both an unknown priceId and one from another depot; the two
-        // cases return the same response.
-        if (rows == 0)
-            return NotFound(new { message = "Price record not found." });
-
-        await _auditService.LogAsync("depot_price_list", priceId.ToString(), "UPDATE", HttpContext, null, parameters, $"Updated unconfirmed price entry {request.Price:C} for Depot ID {depotId}, Auto No {priceId}");
-
-        return Ok(new { message = "Depot price updated successfully" });
-    }
-
-    [HttpPost("{depotId}/prices/{priceId}/confirm")]
-    public async Task<IActionResult> ConfirmDepotPrice(int depotId, int priceId)
-    {
-        var currentUser = GetCurrentUserCode();
-        using var connection = _dbConnectionFactory.CreateConnection();
-        
-        const string sql = @"
-                UPDATE depot_price_list
-                SET 
-                    PRICECONFIRMED = 'Y',
-                    PRICECONFIRMDATE = @ConfirmDate,
-                    PRICECONFIRMBY = @ConfirmBy
-                WHERE autoNo = @PriceId AND DEPOTCODE = @DepotId";
-
-        var parameters = new 
-        {
-            DepotId = depotId,
-            PriceId = priceId,
-            ConfirmDate = DateTime.UtcNow.Date,
-            ConfirmBy = currentUser
-        };
-
-        var rows = await connection.ExecuteAsync(sql, parameters);
-        
-        if (rows == 0)
-            return NotFound(new { message = "Price record not found." });
-
-        await _auditService.LogAsync("depot_price_list", priceId.ToString(), "CONFIRM", HttpContext, null, parameters, $"Confirmed price entry for Depot ID {depotId}, Auto No {priceId}");
-
-        return Ok(new { message = "Depot price confirmed successfully" });
     }
 
     /// <summary>

@@ -88,18 +88,18 @@ public partial class FuelDepotsController : ControllerBase
 
                 // Audit logging
                 await _auditService.LogAsync(
-                    tablename: "depot_price_list",
-                    recordid: newId.ToString(),
+                    entityName: "depot_price_list",
+                    entityId: newId.ToString(),
                     action: "GLOBAL_PRICE_UPDATE",
                     httpContext: HttpContext,
-                    oldvalue: new
+                    preChangeValues: new
                     {
                         CostPrice = item.CurrentCost,
                         StdPrice = item.CurrentStd,
                         DedSubPrice = item.CurrentDedi,
                         SpecialPrice = item.CurrentSpec
                     },
-                    newvalue: new
+                    postChangeValues: new
                     {
                         CostPrice = item.NewCost,
                         StdPrice = item.NewStd,
@@ -109,7 +109,7 @@ public partial class FuelDepotsController : ControllerBase
                         AdjustmentValue = request.AdjustmentValue,
                         EffectiveFrom = startDate.ToString("yyyy-MM-dd")
                     },
-                    description: $"Global Price Change ({request.IncreaseType} {request.AdjustmentValue}): Depot '{item.DepotName}' (ID {item.DepotCode}) prices updated effective {startDate:yyyy-MM-dd}"
+                    details: $"Global Price Change ({request.IncreaseType} {request.AdjustmentValue}): Depot '{item.DepotName}' (ID {item.DepotCode}) prices updated effective {startDate:yyyy-MM-dd}"
                 );
             }
 
@@ -141,7 +141,7 @@ public partial class FuelDepotsController : ControllerBase
         try
         {
             latestDepotPriceUpdate = await connection.ExecuteScalarAsync<DateTime?>(
-                "SELECT MAX(CONVERT(CONFIRMEDDATE, DATETIME)) FROM depot_price_list WHERE PRICECONFIRMED = 'Y'");
+                "SELECT MAX(CONVERT(PRICECONFIRMDATE, DATETIME)) FROM depot_price_list WHERE PRICECONFIRMED = 'Y'");
         }
         catch { }
 

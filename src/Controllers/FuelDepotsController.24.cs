@@ -9,8 +9,6 @@ using Talnomex.Dashboard.Backend.Constants;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [Microsoft.AspNetCore.Mvc.ApiController]
-    [Microsoft.AspNetCore.Mvc.Route("api/[controller]")]
     public partial class FuelDepotsController : Microsoft.AspNetCore.Mvc.ControllerBase
     {
         /// <summary>

@@ -4,8 +4,6 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class FuelDepotsController : ControllerBase
 {
     [HttpDelete("{priceId}/depot/{depotId}")]

@@ -7,51 +7,8 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    public class FuelDepotsController : ControllerBase
+    public partial class FuelDepotsController : ControllerBase
     {
-        private readonly IDbConnectionFactory _dbConnectionFactory;
-        private readonly ISecureQueryExecutor _queryExecutor;
-        private readonly SecureQueryHelper _secureHelper;
-        private readonly IAuditService _auditService;
-        private readonly IUserPermissionService _permissionService;
-
-        public FuelDepotsController(
-            IDbConnectionFactory dbConnectionFactory,
-            ISecureQueryExecutor queryExecutor,
-            SecureQueryHelper secureHelper,
-            IAuditService auditService,
-            IUserPermissionService permissionService) : base()
-        {
-            _dbConnectionFactory = dbConnectionFactory;
-            _queryExecutor = queryExecutor;
-            _secureHelper = secureHelper;
-            _auditService = auditService;
-            _permissionService = permissionService;
-        }
-
-        [HttpPatch("{id}/suspend")]
-        public async Task<IActionResult> SuspendDepot(int id, [FromBody] SuspendDepotRequest request)
-        {
-            using var connection = _dbConnectionFactory.CreateConnection();
-            var depot = await connection.QueryFirstOrDefaultAsync<object>("SELECT * FROM depot WHERE ID = @id", new { id });
-            if (depot == null) return NotFound(new { Message = "Site not found" });
-
-            var sql = @"
-                UPDATE depot 
-                SET SuspendedYN = 'Y', 
-                    REASONFORSUSPENSION = @reason
-                WHERE ID = @id
-            ";
-
-            await connection.ExecuteAsync(sql, new { id = id, reason = request.Reason });
-
-            await _auditService.LogAsync("depot", id.ToString(), "UPDATE", HttpContext, (object?)depot, new { SuspendedYN = 'Y', REASONFORSUSPENSION = request.Reason }, $"Suspended Depot ID {id}");
-
-            return Ok(new { Message = "Depot suspended successfully" });
-        }
-
         [HttpPatch("{id}/reinstate")]
         public async Task<IActionResult> ReinstateDepot(int id)
         {
@@ -139,8 +96,4 @@ namespace Talnomex.Dashboard.Backend.Controllers
         }
     }
 
-    public class SuspendDepotRequest
-    {
-        public string Reason { get; set; } = string.Empty;
-    }
 }

@@ -7,33 +7,9 @@ using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class FuelDepotsController : ControllerBase
 {
-    public async Task<IActionResult> Update([FromRoute] int id, [FromBody] SuspendDepotRequest request)
-    {
-        using var connection = _dbConnectionFactory.CreateConnection();
-        var query = "SELECT * FROM diesel_depots WHERE DEPOTCODE = @Id";
-        var preChangeValues = await connection.QueryFirstOrDefaultAsync<dynamic>(query, new { Id = id });
-
-        if (preChangeValues is null) return NotFound(new { message = "Fuel Depot record not found" });
-
-        var suspended = request.Suspend ? "Y" : "N";
-        var commandText = @"UPDATE diesel_depots SET suspended = @SuspendVal WHERE DEPOTCODE = @Id";
-        await connection.ExecuteAsync(commandText, new { SuspendVal = suspended, Id = id });
-
-        await _auditService.LogAsync(
-            entityName: "diesel_depots",
-            entityId: id.ToString(),
-            action: request.Suspend ? "SUSPEND" : "UNSUSPEND",
-            httpContext: HttpContext,
-            preChangeValues: preChangeValues,
-            postChangeValues: new { SuspendVal = suspended },
-            details: $"{(request.Suspend ? "Suspended" : "Re-activated")} fuel depot ID: {id}");
-
-        return Ok(new { message = $"Fuel Depot {(request.Suspend ? "suspended" : "re-activated")} successfully", is_suspended = request.Suspend });
-    }
+    private IConfiguration _config => HttpContext.RequestServices.GetRequiredService<IConfiguration>();
 
     [AuthorizePermission("diesel_depot.access")]
     [HttpGet("supplier-invoices/{supplierCode}")]

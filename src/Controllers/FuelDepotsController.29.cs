@@ -41,8 +41,6 @@ using Microsoft.Data.SqlClient;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class FuelDepotsController : ControllerBase
 {
     /// <summary>
@@ -54,7 +52,7 @@ public partial class FuelDepotsController : ControllerBase
     [HttpPost("sync")]
     public async Task<IActionResult> SyncDepots(string? supplierCode)
     {
-        const string defaultFmsApiBase = "https://api.fmssolutions.systems";
+        var defaultFmsApiBase = _config["ExternalApis:Fms"] ?? "https://api.fmssolutions.systems";
         var apiUrl = defaultFmsApiBase;
         string apiUser = string.Empty;
         string apiPassword = string.Empty;

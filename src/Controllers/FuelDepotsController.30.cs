@@ -12,15 +12,13 @@ using System.Threading.Tasks;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class FuelDepotsController : ControllerBase
 {
     [HttpPost("gentoken-sites/{supplierCode}")]
     public async Task<IActionResult> SyncFromTungsten(string? supplierCode = null)
     {
         using var db = _dbConnectionFactory.CreateConnection();
-        string apiUrl = "https://keyfleet.co.za/Api/TungstenApiExternal";
+        string apiUrl = _config["ExternalApis:KeyFleet"] ?? "https://keyfleet.co.za/Api/TungstenApiExternal";
         string apiUser = string.Empty;
         string apiPassword = string.Empty;
         string finalApiKey = string.Empty; // This will hold our STID

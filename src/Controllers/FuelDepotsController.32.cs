@@ -12,6 +12,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// Edits one price entry of a depot; the row must match both priceId and depotId, so an id
         /// from another depot yields 404.
         /// </summary>
+        [HttpPut("{depotId}/prices/{priceId}")]
         public async Task<IActionResult> UpdateDepotPrice(int priceId, int depotId, [FromBody] SaveDepotPriceRequest request)
         {
             if (request.Price <= 0)

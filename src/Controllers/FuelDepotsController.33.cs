@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
 using Talnomex.Dashboard.Backend.Services;
-using static Talnomex.Dashboard.Backend.Services.SqlServerHelpers;
+using Talnomex.Dashboard.Backend.Services.SqlServerHelpers;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -12,8 +12,6 @@ using Microsoft.Data.SqlClient;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
 
     public partial class FuelDepotsController : ControllerBase   
     {

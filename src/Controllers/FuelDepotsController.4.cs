@@ -7,8 +7,6 @@ using Talnomex.Dashboard.Backend.Models;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class FuelDepotsController : ControllerBase
     {
         [HttpGet("lookups/supplier-api-access")]

@@ -7,8 +7,6 @@ using System.Data;
 
 namespace Talnomex.Dashboard.Backend.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
 public partial class FuelDepotsController : ControllerBase
 {
     [HttpPost("sync/st-depots")]

@@ -19,7 +19,7 @@ public partial class FuelDepotsController : ControllerBase
         try
         {
             var rows = await QuerySuppliersByApiTypeAsync(connection, apiType);
-            return Ok(rows.Select(i => new { SupplierCode = i.SupplierCode?.ToString() ?? "", SupplierName = i.SupplierName?.ToString() ?? "" }));
+            return Ok(rows.Select((dynamic i) => new { SupplierCode = i.SupplierCode?.ToString() ?? "", SupplierName = i.SupplierName?.ToString() ?? "" }));
         }
         catch
         {

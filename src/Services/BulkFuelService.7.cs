@@ -182,13 +182,13 @@ public partial class BulkFuelService : IBulkFuelService
             await _dieselInvoicingService.LogDieselSystemAuditAsync(
                 conn,
                 tran,
-                tableName: "O",
-                tranType: "B",
-                transactNo: newOrderNo,
+                tranType: "O",
+                processType: "B",
+                orderNo: newOrderNo,
                 userCode: userCode,
-                oldValue: "",
-                debitOrCredit: "Y",
-                remarks: $"Created Bulk Fuel Order {bulkPrefix}{newOrderNo:D5}: {request.OrderLiters:N3} L @ R {request.OrderPrice:N3}/L for Depot {depot.DEPOTNAME}"
+                invoiceNo: "",
+                tranSuccess: "Y",
+                logText: $"Created Bulk Fuel Order {bulkPrefix}{newOrderNo:D5}: {request.OrderLiters:N3} L @ R {request.OrderPrice:N3}/L for Depot {depot.DEPOTNAME}"
             );
 
             await tran.CommitAsync();
@@ -203,15 +203,15 @@ public partial class BulkFuelService : IBulkFuelService
                 // audit write and its failures never reach this method or the caller. It runs only
                 // after the commit, so the order exists even if this log is lost.
                 _ = _auditService.LogAsync(
-                    entityType: "BulkFuelOrder",
+                    entityName: "BulkFuelOrder",
                     entityId: newOrderNo.ToString(),
                     action: "CREATE",
                     httpContext: httpContext,
                     details: $"Created Bulk Fuel Purchase Order {bulkPrefix}{newOrderNo:D5} for {depot.DEPOTNAME} ({request.SupplierCode.Trim()} - {supplierName}): {request.OrderLiters:N3} L @ R {request.OrderPrice:N3}",
-                    oldValues: null,
-                    newValues: null,
-                    userCode: userCode,
-                    userName: userCode);
+                    preChangeValues: null,
+                    postChangeValues: null,
+                    overrideUserCode: userCode,
+                    overrideUserName: userCode);
             }
 
             // The order number is padded to 5 digits after the prefix, e.g. prefix B and order 42

@@ -100,9 +100,9 @@ public partial class BulkFuelService : IBulkFuelService
             // The audit entry is written inside the same transaction, so it is kept or discarded
             // together with the cancellation.
             await _dieselInvoicingService.LogDieselSystemAuditAsync(
-                conn, tran, objectType: "C", transactionType: "B", transactionNo: bulkOrderNo,
-                userCode: userCode, transactionTypeValue: "", beforeValue: "Y",
-                afterValue: $"Cancelled Bulk Fuel Order #{bulkOrderNo}: {reason}");
+                conn, tran, tranType: "C", processType: "B", orderNo: bulkOrderNo,
+                userCode: userCode, invoiceNo: "", tranSuccess: "Y",
+                logText: $"Cancelled Bulk Fuel Order #{bulkOrderNo}: {reason}");
 
             // The stock, tank, order and audit changes all become visible together here.
             await tran.CommitAsync();

@@ -270,8 +270,8 @@ namespace Talnomex.Dashboard.Backend.Services
                     // This call is not awaited and runs after commit. Its outcome cannot roll back
                     // the delivery, and it is skipped when httpContext is null.
                     _auditService.LogAsync(
-                        tableName: "BulkFuelOrder",
-                        recordId: bulkOrderNo.ToString(),
+                        entityName: "BulkFuelOrder",
+                        entityId: bulkOrderNo.ToString(),
                         action: "CAPTURE_DELIVERY",
                         httpContext: httpContext,
                         null,

@@ -1,7 +1,9 @@
 // Stand-in for the TFFL external orders API of tffl-api.co.za/api/external ("ExternalApis:Tffl") that
 // the Melnezo controller's TFFL branch and the FMS link call. Orders posted with an x-api-key are kept
 // in "Tffl/orders" and answered with their id and order number; cancelling (POST .../cancel or DELETE)
-// marks a stored open order cancelled and refuses any other.
+// marks a stored open order cancelled and refuses any other. Depots (GET /depots, which the depot
+// screens sync) are read from "Tffl/depots" (items {"id", "name", "location"}), put in the Store by
+// the person or test running it.
 using System.Text.Json.Nodes;
 
 namespace ExternalApis;
@@ -18,6 +20,10 @@ public class TfflApi : IStubApi
             order["orderNumber"] = "TF" + order["id"]!.GetValue<int>().ToString("D6");
             return Results.Json(new JsonObject { ["id"] = order["id"]!.GetValue<int>(), ["orderNumber"] = order["orderNumber"]!.ToString() }, statusCode: 201);
         });
+
+        app.MapGet("/Tffl/depots", (HttpRequest request, Store store) =>
+            string.IsNullOrWhiteSpace(request.Headers["x-api-key"]) ? Results.Json(new JsonObject { ["detail"] = "Invalid API key" }, statusCode: 401)
+                : Results.Json(new JsonObject { ["data"] = new JsonArray(store.List("Tffl/depots").Select(d => (JsonNode)d.DeepClone()).ToArray()) }));
 
         app.MapPost("/Tffl/orders/{reference}/cancel", (string reference, HttpRequest request, Store store) => Cancel(reference, request, store));
         app.MapDelete("/Tffl/orders/{reference}", (string reference, HttpRequest request, Store store) => Cancel(reference, request, store));
