@@ -24,6 +24,7 @@ builder.Services.AddScoped<IProcessRunLogService, ProcessRunLogService>();
 builder.Services.AddScoped<ICompanySuspensionService, CompanySuspensionService>();
 builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
+builder.Services.AddSingleton<IAntiBruteForceService, AntiBruteForceService>();
 // </platform>
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
@@ -32,6 +33,7 @@ builder.Services.AddScoped<IDieselNotificationService, DieselNotificationService
 builder.Services.AddHttpClient<ITelegramBotService, TelegramBotService>();
 // </messaging>
 // <washbays>
+builder.Services.AddHttpClient<IWashbayInvoicingService, WashbayInvoicingService>();
 // </washbays>
 // <maintenance-invoicing>
 Talnomex.Fleetwise.Classes.Sql.ConnectionString = builder.Configuration.GetConnectionString("Fleetwise") ?? builder.Configuration.GetConnectionString("DefaultConnection") ?? "";
@@ -110,6 +112,7 @@ var app = builder.Build();
 
 // Request pipeline: each area adds its middleware between its markers.
 // <platform-pipeline>
+app.UseMiddleware<Talnomex.Dashboard.Backend.Middleware.AntiBruteForceMiddleware>();
 // </platform-pipeline>
 
 // The schema is brought up to date on the default company database before the app listens.
