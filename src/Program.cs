@@ -55,6 +55,7 @@ builder.Services.AddHttpClient<IIntercompanyLoadService, IntercompanyLoadService
 builder.Services.AddHttpClient<IGeminiDocumentExtractionService, GeminiDocumentExtractionService>();
 builder.Services.AddScoped<ISupplierInvoiceValidator, SupplierInvoiceValidator>();
 builder.Services.AddHostedService<DocumentIngestionWorker>();
+builder.Services.AddScoped<IDieselInvoicingService, DieselInvoicingService>();
 // </diesel>
 // <fuel-tfn-pulls>
 builder.Services.AddHttpClient<ITfnService, TfnService>();
@@ -77,6 +78,7 @@ Talnomex.Dashboard.Backend.Services.SqlServerHelpers.SqlServerHelpers.Configurat
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
+builder.Services.AddScoped<IFtpDocumentStoreService, FtpDocumentStoreService>();
 // The archive job keeps its status in the service, so one instance serves every request; it gets its
 // own audit writer, as the shared one is registered per request.
 builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>
@@ -101,6 +103,7 @@ builder.Services.AddScoped<IProcurementService, ProcurementService>();
 // </procurement-stock>
 // <finance>
 builder.Services.AddScoped<IBankManagerService, BankManagerService>();
+builder.Services.AddScoped<IFlexCelReportService, FlexCelReportService>();
 // </finance>
 // <ops-reports>
 // </ops-reports>
