@@ -68,6 +68,7 @@ builder.Services.AddHttpClient<ITdnService, TdnService>();
 // </fuel-providers>
 // <fuel-depots>
 builder.Services.AddScoped<ISupplyDataService, SupplyDataService>();
+builder.Services.AddScoped<IBulkFuelService, BulkFuelService>();
 builder.Services.AddAuthorization(options =>
 {
     options.AddPolicy(nameof(Talnomex.Dashboard.Backend.Constants.Permissions.Configuration.EditDepotFuel), policy => policy.RequireRole("staff"));
