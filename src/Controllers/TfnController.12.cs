@@ -340,7 +340,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             var driverCell = TryGetProp(new[] { "DriverCellNumber", "driverCellNumber", "driverCell" }, "");
 
                             decimal totalAmount = Math.Abs(TryGetDecimal(new[] { "Amount", "amount", "totalAmount", "TotalAmount" }));
-                            decimal vatAmount = Math.Abs(TryGetDecimal(new[] { "Vat", "vat", "VatAmount", "vatAmount" }));
+                            decimal vatAmount = Math.Abs(TryGetDecimal(new[] { "VAT", "Vat", "vat", "VatAmount", "vatAmount" }));
                             decimal litres = TryGetDecimal(new[] { "Litres", "litres", "volume", "Volume" });
                             decimal unitPrice = litres > 0 ? Math.Round(totalAmount / litres, 4) : TryGetDecimal(new[] { "UnitPrice", "unitPrice", "price", "Price" });
                             int odometer = TryGetInt(new[] { "Odometer", "odometer" });
@@ -608,7 +608,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                     {
                                         int ciPeriod = await _dieselInvoicingService.GetValidDieselPeriodAsync(connection, dbTran, effectiveTranDate);
                                         var ciGlCode = await _dieselInvoicingService.GetGLCodeAsync(
-                                            connection, dbTran, transType: 3, cpCategory: 2, fleetType: fleetType,
+                                            connection, dbTran, valueType: 3, systemType: 2, fleetType: fleetType,
                                             costGroup: costGroup > 0 ? costGroup : 0, horseRegNo);
                                         decimal ciTotal = Math.Round(cTotal, 2);
                                         decimal ciSubTotalExcl = Math.Round(cExcl, 2);
@@ -619,38 +619,38 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                             connection,
                                             dbTran,
                                             orderNo: matchedOrderNo,
-                                            docType: "CI",
-                                            invNo: creInvNo,
-                                            subcode: tfnSupplierCode,
-                                            invoiceDate: effectiveTranDate.Date,
-                                            period: ciPeriod,
-                                            user: "APIUSER",
-                                            total: 0.00m,
-                                            subTotal: ciTotal,
-                                            subTotalExcl: ciSubTotalExcl,
-                                            vat: ciVat,
-                                            quantity: fLiters,
+                                            tranType: "CI",
+                                            invoiceNo: creInvNo,
+                                            accountCode: tfnSupplierCode,
+                                            tranDate: effectiveTranDate.Date,
+                                            tranPeriod: ciPeriod,
+                                            userCode: "APIUSER",
+                                            debitAmount: 0.00m,
+                                            creditAmount: ciTotal,
+                                            subTotal: ciSubTotalExcl,
+                                            vatAmount: ciVat,
+                                            qty: fLiters,
                                             unitPrice: ciUnitPrice,
-                                            notes: "",
-                                            salesGLCode: ciGlCode,
+                                            linkedInvNo: "",
+                                            finCodeOverride: ciGlCode,
                                             ""
                                         );
 
                                         await _dieselInvoicingService.LogDieselSystemAuditAsync(
                                             connection,
                                             dbTran,
-                                            action: "I",
-                                            docType: "S",
+                                            tranType: "I",
+                                            processType: "S",
                                             orderNo: matchedOrderNo,
-                                            user: "APIUSER",
-                                            recordId: creInvNo,
-                                            editStatus: "Y",
-                                            details: $"TFN Supplier Invoice {creInvNo} posted for Order #{matchedOrderNo}"
+                                            userCode: "APIUSER",
+                                            invoiceNo: creInvNo,
+                                            tranSuccess: "Y",
+                                            logText: $"TFN Supplier Invoice {creInvNo} posted for Order #{matchedOrderNo}"
                                         );
 
                                         try
                                         {
-                                            await _dieselInvoicingService.ArchiveDieselOrderToHistAsync(connection, dbTran, matchedOrderNo, invoiceType: 2);
+                                            await _dieselInvoicingService.ArchiveDieselOrderToHistAsync(connection, dbTran, matchedOrderNo, histType: 2);
                                         }
                                         catch { }
                                     }
@@ -663,7 +663,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                     string docType = isOwnFleet ? "ODIESEL" : "DIESEL";
                                     string typeCode = isOwnFleet ? "ODI" : "DIE";
                                     // Assign debtor invoice number via centralized sequence
-                                    string invNo = await _documentSequenceService.GetNextDocumentNumberAsync(connection, dbTran, docType, typeCode, prefixLength: 1, paddingLength: 6, transactionModule: "Fuel");
+                                    string invNo = await _documentSequenceService.GetNextDocumentNumberAsync(connection, dbTran, docType, typeCode, defaultMinSuffix: 1, paddingLength: 6, category: "Fuel");
                                     decimal invPrice = isOwnFleet ? (cTotal / fLiters) : depotPrice;
                                     decimal invAmount = isOwnFleet ? cTotal : (depotPrice * fLiters);
 
@@ -713,7 +713,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                         : 0.00m;
                                     decimal diUnitPrice = Math.Round(invPrice, 2);
                                     var diSalesGlCode = await _dieselInvoicingService.GetGLCodeAsync(
-                                        connection, dbTran, transType: 2, cpCategory: 2, fleetType: fleetType,
+                                        connection, dbTran, valueType: 2, systemType: 2, fleetType: fleetType,
                                         costGroup: costGroup > 0 ? costGroup : 0, horseRegNo);
 
                                     // Audit Trail (DI)
@@ -721,36 +721,36 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                         connection,
                                         dbTran,
                                         orderNo: matchedOrderNo,
-                                        docType: "DI",
-                                        invNo: invNo,
-                                        subcode: subCode,
-                                        invoiceDate: effectiveCapturedDate.Date,
-                                        period: diPeriod,
-                                        user: "APIUSER",
-                                        total: diTotal,
-                                        subTotal: 0.00m,
-                                        subTotalExcl: diSubTotal,
-                                        vat: diVat,
-                                        quantity: fLiters,
+                                        tranType: "DI",
+                                        invoiceNo: invNo,
+                                        accountCode: subCode,
+                                        tranDate: effectiveCapturedDate.Date,
+                                        tranPeriod: diPeriod,
+                                        userCode: "APIUSER",
+                                        debitAmount: diTotal,
+                                        creditAmount: 0.00m,
+                                        subTotal: diSubTotal,
+                                        vatAmount: diVat,
+                                        qty: fLiters,
                                         unitPrice: diUnitPrice,
-                                        notes: "",
-                                        salesGLCode: diSalesGlCode,
+                                        linkedInvNo: "",
+                                        finCodeOverride: diSalesGlCode,
                                         ""
                                     );
 
                                     await _dieselInvoicingService.LogDieselSystemAuditAsync(
                                         connection,
                                         dbTran,
-                                        action: "I",
-                                        docType: "C",
+                                        tranType: "I",
+                                        processType: "C",
                                         orderNo: matchedOrderNo,
-                                        user: "APIUSER",
-                                        recordId: invNo,
-                                        editStatus: "Y",
-                                        details: $"TFN Debtor Invoice {invNo} posted for Order #{matchedOrderNo}"
+                                        userCode: "APIUSER",
+                                        invoiceNo: invNo,
+                                        tranSuccess: "Y",
+                                        logText: $"TFN Debtor Invoice {invNo} posted for Order #{matchedOrderNo}"
                                     );
 
-                                    await _dieselInvoicingService.ArchiveDieselOrderToHistAsync(connection, dbTran, matchedOrderNo, invoiceType: 1);
+                                    await _dieselInvoicingService.ArchiveDieselOrderToHistAsync(connection, dbTran, matchedOrderNo, histType: 1);
 
                                     // Debit subaccount balances: shrink available OrderBalance and grow CurrentBalance
                                     if (!isOwnFleet && !string.IsNullOrWhiteSpace(subCode))

@@ -22,10 +22,10 @@ public partial class TfnController : ControllerBase
         {
             // Assumes every pull returns OkObjectResult with scanned, matched, errors and account
             // members; any other result type throws here and ends up in the outer catch.
-            int scanned = ((dynamic)((OkObjectResult)actionResult).Value).scanned;
-            int matched = ((dynamic)((OkObjectResult)actionResult).Value).matched;
-            int errors = ((dynamic)((OkObjectResult)actionResult).Value).errors;
-            string accountLabel = ((dynamic)((OkObjectResult)actionResult).Value).account;
+            int scanned = ((dynamic)((OkObjectResult)actionResult).Value).syncedCount;
+            int matched = ((dynamic)((OkObjectResult)actionResult).Value).matchedOrdersCount;
+            int errors = ((dynamic)((OkObjectResult)actionResult).Value).errorCount;
+            string accountLabel = ((dynamic)((OkObjectResult)actionResult).Value).customerNumber;
 
             totalSynced += scanned;
             totalMatched += matched;
@@ -36,7 +36,7 @@ public partial class TfnController : ControllerBase
             {
                 // error_details is only read when errors > 0, so a result reporting zero errors
                 // contributes no messages even if it carries details.
-                var messages = ((IEnumerable<dynamic>)((dynamic)((OkObjectResult)actionResult).Value).error_details);
+                var messages = ((IEnumerable<dynamic>)((dynamic)((OkObjectResult)actionResult).Value).errors);
                 foreach (var msg in messages)
                 {
                     allErrors.Add($"{label}: {msg}");
@@ -81,7 +81,7 @@ public partial class TfnController : ControllerBase
 
         try
         {
-            var primaryActionResult = await PullAndSyncTransactions(mode: "LIVE", triggeredBy: triggeredBy);
+            var primaryActionResult = await PullAndSyncTransactions(environment: "LIVE", triggeredBy: triggeredBy);
             AccumulatePullResult(primaryActionResult, "Primary TFN Account");
 
             // A failure in the child lookup or any child pull is kept as a warning, so the primary
@@ -133,7 +133,7 @@ public partial class TfnController : ControllerBase
                             ? $"{primaryPrefix}/{childCode}"
                             : childCode;
 
-                        var actionResult = await PullAndSyncTransactions(CustomerNo: effectiveCustNo, mode: "LIVE", triggeredBy: triggeredBy);
+                        var actionResult = await PullAndSyncTransactions(customerNumber: effectiveCustNo, environment: "LIVE", triggeredBy: triggeredBy);
                         AccumulatePullResult(actionResult, effectiveCustNo);
                     }
                 }

@@ -14,7 +14,7 @@ public partial class TfnController : ControllerBase
     /// Returns the first depot that matches, trying stages in order: raw code, normalised code,
     /// exact normalised name, then partial name or region. Returns null when no stage matches.
     /// </summary>
-    private static object? MatchLocalDepot(IEnumerable<dynamic> depots, string? supplierNo, string? supplierName)
+    private static dynamic? MatchLocalDepot(IEnumerable<dynamic> depots, string? supplierNo, string? supplierName)
     {
         string rawSupNo = supplierNo?.Trim() ?? string.Empty;
         string normSupNo = NormalizeTfnCode(rawSupNo);

@@ -78,7 +78,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             if (!tfnResult.Success)
             {
-                return BadRequest(new { success = false, error = tfnResult.ErrorMessage, statusCode = tfnResult.StatusCode });
+                return BadRequest(new { success = false, error = tfnResult.ErrorMessage, statusCode = tfnResult.HttpStatusCode });
             }
 
             var completedTransactions = (tfnResult.Transactions ?? new List<TfnTransactionDetailsDto>())

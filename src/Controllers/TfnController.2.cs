@@ -16,9 +16,7 @@ using System.Security.Claims;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    public class TfnController : ControllerBase
+    public partial class TfnController : ControllerBase
     {
         /// <summary>
         /// Resolves login, password, account number and endpoint from supplierapiaccessinfo, then

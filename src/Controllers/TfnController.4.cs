@@ -26,7 +26,6 @@ public partial class TfnController : ControllerBase
         // A null current record gives nulls here rather than throwing, through the
         // null-conditional access.
         diffs.Add(CreateDiff(
-            typeof(TfnController),
             "INVOICELITERS",
             "Invoiced Litres",
             currentRecord?.INVOICELITERS,
@@ -35,7 +34,6 @@ public partial class TfnController : ControllerBase
             false));
 
         diffs.Add(CreateDiff(
-            typeof(TfnController),
             "INVOICEAMOUNT",
             "Total Invoice Amount",
             currentRecord?.INVOICEAMOUNT,
@@ -44,7 +42,6 @@ public partial class TfnController : ControllerBase
             false));
 
         diffs.Add(CreateDiff(
-            typeof(TfnController),
             "tfnorderno",
             "TFN Order Number",
             currentRecord?.tfnorderno?.ToString(),
@@ -55,7 +52,6 @@ public partial class TfnController : ControllerBase
         // Proposes "ERROR" as the status but keeps the current value as the result; a missing
         // status reads as "N".
         diffs.Add(CreateDiff(
-    typeof(TfnController),
     "tfnpushed",
     "TFN Sync Status",
     currentRecord?.tfnpushed?.ToString() ?? "N",

@@ -5,8 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class TfnController : ControllerBase
     {
         [HttpPost("push/{orderNo}")]

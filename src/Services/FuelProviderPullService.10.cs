@@ -16,7 +16,7 @@ public partial class FuelProviderPullService : IFuelProviderPullService
     /// remotely and settles, cancels or leaves it pending. A run is always finalized and recorded
     /// unless the master switch is off, even when an unexpected error stops the loop early.
     /// </summary>
-    public async Task<FuelProviderPullResultDto> PullPendingBbsoftInvoicesAsync(
+    public async Task<FuelProviderPullResultDto> PullBbsoftAsync(
         string triggerType,
         string? triggeredBy,
         CancellationToken cancellationToken)

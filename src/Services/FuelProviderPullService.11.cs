@@ -14,7 +14,6 @@ public partial class FuelProviderPullService : IFuelProviderPullService
     public async Task<FuelProviderPullResultDto> PullDepotFlowAsync(
         string triggerType,
         string triggeredBy,
-        HttpRequest? request = null,
         CancellationToken cancellationToken = default
     )
     {
@@ -51,7 +50,7 @@ public partial class FuelProviderPullService : IFuelProviderPullService
             // key and account decrypt from empty strings.
             string depotFlowLink = NormalizeBaseUrl(
                 Convert.ToString(api?.apiurl ?? ""),
-                "https://api.depotflow.co.za"
+                ExternalApiUrl("DepotFlow", "https://api.depotflow.co.za")
             );
             string depotFlowApiKey = DecryptSafe(
                 Convert.ToString(api?.apikey ?? "")
@@ -110,14 +109,14 @@ public partial class FuelProviderPullService : IFuelProviderPullService
                     break;
                 }
 
-                await ProcessSingleDepotFlowOrderInternalAsync(
+                await SyncDepotFlowOrderStatusInternalAsync(
                     connection,
                     order,
-                    depotFlowLink,
-                    depotFlowApiKey,
-                    autoFallbackSupplierCode,
                     result,
                     triggeredBy,
+                    depotFlowApiKey,
+                    autoFallbackSupplierCode,
+                    depotFlowLink,
                     cancellationToken
                 );
             }

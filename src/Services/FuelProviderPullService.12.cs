@@ -25,7 +25,7 @@ namespace Talnomex.Dashboard.Backend.Services
         /// orders. Every path after the master-disabled check ends in FinalizePullRunAsync, so a
         /// run record is written even when configuration, token or parsing fails.
         /// </summary>
-        public async Task<FuelProviderPullResultDto> PullTransactionsAsync(
+        public async Task<FuelProviderPullResultDto> PullFmsAsync(
             string triggerType,
             string? triggeredBy,
             CancellationToken cancellationToken)
@@ -48,7 +48,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 dynamic? apiCfg = await db.QueryFirstOrDefaultAsync("SELECT * FROM apiservers WHERE apino = 2 LIMIT 1;");
                 // A missing apiservers row or blank apiurl falls back to the default host, so a
                 // blank config still produces a usable base URL.
-                string baseUrl = NormalizeBaseUrl(Convert.ToString(apiCfg?.apiurl ?? ""), "https://fmssolutions.systems");
+                string baseUrl = NormalizeBaseUrl(Convert.ToString(apiCfg?.apiurl ?? ""), ExternalApiUrl("Fms", "https://fmssolutions.systems"));
                 string authUser = DecryptSafe(Convert.ToString(apiCfg?.apiuser ?? ""));
                 string authPass = DecryptSafe(Convert.ToString(apiCfg?.apipassword ?? ""));
                 string orderPrefix = Convert.ToString(apiCfg?.apiorderprefix ?? "").Trim();

@@ -15,7 +15,7 @@ namespace Talnomex.Dashboard.Backend.Services
         /// collected in the result rather than thrown, and the run is always finalized unless the
         /// master switch is off.
         /// </summary>
-        public async Task<FuelProviderPullResultDto> PullMelneZoInvoicesAsync(
+        public async Task<FuelProviderPullResultDto> PullMelnezoAsync(
             string triggerType,
             string triggeredBy,
             CancellationToken cancellationToken)
@@ -98,14 +98,13 @@ namespace Talnomex.Dashboard.Backend.Services
                     if (cancellationToken.IsCancellationRequested)
                         break;
 
-                    await ProcessSingleMelnezoOrderInternalAsync(
+                    await SyncSingleFromMelneZoAsync(
                         connection,
                         row,
-                        serverRow,
-                        melneZoLink,
-                        melneZoToken,
-                        fallbackSupplierCode,
                         result,
+                        fallbackSupplierCode,
+                        melneZoToken,
+                        melneZoLink,
                         triggeredBy,
                         cancellationToken);
                 }

@@ -9,7 +9,7 @@ namespace Talnomex.Dashboard.Backend.Services;
 
 public partial class FuelProviderPullService : IFuelProviderPullService
 {
-    public async Task<FuelProviderPullResultDto> TriggerRPSAsync(
+    public async Task<FuelProviderPullResultDto> PullRpsAsync(
         string? triggerType = "manual",
         string? triggeredBy = "System",
         CancellationToken cancellationToken = default)
@@ -33,7 +33,7 @@ public partial class FuelProviderPullService : IFuelProviderPullService
                 "SELECT * FROM apiservers WHERE apino = 10 LIMIT 1;");
 
             // An empty or missing apiurl falls back to the default base URL.
-            string baseUrl = NormalizeBaseUrl(Convert.ToString(api?.apiurl ?? ""), "https://dieselrps.fueltronic.co.za/api/v1");
+            string baseUrl = NormalizeBaseUrl(Convert.ToString(api?.apiurl ?? ""), ExternalApiUrl("Rps", "https://dieselrps.fueltronic.co.za/api/v1"));
             string loginId = DecryptSafe(Convert.ToString(api?.apikey ?? ""));
             var fallbackSupplierOfCredit = await ResolveFallbackSupplierAsync(conn, 10);
 
@@ -76,13 +76,13 @@ public partial class FuelProviderPullService : IFuelProviderPullService
                 if (cancellationToken.IsCancellationRequested)
                     break;
 
-                await ProcessSingleRpsOrderInternalAsync(
+                await SyncRpsOrderAsync(
                     conn,
                     row,
-                    baseUrl,
-                    loginId,
-                    fallbackSupplierOfCredit,
                     result,
+                    fallbackSupplierOfCredit,
+                    loginId,
+                    baseUrl,
                     triggeredBy,
                     cancellationToken);
             }

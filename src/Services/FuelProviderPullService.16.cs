@@ -14,7 +14,7 @@ namespace Talnomex.Dashboard.Backend.Services
     /// 'Y'. Each order is handled independently: an HTTP or key failure adds an error and moves to
     /// the next order.
     /// </summary>
-    public async Task<FuelProviderPullResultDto> RunTfflPullAsync(
+    public async Task<FuelProviderPullResultDto> PullTfflAsync(
       string triggerType, string? triggeredBy, CancellationToken cancellationToken)
     {
       var startedAt = DateTime.Now;
@@ -35,7 +35,7 @@ namespace Talnomex.Dashboard.Backend.Services
           "SELECT * FROM apiservers WHERE apino = 6 LIMIT 1;");
 
         // An empty or missing apiurl falls back to the built-in base URL.
-        string baseUrl = NormalizeBaseUrl(Convert.ToString(api?.apiurl ?? ""), "https://tffl-api.co.za/api/external");
+        string baseUrl = NormalizeBaseUrl(Convert.ToString(api?.apiurl ?? ""), ExternalApiUrl("Tffl", "https://tffl-api.co.za/api/external"));
 
         // apikey takes precedence; apipassword is used only when apikey decrypts to empty.
         string apiKey = FirstNonEmpty(

@@ -19,6 +19,7 @@ public partial class FuelProviderPullService
         string? triggeredBy,
         string serverKey,
         string? fallbackSupplier,
+        string defaultUrl,
         CancellationToken cancellationToken = default)
     {
         int orderId = Convert.ToInt32(ord.ODERNO);

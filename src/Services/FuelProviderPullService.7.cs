@@ -49,10 +49,10 @@ namespace Talnomex.Dashboard.Backend.Services
             // and any configured default URL overrides both.
             string env = Convert.ToString(ord.melnezoenvironment ?? "LIVE").Trim();
             var baseUrl = !string.IsNullOrWhiteSpace(defaultUrl)
-                ? NormalizeBaseUrl(defaultUrl, "https://otr.melnezo.co.za")
+                ? NormalizeBaseUrl(defaultUrl, ExternalApiUrl("Melnezo", "https://otr.melnezo.co.za"))
                 : string.Equals(env, "TEST", StringComparison.OrdinalIgnoreCase)
-                    ? "https://otrsup.melnezo.co.za"
-                    : "https://otr.melnezo.co.za";
+                    ? ExternalApiUrl("MelnezoTest", "https://otrsup.melnezo.co.za")
+                    : ExternalApiUrl("Melnezo", "https://otr.melnezo.co.za");
 
             // A base URL already pointing at the datacol path only needs the endpoint appended;
             // otherwise the full path is added, so both forms of configured URL reach the same

@@ -18,7 +18,7 @@ namespace Talnomex.Dashboard.Backend.Services
 {
     public partial class FuelProviderPullService : IFuelProviderPullService
     {
-        private async Task<FuelProviderSingleSyncResultDto> SyncRpsOrderAsync(IDbConnection conn, dynamic ord, FuelProviderPullResultDto result, string fallbackSupplier, string serverKey, string triggeredBy = "manual_single_sync", CancellationToken cancellationToken = default)
+        private async Task<FuelProviderSingleSyncResultDto> SyncRpsOrderAsync(IDbConnection conn, dynamic ord, FuelProviderPullResultDto result, string fallbackSupplier, string serverKey, string defaultUrl, string triggeredBy = "manual_single_sync", CancellationToken cancellationToken = default)
         {
             int orderNo = Convert.ToInt32(ord.ODERNO);
 

@@ -19,6 +19,15 @@ public partial class FuelProviderPullService
         var createdInvoiceIds = new List<string>();
         using var conn = OpenConnection();
 
+        // A transaction key or voucher names an order by the references its Tungsten push kept:
+        // the cardless code in PASTELREF or the order number sent, in CRE_INVNO or ODERNO. A blank
+        // key matches nothing.
+        static bool? txnKeyMatch(dynamic o, string key) => string.IsNullOrWhiteSpace(key)
+            ? null
+            : string.Equals(Convert.ToString(o.PASTELREF ?? "").Trim(), key, StringComparison.OrdinalIgnoreCase)
+              || string.Equals(Convert.ToString(o.CRE_INVNO ?? "").Trim(), key, StringComparison.OrdinalIgnoreCase)
+              || string.Equals(Convert.ToString(o.ODERNO), key, StringComparison.OrdinalIgnoreCase);
+
         try
         {
             await EnsureTablesExistAsync(conn);
@@ -32,7 +41,7 @@ public partial class FuelProviderPullService
             var childConfig = await conn.QueryFirstOrDefaultAsync(
                 "SELECT * FROM apiservers WHERE apino = 13 LIMIT 1;");
 
-            string apiUrl = NormalizeBaseUrl(Convert.ToString(childConfig?.apiurl ?? ""), "https://keyfleet.co.za/Api/TungstenApiExternal");
+            string apiUrl = NormalizeBaseUrl(Convert.ToString(childConfig?.apiurl ?? ""), ExternalApiUrl("KeyFleet", "https://keyfleet.co.za/Api/TungstenApiExternal"));
             string apiKey = DecryptSafe(Convert.ToString(childConfig?.apikey ?? ""));
             string username = DecryptSafe(Convert.ToString(childConfig?.apiuser ?? ""));
             string password = DecryptSafe(Convert.ToString(childConfig?.apipassword ?? ""));
@@ -241,5 +250,40 @@ public partial class FuelProviderPullService
         }
 
         return await FinalizePullRunAsync(conn, result, "Tungsten", triggerType, triggeredBy, startedAt, createdInvoiceIds);
+    }
+
+    /// <summary>
+    /// Tungsten login: POST {api}/Auth/GenerateToken with the ST-ID as x-api-key and the user and
+    /// password in the body; the token comes back as "Token". A refused or empty login is logged
+    /// to tungsten_api_errors and throws, which ends the run as an error.
+    /// </summary>
+    private async Task<string> GetTungstenTokenAsync(string apiUrl, string apiKey, string username, string password, string? triggeredBy, CancellationToken cancellationToken)
+    {
+        var url = $"{apiUrl}/Auth/GenerateToken";
+        using var request = new HttpRequestMessage(HttpMethod.Post, url);
+        request.Headers.TryAddWithoutValidation("Accept", "application/json");
+        request.Headers.TryAddWithoutValidation("x-api-key", apiKey);
+        request.Content = new StringContent(JsonSerializer.Serialize(new { username, password }), System.Text.Encoding.UTF8, "application/json");
+
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
+        var body = await response.Content.ReadAsStringAsync(cancellationToken);
+        string token = string.Empty;
+        if (response.IsSuccessStatusCode)
+        {
+            try
+            {
+                using var doc = JsonDocument.Parse(body);
+                token = GetStringProp(doc.RootElement, "Token", "token");
+            }
+            catch { }
+        }
+
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            var msg = $"Tungsten GenerateToken failed (HTTP {(int)response.StatusCode}): {TruncateText(body, 220)}";
+            await LogApiErrorAsync("tungsten_api_errors", url, "POST", (int)response.StatusCode, $"HTTP_{(int)response.StatusCode}", msg, null, body, triggeredBy);
+            throw new InvalidOperationException(msg);
+        }
+        return token;
     }
 }

@@ -273,8 +273,8 @@ namespace Talnomex.Dashboard.Backend.Services
         /// Declared as object, so System.Text.Json writes whatever runtime type is assigned.
         /// Changing the assigned type changes the output shape.
         /// </summary>
-        public object? ResolvedVehicle { get; set; }
-        public object? ResolvedDepot { get; set; }
+        public dynamic? ResolvedVehicle { get; set; }
+        public dynamic? ResolvedDepot { get; set; }
         public object? ResolvedSubcontractor { get; set; }
         public decimal? ResolvedTariffPrice { get; set; }
 

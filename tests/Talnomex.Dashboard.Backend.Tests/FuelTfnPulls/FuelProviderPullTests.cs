@@ -1,0 +1,97 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Talnomex.Dashboard.Backend.Services;
+
+namespace Talnomex.Dashboard.Backend.Tests.FuelTfnPulls;
+
+[Collection("app")]
+public class FuelProviderPullTests(TestApp app)
+{
+    private const string Blocked = "FuelProviderPullService waits for diesel's IDieselInvoicingService in the build";
+
+    private ExternalApis.Store Store => app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
+
+    [Fact(Skip = Blocked)]
+    public async Task A_staff_pull_of_Depot_Flow_settles_the_completed_order_and_cancels_the_one_Depot_Flow_cancelled()
+    {
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"DELETE FROM companyinfo; INSERT INTO companyinfo (COMPANYNAME, disable_all_api_pull) VALUES ('Haul Co', 'N');
+                DELETE FROM apiservers WHERE apino = 12; INSERT INTO apiservers (apino, apidescription, apikey) VALUES (12, 'Depot Flow', 'df-key');
+                DELETE FROM diesel_depots WHERE DEPOTCODE = 51; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, depotflowLink, depotflowSupplier) VALUES (51, 'DF Depot', 'Y', 'DFS');
+                DELETE FROM subgeneralinfo WHERE CRNUMBER = 'SUB2'; INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, ORDERBALANCE, CURRENTBALANCE) VALUES ('SUB2', 'Sub Two', 10000, 0);
+                DELETE FROM dieseltrans WHERE DEPOTCODE = 51 OR ODERNO IN (9201, 9202);
+                INSERT INTO dieseltrans (ODERNO, ORDERDATE, DEPOTCODE, SUBCODE, HORSEREGNO, ORDERLITER, DEPOTPRICE, ORDERAMOUNT, CRE_INVNO, INVOICED, SINVOICED, CANCELORDER) VALUES
+                    (9201, CURDATE(), 51, 'SUB2', 'DF11GP', 200, 23, 4600, 'DF-9201', 'N', 'N', 'N'),
+                    (9202, CURDATE(), 51, 'SUB2', 'DF12GP', 100, 23, 2300, 'DF-9202', 'N', 'N', 'N');");
+        }
+        Store.Add("DepotFlow/accounts", new JsonObject { ["api_key"] = "df-key" });
+        Store.Add("DepotFlow/orders", JsonNode.Parse($$"""
+            {"order_number": "DF-9201", "status": "completed", "customer_reference": "9201", "litres_dispensed": 180, "pump_price_per_litre": 20.5,
+             "total_charged": 3690, "odometer_reading": 300100, "pump_completion_at": "{{DateTime.Today:yyyy-MM-dd}} 10:00:00"}
+            """)!.AsObject());
+        Store.Add("DepotFlow/orders", new JsonObject { ["order_number"] = "DF-9202", ["status"] = "cancelled", ["customer_reference"] = "9202" });
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
+            app.Services.GetRequiredService<ISessionTokenService>().CreateStaffToken("df1", "df1@example.com", TestApp.DatabaseName));
+
+        using var result = JsonDocument.Parse(await (await client.PostAsync("/api/fuel-pulls/depotflow/pull-invoices", null)).Content.ReadAsStringAsync());
+
+        var r = result.RootElement;
+        Assert.Equal(("SUCCESS", 2, 1, 1), (r.GetProperty("status").GetString(), r.GetProperty("openOrdersChecked").GetInt32(), r.GetProperty("processedCount").GetInt32(), r.GetProperty("cancelledCount").GetInt32()));
+        await using var check = app.Db();
+        var settled = await check.QuerySingleAsync("SELECT INVOICED, SINVOICED, ORDERLITER, ORDERCOSTPRICE, SINVOICEAMOUNT, INVOICEAMOUNT, CRE_CODE, ODOREADING, invoicenumber FROM dieseltrans WHERE ODERNO = 9201");
+        Assert.Equal(("Y", "Y", 180m, 20.5m, 3690m, 4140m, "DFS", 300100),
+            ((string)settled.INVOICED, (string)settled.SINVOICED, (decimal)settled.ORDERLITER, (decimal)settled.ORDERCOSTPRICE, (decimal)settled.SINVOICEAMOUNT, (decimal)settled.INVOICEAMOUNT, (string)settled.CRE_CODE, (int)settled.ODOREADING));
+        Assert.Equal(r.GetProperty("generatedInvoiceNumbers")[0].GetString(), (string)settled.invoicenumber);
+        Assert.Equal(("Y", "APIUSER"), await check.QuerySingleAsync<(string, string)>("SELECT CANCELORDER, CANCELBY FROM dieseltrans WHERE ODERNO = 9202"));
+        // Both open order amounts leave the order balance; the settled one becomes owed at the depot price.
+        Assert.Equal((3100m, 4140m), await check.QuerySingleAsync<(decimal, decimal)>("SELECT ORDERBALANCE, CURRENTBALANCE FROM subgeneralinfo WHERE CRNUMBER = 'SUB2'"));
+        Assert.Equal("DF1", await check.ExecuteScalarAsync<string>("SELECT triggered_by FROM process_run_logs WHERE process_key = 'DEPOTFLOW_INVOICE_PULL' AND entry_type = 'HISTORY' ORDER BY id DESC LIMIT 1"));
+
+        // A provider nobody knows runs nothing; a caller without a session is turned away.
+        using var unknown = JsonDocument.Parse(await (await client.PostAsync("/api/fuel-pulls/acme/pull-invoices", null)).Content.ReadAsStringAsync());
+        Assert.False(unknown.RootElement.GetProperty("success").GetBoolean());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().PostAsync("/api/fuel-pulls/depotflow/pull-invoices", null)).StatusCode);
+    }
+
+    [Fact(Skip = Blocked)]
+    public async Task The_auto_pull_of_an_enabled_provider_settles_the_orders_FMS_reports_filled()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM companyinfo; INSERT INTO companyinfo (COMPANYNAME, disable_all_api_pull, fms_pull_enabled) VALUES ('Haul Co', 'N', 'Y');
+            DELETE FROM apiservers WHERE apino = 2; INSERT INTO apiservers (apino, apidescription, apiuser, apipassword, apiorderprefix) VALUES (2, 'FMS', 'fms-user', 'fms-pw', 'CV');
+            DELETE FROM apiserverschild WHERE apiserverno = 2; INSERT INTO apiserverschild (apiserverno, subcontractorno, apiaccountno, subsregno) VALUES (2, 'SUB3', 'C77', '');
+            DELETE FROM diesel_depots WHERE DEPOTCODE = 61; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, FMSonlinelink, fmssupplier) VALUES (61, 'FMS Depot', 'Y', 'FMSS');
+            DELETE FROM dieseltrans WHERE ODERNO = 9301;
+            INSERT INTO dieseltrans (ODERNO, ORDERDATE, DEPOTCODE, SUBCODE, HORSEREGNO, ORDERLITER, DEPOTPRICE, ORDERAMOUNT, INVOICED, SINVOICED, CANCELORDER)
+            VALUES (9301, CURDATE(), 61, '999999', 'FM11GP', 150, 0, 0, 'N', 'N', 'N');");
+        Store.Add("Fms/users", new JsonObject { ["username"] = "fms-user", ["password"] = "fms-pw" });
+        Store.Add("Fms/transactions", JsonNode.Parse($$"""
+            {"ApiClientNo": "C77", "SUMAORDERNO": "CV9301", "FMSORDERNO": "FMS-77", "REGNO": "FM 11 GP", "LITRESUSED": 140, "CLIENTCOST": 2800,
+             "ODOREADING": "ODO: 98000", "TRANDATE": "{{DateTime.Today:yyyy-MM-dd}}"}
+            """)!.AsObject());
+        var job = app.Services.GetServices<IHostedService>().Single(s => s.GetType().Name == "FuelProviderPullBackgroundService");
+
+        try
+        {
+            await (Task)job.GetType().GetMethod("CheckAndRunDueProvidersAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(job, new object[] { CancellationToken.None })!;
+        }
+        finally
+        {
+            await db.ExecuteAsync("UPDATE companyinfo SET fms_pull_enabled = 'N'");
+        }
+
+        // Own fleet: invoiced at what FMS charged, 2800 for 140 L.
+        var order = await db.QuerySingleAsync("SELECT INVOICED, SINVOICED, CRE_INVNO, ORDERCOSTPRICE, INVOICEAMOUNT, ODOREADING FROM dieseltrans WHERE ODERNO = 9301");
+        Assert.Equal(("Y", "Y", "FMS-77", 20m, 2800m, 98000), ((string)order.INVOICED, (string)order.SINVOICED, (string)order.CRE_INVNO, (decimal)order.ORDERCOSTPRICE, (decimal)order.INVOICEAMOUNT, (int)order.ODOREADING));
+        Assert.Equal(("SUCCESS", "AUTO"), await db.QuerySingleAsync<(string, string)>("SELECT status, trigger_type FROM process_run_logs WHERE process_key = 'FMS_INVOICE_PULL' AND entry_type = 'HISTORY' ORDER BY id DESC LIMIT 1"));
+        Assert.NotNull(await db.ExecuteScalarAsync<DateTime?>("SELECT lastrundate FROM apiserverschild WHERE apiserverno = 2 AND subcontractorno = 'SUB3'"));
+    }
+}
