@@ -24,6 +24,7 @@ builder.Services.AddScoped<IProcessRunLogService, ProcessRunLogService>();
 builder.Services.AddScoped<ICompanySuspensionService, CompanySuspensionService>();
 builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
+builder.Services.AddSingleton<IAntiBruteForceService, AntiBruteForceService>();
 // </platform>
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
@@ -58,8 +59,13 @@ builder.Services.AddHostedService<DocumentIngestionWorker>();
 builder.Services.AddHttpClient<ITfnService, TfnService>();
 // </fuel-tfn-pulls>
 // <fuel-providers>
+builder.Services.AddScoped<IMelnezoService, MelnezoService>();
+builder.Services.AddHttpClient<ITungstenService, TungstenService>();
+builder.Services.AddHttpClient<IRpsService, RpsService>();
+builder.Services.AddHttpClient<ITdnService, TdnService>();
 // </fuel-providers>
 // <fuel-depots>
+builder.Services.AddScoped<ISupplyDataService, SupplyDataService>();
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
@@ -73,6 +79,7 @@ builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>
 builder.Services.AddScoped<IDocumentSequenceService, DocumentSequenceService>();
 builder.Services.AddScoped<IDocumentPdfService, DocumentPdfService>();
 builder.Services.AddScoped<ITaxInvoicePdfService, TaxInvoicePdfService>();
+Talnomex.Dashboard.Backend.Services.Sql.SqlService.ConnectionString = builder.Configuration.GetConnectionString("TransportSqlServer");
 // </contracts-invoicing>
 // <customers>
 builder.Services.AddScoped<ReceiptDeliveryService>();
@@ -98,6 +105,7 @@ var app = builder.Build();
 
 // Request pipeline: each area adds its middleware between its markers.
 // <platform-pipeline>
+app.UseMiddleware<Talnomex.Dashboard.Backend.Middleware.AntiBruteForceMiddleware>();
 // </platform-pipeline>
 
 // The schema is brought up to date on the default company database before the app listens.
