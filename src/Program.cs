@@ -55,6 +55,7 @@ builder.Services.AddHttpClient<IIntercompanyLoadService, IntercompanyLoadService
 builder.Services.AddHttpClient<IGeminiDocumentExtractionService, GeminiDocumentExtractionService>();
 builder.Services.AddScoped<ISupplierInvoiceValidator, SupplierInvoiceValidator>();
 builder.Services.AddHostedService<DocumentIngestionWorker>();
+builder.Services.AddScoped<IDieselInvoicingService, DieselInvoicingService>();
 // </diesel>
 // <fuel-tfn-pulls>
 builder.Services.AddHttpClient<ITfnService, TfnService>();
@@ -96,6 +97,7 @@ builder.Services.AddScoped<IProcurementService, ProcurementService>();
 // </procurement-stock>
 // <finance>
 builder.Services.AddScoped<IBankManagerService, BankManagerService>();
+builder.Services.AddScoped<IFlexCelReportService, FlexCelReportService>();
 // </finance>
 // <ops-reports>
 // </ops-reports>
