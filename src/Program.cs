@@ -59,6 +59,9 @@ builder.Services.AddScoped<IDieselInvoicingService, DieselInvoicingService>();
 // </diesel>
 // <fuel-tfn-pulls>
 builder.Services.AddHttpClient<ITfnService, TfnService>();
+builder.Services.AddHttpClient<IFuelProviderPullService, FuelProviderPullService>();
+builder.Services.AddHostedService<FuelProviderPullBackgroundService>();
+builder.Services.AddHostedService<TfnTransactionPullBackgroundService>();
 // </fuel-tfn-pulls>
 // <fuel-providers>
 builder.Services.AddScoped<IMelnezoService, MelnezoService>();

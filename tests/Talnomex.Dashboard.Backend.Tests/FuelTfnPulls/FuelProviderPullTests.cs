@@ -13,11 +13,9 @@ namespace Talnomex.Dashboard.Backend.Tests.FuelTfnPulls;
 [Collection("app")]
 public class FuelProviderPullTests(TestApp app)
 {
-    private const string Blocked = "FuelProviderPullService waits for diesel's IDieselInvoicingService in the build";
-
     private ExternalApis.Store Store => app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
 
-    [Fact(Skip = Blocked)]
+    [Fact]
     public async Task A_staff_pull_of_Depot_Flow_settles_the_completed_order_and_cancels_the_one_Depot_Flow_cancelled()
     {
         await using (var db = app.Db())
@@ -61,7 +59,7 @@ public class FuelProviderPullTests(TestApp app)
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().PostAsync("/api/fuel-pulls/depotflow/pull-invoices", null)).StatusCode);
     }
 
-    [Fact(Skip = Blocked)]
+    [Fact]
     public async Task The_auto_pull_of_an_enabled_provider_settles_the_orders_FMS_reports_filled()
     {
         await using var db = app.Db();

@@ -11,8 +11,6 @@ namespace Talnomex.Dashboard.Backend.Tests.FuelTfnPulls;
 [Collection("app")]
 public class TfnControllerTests(TestApp app)
 {
-    private const string Blocked = "TfnController waits for diesel's IDieselInvoicingService in the build";
-
     /// <summary>
     /// TFN login in apiservers row 1 (account 01/&lt;order&gt;, no url: the program's ExternalApis:Tfn), a
     /// TFN-invoiced depot 41 and an open TFN order of subcontractor SUB1 for truck TX11GP.
@@ -43,7 +41,7 @@ public class TfnControllerTests(TestApp app)
              "UtilisedOrders": [{"OrderNumber": "ORD/01/{{orderNo}}/{{orderNo}}", "CustomerReferences": "{{orderNo}}", "AllocatedLitres": 250}]}
             """)!.AsObject());
 
-    [Fact(Skip = Blocked)]
+    [Fact]
     public async Task Pulled_TFN_transactions_settle_the_open_order_they_name_on_both_sides_and_move_the_run_date()
     {
         await SetUpAsync(9101);
@@ -68,7 +66,7 @@ public class TfnControllerTests(TestApp app)
         Assert.NotNull(await db.ExecuteScalarAsync<DateTime?>("SELECT lastrundate FROM apiserverschild WHERE apiserverno = 1"));
     }
 
-    [Fact(Skip = Blocked)]
+    [Fact]
     public async Task The_auto_pull_runs_the_configured_accounts_when_switched_on_and_logs_one_automatic_run()
     {
         await SetUpAsync(9102);
@@ -92,7 +90,7 @@ public class TfnControllerTests(TestApp app)
         Assert.Equal(1, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM process_run_logs WHERE process_key = 'TFN_INVOICE_PULL' AND entry_type = 'HISTORY' AND trigger_type = 'AUTO'"));
     }
 
-    [Fact(Skip = Blocked)]
+    [Fact]
     public async Task An_order_is_sent_to_TFN_once_and_a_cancel_deletes_it_on_TFN_and_voids_it_here()
     {
         await SetUpAsync(9103);
