@@ -63,6 +63,9 @@ builder.Services.AddScoped<IMelnezoService, MelnezoService>();
 builder.Services.AddHttpClient<ITungstenService, TungstenService>();
 builder.Services.AddHttpClient<IRpsService, RpsService>();
 builder.Services.AddHttpClient<ITdnService, TdnService>();
+builder.Services.AddHttpClient<ITalnoMexFmsService, TalnoMexFmsService>();
+builder.Services.AddHttpClient<IBbsoftService, BbsoftService>();
+builder.Services.AddHttpClient<IDepotFlowService, DepotFlowService>();
 // </fuel-providers>
 // <fuel-depots>
 builder.Services.AddScoped<ISupplyDataService, SupplyDataService>();

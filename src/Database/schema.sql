@@ -1721,6 +1721,16 @@ CREATE TABLE IF NOT EXISTS tdndepots (depotid VARCHAR(50) NULL, depotname VARCHA
 CREATE TABLE IF NOT EXISTS depotflow_depots (DepotID INT PRIMARY KEY, DepotName VARCHAR(100) NULL);
 CREATE TABLE IF NOT EXISTS bbsoft_products (productid INT PRIMARY KEY, product_code VARCHAR(50) NULL, product_description VARCHAR(200) NULL);
 CREATE TABLE IF NOT EXISTS tffl_depots (tffl_depot_id INT PRIMARY KEY, tffl_depot_name VARCHAR(100) NULL);
+-- The FuelU 2.0 catalog and pull log (FuelU2Service also creates them when missing).
+CREATE TABLE IF NOT EXISTS fuelu2_depots (id VARCHAR(45) NOT NULL PRIMARY KEY, name VARCHAR(250) NULL);
+CREATE TABLE IF NOT EXISTS fuelu2_products (id VARCHAR(45) NOT NULL PRIMARY KEY, number VARCHAR(45) NULL, name VARCHAR(250) NULL);
+CREATE TABLE IF NOT EXISTS fuelu2_pull_log (
+    id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY, log_datetime DATETIME NOT NULL, order_no INT NOT NULL,
+    remote_order_id VARCHAR(45) NULL, supplier_code VARCHAR(45) NULL, order_status INT NULL,
+    fill_liters DECIMAL(12,3) NULL, unit_price DECIMAL(12,4) NULL, total_amount DECIMAL(14,2) NULL,
+    invoice_number VARCHAR(30) NULL, outcome VARCHAR(30) NOT NULL, message VARCHAR(500) NULL);
+-- The FMS link's reply log.
+CREATE TABLE IF NOT EXISTS fmslog (id BIGINT AUTO_INCREMENT PRIMARY KEY, orderno INT NULL, fmslog TEXT NULL, logdatetime DATETIME NULL);
 -- end area: fuel-providers
 
 -- area: fuel-depots
@@ -3683,8 +3693,13 @@ ALTER TABLE apiservers ADD COLUMN IF NOT EXISTS apidescription VARCHAR(100) NULL
     ADD COLUMN IF NOT EXISTS apiaccount VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS organisationId VARCHAR(100) NULL;
 ALTER TABLE apiserverschild ADD COLUMN IF NOT EXISTS apiaccountno VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS apiuser VARCHAR(100) NULL,
     ADD COLUMN IF NOT EXISTS apipassword VARCHAR(255) NULL, ADD COLUMN IF NOT EXISTS apikey VARCHAR(255) NULL;
-ALTER TABLE workemail ADD COLUMN IF NOT EXISTS tdndriverid VARCHAR(50) NULL;
-ALTER TABLE truckinfo ADD COLUMN IF NOT EXISTS TDNvehicleId VARCHAR(50) NULL;
+ALTER TABLE workemail ADD COLUMN IF NOT EXISTS tdndriverid VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS fuelu2driverid VARCHAR(45) NULL,
+    ADD COLUMN IF NOT EXISTS smsonly VARCHAR(1) NULL;
+ALTER TABLE truckinfo ADD COLUMN IF NOT EXISTS TDNvehicleId VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS fuelu2truckid VARCHAR(45) NULL;
+ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS fuelu2Depot VARCHAR(45) NULL, ADD COLUMN IF NOT EXISTS fuelu2Supplier VARCHAR(20) NULL,
+    ADD COLUMN IF NOT EXISTS fuelu2onlinelink VARCHAR(1) NULL, ADD COLUMN IF NOT EXISTS fuelu2Product VARCHAR(45) NULL,
+    ADD COLUMN IF NOT EXISTS autocanceldays INT NULL, ADD COLUMN IF NOT EXISTS fmsdepotcode INT NULL;
+ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS fuelu2pushed VARCHAR(1) NULL DEFAULT 'N', ADD COLUMN IF NOT EXISTS fuelu2errormsg TEXT NULL;
 -- end area: fuel-providers
 
 -- area: fuel-depots

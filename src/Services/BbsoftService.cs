@@ -113,15 +113,15 @@ namespace Talnomex.Dashboard.Backend.Services
                     if (_apiErrorLogger != null)
                     {
                         await _apiErrorLogger.LogErrorAsync(
-                            table: "bbsoft_api_errors",
+                            tableName: "bbsoft_api_errors",
                             endpoint: endpoint,
-                            method: "GET",
-                            httpStatusCode: (int)response.StatusCode,
-                            internalCode: null,
+                            httpMethod: "GET",
+                            statusCode: (int)response.StatusCode,
+                            errorCode: null,
                             errorMessage: result.Message,
                             requestPayload: null,
-                            responseBody: content,
-                            userId: null);
+                            responsePayload: content,
+                            userCode: null);
                     }
                 }
             }
@@ -131,15 +131,15 @@ namespace Talnomex.Dashboard.Backend.Services
                 if (_apiErrorLogger != null)
                 {
                     await _apiErrorLogger.LogErrorAsync(
-                        table: "bbsoft_api_errors",
+                        tableName: "bbsoft_api_errors",
                         endpoint: "Product",
-                        method: "GET",
-                        httpStatusCode: 500,
-                        internalCode: "EX_GET_PRODUCTS",
+                        httpMethod: "GET",
+                        statusCode: 500,
+                        errorCode: "EX_GET_PRODUCTS",
                         errorMessage: ex.Message,
                         requestPayload: null,
-                        responseBody: null,
-                        userId: null);
+                        responsePayload: null,
+                        userCode: null);
                 }
             }
             return result;

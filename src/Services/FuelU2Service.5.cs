@@ -194,7 +194,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     string? body = null;
                     try
                     {
-                        var sent = await SendAuthorizedAsync(conn, creds, token => new HttpRequestMessage(HttpMethod.Get, invoiceUrl));
+                        var sent = await SendAuthorizedAsync(conn, creds, token => CreateHttpRequest(HttpMethod.Get, invoiceUrl, token));
                         response = sent.Item1;
                         body = sent.Item2;
 

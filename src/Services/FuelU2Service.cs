@@ -202,10 +202,10 @@ public partial class FuelU2Service : IFuelU2Service
         var effectiveUrl = !string.IsNullOrWhiteSpace(overrideUrl) ? NormalizeBaseUrl(overrideUrl) : baseUrl;
         // An override URL is vetted the same way as the stored one. A value that is not an
         // absolute URI skips this check and is returned as is; only parsed http(s) URLs on
-        // non-internal hosts pass.
+        // non-internal hosts pass, or the configured FuelU 2.0 address itself.
         if (Uri.TryCreate(effectiveUrl, UriKind.Absolute, out var effectiveUri)
             && (effectiveUri.Scheme != Uri.UriSchemeHttps && effectiveUri.Scheme != Uri.UriSchemeHttp
-                || TfnService.IsDisallowedInternalHost(effectiveUri.Host)))
+                || TfnService.IsDisallowedInternalHost(effectiveUri.Host) && !string.Equals(effectiveUrl, DefaultBaseUrl, StringComparison.OrdinalIgnoreCase)))
         {
             throw new InvalidOperationException("Disallowed or internal FuelU 2.0 API URL.");
         }

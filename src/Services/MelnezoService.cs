@@ -58,7 +58,7 @@ namespace Talnomex.Dashboard.Backend.Services
         }
 
         // Standard Melnezo error codes mapping
-        private static readonly Dictionary<string, string> ErrorCodeMessages = new Dictionary<string, string>
+        internal static readonly Dictionary<string, string> ErrorCodeMessages = new Dictionary<string, string>
         {
             { "01", "Invalid Token" },
             { "02", "Customer not linked to Depot with discount" },

@@ -85,7 +85,7 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
             // A missing order or error code is treated as code "99"; codes with no mapped message
             // show as "Error code N".
             var code = order?.ErrorCode?.Trim() ?? "99";
-            var msg = MelnezoErrorCodeMessages.TryGetValue(code, out var m) ? m : $"Error code {code}";
+            var msg = MelnezoService.ErrorCodeMessages.TryGetValue(code, out var m) ? m : $"Error code {code}";
             return (false, "Premi Point cancel note: " + msg);
         }
         catch (Exception ex)

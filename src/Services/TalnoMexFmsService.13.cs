@@ -11,7 +11,7 @@ namespace Talnomex.Dashboard.Backend.Services
 {
     public partial class TalnoMexFmsService : ITalnoMexFmsService
     {
-        public async Task<List<JalroDexRemoteDepotDto>> GetRemoteDepots(dynamic depot)
+        public async Task<List<JalroDexRemoteDepotDto>> GetRemoteDepotsAsync(dynamic depot)
         {
             var result = new List<JalroDexRemoteDepotDto>();
             try

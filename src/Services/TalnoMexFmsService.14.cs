@@ -33,7 +33,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 // Resolve Premi Point credentials (apino = 5) for the depot's supplier
                 string resolvedSupplier = Convert.ToString(depotObj?.xfuelssuppliers ?? depotObj?.XFUELSSUPPLIERS ?? depotObj?.CRE_CODE ?? depotObj?.SUPPCODE ?? "").Trim();
 
-                var (baseUrl, apiToken) = await ResolveMelnezoCredentialsAsync(connection, depotObj, resolvedSupplier);
+                var (baseUrl, apiToken) = await ResolveMelnezoCredentialsAsync(connection, (object?)depotObj, resolvedSupplier);
 
                 if (string.IsNullOrWhiteSpace(apiToken))
                 {
@@ -171,7 +171,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 string pcode = orderResult?.ErrorCode?.Trim() ?? "99";
                 // A missing order body or missing ErrorCode falls back to code "99"; codes not in
                 // the lookup table carry the raw response text so the message is not lost.
-                string friendlyErr = MelnezoErrorCodeMessages.TryGetValue(pcode, out string code) 
+                string friendlyErr = MelnezoService.ErrorCodeMessages.TryGetValue(pcode, out string code) 
                     ? $"{code} (Code {pcode})"
                     : $"Order rejected (Code {pcode}: {trimmedResponse})";
 

@@ -25,7 +25,7 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
         // The supplier key is read from several field spellings; with none present it becomes an
         // empty string and credential lookup runs with that.
         string supplierName = Convert.ToString(depotObj?.tfflsupplier ?? depotObj?.TFFLSUPPLIER ?? depotObj?.CRE_CODE ?? depotObj?.SUPPCODE ?? "").Trim();
-        var (baseUrl, apiKey) = await ResolveTfflCredentialsAsync(connection, supplierName);
+        var (baseUrl, apiKey) = await ResolveZentarexCredentialsAsync(connection, supplierName);
         if (string.IsNullOrWhiteSpace(apiKey))
             return (false, null, null, $"TFFL Error: TFFL API Key (apino = 6) is not configured for supplier '{supplierName}'.");
 

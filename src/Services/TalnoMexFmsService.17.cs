@@ -10,7 +10,7 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
 {
 
 
-    public async Task<JalroDexPushResult> RegisterVehicleAsync(string depot, JalroDexVehicleRegistrationDto vehicle)
+    public async Task<JalroDexPushResult> RegisterVehicleAsync(JalroDexVehicleRegistrationDto vehicle, dynamic depot)
     {
         try
         {

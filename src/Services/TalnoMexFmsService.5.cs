@@ -54,24 +54,24 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
             var creds = await ResolveFmsFuelSystemCredentialsAsync(connection, supplierFromObj, subCode);
             // Only a result flagged isDsa carries usable credentials; any other result ends the
             // push with the resolver's message.
-            if (!creds.isDsa)
+            if (!creds.Success)
             {
-                return (false, null, creds.errorMsg);
+                return (false, null, creds.ErrorMessage);
             }
 
             // 4. Request authentication token
-            var tokenRes = await RequestFmsFuelSystemTokenAsync(creds.baseUrl, creds.username, creds.password, orderNo.ToString());
+            var tokenRes = await RequestFmsFuelSystemTokenAsync(creds.RawUrl, creds.ApiUser, creds.ApiPass, orderNo.ToString());
             // A reported success with a blank token is still treated as a failed sign-in, because
             // every later request needs the token.
-            if (!tokenRes.success || string.IsNullOrWhiteSpace(tokenRes.token))
+            if (!tokenRes.Ok || string.IsNullOrWhiteSpace(tokenRes.Token))
             {
-                return (false, null, tokenRes.errorMessage ?? "FMS Error: Token authentication failed.");
+                return (false, null, tokenRes.ErrorMessage ?? "FMS Error: Token authentication failed.");
             }
 
             // 5. Prepare payload fields
             string cleanHorseReg = (horseRegNo ?? "").Trim();
             string rowSubCode = (subCode ?? "").Trim();
-            string subCodeSuffix = (creds.subVehicleCode ?? "").Trim();
+            string subCodeSuffix = (creds.SubsRegNo ?? "").Trim();
 
             // Endpoint standard: if Row Subcode = 999999 or suffix is empty, ApiRegNo = cleanHorseReg ONLY
             bool appendSuffix = !string.Equals(rowSubCode, "999999", StringComparison.OrdinalIgnoreCase)
@@ -84,13 +84,13 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
 
             // The order reference is the supplier's default code followed by the local order
             // number.
-            string apiOrderRef = $"{creds.fbDefaultSupCode}{orderNo}";
+            string apiOrderRef = $"{creds.OrderPrefix}{orderNo}";
             string apiOrderDate = orderDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             // A zero or negative litre count is sent as 1; the value is capped at three decimals
             // with a dot separator, so 250.5m becomes "250.5" and 0m becomes "1".
             string apiMaxLitres = (orderLiter > 0 ? orderLiter : 1m).ToString("0.###", CultureInfo.InvariantCulture);
 
-            string placeEndpoint = creds.baseUrl + "/api_placeorder.php";
+            string placeEndpoint = creds.RawUrl + "/api_placeorder.php";
 
             // Helper to send a FormUrlEncodedContent POST to the place order endpoint
             async Task<(int status, string body)> InvokePlacePostAsync(string regNoToPost)
@@ -99,10 +99,10 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
                 // attempts.
                 var bodyParams = new Dictionary<string, string>
                 {
-                    ["ApiUserName"] = creds.username!,
-                    ["ApiAuthId"] = tokenRes.token!,
-                    ["ApiClientNo"] = creds.secondaryVehicleCode!,
-                    ["ApiSubClientNo"] = creds.subVehicleCode!,
+                    ["ApiUserName"] = creds.ApiUser!,
+                    ["ApiAuthId"] = tokenRes.Token!,
+                    ["ApiClientNo"] = creds.ApiAccountNo!,
+                    ["ApiSubClientNo"] = creds.SubsRegNo!,
                     ["ApiRegNo"] = regNoToPost,
                     ["ApiOrderRef"] = apiOrderRef,
                     ["ApiOrderDate"] = apiOrderDate,
@@ -157,14 +157,14 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
                 }
                 catch { /* Non-fatal, use default fallback */ }
 
-                string addEndpoint = creds.baseUrl + "/api_addvehicle.php";
+                string addEndpoint = creds.RawUrl + "/api_addvehicle.php";
                 try
                 {
                     var addParams = new Dictionary<string, string>
                     {
-                        ["ApiUserName"] = creds.username!,
-                        ["ApiAuthId"] = tokenRes.token!,
-                        ["ApiClientNo"] = creds.secondaryVehicleCode!,
+                        ["ApiUserName"] = creds.ApiUser!,
+                        ["ApiAuthId"] = tokenRes.Token!,
+                        ["ApiClientNo"] = creds.ApiAccountNo!,
                         ["ApiRegNo"] = apiRegNo,
                         ["ApiTankSize"] = tankSize.ToString(CultureInfo.InvariantCulture),
                         ["ApiVehDesc"] = vehDesc
@@ -233,14 +233,14 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
                 if (_apiErrorLogger != null)
                 {
                     await _apiErrorLogger.LogErrorAsync(
-                        logType: "fms_api_errors",
+                        tableName: "fms_api_errors",
                         endpoint: placeEndpoint,
-                        method: "POST",
-                        httpStatusCode: statusCode,
+                        httpMethod: "POST",
+                        statusCode: statusCode,
                         errorCode: "FMS_PLACE_ORDER_ERROR",
                         errorMessage: friendlyErr,
-                        orderNo: orderNo.ToString(CultureInfo.InvariantCulture),
-                        rawResponse: placeBody
+                        requestPayload: orderNo.ToString(CultureInfo.InvariantCulture),
+                        responsePayload: placeBody
                     );
                 }
 
@@ -255,14 +255,14 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
             if (_apiErrorLogger != null)
             {
                 await _apiErrorLogger.LogErrorAsync(
-                    logType: "fms_api_errors",
+                    tableName: "fms_api_errors",
                     endpoint: "/api_placeorder.php",
-                    method: "POST",
-                    httpStatusCode: null,
+                    httpMethod: "POST",
+                    statusCode: null,
                     errorCode: "FMS_PLACE_ORDER_EXCEPTION",
                     errorMessage: errMsg,
-                    orderNo: orderNo.ToString(CultureInfo.InvariantCulture),
-                    rawResponse: ex.ToString()
+                    requestPayload: orderNo.ToString(CultureInfo.InvariantCulture),
+                    responsePayload: ex.ToString()
                 );
             }
             return (false, null, errMsg);

@@ -36,32 +36,32 @@ namespace Talnomex.Dashboard.Backend.Services
                     return (false, credsResult.ErrorMessage);
 
                 // The order number is passed along with the credentials when requesting the token.
-                var tokenResult = await RequestFmsFuelSystemTokenAsync(credsResult.ApiBaseUrl, credsResult.ApiUserName, credsResult.ApiPassword, orderNo.ToString());
-                if (!tokenResult.Success || string.IsNullOrWhiteSpace(tokenResult.Token))
+                var tokenResult = await RequestFmsFuelSystemTokenAsync(credsResult.RawUrl, credsResult.ApiUser, credsResult.ApiPass, orderNo.ToString());
+                if (!tokenResult.Ok || string.IsNullOrWhiteSpace(tokenResult.Token))
                     return (false, tokenResult.ErrorMessage ?? "FMS token authentication failed.");
 
                 string coreReg = (horseRegNo ?? "").Trim();
                 string sc = (subCode ?? "").Trim();
-                string zc = (credsResult.ZoneCode ?? "").Trim();
+                string zc = (credsResult.SubsRegNo ?? "").Trim();
                 // The zone code is appended to the registration unless the subcode is "999999" or
                 // no zone code is set, e.g. "ABC123" with zone "GP" becomes "ABC123GP".
                 string combinedReg = string.Equals(sc, "999999", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(zc)
                     ? coreReg
                     : coreReg + zc;
                     
-                string orderRef = $"{credsResult.OrderRefPrefix}{orderNo}";
+                string orderRef = $"{credsResult.OrderPrefix}{orderNo}";
                 // The supplier's own order number is preferred. Without one, the local order
                 // number is sent, formatted invariantly so culture settings cannot change its
                 // digits.
                 string remoteFmsOrderNo = !string.IsNullOrWhiteSpace(fmsOrderNo) ? fmsOrderNo.Trim() : orderNo.ToString(CultureInfo.InvariantCulture);
-                string url = credsResult.ApiBaseUrl + "/api_cancelorder.php";
+                string url = credsResult.RawUrl + "/api_cancelorder.php";
 
                 using var req = new HttpRequestMessage(HttpMethod.Post, url);
                 req.Content = new FormUrlEncodedContent(new Dictionary<string, string>
                 {
-                    ["ApiUserName"] = credsResult.ApiUserName,
+                    ["ApiUserName"] = credsResult.ApiUser,
                     ["ApiAuthId"] = tokenResult.Token,
-                    ["ApiClientNo"] = credsResult.ApiClientNo,
+                    ["ApiClientNo"] = credsResult.ApiAccountNo,
                     ["ApiRegNo"] = combinedReg,
                     ["ApiFmsOrderNo"] = remoteFmsOrderNo,
                     ["ApiOrderRef"] = orderRef

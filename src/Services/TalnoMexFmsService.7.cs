@@ -8,6 +8,8 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using MySqlConnector;
 using Dapper;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using QRCoder;
 using Talnomex.Dashboard.Backend.Models;
 using Talnomex.Dashboard.Backend.Utils;
@@ -34,7 +36,7 @@ namespace Talnomex.Dashboard.Backend.Services
             {
                 // A missing server row or a blank URL falls back to a fixed base address instead
                 // of failing.
-                rawUrl = "https://fmssolutions.systems";
+                rawUrl = _serviceProvider?.GetService<IConfiguration>()?["ExternalApis:Fms"] ?? "https://fmssolutions.systems";
             }
             else if (!rawUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !rawUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {

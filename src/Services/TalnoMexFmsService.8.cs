@@ -205,7 +205,7 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
                                   ?? depotObj?.SUPPCODE
                                   ?? string.Empty).Trim();
 
-        var (tfflUrl, tfflKey) = await ResolveTfflCredentialsAsync(connection, supplierName);
+        var (tfflUrl, tfflKey) = await ResolveZentarexCredentialsAsync(connection, supplierName);
 
         var orderRow = (await connection.QueryAsync<dynamic>(
             "SELECT TRIP_NO, PIN_NO, DISPATCH_DEPOT FROM tor_order_header WHERE ORDER_NO = @no LIMIT 1",
@@ -328,7 +328,7 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
                                   ?? depotObj?.SUPPCODE
                                   ?? string.Empty).Trim();
 
-            var (tfflUrl, tfflKey) = await ResolveTfflCredentialsAsync(connection, supplierName);
+            var (tfflUrl, tfflKey) = await ResolveZentarexCredentialsAsync(connection, supplierName);
             // The order push does not make this check; cancelling refuses to run without a key.
             if (string.IsNullOrWhiteSpace(tfflKey))
                 return (false, "TFFL API key is not configured.");

@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 
 namespace Talnomex.Dashboard.Backend.Services
@@ -12,7 +14,7 @@ namespace Talnomex.Dashboard.Backend.Services
         private async Task<(string ApiUrl, string ApiKey)> ResolveZentarexCredentialsAsync(IDbConnection conn, string? suppCode)
         {
             // 1. Fetch the official default server credentials from apiservers (apino = 6)
-            string apiUrl = "https://fuel-orders.example/api/external";
+            string apiUrl = _serviceProvider?.GetService<IConfiguration>()?["ExternalApis:Tffl"] ?? "https://fuel-orders.example/api/external";
             string apiKey = string.Empty;
             // Any failure reading or decrypting the default row leaves the built-in URL and an
             // empty key, which the caller rejects as a missing key.
