@@ -33,6 +33,7 @@ builder.Services.AddScoped<IDieselNotificationService, DieselNotificationService
 builder.Services.AddHttpClient<ITelegramBotService, TelegramBotService>();
 // </messaging>
 // <washbays>
+builder.Services.AddHttpClient<IWashbayInvoicingService, WashbayInvoicingService>();
 // </washbays>
 // <maintenance-invoicing>
 Talnomex.Fleetwise.Classes.Sql.ConnectionString = builder.Configuration.GetConnectionString("Fleetwise") ?? builder.Configuration.GetConnectionString("DefaultConnection") ?? "";
@@ -73,6 +74,7 @@ builder.Services.AddScoped<ISupplyDataService, SupplyDataService>();
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();
 builder.Services.AddScoped<ILoadconPdfService, LoadconPdfService>();
+builder.Services.AddScoped<IFtpDocumentStoreService, FtpDocumentStoreService>();
 // The archive job keeps its status in the service, so one instance serves every request; it gets its
 // own audit writer, as the shared one is registered per request.
 builder.Services.AddSingleton<IArchiveTransportDocsService>(sp =>
