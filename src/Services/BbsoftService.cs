@@ -572,7 +572,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             // This runs when the depot is not a dictionary, or when no dictionary key produced a
             // value. In the second case it reflects over the dictionary type's own properties.
-            var type = depot.GetType();
+            Type type = ((object)depot).GetType();
             foreach (var key in keys)
             {
                 var prop = type.GetProperty(key, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase);
