@@ -68,6 +68,8 @@ builder.Services.AddHttpClient<ITdnService, TdnService>();
 builder.Services.AddHttpClient<ITalnoMexFmsService, TalnoMexFmsService>();
 builder.Services.AddHttpClient<IBbsoftService, BbsoftService>();
 builder.Services.AddHttpClient<IDepotFlowService, DepotFlowService>();
+builder.Services.AddHttpClient<IFuelU2Service, FuelU2Service>();
+builder.Services.AddHostedService<FuelU2TransactionPullBackgroundService>();
 // </fuel-providers>
 // <fuel-depots>
 builder.Services.AddScoped<ISupplyDataService, SupplyDataService>();

@@ -16,22 +16,22 @@ public class FmsLinkTests(TestApp app)
         await db.ExecuteAsync(@"DELETE FROM apiservers WHERE apino = 2; DELETE FROM apiserverschild WHERE apiserverno = 2;
             INSERT INTO apiservers (apino, apiuser, apipassword, apiorderprefix) VALUES (2, 'fmsuser', 'fmspass', 'TX');
             INSERT INTO apiserverschild (apiserverno, subcontractorno, apiaccountno, subsregno) VALUES (2, 'FMS1', 'ACC9', '');
-            DELETE FROM diesel_depots WHERE DEPOTCODE = 41; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, fmssupplier, fmsdepotcode) VALUES (41, 'FMS Depot', 'FMS1', 7);
-            DELETE FROM dieseltrans WHERE ODERNO = 4101; INSERT INTO dieseltrans (ODERNO, DEPOTCODE, HORSEREGNO, ORDERLITER) VALUES (4101, 41, 'FM 41 GP', 300);");
+            DELETE FROM diesel_depots WHERE DEPOTCODE = 43; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, fmssupplier, fmsdepotcode) VALUES (43, 'FMS Depot', 'FMS1', 7);
+            DELETE FROM dieseltrans WHERE ODERNO = 4301; INSERT INTO dieseltrans (ODERNO, DEPOTCODE, HORSEREGNO, ORDERLITER) VALUES (4301, 43, 'FM 43 GP', 300);");
         var stub = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
         stub.Add("Fms/users", new JsonObject { ["ApiUserName"] = "fmsuser", ["ApiPwordAuth"] = "fmspass" });
-        object depot = await db.QuerySingleAsync("SELECT * FROM diesel_depots WHERE DEPOTCODE = 41");
+        object depot = await db.QuerySingleAsync("SELECT * FROM diesel_depots WHERE DEPOTCODE = 43");
         using var scope = app.Services.CreateScope();
         var fms = scope.ServiceProvider.GetRequiredService<ITalnoMexFmsService>();
 
-        var (ok, apiRef, error) = await fms.PushFmsFuelSystemOrderAsync(db, 4101, "FM 41 GP", "S1", new DateTime(2026, 3, 5), 300m, depot);
+        var (ok, apiRef, error) = await fms.PushFmsFuelSystemOrderAsync(db, 4301, "FM 43 GP", "S1", new DateTime(2026, 3, 5), 300m, depot);
         Assert.True(ok, error);
         var order = stub.List("Fms/orders").Single(o => o["FmsOrderNo"]!.ToString() == apiRef);
-        Assert.Equal(("ACC9", "FM 41 GP", "TX4101", "300"), (order["ApiClientNo"]!.ToString(), order["ApiRegNo"]!.ToString(), order["ApiOrderRef"]!.ToString(), order["ApiMaxLitres"]!.ToString()));
-        Assert.Single(stub.List("Fms/vehicles"), v => v["ApiRegNo"]!.ToString() == "FM 41 GP");
-        Assert.Equal(apiRef, await db.ExecuteScalarAsync<string>("SELECT PASTELREF FROM dieseltrans WHERE ODERNO = 4101"));
+        Assert.Equal(("ACC9", "FM 43 GP", "TX4301", "300"), (order["ApiClientNo"]!.ToString(), order["ApiRegNo"]!.ToString(), order["ApiOrderRef"]!.ToString(), order["ApiMaxLitres"]!.ToString()));
+        Assert.Single(stub.List("Fms/vehicles"), v => v["ApiRegNo"]!.ToString() == "FM 43 GP");
+        Assert.Equal(apiRef, await db.ExecuteScalarAsync<string>("SELECT PASTELREF FROM dieseltrans WHERE ODERNO = 4301"));
 
-        var cancel = await fms.CancelFmsFuelSystemOrderAsync(db, 4101, "FM 41 GP", "S1", apiRef, depot);
+        var cancel = await fms.CancelFmsFuelSystemOrderAsync(db, 4301, "FM 43 GP", "S1", apiRef, depot);
         Assert.True(cancel.Success, cancel.ErrorMessage);
         Assert.Equal("CANCELLED", order["status"]!.ToString());
     }
@@ -42,12 +42,12 @@ public class FmsLinkTests(TestApp app)
         await using var db = app.Db();
         await db.ExecuteAsync(@"DELETE FROM apiservers WHERE apino = 2; INSERT INTO apiservers (apino, apiuser, apipassword) VALUES (2, 'fmsuser', 'nope');
             DELETE FROM apiserverschild WHERE apiserverno = 2; INSERT INTO apiserverschild (apiserverno, subcontractorno, apiaccountno) VALUES (2, 'FMS1', 'ACC9');
-            DELETE FROM diesel_depots WHERE DEPOTCODE = 42; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, fmssupplier, fmsdepotcode) VALUES (42, 'FMS Depot 2', 'FMS1', 7);");
-        object depot = await db.QuerySingleAsync("SELECT * FROM diesel_depots WHERE DEPOTCODE = 42");
+            DELETE FROM diesel_depots WHERE DEPOTCODE = 44; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, fmssupplier, fmsdepotcode) VALUES (44, 'FMS Depot 2', 'FMS1', 7);");
+        object depot = await db.QuerySingleAsync("SELECT * FROM diesel_depots WHERE DEPOTCODE = 44");
         using var scope = app.Services.CreateScope();
         var fms = scope.ServiceProvider.GetRequiredService<ITalnoMexFmsService>();
 
-        var (ok, _, error) = await fms.PushFmsFuelSystemOrderAsync(db, 4102, "FM 42 GP", "S1", DateTime.Today, 100m, depot);
+        var (ok, _, error) = await fms.PushFmsFuelSystemOrderAsync(db, 4302, "FM 44 GP", "S1", DateTime.Today, 100m, depot);
         Assert.False(ok);
         Assert.Equal("FMS Error: Username & Password mismatch", error);
     }
