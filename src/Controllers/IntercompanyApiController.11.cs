@@ -13,7 +13,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         [HttpPost("loads/receive-subcontractor-credit-note")]
         public async Task<IActionResult> ReceiveSubcontractorCreditNote([FromBody] ReceiveSubcontractorCreditNoteRequestDto request)
         {
-            var auth = await AuthenticateTokenAsync("loads");
+            (bool isAuthenticated, string message, dynamic? jwtPayload) auth = await AuthenticateTokenAsync("loads");
             if (!auth.isAuthenticated)
                 return Unauthorized(new { success = false, message = auth.message });
 

@@ -12,7 +12,7 @@ public partial class IntercompanyApiController : ControllerBase
     {
         // Authentication runs before the null-body check, so a missing token gets 401 even when
         // the payload is empty.
-        var auth = await AuthenticateTokenAsync("diesel");
+        (bool IsValid, string Error, dynamic? TokenRecord) auth = await AuthenticateTokenAsync("diesel");
         if (!auth.IsValid) return Unauthorized(new { success = false, error = auth.Error });
 
         if (body == null) return BadRequest(new { success = false, error = "Invalid request payload." });

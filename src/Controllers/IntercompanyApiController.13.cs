@@ -9,9 +9,7 @@ using System.Threading.Tasks;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/intercompany/v1")]
-    public class IntercompanyApiController : ControllerBase
+    public partial class IntercompanyApiController : ControllerBase
     {
         /// <summary>
         /// Resolves the token to a CRNUMBER in subgeneralinfo. Order is supplier code, client code

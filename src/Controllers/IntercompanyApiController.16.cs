@@ -20,6 +20,7 @@ public partial class IntercompanyApiController : ControllerBase
     public class SyncIntercompanyDieselInvoiceRequestDto
     {
         public int OrderNo { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("remote_order_no")]
         public string? RemoteOrderNo { get; set; }
         public decimal Amount { get; set; }
         /// <summary>
@@ -27,13 +28,17 @@ public partial class IntercompanyApiController : ControllerBase
         /// to Liters times UnitPrice.
         /// </summary>
         public decimal Liters { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("unit_price")]
         public decimal UnitPrice { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("invoice_no")]
         public string? InvoiceNo { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("supplier_code")]
         public string? SupplierCode { get; set; }
     }
 
     public class UpdateSupplierDieselReferenceDto
     {
+        [System.Text.Json.Serialization.JsonPropertyName("localOrderNo")]
         public int CustomerOrderNo { get; set; }
     }
 
@@ -70,8 +75,11 @@ public partial class IntercompanyApiController : ControllerBase
     {
         public int OrderNo { get; set; }
         public string? RemoteOrderNo { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("TotalAmount")]
         public decimal Amount { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("SourceSyncId")]
         public string? InvoiceNo { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("ClientCode")]
         public string? SupplierCode { get; set; }
     }
 }

@@ -19,12 +19,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// Creates one washbay order from a partner submission. An OriginatingOrderNo that already
         /// has a live order for the same SubCode returns that order instead of creating another.
         /// </summary>
-        [HttpPost("wash-jobs")]
-        public async Task<IActionResult> CreateTokenWashJob([FromBody] IntercompanyWashJobRequest? body)
+        [HttpPost("washbays/orders")]
+        public async Task<IActionResult> CreateTokenWashJob([FromBody] CreateIntercompanyWashbayOrderRequestDto? body)
         {
             // Authentication runs before the body is checked, so an unauthenticated caller gets
             // 401 even when the payload is missing.
-            var authTuple = await AuthenticateTokenAsync("washbays");
+            (bool Success, string Message, dynamic? TokenRecord) authTuple = await AuthenticateTokenAsync("washbays");
             if (!authTuple.Success)
                 return Unauthorized(new { success = false, message = authTuple.Message });
             if (body == null)

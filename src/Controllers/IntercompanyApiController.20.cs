@@ -7,12 +7,12 @@ namespace Talnomex.Dashboard.Backend.Controllers;
 
 public partial class IntercompanyApiController : ControllerBase
 {
-    [HttpGet("orders-history")]
+    [HttpGet("diesel/invoiced-orders")]
     public async Task<IActionResult> GetOrdersHistory([FromQuery] int days = 90, [FromQuery] string orderNos = "")
     {
         // Only tokens for the diesel scope are accepted, and every other step depends on this
         // check passing.
-        var authResult = await AuthenticateTokenAsync("diesel");
+        (bool isValid, string message, dynamic? userClaim) authResult = await AuthenticateTokenAsync("diesel");
         if (!authResult.isValid) return Unauthorized(new { success = false, message = authResult.message });
 
         // The connection is disposed when the method returns, after both queries have run on it.
@@ -101,9 +101,9 @@ public partial class IntercompanyApiController : ControllerBase
             success = true,
             supCode = subCode,
             deliveredInvoicedCount = deliveredInvoicedRows.Count,
-            deliveredInvoiced = deliveredInvoicedRows,
+            orders = deliveredInvoicedRows,
             canceledNotInvoicedCount = canceledNotInvoicedRows.Count,
-            canceledNotInvoiced = canceledNotInvoicedRows
+            cancelledOrders = canceledNotInvoicedRows
         });
     }
 }

@@ -13,7 +13,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// Returns the subcontractor's invoiced orders and its cancelled, uninvoiced orders,
         /// filtered either by explicit order numbers or by a recent day window, never both.
         /// </summary>
-        [HttpGet("invoices")]
+        [HttpGet("washbays/invoiced-orders")]
         public async Task<IActionResult> GetInvoices(int days = 90, string? orderNos = null)
         {
             var (authenticated, error, subProfile) = await AuthenticateTokenAsync("washbays");
@@ -112,9 +112,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 authenticated = true,
                 subCode = subCode,
                 invoicedCount = invoicedRows.Count(),
-                invoiced = invoicedRows.ToList(),
+                orders = invoicedRows.ToList(),
                 cancelledCount = cancelledRows.Count(),
-                cancelled = cancelledRows.ToList()
+                cancelledOrders = cancelledRows.ToList()
             });
         }
     }

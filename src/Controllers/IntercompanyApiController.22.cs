@@ -8,12 +8,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
 {
     public partial class IntercompanyApiController : ControllerBase
     {
-        [HttpGet("diesel")]
+        [HttpGet("diesel/orders")]
         public async Task<IActionResult> GetDieselOrders(
             [FromQuery] DateTime? fromDate,
             [FromQuery] DateTime? toDate)
         {
-            var auth = await AuthenticateTokenAsync("diesel");
+            (bool ok, string error, dynamic? user) auth = await AuthenticateTokenAsync("diesel");
             if (!auth.ok)
                 return Unauthorized(new { success = false, message = auth.error });
 
@@ -87,7 +87,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // count is the number of rows returned, so it never exceeds the LIMIT of 500 and is
             // not a total for the whole range.
             var list = rows.ToList();
-            return Ok(new { success = true, subCode, count = list.Count, data = list });
+            return Ok(new { success = true, subCode, count = list.Count, orders = list });
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 {
     public partial class IntercompanyApiController : ControllerBase
     {
-        [HttpGet("loads")]
+        [HttpGet("loads/orders")]
         public async Task<IActionResult> GetLoads([FromQuery] DateTime? fromDate, [FromQuery] DateTime? toDate)
         {
             // The returned subCode is only a starting value. The value the queries actually filter

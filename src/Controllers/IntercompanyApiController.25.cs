@@ -10,12 +10,12 @@ namespace Talnomex.Dashboard.Backend.Controllers;
 
 public partial class IntercompanyApiController : ControllerBase
 {
-    [HttpGet("orders")]
+    [HttpGet("washbays/orders")]
     public async Task<IActionResult> GetOrders(
         [FromQuery] DateTime? fromDate,
         [FromQuery] DateTime? toDate)
     {
-        var auth = await AuthenticateTokenAsync("washbays");
+        (bool value, string message, dynamic? clientId) auth = await AuthenticateTokenAsync("washbays");
         if (!auth.value) return Unauthorized(new { success = false, message = auth.message });
 
         // The connection is disposed when the method returns and is shared by all three queries,
@@ -178,6 +178,6 @@ public partial class IntercompanyApiController : ControllerBase
             }).ToList();
 
         // subCode echoes the code resolved from the token, not a value from the request.
-        return Ok(new { success = true, subCode = supplierCode, recordCount = mapped.Count, data = mapped });
+        return Ok(new { success = true, subCode = supplierCode, recordCount = mapped.Count, orders = mapped });
     }
 }

@@ -6,10 +6,10 @@ namespace Talnomex.Dashboard.Backend.Controllers;
 
 public partial class IntercompanyApiController : ControllerBase
 {
-    [HttpPost("orders/{orderNo:int}/set-customer-order-no")]
+    [HttpPut("diesel/orders/{orderNo:int}/reference")]
     public async Task<IActionResult> UpdateSupplierDieselReference(int orderNo, [FromBody] UpdateSupplierDieselReferenceDto? body)
     {
-        var auth = await AuthenticateTokenAsync("diesel");
+        (bool ok, string message, dynamic? subCode) auth = await AuthenticateTokenAsync("diesel");
         if (!auth.ok)
         {
             return Unauthorized(new { success = false, message = auth.message });

@@ -75,11 +75,11 @@ public partial class IntercompanyApiController : ControllerBase
             {
                 success = true,
                 message = "Secure handshake verified. Token is valid and active.",
-                responding_company = companyName,
-                authenticated_partner = Convert.ToString(partnerInfo?.partner_company ?? ""),
-                total_active_dispatches = activeContracts,
-                total_registered_fuel_depots = fuelDepots,
-                total_registered_washbays = washbays,
+                companyName = companyName,
+                partnerCompany = Convert.ToString(partnerInfo?.partner_company ?? ""),
+                activeContracts = activeContracts,
+                fuelDepots = fuelDepots,
+                washbays = washbays,
                 server_utc_time = DateTime.UtcNow
             });
         }

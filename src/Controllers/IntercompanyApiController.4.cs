@@ -14,7 +14,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         [HttpGet("depots")]
         public async Task<IActionResult> GetDepots([FromQuery] string subCode = null)
         {
-            var authResult = await AuthenticateTokenAsync("diesel");
+            (bool Authenticated, string Error, dynamic? TokenRecord) authResult = await AuthenticateTokenAsync("diesel");
             if (!authResult.Authenticated)
                 return Unauthorized(new { success = false, error = authResult.Error });
 
@@ -199,7 +199,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // Fuel type 1 is added here with the st_depots price, so any
                         // depot_price_list row for fuel type 1 at this depot is skipped later by
                         // the duplicate check.
-                        products.Add(new { id = 1, name = "Diesel 50PPM", stdPrice = subPrice, dedSubPrice = subPrice, specialPrice = subPrice });
+                        products.Add(new { fuelTypeId = 1, productName = "Diesel 50PPM", stdPrice = subPrice, dedSubPrice = subPrice, specialPrice = subPrice });
 
                         depotsDict[code] = new
                         {
@@ -280,7 +280,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         int fuelTypeId = Convert.ToInt32(r.fuelTypeId);
 
                         // Avoid duplicates (keep only the latest / active price confirmed row)
-                        if (!productsList.Any(x => Convert.ToInt32(((dynamic)x).id) == fuelTypeId))
+                        if (!productsList.Any(x => Convert.ToInt32(((dynamic)x).fuelTypeId) == fuelTypeId))
                         {
                             decimal stdPrice = Convert.ToDecimal(r.stdPrice ?? decimal.Zero);
                             decimal costPrice = Convert.ToDecimal(r.costPrice ?? decimal.Zero);
@@ -326,8 +326,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             // All three price fields carry the same computed sub price, so the
                             // caller never sees the raw market, dedicated or special prices.
                             productsList.Add(new { 
-                                id = fuelTypeId, 
-                                name = Convert.ToString(r.productName), 
+                                fuelTypeId = fuelTypeId, 
+                                productName = Convert.ToString(r.productName), 
                                 stdPrice = subPrice, 
                                 dedSubPrice = subPrice, 
                                 specialPrice = subPrice 
@@ -346,13 +346,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
             {
                 success = true,
                 count = result.Count,
-                effectiveSubCode = isSubLinked ? effectiveSubCode : "",
-                remoteSubName = remoteSubName,
+                subCode = isSubLinked ? effectiveSubCode : "",
+                subName = remoteSubName,
                 isSubLinked = isSubLinked,
-                priceType = subPriceType,
-                customPrice = subCustomPrice,
+                subPriceType = subPriceType,
+                subCustomPrice = subCustomPrice,
                 depots = result,
-                fuelProducts = fuelProducts
+                products = fuelProducts
             });
         }
     }

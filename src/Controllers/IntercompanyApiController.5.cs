@@ -6,8 +6,6 @@ using Microsoft.AspNetCore.WebUtilities;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/intercompany/v1")]
     public partial class IntercompanyApiController : ControllerBase
     {
         [HttpGet("washbays")]
@@ -60,7 +58,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                               depotTel = Convert.ToString(first.depotTel),
                                               depotEmail = Convert.ToString(first.depotEmail),
                                               contactPerson = Convert.ToString(first.contactPerson),
-                                              washbayPrices = g.Select(p => new {
+                                              products = g.Select(p => new {
                                                   washTypeId = Convert.ToInt32(p.washTypeId),
                                                   productName = Convert.ToString(p.productName),
                                                   costPrice = Convert.ToDecimal(p.costPrice),

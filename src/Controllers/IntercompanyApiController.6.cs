@@ -41,6 +41,6 @@ public partial class IntercompanyApiController : ControllerBase
         // Materialised once so the count and the returned rows come from the same enumeration.
         var list = result.ToList();
 
-        return Ok(new { success = true, totalRecords = list.Count, data = list });
+        return Ok(new { success = true, count = list.Count, contracts = list });
     }
 }

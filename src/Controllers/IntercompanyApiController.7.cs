@@ -18,7 +18,7 @@ namespace Talnomex.Dashboard.Backend.Controllers {
         public async Task<IActionResult> CreateLoad([FromBody] ExternalLoadConsignmentRequestDto request) {
             // Authentication runs before the body is checked, so a caller without a valid "loads"
             // token gets 401 even when the payload is empty or malformed.
-            var authResult = await AuthenticateTokenAsync("loads");
+            (bool isValid, string error, dynamic? TokenRecord) authResult = await AuthenticateTokenAsync("loads");
             if (!authResult.isValid)
                 return Unauthorized(new { success = false, error = authResult.error });
 
@@ -151,12 +151,12 @@ namespace Talnomex.Dashboard.Backend.Controllers {
                     // Vehicles are registered before the insert so the consignment refers to a
                     // truck and trailers that already exist for this carrier. abSplit 1 and 2 tell
                     // trailer A from trailer B.
-                    await VehicleProvisioningHelper.EnsureSubcontractorVehicleExistsAsync(conn, request.RegNo, request.FleetNo, carrierSubCode, vehicleGroup: effectiveVehGroup);
+                    await VehicleProvisioningHelper.EnsureSubcontractorVehicleExistsAsync(conn, request.RegNo, request.FleetNo, carrierSubCode, vehGroup: effectiveVehGroup);
                     if (!string.IsNullOrWhiteSpace(request.TrailerA)) {
-                        await VehicleProvisioningHelper.EnsureSubcontractorTrailerExistsAsync(conn, request.TrailerA, null, carrierSubCode, vehicleGroup: effectiveVehGroup, abSplit: 1);
+                        await VehicleProvisioningHelper.EnsureSubcontractorTrailerExistsAsync(conn, request.TrailerA, null, carrierSubCode, vehGroup: effectiveVehGroup, trailerPos: 1);
                     }
                     if (!string.IsNullOrWhiteSpace(request.TrailerB)) {
-                        await VehicleProvisioningHelper.EnsureSubcontractorTrailerExistsAsync(conn, request.TrailerB, null, carrierSubCode, vehicleGroup: effectiveVehGroup, abSplit: 2);
+                        await VehicleProvisioningHelper.EnsureSubcontractorTrailerExistsAsync(conn, request.TrailerB, null, carrierSubCode, vehGroup: effectiveVehGroup, trailerPos: 2);
                     }
 
                     // 4. Insert Load Consignment into loadcons table
@@ -242,7 +242,7 @@ namespace Talnomex.Dashboard.Backend.Controllers {
                     // CORDERNO is always written as an empty string.
                     return Ok(new {
                         success = true,
-                        loadId = loadConsignmentId,
+                        loadConNo = loadConsignmentId,
                         contractNo = request.ContractNo,
                         externalOrderNo = request.ExternalOrderNo,
                         message = $"Intercompany load #{loadConsignmentId} created successfully in host system."

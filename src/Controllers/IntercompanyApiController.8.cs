@@ -28,7 +28,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // success.
                 var load = await conn.QueryFirstOrDefaultAsync<dynamic>(sql, new { Id = id });
                 if (load == null) return NotFound(new { success = false, message = $"Load #{id} not found." });
-                return Ok(new { success = true, data = load });
+                return Ok(new { success = true, load = load });
             }
         }
 

@@ -15,7 +15,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// Returns a validity flag, a message and token details. Every rejection returns empty
         /// strings for the details. An empty requiredScope skips the scope check entirely.
         /// </summary>
-        private static async Task<(bool IsValid, string Message, string TokenLabel, string Scope, string SupplierCode, string ClientCode, string PartnerCompany)> ValidateTargetDatabaseTokenAsync(IDbConnection targetConn, string token, string targetDb, string requiredScope = "")
+        private static async Task<(bool IsValid, string Message, string TokenLabel, string Scope, string LinkedSubCRNumber, string ClientCode, string PartnerCompany)> ValidateTargetDatabaseTokenAsync(IDbConnection targetConn, string token, string targetDb, string requiredScope = "")
         {
             // A token made only of whitespace is treated as missing.
             if (string.IsNullOrWhiteSpace(token))
