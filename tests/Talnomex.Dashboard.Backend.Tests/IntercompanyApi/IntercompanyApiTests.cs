@@ -13,7 +13,7 @@ namespace Talnomex.Dashboard.Backend.Tests.IntercompanyApi;
 [Collection("app")]
 public class IntercompanyApiTests(TestApp app) : IAsyncLifetime
 {
-    private const string Skip = "blocked: the controller needs IDieselInvoicingService (diesel), IWashbayInvoicingService and WashbaysController.cs (washbays)";
+    private const string Skip = "blocked: the controller needs IDieselInvoicingService (diesel2)";
     private static readonly string SupplierDb = TestApp.DatabaseName + "_icapi";
     private static Task? _created;
 

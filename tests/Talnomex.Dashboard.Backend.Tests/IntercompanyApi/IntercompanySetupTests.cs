@@ -12,7 +12,7 @@ namespace Talnomex.Dashboard.Backend.Tests.IntercompanyApi;
 [Collection("app")]
 public class IntercompanySetupTests(TestApp app)
 {
-    private const string Skip = "blocked: the controller needs ITalnoMexFmsService (fuel-providers), IAntiBruteForceService (platform) and WashbaysController.cs (washbays)";
+    private const string Skip = "blocked: the controller needs ITalnoMexFmsService registered (fuel-providers), and the partner API (IDieselInvoicingService, diesel2)";
     private const string Base = "/api/administration/intercompany-setup";
 
     [Fact(Skip = Skip)]
