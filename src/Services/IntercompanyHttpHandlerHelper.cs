@@ -10,6 +10,11 @@ namespace Talnomex.Dashboard.Backend.Services;
 public static class IntercompanyHttpHandlerHelper
 {
     /// <summary>
+    /// The handler for a client that calls partner APIs when no client factory is at hand.
+    /// </summary>
+    public static HttpMessageHandler CreateHandler() => new HttpClientHandler();
+
+    /// <summary>
     /// Opens the partner's database: the configured target database, or else the database on this
     /// server that issued the partner's API key. Returns the open connection, the database name and
     /// the sub code under which the partner books this company (from the partner's token row for
