@@ -50,6 +50,7 @@ builder.Services.AddHostedService<PreTripDailyDispatchBackgroundService>();
 builder.Services.AddHttpClient<IIntercompanyLoadService, IntercompanyLoadService>();
 // </intercompany-intake>
 // <intercompany-api>
+builder.Services.AddHostedService<IntercompanyDieselSyncBackgroundService>();
 // </intercompany-api>
 // <diesel>
 builder.Services.AddHttpClient<IGeminiDocumentExtractionService, GeminiDocumentExtractionService>();

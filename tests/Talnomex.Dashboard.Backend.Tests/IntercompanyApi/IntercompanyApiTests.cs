@@ -13,7 +13,6 @@ namespace Talnomex.Dashboard.Backend.Tests.IntercompanyApi;
 [Collection("app")]
 public class IntercompanyApiTests(TestApp app) : IAsyncLifetime
 {
-    private const string Skip = "blocked: the controller needs IDieselInvoicingService (diesel2)";
     private static readonly string SupplierDb = TestApp.DatabaseName + "_icapi";
     private static Task? _created;
 
@@ -50,7 +49,7 @@ public class IntercompanyApiTests(TestApp app) : IAsyncLifetime
         return (body.TryGetProperty("message", out var m) ? m : body.GetProperty("error")).GetString()!;
     }
 
-    [Fact(Skip = Skip)]
+    [Fact]
     public async Task Pairing_tokens_are_checked_for_presence_state_expiry_and_scope()
     {
         Assert.Equal("Missing Authorization Bearer token or X-Intercompany-Token header.", await ErrorAsync(await Client(null).GetAsync("/api/intercompany/v1/ping")));
@@ -71,7 +70,7 @@ public class IntercompanyApiTests(TestApp app) : IAsyncLifetime
         Assert.NotNull(await db.ExecuteScalarAsync<DateTime?>("SELECT last_used_at FROM intercompany_tokens WHERE token_value = 'tok-all';"));
     }
 
-    [Fact(Skip = Skip)]
+    [Fact]
     public async Task Diesel_orders_are_shown_only_to_their_own_subcontractor_and_take_its_order_reference()
     {
         await using (var db = app.Db(SupplierDb))
@@ -100,7 +99,7 @@ public class IntercompanyApiTests(TestApp app) : IAsyncLifetime
         Assert.Equal(new[] { 555, 0 }, await check.QueryAsync<int>("SELECT COALESCE(stsuborderno, 0) FROM dieseltrans WHERE ODERNO IN (7001, 7003) ORDER BY ODERNO;"));
     }
 
-    [Fact(Skip = Skip)]
+    [Fact]
     public async Task Wash_jobs_become_priced_washbay_orders_once_and_are_listed_with_their_types_and_trailers()
     {
         await using (var db = app.Db(SupplierDb))
@@ -131,7 +130,7 @@ public class IntercompanyApiTests(TestApp app) : IAsyncLifetime
         Assert.Equal(new[] { "TRA 1", "TRA 2" }, order.GetProperty("trailers").EnumerateArray().Select(t => t.GetProperty("trailerRegNo").GetString()));
     }
 
-    [Fact(Skip = Skip)]
+    [Fact]
     public async Task A_partner_load_is_priced_from_the_contract_follows_its_status_and_is_cancelled_only_before_loading()
     {
         await using (var db = app.Db(SupplierDb))
@@ -166,7 +165,7 @@ public class IntercompanyApiTests(TestApp app) : IAsyncLifetime
         Assert.Equal("Truck broke down", await check.ExecuteScalarAsync<string>("SELECT CANCELREASON FROM loadcons WHERE LOADCONNO = @second AND CANCEL = 'Y';", new { second }));
     }
 
-    [Fact(Skip = Skip)]
+    [Fact]
     public async Task A_subcontractor_invoice_is_recorded_on_the_load_and_posted_to_its_account_once()
     {
         await using (var db = app.Db(SupplierDb))
@@ -189,7 +188,7 @@ public class IntercompanyApiTests(TestApp app) : IAsyncLifetime
         Assert.Equal(3105m, await check.ExecuteScalarAsync<decimal>("SELECT CURRENTBALANCE FROM subgeneralinfo WHERE CRNUMBER = 'ICSUB1';"));
     }
 
-    [Fact(Skip = Skip)]
+    [Fact]
     public async Task Depot_prices_follow_the_subcontractors_price_type_and_its_depot_overrides()
     {
         await using (var db = app.Db(SupplierDb))

@@ -8,9 +8,8 @@ namespace Talnomex.Dashboard.Backend.Tests.IntercompanyApi;
 [Collection("app")]
 public class IntercompanyDieselSyncTests(TestApp app)
 {
-    private const string Skip = "blocked: the service needs IDieselInvoicingService (diesel2)";
 
-    [Fact(Skip = Skip)]
+    [Fact]
     public async Task The_load_invoice_push_runs_when_switched_on_then_waits_its_interval_and_stops_while_all_pulls_are_off()
     {
         await using var db = app.Db();
