@@ -2115,7 +2115,10 @@ CREATE TABLE IF NOT EXISTS fuel_price_update_log (id INT AUTO_INCREMENT PRIMARY 
 CREATE TABLE IF NOT EXISTS petroleum_sales_transactions (id INT AUTO_INCREMENT PRIMARY KEY, depot_price_id INT NULL);
 CREATE TABLE IF NOT EXISTS depot (ID INT AUTO_INCREMENT PRIMARY KEY, SuspendedYN CHAR(1) NULL, REASONFORSUSPENSION VARCHAR(255) NULL);
 -- Depot lists of the providers, synced by the depot screens.
-CREATE TABLE IF NOT EXISTS st_depots (autono INT NOT NULL, depotname VARCHAR(100) NULL, suppliercode VARCHAR(25) NOT NULL DEFAULT '', PRIMARY KEY (autono, suppliercode));
+ALTER TABLE st_depots
+    ADD COLUMN IF NOT EXISTS autono INT NOT NULL,
+    ADD COLUMN IF NOT EXISTS depotname VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS suppliercode VARCHAR(25) NOT NULL DEFAULT '';
 CREATE TABLE IF NOT EXISTS fms_depots (autono INT NOT NULL, depotname VARCHAR(100) NULL, suppliercode VARCHAR(25) NOT NULL DEFAULT '', PRIMARY KEY (autono, suppliercode));
 CREATE TABLE IF NOT EXISTS xfuels_depots (depotcode INT PRIMARY KEY, depotname VARCHAR(100) NULL);
 CREATE TABLE IF NOT EXISTS tfn_depots (number INT PRIMARY KEY, name VARCHAR(150) NULL, region VARCHAR(100) NULL);
