@@ -29,7 +29,6 @@ public class FuelProviderPullTests(TestApp app)
                     (9201, CURDATE(), 51, 'SUB2', 'DF11GP', 200, 23, 4600, 'DF-9201', 'N', 'N', 'N'),
                     (9202, CURDATE(), 51, 'SUB2', 'DF12GP', 100, 23, 2300, 'DF-9202', 'N', 'N', 'N');");
         }
-        Store.Add("DepotFlow/accounts", new JsonObject { ["api_key"] = "df-key" });
         Store.Add("DepotFlow/orders", JsonNode.Parse($$"""
             {"order_number": "DF-9201", "status": "completed", "customer_reference": "9201", "litres_dispensed": 180, "pump_price_per_litre": 20.5,
              "total_charged": 3690, "odometer_reading": 300100, "pump_completion_at": "{{DateTime.Today:yyyy-MM-dd}} 10:00:00"}
@@ -70,7 +69,7 @@ public class FuelProviderPullTests(TestApp app)
             DELETE FROM dieseltrans WHERE ODERNO = 9301;
             INSERT INTO dieseltrans (ODERNO, ORDERDATE, DEPOTCODE, SUBCODE, HORSEREGNO, ORDERLITER, DEPOTPRICE, ORDERAMOUNT, INVOICED, SINVOICED, CANCELORDER)
             VALUES (9301, CURDATE(), 61, '999999', 'FM11GP', 150, 0, 0, 'N', 'N', 'N');");
-        Store.Add("Fms/users", new JsonObject { ["username"] = "fms-user", ["password"] = "fms-pw" });
+        Store.Add("Fms/users", new JsonObject { ["ApiUserName"] = "fms-user", ["ApiPwordAuth"] = "fms-pw" });
         Store.Add("Fms/transactions", JsonNode.Parse($$"""
             {"ApiClientNo": "C77", "SUMAORDERNO": "CV9301", "FMSORDERNO": "FMS-77", "REGNO": "FM 11 GP", "LITRESUSED": 140, "CLIENTCOST": 2800,
              "ODOREADING": "ODO: 98000", "TRANDATE": "{{DateTime.Today:yyyy-MM-dd}}"}
