@@ -12,10 +12,9 @@ namespace Talnomex.Dashboard.Backend.Tests.IntercompanyApi;
 [Collection("app")]
 public class IntercompanySetupTests(TestApp app)
 {
-    private const string Skip = "blocked: the controller needs ITalnoMexFmsService registered (fuel-providers), and the partner API (IDieselInvoicingService, diesel2)";
     private const string Base = "/api/administration/intercompany-setup";
 
-    [Fact(Skip = Skip)]
+    [Fact]
     public async Task Pairing_tokens_are_shown_masked_and_stop_opening_the_api_once_revoked()
     {
         var client = app.CreateClient();
@@ -44,7 +43,7 @@ public class IntercompanySetupTests(TestApp app)
     /// The client company (a second company database, chosen by header) syncs from its supplier
     /// partner, the test company, whose intercompany API it reaches over HTTP with the pairing token.
     /// </summary>
-    [Fact(Skip = Skip)]
+    [Fact]
     public async Task A_partner_sync_brings_the_suppliers_depots_washbays_and_prices_through_its_api()
     {
         string clientDb = TestApp.DatabaseName + "_icsetup";
