@@ -1,4 +1,5 @@
 using System;
+using Dapper;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Text.Json;
@@ -16,7 +17,7 @@ namespace Talnomex.Dashboard.Backend.Services
             var result = new List<JalroDexRemoteDepotDto>();
             try
             {
-                var creds = await ResolveApiCredentialsAsync(depot);
+                JalroDexCredentialInfo creds = await ResolveApiCredentialsAsync(depot);
                 string baseUrl = creds.BaseUrl.TrimEnd('/');
                 string apiKey = creds.ApiKey;
 
@@ -27,9 +28,9 @@ namespace Talnomex.Dashboard.Backend.Services
                     {
                         using (var conn = _dbConnectionFactory.CreateConnectionForDatabase(creds.TargetDatabase))
                         {
-                            // SubCode takes precedence over SupplierCode; an empty code skips the
+                            // The mapped sub code picks the pricing; an empty code skips the
                             // pricing lookup entirely.
-                            string subCode = creds.SubCode ?? creds.SupplierCode ?? "";
+                            string subCode = creds.MappedSubCode ?? "";
                             int priceType = 1;
                             decimal customPrice = 0;
 
