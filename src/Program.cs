@@ -25,6 +25,7 @@ builder.Services.AddScoped<ICompanySuspensionService, CompanySuspensionService>(
 builder.Services.AddSingleton<IQrCodeService, QrCodeService>();
 builder.Services.AddScoped<IAutoReportPdfService, AutoReportPdfService>();
 builder.Services.AddSingleton<IAntiBruteForceService, AntiBruteForceService>();
+builder.Services.AddHostedService<AutoMailingBackgroundService>();
 // </platform>
 // <messaging>
 builder.Services.AddHttpClient<ISmsGatewayService, SmsGatewayService>();
@@ -59,6 +60,9 @@ builder.Services.AddScoped<IDieselInvoicingService, DieselInvoicingService>();
 // </diesel>
 // <fuel-tfn-pulls>
 builder.Services.AddHttpClient<ITfnService, TfnService>();
+builder.Services.AddHttpClient<IFuelProviderPullService, FuelProviderPullService>();
+builder.Services.AddHostedService<FuelProviderPullBackgroundService>();
+builder.Services.AddHostedService<TfnTransactionPullBackgroundService>();
 // </fuel-tfn-pulls>
 // <fuel-providers>
 builder.Services.AddScoped<IMelnezoService, MelnezoService>();
@@ -73,6 +77,13 @@ builder.Services.AddHostedService<FuelU2TransactionPullBackgroundService>();
 // </fuel-providers>
 // <fuel-depots>
 builder.Services.AddScoped<ISupplyDataService, SupplyDataService>();
+builder.Services.AddScoped<IBulkFuelService, BulkFuelService>();
+builder.Services.AddAuthorization(options =>
+{
+    options.AddPolicy(nameof(Talnomex.Dashboard.Backend.Constants.Permissions.Configuration.EditDepotFuel), policy => policy.RequireRole("staff"));
+    options.AddPolicy("diesel_depot.access", policy => policy.RequireRole("staff"));
+});
+Talnomex.Dashboard.Backend.Services.SqlServerHelpers.SqlServerHelpers.Configuration = builder.Configuration;
 // </fuel-depots>
 // <loads>
 builder.Services.AddScoped<ILoadDocumentStorageService, LoadDocumentStorageService>();

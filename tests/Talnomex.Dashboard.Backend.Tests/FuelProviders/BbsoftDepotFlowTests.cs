@@ -54,6 +54,7 @@ public class BbsoftDepotFlowTests(TestApp app)
                 DELETE FROM diesel_depots WHERE DEPOTCODE = 61; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, depotflowDepot) VALUES (61, 'DF Depot', 901);
                 DELETE FROM dieseltrans WHERE ODERNO IN (6101, 6102); INSERT INTO dieseltrans (ODERNO, DEPOTCODE, HORSEREGNO, ORDERLITER) VALUES (6101, 61, 'DF61GP', 150), (6102, 61, 'DF62GP', 0);");
         }
+        Stub.Add("DepotFlow/accounts", new JsonObject { ["api_key"] = "DFKEY" });
         Stub.Add("DepotFlow/depots", new JsonObject { ["id"] = 901, ["name"] = "DepotFlow Site 901" });
         var client = app.CreateClient();
 
