@@ -19,7 +19,7 @@ public class FmsLinkTests(TestApp app)
             DELETE FROM diesel_depots WHERE DEPOTCODE = 43; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, fmssupplier, fmsdepotcode) VALUES (43, 'FMS Depot', 'FMS1', 7);
             DELETE FROM dieseltrans WHERE ODERNO = 4301; INSERT INTO dieseltrans (ODERNO, DEPOTCODE, HORSEREGNO, ORDERLITER) VALUES (4301, 43, 'FM 43 GP', 300);");
         var stub = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
-        stub.Add("Fms/users", new JsonObject { ["username"] = "fmsuser", ["password"] = "fmspass" });
+        stub.Add("Fms/users", new JsonObject { ["ApiUserName"] = "fmsuser", ["ApiPwordAuth"] = "fmspass" });
         object depot = await db.QuerySingleAsync("SELECT * FROM diesel_depots WHERE DEPOTCODE = 43");
         using var scope = app.Services.CreateScope();
         var fms = scope.ServiceProvider.GetRequiredService<ITalnoMexFmsService>();
@@ -49,6 +49,6 @@ public class FmsLinkTests(TestApp app)
 
         var (ok, _, error) = await fms.PushFmsFuelSystemOrderAsync(db, 4302, "FM 44 GP", "S1", DateTime.Today, 100m, depot);
         Assert.False(ok);
-        Assert.Equal("FMS Error: Token authentication rejected (error: invalid login)", error);
+        Assert.Equal("FMS Error: Username & Password mismatch", error);
     }
 }
