@@ -18,9 +18,9 @@ public partial class ExternalOrdersController : ControllerBase
     public async Task<IActionResult> GetExternalDepots([FromQuery] string? database = null, [FromQuery] string? subCode = null)
     {
         var authResult = await AuthenticateExternalRequestAsync(string.Empty);
-        if (!authResult.IsAuthenticated)
+        if (!authResult.success)
         {
-            return Unauthorized(new { success = false, message = authResult.Error ?? "Unauthorized request" });
+            return Unauthorized(new { success = false, message = authResult.errorMessage ?? "Unauthorized request" });
         }
 
         var isSystemAdmin = await UserPermissionHelper.IsSystemOrUserAdminAsync(Request, _dbConnectionFactory);
@@ -30,7 +30,7 @@ public partial class ExternalOrdersController : ControllerBase
             : _dbConnectionFactory.CreateConnection();
 
         // Resolve effectiveSubCode
-        var apiSubCode = authResult.Credential?.SubCode?.Trim() ?? string.Empty;
+        var apiSubCode = authResult.credential?.SubCode?.Trim() ?? string.Empty;
         var effectiveSubCode = string.IsNullOrWhiteSpace(apiSubCode) || string.Equals(apiSubCode, "INTERCOMPANY", StringComparison.OrdinalIgnoreCase)
             ? string.IsNullOrWhiteSpace(subCode)
                 ? Request.Headers["X-Sub-Code"].FirstOrDefault()?.Trim() ?? apiSubCode

@@ -8,8 +8,6 @@ using System.Net.Http;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
-    [ApiController]
-    [Route("api/external")]
     public partial class ExternalOrdersController : ControllerBase
     {
         /// <summary>

@@ -15,9 +15,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
         [HttpGet("balance")]
         public async Task<IActionResult> GetExternalClientBalance([FromQuery] string subCode = null)
         {
-            var auth = await AuthenticateExternalRequestAsync(allowedScopeCode: string.Empty);
-            if (!auth.ok)
-                return Unauthorized(new { success = false, message = auth.message ?? "Unauthorized external API request" });
+            var auth = await AuthenticateExternalRequestAsync(string.Empty);
+            if (!auth.success)
+                return Unauthorized(new { success = false, message = auth.errorMessage ?? "Unauthorized external API request" });
 
             var keySubCode = auth.credential?.SubCode?.Trim() ?? string.Empty;
             var isIntercompanyToken = string.IsNullOrWhiteSpace(keySubCode)

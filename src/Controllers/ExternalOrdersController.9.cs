@@ -29,9 +29,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // The key is checked against the raw body text. If reading failed, the body is an
             // empty string.
             var authResult = await AuthenticateExternalRequestAsync(body);
-            if (!authResult.Success)
+            if (!authResult.success)
             {
-                return Unauthorized(new { success = false, message = authResult.Message ?? "Unauthorized external API request" });
+                return Unauthorized(new { success = false, message = authResult.errorMessage ?? "Unauthorized external API request" });
             }
 
             if (string.IsNullOrWhiteSpace(orderNo))
@@ -39,7 +39,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 return BadRequest(new { success = false, message = "Order number is required" });
             }
 
-            var subCode = authResult.ApiCredential?.SubCode?.Trim() ?? string.Empty;
+            var subCode = authResult.credential?.SubCode?.Trim() ?? string.Empty;
             // An INTERCOMPANY credential becomes an empty sub code, and an empty @SubCode turns
             // off the SUBCODE filter in both queries. That caller can find and cancel orders under
             // any sub code. Any other credential only reaches its own sub code's orders.

@@ -4324,6 +4324,8 @@ CREATE OR REPLACE VIEW SCANCSLOADS AS SELECT * FROM scancsloads;
 CREATE OR REPLACE VIEW SCANCSDRIVERS AS SELECT * FROM scancsdrivers;
 CREATE OR REPLACE VIEW SCANCSSUBS AS SELECT * FROM scancssubs;
 CREATE OR REPLACE VIEW SCANCSVEHICLES AS SELECT * FROM scancsvehicles;
+-- External API credentials (api/external): hashed secret, allowed caller IPs, creation and last use.
+ALTER TABLE external_api_credentials ADD COLUMN IF NOT EXISTS api_secret_hash VARCHAR(255) NULL, ADD COLUMN IF NOT EXISTS allowed_ips VARCHAR(500) NULL, ADD COLUMN IF NOT EXISTS created_at DATETIME NULL, ADD COLUMN IF NOT EXISTS last_used_at DATETIME NULL;
 -- end area: loads
 
 -- area: contracts-invoicing
