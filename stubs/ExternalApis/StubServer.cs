@@ -53,6 +53,8 @@ public static class StubServer
 
         // What a service was sent, for the person or test checking a run.
         app.MapGet("/_store/{**bucket}", (string bucket, Store store) => Results.Ok(store.List(bucket)));
+        // What a service holds before a run (logins, orders it reports), for the person trying a job by hand.
+        app.MapPost("/_store/{**bucket}", (string bucket, JsonObject item, Store store) => Results.Ok(store.Add(bucket, item)));
         return app;
     }
 
