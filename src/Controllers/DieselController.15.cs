@@ -147,7 +147,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     var cfmsRef = FirstNonEmptyValue(pastelRef, creInvNo);
                     var (cfmsOk, cfmsMsg) = await _talnoMexFmsService.CancelFmsFuelSystemOrderAsync(
-                        conn, id, trans.HORSEREGNO ?? "", trans.SUBCODE, cfmsRef, depot);
+                        conn, id, trans.HORSEREGNO ?? "", trans.SUBCODE, cfmsRef, (object)depot);
                     downstreamNotes.Add(cfmsOk
                         ? $"cancelled on FMS ({cfmsMsg})"
                         : $"FMS cancel note: {cfmsMsg}");
@@ -169,7 +169,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         conn, id, trans.HORSEREGNO ?? "",
                         FirstNonEmptyValue(trans.DRIVERNUMBER, "Driver"),
                         trans.ORDERDATE ?? DateTime.Today,
-                        trans.ORDERLITER, depot);
+                        trans.ORDERLITER, (object)depot);
                     downstreamNotes.Add(pRes
                         ? "cancelled on X-Fuels / Premi Point"
                         : (pMsg ?? "Premi Point cancel failed"));
@@ -188,8 +188,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     var (baseUrl, apiKeyCtx) = await ResolveTfflOrderCredentialsAsync(
                         conn,
-                        depot,
-                        FirstNonEmptyValue(GetDepotProp(depot, "CRE_CODE"), GetDepotProp(depot, "SUPPCODE")));
+                        (object)depot,
+                        (string)FirstNonEmptyValue(GetDepotProp(depot, "CRE_CODE"), GetDepotProp(depot, "SUPPCODE")));
                     var reference = FirstNonEmptyValue(pastelRef, creInvNo);
 
                     if (!string.IsNullOrWhiteSpace(apiKeyCtx) && !string.IsNullOrWhiteSpace(reference))

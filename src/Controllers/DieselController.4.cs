@@ -227,7 +227,6 @@ public partial class DieselController : ControllerBase
     }
 
     [HttpDelete("{id}")]
-    [HttpPost("{id}/cancel")]
     public async Task<IActionResult> Delete(int id, [FromQuery] string? cancelUser = null)
     {
         using var connection = _dbConnectionFactory.CreateConnection();

@@ -2052,6 +2052,34 @@ CREATE TABLE IF NOT EXISTS exportbatchfile (
     EXPORTBYCODE VARCHAR(20) NULL,
     TRANTYPE VARCHAR(20) NULL
 );
+
+CREATE TABLE IF NOT EXISTS diesel_slips (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    order_no INT NULL,
+    file_name VARCHAR(255) NULL,
+    file_path VARCHAR(500) NULL,
+    file_size BIGINT NULL,
+    content_type VARCHAR(100) NULL,
+    telegram_file_id VARCHAR(255) NULL,
+    telegram_chat_id BIGINT NULL,
+    driver_name VARCHAR(100) NULL,
+    uploaded_at DATETIME NULL,
+    extracted_litres DECIMAL(18,2) NULL,
+    extracted_odo INT NULL,
+    extracted_docket VARCHAR(100) NULL,
+    extracted_depot VARCHAR(100) NULL,
+    file_data LONGBLOB NULL
+);
+
+CREATE TABLE IF NOT EXISTS telegram_user_states (
+    chat_id BIGINT PRIMARY KEY,
+    company_db VARCHAR(100) NULL,
+    state_action VARCHAR(50) NULL,
+    entity_id VARCHAR(50) NULL,
+    regno VARCHAR(20) NULL,
+    created_at DATETIME NULL,
+    expires_at DATETIME NULL
+);
 -- end area: diesel
 
 -- area: fuel-tfn-pulls
@@ -4127,6 +4155,10 @@ ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS COILQTY DECIMAL(18,2) NULL, ADD
     ADD COLUMN IF NOT EXISTS PUMPCLOSING DECIMAL(18,2) NULL, ADD COLUMN IF NOT EXISTS PUMPOPENING DECIMAL(18,2) NULL,
     ADD COLUMN IF NOT EXISTS SITES INT NULL, ADD COLUMN IF NOT EXISTS TANKNO VARCHAR(20) NULL,
     ADD COLUMN IF NOT EXISTS telegram_slip_path VARCHAR(500) NULL, ADD COLUMN IF NOT EXISTS VEHTYPES INT NULL;
+ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS telegram_slip_uploaded VARCHAR(1) NULL DEFAULT 'N',
+    ADD COLUMN IF NOT EXISTS telegram_slip_count INT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS blower_hours_before DECIMAL(18,2) NULL, ADD COLUMN IF NOT EXISTS blower_hours_after DECIMAL(18,2) NULL,
+    ADD COLUMN IF NOT EXISTS blower_hours_consumed DECIMAL(18,2) NULL;
 -- end area: diesel
 
 -- area: fuel-tfn-pulls
