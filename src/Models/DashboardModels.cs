@@ -523,6 +523,9 @@ namespace Talnomex.Dashboard.Backend.Models
         /// Burn rate in litres per hour, zero by default.
         /// </summary>
         public decimal burn_rate_lh { get; set; } = 0.00m;
+        public decimal? blower_hours_before { get; set; }
+        public decimal? blower_hours_after { get; set; }
+        public decimal? blower_hours_consumed { get; set; }
 
         /// <summary>
         /// Backing field for ORDERTIME; it holds the raw assigned value unchanged, and formatting
