@@ -89,5 +89,3 @@ namespace Talnomex.Dashboard.Backend.Utils { }
 namespace Talnomex.Dashboard.Backend.ViewModel { }
 namespace Talnomex.Dashboard.Backend.ViewModels { }
 namespace Talnomex.Fleetwise.Classes { }
-namespace Galvavia.Auth { }
-namespace Galvavia.System { }

@@ -3,6 +3,9 @@
 // the other calls need one of those tokens. Vendor sites are read from "Tungsten/sites" (items {"ID",
 // "SiteName", "stid"}, put in the Store by the person or test running it); orders are kept in
 // "Tungsten/orders" with a cardless code made from their number, and a cancel marks a stored open order.
+// The same API, as hosted for the fuel-provider pull and the depot site sync ("ExternalApis:KeyFleet"),
+// answers under "/KeyFleet" from the same buckets; its fuel transactions are read from
+// "Tungsten/transactions" (items as Tungsten shows them, with the "stid" of the account they belong to).
 using System.Text.Json.Nodes;
 
 namespace ExternalApis;
@@ -11,15 +14,22 @@ public class TungstenApi : IStubApi
 {
     public void Map(IEndpointRouteBuilder app)
     {
-        app.MapPost("/Tungsten/Auth/GenerateToken", async (HttpRequest request, Store store) =>
+        Map(app, "/Tungsten");
+        Map(app, "/KeyFleet");
+    }
+
+    private static void Map(IEndpointRouteBuilder app, string prefix)
+    {
+        app.MapPost(prefix + "/Auth/GenerateToken", async (HttpRequest request, Store store) =>
         {
             var body = await JsonNode.ParseAsync(request.Body) as JsonObject ?? new JsonObject();
-            if (string.IsNullOrWhiteSpace(body["username"]?.ToString())) return Results.Json(new JsonObject { ["Message"] = "Invalid credentials" }, statusCode: 401);
-            var token = store.Add("Tungsten/tokens", new JsonObject { ["username"] = body["username"]!.ToString(), ["token"] = Guid.NewGuid().ToString("N") });
+            var username = (body["username"] ?? body["UserName"])?.ToString();
+            if (string.IsNullOrWhiteSpace(username)) return Results.Json(new JsonObject { ["Message"] = "Invalid credentials" }, statusCode: 401);
+            var token = store.Add("Tungsten/tokens", new JsonObject { ["username"] = username, ["token"] = Guid.NewGuid().ToString("N") });
             return Results.Json(new JsonObject { ["Token"] = token["token"]!.ToString() });
         });
 
-        app.MapGet("/Tungsten/FuelVendor/GetFuelVendorSites", (HttpRequest request, Store store) =>
+        app.MapGet(prefix + "/FuelVendor/GetFuelVendorSites", (HttpRequest request, Store store) =>
         {
             if (!Authorized(request, store)) return Results.Unauthorized();
             var stid = request.Query["stid"].ToString();
@@ -28,7 +38,7 @@ public class TungstenApi : IStubApi
                 .Select(s => (JsonNode)new JsonObject { ["ID"] = s["ID"]?.DeepClone(), ["SiteName"] = s["SiteName"]?.ToString() }).ToArray()));
         });
 
-        app.MapPost("/Tungsten/FuelOrder/CreateFuelOrder", async (HttpRequest request, Store store) =>
+        app.MapPost(prefix + "/FuelOrder/CreateFuelOrder", async (HttpRequest request, Store store) =>
         {
             if (!Authorized(request, store)) return Results.Unauthorized();
             var body = await JsonNode.ParseAsync(request.Body) as JsonObject ?? new JsonObject();
@@ -40,7 +50,7 @@ public class TungstenApi : IStubApi
             return Results.Json(new JsonObject { ["Message"] = "Fuel order created", ["CardlessCode"] = code.ToString() });
         });
 
-        app.MapPost("/Tungsten/FuelOrder/CancelFuelOrder", async (HttpRequest request, Store store) =>
+        app.MapPost(prefix + "/FuelOrder/CancelFuelOrder", async (HttpRequest request, Store store) =>
         {
             if (!Authorized(request, store)) return Results.Unauthorized();
             var body = await JsonNode.ParseAsync(request.Body) as JsonObject ?? new JsonObject();
@@ -50,6 +60,14 @@ public class TungstenApi : IStubApi
                 return Results.Json(new JsonObject { ["Success"] = false, ["Message"] = "No open order with cardless code " + code });
             order["status"] = "CANCELLED";
             return Results.Json(new JsonObject { ["Success"] = true, ["Message"] = "Fuel order " + code + " cancelled" });
+        });
+
+        app.MapGet(prefix + "/Fuel/GetFuelTransactions", (HttpRequest request, Store store) =>
+        {
+            if (!Authorized(request, store)) return Results.Unauthorized();
+            var stid = request.Query["stid"].ToString();
+            return Results.Json(new JsonArray(store.List("Tungsten/transactions")
+                .Where(t => t["stid"] == null || t["stid"]!.ToString() == stid).Select(t => (JsonNode)t.DeepClone()).ToArray()));
         });
     }
 

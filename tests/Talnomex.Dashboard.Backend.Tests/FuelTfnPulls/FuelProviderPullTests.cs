@@ -59,6 +59,31 @@ public class FuelProviderPullTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_Tungsten_pull_settles_the_order_its_transaction_names_at_the_dispensed_litres()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM companyinfo; INSERT INTO companyinfo (COMPANYNAME, disable_all_api_pull) VALUES ('Haul Co', 'N');
+                DELETE FROM apiservers WHERE apino = 13; INSERT INTO apiservers (apino, apidescription, apiuser, apipassword, apikey) VALUES (13, 'Tungsten', 'tg-user', 'tg-pw', 'ST5');
+                DELETE FROM diesel_depots WHERE DEPOTCODE = 71; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, tungstenLink, tungstenSupplier) VALUES (71, 'TG Depot', 'Y', 'TGS');
+                DELETE FROM dieseltrans WHERE DEPOTCODE = 71 OR ODERNO = 9401;
+                INSERT INTO dieseltrans (ODERNO, ORDERDATE, DEPOTCODE, SUBCODE, HORSEREGNO, ORDERLITER, DEPOTPRICE, ORDERAMOUNT, CRE_INVNO, INVOICED, SINVOICED, CANCELORDER) VALUES
+                    (9401, CURDATE(), 71, 'SUB2', 'TG11GP', 300, 22, 6600, '700401', 'N', 'N', 'N');");
+        Store.Add("Tungsten/transactions", JsonNode.Parse($$"""
+            {"stid": "ST5", "TransKey": "700401", "RegistrationNo": "TG11GP", "Quantity": 250, "UnitPrice": 20, "Amount": 5000, "TransDate": "{{DateTime.Today:yyyy-MM-dd}}"}
+            """)!.AsObject());
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
+            app.Services.GetRequiredService<ISessionTokenService>().CreateStaffToken("tg1", "tg1@example.com", TestApp.DatabaseName));
+
+        using var result = JsonDocument.Parse(await (await client.PostAsync("/api/fuel-pulls/tungsten/pull-invoices", null)).Content.ReadAsStringAsync());
+
+        Assert.Equal(1, result.RootElement.GetProperty("processedCount").GetInt32());
+        await using var check = app.Db();
+        Assert.Equal(("Y", 250m, 5000m, "TGS"), await check.QuerySingleAsync<(string, decimal, decimal, string)>(
+            "SELECT SINVOICED, ORDERLITER, SINVOICEAMOUNT, CRE_CODE FROM dieseltrans WHERE ODERNO = 9401"));
+    }
+
+    [Fact]
     public async Task The_auto_pull_of_an_enabled_provider_settles_the_orders_FMS_reports_filled()
     {
         await using var db = app.Db();
