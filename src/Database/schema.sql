@@ -2574,6 +2574,9 @@ CREATE TABLE IF NOT EXISTS commodities (
     NO INT AUTO_INCREMENT PRIMARY KEY,
     NAME VARCHAR(100) NULL
 );
+-- Lookups of the transport contract screen (period types, warehouses).
+CREATE TABLE IF NOT EXISTS periodtypes (NO INT PRIMARY KEY, NAME VARCHAR(50) NULL);
+CREATE TABLE IF NOT EXISTS warehouses (CODE INT PRIMARY KEY, DESCRIPTION VARCHAR(100) NULL, SUSPENDED VARCHAR(1) NULL DEFAULT 'N');
 -- end area: contracts-invoicing
 
 -- area: customers
