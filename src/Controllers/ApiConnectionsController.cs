@@ -448,9 +448,9 @@ public class ApiConnectionsController : ControllerBase
             if (request.apino == 5) // Premi Point
             {
                 if (string.IsNullOrWhiteSpace(apiUrl) || string.Equals(apiUrl, "LIVE", StringComparison.OrdinalIgnoreCase))
-                    apiUrl = "https://otr.melnezo.co.za";
+                    apiUrl = HttpContext.RequestServices.GetRequiredService<IConfiguration>()["ExternalApis:Melnezo"] ?? "https://otr.melnezo.co.za";
                 else if (string.Equals(apiUrl, "TEST", StringComparison.OrdinalIgnoreCase))
-                    apiUrl = "https://otrsup.melnezo.co.za";
+                    apiUrl = HttpContext.RequestServices.GetRequiredService<IConfiguration>()["ExternalApis:MelnezoTest"] ?? "https://otrsup.melnezo.co.za";
             }
             else if (request.apino == 1) // Truck Fuel Net (TFN)
             {

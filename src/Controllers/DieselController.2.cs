@@ -15,7 +15,7 @@ public partial class DieselController : ControllerBase
     /// </summary>
     private async Task<(string ApiUrl, string ApiKey)> ResolveTfflOrderCredentialsAsync(IDbConnection conn, object? depot, string? orderCreCode)
     {
-        var apiUrl = "https://tffl-api.co.za/api/external";
+        var apiUrl = HttpContext.RequestServices.GetRequiredService<IConfiguration>()["ExternalApis:Tffl"] ?? "https://tffl-api.co.za/api/external";
         var apiKey = string.Empty;
         // The depot's supplier code wins over the order's code; if both are empty, only the
         // server-level lookup runs.

@@ -26,7 +26,9 @@ namespace Talnomex.Dashboard.Backend.Services
             dynamic b = depotObj!;
             string token = string.Empty;
             string env = "LIVE";
-            string baseUrl = "https://otr.melnezo.co.za";
+            var config = _serviceProvider?.GetService<IConfiguration>();
+            string liveUrl = config?["ExternalApis:Melnezo"] ?? "https://otr.melnezo.co.za";
+            string baseUrl = liveUrl;
 
             // 1. Try depot table
             try
@@ -152,11 +154,11 @@ namespace Talnomex.Dashboard.Backend.Services
             catch { }
 
             // Fallback redirect
-            if (string.Equals(env, "TEST", StringComparison.OrdinalIgnoreCase) && baseUrl.Equals("https://otr.melnezo.co.za", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(env, "TEST", StringComparison.OrdinalIgnoreCase) && baseUrl.Equals(liveUrl, StringComparison.OrdinalIgnoreCase))
             {
                 // Only the untouched live default is swapped for the test server; an admin URL
                 // override is kept even when the environment is TEST.
-                baseUrl = "https://otrsup.melnezo.co.za";
+                baseUrl = config?["ExternalApis:MelnezoTest"] ?? "https://otrsup.melnezo.co.za";
             }
 
             // The token is trimmed once here, so every source gets the same treatment.
