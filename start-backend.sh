@@ -10,6 +10,8 @@ bash .ci/services-up
 mariadb -e "CREATE DATABASE IF NOT EXISTS \`$DB\`" && mariadb "$DB" < src/Database/schema.sql
 python3 -c "import sqlite3; sqlite3.connect('src/uploadsdb.db').executescript(open('src/Database/uploadsdb.sql').read())"
 export ConnectionStrings__DefaultConnection="Server=127.0.0.1;Port=3306;Database=$DB;User ID=talnomex;Password=talnomex;"
+mkdir -p App_Data && { [ -s App_Data/token_signing.key ] || head -c 32 /dev/urandom | base64 >App_Data/token_signing.key; }
+export TALNOMEX_TOKEN_SIGNING_KEY="${TALNOMEX_TOKEN_SIGNING_KEY:-$(cat App_Data/token_signing.key)}"  # one session-token key for backend and terminal
 dotnet build stubs/ExternalApis -v q -nologo
 (dotnet run --no-build --project stubs/ExternalApis -- --urls "http://127.0.0.1:$STUBS_PORT" >"/tmp/talnomex-stubs-$STUBS_PORT.log" 2>&1 &)
 eval "$(STUBS_PORT=$STUBS_PORT python3 -c '

@@ -16,6 +16,8 @@ export ConnectionStrings__DefaultConnection="Server=127.0.0.1;Port=3306;Database
 export ConnectionStrings__StdbServerConnection="Server=127.0.0.1;Port=3306;Database=stdbserver;User ID=talnomex;Password=talnomex;"
 export MasterFuelConnection__Server=127.0.0.1 MasterFuelConnection__Database="$MF_DB"
 export StdbFallbackServer=127.0.0.1
+mkdir -p App_Data && { [ -s App_Data/token_signing.key ] || head -c 32 /dev/urandom | base64 >App_Data/token_signing.key; }
+export TALNOMEX_TOKEN_SIGNING_KEY="${TALNOMEX_TOKEN_SIGNING_KEY:-$(cat App_Data/token_signing.key)}"  # one session-token key for backend and terminal
 dotnet build stubs/ExternalApis -v q -nologo
 (dotnet run --no-build --project stubs/ExternalApis -- --urls "http://127.0.0.1:$STUBS_PORT" >"/tmp/talnomex-stubs-$STUBS_PORT.log" 2>&1 &)
 eval "$(STUBS_PORT=$STUBS_PORT python3 -c '

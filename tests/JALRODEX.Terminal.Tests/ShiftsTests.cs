@@ -34,4 +34,17 @@ public class ShiftsTests(TerminalApp app)
         Assert.Contains("NOMSA", body.GetProperty("thermalCashupSlipText").GetString()!.ToUpperInvariant());
         Assert.Equal("CLOSED", await db.ExecuteScalarAsync<string>("SELECT status FROM truckstop_shifts WHERE shift_id = @id", new { id = body.GetProperty("shiftNumber").GetInt32() }));
     }
+
+    [Fact]
+    public async Task TheCloseAnswerAndSlipShowTheClosedShiftsDips()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync("INSERT INTO workemail (SLNCODE, SLNNAME, EMAIL, PASSWORD) VALUES ('SHIFT2', 'Dip Closer', 'dips@karoo.test', 'dip-pass')");
+        await app.PostAsync("/api/shifts/open", new { openingCashFloat = 0, userIdentifier = "SHIFT2", password = "dip-pass", tankReadings = new[] { new { tankNo = 1, openingDip = 9600 } } });
+        var (status, body) = await app.PostAsync("/api/shifts/close", new { userIdentifier = "SHIFT2", password = "dip-pass", tankReadings = new[] { new { tankNo = 1, closingDip = 9500 } } });
+        Assert.Equal(200, status);
+        var tank = body.GetProperty("tankReadings").EnumerateArray().Single(t => t.GetProperty("tankNo").GetInt32() == 1);
+        Assert.Equal((9600m, 9500m), (tank.GetProperty("openingDip").GetDecimal(), tank.GetProperty("closingDip").GetDecimal()));
+        Assert.Matches(@"OPENING DIP:\s+9600\.00 L", body.GetProperty("thermalCashupSlipText").GetString());
+    }
 }

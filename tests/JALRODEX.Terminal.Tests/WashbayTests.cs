@@ -33,4 +33,20 @@ public class WashbayTests(TerminalApp app)
         Assert.DoesNotContain((await app.GetAsync("/api/washbay/queue")).EnumerateArray(), j => j.GetProperty("jobId").GetInt32() == jobId);
         Assert.Contains((await app.GetAsync("/api/washbay/completed-slips?search=WB 31")).EnumerateArray(), s => s.GetProperty("orderNo").GetInt32() == orderNo);
     }
+
+    [Fact]
+    public async Task AWashSlipShowsItsOwnPaymentNotADieselOrdersOfTheSameNumber()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"INSERT INTO washtypes VALUES (32, 'Rigid Wash');
+            INSERT INTO washbay_pricelist (WASHTYPE, DEPOTCODE, FROMDATE, COSTPRICE, STDPRICE, DEBSUBPRICE) VALUES (32, 12, '2020-01-01', 100, 200, 190);");
+        var (_, job) = await app.PostAsync("/api/washbay/authorize-non-order", new { subCode = "CASH", horseRegNo = "WB 32-GP", washTypeIds = new[] { 32 }, bayNumber = 1 });
+        var orderNo = job.GetProperty("orderNo").GetInt32();
+        await db.ExecuteAsync("INSERT INTO truckstop_shift_payments (depotcode, system_module, orderno, invoiceno, payment_type) VALUES (12, 'DIESEL', @orderNo, 'DSL-32', 'ACCOUNT')", new { orderNo });
+        await app.PostAsync("/api/washbay/complete", new { jobId = job.GetProperty("jobId").GetInt32(), orderNo, paymentMethod = "CASH", amountTendered = 230, driverName = "Sipho" });
+
+        Assert.Equal("CASH", (await app.PostAsync("/api/washbay/reprint-slip", new { orderNo })).Body.GetProperty("paymentMethod").GetString());
+        var slip = (await app.GetAsync($"/api/washbay/completed-slips?search={orderNo}")).EnumerateArray().Single(s => s.GetProperty("orderNo").GetInt32() == orderNo);
+        Assert.Equal("CASH", slip.GetProperty("paymentMethod").GetString());
+    }
 }

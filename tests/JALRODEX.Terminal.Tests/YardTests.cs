@@ -1,3 +1,4 @@
+using Dapper;
 using JALRODEX.Terminal.Core.Engines;
 using JALRODEX.Terminal.Core.Models;
 
@@ -67,5 +68,16 @@ public class YardTests(TerminalApp app)
         var (allowed, reason) = YardPolicyEngine.ValidateExitBoom(visit, until.AddMinutes(7));
         Assert.False(allowed);
         Assert.StartsWith("PASS EXPIRED by 7 mins", reason);
+    }
+
+    [Fact]
+    public async Task ACheckedOutVisitIsOneClearedRowInTheCloud()
+    {
+        var visitId = (await app.PostAsync("/api/yard/check-in", new { vehicleReg = "YD 88-GP", purpose = (int)VisitPurpose.Parking })).Body.GetProperty("visitId").GetInt32();
+        await app.PostAsync("/api/sync/trigger?forceSnapshot=false", new { });
+        await app.PostAsync("/api/yard/checkout", new { visitId, paymentMethod = "CASH" });
+        await app.PostAsync("/api/sync/trigger?forceSnapshot=false", new { });
+        await using var db = app.Db();
+        Assert.Equal("Y", Assert.Single(await db.QueryAsync<string>("SELECT is_cleared FROM truckstop_yard_visits WHERE vehicle_reg = 'YD 88-GP'")));
     }
 }

@@ -49,7 +49,7 @@ namespace JALRODEX.Terminal.Data
                 TRIM(COALESCE(wa.completedattendant, wa.attendant, p.captured_by, 'Washbay')) AS AttendantName,
                 CASE WHEN COALESCE(w.MANUALTRAN, 'N') = 'Y' OR COALESCE(wa.is_non_order, 'N') = 'Y' THEN 1 ELSE 0 END AS IsNonOrder
             FROM washbaytrans w
-            LEFT JOIN truckstop_shift_payments p ON p.orderno = w.ORDERNO
+            LEFT JOIN truckstop_shift_payments p ON p.orderno = w.ORDERNO AND p.system_module = 'WASHBAY'
             LEFT JOIN washbayauthorized wa ON wa.washorder = w.ORDERNO
             LEFT JOIN subgeneralinfo s ON TRIM(s.CRNUMBER) = TRIM(w.SUBCODE)
             WHERE (COALESCE(w.CINVOICED, 'N') = 'Y' OR COALESCE(w.ORDERCOMP, 'N') = 'Y')

@@ -45,7 +45,7 @@ namespace JALRODEX.Terminal.Data
                 wa.drivername AS AuthDriverName
             FROM washbaytrans w
             LEFT JOIN subgeneralinfo s ON TRIM(s.CRNUMBER) = TRIM(w.SUBCODE)
-            LEFT JOIN truckstop_shift_payments p ON p.orderno = w.ORDERNO
+            LEFT JOIN truckstop_shift_payments p ON p.orderno = w.ORDERNO AND p.system_module = 'WASHBAY'
             LEFT JOIN washbayauthorized wa ON wa.washorder = w.ORDERNO
             WHERE (@OrderNo > 0 AND w.ORDERNO = @OrderNo)
                OR (@OrderNo <= 0 AND @InvoiceNo != '' AND (TRIM(w.CINVNO) = @InvoiceNo OR TRIM(p.invoiceno) = @InvoiceNo))

@@ -294,8 +294,8 @@ public partial class CloudRepository
         var company = await GetCompanyInfoAsync();
         var depot = await GetDepotSettingsAsync(targetDepot);
 
-        // The reconciliation is re-read and then overwritten with the figures of the shift just
-        // closed, so the slip matches what was stored.
+        // The reconciliation is re-read and then overwritten with the figures and the tank and
+        // pump readings of the shift just closed, so the slip matches what was stored.
         var updatedRecon = await GetShiftReconciliationAsync();
         updatedRecon.ShiftNumber = shiftId;
         updatedRecon.AttendantName = closedBy;
@@ -330,6 +330,13 @@ public partial class CloudRepository
         updatedRecon.CompanyLogoDataUrl = company.LogoDataUrl;
 
         PopulateDepartmentBreakdown(updatedRecon, uncashedPayments);
+
+        var closedTankPump = await GetDepotTanksAndPumpsInternalAsync(conn, targetDepot, legacyShiftNo);
+        updatedRecon.TankReadings = closedTankPump.Tanks;
+        updatedRecon.PumpReadings = closedTankPump.Pumps;
+        updatedRecon.OpeningDips = closedTankPump.Tanks.Sum(t => t.OpeningDip);
+        updatedRecon.FuelClosingDips = closedTankPump.Tanks.Sum(t => t.ClosingDip);
+        updatedRecon.FuelLitersDispensed = closedTankPump.Pumps.Sum(p => p.TotalDispensed);
 
         updatedRecon.ThermalCashupSlipText = JALRODEX.Terminal.Core.Engines.ThermalSlipGenerator.GenerateShiftCashUpReport(
             company,

@@ -224,7 +224,18 @@ public partial class CloudRepository
                         {
                             receiptStr = $"REC{DateTime.Now:yyyyMMddHHmmss}";
                         }
-                        await conn.ExecuteAsync(@"
+                        // Check-out updates the row its check-in stored (same security token); only a
+                        // visit whose check-in row is not in the cloud is inserted.
+                        int yardUpdated = op != "YARD_CHECKOUT" ? 0 : await conn.ExecuteAsync(@"
+                                UPDATE truckstop_yard_visits
+                                SET departure_time = @DepartureTime, billable_hours = @BillableHours, applied_rate_tier = @RateTier,
+                                    facility_fee = @Fee, payment_method = @PaymentMethod, is_cleared = @IsCleared, cleared_time = @ClearedTime,
+                                    exit_valid_until = @ExitValidUntil, receipt_number = @ReceiptNo, offline_ref = @OfflineRef
+                                WHERE depotcode = @DepotCode AND security_token = @Token;",
+                            new { DepotCode = depotCode, visit.DepartureTime, visit.BillableHours, RateTier = visit.AppliedRateTier, Fee = visit.FacilityFee,
+                                PaymentMethod = visit.PaymentMethod ?? "CASH", IsCleared = visit.IsCleared ? "Y" : "N", visit.ClearedTime, visit.ExitValidUntil,
+                                ReceiptNo = receiptStr, OfflineRef = item.TempInvoiceNo ?? visit.ReceiptNumber ?? "", Token = visit.SecurityToken ?? "" });
+                        if (yardUpdated == 0) await conn.ExecuteAsync(@"
                                 INSERT INTO truckstop_yard_visits (
                                     depotcode, vehicle_reg, driver_name, transporter_name, purpose,
                                     arrival_time, departure_time, billable_hours, applied_rate_tier,
