@@ -17,11 +17,28 @@ CREATE TABLE IF NOT EXISTS cmm_entries (
     sub_item_code VARCHAR(255) NULL,
     insp_date VARCHAR(255) NULL,
     qty INT NULL DEFAULT 0,
+    qty_inspected INT NULL DEFAULT 0,
+    qty_passed INT NULL DEFAULT 0,
+    qty_failed INT NULL DEFAULT 0,
+    qty_rejected INT NULL DEFAULT 0,
+    qty_reworked INT NULL DEFAULT 0,
+    qty_returned INT NULL DEFAULT 0,
+    qty_accepted INT NULL DEFAULT 0,
+    qty_used_as_it_is INT NULL DEFAULT 0,
+    qty_used_on_deviation INT NULL DEFAULT 0,
+    qty_scrap INT NULL DEFAULT 0,
+    qty_held INT NULL DEFAULT 0,
     remarks TEXT NULL,
     status VARCHAR(50) NULL,
     result VARCHAR(50) NULL,
+    verified_by VARCHAR(255) NULL,
+    verified_at DATETIME NULL,
+    verified_by_name VARCHAR(255) NULL,
+    verified_by_designation VARCHAR(255) NULL,
     created_at DATETIME DEFAULT CURRENT_TIMESTAMP,
-    updated_at DATETIME DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
+    updated_at DATETIME DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+    INDEX idx_cmm_entries_wo_no (wo_no),
+    UNIQUE KEY uk_cmm_entries_wo_no_sub_item_code (wo_no, sub_item_code)
 );
 
 -- The staff users: sign-in (AuthService), permissions (UserPermissionHelper), audit names.
@@ -353,6 +370,227 @@ CREATE TABLE IF NOT EXISTS automailing_logs (
 CREATE TABLE IF NOT EXISTS audittrans (AUTONO INT AUTO_INCREMENT PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS clients (DEB_CODE VARCHAR(20) PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS subgeneralinfo (CRNUMBER VARCHAR(20) PRIMARY KEY);
+
+-- The tables DbMigrationRunner creates at the start (in the start database only), as it makes them,
+-- so that every company database loaded from this file has them; and the drafts table that the
+-- supplier invoice capture (MaintenanceInvoicingController.16) creates on its first save.
+CREATE TABLE IF NOT EXISTS process_qc_actions (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    wo_no VARCHAR(255) NOT NULL,
+    insp_date DATE NULL,
+    sub_item_code VARCHAR(255) NULL,
+    action_status VARCHAR(50) NOT NULL DEFAULT 'Complete_Cleared',
+    next_routing_process VARCHAR(255) NULL,
+    resubmission_all BIT(1) NULL DEFAULT b'0',
+    resubmission_qty INT NULL DEFAULT 0,
+    rework_all BIT(1) NULL DEFAULT b'0',
+    rework_qty INT NULL DEFAULT 0,
+    created_at DATETIME DEFAULT CURRENT_TIMESTAMP,
+    updated_at DATETIME DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+    INDEX idx_process_qc_actions_wo_sub_item (wo_no, sub_item_code)
+);
+CREATE TABLE IF NOT EXISTS ip_wo_qc_approvals (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    wo_no VARCHAR(255) NOT NULL,
+    process_code VARCHAR(255) NULL,
+    process_name VARCHAR(255) NOT NULL DEFAULT 'Quality Inspection Process',
+    stage VARCHAR(50) NOT NULL DEFAULT 'insp_lab_qc',
+    status VARCHAR(50) NOT NULL DEFAULT 'Pending',
+    approval_status VARCHAR(50) NOT NULL DEFAULT 'Pending',
+    planned_qty INT NULL DEFAULT NULL,
+    comments TEXT NULL,
+    approved_by_email VARCHAR(255) NULL,
+    approved_by_name VARCHAR(255) NULL,
+    approved_by_designation VARCHAR(255) NULL,
+    decision VARCHAR(50) NULL DEFAULT 'Pending',
+    created_at DATETIME DEFAULT CURRENT_TIMESTAMP,
+    updated_at DATETIME DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+    INDEX idx_ip_wo_qa_wo_no (wo_no)
+);
+CREATE TABLE IF NOT EXISTS qap_release_qty (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    insp_date VARCHAR(255) NULL,
+    wo_no VARCHAR(255) NOT NULL,
+    sub_item_code VARCHAR(255) NULL,
+    release_qty INT NULL DEFAULT 0,
+    by_whom VARCHAR(255) NULL
+);
+CREATE TABLE IF NOT EXISTS shot_blast_master_process (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    WO_NO VARCHAR(255) NULL,
+    Date VARCHAR(255) NULL,
+    SubItemCode VARCHAR(255) NULL,
+    GraniteSurface VARCHAR(255) NULL,
+    Good INT NULL DEFAULT 0,
+    Rework INT NULL DEFAULT 0,
+    Rejection INT NULL DEFAULT 0,
+    MarkingGood INT NULL DEFAULT 0,
+    MarkingBad INT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS diesel_message_templates (
+    template_code VARCHAR(50) NOT NULL PRIMARY KEY,
+    template_name VARCHAR(120) NOT NULL,
+    template_group VARCHAR(40) NOT NULL DEFAULT 'LEGACY',
+    provider_link_column VARCHAR(50) NULL,
+    template_body TEXT NOT NULL,
+    include_qrcode_default CHAR(1) NOT NULL DEFAULT 'Y',
+    display_order INT NOT NULL DEFAULT 0,
+    is_active CHAR(1) NOT NULL DEFAULT 'Y',
+    updated_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS jobcard_quotations (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    jobcard_no INT NOT NULL,
+    supplier_code VARCHAR(50) NOT NULL,
+    supplier_name VARCHAR(200) NULL,
+    is_preferred_snapshot TINYINT(1) NOT NULL DEFAULT 0,
+    quote_number VARCHAR(100) NULL,
+    quote_date DATE NULL,
+    valid_until DATE NULL,
+    total_excl DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    total_vat DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    total_incl DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    status VARCHAR(30) NOT NULL DEFAULT 'REQUESTED',
+    notes TEXT NULL,
+    document_name VARCHAR(255) NULL,
+    document_path VARCHAR(500) NULL,
+    document_mime VARCHAR(100) NULL,
+    requested_by VARCHAR(100) NULL,
+    requested_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    uploaded_by VARCHAR(100) NULL,
+    uploaded_at DATETIME NULL,
+    approved_by VARCHAR(100) NULL,
+    approved_at DATETIME NULL,
+    reject_reason VARCHAR(500) NULL,
+    linked_order_no INT NULL,
+    INDEX idx_jc_quotations_jc (jobcard_no),
+    INDEX idx_jc_quotations_supplier (supplier_code),
+    INDEX idx_jc_quotations_status (status),
+    INDEX idx_jc_quotations_order (linked_order_no)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS jobcard_quotation_lines (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    quotation_id INT NOT NULL,
+    stock_item VARCHAR(1) NOT NULL DEFAULT 'N',
+    stock_code VARCHAR(100) NULL,
+    description VARCHAR(255) NOT NULL,
+    qty DECIMAL(18,4) NOT NULL DEFAULT 1.0000,
+    unit_price DECIMAL(18,4) NOT NULL DEFAULT 0.0000,
+    vat_item VARCHAR(1) NOT NULL DEFAULT 'Y',
+    vat_perc DECIMAL(10,2) NOT NULL DEFAULT 15.00,
+    line_excl DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    line_vat DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    line_incl DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    cost_description VARCHAR(100) NULL,
+    INDEX idx_jc_quote_lines_qid (quotation_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS maintenance_invoice_holds (
+    id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    order_no INT NOT NULL,
+    jobcard_no INT NULL,
+    supplier_code VARCHAR(50) NOT NULL,
+    supplier_name VARCHAR(200) NULL,
+    invoice_no VARCHAR(100) NOT NULL,
+    invoice_date DATE NULL,
+    capture_mode VARCHAR(20) NOT NULL DEFAULT 'MANUAL',
+    staged_doc_token VARCHAR(120) NULL,
+    staged_doc_name VARCHAR(255) NULL,
+    staged_doc_path VARCHAR(500) NULL,
+    order_total_excl DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    order_total_vat DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    order_total_incl DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    invoice_total_excl DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    invoice_total_vat DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    invoice_total_incl DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    variance_amount DECIMAL(18,2) NOT NULL DEFAULT 0.00,
+    hold_reason VARCHAR(500) NOT NULL,
+    hold_status VARCHAR(30) NOT NULL DEFAULT 'ON_HOLD',
+    payload_json LONGTEXT NULL,
+    created_by VARCHAR(100) NULL,
+    created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    released_by VARCHAR(100) NULL,
+    released_at DATETIME NULL,
+    release_notes VARCHAR(500) NULL,
+    posted_tran_no INT NULL,
+    INDEX idx_maint_inv_holds_order (order_no),
+    INDEX idx_maint_inv_holds_status (hold_status),
+    INDEX idx_maint_inv_holds_jc (jobcard_no)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `Maintenancegroups` (
+    `autono` INT NOT NULL AUTO_INCREMENT,
+    `Description` VARCHAR(45) DEFAULT '',
+    PRIMARY KEY (`autono`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `client_email_contacts` (
+    `id` INT NOT NULL AUTO_INCREMENT,
+    `deb_code` VARCHAR(30) NOT NULL,
+    `contact_name` VARCHAR(120) NULL DEFAULT NULL,
+    `email` VARCHAR(255) NOT NULL,
+    `role_label` VARCHAR(60) NULL DEFAULT 'Invoices',
+    `recipient_type` VARCHAR(5) NOT NULL DEFAULT 'TO',
+    `is_default_invoice` CHAR(1) NOT NULL DEFAULT 'Y',
+    `created_at` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    PRIMARY KEY (`id`),
+    INDEX `idx_cec_deb_code` (`deb_code`),
+    UNIQUE KEY `uq_cec_deb_email` (`deb_code`, `email`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+-- As the runner leaves it: description widened to 500, name and template_type relaxed to NULL
+-- (SelfHealLegacyCompatibility, document_templates being one of its LegacySharedTables).
+CREATE TABLE IF NOT EXISTS `document_templates` (
+    `autono` INT AUTO_INCREMENT PRIMARY KEY,
+    `template_code` VARCHAR(50) NULL,
+    `name` VARCHAR(255) NULL,
+    `template_type` VARCHAR(50) NULL,
+    `description` VARCHAR(500) NULL,
+    `content` LONGTEXT NULL,
+    `file_path` VARCHAR(500) NULL,
+    `is_default` CHAR(1) NOT NULL DEFAULT 'N',
+    `is_active` CHAR(1) NOT NULL DEFAULT 'Y',
+    `source_system` VARCHAR(100) NULL DEFAULT 'TalnoMex Transport',
+    `source_tables` VARCHAR(255) NULL DEFAULT 'loads, contracts, debtors',
+    `layout_config` LONGTEXT NULL,
+    `created_by` VARCHAR(100) NULL,
+    `created_at` DATETIME DEFAULT CURRENT_TIMESTAMP,
+    `updated_at` DATETIME DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS maintenance_supplier_invoice_drafts (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    source_mode VARCHAR(20) NOT NULL DEFAULT 'direct',
+    status VARCHAR(20) NOT NULL DEFAULT 'DRAFT',
+    supplier_code VARCHAR(30) NOT NULL DEFAULT '',
+    invoice_no VARCHAR(50) NOT NULL DEFAULT '',
+    invoice_date DATE NULL,
+    fin_period INT NULL,
+    due_date DATE NULL,
+    order_no INT NULL,
+    jobcard_no INT NULL,
+    site_code INT NULL,
+    docket_no VARCHAR(50) NULL,
+    ref_no VARCHAR(50) NULL,
+    reg_no VARCHAR(30) NULL,
+    trailer_reg_no VARCHAR(30) NULL,
+    tax_option VARCHAR(20) NULL DEFAULT 'STANDARD',
+    vat_perc DECIMAL(8,2) NOT NULL DEFAULT 15.00,
+    total_excl DECIMAL(14,2) NOT NULL DEFAULT 0.00,
+    vat_amount DECIMAL(14,2) NOT NULL DEFAULT 0.00,
+    total_incl DECIMAL(14,2) NOT NULL DEFAULT 0.00,
+    remarks VARCHAR(500) NULL,
+    staged_doc_token VARCHAR(100) NULL,
+    staged_doc_filename VARCHAR(255) NULL,
+    document_auto_no INT NULL,
+    lines_json LONGTEXT NULL,
+    created_by VARCHAR(30) NULL,
+    created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    updated_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+    posted_by VARCHAR(30) NULL,
+    posted_at DATETIME NULL,
+    INDEX idx_msid_mode_status (source_mode, status),
+    INDEX idx_msid_supplier (supplier_code),
+    INDEX idx_msid_invno (invoice_no),
+    INDEX idx_msid_invdate (invoice_date),
+    INDEX idx_msid_order (order_no),
+    INDEX idx_msid_jobcard (jobcard_no)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 -- end area: platform
 
 -- area: messaging
@@ -366,7 +604,7 @@ CREATE TABLE IF NOT EXISTS smslog (
     smslogNO INT AUTO_INCREMENT PRIMARY KEY,
     DRIVERNO VARCHAR(20) NULL,
     SMSDATE DATE NULL,
-    SMSTIME TIME NULL,
+    SMSTIME VARCHAR(8) NULL,
     DRIVERCELL VARCHAR(50) NULL,
     SMSMESSAGE TEXT NULL,
     USERCODE VARCHAR(20) NULL,
@@ -1141,7 +1379,7 @@ CREATE TABLE IF NOT EXISTS vehicleinductions (
     CRNAME VARCHAR(20) NULL
 );
 CREATE TABLE IF NOT EXISTS dailychecklist (
-    CLNUMBER VARCHAR(20) NULL,
+    CLNUMBER VARCHAR(50) NULL,
     REGNO VARCHAR(20) NULL,
     CLDATE DATE NULL,
     CAPTUREDATE DATETIME NULL,
@@ -1337,7 +1575,7 @@ CREATE TABLE IF NOT EXISTS asset_shift_changes (
     AutoNo INT AUTO_INCREMENT PRIMARY KEY,
     ShiftDate DATE NULL,
     ShiftTime TIME NULL,
-    ShiftType VARCHAR(20) NULL,
+    ShiftType VARCHAR(50) NULL,
     RegNo VARCHAR(20) NULL,
     FleetNo VARCHAR(20) NULL,
     AssetType VARCHAR(10) NULL,
@@ -3502,6 +3740,20 @@ ALTER TABLE diesel_depots
     ADD COLUMN IF NOT EXISTS RPSLink VARCHAR(1) NULL DEFAULT 'N',
     ADD COLUMN IF NOT EXISTS tdnlink VARCHAR(1) NULL DEFAULT 'N',
     ADD COLUMN IF NOT EXISTS bbsoftlink VARCHAR(1) NULL DEFAULT 'N';
+-- The columns DbMigrationRunner adds to the tables above (NOT NULL relaxed as its EnsureColumnAsync does).
+ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS sendexternalsms VARCHAR(1) NULL DEFAULT 'N';
+ALTER TABLE dieseltranshist ADD COLUMN IF NOT EXISTS tfnorderno VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS tfnvirtualcardnumber VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS xfuelspinno VARCHAR(30) NULL DEFAULT '', ADD COLUMN IF NOT EXISTS tdnotp VARCHAR(50) NULL DEFAULT '',
+    ADD COLUMN IF NOT EXISTS asset_type VARCHAR(20) NULL DEFAULT 'TRUCK', ADD COLUMN IF NOT EXISTS burn_rate_lh DECIMAL(10,2) NULL DEFAULT 0.00;
+ALTER TABLE workemail ADD COLUMN IF NOT EXISTS access_maint_quote_request TINYINT(1) DEFAULT 1,
+    ADD COLUMN IF NOT EXISTS access_maint_quote_approval TINYINT(1) DEFAULT 1, ADD COLUMN IF NOT EXISTS max_quote_approval_amount DECIMAL(18,2) DEFAULT -1.00,
+    ADD COLUMN IF NOT EXISTS access_maint_invoice_hold_release TINYINT(1) DEFAULT 1, ADD COLUMN IF NOT EXISTS max_invoice_variance_release DECIMAL(18,2) DEFAULT -1.00,
+    ADD COLUMN IF NOT EXISTS access_maint_procurement_report TINYINT(1) DEFAULT 1, ADD COLUMN IF NOT EXISTS access_preferred_supplier_setup TINYINT(1) DEFAULT 1;
+ALTER TABLE purchorder ADD COLUMN IF NOT EXISTS quotation_id INT NULL;
+ALTER TABLE jobcardtypes ADD COLUMN IF NOT EXISTS maintenancecost CHAR(1) NULL DEFAULT 'N', ADD COLUMN IF NOT EXISTS tyrecost CHAR(1) NULL DEFAULT 'N',
+    ADD COLUMN IF NOT EXISTS insurancecost CHAR(1) NULL DEFAULT 'N', ADD COLUMN IF NOT EXISTS othercost CHAR(1) NULL DEFAULT 'N',
+    ADD COLUMN IF NOT EXISTS capexcost CHAR(1) NULL DEFAULT 'N', ADD COLUMN IF NOT EXISTS unallocated CHAR(1) NULL DEFAULT 'N',
+    ADD COLUMN IF NOT EXISTS jobtypeno INT NULL DEFAULT 0, ADD COLUMN IF NOT EXISTS Maintgroup INT NULL DEFAULT 0;
 -- end area: platform
 
 -- area: messaging
@@ -4162,6 +4414,7 @@ ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS telegram_slip_uploaded VARCHAR(
     ADD COLUMN IF NOT EXISTS telegram_slip_count INT NULL DEFAULT 0,
     ADD COLUMN IF NOT EXISTS blower_hours_before DECIMAL(18,2) NULL, ADD COLUMN IF NOT EXISTS blower_hours_after DECIMAL(18,2) NULL,
     ADD COLUMN IF NOT EXISTS blower_hours_consumed DECIMAL(18,2) NULL;
+ALTER TABLE dieseltrans ADD COLUMN IF NOT EXISTS UPDATED_AT DATETIME NULL, ADD COLUMN IF NOT EXISTS CANCEL_USER VARCHAR(50) NULL;
 -- end area: diesel
 
 -- area: fuel-tfn-pulls
@@ -4255,7 +4508,7 @@ ALTER TABLE subgeneralinfo ADD COLUMN IF NOT EXISTS CRNAME VARCHAR(100) NULL, AD
     ADD COLUMN IF NOT EXISTS CRE_E_MAIL VARCHAR(100) NULL;
 ALTER TABLE clients ADD COLUMN IF NOT EXISTS DEB_NAME VARCHAR(100) NULL;
 ALTER TABLE clients_info ADD COLUMN IF NOT EXISTS DEB_VAT_NO VARCHAR(50) NULL, ADD COLUMN IF NOT EXISTS DEB_TEL_NO1 VARCHAR(50) NULL,
-    ADD COLUMN IF NOT EXISTS DEB_INVOICE_EMAIL VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS DEB_POSTAL_NO1 VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS DEB_INVOICE_EMAIL VARCHAR(500) NULL, ADD COLUMN IF NOT EXISTS DEB_POSTAL_NO1 VARCHAR(100) NULL,
     ADD COLUMN IF NOT EXISTS DEB_POSTAL_NO2 VARCHAR(100) NULL;
 ALTER TABLE drivers ADD COLUMN IF NOT EXISTS FULLNAMES VARCHAR(200) NULL, ADD COLUMN IF NOT EXISTS DRIVERCELL VARCHAR(30) NULL;
 ALTER TABLE city ADD COLUMN IF NOT EXISTS NAME VARCHAR(100) NULL;
@@ -4669,8 +4922,9 @@ CREATE OR REPLACE VIEW vw_site_inventory AS
 -- end area: procurement-stock
 
 -- area: finance
+-- CINVTOTALEXCL (the reports' name) is the invoiced total excluding VAT that the invoicing writes as CINVSUBT.
 ALTER TABLE loadcons
-    ADD COLUMN IF NOT EXISTS CINVOICEDDATE DATE NULL, ADD COLUMN IF NOT EXISTS CINVTOTALEXCL DECIMAL(18,2) NULL,
+    ADD COLUMN IF NOT EXISTS CINVOICEDDATE DATE NULL, ADD COLUMN IF NOT EXISTS CINVTOTALEXCL DECIMAL(18,2) AS (CINVSUBT) VIRTUAL,
     ADD COLUMN IF NOT EXISTS COSTGROUP INT NULL, ADD COLUMN IF NOT EXISTS INVOICEPERIOD INT NULL,
     ADD COLUMN IF NOT EXISTS Kmrate DECIMAL(18,4) NULL, ADD COLUMN IF NOT EXISTS LOADMASS DECIMAL(18,3) NULL,
     ADD COLUMN IF NOT EXISTS OFFMASS DECIMAL(18,3) NULL, ADD COLUMN IF NOT EXISTS SINVOICED VARCHAR(1) NULL,

@@ -75,4 +75,24 @@ public class AssetTransactionsTests(TestApp app)
         Assert.True(row.GetProperty("dailyStatus").GetProperty("3").GetBoolean());
         Assert.False(row.GetProperty("dailyStatus").GetProperty("4").GetBoolean());
     }
+
+    [Fact]
+    public async Task A_checklist_of_a_long_registration_is_numbered_from_it()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM dailychecklist WHERE REGNO = 'AF628727GP';");
+        var saved = await app.CreateClient().PostAsJsonAsync($"{Api}/daily-checklists/batch-save", new { regNo = "af628727gp", dates = new[] { "2026-02-05" }, action = "complete" });
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+        await using (var db = app.Db())
+            Assert.Equal("CL-AF628727GP-20260205", await db.ExecuteScalarAsync<string>("SELECT CLNUMBER FROM dailychecklist WHERE REGNO = 'AF628727GP'"));
+    }
+
+    [Fact]
+    public async Task Every_shift_type_the_lookups_offer_can_be_saved()
+    {
+        var client = app.CreateClient();
+        var lookups = await client.GetFromJsonAsync<JsonElement>($"{Api}/shift-changes/lookups");
+        foreach (var type in lookups.GetProperty("shiftTypes").EnumerateArray())
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"{Api}/shift-changes", new { shiftDate = "2026-04-01", regNo = "SHF2GP", shiftType = type.GetString() })).StatusCode);
+    }
 }

@@ -102,4 +102,15 @@ public class TransportInvoicingTests(TestApp app)
         var header = await db.QuerySingleAsync("SELECT TOTALEXCL, TOTALVAT, TOTALINCL FROM multiloadinvoices WHERE INVOICENO = @invoiceNo", new { invoiceNo });
         Assert.Equal((25000m, 3750m, 28750m), ((decimal)header.TOTALEXCL, (decimal)header.TOTALVAT, (decimal)header.TOTALINCL)); // (34 + 30) t x R400 - R600
     }
+
+    [Fact]
+    public async Task An_invoiced_load_counts_its_total_excluding_vat_in_the_weekly_flash_revenue()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+        (await client.PostAsJsonAsync($"{Base}/invoice-single", new { loadconNos = new[] { 74002 }, invoiceDate = "2026-03-10" })).EnsureSuccessStatusCode();
+        var report = await client.GetFromJsonAsync<JsonElement>("/api/weeklyflashrevenuereport?year=2026&month=3&fleetScope=all");
+        var load = report.GetProperty("loadBreakdowns").EnumerateArray().Single(l => l.GetProperty("consignmentNo").GetInt32() == 74002);
+        Assert.Equal(("TON_X_RATE", 12000m), (load.GetProperty("pricingMethod").GetString(), load.GetProperty("calculatedRevenue").GetDecimal()));
+    }
 }

@@ -75,4 +75,19 @@ public class DieselOrdersTests(TestApp app)
         await using (var db = app.Db())
             Assert.Equal(10000m, await db.ExecuteScalarAsync<decimal>("SELECT ORDERBALANCE FROM subgeneralinfo WHERE CRNUMBER = 'SB882'"));
     }
+
+    [Fact]
+    public async Task Deleting_an_order_cancels_it_with_the_user_and_the_time()
+    {
+        await SetupAsync();
+        await using (var db = app.Db())
+            await db.ExecuteAsync("INSERT INTO dieseltrans (ODERNO, DEPOTCODE, SUBCODE, ORDERAMOUNT, INVOICED, SINVOICED, CANCELORDER) VALUES (88200, 882, 'SB882', 500, 'N', 'N', 'N')");
+        Assert.Equal(HttpStatusCode.OK, (await app.CreateClient().DeleteAsync("/api/diesel/88200?cancelUser=CLERK2")).StatusCode);
+        await using (var db = app.Db())
+        {
+            var order = await db.QuerySingleAsync("SELECT CANCELORDER, CANCEL_USER, UPDATED_AT FROM dieseltrans WHERE ODERNO = 88200");
+            Assert.Equal(("Y", "CLERK2"), ((string)order.CANCELORDER, (string)order.CANCEL_USER));
+            Assert.NotNull(order.UPDATED_AT);
+        }
+    }
 }

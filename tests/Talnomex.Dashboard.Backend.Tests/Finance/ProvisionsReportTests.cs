@@ -14,11 +14,11 @@ public class ProvisionsReportTests(TestApp app)
         await using (var db = app.Db())
         {
             await db.ExecuteAsync(@"DELETE FROM loadcons; DELETE FROM audittrans; DELETE FROM dieseltrans; DELETE FROM washbaytrans; DELETE FROM jobcards;
-                INSERT INTO loadcons (LOADCONNO, LOADEDDATE, DEBCODE, SUBCODE, REGNO, CANCEL, CINVOICED, CINVOICENO, CINVOICEDDATE, CINVSUBT, CINVTOTALEXCL, CINVTONS, CINVRATE) VALUES
-                (61, '2026-03-05', 'C1', '999999', 'OWN1', 'N', 'Y', 'INV61', '2026-03-10', 1000, 1000, 30, 33.33),
-                (62, '2026-03-07', 'C1', 'SUB1', 'SUB1T', 'N', 'N', NULL, NULL, 900, 900, 30, 30),
-                (63, '2026-02-20', 'C1', '999999', 'OWN1', 'N', 'N', NULL, NULL, 400, 400, 10, 40),
-                (64, '2026-03-08', 'C1', 'SUB1', 'SUB1T', 'Y', 'N', NULL, NULL, 5000, 5000, 30, 30);");
+                INSERT INTO loadcons (LOADCONNO, LOADEDDATE, DEBCODE, SUBCODE, REGNO, CANCEL, CINVOICED, CINVOICENO, CINVOICEDDATE, CINVSUBT, CINVTONS, CINVRATE) VALUES
+                (61, '2026-03-05', 'C1', '999999', 'OWN1', 'N', 'Y', 'INV61', '2026-03-10', 1000, 30, 33.33),
+                (62, '2026-03-07', 'C1', 'SUB1', 'SUB1T', 'N', 'N', NULL, NULL, 900, 30, 30),
+                (63, '2026-02-20', 'C1', '999999', 'OWN1', 'N', 'N', NULL, NULL, 400, 10, 40),
+                (64, '2026-03-08', 'C1', 'SUB1', 'SUB1T', 'Y', 'N', NULL, NULL, 5000, 30, 30);");
         }
         var client = app.CreateClient();
 

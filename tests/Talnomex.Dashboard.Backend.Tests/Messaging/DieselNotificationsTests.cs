@@ -50,6 +50,9 @@ public class DieselNotificationsTests(TestApp app)
         {
             Assert.Equal(2, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM smslog WHERE DRIVERNO = 'C1' AND DRIVERCELL = '082 111 2233'"));
         }
+        var logged = await JsonAsync(await client.GetAsync("/api/employees/C1/sms-messages"));
+        Assert.Equal(2, logged.GetArrayLength());
+        Assert.Matches(@"^\d\d:\d\d:\d\d$", logged[0].GetProperty("smsTime").GetString());
 
         var summary = await JsonAsync(await client.GetAsync("/api/notifications/diesel/summary"));
         Assert.Equal(4, summary.GetProperty("totalMessages").GetInt32());

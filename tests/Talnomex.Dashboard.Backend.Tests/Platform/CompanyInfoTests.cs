@@ -27,4 +27,19 @@ public class CompanyInfoTests(TestApp app)
             Assert.Equal("ftp-secret", (string)row.ftppassword);
         }
     }
+
+    [Fact]
+    public async Task A_second_company_database_loaded_from_the_schema_has_the_tables_the_start_migration_makes()
+    {
+        string co2 = TestApp.DatabaseName + "_co2";
+        await app.CreateCompanyDatabaseAsync(co2);
+        await using (var db = app.Db(co2))
+            await db.ExecuteAsync("INSERT INTO loadcons (LOADCONNO, REGNO, LOADEDDATE) VALUES (1, 'CO2GP', '2026-05-04');");
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Add("X-Company-Database", co2);
+
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/loadconfirmations/1/render")).StatusCode);
+        var order = await client.PostAsJsonAsync("/api/jobcards/create-purchase-order", new { accountCode = "S01", lines = new[] { new { stockDescription = "Filter", stockQty = 1m, stockUnitPrice = 10m, vatPerc = 15m } } });
+        Assert.Equal(HttpStatusCode.OK, order.StatusCode);
+    }
 }
