@@ -18,6 +18,7 @@ builder.Services.AddSingleton<ISupportDailyPasswordService, SupportDailyPassword
 builder.Services.AddAuthentication(Talnomex.Dashboard.Backend.Middleware.SessionAuthenticationHandler.SchemeName)
     .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, Talnomex.Dashboard.Backend.Middleware.SessionAuthenticationHandler>(Talnomex.Dashboard.Backend.Middleware.SessionAuthenticationHandler.SchemeName, null);
 builder.Services.AddScoped<Talnomex.Dashboard.Backend.Controllers.IAuthService, AuthService>();
+builder.Services.AddScoped<Talnomex.Dashboard.Backend.Controllers.IRoleAccessService, RoleAccessService>();
 builder.Services.AddScoped<IAuditService, AuditService>();
 builder.Services.AddScoped<IApiErrorLogger, ApiErrorLogger>();
 builder.Services.AddScoped<IProcessRunLogService, ProcessRunLogService>();

@@ -36,7 +36,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             var managers = (await connection.QueryAsync<ManagerLookupDto>(@"
                 SELECT 
                     SLNCODE AS SlnCode,
-                    SLNNAME AS SlnName,
+                    SLNNAME AS ManagerName,
                     COALESCE(EMAIL, '') AS Email
                 FROM workemail
                 WHERE SLNNAME NOT LIKE '%SUSPENDED%'

@@ -353,7 +353,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             var insertSql = @"
                 INSERT INTO drivers (
-                    DRIVERNO, DRIVERSURENAME, DRIVERNAMES, INITIALS,
+                    DRIVERNO, DRIVERSURENAME, DRIVERNAMES, FULLNAMES, INITIALS,
                     DRIVERID, DRIVERPASSPORT, DRIVERPASSPORTEXPDATE, DRIVERWORKSPERMIT, DRIVERWORKSPERMITEXPDATE,
                     DRIVERCELL, CRNUMBER, CRNAME, SITECODE,
                     DRIVERLICENSE, LICENSECODE, DRIVERLICENSEEXPDATE, DRIVERPDPEXPDATE, DRIVERMEDICALEXPDATE,
@@ -365,7 +365,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     KEATONSMEDICAL, KEATONSINDCUTION, CHRONICILLNES, KUDUMANEIND,
                     EMPLOYEETYPE1, EMPLOYEETYPE2, EMPLOYEETYPE3
                 ) VALUES (
-                    @DRIVERNO, @DRIVERSURENAME, @DRIVERNAMES, @INITIALS,
+                    @DRIVERNO, @DRIVERSURENAME, @DRIVERNAMES, @FULLNAMES, @INITIALS,
                     @DRIVERID, @DRIVERPASSPORT, @DRIVERPASSPORTEXPDATE, @DRIVERWORKSPERMIT, @DRIVERWORKSPERMITEXPDATE,
                     @DRIVERCELL, @CRNUMBER, @CRNAME, @SITECODE,
                     @DRIVERLICENSE, @LICENSECODE, @DRIVERLICENSEEXPDATE, @DRIVERPDPEXPDATE, @DRIVERMEDICALEXPDATE,
@@ -383,6 +383,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 DRIVERNO = driverNo,
                 DRIVERSURENAME = surname,
                 DRIVERNAMES = firstNames,
+                FULLNAMES = fullNames,
                 INITIALS = initials,
                 DRIVERID = request.DRIVERID ?? string.Empty,
                 DRIVERPASSPORT = request.DRIVERPASSPORT ?? string.Empty,
@@ -468,6 +469,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 UPDATE drivers SET
                     DRIVERSURENAME = @DRIVERSURENAME,
                     DRIVERNAMES = @DRIVERNAMES,
+                    FULLNAMES = @FULLNAMES,
                     INITIALS = @INITIALS,
                     DRIVERID = @DRIVERID,
                     DRIVERPASSPORT = @DRIVERPASSPORT,
@@ -512,6 +514,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 DriverNo = cleanNo,
                 DRIVERSURENAME = surname,
                 DRIVERNAMES = firstNames,
+                FULLNAMES = fullNames,
                 INITIALS = initials,
                 DRIVERID = request.DRIVERID ?? existing.DRIVERID ?? string.Empty,
                 DRIVERPASSPORT = request.DRIVERPASSPORT ?? existing.DRIVERPASSPORT ?? string.Empty,

@@ -80,11 +80,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             {
                 using var connection = _dbConnectionFactory.CreateConnection();
                 
-                string user = "USER";
-                if (payload != null)
-                {
-                    try { user = (string)payload.user ?? "USER"; } catch {}
-                }
+                string user = payload is System.Text.Json.JsonElement body && body.ValueKind == System.Text.Json.JsonValueKind.Object && body.TryGetProperty("user", out System.Text.Json.JsonElement userValue) && userValue.ValueKind != System.Text.Json.JsonValueKind.Null ? userValue.ToString() : "USER";
 
                 string sql = @"
                     UPDATE tolltrans 

@@ -38,6 +38,14 @@ CREATE TABLE IF NOT EXISTS workemail (
     maxorderconfirmamount DECIMAL(18,2) DEFAULT 0
 );
 
+-- The screens each role may open, per module (RoleAccessService, GET api/auth/roles).
+CREATE TABLE IF NOT EXISTS role_access (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    application_no VARCHAR(50) NOT NULL,
+    role_code VARCHAR(50) NOT NULL,
+    screen_name VARCHAR(100) NOT NULL
+);
+
 CREATE TABLE IF NOT EXISTS audit_logs (
     id INT AUTO_INCREMENT PRIMARY KEY,
     entity_name VARCHAR(100) NULL,

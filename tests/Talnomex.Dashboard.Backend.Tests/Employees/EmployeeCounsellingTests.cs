@@ -75,4 +75,15 @@ public class EmployeeCounsellingTests(TestApp app)
         Assert.Equal(new[] { "Route", "Rest stops" }, session.GetProperty("points").EnumerateArray().Select(p => p.GetProperty("discussionPoint").GetString()));
         await JsonAsync(await client.PutAsJsonAsync($"{Api}/sessions/999999", new { driverNo = "EC2" }), HttpStatusCode.NotFound);
     }
+
+    [Fact]
+    public async Task The_lookups_name_each_manager()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM workemail WHERE SLNCODE = 'ECM1'; INSERT INTO workemail (SLNCODE, SLNNAME) VALUES ('ECM1', 'Lerato Manager');");
+
+        var lookups = await JsonAsync(await app.CreateClient().GetAsync($"{Api}/lookups"));
+
+        Assert.Contains(lookups.GetProperty("managers").EnumerateArray(), m => m.GetProperty("managerName").GetString() == "Lerato Manager");
+    }
 }

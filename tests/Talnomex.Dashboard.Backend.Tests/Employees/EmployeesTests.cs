@@ -120,4 +120,18 @@ public class EmployeesTests(TestApp app)
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return client;
     }
+
+    [Fact]
+    public async Task An_employees_full_names_are_kept_on_create_and_update_and_found_by_name()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM drivers WHERE DRIVERNO = 'EMF1'");
+        var client = app.CreateClient();
+
+        await JsonAsync(await client.PostAsJsonAsync("/api/employees", new { DRIVERNO = "EMF1", DRIVERNAMES = "Thabo", DRIVERSURENAME = "Mokoena" }), HttpStatusCode.Created);
+        Assert.Equal("Mokoena Thabo", (await JsonAsync(await client.GetAsync("/api/employees/EMF1"))).GetProperty("fullnames").GetString());
+        await JsonAsync(await client.PutAsJsonAsync("/api/employees/EMF1", new { FULLNAMES = "Thabo Zwelakhe Mokoena" }));
+        var found = (await JsonAsync(await client.GetAsync("/api/employees?search=Zwelakhe"))).GetProperty("data");
+        Assert.Equal("EMF1", Assert.Single(found.EnumerateArray()).GetProperty("driverno").GetString());
+    }
 }

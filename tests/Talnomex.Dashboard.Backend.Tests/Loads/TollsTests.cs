@@ -105,4 +105,17 @@ public class TollsTests(TestApp app)
 
         Assert.Equal(new[] { 202412, 202501, 202502 }, lookups.RootElement.GetProperty("periods").EnumerateArray().Select(p => p.GetInt32()));
     }
+
+    [Fact]
+    public async Task Cancelling_a_toll_records_who_cancelled_it()
+    {
+        int id;
+        await using (var db = app.Db())
+            id = await db.ExecuteScalarAsync<int>("INSERT INTO tolltrans (REGNO, TOTALINCL) VALUES ('CN01', 5); SELECT LAST_INSERT_ID();");
+
+        (await app.CreateClient().PostAsJsonAsync($"/api/tolls/{id}/cancel", new { user = "U1" })).EnsureSuccessStatusCode();
+
+        await using var check = app.Db();
+        Assert.Equal("Y|U1", await check.ExecuteScalarAsync<string>("SELECT CONCAT(CANCELORDER, '|', CANCELBY) FROM tolltrans WHERE ORDERNO = @id", new { id }));
+    }
 }

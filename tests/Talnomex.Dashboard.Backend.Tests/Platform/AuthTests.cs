@@ -73,4 +73,18 @@ public class AuthTests(TestApp app)
 
         await LoginAsync(client, "AU3", "AU3");
     }
+
+    [Fact]
+    public async Task The_roles_list_the_role_access_screens_of_the_calling_module()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM role_access; INSERT INTO role_access (application_no, role_code, screen_name)
+                VALUES ('7', 'CLERK', 'Loads'), ('8', 'CLERK', 'Payroll')");
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Add("X-Application-No", "7");
+
+        using var roles = JsonDocument.Parse(await client.GetStringAsync("/api/auth/roles"));
+
+        Assert.Equal("Loads", Assert.Single(roles.RootElement.EnumerateArray()).GetProperty("screenName").GetString());
+    }
 }
