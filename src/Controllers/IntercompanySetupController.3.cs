@@ -165,7 +165,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 ELSE '' END AS api_key,
                            CASE WHEN p.api_secret IS NOT NULL AND p.api_secret != '' THEN '********' ELSE '' END AS api_secret,
                            p.auto_send_loads, p.auto_send_diesel, p.auto_send_washbay, p.auto_accept_invoices,
-                           p.is_active, p.last_sync_at, p.created_at, p.updated_at,
+                           p.is_active, p.last_sync_date, p.created_at, p.updated_at,
                            (SELECT COUNT(*) FROM st_depots sd WHERE TRIM(sd.suppliercode) = TRIM(p.supplier_code)) AS synced_depots_count
                     FROM intercompany_partners p
                     ORDER BY p.id DESC;");

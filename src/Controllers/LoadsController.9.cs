@@ -218,7 +218,7 @@ public partial class LoadsController : ControllerBase
                     UPDATE loadconslots SET 
                         No = @No, PCode = @PCode, PName = @PName, DCode = @DCode, DName = @DName, 
                         PDate = @PDate, PTime = @PTime, DDate = @DDate, DTime = @DTime, Km = @Km
-                    WHERE loadconno = @LoadConNo AND (No IS NULL OR No = 0)", new {
+                    WHERE loadconno = @LoadConNo AND (No IS NULL OR No = 0) ORDER BY autono DESC LIMIT 1", new {
                     LoadConNo = id, No = s.No,
                     s.PCode, s.PName, s.DCode, s.DName,
                     PDate = SafeDateTime(s.PDate), PTime = SafeDateTime(s.PTime),

@@ -232,11 +232,11 @@ namespace Talnomex.Dashboard.Backend.Services
                 {
                     string insertAuditTransSql = @"
                         INSERT INTO audittrans (
-                            TRANDATE, TRANTYPE, ACCOUNT, SYSTEMTYPE,
+                            TRANDATE, TRANPERIOD, TRANTYPE, ACCOUNT, SYSTEMTYPE,
                             CREDITAMOUNT, DEBITAMOUNT,
                             TRANNO, REASON
                         ) VALUES (
-                            @TranDate, 'CI', @Account, 2,
+                            @TranDate, @TranPeriod, 'CI', @Account, 2,
                             @CreditAmount, 0.00,
                             @TranNo, @Reason
                         );";
@@ -244,6 +244,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     await connection.ExecuteAsync(insertAuditTransSql, new
                     {
                         TranDate = request.InvoiceDate,
+                        TranPeriod = request.InvoiceDate.Year * 100 + request.InvoiceDate.Month,
                         Account = request.AccountCode.Trim(),
                         CreditAmount = invoiceTotalIncl,
                         TranNo = request.InvoiceNo.Trim(),

@@ -336,11 +336,11 @@ namespace Talnomex.Dashboard.Backend.Services
                 {
                     var auditSql = @"
                         INSERT INTO audittrans (
-                            TRANDATE, TRANTYPE, ACCOUNT, SYSTEMTYPE,
+                            TRANDATE, TRANPERIOD, TRANTYPE, ACCOUNT, SYSTEMTYPE,
                             CREDITAMOUNT, DEBITAMOUNT,
                             TRANNO, REASON
                         ) VALUES (
-                            @TranDate, 'CC', @Account, 2,
+                            @TranDate, @TranPeriod, 'CC', @Account, 2,
                             0.00, @DebitAmount,
                             @TranNo, @Reason
                         );";
@@ -350,6 +350,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     await connection.ExecuteAsync(auditSql, new
                     {
                         TranDate = request.ReturnDate,
+                        TranPeriod = request.ReturnDate.Year * 100 + request.ReturnDate.Month,
                         Account = request.SupplierCode.Trim(),
                         DebitAmount = totalIncl,
                         TranNo = creditNoteNo,

@@ -182,7 +182,7 @@ public class TfnApi : IStubApi
         store.List("Tfn/vehicles").Where(v => v["customerNumber"]?.ToString() == customer);
 
     private static JsonObject? FindOrder(Store store, string orderNumber) =>
-        store.List("Tfn/orders").LastOrDefault(o => o["OrderNumber"]?.ToString() == Uri.UnescapeDataString(orderNumber) && o["IsDeleted"]?.GetValue<bool>() != true);
+        store.List("Tfn/orders").LastOrDefault(o => o["OrderNumber"]?.ToString() is { } n && (n == Uri.UnescapeDataString(orderNumber) || n.EndsWith("/" + Uri.UnescapeDataString(orderNumber))) && o["IsDeleted"]?.GetValue<bool>() != true);
 
     private static JsonArray Transactions(Store store, HttpRequest request, bool utilisedOnly)
     {

@@ -91,6 +91,20 @@ public class TfnControllerTests(TestApp app)
     }
 
     [Fact]
+    public async Task An_order_is_looked_up_on_TFN_by_its_full_order_number()
+    {
+        await SetUpAsync(9104);
+        var store = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
+        store.Add("Tfn/vehicles", new JsonObject { ["customerNumber"] = "01/9104", ["Registration"] = "TX11GP", ["TankSize"] = 600 });
+        var client = app.CreateClient();
+        using var pushed = JsonDocument.Parse(await (await client.PostAsync("/api/tfn/push/9104", null)).Content.ReadAsStringAsync());
+
+        using var found = JsonDocument.Parse(await client.GetStringAsync($"/api/tfn/order/{pushed.RootElement.GetProperty("tfnOrderNo").GetString()}"));
+        Assert.Equal(200, found.RootElement.GetProperty("statusCode").GetInt32());
+        Assert.Equal("9104", found.RootElement.GetProperty("order").GetProperty("CustomerReference").GetString());
+    }
+
+    [Fact]
     public async Task An_order_is_sent_to_TFN_once_and_a_cancel_deletes_it_on_TFN_and_voids_it_here()
     {
         await SetUpAsync(9103);

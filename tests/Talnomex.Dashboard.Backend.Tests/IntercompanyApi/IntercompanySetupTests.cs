@@ -39,6 +39,20 @@ public class IntercompanySetupTests(TestApp app)
         Assert.Equal(0, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM intercompany_tokens WHERE id = @id;", new { id }));
     }
 
+    [Fact]
+    public async Task The_partner_list_shows_when_a_partner_last_synced()
+    {
+        int id;
+        await using (var db = app.Db())
+            id = await db.ExecuteScalarAsync<int>("INSERT INTO intercompany_partners (partner_name, supplier_code) VALUES ('Synced Sister', 'ICLS1'); SELECT LAST_INSERT_ID();");
+        var client = app.CreateClient();
+
+        await client.PostAsync($"{Base}/sync-partner/{id}", null);
+
+        var partner = (await client.GetFromJsonAsync<JsonElement>($"{Base}/partners")).GetProperty("partners").EnumerateArray().Single(p => p.GetProperty("id").GetInt32() == id);
+        Assert.Equal(DateTime.Today, partner.GetProperty("last_sync_date").GetDateTime().Date);
+    }
+
     /// <summary>
     /// The client company (a second company database, chosen by header) syncs from its supplier
     /// partner, the test company, whose intercompany API it reaches over HTTP with the pairing token.

@@ -187,6 +187,19 @@ public class LoadsTests(TestApp app)
     }
 
     [Fact]
+    public async Task Planner_legs_added_to_a_captured_load_number_only_their_own_slots()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+        var id = await CaptureAsync(client, new { contractNo = 1702, debCode = "AGR17", loadedDate = "2026-05-04", regNo = "LT01GP", slotDates = new[] { "2026-05-04", "2026-05-05" } });
+
+        await client.PutAsJsonAsync($"/api/loads/planner/update/{id}", new { loadType = "OUT", p1Code = "JNB", d1Code = "DBN", p2Code = "DBN", d2Code = "PE" });
+
+        await using var db = app.Db();
+        Assert.Equal(new int?[] { null, null, 1, 2 }, await db.QueryAsync<int?>("SELECT No FROM loadconslots WHERE loadconno = @id ORDER BY autono", new { id }));
+    }
+
+    [Fact]
     public async Task A_trailer_set_on_one_truck_leaves_any_other()
     {
         await SeedAsync();

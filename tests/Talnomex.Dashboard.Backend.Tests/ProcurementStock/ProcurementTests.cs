@@ -76,6 +76,24 @@ public class ProcurementTests(TestApp app)
     }
 
     [Fact]
+    public async Task Supplier_invoices_and_returns_posted_here_count_in_the_supplier_age_analysis()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, SUBTYPES) VALUES ('PS-AGE', 'Aged Supplier', 2);
+                INSERT INTO stock (STOCKCODE, SITECODE, WAREHOUSE, STOCKQTY) VALUES ('PS-BOLT', 1, 1, 5);");
+        var client = app.CreateClient();
+
+        await client.PostAsJsonAsync("/api/procurement/invoices", new { invoiceNo = "PS-AGE-1", accountCode = "PS-AGE", invoiceDate = "2026-03-10", delNo = 9801, siteCode = 1,
+            lines = new[] { new { stockCode = "PS-BOLT", invoicedQty = 2, invoicedUnitPrice = 50, vatPerc = 15, warehouseNo = 1 } } });
+        await client.PostAsJsonAsync("/api/procurement/returns", new { supplierCode = "PS-AGE", returnDate = "2026-03-11", siteCode = 1, creditNoteNo = "PS-AGE-C1",
+            lines = new[] { new { stockCode = "PS-BOLT", returnQty = 1, unitCreditPrice = 50, vatPerc = 15 } } });
+
+        var report = JsonDocument.Parse(await client.GetStringAsync("/api/reports/suppliers/age-analysis?period=202603")).RootElement;
+        var row = report.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("crNumber").GetString() == "PS-AGE");
+        Assert.Equal(57.5m, row.GetProperty("totalAuditedBalance").GetDecimal());
+    }
+
+    [Fact]
     public async Task Site_price_overrides_the_global_price_until_it_is_reverted()
     {
         await using (var db = app.Db())
