@@ -13,19 +13,18 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public async Task<IActionResult> ReinstateDepot(int id)
         {
             using var connection = _dbConnectionFactory.CreateConnection();
-            var depot = await connection.QueryFirstOrDefaultAsync<object>("SELECT * FROM depot WHERE ID = @id", new { id });
+            var depot = await connection.QueryFirstOrDefaultAsync<object>("SELECT * FROM diesel_depots WHERE DEPOTCODE = @id", new { id });
             if (depot == null) return NotFound(new { Message = "Site not found" });
 
             var sql = @"
-                UPDATE depot 
-                SET SuspendedYN = 'N', 
-                    REASONFORSUSPENSION = NULL
-                WHERE ID = @id
+                UPDATE diesel_depots 
+                SET suspended = 'N'
+                WHERE DEPOTCODE = @id
             ";
 
             await connection.ExecuteAsync(sql, new { id = id });
 
-            await _auditService.LogAsync("depot", id.ToString(), "UPDATE", HttpContext, (object?)depot, new { SuspendedYN = 'N' }, $"Reinstated Depot ID {id}");
+            await _auditService.LogAsync("diesel_depots", id.ToString(), "UPDATE", HttpContext, (object?)depot, new { suspended = 'N' }, $"Reinstated Depot ID {id}");
 
             return Ok(new { Message = "Depot reinstated successfully" });
         }
@@ -35,7 +34,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         {
             using var connection = _dbConnectionFactory.CreateConnection();
             
-            var existing = await connection.QueryFirstOrDefaultAsync<object>("SELECT * FROM depot_price_list WHERE ID = @id", new { id });
+            var existing = await connection.QueryFirstOrDefaultAsync<object>("SELECT * FROM depot_price_list WHERE AUTONO = @id", new { id });
             if (existing == null) return NotFound(new { Message = "Price record not found" });
 
             var sql = @"
@@ -43,7 +42,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 SET PRICECONFIRMED = 'Y', 
                     PRICECONFIRMDATE = NOW(), 
                     PRICECONFIRMBY = @user
-                WHERE ID = @id
+                WHERE AUTONO = @id
             ";
             
             string user = User?.Identity?.Name ?? "system";

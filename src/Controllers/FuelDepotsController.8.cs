@@ -143,7 +143,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // same code then overwrites the default name.
             foreach (dynamic dp in defaultProducts)
             {
-                await connection.ExecuteAsync(upsertProductSql, new { code = dp.code, name = dp.name });
+                await connection.ExecuteAsync(upsertProductSql, new { code = dp.ProductCode, name = dp.ProductName });
             }
 
             int depotsUpdated = 0;

@@ -91,7 +91,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 var normalizedSection = (section ?? "LOADS").Trim().ToUpperInvariant();
                 var normalizedPerspective = (perspective ?? "CLIENT").Trim().ToUpperInvariant();
 
-                var response = new LoadsDieselReconciliationResponse
+                var response = new Models.LoadsDieselReconciliationResponse
                 {
                     Section = normalizedSection,
                     Perspective = normalizedPerspective,
@@ -103,11 +103,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // report.
                 if (normalizedSection == "LOADS")
                 {
-                    await LoadLoadsReconciliation(connection, response, normalizedPerspective, start, end, entityCode, status, search);
+                    await PopulateLoadsReconciliationAsync((MySqlConnector.MySqlConnection)connection, response, normalizedPerspective, entityCode, start, end, search, status);
                 }
                 else
                 {
-                    await LoadDieselReconciliation(connection, response, normalizedPerspective, start, end, entityCode, status, search);
+                    await LoadDieselOrdersAsync((MySqlConnector.MySqlConnection)connection, response, normalizedPerspective, entityCode, start, end, search, status);
                 }
 
                 return Ok(response);

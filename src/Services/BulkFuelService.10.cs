@@ -210,7 +210,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 {
                     // Delivered litres are summed first so each tank's share can be computed as a
                     // ratio of the whole delivery.
-                    decimal totalTankDelv = tankRows.Sum(t => Convert.ToDecimal(t.DeliveredLiters));
+                    decimal totalTankDelv = tankRows.Sum(t => (decimal)Convert.ToDecimal(t.DeliveredLiters));
                     decimal remainingToAllocate = invoicedLiters;
 
                     for (int i = 0; i < tankRows.Count; i++)

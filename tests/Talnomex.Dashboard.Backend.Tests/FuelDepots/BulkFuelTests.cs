@@ -40,4 +40,19 @@ public class BulkFuelTests(TestApp app)
         var order = JsonDocument.Parse(await client.GetStringAsync($"/api/bulk-fuel/orders/{orderNo}")).RootElement;
         Assert.Equal(2, order.GetProperty("tankAllocations").GetArrayLength());
     }
+
+    [Fact]
+    public async Task Supplier_invoice_is_shared_over_the_tanks_by_their_delivered_litres()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM dieselbulkorders WHERE BULKORDERNO = 9511; DELETE FROM dieselbulkorderstanks WHERE BULKDIESELORDER = 9511;
+            DELETE FROM diesel_depots WHERE DEPOTCODE = 9511; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, INVENTORYGL) VALUES (9511, 'Invoice depot', '4100');
+            INSERT INTO dieselbulkorders (BULKORDERNO, DIESELDEPOT, CRNUMBER, DELIVERED, INVOICED, CANCELED) VALUES (9511, 9511, 'BFSUP2', 'Y', 'N', 'N');
+            INSERT INTO dieselbulkorderstanks (BULKDIESELORDER, TANKNO, DELIVEREDLITERS) VALUES (9511, 1, 600), (9511, 2, 400);");
+
+        var invoice = await app.CreateClient().PostAsJsonAsync("/api/bulk-fuel/orders/9511/invoice", new { invoiceNumber = "BF-INV-9511", invoicedLiters = 1000, invoicePrice = 20, invoiceDate = "2031-03-01" });
+        Assert.True(invoice.IsSuccessStatusCode, await invoice.Content.ReadAsStringAsync());
+        var liters = (await db.QueryAsync<decimal>("SELECT INVOICEDLITERS FROM dieselbulkorderstanks WHERE BULKDIESELORDER = 9511 ORDER BY TANKNO")).ToList();
+        Assert.Equal(new[] { 600m, 400m }, liters);
+    }
 }

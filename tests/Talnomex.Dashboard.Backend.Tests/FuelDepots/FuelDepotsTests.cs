@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dapper;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Talnomex.Dashboard.Backend.Services;
 
@@ -77,5 +78,61 @@ public class FuelDepotsTests(TestApp app)
         var row = await db.QuerySingleAsync("SELECT tffl_depot_name, tffl_depot_location FROM tffl_depots WHERE tffl_depot_id = 9402");
         Assert.Equal("Harbour", (string)row.tffl_depot_name);
         Assert.Equal("Durban", (string)row.tffl_depot_location);
+    }
+
+    [Fact]
+    public async Task Reinstating_a_suspended_depot_clears_its_suspended_flag()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync("DELETE FROM diesel_depots WHERE DEPOTCODE = 9403; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, suspended) VALUES (9403, 'Suspended depot', 'Y');");
+
+        (await app.CreateClient().PatchAsync("/api/fueldepots/9403/reinstate", null)).EnsureSuccessStatusCode();
+        Assert.Equal("N", await db.ExecuteScalarAsync<string>("SELECT suspended FROM diesel_depots WHERE DEPOTCODE = 9403"));
+    }
+
+    [Fact]
+    public async Task Confirming_a_price_by_its_number_marks_it_confirmed()
+    {
+        await using var db = app.Db();
+        int id = await db.ExecuteScalarAsync<int>(@"DELETE FROM depot_price_list WHERE DEPOTCODE = 9404;
+            INSERT INTO depot_price_list (DEPOTCODE, fueltype, FROMDATE, TODATE, STDPRICE, PRICECONFIRMED) VALUES (9404, 1, '2031-04-01', '9999-12-31', 23, 'N'); SELECT LAST_INSERT_ID();");
+
+        (await app.CreateClient().PatchAsync($"/api/fueldepots/prices/{id}/confirm", null)).EnsureSuccessStatusCode();
+        Assert.Equal("Y", await db.ExecuteScalarAsync<string>("SELECT PRICECONFIRMED FROM depot_price_list WHERE AUTONO = @id", new { id }));
+    }
+
+    [Fact]
+    public async Task Tfn_depot_sync_stores_the_depots_and_the_default_products()
+    {
+        var store = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
+        store.Add("Tfn/users", new JsonObject { ["username"] = "fd-tfn", ["password"] = "pw" });
+        store.Add("Tfn/depots", new JsonObject { ["Number"] = 9405, ["Title"] = "Karoo - Beaufort West", ["Products"] = new JsonArray(new JsonObject { ["ProductCode"] = "D0", ["ProductTitle"] = "Diesel 50" }) });
+        await using var db = app.Db();
+        await db.ExecuteAsync("DELETE FROM apiservers WHERE apino = 1; INSERT INTO apiservers (apino, apiuser, apipassword, apiaccount) VALUES (1, 'fd-tfn', 'pw', '01/9405');");
+
+        var body = await (await app.CreateClient().PostAsync("/api/fueldepots/sync/tfn-depots", null)).Content.ReadAsStringAsync();
+        Assert.Contains("\"success\":true", body);
+        Assert.Equal("Karoo", await db.ExecuteScalarAsync<string>("SELECT region FROM tfn_depots WHERE number = 9405"));
+        Assert.Equal("Canteen", await db.ExecuteScalarAsync<string>("SELECT name FROM tfn_products WHERE code = 'CAN'"));
+    }
+
+    [Fact]
+    public async Task Supplier_invoices_list_the_oil_marketers_missing_invoices_of_the_depots_invoice_codes()
+    {
+        var config = app.Services.GetRequiredService<IConfiguration>();
+        (config["OilMarketingApi:Email"], config["OilMarketingApi:Password"]) = ("fd@example.com", "oil-pw");
+        var store = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
+        store.Add("OilMarketing/users", new JsonObject { ["email"] = "fd@example.com", ["password"] = "oil-pw" });
+        store.Add("OilMarketing/suppliers", new JsonObject { ["ocode"] = 9406, ["supplierName"] = "Vaal Oil" });
+        store.Add("OilMarketing/invoices", new JsonObject { ["ocode"] = 9406, ["INVOICECODE"] = 61, ["invoiceNo"] = "VO-1", ["invoiceDate"] = "2031-01-05" });
+        store.Add("OilMarketing/invoices", new JsonObject { ["ocode"] = 9406, ["INVOICECODE"] = 62, ["invoiceNo"] = "VO-2", ["invoiceDate"] = "2031-01-06" });
+        await using var db = app.Db();
+        await db.ExecuteAsync("DELETE FROM diesel_depots WHERE DEPOTCODE = 9406; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, OCODE, INVOICECODE) VALUES (9406, 'Oil depot', 9406, 61);");
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", app.Services.GetRequiredService<ISessionTokenService>().CreateStaffToken("FDU", "fdu@example.com", TestApp.DatabaseName));
+
+        var json = JsonDocument.Parse(await client.GetStringAsync("/api/fueldepots/supplier-invoices/9406")).RootElement;
+        Assert.Equal("Vaal Oil", json.GetProperty("supplierData").GetProperty("supplierName").GetString());
+        Assert.Equal("VO-1", json.GetProperty("missingLocalInvoices").EnumerateArray().Single().GetProperty("invoiceNo").GetString());
     }
 }
