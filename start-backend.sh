@@ -2,7 +2,7 @@
 # Starts the dashboard backend on http://127.0.0.1:${PORT:-5000}: MariaDB up with the schema loaded
 # into the company database ${TALNOMEX_DB:-talnomex}, the stand-in outside services of
 # stubs/ExternalApis on http://127.0.0.1:${STUBS_PORT:-5081}, and every "ExternalApis:*" base URL
-# of src/appsettings.json pointed at them.
+# of src/appsettings.json (and OilMarketingApi:BaseUrl) pointed at them.
 set -euo pipefail
 cd "$(dirname "$0")"
 PORT=${PORT:-5000} STUBS_PORT=${STUBS_PORT:-5081} DB=${TALNOMEX_DB:-talnomex}
@@ -20,4 +20,5 @@ port = os.environ["STUBS_PORT"]
 for k in json.load(open("src/appsettings.json")).get("ExternalApis", {}):
     print(f"export ExternalApis__{k}=http://127.0.0.1:{port}/{k}")
 ')"
+export OilMarketingApi__BaseUrl="http://127.0.0.1:$STUBS_PORT/OilMarketing"
 exec dotnet run --project src --urls "http://127.0.0.1:$PORT"

@@ -15,7 +15,7 @@ public partial class FuelDepotsController : ControllerBase
     [HttpGet("supplier-invoices/{supplierCode}")]
     public async Task<IActionResult> GetSupplierInvoices([FromRoute] string supplierCode)
     {
-        var baseUrl = _config["ExternalApis:OilMarketing"] ?? "";
+        var baseUrl = _config["OilMarketingApi:BaseUrl"] ?? "";
         var email = _config["OilMarketingApi:Email"] ?? "";
         var password = _config["OilMarketingApi:Password"] ?? "";
 

@@ -60,6 +60,7 @@ public class TestApp : WebApplicationFactory<Program>, IAsyncLifetime
             foreach (var api in apis.EnumerateObject())
                 Environment.SetEnvironmentVariable($"ExternalApis__{api.Name}", $"{StubsUrl}/{api.Name}");
         }
+        Environment.SetEnvironmentVariable("OilMarketingApi__BaseUrl", $"{StubsUrl}/OilMarketing");
         _ = Services; // starts the program: DbMigrationRunner.MigrateAsync runs before it listens
     }
 
