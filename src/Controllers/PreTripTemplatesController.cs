@@ -487,7 +487,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 }
                             }
                         };
-                        await _telegramBotService.DispatchWashbayOrderToCreatorAsync(db, 0);
+                        await _telegramBotService.SendMessageAsync(botToken, chatId.Value, dispatchText, kb);
                     }
                 }
             }

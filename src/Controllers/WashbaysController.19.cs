@@ -65,10 +65,9 @@ public partial class WashbaysController : ControllerBase
             {
                 double? parseDouble(string tag)
                 {
-                    // The "//" path searches from the document root, not from rawDepot. If the
-                    // nodes share one owner document, every depot would read the first match in
-                    // that document.
-                    if (double.TryParse(rawDepot.SelectSingleNode($"//{tag}")?.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double val))
+                    // The "//" path searches from the document root, not from rawDepot; each
+                    // depot comes in a document of its own.
+                    if (double.TryParse(rawDepot.SelectSingleNode($"//{tag}")?.InnerText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double val))
                         return val;
                     return null;
                 }
@@ -76,17 +75,17 @@ public partial class WashbaysController : ControllerBase
                 // int.Parse throws on a non-numeric value, and the catch then fails the whole sync
                 // with a 500, after earlier depots are already written, since no transaction wraps
                 // the loop. A missing node gives depot number 0.
-                int depotNumber = int.Parse(rawDepot.SelectSingleNode("//DepotNumber")?.Value ?? "0");
-                string depotId = rawDepot.SelectSingleNode("//DepotId")?.Value ?? "";
-                string depotTitle = rawDepot.SelectSingleNode("//DepotTitle")?.Value ?? "";
+                int depotNumber = int.Parse(rawDepot.SelectSingleNode("//DepotNumber")?.InnerText ?? "0");
+                string depotId = rawDepot.SelectSingleNode("//DepotId")?.InnerText ?? "";
+                string depotTitle = rawDepot.SelectSingleNode("//DepotTitle")?.InnerText ?? "";
                 double? gpsLat = parseDouble("GPSLatitude");
                 double? gpsLong = parseDouble("GPSLongitude");
-                string marketingCategory = rawDepot.SelectSingleNode("//MarketingCategory")?.Value ?? "";
-                string marketingCategoryName = rawDepot.SelectSingleNode("//MarketingCategoryName")?.Value ?? "";
-                int customerNumber = int.Parse(rawDepot.SelectSingleNode("//CustomerNumber")?.Value ?? "0");
+                string marketingCategory = rawDepot.SelectSingleNode("//MarketingCategory")?.InnerText ?? "";
+                string marketingCategoryName = rawDepot.SelectSingleNode("//MarketingCategoryName")?.InnerText ?? "";
+                int customerNumber = int.Parse(rawDepot.SelectSingleNode("//CustomerNumber")?.InnerText ?? "0");
 
                 // Like the other "//" lookups, this selects ProductPrice nodes from the whole
-                // document, so the counts may span more than this depot.
+                // document, which holds this depot only.
                 var productNodes = rawDepot.SelectNodes("//ProductPrice");
                 int totalProductsCount = productNodes?.Count ?? 0;
                 int washbayProductsCount = 0;
@@ -95,8 +94,8 @@ public partial class WashbaysController : ControllerBase
                 {
                     foreach (System.Xml.XmlNode productNode in productNodes)
                     {
-                        var productCode = productNode.SelectSingleNode(".//ProductCode")?.Value ?? "";
-                        var productTitle = productNode.SelectSingleNode(".//ProductTitle")?.Value ?? "";
+                        var productCode = productNode.SelectSingleNode(".//ProductCode")?.InnerText ?? "";
+                        var productTitle = productNode.SelectSingleNode(".//ProductTitle")?.InnerText ?? "";
 
                         bool isWashbay = IsTfnWashbayProduct(productCode, productTitle);
                         if (isWashbay) washbayProductsCount++;
@@ -154,8 +153,8 @@ public partial class WashbaysController : ControllerBase
                 {
                     foreach (System.Xml.XmlNode productNode in productNodes)
                     {
-                        var pCode = productNode.SelectSingleNode(".//ProductCode")?.Value ?? "";
-                        var pTitle = productNode.SelectSingleNode(".//ProductTitle")?.Value ?? "";
+                        var pCode = productNode.SelectSingleNode(".//ProductCode")?.InnerText ?? "";
+                        var pTitle = productNode.SelectSingleNode(".//ProductTitle")?.InnerText ?? "";
 
                         if (!IsTfnWashbayProduct(pCode, pTitle)) continue;
 

@@ -88,6 +88,10 @@ public interface ITelegramBotService
     /// Dispatches a Washbay order message to a single target Telegram chat.
     /// </summary>
     Task<TelegramDispatchResult> DispatchWashbayOrderAsync(string companyDb, int orderNo, long? targetChatId = null);
+    /// <summary>
+    /// Sends a text, with an optional keyboard, to one chat; false when nothing was delivered.
+    /// </summary>
+    Task<bool> SendMessageAsync(string botToken, long chatId, string text, object? replyMarkup = null);
 
     // Staff User & Chat ID management
     Task<List<TelegramUserStaffDto>> GetStaffUsersAsync(string? companyDb = null);

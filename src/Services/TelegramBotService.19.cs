@@ -6,7 +6,7 @@ namespace Talnomex.Dashboard.Backend.Services
 {
     public partial class TelegramBotService : ITelegramBotService
     {
-        private async Task<bool> SendMessageAsync(string botToken, long chatId, string text, object? replyMarkup = null)
+        public async Task<bool> SendMessageAsync(string botToken, long chatId, string text, object? replyMarkup = null)
         {
             // A zero chat id or blank token means there is no recipient, so nothing is posted and
             // false is returned, same as a send failure.

@@ -65,7 +65,7 @@ public partial class TfnService
     }
 
     /// <summary>
-    /// OAuth password login at {base}/token. A token is kept per address, login and customer until
+    /// OAuth password login at {base}/api/token. A token is kept per address, login and customer until
     /// a minute before it expires; a refused login or an error gives null.
     /// </summary>
     public async Task<TfnTokenResponse> GetAccessTokenAsync(string environment, string username, string password, string? customerNumber = null)
@@ -87,7 +87,7 @@ public partial class TfnService
             };
             if (!string.IsNullOrWhiteSpace(customerNumber)) form["customerNumber"] = customerNumber.Trim();
 
-            using var response = await _httpClient.PostAsync($"{baseUrl}/token", new FormUrlEncodedContent(form));
+            using var response = await _httpClient.PostAsync($"{baseUrl}/api/token", new FormUrlEncodedContent(form));
             var body = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode)
             {

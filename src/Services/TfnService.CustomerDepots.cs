@@ -9,8 +9,9 @@ public partial class TfnService
 {
     /// <summary>
     /// All depots of the customer that the process's TFN login (the newest token the service holds)
-    /// belongs to, each as the XML element of one depot from TFN's depot list (api/Depots). Empty
-    /// when the service holds no live login.
+    /// belongs to, from TFN's depot list (api/Depots), each in an XML document of its own under the
+    /// element names the depot sync reads (DepotNumber, ..., ProductPrice/ProductCode). Empty when
+    /// the service holds no live login.
     /// </summary>
     public static async Task<List<XmlNode>> FetchAllCustomerDepotsAsync()
     {
@@ -29,6 +30,24 @@ public partial class TfnService
         using var reader = JsonReaderWriterFactory.CreateJsonReader(json, XmlDictionaryReaderQuotas.Max);
         var document = new XmlDocument();
         document.Load(reader);
-        return document.DocumentElement!.ChildNodes.Cast<XmlNode>().ToList();
+        var depots = new List<XmlNode>();
+        foreach (XmlNode source in document.DocumentElement!.ChildNodes)
+        {
+            var depot = new XmlDocument();
+            var root = depot.AppendChild(depot.CreateElement("Depot"))!;
+            void Add(XmlNode parent, string name, string? value) { if (!string.IsNullOrEmpty(value)) parent.AppendChild(depot.CreateElement(name))!.InnerText = value; }
+            foreach (var (name, from) in new[] { ("DepotNumber", "Number"), ("DepotId", "DepotID"), ("DepotTitle", "Title"), ("GPSLatitude", "GPSLatitude"), ("GPSLongitude", "GPSLongitude"), ("MarketingCategory", "MarketingCategory"), ("MarketingCategoryName", "MarketingCategoryName") })
+                Add(root, name, source[from]?.InnerText);
+            // The sync reads the customer as a whole number: the child part of a "master/child" number.
+            Add(root, "CustomerNumber", GetAlternateCustomerNumber(key[3]) ?? key[3]);
+            foreach (XmlNode product in source["Products"]?.ChildNodes.Cast<XmlNode>() ?? Enumerable.Empty<XmlNode>())
+            {
+                var price = root.AppendChild(depot.CreateElement("ProductPrice"))!;
+                Add(price, "ProductCode", product["ProductCode"]?.InnerText);
+                Add(price, "ProductTitle", product["ProductTitle"]?.InnerText);
+            }
+            depots.Add(root);
+        }
+        return depots;
     }
 }

@@ -172,7 +172,7 @@ public partial class WashbayInvoicingService : IWashbayInvoicingService
                 using var doc = JsonDocument.Parse(body);
                 foreach (var prop in doc.RootElement.EnumerateObject())
                 {
-                    if (string.Equals(prop.Name, "remoteOrderNo", StringComparison.OrdinalIgnoreCase) && prop.Value.ValueKind == JsonValueKind.Number)
+                    if (string.Equals(prop.Name, "orderNo", StringComparison.OrdinalIgnoreCase) && prop.Value.ValueKind == JsonValueKind.Number)
                         remoteOrderNo = prop.Value.GetInt32();
                     else if (string.Equals(prop.Name, "message", StringComparison.OrdinalIgnoreCase) && prop.Value.ValueKind == JsonValueKind.String)
                         result.Message = prop.Value.GetString();

@@ -15,7 +15,7 @@ public class TfnApi : IStubApi
 {
     public void Map(IEndpointRouteBuilder app)
     {
-        app.MapPost("/Tfn/token", async (HttpRequest request, Store store) =>
+        app.MapPost("/Tfn/api/token", async (HttpRequest request, Store store) =>
         {
             var form = await request.ReadFormAsync();
             var user = store.List("Tfn/users").LastOrDefault(u => u["username"]?.ToString() == form["username"].ToString());

@@ -25,7 +25,7 @@ public class PreTripTests(TestApp app)
     [Fact]
     public async Task A_template_is_built_with_questions_and_trucks_edited_dispatched_and_its_inspections_read_back()
     {
-        await SeedFleetAsync();
+        await SeedFleetAsync(@" UPDATE telegram_truck_sessions SET telegram_chat_id = 556; DELETE FROM companyinfo; INSERT INTO companyinfo (COMPANYCODE, telegram_bot_token) VALUES (1, '123:BOT');");
         var client = app.CreateClient();
 
         var lookups = await client.GetFromJsonAsync<JsonElement>("/api/pretrip/lookups");
@@ -60,6 +60,9 @@ public class PreTripTests(TestApp app)
         await client.PostAsync($"/api/pretrip/templates/{id}/dispatch-now", null);
         var inspections = (await client.GetFromJsonAsync<JsonElement>("/api/pretrip/inspections?regno=R1&status=PENDING")).EnumerateArray().ToList();
         int inspectionId = Assert.Single(inspections).GetProperty("id").GetInt32();
+        var sent = JsonDocument.Parse(await new HttpClient().GetStringAsync($"{app.StubsUrl}/_store/Telegram/messages")).RootElement.EnumerateArray().Last(m => m.GetProperty("chat_id").GetString() == "556");
+        Assert.Contains("`T01` (R1)", sent.GetProperty("text").GetString());
+        Assert.Equal($"pretrip_start:{TestApp.DatabaseName}:{inspectionId}", sent.GetProperty("reply_markup").GetProperty("inline_keyboard")[0][0].GetProperty("callback_data").GetString());
         Assert.Equal("Renamed", inspections[0].GetProperty("templateName").GetString());
 
         await using (var db = app.Db())

@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Http;
 
 namespace Talnomex.Dashboard.Backend.Tests.Washbays;
 
@@ -60,5 +62,39 @@ public class IntercompanyWashbayTests(TestApp app)
         Assert.Equal(sisterInvNo, (string)order.SINVNO);
         Assert.Equal(460m, (decimal)order.SINVINCL);
         Assert.Equal("WBSIS", (string)order.SUPPLIERCODE);
+    }
+
+    /// <summary>
+    /// A company (a second database, chosen by header) orders at a depot of its sister, the test
+    /// company, whose intercompany API it reaches over HTTP with a key the sister issued.
+    /// </summary>
+    [Fact]
+    public async Task An_order_at_a_sister_depot_reached_through_its_api_keeps_the_sisters_order_number()
+    {
+        var ownDb = TestApp.DatabaseName + "_wbapi";
+        await app.CreateCompanyDatabaseAsync(ownDb);
+        await using (var own = app.Db(ownDb))
+            await own.ExecuteAsync(@"
+                INSERT INTO intercompany_partners (partner_name, washbay_supplier_code, api_url, api_key) VALUES ('Api Sister', 'WBAPI', 'http://sister', 'wb-api-key');
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME, st_onlinelink, st_supplier, st_depotcode) VALUES (9104, 'Api Link', 'Y', 'WBAPI', '9105');");
+        await using (var sister = app.Db())
+            await sister.ExecuteAsync(@"
+                DELETE FROM washbay_depots WHERE DEPOTCODE = 9105; DELETE FROM external_api_credentials WHERE api_key = 'wb-api-key';
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (9105, 'Api Sister Bay');
+                INSERT INTO external_api_credentials (sub_code, client_name, api_key) VALUES ('APICO', 'Own Co', 'wb-api-key');");
+        var signedIn = await WashbayOrderTests.SignedInAsync(app);
+        await using var ownApp = app.WithWebHostBuilder(b => b.ConfigureServices(s => s.ConfigureAll<HttpClientFactoryOptions>(o =>
+            o.HttpMessageHandlerBuilderActions.Add(h => h.PrimaryHandler = app.Server.CreateHandler()))));
+        var client = ownApp.CreateClient();
+        client.DefaultRequestHeaders.Authorization = signedIn.DefaultRequestHeaders.Authorization;
+        client.DefaultRequestHeaders.Add("X-Company-Database", ownDb);
+
+        var body = await (await client.PostAsJsonAsync("/api/washbays/create", new { horseRegNo = "API1GP", orderDate = "2025-06-02", depotCode = 9104, amount = 300, orderCostPrice = 250 }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(body.GetProperty("interCompanyPushed").GetBoolean(), body.ToString());
+        await using var check = app.Db(ownDb);
+        var remoteNo = await check.ExecuteScalarAsync<string>("SELECT PASTELREF FROM washbaytrans WHERE ORDERNO = @orderNo", new { orderNo = body.GetProperty("orderNo").GetInt32() });
+        await using var sisterCheck = app.Db();
+        Assert.Equal(("APICO", 250m), await sisterCheck.QuerySingleAsync<(string, decimal)>("SELECT SUBCODE, AMOUNT FROM washbaytrans WHERE ORDERNO = @remoteNo AND DEPOTCODE = 9105", new { remoteNo }));
     }
 }

@@ -10,10 +10,12 @@ namespace Talnomex.Dashboard.Backend.Tests.Washbays;
 public class WashbayTfnTests(TestApp app)
 {
     [Fact]
-    public async Task An_order_at_a_TFN_linked_depot_is_authorised_on_TFN_and_withdrawn_there_when_cancelled()
+    public async Task An_order_at_a_TFN_linked_depot_is_authorised_on_TFN_and_withdrawn_there_and_the_login_syncs_the_wash_depots()
     {
         var store = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
         store.Add("Tfn/users", new JsonObject { ["username"] = "wb-tfn", ["password"] = "pw" });
+        store.Add("Tfn/depots", new JsonObject { ["Number"] = 9104, ["Title"] = "TFN Depot Wash", ["GPSLatitude"] = -26.25, ["Products"] = new JsonArray(
+            new JsonObject { ["ProductCode"] = "TW", ["ProductTitle"] = "Truck Wash" }, new JsonObject { ["ProductCode"] = "D50", ["ProductTitle"] = "Diesel 50ppm" }) });
         await using (var db = app.Db())
             await db.ExecuteAsync(@"
                 DELETE FROM apiservers WHERE apino = 1; DELETE FROM washbay_depots WHERE DEPOTCODE = 9103;
@@ -35,5 +37,28 @@ public class WashbayTfnTests(TestApp app)
 
         (await client.PostAsJsonAsync($"/api/washbays/cancel-order/{orderNo}", new { reason = "No show" })).EnsureSuccessStatusCode();
         Assert.True(sent["IsDeleted"]?.GetValue<bool>());
+
+        // The TFN login the order used lists its customer's depots; the wash depot is kept with its wash product.
+        (await client.PostAsJsonAsync("/api/washbays/tfn/sync-depots", new { })).EnsureSuccessStatusCode();
+        await using var db2 = app.Db();
+        Assert.Equal(("TFN Depot Wash", -26.25, "9103", 2, 1), await db2.QuerySingleAsync<(string, double, string, int, int)>(
+            "SELECT depot_title, gps_latitude, customer_number, total_products_count, washbay_products_count FROM tfn_washbays WHERE depot_number = 9104"));
+        Assert.Equal("TW", await db2.ExecuteScalarAsync<string>("SELECT GROUP_CONCAT(product_code) FROM tfn_washbay_products WHERE depot_number = 9104"));
+    }
+
+    [Fact]
+    public async Task The_washbay_depot_sync_signs_in_to_TFN_and_keeps_the_wash_depots()
+    {
+        var store = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
+        store.Add("Tfn/users", new JsonObject { ["username"] = "wb-sync", ["password"] = "pw" });
+        store.Add("Tfn/depots", new JsonObject { ["Number"] = 9105, ["Title"] = "TFN Sync Wash", ["Products"] = new JsonArray(new JsonObject { ["ProductCode"] = "TW", ["ProductTitle"] = "Truck Wash" }) });
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM apiservers WHERE apino = 1;
+            INSERT INTO apiservers (apino, apiurl, apiuser, apipassword, apiaccount) VALUES (1, @url, 'wb-sync', 'pw', '01/9105');", new { url = app.StubsUrl + "/Tfn" });
+        var client = await WashbayOrderTests.SignedInAsync(app);
+
+        var body = await (await client.PostAsJsonAsync("/api/washbays/sync-depots", new { })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(body.GetProperty("success").GetBoolean(), body.ToString());
+        Assert.Equal("TFN Sync Wash", await db.ExecuteScalarAsync<string>("SELECT depot_title FROM tfn_washbays WHERE depot_number = 9105"));
     }
 }
