@@ -47,4 +47,16 @@ public class ShiftsTests(TerminalApp app)
         Assert.Equal((9600m, 9500m), (tank.GetProperty("openingDip").GetDecimal(), tank.GetProperty("closingDip").GetDecimal()));
         Assert.Matches(@"OPENING DIP:\s+9600\.00 L", body.GetProperty("thermalCashupSlipText").GetString());
     }
+
+    [Fact]
+    public async Task TheGrandTurnoverCountsFuelOnce()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"INSERT INTO workemail (SLNCODE, SLNNAME, EMAIL, PASSWORD) VALUES ('SHIFT3', 'Grand Total', 'grand@karoo.test', 'gt-pass');
+            INSERT INTO truckstop_shift_payments (depotcode, system_module, orderno, invoiceno, payment_type, liters, amount_excl, amount_incl) VALUES (12, 'DIESEL', 9301, 'DSL-9301', 'ACCOUNT', 50, 500, 500);");
+        await app.PostAsync("/api/shifts/open", new { openingCashFloat = 0, userIdentifier = "SHIFT3", password = "gt-pass" });
+        var (_, body) = await app.PostAsync("/api/shifts/close", new { userIdentifier = "SHIFT3", password = "gt-pass" });
+        Assert.True(body.GetProperty("fuelTotalAmount").GetDecimal() >= 500m);
+        Assert.Equal(body.GetProperty("washbayTotalRevenue").GetDecimal(), body.GetProperty("grandTotalTurnover").GetDecimal());
+    }
 }

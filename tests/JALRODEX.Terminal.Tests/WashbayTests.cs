@@ -49,4 +49,29 @@ public class WashbayTests(TerminalApp app)
         var slip = (await app.GetAsync($"/api/washbay/completed-slips?search={orderNo}")).EnumerateArray().Single(s => s.GetProperty("orderNo").GetInt32() == orderNo);
         Assert.Equal("CASH", slip.GetProperty("paymentMethod").GetString());
     }
+
+    [Fact]
+    public async Task AnOfflineWashSyncsItsStageAndItsSlipTakesTheLiveInvoice()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"INSERT INTO washtypes VALUES (33, 'Tipper Wash');
+            INSERT INTO washbay_pricelist (WASHTYPE, DEPOTCODE, FROMDATE, COSTPRICE, STDPRICE, DEBSUBPRICE) VALUES (33, 12, '2020-01-01', 100, 200, 190);");
+        await app.PostAsync("/api/sync/trigger?forceSnapshot=true", new { });
+        await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = true });
+        try
+        {
+            var staged = (await app.PostAsync("/api/washbay/authorize-non-order", new { subCode = "CASH", horseRegNo = "WB 33-GP", washTypeIds = new[] { 33 }, bayNumber = 1 })).Body;
+            await app.PostAsync("/api/washbay/update-status", new { jobId = staged.GetProperty("jobId").GetInt32(), orderNo = staged.GetProperty("orderNo").GetInt32(), status = "rinse" });
+            var done = (await app.PostAsync("/api/washbay/authorize-non-order", new { subCode = "CASH", horseRegNo = "WB 34-GP", washTypeIds = new[] { 33 }, bayNumber = 2 })).Body;
+            await app.PostAsync("/api/washbay/complete", new { jobId = done.GetProperty("jobId").GetInt32(), orderNo = done.GetProperty("orderNo").GetInt32(), paymentMethod = "CASH", amountTendered = 230, driverName = "Bo" });
+        }
+        finally
+        {
+            await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = false });
+        }
+
+        Assert.Equal("RINSE", await db.ExecuteScalarAsync<string>("SELECT a.washstatus FROM washbayauthorized a JOIN washbaytrans w ON w.ORDERNO = a.washorder WHERE w.HORSEREGNO = 'WB 33-GP'"));
+        var slip = Assert.Single((await app.GetAsync("/api/washbay/completed-slips?search=WB 34")).EnumerateArray());
+        Assert.Equal(await db.ExecuteScalarAsync<string>("SELECT CINVNO FROM washbaytrans WHERE HORSEREGNO = 'WB 34-GP'"), slip.GetProperty("invoiceNo").GetString());
+    }
 }

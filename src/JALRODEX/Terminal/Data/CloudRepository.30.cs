@@ -190,7 +190,7 @@ public partial class CloudRepository
                         var wStageData = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(item.PayloadJson, jsonOpts);
                         int jobId = wStageData.TryGetProperty("jobId", out var jid) ? jid.GetInt32() : 0;
                         int wOrderNo = wStageData.TryGetProperty("orderNo", out var jino) ? jino.GetInt32() : item.TempOrderNo ?? 0;
-                        string wStage = wStageData.TryGetProperty("status", out var jst) ? (jst.GetString() ?? "IN_WASH") : "IN_WASH";
+                        string wStage = wStageData.TryGetProperty("Status", out var jst) ? (jst.GetString() ?? "IN_WASH") : "IN_WASH";
                         if (wOrderNo < 0 && tempToLiveOrderMap.TryGetValue(wOrderNo, out var mowo)) wOrderNo = mowo;
                         await UpdateWashbayStageAsync(jobId, wOrderNo, wStage);
                         itemResult.LiveOrderNo = wOrderNo;

@@ -140,7 +140,7 @@ namespace JALRODEX.Terminal.Data
                     {
                         await conn.ExecuteAsync(@"
                         UPDATE local_completed_wash_slips
-                        SET invoice_no = @LiveInv
+                        SET invoice_no = @LiveInv, summary_json = json_set(summary_json, '$.InvoiceNo', @LiveInv)
                         WHERE invoice_no = @TempInv;",
                             new { TempInv = res.TempInvoiceNo, LiveInv = res.LiveInvoiceNo }, tx);
                     }

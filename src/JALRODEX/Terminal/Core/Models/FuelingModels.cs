@@ -402,7 +402,7 @@ namespace JALRODEX.Terminal.Core.Models
         public string DenominationJson { get; set; }
         
         // Grand Gross Site Sales
-        public decimal GrandTotalTurnover => FuelTotalAmount + FacilityFeesCollected + ShowerAndWalkinVouchers + WashbayTotalRevenue + ShopCashSales + ShopCardSales + ShopDebtorSales;
+        public decimal GrandTotalTurnover => FuelTotalAmount + FacilityFeesCollected + ShowerAndWalkinVouchers + WashOnlyTotalRevenue + ShopCashSales + ShopCardSales + ShopDebtorSales;
         /// <summary>
         /// Both cash and card must be within 50 cents, exclusive. A variance of exactly 0.50 in
         /// either one fails the balance check.
