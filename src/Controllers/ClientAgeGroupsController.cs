@@ -299,7 +299,7 @@ public class ClientAgeGroupsController : ControllerBase
 
             // Check if record exists
             var existing = await connection.QueryFirstOrDefaultAsync<ClientAgeGroupItemDto>(
-                "SELECT id, group_code, group_name, description, is_active FROM client_age_analysis_groups WHERE id = @Id;",
+                "SELECT id, group_code AS GroupCode, group_name AS GroupName, description, is_active FROM client_age_analysis_groups WHERE id = @Id;",
                 new { Id = id });
 
             if (existing == null)
@@ -359,7 +359,7 @@ public class ClientAgeGroupsController : ControllerBase
 
             // Look up group code for the audit trail / error message before deletion.
             var existing = await connection.QueryFirstOrDefaultAsync<ClientAgeGroupItemDto>(
-                "SELECT id, group_code, group_name FROM client_age_analysis_groups WHERE id = @Id;",
+                "SELECT id, group_code AS GroupCode, group_name AS GroupName FROM client_age_analysis_groups WHERE id = @Id;",
                 new { Id = id });
 
             if (existing == null)

@@ -113,7 +113,7 @@ namespace Talnomex.Dashboard.Backend.Services
             // Step 2: Supplementary dropdowns (non-critical: fail gracefully)
             try
             {
-                var sitesCmd = "SELECT CAST(CODE AS CHAR) AS Code, DESCRIPTION AS Name FROM sites WHERE COALESCE(SUSPENDED, 'N') != 'Y' ORDER BY DESCRIPTION";
+                var sitesCmd = "SELECT CAST(CODE AS CHAR) AS Code, DESCRIPTION AS Description FROM sites WHERE COALESCE(SUSPENDED, 'N') != 'Y' ORDER BY DESCRIPTION";
                 var sites = await connection.QueryAsync<LookupItemDto>(sitesCmd);
                 dto.Sites = sites.ToList();
             }
@@ -121,7 +121,7 @@ namespace Talnomex.Dashboard.Backend.Services
             
             try
             {
-                var costsCmd = "SELECT CAST(CODE AS CHAR) AS Code, DESCRIPTION AS Name FROM costgroups WHERE COALESCE(SUSPENDED, 'N') != 'Y' ORDER BY DESCRIPTION";
+                var costsCmd = "SELECT CAST(CODE AS CHAR) AS Code, DESCRIPTION AS Description FROM costgroups WHERE COALESCE(SUSPENDED, 'N') != 'Y' ORDER BY DESCRIPTION";
                 var costGroups = await connection.QueryAsync<LookupItemDto>(costsCmd);
                 dto.CostGroups = costGroups.ToList();
             }
@@ -129,7 +129,7 @@ namespace Talnomex.Dashboard.Backend.Services
             
             try
             {
-                var vehTypesCmd = "SELECT CAST(CODE AS CHAR) AS Code, DESCRIPTION AS Name FROM vehcategories WHERE COALESCE(SUSPENDED, 'N') != 'Y' ORDER BY DESCRIPTION";
+                var vehTypesCmd = "SELECT CAST(CODE AS CHAR) AS Code, DESCRIPTION AS Description FROM vehcategories WHERE COALESCE(SUSPENDED, 'N') != 'Y' ORDER BY DESCRIPTION";
                 var vehTypes = await connection.QueryAsync<LookupItemDto>(vehTypesCmd);
                 dto.VehTypesList = vehTypes.ToList();
             }
@@ -137,7 +137,7 @@ namespace Talnomex.Dashboard.Backend.Services
             
             try
             {
-                var vehGroupsCmd = "SELECT CAST(CODE AS CHAR) AS Code, DESCRIPTION AS Name FROM vehgroups WHERE COALESCE(SUSPENDED, 'N') != 'Y' ORDER BY DESCRIPTION";
+                var vehGroupsCmd = "SELECT CAST(CODE AS CHAR) AS Code, DESCRIPTION AS Description FROM vehgroups WHERE COALESCE(SUSPENDED, 'N') != 'Y' ORDER BY DESCRIPTION";
                 var vehGroups = await connection.QueryAsync<LookupItemDto>(vehGroupsCmd);
                 dto.VehGroups = vehGroups.ToList();
             }
@@ -146,7 +146,7 @@ namespace Talnomex.Dashboard.Backend.Services
             try
             {
                 var suppliersCmd = @"
-                    SELECT CRNUMBER AS Code, CRNAME AS Name 
+                    SELECT CRNUMBER AS Code, CRNAME AS Description 
                     FROM subgeneralinfo 
                     WHERE (SUBTYPES = 1 OR SUBTYPES = '1') AND COALESCE(SUSPENDED, 'N') != 'Y' 
                     ORDER BY CRNAME";
@@ -159,10 +159,10 @@ namespace Talnomex.Dashboard.Backend.Services
             {
                 var driversCmd = @"
                     SELECT DRIVERNO AS Code, 
-                           TRIM(CONCAT(DRIVERNO, ' - ', COALESCE(DRIVERNAMES, ''), ' ', COALESCE(DRIVERSURENAME, ''))) AS Name 
+                           TRIM(CONCAT(DRIVERNO, ' - ', COALESCE(DRIVERNAMES, ''), ' ', COALESCE(DRIVERSURENAME, ''))) AS Description 
                     FROM drivers 
                     WHERE UPPER(TRIM(COALESCE(DRIVERSUSPENDED, 'N'))) != 'Y' 
-                    ORDER BY Name";
+                    ORDER BY Description";
                 var drivers = await connection.QueryAsync<LookupItemDto>(driversCmd);
                 dto.Drivers = drivers.ToList();
             }
@@ -171,7 +171,7 @@ namespace Talnomex.Dashboard.Backend.Services
             try
             {
                 var tanksCmd = @"
-                    SELECT CAST(TankNo AS CHAR) AS Code, TankName AS Name 
+                    SELECT CAST(TankNo AS CHAR) AS Code, TankName AS Description 
                     FROM dieselstock 
                     WHERE DepotCode = @DepotCode AND COALESCE(Suspended, 'N') != 'Y' 
                     ORDER BY TankName";

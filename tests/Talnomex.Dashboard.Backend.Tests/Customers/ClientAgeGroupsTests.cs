@@ -28,7 +28,9 @@ public class ClientAgeGroupsTests(TestApp app)
 
         using (var group = JsonDocument.Parse(await client.GetStringAsync($"/api/clientagegroups/{id}")))
             Assert.Equal(1, group.RootElement.GetProperty("group").GetProperty("linkedClientsCount").GetInt32());
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync($"/api/clientagegroups/{id}")).StatusCode);
+        var linked = await client.DeleteAsync($"/api/clientagegroups/{id}");
+        Assert.Equal(HttpStatusCode.BadRequest, linked.StatusCode);
+        Assert.Contains("Group 'NORTH' because", JsonDocument.Parse(await linked.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
 
         await using (var db = app.Db())
             await db.ExecuteAsync("DELETE FROM client_age_analysis_links WHERE deb_code = 'AG1'");

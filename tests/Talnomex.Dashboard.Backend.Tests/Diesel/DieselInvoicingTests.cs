@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Dapper;
 
 namespace Talnomex.Dashboard.Backend.Tests.Diesel;
@@ -34,5 +35,17 @@ public class DieselInvoicingTests(TestApp app)
 
         var again = await client.PostAsJsonAsync("/api/invoices/order-supplier-invoice", invoice);
         Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+    }
+
+    [Fact]
+    public async Task The_order_details_name_each_dropdown_entry()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM dieseltrans WHERE ODERNO = 88102; DELETE FROM sites WHERE CODE = 882;
+                INSERT INTO dieseltrans (ODERNO, HORSEREGNO) VALUES (88102, 'HX102GP'); INSERT INTO sites (CODE, DESCRIPTION, SUSPENDED) VALUES (882, 'Vaal Yard', 'N');");
+
+        using var details = JsonDocument.Parse(await app.CreateClient().GetStringAsync("/api/invoices/order-details/88102"));
+        var site = details.RootElement.GetProperty("sites").EnumerateArray().Single(s => s.GetProperty("code").GetString() == "882");
+        Assert.Equal("Vaal Yard", site.GetProperty("description").GetString());
     }
 }

@@ -48,10 +48,11 @@ public class LoadsTests(TestApp app)
 
         await using (var db = app.Db())
         {
-            var load = await db.QuerySingleAsync("SELECT CINVTONS, CINVRATE, CINVSUBT, CINVVATPERC, SUBCODE, SINVRATE, SINVVAT, SINVTOTAL FROM loadcons WHERE LOADCONNO = @id", new { id });
+            var load = await db.QuerySingleAsync("SELECT CINVTONS, CINVRATE, CINVSUBT, CINVVATPERC, CINVTOTAL, SUBCODE, SINVRATE, SINVVAT, SINVTOTAL FROM loadcons WHERE LOADCONNO = @id", new { id });
             Assert.Equal(34m, (decimal)load.CINVTONS); // weighbridge tons, the contract invoices on loading
             Assert.Equal(15300m, (decimal)load.CINVSUBT);
             Assert.Equal(15m, (decimal)load.CINVVATPERC);
+            Assert.Equal(17595m, (decimal)load.CINVTOTAL); // 15300 plus 15% VAT
             Assert.Equal("LTSUB", (string)load.SUBCODE);
             Assert.Equal(400m, (decimal)load.SINVRATE); // price type 1: the sub price
             Assert.Equal(15640m, (decimal)load.SINVTOTAL);
