@@ -905,7 +905,7 @@ CREATE TABLE IF NOT EXISTS jobcards (
     CAPTUREDATE DATETIME NULL,
     CAPTUREUSER VARCHAR(50) NULL,
     TRUCKREGNO VARCHAR(20) NULL,
-    FLEETNO VARCHAR(15) NULL,
+    FLEETNO VARCHAR(20) NULL,
     REFERENCENO VARCHAR(50) NULL,
     DOCKETNO VARCHAR(50) NULL,
     ACCOUNTCODE VARCHAR(20) NULL,
@@ -1258,6 +1258,7 @@ CREATE TABLE IF NOT EXISTS pretrip_inspections (
     driver_id VARCHAR(20) NULL,
     driver_name VARCHAR(100) NULL,
     driver_license_no VARCHAR(50) NULL,
+    driver_license_scanned_barcode VARCHAR(255) NULL,
     driver_phone VARCHAR(30) NULL,
     odometer_reading INT NULL,
     has_problems TINYINT NULL DEFAULT 0,
@@ -1548,7 +1549,7 @@ CREATE TABLE IF NOT EXISTS driverinfo (
 -- Asset transactions.
 CREATE TABLE IF NOT EXISTS asset_financial_journals (
     AutoNo INT AUTO_INCREMENT PRIMARY KEY,
-    JournalNo VARCHAR(30) NULL,
+    JournalNo VARCHAR(50) NULL,
     JournalDate DATE NULL,
     Period INT NULL,
     FinancialYear INT NULL,
@@ -2573,11 +2574,14 @@ CREATE TABLE IF NOT EXISTS tolltrans (
     SITECODE INT NULL
 );
 
+-- DATECAPTURED (the load details' name) is the scan date, SCANDATE.
 CREATE TABLE IF NOT EXISTS scancsloads (
     AUTONO INT AUTO_INCREMENT PRIMARY KEY,
     LOADCONNO INT NULL,
     SCANTYPE INT NULL,
     SCANDATE DATETIME NULL,
+    DATECAPTURED DATETIME AS (SCANDATE) VIRTUAL,
+    FILETYPE INT NULL,
     FILEDISPLAYNAME VARCHAR(255) NULL,
     FILENAME LONGBLOB NULL,
     archived VARCHAR(1) NULL DEFAULT 'N',
@@ -2817,7 +2821,8 @@ CREATE TABLE IF NOT EXISTS invoice_adjustments (
 
 CREATE TABLE IF NOT EXISTS commodities (
     NO INT AUTO_INCREMENT PRIMARY KEY,
-    NAME VARCHAR(100) NULL
+    NAME VARCHAR(100) NULL,
+    UNITNUMBER VARCHAR(20) NULL
 );
 -- Lookups of the transport contract screen (period types, warehouses).
 CREATE TABLE IF NOT EXISTS periodtypes (NO INT PRIMARY KEY, NAME VARCHAR(50) NULL);
@@ -3363,7 +3368,9 @@ CREATE TABLE IF NOT EXISTS jobcardsuppinv (
     TOTALVAT DECIMAL(18,2) NULL DEFAULT 0,
     TOTALINCL DECIMAL(18,2) NULL DEFAULT 0,
     TOTALPAID DECIMAL(18,2) NULL DEFAULT 0,
-    TOTALCREDIT DECIMAL(18,2) NULL DEFAULT 0
+    TOTALCREDIT DECIMAL(18,2) NULL DEFAULT 0,
+    SUPPCODE VARCHAR(20) NULL,
+    TOTALCOSTVAT DECIMAL(18,2) NULL DEFAULT 0
 );
 
 -- Monthly maintenance budget that purchase order approval measures spend against.
@@ -3846,6 +3853,9 @@ ALTER TABLE apiservers ADD COLUMN IF NOT EXISTS apiorderprefix VARCHAR(20) NULL;
 ALTER TABLE apiserverschild ADD COLUMN IF NOT EXISTS apiserverno INT NULL,
     ADD COLUMN IF NOT EXISTS subcontractorno VARCHAR(20) NULL,
     ADD COLUMN IF NOT EXISTS subsregno VARCHAR(20) NULL;
+-- The subcontractor desk chat that a load dispatch falls back to (TelegramBotService.DispatchLoadAsync).
+ALTER TABLE subgeneralinfo ADD COLUMN IF NOT EXISTS telegram_chat_id BIGINT NULL,
+    ADD COLUMN IF NOT EXISTS telegram_group_title VARCHAR(255) NULL;
 -- end area: messaging
 
 -- area: washbays

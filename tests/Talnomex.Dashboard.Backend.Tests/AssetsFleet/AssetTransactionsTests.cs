@@ -95,4 +95,11 @@ public class AssetTransactionsTests(TestApp app)
         foreach (var type in lookups.GetProperty("shiftTypes").EnumerateArray())
             Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"{Api}/shift-changes", new { shiftDate = "2026-04-01", regNo = "SHF2GP", shiftType = type.GetString() })).StatusCode);
     }
+
+    [Fact]
+    public async Task A_journal_of_a_long_registration_is_numbered_from_it()
+    {
+        var created = await (await app.CreateClient().PostAsJsonAsync($"{Api}/financial-journals", new { journalDate = "2026-03-11", regNo = "kcb123456zdgp" })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.StartsWith("JNL-KCB123456ZDGP-", created.GetProperty("journalNo").GetString());
+    }
 }

@@ -90,4 +90,15 @@ public class TransportContractsTests(TestApp app)
         var setup = await client.GetFromJsonAsync<JsonElement>($"{Base}/7312/import-setup");
         Assert.Equal(new[] { "C", "AB" }, setup.EnumerateArray().Select(s => s.GetProperty("excelColumn").GetString()));
     }
+
+    [Fact]
+    public async Task A_new_commodity_keeps_its_unit_number()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM commodities WHERE NAME = 'Chrome Ore'");
+        var response = await app.CreateClient().PostAsJsonAsync($"{Base}/lookup/commodity", new { name = "Chrome Ore", itemCode = "CHR1", store = "2", unitNumber = "UN1759", density = 1.5 });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        await using var check = app.Db();
+        Assert.Equal("UN1759", await check.ExecuteScalarAsync<string>("SELECT UNITNUMBER FROM commodities WHERE NAME = 'Chrome Ore'"));
+    }
 }

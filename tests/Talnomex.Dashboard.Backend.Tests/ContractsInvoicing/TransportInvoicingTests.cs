@@ -113,4 +113,16 @@ public class TransportInvoicingTests(TestApp app)
         var load = report.GetProperty("loadBreakdowns").EnumerateArray().Single(l => l.GetProperty("consignmentNo").GetInt32() == 74002);
         Assert.Equal(("TON_X_RATE", 12000m), (load.GetProperty("pricingMethod").GetString(), load.GetProperty("calculatedRevenue").GetDecimal()));
     }
+
+    [Fact]
+    public async Task Load_details_list_the_scanned_documents_of_the_load()
+    {
+        await SeedAsync();
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM scancsloads WHERE LOADCONNO = 74001; INSERT INTO scancsloads (LOADCONNO, SCANTYPE, SCANDATE, FILEDISPLAYNAME) VALUES (74001, 1, '2026-03-03', 'POD 74001.pdf')");
+        var details = await app.CreateClient().GetFromJsonAsync<JsonElement>($"{Base}/load-details/74001");
+        var doc = Assert.Single(details.GetProperty("scanDocs").EnumerateArray());
+        Assert.Equal("POD 74001.pdf", doc.GetProperty("FILEDISPLAYNAME").GetString());
+        Assert.StartsWith("2026-03-03", doc.GetProperty("DATECAPTURED").GetString());
+    }
 }

@@ -111,4 +111,11 @@ public class JobCardsTests(TestApp app)
         Assert.Equal("TYRE REPAIR", record.GetProperty("DetailCostDescriptionName").GetString());
         Assert.Equal(1234.57m, record.GetProperty("DetailTotalExcl").GetDecimal());
     }
+
+    [Fact]
+    public async Task A_card_takes_a_fleet_number_as_long_as_the_truck_register_holds()
+    {
+        var created = await app.CreateClient().PostAsJsonAsync("/api/jobcards/create-full", new { header = new { TRUCKREGNO = "FLT1GP", FLEETNO = "NORTH-HORSE-0042", JOBCARDDATE = "2026-03-10" } });
+        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+    }
 }

@@ -124,4 +124,13 @@ public class MaintenanceInvoicingTests(TestApp app)
         Assert.Contains("COAL HAULERS", pdf);
         Assert.Contains("2,300.00", pdf);
     }
+
+    [Fact]
+    public async Task Notes_on_an_invoice_that_is_not_on_file_are_issued()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+        foreach (var (kind, no) in new[] { ("credit", "CN-9"), ("debit", "DN-9") })
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"{Api}/supplier-{kind}-note", new { supplierCode = "S1", originalInvoiceNo = "PAPER-1", docNo = no, docDate = "2026-12-05", finPeriod = 202612, amountExcl = 100m, vatAmount = 15m, reason = "Paper invoice" })).StatusCode);
+    }
 }

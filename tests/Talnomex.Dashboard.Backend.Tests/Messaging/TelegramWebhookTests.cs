@@ -134,4 +134,33 @@ public class TelegramWebhookTests(TestApp app)
         await client.SendAsync(signed);
         Assert.Contains("`9904`", Assert.Single(await SentToAsync("Telegram/messages", 9904)).GetProperty("text").GetString());
     }
+
+    [Fact]
+    public async Task A_subcontractor_load_is_dispatched_to_the_subcontractor_desk_chat()
+    {
+        await SetUpBotAsync();
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM subgeneralinfo WHERE CRNUMBER = 'SUBT1'; DELETE FROM loadcons WHERE LOADCONNO = 7301;
+                INSERT INTO subgeneralinfo (CRNUMBER, telegram_chat_id, telegram_group_title) VALUES ('SUBT1', 9904, 'Sub desk');
+                INSERT INTO loadcons (LOADCONNO, REGNO, SUBCODE) VALUES (7301, 'SUB1GP', 'SUBT1')");
+        var result = await (await app.CreateClient().PostAsync("/api/telegram/loads/7301/dispatch", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("SUB_GROUP", result.GetProperty("recipientType").GetString());
+        Assert.Contains("SUBCONTRACTOR LOAD ALLOCATED", (await SentToAsync("Telegram/messages", 9904)).Last().GetProperty("text").GetString());
+    }
+
+    [Fact]
+    public async Task A_pre_trip_licence_photo_is_logged_on_the_inspection()
+    {
+        await SetUpBotAsync();
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM pretrip_inspections WHERE id = 9401; INSERT INTO pretrip_inspections (id, regno, status) VALUES (9401, 'PT1GP', 'IN_PROGRESS');
+                INSERT INTO telegram_user_states (chat_id, company_db, state_action, entity_id, created_at, expires_at) VALUES (9905, @Db, 'PRETRIP_DRIVER_AUTH', '9401', NOW(), NOW() + INTERVAL 1 HOUR)", new { Db });
+        await new HttpClient().PostAsJsonAsync($"{app.StubsUrl}/_store/Telegram/files", new { file_id = "LIC-9905", file_path = "photos/lic.jpg", content_base64 = "/9j/4AAQ" });
+
+        await app.CreateClient().PostAsJsonAsync($"/api/telegram/webhook/{Db}", new { update_id = 5, message = new { message_id = 13, from = new { id = 9905 }, chat = new { id = 9905 }, photo = new[] { new { file_id = "LIC-9905", width = 640, height = 480 } } } });
+
+        Assert.Contains("License photo received", (await SentToAsync("Telegram/messages", 9905)).Last().GetProperty("text").GetString());
+        await using var check = app.Db();
+        Assert.Equal("LIC-9905", await check.ExecuteScalarAsync<string>("SELECT driver_license_scanned_barcode FROM pretrip_inspections WHERE id = 9401"));
+    }
 }
