@@ -66,6 +66,11 @@ public class LoadsTests(TestApp app)
         using var price = JsonDocument.Parse(await client.GetStringAsync("/api/loads/planner/contract-price?contractNo=1701&loadedDate=2026-07-01&regNo=LT02GP"));
         Assert.Equal(500m, price.RootElement.GetProperty("clientRate").GetDecimal());
         Assert.Equal(420m, price.RootElement.GetProperty("subRate").GetDecimal());
+
+        await using (var db = app.Db()) await db.ExecuteAsync("UPDATE clients SET INVVAT = 'Y' WHERE DEB_CODE = 'AGR17'");
+        var adHoc = await CaptureAsync(client, new { contractNo = -1, debCode = "AGR17", loadedDate = "2026-05-06", regNo = "LT02GP", cinvTons = 10, cinvRate = 100 });
+        await using (var db = app.Db())
+            Assert.Equal(1150m, await db.ExecuteScalarAsync<decimal>("SELECT CINVTOTAL FROM loadcons WHERE LOADCONNO = @adHoc", new { adHoc })); // the client's VAT flag
     }
 
     [Fact]
