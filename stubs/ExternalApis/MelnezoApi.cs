@@ -4,7 +4,10 @@
 // Melnezo's error codes for a blank token, a duplicate create or an order that isn't open); depots,
 // products and invoice PDFs are read from "Melnezo/depots" (items {"DepotNumber", "DepotName",
 // "Discount"}), "Melnezo/products" (items {"ProductCode", "ProductDescription"}) and "Melnezo/invoices"
-// (items {"invoiceref", "pdf_base64"}), put in the Store by the person or test running it.
+// (items {"invoiceref", "pdf_base64"}), put in the Store by the person or test running it. Status "O" is
+// open, "CL" cancelled and "C" dispensed: a dispensed order (with "dispenselitres", "unitprice", "total",
+// "odometer", "dispensedate", "invoiceref") is added to "Melnezo/orders" the same way. OrderStatus finds
+// an order by custorderref (MelnezoService) or orderno (the invoice pull, which sends "apitoken").
 using System.Text.Json.Nodes;
 
 namespace ExternalApis;
@@ -29,7 +32,7 @@ public class MelnezoApi : IStubApi
                 switch (action)
                 {
                     case "CREATE":
-                        if (existing != null && existing["status"]?.ToString() != "C") return Answer(custRef, "", "", "F", "04");
+                        if (existing != null && existing["status"]?.ToString() != "CL") return Answer(custRef, "", "", "F", "04");
                         var created = store.Add("Melnezo/orders", new JsonObject
                         {
                             ["env"] = env,
@@ -54,7 +57,7 @@ public class MelnezoApi : IStubApi
                         return Answer(custRef, existing["ordernumber"]?.ToString() ?? "", existing["pin"]?.ToString() ?? "", "S", "");
                     case "CANCEL":
                         if (existing == null || existing["status"]?.ToString() != "O") return Answer(custRef, "", "", "F", "05");
-                        existing["status"] = "C";
+                        existing["status"] = "CL";
                         return Answer(custRef, existing["ordernumber"]?.ToString() ?? "", existing["pin"]?.ToString() ?? "", "S", "");
                     default:
                         return Answer(custRef, "", "", "F", "99");
@@ -64,8 +67,8 @@ public class MelnezoApi : IStubApi
             app.MapPost(prefix + "/app/datacol/MelneZo/OrderStatus", async (HttpRequest request, Store store) =>
             {
                 var query = (await JsonNode.ParseAsync(request.Body))?["order"] as JsonObject ?? new JsonObject();
-                if (string.IsNullOrWhiteSpace(query["token"]?.ToString())) return Results.Unauthorized();
-                var custRef = query["custorderref"]?.ToString() ?? "";
+                if (string.IsNullOrWhiteSpace((query["token"] ?? query["apitoken"])?.ToString())) return Results.Unauthorized();
+                var custRef = (query["custorderref"] ?? query["orderno"])?.ToString() ?? "";
                 var found = store.List("Melnezo/orders")
                     .LastOrDefault(o => o["env"]?.ToString() == env && o["custorderref"]?.ToString() == custRef);
                 if (found == null) return Results.Json(new JsonObject { ["order"] = null });
@@ -78,7 +81,10 @@ public class MelnezoApi : IStubApi
                         ["status"] = found["status"]?.ToString(),
                         ["dispensedate"] = found["dispensedate"]?.ToString() ?? "",
                         ["dispenselitres"] = found["dispenselitres"]?.ToString() ?? "0",
-                        ["invoiceref"] = found["invoiceref"]?.ToString() ?? ""
+                        ["invoiceref"] = found["invoiceref"]?.ToString() ?? "",
+                        ["unitprice"] = found["unitprice"]?.ToString(),
+                        ["total"] = found["total"]?.ToString(),
+                        ["odometer"] = found["odometer"]?.ToString()
                     }
                 });
             });

@@ -2,8 +2,10 @@
 // the bucket "Tfn/users" (items {"username", "password", "customers": [customer numbers the login may
 // use; none = any]}), depots in "Tfn/depots" ({"Number", "Title", "Products": [{"ProductCode",
 // "ProductTitle"}]}), sub-account balances in "Tfn/balances" ({"CustomerNumber", "AccountBalance",
-// "AccountAvailableBalance"}) and pump transactions in "Tfn/transactions" (TFN transaction details
-// with "CustomerNumber", "CapturedDate", "UtilisedOrders", ...), all put in the Store by the person or
+// "AccountAvailableBalance"}), pump transactions in "Tfn/transactions" (TFN transaction details
+// with "CustomerNumber", "CapturedDate", "UtilisedOrders", ...) and product prices in "Tfn/prices"
+// ({"ProductCode", "SupplierNumber" (the depot number, as text), "Price", "SpecificPricing": [{"Description",
+// "Price", "CurrencySymbol"}]}), all put in the Store by the person or
 // test running it. Vehicles ("Tfn/vehicles"), drivers ("Tfn/drivers") and orders ("Tfn/orders") are
 // what the service registered; an order is refused as TFN refuses it: unknown vehicle, litres over
 // the tank size, a depot that does not sell the product, or an unknown driver cellphone.
@@ -86,6 +88,10 @@ public class TfnApi : IStubApi
 
         app.MapGet("/Tfn/api/Depots", (HttpRequest request, Store store) =>
             Refuse(request, store, request.Query["customerNumber"]) ?? Results.Json(new JsonArray(store.List("Tfn/depots").Select(Copy).ToArray())));
+
+        app.MapGet("/Tfn/api/Pricing", (HttpRequest request, Store store) =>
+            Refuse(request, store, request.Query["customerNumber"]) ?? Results.Json(new JsonArray(store.List("Tfn/prices")
+                .Where(p => p["ProductCode"]?.ToString() == request.Query["productCode"].ToString()).Select(Copy).ToArray())));
 
         app.MapGet("/Tfn/api/Drivers", (HttpRequest request, Store store) =>
             Refuse(request, store, request.Query["customerNumber"]) ?? Results.Json(new JsonArray(store.List("Tfn/drivers")

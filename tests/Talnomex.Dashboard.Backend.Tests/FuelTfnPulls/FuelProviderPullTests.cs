@@ -84,6 +84,37 @@ public class FuelProviderPullTests(TestApp app)
     }
 
     [Fact]
+    public async Task Rps_Tffl_and_Melnezo_pulls_settle_the_order_at_what_the_provider_dispensed()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM companyinfo; INSERT INTO companyinfo (COMPANYNAME, disable_all_api_pull) VALUES ('Haul Co', 'N');
+                DELETE FROM apiservers WHERE apino IN (5, 6, 10); INSERT INTO apiservers (apino, apikey) VALUES (10, 'rps-k'), (6, 'tffl-k'), (5, 'mz-k');
+                DELETE FROM diesel_depots WHERE DEPOTCODE IN (91, 92, 93);
+                INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, RPSLink, tfflonlinelink, melnezoonlinelink) VALUES (91, 'RPS', 'Y', 'N', 'N'), (92, 'TFFL', 'N', 'Y', 'N'), (93, 'MZ', 'N', 'N', 'Y');
+                DELETE FROM dieseltrans WHERE DEPOTCODE IN (91, 92, 93) OR ODERNO IN (9501, 9502, 9503);
+                INSERT INTO dieseltrans (ODERNO, ORDERDATE, DEPOTCODE, SUBCODE, HORSEREGNO, ORDERLITER, DEPOTPRICE, ORDERAMOUNT, PASTELREF, INVOICED, SINVOICED, CANCELORDER) VALUES
+                    (9501, CURDATE(), 91, 'SUB2', 'RP11GP', 100, 20, 2000, NULL, 'N', 'N', 'N'), (9502, CURDATE(), 92, 'SUB2', 'TF11GP', 100, 20, 2000, NULL, 'N', 'N', 'N'),
+                    (9503, CURDATE(), 93, 'SUB2', 'MZ11GP', 100, 20, 2000, 'MZ9503', 'N', 'N', 'N');");
+        var rps = Store.Add("Rps/orders", new JsonObject { ["order_number"] = "RPS9501", ["status"] = "open" });
+        Store.Add("Rps/transactions", JsonNode.Parse($$"""{"order_id": {{rps["id"]}}, "id": "RTX-1", "volume_dispensed_litres": 90, "cents_per_litre": 1950, "amount_in_cents": 175500, "odometer_recorded": 1200, "dispensed_at": "{{DateTime.Today:yyyy-MM-dd}} 09:00:00"}""")!.AsObject());
+        var tffl = Store.Add("Tffl/orders", new JsonObject { ["orderNumber"] = "TF9502", ["status"] = "OPEN" });
+        Store.Add("Tffl/fills", JsonNode.Parse($$"""{"orderNumber": "TF9502", "actualLitres": 95, "pricePerLiter": 19.8, "resalePrice": 1881, "odometerReading": 8800, "updatedAt": "{{DateTime.Today:yyyy-MM-dd}} 10:00:00"}""")!.AsObject());
+        Store.Add("Melnezo/orders", JsonNode.Parse($$"""{"env": "LIVE", "custorderref": "9503", "status": "C", "dispenselitres": "75", "unitprice": "21.5", "total": "1612.5", "odometer": "5400", "dispensedate": "{{DateTime.Today:yyyy-MM-dd}} 11:00:00", "invoiceref": "MZI-1"}""")!.AsObject());
+        await using (var db = app.Db())
+            await db.ExecuteAsync("UPDATE dieseltrans SET rpsid = @R, PASTELREF = @R WHERE ODERNO = 9501; UPDATE dieseltrans SET PASTELREF = @T WHERE ODERNO = 9502;", new { R = rps["id"]!.ToString(), T = tffl["id"]!.ToString() });
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
+            app.Services.GetRequiredService<ISessionTokenService>().CreateStaffToken("pl1", "pl1@example.com", TestApp.DatabaseName));
+
+        foreach (var provider in new[] { "rps", "tffl", "melnezo" })
+            Assert.Equal(1, JsonDocument.Parse(await (await client.PostAsync($"/api/fuel-pulls/{provider}/pull-invoices", null)).Content.ReadAsStringAsync()).RootElement.GetProperty("processedCount").GetInt32());
+
+        await using var check = app.Db();
+        Assert.Equal(new[] { ("Y", 90m, 1755m, "RTX-1"), ("Y", 95m, 1881m, "TF9502"), ("Y", 75m, 1612.5m, "MZI-1") }, (await check.QueryAsync<(string, decimal, decimal, string)>(
+            "SELECT INVOICED, ORDERLITER, SINVOICEAMOUNT, CRE_INVNO FROM dieseltrans WHERE ODERNO IN (9501, 9502, 9503) ORDER BY ODERNO")).ToArray());
+    }
+
+    [Fact]
     public async Task The_auto_pull_of_an_enabled_provider_settles_the_orders_FMS_reports_filled()
     {
         await using var db = app.Db();

@@ -61,4 +61,19 @@ public class WashbayTfnTests(TestApp app)
         Assert.True(body.GetProperty("success").GetBoolean(), body.ToString());
         Assert.Equal("TFN Sync Wash", await db.ExecuteScalarAsync<string>("SELECT depot_title FROM tfn_washbays WHERE depot_number = 9105"));
     }
+
+    [Fact]
+    public async Task A_TFN_depot_is_priced_from_TFNs_price_of_its_wash_product()
+    {
+        var store = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
+        store.Add("Tfn/users", new JsonObject { ["username"] = "wb-price", ["password"] = "pw" });
+        store.Add("Tfn/prices", new JsonObject { ["ProductCode"] = "W", ["SupplierNumber"] = "9106", ["Price"] = 850.5 });
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM apiservers WHERE apino = 1;
+            INSERT INTO apiservers (apino, apiurl, apiuser, apipassword, apiaccount) VALUES (1, @url, 'wb-price', 'pw', '01/9106');", new { url = app.StubsUrl + "/Tfn" });
+        var client = await WashbayOrderTests.SignedInAsync(app);
+
+        var body = await (await client.GetAsync("/api/washbays/tfn/pricing/9106?productCode=W")).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(850.5, body.GetProperty("finalPrice").GetDouble());
+    }
 }
