@@ -66,13 +66,13 @@ public partial class AccountAllocationController : ControllerBase
         bool fullyAllocated = (invTotal - allocated) <= 0.005m;
         string fullPaidFlag = fullyAllocated ? "Y" : "N";
 
-        // The flag is always rewritten, so removing an allocation can turn a settled invoice back
-        // to "N".
+        // The flag and the balance due are always rewritten, so removing an allocation can turn a
+        // settled invoice back to "N".
         await conn.ExecuteAsync(@"
                 UPDATE audittrans
-                SET FULLPAID = @FullPaid
+                SET FULLPAID = @FullPaid, BALANCEDUE = @Balance
                 WHERE AUTONO = @AutoNo;",
-                new { AutoNo = invoiceAutoNo, FullPaid = fullPaidFlag }, tran);
+                new { AutoNo = invoiceAutoNo, FullPaid = fullPaidFlag, Balance = Math.Max(0, Math.Round(invTotal - allocated, 2)) }, tran);
 
         // Only system type 1 invoices have a linked load record; customer invoices set CPAYED and
         // supplier invoices SPAYED, by trimmed invoice number.

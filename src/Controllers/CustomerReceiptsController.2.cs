@@ -65,7 +65,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COALESCE(TRIM(c.MAINTENANCELINKACCOUNT), '') AS MaintLink,
                         COALESCE(TRIM(ci.DEB_CONTACT_PERSON1), '') AS ContactPerson,
                         COALESCE(TRIM(ci.DEB_TEL_NO1), '') AS Telephone,
-                        COALESCE(NULLIF(TRIM(ci.DEB_STATEMENT_EMAIL), ''), NULLIF(TRIM(c.CLIENTEMAIL), ''), '') AS Email,
+                        COALESCE(NULLIF(TRIM(ci.DEB_STATEMENT_EMAIL), ''), NULLIF(TRIM(ci.DEB_INVOICE_EMAIL), ''), '') AS Email,
                         COALESCE(c.CREDITLIMIT, 0) AS CreditLimit,
                         COALESCE(TRIM(c.SUSPENDED), 'N') AS Suspended
                     FROM clients c

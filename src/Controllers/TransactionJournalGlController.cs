@@ -762,7 +762,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 FROM loadcons l
                 LEFT JOIN truckinfo t ON t.REGISTRATIONO = l.REGNO
                 LEFT JOIN clients cl ON cl.DEB_CODE = l.DEBCODE
-                LEFT JOIN audittrans a ON (a.SYSTEMTYPE = 1 AND a.LOADDIESELORDER = l.LOADCONNO AND a.LOADDIESELORDER > 0)
+                LEFT JOIN audittrans a ON (a.SYSTEMTYPE = 1 AND a.LOADDIESELORDER = l.LOADCONNO AND a.LOADDIESELORDER > 0 AND a.TRANNO = l.CINVOICENO)
                 WHERE l.CANCEL != 'Y'
                   AND (l.CINVSUBT != 0 OR l.CINVTOTAL != 0 OR (l.CINVOICENO IS NOT NULL AND l.CINVOICENO != ''))
                   " + glFilterClause;
@@ -829,7 +829,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 FROM dieseltrans d
                 LEFT JOIN truckinfo t ON t.REGISTRATIONO = d.HORSEREGNO
                 LEFT JOIN diesel_depots dp ON dp.DEPOTCODE = d.DEPOTCODE
-                LEFT JOIN audittrans a ON (a.SYSTEMTYPE = 2 AND a.LOADDIESELORDER = d.ODERNO)
+                LEFT JOIN audittrans a ON (a.SYSTEMTYPE = 2 AND a.LOADDIESELORDER = d.ODERNO AND a.TRANTYPE = 'CI')
                 WHERE d.CANCELORDER != 'Y'
                   AND (d.SUBTOTAL != 0 OR d.TOTAL != 0 OR d.ORDERAMOUNT != 0 OR (d.INVOICENUMBER IS NOT NULL AND d.INVOICENUMBER != ''))
                   " + glFilterClauseDiesel;

@@ -523,12 +523,12 @@ namespace Talnomex.Dashboard.Backend.Services
             // 3. Insert into unalltrans
             var insertSql = @"
                 INSERT INTO unalltrans (
-                    TRANTYPE, TRANNO, ACCOUNT, TRANDATE,
+                    TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD,
                     DEBITAMOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT,
                     QTY, UNITPRICE, SYSTEMTYPE, TRANUSER,
                     SYSTEMDATE, CACCOUNT_EXPORT, BATCHNO_EXPORT, bankaccount
                 ) VALUES (
-                    @TranType, @TranNo, @Account, @TranDate,
+                    @TranType, @TranNo, @Account, @TranDate, @TranPeriod,
                     @DebitAmount, @CreditAmount, @Subtotal, 0.00,
                     1.000, @UnitPrice, @SystemType, @TranUser,
                     CURRENT_DATE(), 'Y', @BatchNoExport, @BankAccount
@@ -543,6 +543,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 TranNo = tranNo,
                 Account = account,
                 TranDate = item.TxDate.Date,
+                TranPeriod = item.TxDate.Year * 100 + item.TxDate.Month,
                 DebitAmount = debitAmount,
                 CreditAmount = creditAmount,
                 Subtotal = item.Amount,

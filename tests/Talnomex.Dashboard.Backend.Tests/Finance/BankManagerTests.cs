@@ -98,4 +98,24 @@ public class BankManagerTests(TestApp app)
             Assert.Equal(("DE", "RCPT-1", 0m, 300m, 1), ((string)receipt.TRANTYPE, (string)receipt.TRANNO, (decimal)receipt.DEBITAMOUNT, (decimal)receipt.CREDITAMOUNT, (int)receipt.SYSTEMTYPE));
         }
     }
+
+    [Fact]
+    public async Task A_posted_bank_receipt_shows_as_unallocated_on_the_customer_age_analysis()
+    {
+        await ResetAsync();
+        long id;
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"DELETE FROM clients WHERE DEB_CODE = 'BMC1'; DELETE FROM clients_info WHERE DEB_CODE = 'BMC1';
+                INSERT INTO clients (DEB_CODE, DEB_NAME) VALUES ('BMC1', 'Bank Client'); INSERT INTO clients_info (DEB_CODE, DEB_NAME, DEB_TYPE) VALUES ('BMC1', 'Bank Client', 0);");
+            id = await db.ExecuteScalarAsync<long>(@"INSERT INTO evo_cashbook (evo_audit_no, entry_type, tx_date, account_code, reference, amount)
+                VALUES (12, 'RECEIPT', '2026-03-09', 'BMC1', 'RCPT-2', 300); SELECT LAST_INSERT_ID();");
+        }
+        var client = CustomerReceiptsTests.StaffClient(app);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"{Api}/transactions/{id}/post-unallocated", null)).StatusCode);
+
+        using var aging = JsonDocument.Parse(await client.GetStringAsync("/api/reports/customers/age-analysis?period=202603&search=BMC1"));
+        var row = Assert.Single(aging.RootElement.GetProperty("customers").EnumerateArray());
+        Assert.Equal((-300m, -300m), (row.GetProperty("unallocatedAmount").GetDecimal(), row.GetProperty("currentAmount").GetDecimal()));
+    }
 }

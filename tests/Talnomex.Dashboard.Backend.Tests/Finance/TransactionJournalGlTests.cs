@@ -49,4 +49,22 @@ public class TransactionJournalGlTests(TestApp app)
         var csv = await client.GetStringAsync($"{Api}/export?fromDate=2026-03-01&toDate=2026-03-31&systemType=1&search=72");
         Assert.Equal(3, csv.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
     }
+
+    [Fact]
+    public async Task A_paid_load_invoice_and_a_diesel_order_invoiced_both_ways_each_show_once()
+    {
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"DELETE FROM loadcons; DELETE FROM dieseltrans; DELETE FROM washbaytrans; DELETE FROM audittrans;
+                INSERT INTO loadcons (LOADCONNO, LOADEDDATE, DEBCODE, SUBCODE, CANCEL, CINVOICENO, CINVOICEDDATE, CINVSUBT, CINVTOTAL) VALUES (81, '2026-04-05', 'C1', '999999', 'N', 'I81', '2026-04-05', 1000, 1150);
+                INSERT INTO dieseltrans (ODERNO, INVOICENUMBER, CRE_INVNO, SUBCODE, ORDERDATE, SUBTOTAL, TOTAL, CANCELORDER, INVOICEPERIOD) VALUES (82, 'D82', 'S82', '999999', '2026-04-04', 100, 115, 'N', 202604);
+                INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, TRANPERIOD, DEBITAMOUNT, CREDITAMOUNT, SYSTEMTYPE, LOADDIESELORDER, LINKEDINVNO) VALUES
+                ('DI', 'I81', 'C1', 202604, 1150, 0, 1, 81, NULL), ('DE', 'DDR9', 'C1', 202604, 0, 500, 1, 81, 'I81'),
+                ('DI', 'D82', 'C1', 202604, 130, 0, 2, 82, NULL), ('CI', 'S82', 'SUP1', 202604, 0, 115, 2, 82, NULL);");
+        }
+
+        using var data = JsonDocument.Parse(await app.CreateClient().GetStringAsync($"{Api}/data?period=202604"));
+        Assert.Equal(new[] { "D82", "I81" }, data.RootElement.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("docNo").GetString()).OrderBy(d => d));
+        Assert.Equal(1265m, data.RootElement.GetProperty("summary").GetProperty("totalAmountIncl").GetDecimal());
+    }
 }
