@@ -123,13 +123,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             }
                             
                             DateTime? nextDate = null;
-                            // Any period other than "Year" or "Y", including a null period, is
+                            // Any period other than "Year", "Y" or 1 (a year, as UpdateServiceInfo stores it), including a null period, is
                             // treated as months: a service on 2024-01-31 with an interval of 6
                             // gives 2024-07-31. AddMonths clamps to month end, so 1 month from 31
                             // January is 28 or 29 February.
                             if (dto.DateService.HasValue && timeVal > 0)
                             {
-                                if (period.Equals("Year", StringComparison.OrdinalIgnoreCase) || period.Equals("Y", StringComparison.OrdinalIgnoreCase))
+                                if (period.Equals("Year", StringComparison.OrdinalIgnoreCase) || period.Equals("Y", StringComparison.OrdinalIgnoreCase) || period == "1")
                                 {
                                     nextDate = dto.DateService.Value.AddYears(timeVal);
                                 }
@@ -191,9 +191,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             DateTime? nextDate = null;
                             if (dto.DateService.HasValue && timeVal > 0)
                             {
-                                // Periods other than "Year" or "Y" count as months, with month-end
+                                // Periods other than "Year", "Y" or 1 (as UpdateServiceInfo stores a year) count as months, with month-end
                                 // clamping from AddMonths.
-                                if (period.Equals("Year", StringComparison.OrdinalIgnoreCase) || period.Equals("Y", StringComparison.OrdinalIgnoreCase))
+                                if (period.Equals("Year", StringComparison.OrdinalIgnoreCase) || period.Equals("Y", StringComparison.OrdinalIgnoreCase) || period == "1")
                                 {
                                     nextDate = dto.DateService.Value.AddYears(timeVal);
                                 }

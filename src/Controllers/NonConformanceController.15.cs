@@ -37,8 +37,9 @@ public partial class NonConformanceController : ControllerBase
             DateTime dTo = !string.IsNullOrWhiteSpace(dateTo) ? DateTime.Parse(dateTo).Date.AddDays(1).AddTicks(-1) : DateTime.Now;
 
             var sql = @"
-                    SELECT 
+                    SELECT DISTINCT
                         ar.AUTONO AS AutoNo,
+                        c.AUTOINC AS CostId,
                         ar.NCRNO AS NcrNo,
                         ar.AIDATE AS AiDate,
                         IFNULL(ar.AITYPE, 0) AS AiType,
@@ -274,9 +275,9 @@ public partial class NonConformanceController : ControllerBase
                     uniqueNcrNrsPerGroup[uniqueKey] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 }
 
-                // An incident appears once per joined cost, vehicle, employee and company row, so
-                // counts use distinct NCR numbers per group. Cost is still added for every row.
-                // Rows with a blank NCR number add cost but are not counted.
+                // An incident appears once per joined cost line and distinct company, client,
+                // registration or driver, so counts use distinct NCR numbers per group. Rows with a
+                // blank NCR number add cost but are not counted.
                 if (!string.IsNullOrWhiteSpace(d.NcrNo) && uniqueNcrNrsPerGroup[uniqueKey].Add(d.NcrNo))
                 {
                     summary.AiCount += 1;
@@ -306,8 +307,8 @@ public partial class NonConformanceController : ControllerBase
             int totalRecords = uniqueRecords.Count;
             int totalClosed = uniqueRecords.Count(x => x.ClosedOff == "Y");
             int totalOpen = totalRecords - totalClosed;
-            // Summed over all detail rows, not distinct incidents. An incident with two cost lines
-            // and two vehicles yields four rows, each carrying one cost amount.
+            // Summed over all detail rows, not distinct incidents. SELECT DISTINCT with the cost
+            // line id keeps a cost line once when only the vehicle or employee joins repeat it.
             decimal totalCost = detailItems.Sum(x => x.Cost);
             // Averages divide total row cost by distinct incidents, with 2 decimals, and return 0
             // when there are no incidents.

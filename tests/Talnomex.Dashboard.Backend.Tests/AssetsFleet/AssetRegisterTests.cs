@@ -105,6 +105,19 @@ public class AssetRegisterTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_yearly_interval_set_through_service_info_moves_the_next_service_date_by_years()
+    {
+        await ResetAsync("DELETE FROM vehservicehistory; INSERT INTO truckinfo (REGISTRATIONO, FLEETNO, CRNUMBER) VALUES ('YR1GP', 'Y1', '999999');");
+        var client = app.CreateClient();
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"{Api}/UpdateServiceInfo/yr1gp", new { serviceInterval = 20000, serviceIntervalTime = 1, serviceIntervalPeriod = "Year" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"{Api}/vehicles/yr1gp/service-history", new { dateService = "2024-03-15", kilosService = 100000, serviceTypeCode = 1, updateAssetNextService = true })).StatusCode);
+
+        await using var db = app.Db();
+        Assert.Equal(new DateTime(2025, 3, 15), await db.ExecuteScalarAsync<DateTime>("SELECT NEXTSERVICEDATE FROM truckinfo WHERE REGISTRATIONO = 'YR1GP'"));
+    }
+
+    [Fact]
     public async Task Service_info_updates_the_master_and_closes_the_latest_scheduled_history_of_the_fleet_number()
     {
         await ResetAsync(@"DELETE FROM vehservicehistory; DELETE FROM vehmaster;

@@ -136,6 +136,22 @@ public class NonConformanceTests(TestApp app)
     }
 
     [Fact]
+    public async Task Severity_cost_report_counts_each_cost_line_once_when_the_record_has_two_vehicles()
+    {
+        await ResetAsync();
+        var client = app.CreateClient();
+        int id = await CreateAsync(client, new { title = "Rollover", aiDate = "2024-07-03", aiType = 1, ncrAccident = "Y" });
+        await JsonAsync(await client.PostAsJsonAsync($"{Api}/{id}/costs", new { costType = 1, description = "Panel", amountExcl = 1000 }));
+        await JsonAsync(await client.PostAsJsonAsync($"{Api}/{id}/costs", new { costType = 1, description = "Tow", amountExcl = 200 }));
+        await JsonAsync(await client.PostAsJsonAsync($"{Api}/{id}/vehicles", new { truckReg = "ABC1GP", subCode = "999999" }));
+        await JsonAsync(await client.PostAsJsonAsync($"{Api}/{id}/vehicles", new { truckReg = "ABC2GP", subCode = "999999" }));
+
+        var report = await JsonAsync(await client.GetAsync($"{Api}/severity-cost-report?dateFrom=2024-07-01&dateTo=2024-07-31"));
+        Assert.Equal(1200m, report.GetProperty("totals").GetProperty("totalCost").GetDecimal());
+        Assert.Equal(1200m, report.GetProperty("summaries")[0].GetProperty("cost").GetDecimal());
+    }
+
+    [Fact]
     public async Task Register_report_groups_by_cause_with_open_and_closed_counts()
     {
         await ResetAsync();
