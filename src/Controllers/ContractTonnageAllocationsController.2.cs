@@ -55,10 +55,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     SUM(CASE WHEN lc.OFFLOADED = 'Y' THEN 1 ELSE 0 END) AS OffloadedLoads,
                     COALESCE(SUM(CASE WHEN lc.LOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS LoadedTons,
                     COALESCE(SUM(CASE WHEN lc.OFFLOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS OffloadedTons,
-                    SUM(CASE WHEN (lc.SUBCODE IS NULL OR lc.SUBCODE = '' OR lc.SUBCODE = 'NONE') AND lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS OwnLoadedLoads,
-                    SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND lc.SUBCODE != '' AND lc.SUBCODE != 'NONE') AND lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS SubsLoadedLoads,
-                    COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NULL OR lc.SUBCODE = '' OR lc.SUBCODE = 'NONE') AND lc.OFFLOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS OwnOffloadedTons,
-                    COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND lc.SUBCODE != '' AND lc.SUBCODE != 'NONE') AND lc.OFFLOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS SubsOffloadedTons
+                    SUM(CASE WHEN (lc.SUBCODE IS NULL OR lc.SUBCODE = '' OR lc.SUBCODE = 'NONE' OR lc.SUBCODE = '999999') AND lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS OwnLoadedLoads,
+                    SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND lc.SUBCODE != '' AND lc.SUBCODE != 'NONE' AND lc.SUBCODE != '999999') AND lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS SubsLoadedLoads,
+                    COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NULL OR lc.SUBCODE = '' OR lc.SUBCODE = 'NONE' OR lc.SUBCODE = '999999') AND lc.OFFLOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS OwnOffloadedTons,
+                    COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND lc.SUBCODE != '' AND lc.SUBCODE != 'NONE' AND lc.SUBCODE != '999999') AND lc.OFFLOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS SubsOffloadedTons
                 FROM loadcons lc
                 WHERE lc.CONTRACTNO = @ContractNo
                   AND lc.CANCEL != 'Y'

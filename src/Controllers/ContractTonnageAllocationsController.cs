@@ -110,7 +110,7 @@ public partial class ContractTonnageAllocationsController : ControllerBase
         {
             // A load counts if either its loaded or offloaded date falls in the period, so a load
             // can add to offloaded totals while its loaded date lies outside, and the reverse. A
-            // missing SUBCODE, an empty one or 'NONE' all mean own fleet; any other value means
+            // missing SUBCODE, an empty one, 'NONE' or '999999' all mean own fleet; any other value means
             // subcontractor, so the own and subs figures split each total between them.
             var summarySql = @"
                     SELECT 
@@ -119,10 +119,10 @@ public partial class ContractTonnageAllocationsController : ControllerBase
                         SUM(CASE WHEN lc.OFFLOADED = 'Y' THEN 1 ELSE 0 END) AS OffloadedLoads,
                         COALESCE(SUM(CASE WHEN lc.LOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS LoadedTons,
                         COALESCE(SUM(CASE WHEN lc.OFFLOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS OffloadedTons,
-                        SUM(CASE WHEN (lc.SUBCODE IS NULL OR lc.SUBCODE = '' OR lc.SUBCODE = 'NONE') AND lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS OwnLoadedLoads,
-                        SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND lc.SUBCODE != '' AND lc.SUBCODE != 'NONE') AND lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS SubsLoadedLoads,
-                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NULL OR lc.SUBCODE = '' OR lc.SUBCODE = 'NONE') AND lc.OFFLOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS OwnOffloadedTons,
-                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND lc.SUBCODE != '' AND lc.SUBCODE != 'NONE') AND lc.OFFLOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS SubsOffloadedTons
+                        SUM(CASE WHEN (lc.SUBCODE IS NULL OR lc.SUBCODE = '' OR lc.SUBCODE = 'NONE' OR lc.SUBCODE = '999999') AND lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS OwnLoadedLoads,
+                        SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND lc.SUBCODE != '' AND lc.SUBCODE != 'NONE' AND lc.SUBCODE != '999999') AND lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS SubsLoadedLoads,
+                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NULL OR lc.SUBCODE = '' OR lc.SUBCODE = 'NONE' OR lc.SUBCODE = '999999') AND lc.OFFLOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS OwnOffloadedTons,
+                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND lc.SUBCODE != '' AND lc.SUBCODE != 'NONE' AND lc.SUBCODE != '999999') AND lc.OFFLOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS SubsOffloadedTons
                     FROM loadcons lc
                     WHERE lc.CONTRACTNO = @ContractNo
                       AND lc.CANCEL != 'Y'

@@ -183,7 +183,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         a.LOADDIESELORDER AS OrderNo,
                         a.SUBTOTAL AS AmountExcl,
                         a.VATAMOUNT AS VatAmount,
-                        COALESCE(a.DEBITAMOUNT, a.CREDITAMOUNT, 0) AS AmountIncl,
+                        COALESCE(NULLIF(a.DEBITAMOUNT, 0), a.CREDITAMOUNT, 0) AS AmountIncl,
                         COALESCE(a.REASON, '') AS Reason
                     FROM audittrans a
                     WHERE a.SYSTEMTYPE = 2

@@ -221,7 +221,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         a.LOADDIESELORDER AS LoadDieselOrder,
                         a.SUBTOTAL AS AmountExcl,
                         a.VATAMOUNT AS VatAmount,
-                        COALESCE(a.DEBITAMOUNT, a.CREDITAMOUNT, 0) AS AmountIncl,
+                        COALESCE(NULLIF(a.DEBITAMOUNT, 0), a.CREDITAMOUNT, 0) AS AmountIncl,
                         COALESCE(a.REASON, '') AS Reason
                     FROM audittrans a
                     WHERE a.TRANTYPE IN ({cnTrans})
@@ -231,8 +231,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 foreach (var cn in auditCreditNotes)
                 {
                     // Amounts are stored as absolute values, so a signed audittrans row always
-                    // reduces the balance. AmountIncl takes DEBITAMOUNT first and then
-                    // CREDITAMOUNT.
+                    // reduces the balance. AmountIncl takes a nonzero DEBITAMOUNT first and
+                    // then CREDITAMOUNT.
                     var dto = new Models.LinkedCreditNoteDto
                     {
                         AutoNo = Convert.ToInt32(cn.AutoNo),

@@ -113,6 +113,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 decimal grandExcl = 0m;
                 decimal grandVat = 0m;
                 decimal grandIncl = 0m;
+                decimal vatRatedExcl = 0m;
                 decimal primaryTons = 0m;
                 decimal primaryRate = 0m;
 
@@ -144,6 +145,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     decimal lineTotalIncl = calculatedAmountExcl + lineVatAmount;
 
                     grandExcl += calculatedAmountExcl;
+                    if (lineVatPerc > 0) vatRatedExcl += calculatedAmountExcl;
                     grandVat += lineVatAmount;
                     grandIncl += lineTotalIncl;
 
@@ -285,9 +287,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         'N', 'N', @Memo
                     );";
 
-                // AmountVatRate and AmountZeroVat split the excl total by the effective rate, not
-                // by each line. A mix of zero-rated and VAT lines is therefore all booked to one
-                // bucket.
+                // AmountVatRate and AmountZeroVat split the excl total by each line's VAT rate.
                 await conn.ExecuteAsync(logSql, new
                 {
                     InvoiceNo = invoiceNo,
@@ -299,8 +299,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     Rate = primaryRate,
                     Description = $"Multi-Line Freight Invoice - Load #{request.LoadconNo} ({request.Lines.Count} Items)",
                     VatPerc = effectiveVatPerc,
-                    AmountVatRate = effectiveVatPerc > 0 ? grandExcl : 0.00m,
-                    AmountZeroVat = effectiveVatPerc > 0 ? 0.00m : grandExcl,
+                    AmountVatRate = vatRatedExcl,
+                    AmountZeroVat = grandExcl - vatRatedExcl,
                     Amount = grandExcl,
                     Memo = request.InvoiceMemo
                 }, tran);

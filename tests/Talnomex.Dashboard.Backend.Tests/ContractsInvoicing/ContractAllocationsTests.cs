@@ -82,4 +82,22 @@ public class ContractAllocationsTests(TestApp app)
         Assert.False(sub.GetProperty("allowed").GetBoolean());
         Assert.Contains("Subcontractor load allocation reached", sub.GetProperty("reason").GetString());
     }
+
+    [Fact]
+    public async Task An_own_fleet_load_captured_with_subcode_999999_counts_toward_the_own_fleet_share()
+    {
+        await SeedAsync();
+        await using (var db = app.Db()) await db.ExecuteAsync("UPDATE loadcons SET SUBCODE = '999999' WHERE CONTRACTNO = '701' AND SUBCODE = ''");
+        var client = app.CreateClient();
+        var created = await client.PostAsJsonAsync("/api/contract-allocations", Allocation(100));
+        int id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("allocationId").GetInt32();
+
+        var listed = Assert.Single((await client.GetFromJsonAsync<JsonElement>("/api/contract-allocations?search=Chrome")).EnumerateArray());
+        var detail = await client.GetFromJsonAsync<JsonElement>($"/api/contract-allocations/{id}");
+        foreach (var alloc in new[] { listed, detail })
+        {
+            Assert.Equal((1, 1), (alloc.GetProperty("ownLoadedLoads").GetInt32(), alloc.GetProperty("subsLoadedLoads").GetInt32()));
+            Assert.Equal(34m, alloc.GetProperty("ownOffloadedTons").GetDecimal());
+        }
+    }
 }

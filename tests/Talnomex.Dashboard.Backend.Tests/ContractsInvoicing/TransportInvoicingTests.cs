@@ -125,4 +125,19 @@ public class TransportInvoicingTests(TestApp app)
         Assert.Equal("POD 74001.pdf", doc.GetProperty("FILEDISPLAYNAME").GetString());
         Assert.StartsWith("2026-03-03", doc.GetProperty("DATECAPTURED").GetString());
     }
+
+    [Fact]
+    public async Task A_multi_line_invoice_charges_vat_only_on_its_vat_lines_in_the_invoice_list()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+        var res = await client.PostAsJsonAsync($"{Base}/invoice-multiline", new
+        {
+            loadconNo = 74002, invoiceDate = "2026-03-12",
+            lines = new object[] { new { description = "Freight", qty = 30, rate = 400, vatPerc = 15 }, new { description = "Tolls", qty = 1, rate = 300, vatPerc = 0 } }
+        });
+        res.EnsureSuccessStatusCode();
+        var listed = Assert.Single((await client.GetFromJsonAsync<JsonElement>($"{Base}/invoices?debCode=TIN01")).GetProperty("items").EnumerateArray());
+        Assert.Equal((12300m, 1800m, 14100m), (listed.GetProperty("TotalExcl").GetDecimal(), listed.GetProperty("TotalVat").GetDecimal(), listed.GetProperty("TotalIncl").GetDecimal())); // VAT on the R12000 freight only
+    }
 }
