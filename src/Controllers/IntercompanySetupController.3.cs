@@ -158,7 +158,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // 10; a 1 to 10 character key becomes '********' so short keys are not shown
                 // almost whole.
                 var partnersQuery = await conn.QueryAsync<dynamic>(@"
-                    SELECT p.id, p.partner_name, p.partner_type, p.client_code, p.supplier_code, p.washbay_supplier_code,
+                    SELECT p.id, p.partner_name, p.partner_role AS partner_type, p.client_code, p.supplier_code, p.washbay_supplier_code,
                            p.connection_mode, p.target_database, p.api_url,
                            CASE WHEN p.api_key IS NOT NULL AND LENGTH(p.api_key) > 10 THEN CONCAT(LEFT(p.api_key, 8), '...', RIGHT(p.api_key, 4))
                                 WHEN p.api_key IS NOT NULL AND p.api_key != '' THEN '********'

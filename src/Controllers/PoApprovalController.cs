@@ -690,7 +690,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             // Check for cancelled/rejected orders
             const string checkQuery = @"
-                SELECT ORDERNO, approved, COALESCE(ordrejectreason, '') AS Reason
+                SELECT ORDERNO, CASE WHEN COMPLETED = 'C' THEN 'C' ELSE approved END AS approved, COALESCE(ordrejectreason, '') AS Reason
                 FROM purchorder
                 WHERE ORDERNO IN @OrderNos";
             var ordersListRows = await conn.QueryAsync<dynamic>(checkQuery, new { OrderNos = orderNos }, commandTimeout: 60);

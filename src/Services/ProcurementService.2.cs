@@ -189,7 +189,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             // Set COMPLETED = 'C'
             await connection.ExecuteAsync(
-                "UPDATE purchorder SET COMPLETED = 'C' WHERE ORDERNO = @OrderNo",
+                "UPDATE purchorder SET COMPLETED = 'C', ORDCANCEL = 'Y' WHERE ORDERNO = @OrderNo",
                 new { OrderNo = orderNo });
 
             // The audit entry is written only after the status update has run. Both happen outside

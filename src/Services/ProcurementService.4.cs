@@ -27,7 +27,7 @@ public partial class ProcurementService : IProcurementService
 
         if (!string.IsNullOrWhiteSpace(search))
         {
-            conditions.Add("(pd.DELNO LIKE @Search OR pd.ORDERNO LIKE @Search OR pd.SUPPREFNO LIKE @Search OR pd.ACCOUNTCODE LIKE @Search OR s.NAME LIKE @Search)");
+            conditions.Add("(pd.DELNO LIKE @Search OR pd.ORDERNO LIKE @Search OR pd.SUPPREFNO LIKE @Search OR pd.ACCOUNTCODE LIKE @Search OR s.CRNAME LIKE @Search)");
             // Wrapping the trimmed text in % turns each LIKE into a substring match on any of the
             // listed columns.
             parameters.Add("Search", $"%{search.Trim()}%");

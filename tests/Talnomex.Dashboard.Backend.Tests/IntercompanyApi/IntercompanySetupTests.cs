@@ -53,6 +53,18 @@ public class IntercompanySetupTests(TestApp app)
         Assert.Equal(DateTime.Today, partner.GetProperty("last_sync_date").GetDateTime().Date);
     }
 
+    [Fact]
+    public async Task The_partner_list_shows_the_role_a_partner_was_saved_with()
+    {
+        var client = app.CreateClient();
+        var saved = await (await client.PostAsJsonAsync($"{Base}/save-partner", new { partnerName = "Role Sister", partnerRole = "WASHBAY_SUPPLIER", supplierCode = "ICRL1" }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        int id = saved.GetProperty("partnerId").GetInt32();
+
+        var partner = (await client.GetFromJsonAsync<JsonElement>($"{Base}/partners")).GetProperty("partners").EnumerateArray().Single(p => p.GetProperty("id").GetInt32() == id);
+        Assert.Equal("WASHBAY_SUPPLIER", partner.GetProperty("partner_type").GetString());
+    }
+
     /// <summary>
     /// The client company (a second company database, chosen by header) syncs from its supplier
     /// partner, the test company, whose intercompany API it reaches over HTTP with the pairing token.

@@ -39,4 +39,21 @@ public class PoApprovalTests(TestApp app)
             Assert.Equal(0, await db.ExecuteScalarAsync<int>("SELECT detlorderno FROM jobcarddetail WHERE JOBCARDNO = 88001"));
         }
     }
+
+    [Fact]
+    public async Task A_cancelled_order_cannot_be_approved()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("INSERT IGNORE INTO workemail (SLNCODE, SLNNAME, maxorderconfirmamount) VALUES ('PA-MGR', 'Manager', -1)");
+        var client = app.CreateClient();
+        int orderNo = JsonDocument.Parse(await (await client.PostAsJsonAsync("/api/procurement/orders", new
+            { accountCode = "PA-SUP", orderDate = "2026-06-04", siteCode = 1, lines = new[] { new { stockCode = "PA-ITEM", stockQty = 1, stockUnitPrice = 10 } } }))
+            .Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetInt32();
+        await client.DeleteAsync($"/api/procurement/orders/{orderNo}");
+
+        var approve = await client.PostAsJsonAsync($"/api/poapproval/approve/{orderNo}", new { approvedBy = "PA-MGR" });
+
+        Assert.Equal(HttpStatusCode.BadRequest, approve.StatusCode);
+        Assert.Contains("has been cancelled/rejected", await approve.Content.ReadAsStringAsync());
+    }
 }

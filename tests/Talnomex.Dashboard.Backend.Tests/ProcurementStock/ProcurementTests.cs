@@ -118,4 +118,37 @@ public class ProcurementTests(TestApp app)
         Assert.Equal(12.5m, reverted.GetProperty("stdPrice").GetDecimal());
         Assert.False(reverted.GetProperty("hasSiteOverride").GetBoolean());
     }
+
+    [Fact]
+    public async Task Delivery_history_is_searched_by_supplier_name()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, SUBTYPES) VALUES ('PS-DH', 'Harbour Spares', 2);
+                INSERT INTO purchdelivery (DELDATE, ORDERNO, SUPPREFNO, ACCOUNTCODE, SITECODE) VALUES ('2026-07-01', 9701, 'PS-DH-WB', 'PS-DH', 1);");
+
+        var found = JsonDocument.Parse(await app.CreateClient().GetStringAsync("/api/procurement/deliveries?search=Harbour")).RootElement;
+
+        Assert.Equal("PS-DH-WB", found.GetProperty("data")[0].GetProperty("suppRefNo").GetString());
+    }
+
+    [Fact]
+    public async Task A_cancelled_order_no_longer_holds_its_job_card_back_from_being_invoiced()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("INSERT INTO stock (STOCKCODE, SITECODE, WAREHOUSE, STOCKQTY) VALUES ('PS-JCX', 1, 1, 5)");
+        var client = app.CreateClient();
+        async Task<int> OrderAsync() => (await Json(await client.PostAsJsonAsync("/api/procurement/orders", new
+            { accountCode = "PS-JCS", orderDate = "2026-07-02", siteCode = 1, lines = new[] { new { stockCode = "PS-JCX", stockQty = 1, stockUnitPrice = 10 } } }))).GetProperty("data").GetInt32();
+        int kept = await OrderAsync(), dropped = await OrderAsync();
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"INSERT INTO jobcards (JOBCARDNO, JOBCARDDATE, ORDERNO) VALUES (88601, '2026-07-02', @kept);
+                INSERT INTO jobcarddetail (JOBCARDNO, detlorderno) VALUES (88601, @dropped);", new { kept, dropped });
+
+        await client.DeleteAsync($"/api/procurement/orders/{dropped}");
+        await client.PostAsJsonAsync("/api/procurement/invoices", new { invoiceNo = "PS-JC-INV", accountCode = "PS-JCS", invoiceDate = "2026-07-03", delNo = 9702, orderNo = kept, siteCode = 1,
+            lines = new[] { new { stockCode = "PS-JCX", invoicedQty = 1, invoicedUnitPrice = 10, warehouseNo = 1 } } });
+
+        await using var check = app.Db();
+        Assert.Equal("Y", await check.ExecuteScalarAsync<string>("SELECT CNVOICED FROM jobcards WHERE JOBCARDNO = 88601"));
+    }
 }
