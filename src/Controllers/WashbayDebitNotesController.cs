@@ -286,7 +286,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COALESCE(b.discamount, 0.00) AS DiscAmount,
                         COALESCE(b.payamount, 0.00) AS PayAmount,
                         COALESCE(b.balancedue, 0.00) AS BalanceDue,
-                        COALESCE(a.debitamount, a.creditamount, 0.00) AS DebitedAmountOnThisNote,
+                        COALESCE(NULLIF(a.debitamount, 0), a.creditamount, 0.00) AS DebitedAmountOnThisNote,
                         COALESCE(a.loaddieselorder, b.loaddieselorder, 0) AS OrderNo,
                         COALESCE(a.qty, b.qty, 1) AS Qty,
                         COALESCE(a.unitprice, b.unitprice, 0.00) AS UnitPrice,

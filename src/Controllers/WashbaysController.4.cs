@@ -82,7 +82,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             // An existing customer invoice number is kept, so re-running on an invoiced order does
             // not consume a new number; "0" is treated as unset.
-            string cinvNo = Convert.ToString(order.CINVNO ?? "").Trim();
+            string cinvNo = Convert.ToString(customCInvNo ?? order.CINVNO ?? "").Trim();
             if (string.IsNullOrWhiteSpace(cinvNo) || cinvNo == "0")
             {
                 var tranType = isOwnFleet ? "OWASHBAY" : "WASHBAY";

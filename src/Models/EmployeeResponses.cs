@@ -308,7 +308,7 @@ namespace Talnomex.Dashboard.Backend.Models
         public string DetailsOffence { get; set; } = string.Empty;
         public int WarningType { get; set; } = 1;
         public DateTime? ExpDate { get; set; }
-        public int WarningPeriod { get; set; } = 3;
+        public int WarningPeriod { get; set; }
         public string? Manager { get; set; }
         public string? Witness { get; set; }
         public string EmployeeSigned { get; set; } = "Signed";

@@ -18,6 +18,15 @@ public class EmployeeWarningsTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_written_warning_sent_without_a_period_expires_after_six_months()
+    {
+        await ResetAsync();
+        var client = app.CreateClient();
+        var written = await JsonAsync(await client.PostAsJsonAsync(Api, new { driverNo = "EW1", warningDate = "2026-01-15", shortDesc = "late", detailsOffence = "Late for load", warningType = 2 }), HttpStatusCode.Created);
+        Assert.Equal(new DateTime(2026, 7, 15), written.GetProperty("expDate").GetDateTime());
+    }
+
+    [Fact]
     public async Task A_final_warning_without_a_period_expires_after_a_year_and_blocks_a_lower_warning_while_active()
     {
         await ResetAsync();

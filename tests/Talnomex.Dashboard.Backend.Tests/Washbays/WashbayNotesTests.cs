@@ -55,4 +55,28 @@ public class WashbayNotesTests(TestApp app)
         Assert.Equal(57.5m, await db.ExecuteScalarAsync<decimal>("SELECT DNAMOUNT FROM audittrans WHERE AUTONO = @autoNo", new { autoNo }));
         Assert.Equal("DD", await db.ExecuteScalarAsync<string>("SELECT TRANTYPE FROM audittrans WHERE TRANNO = @noteNo", new { noteNo }));
     }
+
+    [Fact]
+    public async Task Supplier_credit_and_debit_notes_show_their_amount_against_the_linked_invoice()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM audittrans WHERE ACCOUNT = 'WBSUP3';
+                INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, SUBTOTAL, VATAMOUNT, DEBITAMOUNT, CREDITAMOUNT, SYSTEMTYPE, LOADDIESELORDER)
+                VALUES ('CI', 'WBSI-3', 'WBSUP3', '2025-03-10', 202503, 400, 60, 0, 460, 7, 1);");
+        var client = app.CreateClient();
+        int autoNo;
+        await using (var db = app.Db())
+            autoNo = await db.ExecuteScalarAsync<int>("SELECT AUTONO FROM audittrans WHERE TRANNO = 'WBSI-3'");
+        var head = new { selectionType = 1, account = "WBSUP3", tranDate = "2025-03-20", tranPeriod = 202503, reason1 = "Rate" };
+
+        await client.PostAsJsonAsync("/api/washbay-credit-notes/process", new { head.selectionType, head.account, head.tranDate, head.tranPeriod, head.reason1, supplierCreditNoteNo = "SCN-3",
+            lines = new[] { new { autoNo, tranNo = "WBSI-3", cnAmount = 115m, subtotal = 100m, vatAmount = 15m } } });
+        var credited = await client.GetFromJsonAsync<JsonElement>("/api/washbay-credit-notes/linked-invoices?account=WBSUP3&tranNo=SCN-3&selectionType=1");
+        Assert.Equal(115m, credited[0].GetProperty("CreditedAmountOnThisNote").GetDecimal());
+
+        var debit = await (await client.PostAsJsonAsync("/api/washbay-debit-notes/process", new { head.selectionType, head.account, head.tranDate, head.tranPeriod, head.reason1,
+            lines = new[] { new { autoNo, tranNo = "WBSI-3", dnAmount = 23m, subtotal = 20m, vatAmount = 3m } } })).Content.ReadFromJsonAsync<JsonElement>();
+        var debited = await client.GetFromJsonAsync<JsonElement>($"/api/washbay-debit-notes/linked-invoices?account=WBSUP3&tranNo={debit.GetProperty("debitNoteNo").GetString()}&selectionType=1");
+        Assert.Equal(23m, debited[0].GetProperty("DebitedAmountOnThisNote").GetDecimal());
+    }
 }

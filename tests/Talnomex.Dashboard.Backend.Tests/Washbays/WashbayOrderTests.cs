@@ -66,6 +66,21 @@ public class WashbayOrderTests(TestApp app)
     }
 
     [Fact]
+    public async Task An_order_auto_invoiced_with_own_invoice_numbers_keeps_both()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM washbay_depots WHERE DEPOTCODE = 9106; DELETE FROM subgeneralinfo WHERE CRNUMBER = 'WBSUB6';
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (9106, 'Own Numbers Wash');
+                INSERT INTO subgeneralinfo (CRNUMBER, CRNAME) VALUES ('WBSUB6', 'Numbers Haulage');");
+        var client = await SignedInAsync(app);
+        var orderNo = await CreateOrderAsync(client, new { horseRegNo = "NU06GP", orderDate = "2025-03-12", depotCode = 9106, amount = 100, orderCostPrice = 80, subCode = "WBSUB6" });
+
+        var done = await (await client.PostAsJsonAsync($"/api/washbays/transactions/{orderNo}/auto-invoice", new { cInvNo = "OWN-C6", sInvNo = "OWN-S6" })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("OWN-C6", done.GetProperty("cInvNo").GetString());
+        Assert.Equal("OWN-S6", done.GetProperty("sInvNo").GetString());
+    }
+
+    [Fact]
     public async Task A_cancelled_order_is_archived_and_can_no_longer_be_invoiced()
     {
         await using (var db = app.Db())
