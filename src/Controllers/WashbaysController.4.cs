@@ -80,7 +80,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // skips the customer balance and e-mail steps below.
             bool isOwnFleet = string.Equals(subCode, "999999", StringComparison.OrdinalIgnoreCase) || string.Equals(subCode, "0");
 
-            // An existing customer invoice number is kept, so re-running on an invoiced order does
+            // A caller-supplied customer invoice number wins; an existing one is kept, so re-running on an invoiced order does
             // not consume a new number; "0" is treated as unset.
             string cinvNo = Convert.ToString(customCInvNo ?? order.CINVNO ?? "").Trim();
             if (string.IsNullOrWhiteSpace(cinvNo) || cinvNo == "0")
