@@ -3853,6 +3853,8 @@ ALTER TABLE apiservers ADD COLUMN IF NOT EXISTS apiorderprefix VARCHAR(20) NULL;
 ALTER TABLE apiserverschild ADD COLUMN IF NOT EXISTS apiserverno INT NULL,
     ADD COLUMN IF NOT EXISTS subcontractorno VARCHAR(20) NULL,
     ADD COLUMN IF NOT EXISTS subsregno VARCHAR(20) NULL;
+-- One mapping per provider and subcontractor: the child save of ApiConnectionsController upserts on it.
+ALTER TABLE apiserverschild ADD UNIQUE INDEX IF NOT EXISTS ux_apiserverschild (apiserverno, subcontractorno);
 -- The subcontractor desk chat that a load dispatch falls back to (TelegramBotService.DispatchLoadAsync).
 ALTER TABLE subgeneralinfo ADD COLUMN IF NOT EXISTS telegram_chat_id BIGINT NULL,
     ADD COLUMN IF NOT EXISTS telegram_group_title VARCHAR(255) NULL;

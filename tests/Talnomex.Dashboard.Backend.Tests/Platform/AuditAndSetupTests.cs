@@ -67,6 +67,23 @@ public class AuditAndSetupTests(TestApp app)
     }
 
     [Fact]
+    public async Task An_api_child_account_saved_again_replaces_its_mapping()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM apiserverschild WHERE apiserverno = 2");
+        var client = app.CreateClient();
+
+        await client.PostAsJsonAsync("/api/apiconnections/child", new { apiserverno = 2, subcontractorno = " SC1 ", apiaccountno = "A1", apiKey = "k1" });
+        await client.PostAsJsonAsync("/api/apiconnections/child", new { apiserverno = 2, subcontractorno = "SC1", apiaccountno = "A2", apiKey = "********" });
+
+        var children = JsonDocument.Parse(await client.GetStringAsync("/api/apiconnections")).RootElement.GetProperty("children").EnumerateArray()
+            .Where(c => c.GetProperty("apiserverno").GetInt32() == 2).ToList();
+        Assert.Equal("A2", Assert.Single(children).GetProperty("apiaccountno").GetString());
+        await using (var db = app.Db())
+            Assert.Equal("k1", await db.ExecuteScalarAsync<string>("SELECT ApiKey FROM apiserverschild WHERE apiserverno = 2"));
+    }
+
+    [Fact]
     public async Task Api_errors_are_logged_per_integration_table()
     {
         await using (var db = app.Db())

@@ -70,4 +70,25 @@ public class AutoMailingTests(TestApp app)
         Assert.Equal("SUCCESS", await check.ExecuteScalarAsync<string>("SELECT status FROM automailing_logs WHERE slncode = 'AM2'"));
         Assert.Equal(DateTime.Today.AddDays(3), await check.ExecuteScalarAsync<DateTime>("SELECT NEXTDATE FROM automailing WHERE SLNCODE = 'AM2'"));
     }
+
+    [Fact]
+    public async Task The_customer_age_analysis_ages_a_receipt_without_a_reference_in_its_own_period_only()
+    {
+        int period = DateTime.Today.Year * 100 + DateTime.Today.Month, twoBack = DateTime.Today.AddMonths(-2).Year * 100 + DateTime.Today.AddMonths(-2).Month;
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM companyinfo; DELETE FROM usernotification; DELETE FROM clients_info; DELETE FROM audittrans WHERE ACCOUNT = 'AGE1';
+                INSERT INTO companyinfo (companyname) VALUES ('Aging Haulage');
+                INSERT INTO clients_info (DEB_CODE, DEB_NAME, DEB_TYPE) VALUES ('AGE1', 'Aged Client', 0);
+                INSERT INTO audittrans (ACCOUNT, TRANTYPE, TRANPERIOD, DEBITAMOUNT, CREDITAMOUNT, SYSTEMTYPE) VALUES
+                    ('AGE1', 'DI', @Period, 1000, 0, 1), ('AGE1', 'DI', @TwoBack, 400, 0, 1), ('AGE1', 'DR', @Period, 0, 173, 1);", new { Period = period, TwoBack = twoBack });
+        var client = app.CreateClient();
+
+        await client.PostAsJsonAsync("/api/automailing/send-test", new { reportSystemId = 214, userCode = "AM3", company = "ALL", deliverInAppNotice = true });
+
+        var report = JsonDocument.Parse(await client.GetStringAsync("/api/notifications/reports?userCode=AM3")).RootElement.GetProperty("data")[0];
+        var text = PdfText.Extract(await client.GetByteArrayAsync($"/api/notifications/reports/{report.GetProperty("Id").GetInt32()}/pdf"));
+        Assert.Contains("Aged Client", text);
+        Assert.Contains("827.00", text);
+        Assert.DoesNotContain("-173.00", text);
+    }
 }
