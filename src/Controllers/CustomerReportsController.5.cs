@@ -46,7 +46,7 @@ public partial class CustomerReportsController : ControllerBase
                     SUM(CASE WHEN a.trantype IN ('DE','DC','DD','DB','DZ','DR') AND (a.refperiod = @P5 OR (COALESCE(a.refperiod, 0) = 0 AND a.tranperiod = @P5)) AND a.tranperiod <= @P0 THEN a.creditamount - a.debitamount ELSE 0 END) AS cr_ref_150,
                     SUM(CASE WHEN a.trantype IN ('DE','DC','DD','DB','DZ','DR') AND a.tranperiod = @P5 AND a.refperiod > @P0 THEN a.creditamount - a.debitamount ELSE 0 END) AS cr_fut_150,
                     SUM(CASE WHEN a.trantype = 'DI' AND a.tranperiod <= @P6 THEN a.Debitamount - a.creditamount ELSE 0 END) AS di_180,
-                    SUM(CASE WHEN a.trantype IN ('DE','DC','DD','DB','DZ','DR') AND (a.refperiod <= @P6 OR (COALESCE(a.refperiod, 0) = 0 AND a.tranperiod <= @P6)) AND a.tranperiod <= @P0 THEN a.Creditamount - a.debitamount ELSE 0 END) AS cr_ref_180,
+                    SUM(CASE WHEN a.trantype IN ('DE','DC','DD','DB','DZ','DR') AND (a.refperiod > 0 AND a.refperiod <= @P6 OR (COALESCE(a.refperiod, 0) = 0 AND a.tranperiod <= @P6)) AND a.tranperiod <= @P0 THEN a.Creditamount - a.debitamount ELSE 0 END) AS cr_ref_180,
                     SUM(CASE WHEN a.trantype IN ('DE','DC','DD','DB','DZ','DR') AND a.tranperiod <= @P6 AND a.refperiod > @P0 THEN a.Creditamount - a.debitamount ELSE 0 END) AS cr_fut_180";
 
         // Unallocated credits are aged by the earliest period of their transaction.

@@ -24,14 +24,17 @@ public class CustomerReportsTests(TestApp app)
     public async Task Age_analysis_ages_invoices_less_receipts_by_their_reference_period()
     {
         await SeedLedgerAsync("AGE01");
+        await using (var db = app.Db()) // a receipt with no reference period ages in its own period only
+            await db.ExecuteAsync("INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, REFPERIOD, DEBITAMOUNT, CREDITAMOUNT, SYSTEMTYPE) VALUES ('DE', 'REC3', 'AGE01', '2026-03-09', 202603, 0, 0, 100, 1)");
 
         using var body = JsonDocument.Parse(await app.CreateClient().GetStringAsync("/api/reports/customers/age-analysis?period=202603&customerType=0&search=AGE01"));
 
         var row = Assert.Single(body.RootElement.GetProperty("customers").EnumerateArray());
-        Assert.Equal(450m, row.GetProperty("currentAmount").GetDecimal());
+        Assert.Equal(350m, row.GetProperty("currentAmount").GetDecimal());
         Assert.Equal(700m, row.GetProperty("sixtyDays").GetDecimal());
+        Assert.Equal(0m, row.GetProperty("oneEightyPlusDays").GetDecimal());
         Assert.Equal(-50m, row.GetProperty("unallocatedAmount").GetDecimal());
-        Assert.Equal(1150m, row.GetProperty("netBalanceDue").GetDecimal());
+        Assert.Equal(1050m, row.GetProperty("netBalanceDue").GetDecimal());
         Assert.Equal("60_DAYS", row.GetProperty("riskStatus").GetString());
     }
 
