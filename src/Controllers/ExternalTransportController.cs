@@ -563,11 +563,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         INSERT INTO audittrans (
                             TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, TRANUSER,
                             DEBITAMOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT, QTY, UNITPRICE,
-                            LOADDIESELORDER, FINCODE, FULLPAID, SYSTEMTYPE, SYSTEMDATETIME
+                            LOADDIESELORDER, FINCODE, FULLPAID, SYSTEMTYPE, SYSTEMDATETIME, BALANCEDUE
                         ) VALUES (
                             'CI', @InvoiceNo, @SubCode, @InvoiceDate, @Period, 'INTERCOMPANY',
                             0.00, @Total, @Subtotal, @Vat, @Tons, @Rate,
-                            @ClientLoadConNo, @ExpGl, 'N', 1, NOW()
+                            @ClientLoadConNo, @ExpGl, 'N', 1, NOW(), @Total
                         );
                         SELECT LAST_INSERT_ID();", new
                     {

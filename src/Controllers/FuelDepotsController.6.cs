@@ -141,7 +141,7 @@ public partial class FuelDepotsController : ControllerBase
                     return StatusCode(500, new { success = false, message = "TalnoMex FMS service is not available." });
                 }
 
-                var depotsResult = await _talnoMexFmsService.GetRemoteDepotsAsync(new { Url = baseUrl, ApiKey = apiKey, SupplierCode = targetSupp });
+                var depotsResult = await _talnoMexFmsService.GetRemoteDepotsAsync(new { stsupplier = targetSupp, stsubcode = targetSupp, splitownfleet = "N", ownfleetaccount = "", stremoteurl = baseUrl, stapikey = apiKey, stapisecret = "" });
                 var remoteDepots = depotsResult;
                 if (remoteDepots != null)
                 {

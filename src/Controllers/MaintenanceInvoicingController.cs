@@ -213,12 +213,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, TRANUSER,
                         DEBITAMOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT, QTY, UNITPRICE,
                         LINKEDINVNO, LOADDIESELORDER, REASON, SYSTEMTYPE, SYSTEMDATETIME,
-                        CACCOUNT_EXPORT, FULLPAID, REFPERIOD
+                        CACCOUNT_EXPORT, FULLPAID, REFPERIOD, BALANCEDUE
                     ) VALUES (
                         @TranType, @TranNo, @Account, @TranDate, @Period, @TranUser,
                         @DebitAmount, @CreditAmount, @Subtotal, @VatAmount, @Qty, @UnitPrice,
                         @LinkedInvNo, @JobcardNo, @Reason, @SystemType, NOW(),
-                        'N', 'N', @RefPeriod
+                        'N', 'N', @RefPeriod, CASE WHEN @TranType IN ('DI', 'DD', 'CI', 'CD') THEN @DebitAmount + @CreditAmount END
                     );",
                     new
                     {

@@ -464,8 +464,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 if (chatId.HasValue && chatId.Value > 0)
                 {
                     pairedCabCount++;
-                    var settings = await _telegramBotService.GetSettingsAsync(db).ContinueWith(t => (t.Result?.BotToken ?? "", "", ""));
-                    var botToken = settings.Item1;
+                    var botToken = TelegramBotService.SanitizeBotToken(await conn.ExecuteScalarAsync<string>("SELECT telegram_bot_token FROM companyinfo LIMIT 1;"));
 
                     if (!string.IsNullOrWhiteSpace(botToken))
                     {

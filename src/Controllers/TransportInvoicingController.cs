@@ -319,12 +319,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, TRANUSER,
                         DEBITAMOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT, QTY, UNITPRICE,
                         LINKEDINVNO, LOADDIESELORDER, REASON, SYSTEMTYPE, SYSTEMDATETIME,
-                        CACCOUNT_EXPORT, FULLPAID, duedate, FINCODE, REFPERIOD
+                        CACCOUNT_EXPORT, FULLPAID, duedate, FINCODE, REFPERIOD, BALANCEDUE
                     ) VALUES (
                         @TranType, @TranNo, @Account, @TranDate, @Period, @TranUser,
                         @DebitAmount, @CreditAmount, @Subtotal, @VatAmount, @Qty, @UnitPrice,
                         @LinkedInvNo, @LoadconNo, @Reason, 1, NOW(),
-                        'N', 'N', @DueDate, @Fincode, @Period
+                        'N', 'N', @DueDate, @Fincode, @Period, CASE WHEN @TranType IN ('DI', 'DD', 'CI', 'CD') THEN @DebitAmount + @CreditAmount END
                     );
                     SELECT LAST_INSERT_ID();",
                     new

@@ -166,12 +166,12 @@ public partial class WashbaysController : ControllerBase
                                 SYSTEMTYPE, TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, TRANUSER,
                                 DEBITAMOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT, QTY, UNITPRICE,
                                 LINKEDINVNO, LOADDIESELORDER, SYSTEMDATETIME, CACCOUNT_EXPORT,
-                                FULLPAID, REFPERIOD, REASON, FINCODE
+                                FULLPAID, REFPERIOD, REASON, FINCODE, BALANCEDUE
                             ) VALUES (
                                 7, 'DI', @TranNo, @Account, @TranDate, @TranPeriod, @TranUser,
                                 @DebitAmount, 0.00, @Subtotal, @VatAmount, 1, @UnitPrice,
                                 '', @OrderNo, NOW(), 'N',
-                                'N', 0, 'WASHBAY CUSTOMER INVOICE', @FinCode
+                                'N', 0, 'WASHBAY CUSTOMER INVOICE', @FinCode, @DebitAmount
                             );
                             SELECT LAST_INSERT_ID();",
                             new {
@@ -294,12 +294,12 @@ public partial class WashbaysController : ControllerBase
                             SYSTEMTYPE, TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, TRANUSER,
                             DEBITAMOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT, QTY, UNITPRICE,
                             LINKEDINVNO, LOADDIESELORDER, SYSTEMDATETIME, CACCOUNT_EXPORT,
-                            FULLPAID, REFPERIOD, REASON, FINCODE
+                            FULLPAID, REFPERIOD, REASON, FINCODE, BALANCEDUE
                         ) VALUES (
                             7, 'CI', @TranNo, @Account, @TranDate, @TranPeriod, @TranUser,
                             0.00, @CreditAmount, @Subtotal, @VatAmount, 1, @UnitPrice,
                             '', @OrderNo, NOW(), 'N',
-                            'N', 0, 'WASHBAY SUPPLIER INVOICE', @FinCode
+                            'N', 0, 'WASHBAY SUPPLIER INVOICE', @FinCode, @CreditAmount
                         );
                         SELECT LAST_INSERT_ID();",
                         new {

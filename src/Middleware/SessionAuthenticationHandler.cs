@@ -33,7 +33,7 @@ public class SessionAuthenticationHandler : AuthenticationHandler<Authentication
             new Claim(ClaimTypes.Name, session.UserCode),
             new Claim(ClaimTypes.Email, session.Email),
             new Claim(ClaimTypes.Role, session.Role)
-        }, SchemeName);
+        }.Concat(session.Roles.Select(r => new Claim(ClaimTypes.Role, r))), SchemeName);
         return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), SchemeName)));
     }
 }

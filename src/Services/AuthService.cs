@@ -30,13 +30,15 @@ public class AuthService : IAuthService
         if (user == null)
             return null;
 
+        using var connection = _dbConnectionFactory.CreateConnection();
         return new
         {
             userCode = user.Value.Code,
             userName = user.Value.Name,
             email = user.Value.Email,
             companyDb = _dbConnectionFactory.DatabaseName,
-            token = _sessionTokenService.CreateStaffToken(user.Value.Code, user.Value.Email, _dbConnectionFactory.DatabaseName)
+            token = _sessionTokenService.CreateStaffToken(user.Value.Code, user.Value.Email, _dbConnectionFactory.DatabaseName,
+                roles: connection.Query<string>("SELECT DISTINCT screen_name FROM role_access WHERE role_code = @Role", new { Role = "staff" }))
         };
     }
 

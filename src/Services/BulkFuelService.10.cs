@@ -306,12 +306,12 @@ namespace Talnomex.Dashboard.Backend.Services
                         TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, TRANUSER,
                         DEBITAMOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT, QTY, UNITPRICE,
                         LINKEDINVNO, LOADDIESELORDER, REASON, SYSTEMTYPE, SYSTEMDATETIME,
-                        CACCOUNT_EXPORT, FULLPAID, REFPERIOD, FINCODE, bulkdiesel
+                        CACCOUNT_EXPORT, FULLPAID, REFPERIOD, FINCODE, bulkdiesel, BALANCEDUE
                     ) VALUES (
                         'CI', @TranNo, @Account, @TranDate, @TranPeriod, @TranUser,
                         0.00, @CreditAmount, @SubTotal, @VatAmount, @Qty, @UnitPrice,
                         @LinkedInvNo, @BulkOrderNo, @Reason, 2, NOW(),
-                        'N', 'N', 0, @FinCode, 'Y'
+                        'N', 'N', 0, @FinCode, 'Y', @CreditAmount
                     );
                     SELECT LAST_INSERT_ID();", new
                 {

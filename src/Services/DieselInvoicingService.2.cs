@@ -209,13 +209,13 @@ namespace Talnomex.Dashboard.Backend.Services
                         TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, TRANUSER,
                         DEBITAMOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT, QTY, UNITPRICE,
                         LINKEDINVNO, LOADDIESELORDER, REASON, SYSTEMTYPE, SYSTEMDATETIME,
-                        CACCOUNT_EXPORT, FULLPAID, REFPERIOD, FINCODE
+                        CACCOUNT_EXPORT, FULLPAID, REFPERIOD, FINCODE, BALANCEDUE
                     )
                     VALUES (
                         @TranType, @TranNo, @Account, @TranDate, @TranPeriod, @TranUser,
                         @DebitAmount, @CreditAmount, @SubTotal, @VatAmount, @Qty, @UnitPrice,
                         @LinkedInvNo, @OrderNo, @Reason, 2, NOW(),
-                        'N', 'N', 0, @FinCode
+                        'N', 'N', 0, @FinCode, CASE WHEN @TranType IN ('DI', 'DD', 'CI', 'CD') THEN @DebitAmount + @CreditAmount END
                     );
                     SELECT LAST_INSERT_ID();",
                     new

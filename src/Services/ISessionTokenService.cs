@@ -7,7 +7,7 @@ public interface ISessionTokenService
     /// A null lifetime leaves the token lifetime to the implementation; read-only staff tokens are
     /// marked at creation.
     /// </summary>
-    string CreateStaffToken(string userCode, string email, string companyDb, bool isReadOnly = false, TimeSpan? lifetime = null);
+    string CreateStaffToken(string userCode, string email, string companyDb, bool isReadOnly = false, TimeSpan? lifetime = null, IEnumerable<string>? roles = null);
     string CreateSubcontractorToken(string subCode, string email, string companyDb, TimeSpan? lifetime = null);
     /// <summary>
     /// A client token may cover several debtor codes at once.

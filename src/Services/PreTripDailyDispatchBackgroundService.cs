@@ -110,8 +110,7 @@ namespace Talnomex.Dashboard.Backend.Services
             }
 
             // 3. Get Telegram settings
-            var botToken = (await telegramService.GetSettingsAsync(db).ContinueWith(t => (t.Result?.BotToken ?? "", "", "")))
-                           .Item1;
+            var botToken = TelegramBotService.SanitizeBotToken(await conn.ExecuteScalarAsync<string>("SELECT telegram_bot_token FROM companyinfo LIMIT 1;"));
 
             foreach (var tpl in templates)
             {

@@ -234,11 +234,11 @@ namespace Talnomex.Dashboard.Backend.Services
                         INSERT INTO audittrans (
                             TRANDATE, TRANPERIOD, TRANTYPE, ACCOUNT, SYSTEMTYPE,
                             CREDITAMOUNT, DEBITAMOUNT,
-                            TRANNO, REASON
+                            TRANNO, REASON, BALANCEDUE
                         ) VALUES (
                             @TranDate, @TranPeriod, 'CI', @Account, 2,
                             @CreditAmount, 0.00,
-                            @TranNo, @Reason
+                            @TranNo, @Reason, @CreditAmount
                         );";
 
                     await connection.ExecuteAsync(insertAuditTransSql, new

@@ -24,6 +24,9 @@ public class SessionClaims
 
     public string Role { get; set; } = "staff";
 
+    /// <summary>Staff: the role_access screens of the role, carried as further roles.</summary>
+    public List<string> Roles { get; set; } = new();
+
     public string Email { get; set; } = string.Empty;
 
     public string CompanyDb { get; set; } = string.Empty;
@@ -94,7 +97,7 @@ public class SessionTokenService : ISessionTokenService
         }
     }
 
-    public string CreateStaffToken(string userCode, string email, string companyDb, bool isReadOnly = false, TimeSpan? lifetime = null)
+    public string CreateStaffToken(string userCode, string email, string companyDb, bool isReadOnly = false, TimeSpan? lifetime = null, IEnumerable<string>? roles = null)
     {
         var claims = new SessionClaims
         {
@@ -103,6 +106,7 @@ public class SessionTokenService : ISessionTokenService
             Email = (email ?? string.Empty).Trim(),
             CompanyDb = (companyDb ?? string.Empty).Trim(),
             IsReadOnly = isReadOnly,
+            Roles = roles?.ToList() ?? new(),
             Exp = DateTimeOffset.UtcNow.Add(lifetime ?? TimeSpan.FromHours(24)).ToUnixTimeSeconds()
         };
 

@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Dapper;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Http;
 using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Tests.FuelDepots;
@@ -37,6 +38,47 @@ public class FuelDepotsTests(TestApp app)
         (await client.DeleteAsync($"/api/fueldepots/{id}")).EnsureSuccessStatusCode();
         Assert.Equal(0, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM depot_price_list WHERE DEPOTCODE = @id", new { id }));
         Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"/api/fueldepots/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_depot_is_edited_only_by_a_role_that_role_access_gives_the_edit_screen()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM diesel_depots WHERE DEPOTCODE = 9407; DELETE FROM role_access; DELETE FROM workemail WHERE SLNCODE = 'FDU';
+                INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME) VALUES (9407, 'Old Name'); INSERT INTO workemail (SLNCODE, SLNNAME, PASSWORD) VALUES ('FDU', 'Depot User', 'pw');");
+        var client = app.CreateClient();
+        async Task<HttpStatusCode> EditAsync(string depotName)
+        {
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await Platform.AuthTests.LoginAsync(client, "FDU", "pw"));
+            return (await client.PutAsJsonAsync("/api/fueldepots/9407", new { depotName })).StatusCode;
+        }
+
+        Assert.Equal(HttpStatusCode.Forbidden, await EditAsync("New Name"));
+        await using (var db = app.Db())
+            await db.ExecuteAsync("INSERT INTO role_access (application_no, role_code, screen_name) VALUES ('FUEL', 'staff', 'dfEditCreate')");
+        Assert.Equal(HttpStatusCode.BadRequest, await EditAsync(" "));
+        Assert.Equal(HttpStatusCode.OK, await EditAsync("New Name"));
+        await using (var check = app.Db())
+            Assert.Equal("New Name", await check.ExecuteScalarAsync<string>("SELECT DEPOTNAME FROM diesel_depots WHERE DEPOTCODE = 9407"));
+    }
+
+    [Fact]
+    public async Task Supplier_depots_are_synced_from_the_suppliers_api()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM diesel_depots WHERE DEPOTCODE = 9408; DELETE FROM intercompany_partners WHERE supplier_code = 'STSUP1';
+                DELETE FROM intercompany_tokens WHERE token_value = 'st-sync-1'; DELETE FROM fms_depots WHERE suppliercode = 'STSUP1';
+                INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME) VALUES (9408, 'Supplier Yard');
+                INSERT INTO intercompany_tokens (token_label, token_value, supplier_code) VALUES ('Client', 'st-sync-1', 'STCLI1');
+                INSERT INTO intercompany_partners (partner_name, supplier_code, connection_mode, api_url, api_key) VALUES ('ST Supplier', 'STSUP1', 'TOKEN_API', 'http://supplier', 'st-sync-1');");
+        // The supplier's program is reached over HTTP.
+        await using var clientApp = app.WithWebHostBuilder(b => b.ConfigureServices(s => s.ConfigureAll<HttpClientFactoryOptions>(o =>
+            o.HttpMessageHandlerBuilderActions.Add(h => h.PrimaryHandler = app.Server.CreateHandler()))));
+
+        var sync = await (await clientApp.CreateClient().PostAsync("/api/fueldepots/sync/st-depots?supplierCode=STSUP1", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(sync.GetProperty("success").GetBoolean(), sync.ToString());
+        await using var check = app.Db();
+        Assert.Equal("Supplier Yard", await check.ExecuteScalarAsync<string>("SELECT depotname FROM fms_depots WHERE autono = 9408 AND suppliercode = 'STSUP1'"));
     }
 
     [Fact]

@@ -62,6 +62,7 @@ public class PreTripTests(TestApp app)
         int inspectionId = Assert.Single(inspections).GetProperty("id").GetInt32();
         var sent = JsonDocument.Parse(await new HttpClient().GetStringAsync($"{app.StubsUrl}/_store/Telegram/messages")).RootElement.EnumerateArray().Last(m => m.GetProperty("chat_id").GetString() == "556");
         Assert.Contains("`T01` (R1)", sent.GetProperty("text").GetString());
+        Assert.Equal("123:BOT", sent.GetProperty("token").GetString());
         Assert.Equal($"pretrip_start:{TestApp.DatabaseName}:{inspectionId}", sent.GetProperty("reply_markup").GetProperty("inline_keyboard")[0][0].GetProperty("callback_data").GetString());
         Assert.Equal("Renamed", inspections[0].GetProperty("templateName").GetString());
 
@@ -107,6 +108,7 @@ public class PreTripTests(TestApp app)
                 .Where(m => m.GetProperty("chat_id").GetString() == "555").ToList();
             Assert.Equal(2, messages.Count);
             Assert.Contains("`T01` (R1)", messages[0].GetProperty("text").GetString());
+            Assert.Equal("123:BOT", messages[0].GetProperty("token").GetString());
             Assert.Equal($"pretrip_start:{TestApp.DatabaseName}:{(int)opened[0].id}",
                 messages[0].GetProperty("reply_markup").GetProperty("inline_keyboard")[0][0].GetProperty("callback_data").GetString());
         }

@@ -46,6 +46,23 @@ public class SubcontractorPortalTests(TestApp app)
     }
 
     [Fact]
+    public async Task Posted_diesel_invoices_are_deducted_on_the_remittance_and_owed_in_the_portal()
+    {
+        var portal = await SignedInAsync("SUBP4", "p4@portal.test", "secret4");
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM dieseltrans WHERE ODERNO IN (77401, 77402); DELETE FROM dieseltranshist WHERE ODERNO IN (77401, 77402);
+                INSERT INTO dieseltrans (ODERNO, SUBCODE, HORSEREGNO, ORDERLITER) VALUES (77401, 'SUBP4', 'DP41GP', 50), (77402, 'SUBP4', 'DP42GP', 25);");
+        var staff = app.CreateClient();
+        foreach (var (orderNo, amount) in new[] { (77401, 1000m), (77402, 500m) })
+            Assert.Equal(HttpStatusCode.OK, (await staff.PostAsJsonAsync("/api/invoices/order-subcontractor-invoice", new { orderNo, invoiceAmount = amount, invoiceLiters = 50, invoiceDate = "2026-12-05" })).StatusCode);
+
+        var allocations = JsonDocument.Parse(await staff.GetStringAsync("/api/subcontractor-remittance/allocations?subCode=SUBP4&dueDate=2026-12-31")).RootElement;
+        Assert.Equal(2, allocations.GetProperty("dieselInvoices").GetArrayLength());
+        var overview = JsonDocument.Parse(await portal.GetStringAsync("/api/subcontractor/portal/overview?subCode=SUBP4")).RootElement;
+        Assert.Equal(1500m, overview.GetProperty("balances").GetProperty("fuelBalance").GetDecimal());
+    }
+
+    [Fact]
     public async Task A_reset_link_sets_a_new_password_once()
     {
         await SignedInAsync("SUBP2", "p2@portal.test", "secret1");

@@ -40,6 +40,22 @@ public class WashbayNotesTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_posted_washbay_invoice_is_offered_for_a_credit_note()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM washbay_depots WHERE DEPOTCODE = 9107; DELETE FROM subgeneralinfo WHERE CRNUMBER = 'WBSUB7'; DELETE FROM audittrans WHERE ACCOUNT = 'WBSUB7';
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (9107, 'Credit Wash'); INSERT INTO subgeneralinfo (CRNUMBER, CRNAME) VALUES ('WBSUB7', 'Credit Haulage');");
+        var client = await WashbayOrderTests.SignedInAsync(app);
+        var orderNo = await WashbayOrderTests.CreateOrderAsync(client, new { horseRegNo = "CR07GP", orderDate = "2025-03-12", depotCode = 9107, amount = 200, subCode = "WBSUB7" });
+        var invNo = (await (await client.PostAsJsonAsync($"/api/washbays/{orderNo}/invoice", new { })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("cInvNo").GetString();
+
+        var outstanding = await client.GetFromJsonAsync<JsonElement>("/api/washbay-credit-notes/outstanding?account=WBSUB7");
+        var invoice = Assert.Single(outstanding.EnumerateArray());
+        Assert.Equal(invNo, invoice.GetProperty("TranNo").GetString());
+        Assert.Equal(230m, invoice.GetProperty("BalanceDue").GetDecimal());
+    }
+
+    [Fact]
     public async Task A_debit_note_adds_to_an_invoice_and_is_reprinted()
     {
         var autoNo = await InvoiceAsync("WBINV-D");
