@@ -59,4 +59,21 @@ public class ShiftsTests(TerminalApp app)
         Assert.True(body.GetProperty("fuelTotalAmount").GetDecimal() >= 500m);
         Assert.Equal(body.GetProperty("washbayTotalRevenue").GetDecimal(), body.GetProperty("grandTotalTurnover").GetDecimal());
     }
+
+    [Fact]
+    public async Task AShiftOpenedOnAnEarlierDayClosesOntoTheRowsItsOpenWrote()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync("INSERT INTO workemail (SLNCODE, SLNNAME, EMAIL, PASSWORD) VALUES ('SHIFT4', 'Late Opener', 'late@karoo.test', 'late-pass')");
+        var (_, opened) = await app.PostAsync("/api/shifts/open", new { openingCashFloat = 0, userIdentifier = "SHIFT4", password = "late-pass", tankReadings = new[] { new { tankNo = 1, openingDip = 8000 } }, pumpReadings = new[] { new { tankNo = 1, pumpNo = 1, openingMeter = 70000 } } });
+        var shiftNo = $"12_{opened.GetProperty("shiftNumber").GetInt32()}";
+        await app.PostAsync("/api/shifts/fuel-intake", new { tankNumber = 1, litersReceived = 500 });
+        await db.ExecuteAsync("UPDATE truckstop_shifts SET opened_at = opened_at - INTERVAL 1 DAY WHERE status = 'OPEN'");
+
+        var (status, _) = await app.PostAsync("/api/shifts/close", new { userIdentifier = "SHIFT4", password = "late-pass", tankReadings = new[] { new { tankNo = 1, openingDip = 8000, closingDip = 8300 } }, pumpReadings = new[] { new { tankNo = 1, pumpNo = 1, openingMeter = 70000, closingMeter = 70200 } } });
+        Assert.Equal(200, status);
+        var tank = Assert.Single(await db.QueryAsync<(decimal, decimal, string)>("SELECT PURCHASEL, CLOSINGREADING, COMPLETED FROM dieselcontrol WHERE SHIFTNO = @shiftNo", new { shiftNo }));
+        Assert.Equal((500m, 8300m, "Y"), tank);
+        Assert.Equal(70200, Assert.Single(await db.QueryAsync<int>("SELECT CLOSINGREADING FROM dieselcontrolpumps WHERE SHIFTNO = @shiftNo", new { shiftNo })));
+    }
 }

@@ -198,10 +198,12 @@ public partial class CloudRepository
                 WHERE id IN @Ids;", new { ShiftId = shiftId, Ids = ids });
         }
 
-        // Pump and tank rows key on depot and shift id joined as text, dated by the day the shift
-        // opened rather than the close day.
+        // Pump and tank rows key on depot and shift id joined as text, dated by the SAST day that
+        // the open gave them rather than the close day.
         string legacyShiftNo = $"{targetDepot}_{shiftId}";
-        DateTime shiftDate = openedAt.Date;
+        DateTime shiftDate = await conn.ExecuteScalarAsync<DateTime?>(
+            "SELECT MIN(DCDATE) FROM (SELECT DCDATE FROM dieselcontrol WHERE DEPOTCODE = @DepotCode AND SHIFTNO = @ShiftNo UNION ALL SELECT DCDATE FROM dieselcontrolpumps WHERE DEPOTCODE = @DepotCode AND SHIFTNO = @ShiftNo) d;",
+            new { DepotCode = targetDepot, ShiftNo = legacyShiftNo }) ?? openedAt.Date;
 
         if (request.PumpReadings != null && request.PumpReadings.Count > 0)
         {
