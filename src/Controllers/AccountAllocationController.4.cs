@@ -53,7 +53,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Lines are grouped by table, AUTONO and trimmed TRANNO, so several invoices paid
                 // from one receipt are checked against its balance together. Lines that differ
                 // only in case or spacing of SourceTable land in the same group.
-                var allocationGroups = validLines.GroupBy(x => $"{x.SourceTable.Trim().ToLowerInvariant()}:{x.SourceAutoNo}:{x.SourceTranNo.Trim()}");
+                var allocationGroups = validLines.GroupBy(x => $"{(x.SourceTable ?? "unalltrans").Trim().ToLowerInvariant()}:{x.SourceAutoNo}:{(x.SourceTranNo ?? "").Trim()}");
 
                 foreach (var sourceGroup in allocationGroups)
                 {
@@ -74,7 +74,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             FROM unalltrans
                             WHERE ACCOUNT IN @Accounts
                               AND (AUTONO = @AutoNo OR (TRIM(TRANNO) = @TranNo AND @TranNo != ''))
-                            ORDER BY AUTONO ASC;",
+                            ORDER BY AUTONO ASC
+                            FOR UPDATE;",
                             new { Accounts = scope.Accs, AutoNo = firstLine.SourceAutoNo, TranNo = (firstLine.SourceTranNo ?? "").Trim() }, tran)).ToList();
 
                         if (unallRows.Count == 0)
@@ -258,7 +259,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                    COALESCE(FINCODE, '') AS FINCODE
                             FROM audittrans
                             WHERE AUTONO = @AutoNo AND ACCOUNT IN @Accounts
-                            LIMIT 1;", new { AutoNo = firstLine.SourceAutoNo, Accounts = scope.Accs }, tran);
+                            LIMIT 1
+                            FOR UPDATE;", new { AutoNo = firstLine.SourceAutoNo, Accounts = scope.Accs }, tran);
 
                         if (srcAudit == null)
                         {
