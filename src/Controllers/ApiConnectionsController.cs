@@ -566,7 +566,7 @@ public class ApiConnectionsController : ControllerBase
                         foreach (var depot in bbDepots)
                         {
                             string depotKey = DecryptSafe(Convert.ToString(depot.BbSoftApiKey ?? "").Trim());
-                            if (!string.IsNullOrWhiteSpace(depotKey) && depotKey != "********")
+                            if (canUseStoredSecrets && !string.IsNullOrWhiteSpace(depotKey) && depotKey != "********")
                             {
                                 apiKey = depotKey;
                                 string depotName = Convert.ToString(depot.DepotName ?? string.Format("Depot #{0}", depot.DepotCode)).Trim();
@@ -1266,7 +1266,7 @@ public class ApiConnectionsController : ControllerBase
         var sitesBody = (await sitesResp.Content.ReadAsStringAsync()).Trim();
 
         if (sitesResp.StatusCode == System.Net.HttpStatusCode.Unauthorized || sitesResp.StatusCode == System.Net.HttpStatusCode.Forbidden)
-            return Ok(new { apino = 13, success = false, message = $"Tungsten token acquired, but ST-ID '{apiKey}' was unauthorized on GetFuelVendorSites (HTTP {(int)sitesResp.StatusCode}).", testedAt });
+            return Ok(new { apino = 13, success = false, message = $"Tungsten token acquired, but the ST-ID was unauthorized on GetFuelVendorSites (HTTP {(int)sitesResp.StatusCode}).", testedAt });
 
         // Statuses other than 401, 403 and success fall through to success with no site count,
         // because the token step already authenticated the user.
@@ -1301,7 +1301,7 @@ public class ApiConnectionsController : ControllerBase
         {
             apino = 13,
             success = true,
-            message = $"Tungsten Connection Verified! Authenticated as '{apiUser}' with ST-ID '{apiKey}'.{sitesCtx}",
+            message = $"Tungsten Connection Verified! Authenticated as '{apiUser}' with the configured ST-ID.{sitesCtx}",
             username = apiUser,
             sites = sitesCount,
             sampleSites,
