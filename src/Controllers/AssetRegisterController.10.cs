@@ -87,8 +87,8 @@ public partial class AssetRegisterController : ControllerBase
         var vehicle = await connection.QueryFirstOrDefaultAsync<dynamic>(
             "SELECT FLEETNUMBER, TRACKERSREGNO FROM vehmaster WHERE REGNO = @RegNo LIMIT 1",
             new { RegNo = regNo.Trim() });
-        // Only the latest scheduled history entry is closed. When none exists, the vehmaster
-        // update still stands and the call still returns success.
+        // Only the latest scheduled history entry is closed, or marked in progress. When none
+        // exists, the vehmaster update still stands and the call still returns success.
         var scheduledHistory = await GetLatestScheduledHistoryAsync(connection, regNo.Trim(), vehicle?.FLEETNUMBER, vehicle?.TRACKERSREGNO);
         if (scheduledHistory != null)
         {
@@ -114,22 +114,23 @@ public partial class AssetRegisterController : ControllerBase
 
             // The previous SERVICEDATE/SERVICEKILOS become the done DATESERVICE/KILOSSERVICE, and
             // the SET order matters: in MySQL each assignment sees values already set to its left,
-            // so the target is copied before it is overwritten.
+            // so the target is copied before it is overwritten. While the service is in progress
+            // the entry keeps its target and stays open, so the call that finishes it closes it.
             await connection.ExecuteAsync(@"
                     UPDATE vehservicehistory
-                    SET DATESERVICE = SERVICEDATE,
-                        KILOSSERVICE = SERVICEKILOS,
-                        SERVICEDATE = @ServiceDate,
-                        SERVICEKILOS = @ServiceKilos,
+                    SET DATESERVICE = CASE WHEN @InProgress = 'Y' THEN DATESERVICE ELSE SERVICEDATE END,
+                        KILOSSERVICE = CASE WHEN @InProgress = 'Y' THEN KILOSSERVICE ELSE SERVICEKILOS END,
+                        SERVICEDATE = CASE WHEN @InProgress = 'Y' THEN SERVICEDATE ELSE @ServiceDate END,
+                        SERVICEKILOS = CASE WHEN @InProgress = 'Y' THEN SERVICEKILOS ELSE @ServiceKilos END,
                         JOBCARDNO = @JobCardNo,
                         INPROGRESS = @InProgress,
-                        COMPLETED = 'Y'
+                        COMPLETED = CASE WHEN @InProgress = 'Y' THEN 'N' ELSE 'Y' END
                     WHERE AUTONO = @AutoNo",
                 new {
                     ServiceDate = nextServiceDate,
                     ServiceKilos = nextServiceKm,
                     JobCardNo = dto.JobCardNo?.Trim(),
-                    InProgress = "N",
+                    InProgress = parameters.InProgress,
                     scheduledHistory.AutoNo
                 });
         }

@@ -139,6 +139,26 @@ public class AssetRegisterTests(TestApp app)
     }
 
     [Fact]
+    public async Task Service_info_in_progress_keeps_the_scheduled_history_open_until_the_service_is_finished()
+    {
+        await ResetAsync(@"DELETE FROM vehservicehistory; DELETE FROM vehmaster;
+            INSERT INTO vehmaster (REGNO, FLEETNUMBER) VALUES ('VM2GP', 'F78');
+            INSERT INTO vehservicehistory (REGNO, SERVICEDATE, SERVICEKILOS, COMPLETED) VALUES ('VM2GP', '2024-04-01', 130000, 'N');");
+        var client = app.CreateClient();
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"{Api}/vehicles/vm2gp/service-info", new { serviceKilos = 150000, serviceDate = "2024-10-01", jobCardNo = "78", inProgress = "Y" })).StatusCode);
+        await using var db = app.Db();
+        Assert.Equal("Y|N", await db.ExecuteScalarAsync<string>("SELECT CONCAT(INPROGRESS, '|', COMPLETED) FROM vehservicehistory"));
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"{Api}/vehicles/vm2gp/service-info", new { serviceKilos = 150000, serviceDate = "2024-10-01", jobCardNo = "78", inProgress = "N" })).StatusCode);
+        var closed = await db.QuerySingleAsync("SELECT DATESERVICE, KILOSSERVICE, SERVICEKILOS, COMPLETED FROM vehservicehistory");
+        Assert.Equal(new DateTime(2024, 4, 1), (DateTime)closed.DATESERVICE);
+        Assert.Equal(130000, (int)closed.KILOSSERVICE);
+        Assert.Equal(150000, (int)closed.SERVICEKILOS);
+        Assert.Equal("Y", (string)closed.COMPLETED);
+    }
+
+    [Fact]
     public async Task Recalculated_installments_keep_closed_periods_and_continue_the_month_after_them()
     {
         await ResetAsync(@"DELETE FROM truckinfoinstallments;
