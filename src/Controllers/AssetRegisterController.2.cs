@@ -193,7 +193,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         v.Make.ToLower().Contains(searchLower) ||
                         v.Model.ToLower().Contains(searchLower) ||
                         v.VinNo.ToLower().Contains(searchLower) ||
-                        v.CompanyName.ToLower().Contains(searchLower) ||
+                        (v.CompanyName ?? string.Empty).ToLower().Contains(searchLower) ||
                         v.ControllerName.ToLower().Contains(searchLower));
                 }
 
