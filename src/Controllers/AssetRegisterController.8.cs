@@ -59,8 +59,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             // 2. Get all dailychecklist submissions for the selected month
             var checklists = new List<dynamic>();
-            // A failure here is only logged, and checklists stays empty. The month is then
-            // returned with every day as ON_TRIP or EMPTY instead of an error.
+            // A failure here is logged and answered with a server error.
             try
             {
                 // The LEFT JOIN matches a scan either by its link number or by a type-3 scan on
@@ -97,6 +96,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             catch (Exception ex)
             {
                 Console.WriteLine($"[AssetRegister] Checklist query note: {ex.Message}");
+                return StatusCode(500, new { message = "Failed to load daily checklists." });
             }
 
             // 3. Get all trips (loadcons) that overlap with the selected month
