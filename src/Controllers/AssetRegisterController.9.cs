@@ -459,9 +459,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         var userCode = Request.Headers["X-User-Code"].FirstOrDefault() ?? "ADMIN";
                         var chkNum = !string.IsNullOrWhiteSpace(clNumber)
                             ? clNumber.Trim()
-                            : (!string.IsNullOrWhiteSpace(fileDisplayName) 
-                                ? fileDisplayName.Trim() 
-                                : await GetNextDailyChecklistNumberInternalAsync(connection));
+                            : await GetNextDailyChecklistNumberInternalAsync(connection);
                         var checkSql = @"
                         INSERT INTO dailychecklist (
                             REGNO, CLDATE, CAPTUREDATE, USERCODE, CLNUMBER, EmployeeCode, CLSCANED, SCANEDDATE, NOTES
@@ -471,14 +469,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         ON DUPLICATE KEY UPDATE
                             CLSCANED = 'Y',
                             SCANEDDATE = CURRENT_DATE(),
-                            CLNUMBER = COALESCE(NULLIF(@ClNumber, ''), CLNUMBER);";
+                            CLNUMBER = COALESCE(NULLIF(@ProvidedClNumber, ''), CLNUMBER);";
 
                         await connection.ExecuteAsync(checkSql, new
                         {
                             RegNo = regNo.Trim().ToUpper(),
                             ClDate = effectiveScanDate,
                             UserCode = userCode,
-                            ClNumber = chkNum
+                            ClNumber = chkNum,
+                            ProvidedClNumber = clNumber?.Trim() ?? string.Empty
                         });
                     }
                     catch (Exception ex)

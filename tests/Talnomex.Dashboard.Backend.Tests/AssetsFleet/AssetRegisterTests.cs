@@ -196,4 +196,24 @@ public class AssetRegisterTests(TestApp app)
         var month = await client.GetFromJsonAsync<JsonElement>($"{Api}/daily-checklist/month?regNo=SCN1GP&year=2024&month=3");
         Assert.Equal(1, month.GetProperty("stats").GetProperty("completedScanned").GetInt32());
     }
+
+    [Fact]
+    public async Task A_checklist_scan_uploaded_with_a_display_name_keeps_the_days_checklist_number()
+    {
+        await ResetAsync("DELETE FROM scancsvehicles; DELETE FROM dailychecklist; INSERT INTO dailychecklist (REGNO, CLDATE, CLNUMBER, CLSCANED) VALUES ('SCN2GP', '2024-03-06', '41', 'N');");
+        var client = app.CreateClient();
+        using var form = new MultipartFormDataContent
+        {
+            { new ByteArrayContent("%PDF-1.4 checklist"u8.ToArray()), "file", "day.pdf" },
+            { new StringContent("scn2gp"), "regNo" },
+            { new StringContent("3"), "scanType" },
+            { new StringContent("Checklist 6 March.pdf"), "fileDisplayName" },
+            { new StringContent("2024-03-06"), "scanDate" }
+        };
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"{Api}/scanned-documents/upload", form)).StatusCode);
+
+        await using var db = app.Db();
+        Assert.Equal("41|Y", await db.ExecuteScalarAsync<string>("SELECT CONCAT(CLNUMBER, '|', CLSCANED) FROM dailychecklist WHERE REGNO = 'SCN2GP'"));
+    }
 }
