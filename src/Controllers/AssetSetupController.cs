@@ -308,7 +308,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public async Task<IActionResult> ToggleCostingGroupSuspension(int code)
         {
             using var connection = _dbConnectionFactory.CreateConnection();
-            var statusQuery = "SELECT SUSPENDED FROM costgroups WHERE CODE = @Code";
+            var statusQuery = "SELECT COALESCE(SUSPENDED, 'N') FROM costgroups WHERE CODE = @Code";
             var currentStatus = await connection.QueryFirstOrDefaultAsync<string>(statusQuery, new { Code = code });
             if (currentStatus == null) return NotFound(new { message = "Cost group not found" });
 
@@ -416,7 +416,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public async Task<IActionResult> ToggleAssetGroup(int code)
         {
             using var connection = _dbConnectionFactory.CreateConnection();
-            var statusQuery = "SELECT SUSPENDED FROM vehgroups WHERE CODE = @Code";
+            var statusQuery = "SELECT COALESCE(SUSPENDED, 'N') FROM vehgroups WHERE CODE = @Code";
             var currentStatus = await connection.QueryFirstOrDefaultAsync<string>(statusQuery, new { Code = code });
             if (currentStatus == null) return NotFound(new { message = "Asset group not found" });
 
@@ -513,7 +513,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public async Task<IActionResult> ToggleAssetCategory(int code)
         {
             using var connection = _dbConnectionFactory.CreateConnection();
-            var statusQuery = "SELECT SUSPENDED FROM vehcategories WHERE CODE = @Code";
+            var statusQuery = "SELECT COALESCE(SUSPENDED, 'N') FROM vehcategories WHERE CODE = @Code";
             var currentStatus = await connection.QueryFirstOrDefaultAsync<string>(statusQuery, new { Code = code });
             if (currentStatus == null) return NotFound(new { message = "Asset category not found" });
 
@@ -588,7 +588,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public async Task<IActionResult> ToggleAssetMake(int id)
         {
             using var connection = _dbConnectionFactory.CreateConnection();
-            var statusQuery = "SELECT suspended FROM asset_makes WHERE id = @Id";
+            var statusQuery = "SELECT COALESCE(suspended, 'N') FROM asset_makes WHERE id = @Id";
             var currentStatus = await connection.QueryFirstOrDefaultAsync<string>(statusQuery, new { Id = id });
             if (currentStatus == null) return NotFound(new { message = "Make not found" });
 
@@ -717,7 +717,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public async Task<IActionResult> ToggleAssetModel(int id)
         {
             using var connection = _dbConnectionFactory.CreateConnection();
-            var statusQuery = "SELECT suspended FROM asset_models WHERE id = @Id";
+            var statusQuery = "SELECT COALESCE(suspended, 'N') FROM asset_models WHERE id = @Id";
             var currentStatus = await connection.QueryFirstOrDefaultAsync<string>(statusQuery, new { Id = id });
             if (currentStatus == null) return NotFound(new { message = "Model not found" });
 
@@ -821,7 +821,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public async Task<IActionResult> ToggleAxleMass(int id)
         {
             using var connection = _dbConnectionFactory.CreateConnection();
-            var statusQuery = "SELECT SUSPENDED FROM axleinformation WHERE AUTONO = @Id";
+            var statusQuery = "SELECT COALESCE(SUSPENDED, 'N') FROM axleinformation WHERE AUTONO = @Id";
             var currentStatus = await connection.QueryFirstOrDefaultAsync<string>(statusQuery, new { Id = id });
             if (currentStatus == null) return NotFound(new { message = "Axle configuration not found" });
 
