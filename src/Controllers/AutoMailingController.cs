@@ -3,6 +3,7 @@ using FluentValidation;
 using Microsoft.AspNetCore.Mvc;
 using Talnomex.Dashboard.Backend.Database;
 using System.Data;
+using System.Net;
 using System.Net.Mail;
 using Talnomex.Dashboard.Backend.Services;
 
@@ -380,17 +381,28 @@ public class AutoMailingController : ControllerBase
     public async Task<IActionResult> UpdateSchedule([FromBody] UpdateScheduleDto dto)
     {
         using var conn = _dbConnectionFactory.CreateConnection();
-        await conn.ExecuteAsync(
-            @"
-                DELETE FROM automailing 
-                WHERE SLNCODE = @OldUser AND REPORTSYSTEM = @OldReport AND COMPANY = @OldCompany 
-                  AND PERIODNO = @OldPeriodNo AND PERIODTYPE = @OldPeriodType",
-            new { OldUser = dto.OriginalUserCode, OldReport = dto.OriginalReportSystemId, OldCompany = dto.OriginalCompany, OldPeriodNo = dto.OriginalPeriodNo, OldPeriodType = dto.OriginalPeriodType });
+        if (conn.State != ConnectionState.Open) conn.Open();
+        await conn.ExecuteAsync("START TRANSACTION");
+        try
+        {
+            await conn.ExecuteAsync(
+                @"
+                    DELETE FROM automailing 
+                    WHERE SLNCODE = @OldUser AND REPORTSYSTEM = @OldReport AND COMPANY = @OldCompany 
+                      AND PERIODNO = @OldPeriodNo AND PERIODTYPE = @OldPeriodType",
+                new { OldUser = dto.OriginalUserCode, OldReport = dto.OriginalReportSystemId, OldCompany = dto.OriginalCompany, OldPeriodNo = dto.OriginalPeriodNo, OldPeriodType = dto.OriginalPeriodType });
 
-        DateTime nextDate = dto.NextDate ?? DateTime.Today;
-        string runTime = dto.RunTime ?? "08:00:00";
+            DateTime nextDate = dto.NextDate ?? DateTime.Today;
+            string runTime = dto.RunTime ?? "08:00:00";
 
-        await InsertScheduleAsync(conn, dto.UserCode, dto.ReportSystemId, dto.Company, dto.PeriodNo, dto.PeriodType, nextDate, runTime, dto.UserNotice, dto.UserEmailFlag);
+            await InsertScheduleAsync(conn, dto.UserCode, dto.ReportSystemId, dto.Company, dto.PeriodNo, dto.PeriodType, nextDate, runTime, dto.UserNotice, dto.UserEmailFlag);
+            await conn.ExecuteAsync("COMMIT");
+        }
+        catch
+        {
+            await conn.ExecuteAsync("ROLLBACK");
+            throw;
+        }
 
         return Ok(new { success = true, message = "Schedule updated successfully!" });
     }
@@ -458,7 +470,7 @@ public class AutoMailingController : ControllerBase
 
                     string compScope = string.IsNullOrWhiteSpace(dto.Company) || dto.Company == "*" || dto.Company.Equals("ALL", StringComparison.OrdinalIgnoreCase)
                         ? "All Companies (Consolidated)"
-                        : dto.Company;
+                        : WebUtility.HtmlEncode(dto.Company);
 
                     using var msg = new MailMessage();
                     msg.From = new MailAddress(fromAddress, compName);
@@ -470,7 +482,7 @@ public class AutoMailingController : ControllerBase
                                         <p style='margin: 4px 0 0 0; font-size: 12px; opacity: 0.9;'>Automated Scheduled Report Delivery</p>
                                     </div>
                                     <div style='padding: 20px 0;'>
-                                        <p style='font-size: 14px;'>Dear {user?.SLNNAME ?? dto.UserCode},</p>
+                                        <p style='font-size: 14px;'>Dear {WebUtility.HtmlEncode(Convert.ToString(user?.SLNNAME ?? dto.UserCode))},</p>
                                         <p style='font-size: 13px; color: #475569;'>
                                             Please find attached your scheduled fleet intelligence report: <strong>{reportTitle}</strong>.
                                         </p>
