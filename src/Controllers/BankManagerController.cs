@@ -16,7 +16,9 @@ public class BankManagerController : ControllerBase
 
     private string GetCurrentUser()
     {
-        // Read from X-User-Code or X-User-Email header
+        // Prefer the authenticated identity; otherwise read from X-User-Code or X-User-Email header
+        if (User?.Identity?.IsAuthenticated == true && !string.IsNullOrWhiteSpace(User.Identity.Name))
+            return User.Identity.Name;
         if (Request.Headers.TryGetValue("X-User-Code", out var code) && !string.IsNullOrWhiteSpace(code))
             return code.ToString().Trim();
         if (Request.Headers.TryGetValue("X-User-Email", out var email) && !string.IsNullOrWhiteSpace(email))
