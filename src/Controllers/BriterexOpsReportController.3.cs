@@ -81,6 +81,7 @@ public partial class BriterexOpsReportController : ControllerBase
 
         parameters.Add("Offset", offset);
         parameters.Add("PageSize", pageSize);
+        var limitClause = string.IsNullOrWhiteSpace(req.Operation) ? "LIMIT @PageSize OFFSET @Offset" : "";
 
         // FleetNo falls back from the trip's non-empty fleet number to the truck's, then to the
         // registration. ActualKm uses the odometer difference only when the end reading is greater
@@ -138,7 +139,7 @@ public partial class BriterexOpsReportController : ControllerBase
                 LEFT JOIN loadinginfo dp ON l.OFFLOADINGNO = dp.LOADINGNO
                 {whereClause}
                 ORDER BY l.LOADEDDATE DESC, l.LOADCONNO DESC
-                LIMIT @PageSize OFFSET @Offset";
+                {limitClause}";
 
         // Rows come back as dynamic, so every column is null-guarded and converted by hand below.
         var rows = await connection.QueryAsync<dynamic>(listSql, parameters);
@@ -159,9 +160,8 @@ public partial class BriterexOpsReportController : ControllerBase
             string op = classfied.Item1;
             string opName = classfied.Item2;
 
-            // The operation filter runs in memory after paging, so TotalCount, TotalPages and the
-            // aggregates ignore req.Operation, and a page can hold fewer than pageSize trips or
-            // none.
+            // The operation filter runs in memory over the unpaged list; count, aggregates and
+            // paging are then taken from the filtered trips below.
             if (string.IsNullOrWhiteSpace(req.Operation) || string.Equals(opName, req.Operation, StringComparison.OrdinalIgnoreCase))
             {
                 tripItems.Add(new TripItemDto
@@ -221,6 +221,20 @@ public partial class BriterexOpsReportController : ControllerBase
 
         // SUM over zero rows yields NULL, which is mapped to 0 below.
         var agg = await connection.QueryFirstOrDefaultAsync<dynamic>(aggSql, parameters);
+
+        if (!string.IsNullOrWhiteSpace(req.Operation))
+        {
+            totalCount = tripItems.Count;
+            agg = new
+            {
+                TotalRevenue = tripItems.Sum(t => t.Revenue),
+                TotalActualKm = tripItems.Sum(t => t.ActualKm),
+                TotalControlKm = tripItems.Sum(t => t.ControlKm),
+                TotalTons = tripItems.Sum(t => t.ActualTons),
+                TotalTolls = tripItems.Sum(t => t.TollFees)
+            };
+            tripItems = tripItems.Skip(offset).Take(pageSize).ToList();
+        }
 
         return Ok(new
         {
