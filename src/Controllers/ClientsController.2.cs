@@ -38,7 +38,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         new { Code = code }
                     );
 
-                    return Ok(new { exists = count == 0, message = count == 0 ? "Account code is available." : "Account code already exists." });
+                    return Ok(new { exists = count > 0, message = count == 0 ? "Account code is available." : "Account code already exists." });
                 }
             }
             catch (Exception ex)
