@@ -70,12 +70,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         serverip = @ServerIp,
                         serverport = @ServerPort,
                         serveruser = @ServerUser,
-                        serverpassword = @ServerPassword,
+                        serverpassword = COALESCE(NULLIF(@ServerPassword, '********'), serverpassword),
                         serveraccount = @ServerAccount,
                         altserverip = @AltServerIp,
                         altserverport = @AltServerPort,
                         altserveruser = @AltServerUser,
-                        altserverpassword = @AltServerPassword,
+                        altserverpassword = COALESCE(NULLIF(@AltServerPassword, '********'), altserverpassword),
                         serversystem = @ServerSystem
                     WHERE TRIM(DEB_CODE) = @DebCode;";
 
@@ -147,8 +147,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         @AccountingCode, @AccountingCode2, @VendorNo,
                         @Contact1, @Contact2, @Contact3,
                         @FuelCategory, @Term, @TradeDisc, @Interest, @OpenedDate,
-                        @ServerIp, @ServerPort, @ServerUser, @ServerPassword, @ServerAccount,
-                        @AltServerIp, @AltServerPort, @AltServerUser, @AltServerPassword, @ServerSystem,
+                        @ServerIp, @ServerPort, @ServerUser, NULLIF(@ServerPassword, '********'), @ServerAccount,
+                        @AltServerIp, @AltServerPort, @AltServerUser, NULLIF(@AltServerPassword, '********'), @ServerSystem,
                         @SageOnlineImport
                     ) ON DUPLICATE KEY UPDATE
                         DEB_NAME = VALUES(DEB_NAME),
@@ -193,19 +193,20 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         serverip = VALUES(serverip),
                         serverport = VALUES(serverport),
                         serveruser = VALUES(serveruser),
-                        serverpassword = VALUES(serverpassword),
+                        serverpassword = COALESCE(VALUES(serverpassword), serverpassword),
                         serveraccount = VALUES(serveraccount),
                         altserverip = VALUES(altserverip),
                         altserverport = VALUES(altserverport),
                         altserveruser = VALUES(altserveruser),
-                        altserverpassword = VALUES(altserverpassword),
+                        altserverpassword = COALESCE(VALUES(altserverpassword), altserverpassword),
                         serversystem = VALUES(serversystem),
                         sageonlineimport = VALUES(sageonlineimport);";
 
                 // This is an upsert: it creates the clients_info row when the client has none, and
                 // otherwise overwrites every listed column. It depends on a unique key clash to
                 // take the update path. Any request field left null is stored as an empty string,
-                // not kept from the old row.
+                // not kept from the old row; a password sent back as the details' mask '********'
+                // keeps the stored one.
                 await conn.ExecuteAsync(infoSql, new
                 {
                     DebCode = debCode,

@@ -280,11 +280,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COALESCE(c.serverip, ci.serverip, '') AS ServerIp,
                         COALESCE(c.serverport, ci.serverport, 0) AS ServerPort,
                         COALESCE(c.serveruser, ci.serveruser, '') AS ServerUser,
-                        COALESCE(c.serverpassword, ci.serverpassword, '') AS ServerPassword,
+                        CASE WHEN COALESCE(c.serverpassword, ci.serverpassword, '') <> '' THEN '********' ELSE '' END AS ServerPassword,
                         COALESCE(c.altserverip, ci.altserverip, '') AS AltServerIp,
                         COALESCE(c.altserverport, ci.altserverport, 0) AS AltServerPort,
                         COALESCE(c.altserveruser, ci.altserveruser, '') AS AltServerUser,
-                        COALESCE(c.altserverpassword, ci.altserverpassword, '') AS AltServerPassword,
+                        CASE WHEN COALESCE(c.altserverpassword, ci.altserverpassword, '') <> '' THEN '********' ELSE '' END AS AltServerPassword,
                         COALESCE(c.serveraccount, ci.serveraccount, '') AS ServerAccount,
                         COALESCE(c.serversystem, ci.serversystem, '') AS ServerSystem,
 
