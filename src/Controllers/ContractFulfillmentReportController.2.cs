@@ -152,22 +152,22 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 string actualsSql = @"
                     SELECT 
                         COUNT(*) AS TotalLoads,
-                        SUM(CASE WHEN lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS LoadedLoads,
-                        SUM(CASE WHEN (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') THEN 1 ELSE 0 END) AS OffloadedLoads,
-                        COALESCE(SUM(CASE WHEN lc.LOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS LoadedTons,
-                        COALESCE(SUM(CASE WHEN (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') THEN lc.CINVTONS ELSE 0 END), 0) AS OffloadedTons,
+                        SUM(CASE WHEN lc.LOADED = 'Y' AND lc.LOADEDDATE >= @StartDate AND lc.LOADEDDATE <= @EndDate THEN 1 ELSE 0 END) AS LoadedLoads,
+                        SUM(CASE WHEN (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') AND lc.OFFLOADEDDATE >= @StartDate AND lc.OFFLOADEDDATE <= @EndDate THEN 1 ELSE 0 END) AS OffloadedLoads,
+                        COALESCE(SUM(CASE WHEN lc.LOADED = 'Y' AND lc.LOADEDDATE >= @StartDate AND lc.LOADEDDATE <= @EndDate THEN lc.CINVTONS ELSE 0 END), 0) AS LoadedTons,
+                        COALESCE(SUM(CASE WHEN (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') AND lc.OFFLOADEDDATE >= @StartDate AND lc.OFFLOADEDDATE <= @EndDate THEN lc.CINVTONS ELSE 0 END), 0) AS OffloadedTons,
                         
                         -- Own fleet
-                        SUM(CASE WHEN (lc.SUBCODE IS NULL OR TRIM(lc.SUBCODE) = '' OR UPPER(TRIM(lc.SUBCODE)) IN ('NONE', '999999', '0')) AND lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS OwnLoadedLoads,
-                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NULL OR TRIM(lc.SUBCODE) = '' OR UPPER(TRIM(lc.SUBCODE)) IN ('NONE', '999999', '0')) AND lc.LOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS OwnLoadedTons,
-                        SUM(CASE WHEN (lc.SUBCODE IS NULL OR TRIM(lc.SUBCODE) = '' OR UPPER(TRIM(lc.SUBCODE)) IN ('NONE', '999999', '0')) AND (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') THEN 1 ELSE 0 END) AS OwnOffloadedLoads,
-                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NULL OR TRIM(lc.SUBCODE) = '' OR UPPER(TRIM(lc.SUBCODE)) IN ('NONE', '999999', '0')) AND (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') THEN lc.CINVTONS ELSE 0 END), 0) AS OwnOffloadedTons,
+                        SUM(CASE WHEN (lc.SUBCODE IS NULL OR TRIM(lc.SUBCODE) = '' OR UPPER(TRIM(lc.SUBCODE)) IN ('NONE', '999999', '0')) AND lc.LOADED = 'Y' AND lc.LOADEDDATE >= @StartDate AND lc.LOADEDDATE <= @EndDate THEN 1 ELSE 0 END) AS OwnLoadedLoads,
+                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NULL OR TRIM(lc.SUBCODE) = '' OR UPPER(TRIM(lc.SUBCODE)) IN ('NONE', '999999', '0')) AND lc.LOADED = 'Y' AND lc.LOADEDDATE >= @StartDate AND lc.LOADEDDATE <= @EndDate THEN lc.CINVTONS ELSE 0 END), 0) AS OwnLoadedTons,
+                        SUM(CASE WHEN (lc.SUBCODE IS NULL OR TRIM(lc.SUBCODE) = '' OR UPPER(TRIM(lc.SUBCODE)) IN ('NONE', '999999', '0')) AND (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') AND lc.OFFLOADEDDATE >= @StartDate AND lc.OFFLOADEDDATE <= @EndDate THEN 1 ELSE 0 END) AS OwnOffloadedLoads,
+                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NULL OR TRIM(lc.SUBCODE) = '' OR UPPER(TRIM(lc.SUBCODE)) IN ('NONE', '999999', '0')) AND (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') AND lc.OFFLOADEDDATE >= @StartDate AND lc.OFFLOADEDDATE <= @EndDate THEN lc.CINVTONS ELSE 0 END), 0) AS OwnOffloadedTons,
 
                         -- Subs fleet
-                        SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND TRIM(lc.SUBCODE) != '' AND UPPER(TRIM(lc.SUBCODE)) NOT IN ('NONE', '999999', '0')) AND lc.LOADED = 'Y' THEN 1 ELSE 0 END) AS SubsLoadedLoads,
-                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND TRIM(lc.SUBCODE) != '' AND UPPER(TRIM(lc.SUBCODE)) NOT IN ('NONE', '999999', '0')) AND lc.LOADED = 'Y' THEN lc.CINVTONS ELSE 0 END), 0) AS SubsLoadedTons,
-                        SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND TRIM(lc.SUBCODE) != '' AND UPPER(TRIM(lc.SUBCODE)) NOT IN ('NONE', '999999', '0')) AND (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') THEN 1 ELSE 0 END) AS SubsOffloadedLoads,
-                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND TRIM(lc.SUBCODE) != '' AND UPPER(TRIM(lc.SUBCODE)) NOT IN ('NONE', '999999', '0')) AND (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') THEN lc.CINVTONS ELSE 0 END), 0) AS SubsOffloadedTons
+                        SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND TRIM(lc.SUBCODE) != '' AND UPPER(TRIM(lc.SUBCODE)) NOT IN ('NONE', '999999', '0')) AND lc.LOADED = 'Y' AND lc.LOADEDDATE >= @StartDate AND lc.LOADEDDATE <= @EndDate THEN 1 ELSE 0 END) AS SubsLoadedLoads,
+                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND TRIM(lc.SUBCODE) != '' AND UPPER(TRIM(lc.SUBCODE)) NOT IN ('NONE', '999999', '0')) AND lc.LOADED = 'Y' AND lc.LOADEDDATE >= @StartDate AND lc.LOADEDDATE <= @EndDate THEN lc.CINVTONS ELSE 0 END), 0) AS SubsLoadedTons,
+                        SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND TRIM(lc.SUBCODE) != '' AND UPPER(TRIM(lc.SUBCODE)) NOT IN ('NONE', '999999', '0')) AND (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') AND lc.OFFLOADEDDATE >= @StartDate AND lc.OFFLOADEDDATE <= @EndDate THEN 1 ELSE 0 END) AS SubsOffloadedLoads,
+                        COALESCE(SUM(CASE WHEN (lc.SUBCODE IS NOT NULL AND TRIM(lc.SUBCODE) != '' AND UPPER(TRIM(lc.SUBCODE)) NOT IN ('NONE', '999999', '0')) AND (lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y') AND lc.OFFLOADEDDATE >= @StartDate AND lc.OFFLOADEDDATE <= @EndDate THEN lc.CINVTONS ELSE 0 END), 0) AS SubsOffloadedTons
                     FROM loadcons lc
                     WHERE lc.CONTRACTNO = @ContractNo
                       AND lc.CANCEL != 'Y'
