@@ -68,8 +68,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
             var unallocWhere = new List<string>
             {
                 "lc.CANCEL != 'Y'",
-                "((lc.LOADEDDATE >= @StartDate AND lc.LOADEDDATE <= @EndDate) OR (lc.OFFLOADEDDATE >= @StartDate AND lc.OFFLOADEDDATE <= @EndDate))"
+                "((lc.LOADEDDATE >= @StartDate AND lc.LOADEDDATE < @EndDateExclusive) OR (lc.OFFLOADEDDATE >= @StartDate AND lc.OFFLOADEDDATE < @EndDateExclusive))"
             };
+            allocParams.Add("EndDateExclusive", endDate.AddDays(1));
 
             if (!string.IsNullOrWhiteSpace(req.DebCode))
             {
@@ -178,8 +179,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // Actuals are counted per contract, one query each, so response time grows with
                 // the number of rows listed. The end bound is pushed to 23:59:59 of the last day
-                // so loads stamped later that day still count, but the up-front queries bind the
-                // raw end date.
+                // so loads stamped later that day still count, as in the unallocated query above.
                 var actuals = await connection.QueryFirstOrDefaultAsync<dynamic>(actualsSql, new
                 {
                     row.ContractNo,

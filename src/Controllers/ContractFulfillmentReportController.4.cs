@@ -14,7 +14,7 @@ public partial class ContractFulfillmentReportController : ControllerBase
         using var connection = _dbConnectionFactory.CreateConnection();
         var parameters = new DynamicParameters();
         parameters.Add("StartDate", startDate);
-        parameters.Add("EndDate", endDate);
+        parameters.Add("EndDate", endDate.AddDays(1).AddSeconds(-1)); // Inclusive end date
 
         var activeConditions = new List<string>
         {

@@ -77,8 +77,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 "lc.CANCEL != 'Y'",
                 "(lc.OFFLOADED = 'Y' OR lc.COMPLETED = 'Y')",
                 "lc.OFFLOADEDDATE >= @StartDate",
-                "lc.OFFLOADEDDATE <= @EndDate"
+                "lc.OFFLOADEDDATE < @EndDateExclusive"
             };
+            allocParams.Add("EndDateExclusive", endDate.AddDays(1));
 
             if (!string.IsNullOrWhiteSpace(req.DebCode))
             {
