@@ -130,7 +130,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 return NotFound(new { success = false, message = "Allocation not found." });
 
             // VALIDATION: Check for overlapping active allocations (excluding current row)
-            if (!dto.AllowOverlap && string.Equals(dto.Status, "Active", StringComparison.OrdinalIgnoreCase))
+            if (!dto.AllowOverlap && (string.IsNullOrWhiteSpace(dto.Status) || string.Equals(dto.Status.Trim(), "Active", StringComparison.OrdinalIgnoreCase)))
             {
                 var overlapSql = @"
                     SELECT allocation_id, start_date, end_date, target_tonnage
