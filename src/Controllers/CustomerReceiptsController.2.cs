@@ -38,14 +38,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                       AND COALESCE(a.FULLPAID, 'N') != 'Y'
                     GROUP BY TRIM(a.ACCOUNT), COALESCE(a.SYSTEMTYPE, 1), UPPER(TRIM(a.TRANTYPE));")).ToList();
 
-                // Unallocated amounts take the absolute net of each row before summing, so
-                // credit-heavy and debit-heavy rows both add up rather than cancel. The 0.005
+                // Unallocated amounts net credits against debits across the rows before taking
+                // the absolute value, so offsetting rows cancel. The 0.005
                 // threshold drops accounts whose balance rounds to zero cents.
                 var unallRows = (await conn.QueryAsync<dynamic>(@"
                     SELECT 
                         TRIM(u.ACCOUNT) AS AccountCode,
                         COALESCE(u.SYSTEMTYPE, 1) AS SystemType,
-                        SUM(ABS(COALESCE(u.CREDITAMOUNT, 0) - COALESCE(u.DEBITAMOUNT, 0))) AS UnallBal
+                        ABS(SUM(COALESCE(u.CREDITAMOUNT, 0) - COALESCE(u.DEBITAMOUNT, 0))) AS UnallBal
                     FROM unalltrans u
                     GROUP BY TRIM(u.ACCOUNT), COALESCE(u.SYSTEMTYPE, 1)
                     HAVING UnallBal > 0.005;")).ToList();
@@ -408,7 +408,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     MaintenanceAccounts = maintAccountList,
                     BankAccounts = bankAccounts,
                     Periods = periodList,
-                    CurrentPeriod = periodList.FirstOrDefault()?.Period ?? currentYearMonth,
+                    CurrentPeriod = periodList.FirstOrDefault(p => IsCurrentPeriod(p, currentYearMonth))?.Period ?? currentYearMonth,
                     NextReceiptNumber = nextReceiptPreview
                 });
             }

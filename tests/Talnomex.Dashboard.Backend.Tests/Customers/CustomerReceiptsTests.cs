@@ -69,6 +69,19 @@ public class CustomerReceiptsTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_reversed_unallocated_receipt_nets_off_the_clients_unallocated_balance()
+    {
+        await SeedInvoiceAsync();
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"INSERT INTO unalltrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, DEBITAMOUNT, CREDITAMOUNT, SYSTEMTYPE)
+                VALUES ('DE', 'DDR00007', 'RC1', '2026-03-02', 202603, 0, 500, 1), ('DE', 'DDR00007', 'RC1', '2026-03-04', 202603, 150, 0, 1)");
+
+        using var lookups = JsonDocument.Parse(await StaffClient(app).GetStringAsync("/api/customer-receipts/lookups"));
+        var rc1 = lookups.RootElement.GetProperty("clients").EnumerateArray().Single(c => c.GetProperty("code").GetString() == "RC1");
+        Assert.Equal(350m, rc1.GetProperty("unallocatedBalance").GetDecimal());
+    }
+
+    [Fact]
     public async Task A_saved_draft_holds_the_allocation_until_it_is_cancelled()
     {
         var invoice = await SeedInvoiceAsync();
