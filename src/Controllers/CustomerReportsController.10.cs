@@ -8,6 +8,6 @@ namespace Talnomex.Dashboard.Backend.Controllers;
 [ApiController]
 [Route("api/reports/customers")]
 [Route("api/customer-reports")]
-public class CustomerReportsController : ControllerBase
+public partial class CustomerReportsController : ControllerBase
 {
 }
