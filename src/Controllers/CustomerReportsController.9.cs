@@ -340,8 +340,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     decimal rawCredit = Convert.ToDecimal(row.CreditAmount ?? 0);
 
                     // Some rows store only subtotal and VAT with no debit or credit. The gross
-                    // total is then placed on the debit side for DI and DD and on the credit side
-                    // for every other type, matching the sign rules of the opening query.
+                    // total is then placed on the debit side for DI and DD, on the credit side
+                    // for the credit and receipt types, and on neither side for any other type,
+                    // matching the sign rules of the opening query.
                     if (rawDebit == 0 && rawCredit == 0)
                     {
                         decimal totalGross = rawSubtotal + rawVat;
@@ -350,16 +351,16 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             rawDebit = totalGross;
                             rawCredit = 0;
                         }
-                        else
+                        else if (rTranType == "DC" || rTranType == "DE" || rTranType == "DP" || rTranType == "DR" || rTranType == "DZ" || rTranType == "DB")
                         {
                             rawCredit = totalGross;
                             rawDebit = 0;
                         }
                     }
 
-                    // This only fires when the gross fallback above also came to zero, so an
-                    // unallocated row still yields a credit from its subtotal. Since subtotal plus
-                    // VAT was zero, this can be nonzero only when VAT offsets the subtotal.
+                    // This only fires when the gross fallback above left both sides at zero, so an
+                    // unallocated row still yields a credit from its subtotal, as in the opening
+                    // query for unallocated rows.
                     if (src == "UNALL" && rawCredit == 0 && rawDebit == 0)
                     {
                         rawCredit = rawSubtotal;
