@@ -174,6 +174,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // runs.
                         scope.DebType = 2;
                     }
+
+                    string linkAccount = scope.DebType == 1 ? Convert.ToString(linked.DieselLinkAccount ?? string.Empty)
+                        : scope.DebType == 2 ? Convert.ToString(linked.MaintenanceLinkAccount ?? string.Empty) : string.Empty;
+                    if (!string.IsNullOrWhiteSpace(linkAccount))
+                    {
+                        scope.Accounts.Add(linkAccount.Trim());
+                    }
                 }
             }
 
