@@ -163,7 +163,7 @@ public partial class DieselController : ControllerBase
             if (totalKilometers > 0)
             {
                 rKm = totalCost / totalKilometers;
-                l100km = totalLiters / totalKilometers;
+                l100km = totalLiters * 100 / totalKilometers;
             }
 
             details.Add(new DieselMonthlyReportRow
@@ -199,7 +199,7 @@ public partial class DieselController : ControllerBase
         if (fleetTotalKilometers > 0)
         {
             fleetAvgRKm = fleetTotalCost / fleetTotalKilometers;
-            fleetAvgL100km = fleetTotalLiters / fleetTotalKilometers;
+            fleetAvgL100km = fleetTotalLiters * 100 / fleetTotalKilometers;
         }
 
         var report = new DieselMonthlyReport
