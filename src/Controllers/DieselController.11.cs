@@ -245,7 +245,7 @@ public partial class DieselController : ControllerBase
                 TotalOrders = totalOrders,
                 KmL = Math.Round(kmPerLiter, 2),
                 RKm = Math.Round(costPerKm, 2),
-                L100km = Math.Round(litersPerKm, 2),
+                L100km = Math.Round(litersPerKm * 100m, 2),
                 ProvisionTotal = provisionTotal,
                 DailyAverage = Math.Round(dailyAverage, 2),
                 IsCurrentMonth = isCurrentMonth,
