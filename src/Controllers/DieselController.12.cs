@@ -190,7 +190,7 @@ public partial class DieselController : ControllerBase
                 EndKilos = endKilos,
                 TotalKilos = totalKilos,
                 KmL = kmL,
-                ConsumptionL100 = literKm,
+                ConsumptionL100 = literKm * 100,
                 IsFullFill = isFullFill,
                 Invoiced = invoiced,
                 SInvoiced = row.SINVOICED?.ToString() ?? "N",
