@@ -75,7 +75,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             });
         }
 
-        [AllowAnonymous]
+        [Authorize]
         [HttpGet("{orderNo}/documents/{docId}/file")]
         [HttpHead("{orderNo}/documents/{docId}/file")]
         public async Task<IActionResult> GetDieselDocumentFile(int orderNo, int docId)
