@@ -16,9 +16,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
     {
         [ActionName("cancel")]
         [HttpPost("cancel")]
-        [AllowAnonymous]
+        [Authorize]
         public async Task<IActionResult> Cancel([FromQuery] int id, [FromQuery] string cancelUser)
         {
+            cancelUser = User.Identity?.Name ?? string.Empty;
             try
             {
                 using var conn = _svc.GetOpenConnection();
@@ -68,7 +69,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 FuelU2Response? result = null;
 
-                using (var scope = new TransactionScope(TransactionScopeOption.Required))
+                using (var scope = new TransactionScope(TransactionScopeOption.Required, TransactionScopeAsyncFlowOption.Enabled))
                 {
                     var depotFlowUID = dieselTrans.DepotFlowUID;
                     string? adjustmentUID = null;
