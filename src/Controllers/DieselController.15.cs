@@ -184,7 +184,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             try
             {
                 if (depot != null && isPastelled &&
-                    string.Equals(GetDepotProp(depot, "tfflonlinelink"), "Y", StringComparison.OrdinalIgnoreCase))
+                    tfflOnline)
                 {
                     var (baseUrl, apiKeyCtx) = await ResolveTfflOrderCredentialsAsync(
                         conn,
