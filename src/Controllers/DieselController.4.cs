@@ -87,7 +87,17 @@ public partial class DieselController : ControllerBase
                 VALUES 
                 ((SELECT COALESCE(MAX(d.ODERNO), 0) + 1 FROM dieseltrans d), @HORSEREGNO, @FLEETNO, @ORDERDATE, @ORDERLITER, @DEPOTPRICE, @ORDERAMOUNT, @ODOREADING, @DEPOTCODE, @SUBCODE, @PASTELREF, @CRE_INVNO, @DRIVERNUMBER, @KWSORDER, @externaldocket, @fuelfulltype, @fueltype, @asset_type, @blower_hours_before, @blower_hours_after, @blower_hours_consumed);";
 
-            await connection.ExecuteAsync(sql, item);
+            // Serialise order number allocation on one session so concurrent creates get distinct numbers
+            if (connection.State != System.Data.ConnectionState.Open) connection.Open();
+            await connection.ExecuteAsync("SELECT GET_LOCK('dieseltrans_oderno', 30)");
+            try
+            {
+                await connection.ExecuteAsync(sql, item);
+            }
+            finally
+            {
+                await connection.ExecuteAsync("SELECT RELEASE_LOCK('dieseltrans_oderno')");
+            }
             return Ok(new { message = "Transaction created successfully" });
         }
         catch (MySqlConnector.MySqlException mysqlEx)
