@@ -20,10 +20,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
         {
             try
             {
-                // tfnorderno wins when it is non-null, even if it is blank. Otherwise CRE_INVNO is
+                // tfnorderno wins when it is not blank. Otherwise CRE_INVNO is
                 // used only when it starts with "ORD/" in any case: "ord/123" is kept and "INV/9"
                 // becomes "".
-                string tfnOrderNo = (order.tfnorderno ?? (order.CRE_INVNO != null && order.CRE_INVNO.StartsWith("ORD/", StringComparison.OrdinalIgnoreCase) ? order.CRE_INVNO : "")).Trim();
+                string tfnOrderNo = (!string.IsNullOrWhiteSpace(order.tfnorderno) ? order.tfnorderno : (order.CRE_INVNO != null && order.CRE_INVNO.StartsWith("ORD/", StringComparison.OrdinalIgnoreCase) ? order.CRE_INVNO : "")).Trim();
                 // This exits only when both the number is missing and the order was not pushed. A
                 // pushed order with no number continues and is sent with ODERNO further down.
                 if (string.IsNullOrWhiteSpace(tfnOrderNo) && !string.Equals(order.tfnpushed, "Y", StringComparison.OrdinalIgnoreCase))

@@ -26,9 +26,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // The lookup matched any of three columns, but the update keys on ODERNO, so the
             // numeric local number is kept here; a non-numeric ODERNO throws.
             int targetOrderNo = Convert.ToInt32(row.ODERNO);
-            // Prefers tfnorderno; CRE_INVNO is used only when it starts with "ORD/", otherwise
+            // Prefers a non-blank tfnorderno; CRE_INVNO is used only when it starts with "ORD/", otherwise
             // this becomes empty and falls back to the local order number below.
-            string? tfnOrderNo = Convert.ToString(row.tfnorderno ?? (row.CRE_INVNO != null && row.CRE_INVNO.ToString().StartsWith("ORD/") ? row.CRE_INVNO : "")).Trim();
+            string? tfnOrderNo = Convert.ToString(!string.IsNullOrWhiteSpace(Convert.ToString(row.tfnorderno)) ? row.tfnorderno : (row.CRE_INVNO != null && row.CRE_INVNO.ToString().StartsWith("ORD/") ? row.CRE_INVNO : "")).Trim();
             
             // Determine Supplier using DEPOTCODE
             dynamic? depot = await connection.QueryFirstOrDefaultAsync(@"SELECT * FROM diesel_depots WHERE DEPOTCODE = @DepotCode", new { DepotCode = row.DEPOTCODE });
