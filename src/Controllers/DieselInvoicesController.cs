@@ -27,6 +27,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
         private string ResolveUserCode(string? explicitUser = null)
         {
+            if (User?.Identity?.IsAuthenticated == true && !string.IsNullOrWhiteSpace(User.Identity.Name)
+                && !string.Equals(User.Identity.Name.Trim(), "SYSTEM", StringComparison.OrdinalIgnoreCase))
+            {
+                return User.Identity.Name.Trim().ToUpper();
+            }
             if (!string.IsNullOrWhiteSpace(explicitUser) && !string.Equals(explicitUser.Trim(), "SYSTEM", StringComparison.OrdinalIgnoreCase))
             {
                 return explicitUser.Trim().ToUpper();
@@ -346,12 +351,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 string oldFillLabel = oldFuelFullType == 1 ? "Top-Up Filling" : "Full Filling";
                 string newFillLabel = newFuelFullType == 1 ? "Top-Up Filling" : "Full Filling";
 
-                string newDocket = (request.DocketNo ?? "").Trim();
+                string newDocket = (request.DocketNo ?? oldDocket).Trim();
                 if (newDocket.Length > 100) newDocket = newDocket.Substring(0, 100);
 
                 int newOdo = request.OdoReading.HasValue ? Math.Max(0, request.OdoReading.Value) : oldOdo;
 
-                string newDriverNo = (request.DriverNumber ?? "").Trim();
+                string newDriverNo = (request.DriverNumber ?? oldDriverNo).Trim();
                 if (newDriverNo.Length > 50) newDriverNo = newDriverNo.Substring(0, 50);
 
                 // Resolve new driver name for logging

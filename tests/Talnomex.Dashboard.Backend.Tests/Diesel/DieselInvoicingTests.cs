@@ -48,4 +48,23 @@ public class DieselInvoicingTests(TestApp app)
         var site = details.RootElement.GetProperty("sites").EnumerateArray().Single(s => s.GetProperty("code").GetString() == "882");
         Assert.Equal("Vaal Yard", site.GetProperty("description").GetString());
     }
+
+    [Fact]
+    public async Task Changing_only_the_odometer_keeps_the_orders_docket_and_driver()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM dieseltrans WHERE ODERNO = 88103;
+                INSERT INTO dieseltrans (ODERNO, HORSEREGNO, KWSORDER, DRIVERNUMBER, ODOREADING, fuelfulltype) VALUES (88103, 'HX103GP', 'DK-5521', 'DRV7', 120500, 0);");
+
+        var patch = new HttpRequestMessage(HttpMethod.Patch, "/api/invoices/orders/88103/operational-details") { Content = JsonContent.Create(new { odoReading = 120800 }) };
+        Assert.Equal(HttpStatusCode.OK, (await app.CreateClient().SendAsync(patch)).StatusCode);
+
+        await using (var db = app.Db())
+        {
+            var order = await db.QuerySingleAsync("SELECT KWSORDER, DRIVERNUMBER, ODOREADING FROM dieseltrans WHERE ODERNO = 88103");
+            Assert.Equal(120800, (int)order.ODOREADING);
+            Assert.Equal("DK-5521", (string)order.KWSORDER);
+            Assert.Equal("DRV7", (string)order.DRIVERNUMBER);
+        }
+    }
 }
