@@ -73,11 +73,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             if (endDate.HasValue)
             {
-                // Only the date part is compared, so if COUNSELDATE holds a time, a session after
-                // midnight on the end date is left out; 2024-03-05 14:00 fails "<= 2024-03-05
-                // 00:00".
-                whereClauses.Add("dw.COUNSELDATE <= @EndDate");
-                parameters.Add("EndDate", endDate.Value.Date);
+                // Compared against midnight after the end date, so a session at any time on the
+                // end date is kept; 2024-03-05 14:00 passes "< 2024-03-06 00:00".
+                whereClauses.Add("dw.COUNSELDATE < @EndDate");
+                parameters.Add("EndDate", endDate.Value.Date.AddDays(1));
             }
 
             if (!string.IsNullOrWhiteSpace(search))
@@ -187,12 +186,18 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     FROM scancsdrivers
                     WHERE SCANTYPE IN (9, 12, 13)
                 ) sd ON sd.EMPCODE = dw.DRIVERNO AND sd.LINKNO = dw.COUNSELNO
+                    AND sd.AUTONO = (
+                        SELECT MAX(s2.AUTONO)
+                        FROM scancsdrivers s2
+                        WHERE s2.EMPCODE = dw.DRIVERNO AND s2.LINKNO = dw.COUNSELNO
+                          AND s2.SCANTYPE IN (9, 12, 13)
+                    )
                 {whereSql}
                 ORDER BY {sortColumn} {sortDir}, dw.COUNSELNO DESC
                 LIMIT @Limit OFFSET @Offset;";
 
-            // A session with more than one scanned document of types 9, 12 or 13 appears once per
-            // document, which can push other sessions off the page.
+            // A session with more than one scanned document of types 9, 12 or 13 joins only the
+            // one with the highest AUTONO, so each session appears once.
             var rows = await connection.QueryAsync(dataSql, parameters);
 
             // 4. Fetch points counts for these records
