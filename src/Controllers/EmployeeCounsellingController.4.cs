@@ -55,8 +55,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 LEFT JOIN drivers d ON d.DRIVERNO = dw.DRIVERNO
                 LEFT JOIN (
                     SELECT AUTONO, EMPCODE, LINKNO, SCANTYPE, FILEDISPLAYNAME, SCANDATE
-                    FROM scancsdrivers
+                    FROM scancsdrivers s
                     WHERE SCANTYPE IN (9, 12, 13)
+                      AND AUTONO = (SELECT MAX(s2.AUTONO) FROM scancsdrivers s2 WHERE s2.EMPCODE = s.EMPCODE AND s2.LINKNO = s.LINKNO AND s2.SCANTYPE IN (9, 12, 13))
                 ) sd ON sd.EMPCODE = dw.DRIVERNO AND sd.LINKNO = dw.COUNSELNO
                 WHERE dw.DRIVERNO = @DriverNo
                 ORDER BY dw.COUNSELDATE DESC, dw.COUNSELNO DESC;";
