@@ -1,3 +1,4 @@
+using System.Data;
 using System.Text.Json;
 using Dapper;
 using Talnomex.Dashboard.Backend.Models;
@@ -80,6 +81,12 @@ public partial class EmployeeCounsellingController : ControllerBase
                 );
                 SELECT LAST_INSERT_ID();";
 
+        if (connection.State != ConnectionState.Open)
+        {
+            connection.Open();
+        }
+        using var transaction = connection.BeginTransaction();
+
         // The insert and LAST_INSERT_ID run as one batch on the same connection, so the returned
         // number is this row's key; the point rows below depend on it.
         var counselNo = await connection.ExecuteScalarAsync<int>(sql, new
@@ -104,7 +111,7 @@ public partial class EmployeeCounsellingController : ControllerBase
             PointsJson = pointsJson,
             CreatedAt = now,
             CreatedBy = Truncate(currentUserName, 50)
-        });
+        }, transaction);
 
         // Insert structured points into drivercounselpoints table
         if (request.Points != null && request.Points.Count > 0)
@@ -129,8 +136,8 @@ public partial class EmployeeCounsellingController : ControllerBase
                             @CompletedDate, @CompletedBy, @CreatedAt
                         );";
 
-                // Each point is a separate statement with no transaction, so a failure partway
-                // leaves the header and the earlier points stored.
+                // Each point is a separate statement in the header's transaction, so a failure
+                // partway rolls back the header and the earlier points.
                 await connection.ExecuteAsync(pointSql, new
                 {
                     CounselNo = counselNo,
@@ -145,9 +152,11 @@ public partial class EmployeeCounsellingController : ControllerBase
                     CompletedDate = isPointCompleted == "Y" ? (point.CompletedDate ?? now) : (DateTime?)null,
                     CompletedBy = isPointCompleted == "Y" ? (point.CompletedBy ?? currentUserName) : string.Empty,
                     CreatedAt = now
-                });
+                }, transaction);
             }
         }
+
+        transaction.Commit();
 
         // The audit summary uses the raw ShortDesc, not the Problem fallback, so it can be blank
         // while the stored SHORTDESC holds the problem text.
