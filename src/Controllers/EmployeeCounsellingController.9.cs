@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
@@ -110,11 +111,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // disagree with the points table when Points is null.
             if (request.Points != null)
             {
-                // The old points are removed before the new ones are inserted, and there is no
-                // transaction, so a failed insert leaves only the points written before it.
+                // The old points are removed before the new ones are inserted, inside one
+                // transaction, so a failed insert rolls back to the points stored before.
+                if (connection.State != ConnectionState.Open)
+                    connection.Open();
+                using var transaction = connection.BeginTransaction();
                 await connection.ExecuteAsync(
                     "DELETE FROM drivercounselpoints WHERE COUNSELNO = @CounselNo",
-                    new { CounselNo = counselNo });
+                    new { CounselNo = counselNo }, transaction);
 
                 // Point numbers are reassigned from 1 in request order on every update, so three
                 // points always become 1, 2 and 3 whatever numbers they had before.
@@ -150,8 +154,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             CompletedDate = pointCompleted == "Y" ? (point.CompletedDate ?? updatedAt) : (DateTime?)null,
                             CompletedBy = pointCompleted == "Y" ? (point.CompletedBy ?? updatedBy) : string.Empty,
                             CreatedAt = updatedAt
-                        });
+                        }, transaction);
                 }
+                transaction.Commit();
             }
 
             // The audit entry gets the row as it was before the update and the raw request, not

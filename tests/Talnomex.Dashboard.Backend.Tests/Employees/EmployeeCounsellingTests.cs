@@ -77,6 +77,28 @@ public class EmployeeCounsellingTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_session_update_whose_point_fails_keeps_the_points_it_had()
+    {
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"DELETE FROM drivers WHERE DRIVERNO = 'EC3'; INSERT INTO drivers (DRIVERNO) VALUES ('EC3');");
+        }
+        var client = app.CreateClient();
+        int no = (await JsonAsync(await client.PostAsJsonAsync(Api, new { driverNo = "EC3", points = new[] { new { discussionPoint = "Speeding" }, new { discussionPoint = "Seatbelt" } } }), HttpStatusCode.Created)).GetProperty("counselNo").GetInt32();
+
+        // The second point's category is longer than its 100-character column, so its insert fails.
+        var failed = await client.PutAsJsonAsync($"{Api}/sessions/{no}", new
+        {
+            driverNo = "EC3",
+            points = new[] { new { category = "General", discussionPoint = "Route" }, new { category = new string('C', 101), discussionPoint = "Rest stops" } }
+        });
+        Assert.False(failed.IsSuccessStatusCode);
+
+        var session = await JsonAsync(await client.GetAsync($"{Api}/{no}"));
+        Assert.Equal(new[] { "Speeding", "Seatbelt" }, session.GetProperty("points").EnumerateArray().Select(p => p.GetProperty("discussionPoint").GetString()));
+    }
+
+    [Fact]
     public async Task The_lookups_name_each_manager()
     {
         await using (var db = app.Db())
