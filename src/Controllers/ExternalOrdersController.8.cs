@@ -185,6 +185,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     return (false, "Request timestamp expired or out of sync (5 min limit)", cred);
                 }
 
+                if (string.IsNullOrEmpty(cred.ApiSecretRaw))
+                {
+                    RecordAuthFailure("HMAC mode unavailable: no raw secret configured for this API Key", clientIp);
+                    return (false, "HMAC signature not supported for this API Key (use X-API-Secret)", cred);
+                }
+
                 var canonicalString = $"{timestampHeader}.{rawBody}";
                 var secret = cred.ApiSecretRaw ?? "";
                 var computedSignature = ComputeHmacSha256(canonicalString, secret);
