@@ -47,8 +47,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             using var connection = _dbConnectionFactory.CreateConnection();
 
-            // A failed lookup or vendor call is swallowed, so the database update below still
-            // runs. The order is then marked cancelled even if a vendor system did not cancel it.
+            // A failed lookup or vendor call returns an error, so the database update below does
+            // not run and the order is not marked cancelled locally.
             try
             {
                 // 1. Try to find the local order
@@ -113,7 +113,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
                 }
             }
-            catch {}
+            catch
+            {
+                return StatusCode(502, new { success = false, message = $"Fuel order #{orderNo} could not be cancelled with the vendor system." });
+            }
 
             // 3. Mark cancelled in DB
             var sql = @"
