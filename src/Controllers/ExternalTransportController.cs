@@ -535,13 +535,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 });
 
                 // 3. Create AP audit transaction (unallocated invoice) if not present
+                if (connection.State != System.Data.ConnectionState.Open) connection.Open();
+                using var auditTx = connection.BeginTransaction();
                 int existingInv = await connection.ExecuteScalarAsync<int>(@"
                     SELECT COUNT(*) FROM audittrans
-                    WHERE TRANTYPE = 'CI' AND TRANNO = @InvoiceNo AND ACCOUNT = @SubCode;", new
+                    WHERE TRANTYPE = 'CI' AND TRANNO = @InvoiceNo AND ACCOUNT = @SubCode FOR UPDATE;", new
                 {
                     InvoiceNo = request.InvoiceNo.Trim(),
                     SubCode = carrierSubCode
-                });
+                }, auditTx);
 
                 if (existingInv == 0 && request.Total > 0)
                 {
@@ -549,7 +551,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     try
                     {
                         var sysPeriod = await connection.ExecuteScalarAsync<string>(@"
-                            SELECT COALESCE(curr_period, '') FROM systemdefaults LIMIT 1;");
+                            SELECT COALESCE(curr_period, '') FROM systemdefaults LIMIT 1;", transaction: auditTx);
                         if (!string.IsNullOrWhiteSpace(sysPeriod))
                         {
                             period = sysPeriod.Trim();
@@ -582,7 +584,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         Rate = request.Rate,
                         ClientLoadConNo = clientLoadConNo,
                         ExpGl = expGl
-                    });
+                    }, auditTx);
 
                     if (ciAuditNo > 0)
                     {
@@ -593,7 +595,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         {
                             AuditNo = ciAuditNo,
                             Credit = request.Total
-                        });
+                        }, auditTx);
 
                         // Debit VAT input
                         if (request.Vat > 0)
@@ -604,7 +606,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             {
                                 AuditNo = ciAuditNo,
                                 Vat = request.Vat
-                            });
+                            }, auditTx);
                         }
 
                         // Debit Expense
@@ -617,7 +619,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 AuditNo = ciAuditNo,
                                 ExpGl = expGl,
                                 Subtotal = request.Subtotal
-                            });
+                            }, auditTx);
                         }
                     }
 
@@ -629,8 +631,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         Total = request.Total,
                         SubCode = carrierSubCode
-                    });
+                    }, auditTx);
                 }
+
+                auditTx.Commit();
 
                 // 4. Archive load to loadconshist table safely
                 try
