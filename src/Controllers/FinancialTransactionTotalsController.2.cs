@@ -60,10 +60,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                     var parameters = new DynamicParameters();
 
-                    // A date range is used only when both ends are given. A lone fromDate or
-                    // toDate adds no date filter, and because fromDate being set stops the
-                    // current-month default, a lone fromDate with no period returns every period
-                    // except 999912.
+                    // A full date range is used when both ends are given. A lone toDate adds no
+                    // date filter, and a lone fromDate with no period filters from that date
+                    // onward.
                     if (fromDate.HasValue && toDate.HasValue)
                     {
                         auditFilters.Add("TRANDATE >= @FromDate AND TRANDATE <= @ToDate");
@@ -84,6 +83,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         auditFilters.Add("TRANPERIOD = @Period");
                         unallFilters.Add("TRANPERIOD = @Period");
                         parameters.Add("Period", targetPeriod);
+                    }
+                    else if (fromDate.HasValue)
+                    {
+                        auditFilters.Add("TRANDATE >= @FromDate");
+                        unallFilters.Add("TRANDATE >= @FromDate");
+                        parameters.Add("FromDate", fromDate.Value.Date);
                     }
 
                     // Systems filter
