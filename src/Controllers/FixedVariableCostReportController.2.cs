@@ -721,7 +721,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 endDateStr = eDate.ToString("dd/MM/yyyy"),
                 summary = new
                 {
-                    totalLoads = items.Count,
+                    totalLoads = occurrences.Select(s => s.Load.LoadConNo).Distinct().Count(),
                     totalSlots = occurrences.Sum(s => s.SlotsCount),
                     totalFixedCost = grandTotalFixed,
                     totalFixedAdjustment = grandTotalFixedAdj,
