@@ -1754,7 +1754,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // ---------------------------------------------------------
                 const string sLoadDaySql = @"
                     SELECT 
-                        DAY(COALESCE(l.LOADEDDATE, l.OFFLOADEDDATE)) AS Day,
+                        DAY(CASE WHEN l.LOADEDDATE >= @MonthStart THEN l.LOADEDDATE ELSE COALESCE(l.OFFLOADEDDATE, l.LOADEDDATE) END) AS Day,
                         COUNT(l.LOADCONNO) AS Trips,
                         SUM(CASE WHEN COALESCE(l.LOADED, 'N') = 'Y' THEN 1 ELSE 0 END) AS LoadedLoads,
                         SUM(CASE WHEN COALESCE(l.OFFLOADED, 'N') = 'Y' OR COALESCE(l.CINVOICED, 'N') = 'Y' THEN 1 ELSE 0 END) AS OffloadedLoads,
@@ -1768,7 +1768,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                           (l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE <= @EndOfDay)
                           OR (l.OFFLOADEDDATE >= @MonthStart AND l.OFFLOADEDDATE <= @EndOfDay)
                       )
-                    GROUP BY DAY(COALESCE(l.LOADEDDATE, l.OFFLOADEDDATE))";
+                    GROUP BY DAY(CASE WHEN l.LOADEDDATE >= @MonthStart THEN l.LOADEDDATE ELSE COALESCE(l.OFFLOADEDDATE, l.LOADEDDATE) END)";
 
                 var dailyLoadsAgg = await connection.QueryAsync<DailyLoadsAggDto>(sLoadDaySql, new { RegNos = regNos, MonthStart = monthStart, EndOfDay = endOfDay });
                 // Daily rows are keyed by day-of-month only, since the query is limited to one
