@@ -180,18 +180,20 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // The odometer rows start one month before the window (PrevStartDate) so the first
                 // month has a reading before its start to measure from. Rows come from both load
                 // start/offload readings and diesel orders, merged per registration.
-                string odoSql = @"
-                SELECT REGNO AS RegNo, LOADEDDATE AS TxDate, KILOREADING AS Reading
-                FROM loadcons
-                WHERE CANCEL != 'Y' AND LOADEDDATE >= @PrevStartDate AND LOADEDDATE <= @EndDate AND KILOREADING > 0
+                string loadFilter = string.Concat(conditions.Skip(3).Select(c => " AND " + c));
+                string dieselFilter = string.Concat(dieselConditions.Skip(3).Select(c => " AND " + c));
+                string odoSql = $@"
+                SELECT l.REGNO AS RegNo, l.LOADEDDATE AS TxDate, l.KILOREADING AS Reading
+                FROM loadcons l
+                WHERE l.CANCEL != 'Y' AND l.LOADEDDATE >= @PrevStartDate AND l.LOADEDDATE <= @EndDate AND l.KILOREADING > 0{loadFilter}
                 UNION ALL
-                SELECT REGNO AS RegNo, LOADEDDATE AS TxDate, KILOOFFLOAD AS Reading
-                FROM loadcons
-                WHERE CANCEL != 'Y' AND LOADEDDATE >= @PrevStartDate AND LOADEDDATE <= @EndDate AND KILOOFFLOAD > 0
+                SELECT l.REGNO AS RegNo, l.LOADEDDATE AS TxDate, l.KILOOFFLOAD AS Reading
+                FROM loadcons l
+                WHERE l.CANCEL != 'Y' AND l.LOADEDDATE >= @PrevStartDate AND l.LOADEDDATE <= @EndDate AND l.KILOOFFLOAD > 0{loadFilter}
                 UNION ALL
-                SELECT HORSEREGNO AS RegNo, ORDERDATE AS TxDate, ODOREADING AS Reading
-                FROM dieseltrans
-                WHERE CANCELORDER != 'Y' AND ORDERDATE >= @PrevStartDate AND ORDERDATE <= @EndDate AND ODOREADING > 0";
+                SELECT d.HORSEREGNO AS RegNo, d.ORDERDATE AS TxDate, d.ODOREADING AS Reading
+                FROM dieseltrans d
+                WHERE d.CANCELORDER != 'Y' AND d.ORDERDATE >= @PrevStartDate AND d.ORDERDATE <= @EndDate AND d.ODOREADING > 0{dieselFilter}";
 
                 // The three queries run one after another on the same connection.
                 var loadRows = (await connection.QueryAsync<dynamic>(loadsSql, queryParams)).ToList();
