@@ -200,11 +200,25 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 var loadByReg = loadRows
                     .GroupBy(l => (string)l.RegNo, StringComparer.OrdinalIgnoreCase)
-                    .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+                    .ToDictionary(g => g.Key, g => (dynamic)new
+                    {
+                        FleetNo = (string)g.First().FleetNo,
+                        LoadCount = g.Sum(x => (int)Convert.ToInt32(x.LoadCount)),
+                        TotalTons = g.Sum(x => (double)Convert.ToDouble(x.TotalTons)),
+                        Turnover = g.Sum(x => (decimal)Convert.ToDecimal(x.Turnover)),
+                        CapturedKm = g.Sum(x => (double)Convert.ToDouble(x.CapturedKm)),
+                        CalculatedKm = g.Sum(x => (double)Convert.ToDouble(x.CalculatedKm))
+                    }, StringComparer.OrdinalIgnoreCase);
 
                 var dieselByReg = dieselRows
                     .GroupBy(d => (string)d.RegNo, StringComparer.OrdinalIgnoreCase)
-                    .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+                    .ToDictionary(g => g.Key, g => (dynamic)new
+                    {
+                        FleetNo = (string)g.First().FleetNo,
+                        OrderCount = g.Sum(x => (int)Convert.ToInt32(x.OrderCount)),
+                        DieselLiters = g.Sum(x => (double)Convert.ToDouble(x.DieselLiters)),
+                        DieselCost = g.Sum(x => (decimal)Convert.ToDecimal(x.DieselCost))
+                    }, StringComparer.OrdinalIgnoreCase);
 
                 var regs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var k in loadByReg.Keys) if (!string.IsNullOrWhiteSpace(k)) regs.Add(k);

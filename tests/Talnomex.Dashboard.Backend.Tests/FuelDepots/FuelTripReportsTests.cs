@@ -62,4 +62,21 @@ public class FuelTripReportsTests(TestApp app)
         Assert.Equal(3000m, truck.GetProperty("dieselCost").GetDecimal());
         Assert.Equal(10m, truck.GetProperty("fuelRatio").GetDecimal());
     }
+
+    [Fact]
+    public async Task Fuel_cost_vs_revenue_adds_up_a_trucks_loads_under_each_of_its_fleet_numbers()
+    {
+        await SeedAsync();
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"INSERT INTO loadcons (REGNO, FLEETNO, CONTRACTNO, LOADEDDATE, OFFLOADEDDATE, TOTALKILO, CINVTONS, CINVSUBT, SUBCODE, CANCEL) VALUES
+                ('TR-REG1', 'TR01-OLD', 9301, '2032-05-12', '2032-05-13', 300, 30, 20000, '999999', 'N');");
+        }
+        using var body = JsonDocument.Parse(await app.CreateClient().GetStringAsync("/api/fuelcostvsrevenue/month-breakdown?year=2032&month=5&fleetScope=own"));
+
+        var truck = body.RootElement.GetProperty("vehicles").EnumerateArray().Single(v => v.GetProperty("regNo").GetString() == "TR-REG1");
+        Assert.Equal(2, truck.GetProperty("loadCount").GetInt32());
+        Assert.Equal(50000m, truck.GetProperty("grossRevenue").GetDecimal());
+        Assert.Equal(6m, truck.GetProperty("fuelRatio").GetDecimal());
+    }
 }
