@@ -10,9 +10,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
     public partial class FuelDepotsController : ControllerBase
     {
         /// <summary>
-        /// Returns every depot as code, name and location ordered by name, and answers 200 with an
-        /// empty list when the query or mapping throws, so callers cannot tell failure from no
-        /// depots.
+        /// Returns every depot as code, name and location ordered by name, and answers 500 when the
+        /// query or mapping throws, so callers can tell failure from no depots.
         /// </summary>
         [HttpGet("lookups/tffl-depots")]
         public async Task<IActionResult> GetTfflDepots()
@@ -42,8 +41,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch
             {
-                // Fallback to empty list if something fails
-                return Ok(new List<dynamic>());
+                // Report the failure rather than an empty list
+                return StatusCode(500, "Failed to load depots.");
             }
         }
     }
