@@ -65,23 +65,6 @@ public partial class FuelDepotsController : ControllerBase
                     }
                 }
 
-                // 1c: Fallback to any configured depot key on the system
-                if (string.IsNullOrWhiteSpace(resolvedKey))
-                {
-                    // This step ignores supplierCode, so any depot's key can be used for a request
-                    // about another supplier.
-                    var anyDepotKey = await connection.QueryFirstOrDefaultAsync<string>(
-                        @"
-                            SELECT bbsoftAPIKey FROM diesel_depots
-                            WHERE COALESCE(TRIM(bbsoftAPIKey), '') <> ''
-                            ORDER BY (CASE WHEN COALESCE(bbsoftlink, 'N') = 'Y' THEN 0 ELSE 1 END), DEPOTCODE ASC
-                            LIMIT 1;"
-                    );
-                    if (!string.IsNullOrWhiteSpace(anyDepotKey) && anyDepotKey.Trim() != "********")
-                    {
-                        resolvedKey = DecryptPremiValueIfNeeded(anyDepotKey);
-                    }
-                }
             }
             catch
             {
@@ -153,6 +136,28 @@ public partial class FuelDepotsController : ControllerBase
                 }
                 catch { }
             }
+        }
+
+        // Fallback 3: any configured depot key on the system
+        if (string.IsNullOrWhiteSpace(resolvedKey))
+        {
+            try
+            {
+                // This step ignores supplierCode, so any depot's key can be used for a request
+                // about another supplier.
+                var anyDepotKey = await connection.QueryFirstOrDefaultAsync<string>(
+                    @"
+                        SELECT bbsoftAPIKey FROM diesel_depots
+                        WHERE COALESCE(TRIM(bbsoftAPIKey), '') <> ''
+                        ORDER BY (CASE WHEN COALESCE(bbsoftlink, 'N') = 'Y' THEN 0 ELSE 1 END), DEPOTCODE ASC
+                        LIMIT 1;"
+                );
+                if (!string.IsNullOrWhiteSpace(anyDepotKey) && anyDepotKey.Trim() != "********")
+                {
+                    resolvedKey = DecryptPremiValueIfNeeded(anyDepotKey);
+                }
+            }
+            catch { }
         }
 
         // Always fallback to central registry for the Base URL
