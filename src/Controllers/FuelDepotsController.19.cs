@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Dapper;
 using Talnomex.Dashboard.Backend.Database;
 using System.Threading.Tasks;
+using System.Data;
 
 namespace Talnomex.Dashboard.Backend.Controllers
 {
@@ -19,13 +20,24 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // COALESCE maps an empty table (MAX is NULL) to -1, so the first type gets 0;
             // otherwise the next is max+1, e.g. max 7 gives 8.
             string getMaxIdQuery = "SELECT COALESCE(MAX(fueltype), -1) + 1 FROM fueltypes";
-            int nextId = await connection.ExecuteScalarAsync<int>(getMaxIdQuery);
-
             var query = @"
                 INSERT INTO fueltypes (fueltype, fueltypename) 
                 VALUES (@FuelType, @FuelTypeName);";
-            
-            await connection.ExecuteAsync(query, new { FuelType = nextId, FuelTypeName = request.FuelTypeName.Trim() });
+
+            // The named lock is held until the insert is done, so concurrent creates read the maximum one at a time.
+            if (connection.State != ConnectionState.Open)
+                connection.Open();
+            await connection.ExecuteAsync("SELECT GET_LOCK('fueltypes_fueltype', 10)");
+            int nextId;
+            try
+            {
+                nextId = await connection.ExecuteScalarAsync<int>(getMaxIdQuery);
+                await connection.ExecuteAsync(query, new { FuelType = nextId, FuelTypeName = request.FuelTypeName.Trim() });
+            }
+            finally
+            {
+                await connection.ExecuteAsync("SELECT RELEASE_LOCK('fueltypes_fueltype')");
+            }
             
             // The response echoes the trimmed name, matching what was stored.
             return Ok(new { FuelType = nextId, FuelTypeName = request.FuelTypeName.Trim(), Message = "Fuel type created successfully" });
