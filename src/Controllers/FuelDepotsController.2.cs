@@ -305,20 +305,23 @@ public partial class FuelDepotsController : ControllerBase
         }
 
         // Price rows are removed before the depot row, so price rows never outlive the depot row
-        // that this call deletes.
+        // that this call deletes. Both deletes share one transaction, so a failure rolls both back.
         try
         {
+            if (connection.State != ConnectionState.Open) connection.Open();
+            using var transaction = connection.BeginTransaction();
             // 1. Cascade cleanup price lists
             await connection.ExecuteAsync(
                 "DELETE FROM depot_price_list WHERE DEPOTCODE = @Id",
-                new { Id = id }
+                new { Id = id }, transaction
             );
 
             // 2. Remove from diesel_depots
             await connection.ExecuteAsync(
                 "DELETE FROM diesel_depots WHERE DEPOTCODE = @Id",
-                new { Id = id }
+                new { Id = id }, transaction
             );
+            transaction.Commit();
 
             // existingDepot is dynamic, so DEPOTNAME is resolved at runtime from the column name
             // returned by SELECT *.

@@ -1,3 +1,4 @@
+using System.Data;
 using Dapper;
 using Microsoft.AspNetCore.Mvc;
 using Talnomex.Dashboard.Backend.Services;
@@ -26,13 +27,15 @@ public partial class FuelDepotsController : ControllerBase
         // The Cascade Hack: Manually delete prices first
         const string deletePricesSql = "DELETE FROM depot_price_list WHERE DEPOTCODE = @Id;";
         // Price list rows go first, so the depot row is never removed while entries still
-        // reference its code. The two deletes run as separate statements with no transaction, so a
-        // failure here can leave prices gone but the depot kept.
-        await connection.ExecuteAsync(deletePricesSql, new { Id = id });
+        // reference its code. The two deletes share one transaction, so a failure rolls both back.
+        if (connection.State != ConnectionState.Open) connection.Open();
+        using var transaction = connection.BeginTransaction();
+        await connection.ExecuteAsync(deletePricesSql, new { Id = id }, transaction);
 
         // Now safely delete the depot
         const string deleteDepotSql = "DELETE FROM diesel_depots WHERE DEPOTCODE = @Id";
-        await connection.ExecuteAsync(deleteDepotSql, new { Id = id });
+        await connection.ExecuteAsync(deleteDepotSql, new { Id = id }, transaction);
+        transaction.Commit();
 
         // Log the deletion
         await _auditService.LogAsync(entityName: "diesel_depots", entityId: id.ToString(), action: "DELETE",
