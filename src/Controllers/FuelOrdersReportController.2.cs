@@ -57,7 +57,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                     // Any status other than "CANCELED", in any case and with surrounding spaces,
                     // is treated as OPEN, including unknown values.
-                    bool isCanceled = status.Trim().ToUpperInvariant() == "CANCELED";
+                    bool isCanceled = (status ?? string.Empty).Trim().ToUpperInvariant() == "CANCELED";
                     if (isCanceled)
                     {
                         queryParts.Add("d.CANCELORDER = 'Y'");
@@ -66,7 +66,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         // Open orders must be both not cancelled and not invoiced, where an
                         // invoiced flag of 'N', NULL or an empty string all mean not invoiced.
-                        queryParts.Add("d.CANCELORDER != 'Y'");
+                        queryParts.Add("(d.CANCELORDER IS NULL OR d.CANCELORDER != 'Y')");
                         queryParts.Add("(d.INVOICED = 'N' OR d.INVOICED IS NULL OR d.INVOICED = '')");
                     }
 
