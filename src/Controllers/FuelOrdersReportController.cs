@@ -104,9 +104,9 @@ public partial class FuelOrdersReportController : ControllerBase
             }
             else
             {
-                // In SQL a NULL CANCELORDER fails != 'Y', so rows with no cancel flag are left out
-                // of the open report.
-                whereClauses.Add("d.CANCELORDER != 'Y'");
+                // In SQL a NULL CANCELORDER fails != 'Y', so rows with no cancel flag are matched
+                // explicitly for the open report.
+                whereClauses.Add("(d.CANCELORDER != 'Y' OR d.CANCELORDER IS NULL)");
                 // Open means not invoiced, which covers 'N', NULL and an empty string alike.
                 whereClauses.Add("(d.INVOICED = 'N' OR d.INVOICED IS NULL OR d.INVOICED = '')");
             }
