@@ -1423,9 +1423,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                     order.FuelConsumption = Math.Round(segDist / scanLiters, 2);
                                 }
                                 
-                                // Anchor new cycle on this full fill
-                                if (curr > 0) fullFillOdo = curr;
-                                scanLiters = 0.0;
+                                // Anchor new cycle on this full fill; one without a reading
+                                // keeps the old anchor and its litres.
+                                if (curr > 0)
+                                {
+                                    fullFillOdo = curr;
+                                    scanLiters = 0.0;
+                                }
                             }
                         }
                         else if (curr > 0) // Next full fill establishes the start of the first cycle

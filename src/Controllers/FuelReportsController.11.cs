@@ -230,14 +230,17 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             kmL = fillDistance / accLiters;
                             l100 = accLiters / fillDistance * 100;
                         }
+                        // A fill without an odometer keeps the older anchor and its litres, so
+                        // the next fill's figures cover all litres put in since that anchor.
                         if (odo > 0)
                         {
                             lastFullOdo[regNo] = odo;
+                            litersSinceFull[regNo] = 0;
                         }
-                        // The running total is reset even when this fill has no odometer. In that
-                        // case the anchor stays at the older reading while the litres restart, so
-                        // the next fill's figures leave out the litres put in before this one.
-                        litersSinceFull[regNo] = 0;
+                        else
+                        {
+                            litersSinceFull[regNo] = accLiters;
+                        }
                     }
                     else
                     {

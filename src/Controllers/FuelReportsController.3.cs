@@ -152,11 +152,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             l100km = (accumulatedLiters / (decimal)currentDist) * 100.0m;
                         }
 
-                        // A full fill without a reading keeps the old baseline, yet its litres are
-                        // still cleared, so the next full fill's economy covers only the litres
-                        // after it.
-                        if (odoReading > 0) baselineOdo = odoReading;
-                        accumulatedLiters = 0.0m;
+                        // A full fill without a reading keeps the old baseline and its litres, so
+                        // the next full fill's economy covers all litres since that baseline.
+                        if (odoReading > 0)
+                        {
+                            baselineOdo = odoReading;
+                            accumulatedLiters = 0.0m;
+                        }
                     }
                 }
                 else if (odoReading > 0)

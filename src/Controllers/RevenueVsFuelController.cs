@@ -1063,13 +1063,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                         rowKmL = Math.Round((double)totalSegmentKm / currentAccumulatedLiters, 2);
                                     }
 
+                                    // A full fill without an odometer keeps the old baseline and
+                                    // its litres, so the next segment covers all litres since it.
                                     if (endOdo > 0)
                                     {
                                         lastFullFillOdo = endOdo;
+                                        currentAccumulatedLiters = 0;
                                     }
-                                    // The litres reset even when the full fill has no odometer, so
-                                    // those litres are not carried into the next segment.
-                                    currentAccumulatedLiters = 0;
                                 }
                             }
                             else
@@ -1441,8 +1441,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             if (endOdo > 0)
                             {
                                 lastFullFillOdoVal = endOdo;
+                                currentAccumulatedLiters = 0;
                             }
-                            currentAccumulatedLiters = 0;
                         }
                     }
                     else
