@@ -277,8 +277,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 if (orders == 0 && liters == 0 && km == 0) continue; // Skip inactive vehicles
 
                 // A vehicle with no matched loads or washes gets 0 and so no deduction.
-                int loads = loadsByReg.TryGetValue(regNo, out int lc) ? lc : 0;
-                int washes = washesByReg.TryGetValue(regNo, out int wc) ? wc : 0;
+                int loads = loadsByReg.TryGetValue(regNo.Trim(), out int lc) ? lc : 0;
+                int washes = washesByReg.TryGetValue(regNo.Trim(), out int wc) ? wc : 0;
 
                 // Each load and each wash deducts a fixed allowance. The caller may override it,
                 // and zero or negative values are used as given.
