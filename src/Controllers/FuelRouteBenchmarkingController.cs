@@ -499,7 +499,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     .ToDictionary(g => g.Key, g => g.OrderBy(x => x.OrderDate).ThenBy(x => x.OrderTime).ThenBy(x => x.OrderNo).ToList(), StringComparer.OrdinalIgnoreCase);
 
                 var loadsByTruck = rawLoads
-                    .GroupBy(l => l.RegNo, StringComparer.OrdinalIgnoreCase)
+                    .GroupBy(l => l.RegNo ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.OrderBy(x => x.LoadedDate).ThenBy(x => x.LoadConNo).ToList(), StringComparer.OrdinalIgnoreCase);
 
                 var tripAudits = new List<TripAuditItemDto>();
