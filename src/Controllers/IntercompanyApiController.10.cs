@@ -48,6 +48,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Determine our system's subcode for them
                 string carrierSubCode = Convert.ToString(tokenUser?.supplier_code ?? "").Trim();
                 string contractSubCode = Convert.ToString(client_loadcon.SUBCODE ?? "").Trim();
+
+                if (!string.IsNullOrWhiteSpace(carrierSubCode) &&
+                    !string.IsNullOrWhiteSpace(contractSubCode) && contractSubCode != "999999" && contractSubCode != "0" &&
+                    !string.Equals(carrierSubCode, contractSubCode, StringComparison.OrdinalIgnoreCase))
+                    return StatusCode(403, new { success = false, error = $"Host load #{clientLoadConNo} is not assigned to this carrier." });
                 
                 string resolvedSubCode = !string.IsNullOrWhiteSpace(carrierSubCode) ? carrierSubCode :
                                          (!string.IsNullOrWhiteSpace(contractSubCode) && contractSubCode != "999999" && contractSubCode != "0") ? contractSubCode :
