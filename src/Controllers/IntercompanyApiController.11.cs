@@ -183,10 +183,16 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             WHERE LOADCONNO = @ClientLoadConNo
                               AND (TRIM(COALESCE(SINVOICENO, '')) = '' OR TRIM(COALESCE(SINVOICENO, '')) = @OrigInvNo);";
 
-                        int updated = await conn.ExecuteAsync(updateLoadSql, new { ClientLoadConNo = clientLoadConNo, OrigInvNo = origInvNo }, transaction: tran);
+                        bool callerOwnsLoad = string.IsNullOrWhiteSpace(jwtSupplierCode)
+                            || string.IsNullOrWhiteSpace(loadGcSubCode) || loadGcSubCode == "999999" || loadGcSubCode == "0"
+                            || string.Equals(loadGcSubCode, jwtSupplierCode, StringComparison.OrdinalIgnoreCase);
+
+                        int updated = callerOwnsLoad
+                            ? await conn.ExecuteAsync(updateLoadSql, new { ClientLoadConNo = clientLoadConNo, OrigInvNo = origInvNo }, transaction: tran)
+                            : 0;
                         loadReopened = updated > 0;
                     }
-                    else if (existingCiCount > 0)
+                    else if (existingCiCount > 0 && existingCcCount == 0)
                     {
                         // Historical CI invoice exists: just mark load with SCREDIT
                         await conn.ExecuteAsync(@"

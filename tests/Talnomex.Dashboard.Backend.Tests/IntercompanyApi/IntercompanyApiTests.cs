@@ -189,6 +189,26 @@ public class IntercompanyApiTests(TestApp app) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_partial_credit_note_sent_again_is_credited_on_the_load_once()
+    {
+        await using (var db = app.Db(SupplierDb))
+            await db.ExecuteAsync(@"
+                DELETE FROM loadcons WHERE CORDERNO = 'SUB-LC-42'; DELETE FROM audittrans WHERE TRANNO IN ('SINV-42', 'SCN-42');
+                INSERT INTO loadcons (CONTRACTNO, CORDERNO, SUBCODE, CANCEL) VALUES ('810', 'SUB-LC-42', 'ICSUB1', 'N');");
+        var client = Client("tok-all");
+        await client.PostAsJsonAsync("/api/intercompany/v1/loads/receive-subcontractor-invoice",
+            new { corderNo = "SUB-LC-42", invoiceNo = "SINV-42", invoiceDate = "2026-05-05", tons = 30m, rate = 90m, subtotal = 2700m, vatPerc = 15m, vat = 405m, total = 3105m });
+        var credit = new { corderNo = "SUB-LC-42", originalInvoiceNo = "SINV-42", creditNoteNo = "SCN-42", creditDate = "2026-05-06", creditType = "PARTIAL", subtotal = 270m, vat = 40.5m, total = 310.5m };
+
+        Assert.True((await client.PostAsJsonAsync("/api/intercompany/v1/loads/receive-subcontractor-credit-note", credit)).IsSuccessStatusCode);
+        Assert.True((await client.PostAsJsonAsync("/api/intercompany/v1/loads/receive-subcontractor-credit-note", credit)).IsSuccessStatusCode);
+
+        await using var check = app.Db(SupplierDb);
+        Assert.Equal(1, await check.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM audittrans WHERE TRANTYPE = 'CC' AND TRANNO = 'SCN-42';"));
+        Assert.Equal(310.5m, await check.ExecuteScalarAsync<decimal>("SELECT SCREDITAMOUNT FROM loadcons WHERE CORDERNO = 'SUB-LC-42';"));
+    }
+
+    [Fact]
     public async Task Depot_prices_follow_the_subcontractors_price_type_and_its_depot_overrides()
     {
         await using (var db = app.Db(SupplierDb))
