@@ -406,7 +406,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     return Ok(new
                     {
                         success = true,
-                        orderDetailLine = (digits: TicketsUtilityService.TryWashOrderDigits(resolvedName), label: resolvedName),
+                        orderDetailLine = new { digits = TicketsUtilityService.TryWashOrderDigits(resolvedName), label = resolvedName },
                         carWashOrderName = resolvedName
                     });
                 }
