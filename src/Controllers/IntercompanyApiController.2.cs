@@ -119,11 +119,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
             if (!string.IsNullOrWhiteSpace(requiredScope))
             {
                 string tokenScopes = Convert.ToString(tokenRecord.scope ?? "loads,diesel,washbays").ToLowerInvariant();
-                // Scopes are matched by substring, so "loads,diesel" with requiredScope "diesel"
-                // passes. A scope string that contains "all" or "*" anywhere grants every scope.
-                if (!tokenScopes.Contains(requiredScope.ToLowerInvariant()) && 
-                    !tokenScopes.Contains("all") && 
-                    !tokenScopes.Contains("*"))
+                string[] scopeList = tokenScopes.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToArray();
+                // Scopes are matched as whole comma-separated entries, so "loads,diesel" with requiredScope "diesel"
+                // passes. A scope entry of exactly "all" or "*" grants every scope.
+                if (!scopeList.Contains(requiredScope.Trim().ToLowerInvariant()) && 
+                    !scopeList.Contains("all") && 
+                    !scopeList.Contains("*"))
                 {
                     return (false, $"Token lacks the required scope: {requiredScope}", null);
                 }
