@@ -8,7 +8,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
     /// </summary>
     [ApiController]
     [Route("api/intercompany/v1")]
-    public class IntercompanyApiController: ControllerBase
+    public partial class IntercompanyApiController: ControllerBase
     {
     }
 }
