@@ -115,7 +115,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         }
                     }
                 }
-                catch { }
+                catch { return StatusCode(500, new { success = false, error = "Failed to load depot arrangements." }); }
             }
 
             // 3. Prepare depot and fuel product collections
@@ -212,7 +212,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
                 }
             }
-            catch { }
+            catch { return StatusCode(500, new { success = false, error = "Failed to load fuel depots." }); }
 
             // 4.5 Load Active Petrol Depots (diesel_depots)
             try
@@ -246,7 +246,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
                 }
             }
-            catch { }
+            catch { return StatusCode(500, new { success = false, error = "Failed to load petrol depots." }); }
 
             // 5. Load Market / Sub Prices from depot_price_list (supports ALL fuel products)
             try
@@ -336,7 +336,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
                 }
             }
-            catch { }
+            catch { return StatusCode(500, new { success = false, error = "Failed to load depot prices." }); }
 
             // Depots from both sources are merged and sorted by name here. The ORDER BY clauses in
             // the depot queries only affect which row claims a duplicate code.
