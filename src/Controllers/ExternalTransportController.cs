@@ -411,7 +411,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     await connection.ExecuteAsync(@"
                         UPDATE loadcons
                         SET LOADED = 'Y'
-                        WHERE LOADCONNO = @Id AND LOADED != 'Y';",
+                        WHERE LOADCONNO = @Id AND (LOADED IS NULL OR LOADED != 'Y');",
                         new { Id = id });
                 }
 

@@ -60,7 +60,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     await conn.ExecuteAsync(@"
                     UPDATE loadcons
                     SET LOADED = 'Y'
-                    WHERE LOADCONNO = @Id AND LOADED != 'Y';", new { Id = id });
+                    WHERE LOADCONNO = @Id AND (LOADED IS NULL OR LOADED != 'Y');", new { Id = id });
                 }
 
                 return Ok(new { success = true, message = $"Load #{id} status updated." });

@@ -120,7 +120,7 @@ public partial class IntercompanyLoadService : IIntercompanyLoadService
                 await clientConn.ExecuteAsync(@"
                             UPDATE loadcons
                             SET LOADED = 'Y'
-                            WHERE LOADCONNO = @ClientLoadConNo AND LOADED != 'Y';",
+                            WHERE LOADCONNO = @ClientLoadConNo AND (LOADED IS NULL OR LOADED != 'Y');",
                     new { ClientLoadConNo = linkedLoadCon });
             }
 
