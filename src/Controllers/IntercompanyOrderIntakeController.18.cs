@@ -315,8 +315,38 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Everything for one order — header, wash types, trailers, audit and history —
                 // commits or rolls back together. Orders already committed earlier in the batch
                 // are kept.
+                // A named lock per supplier order number serialises concurrent requests, and the
+                // linked-order check is repeated while it is held.
+                var supplierOrderLockName = "wb_supp_order_" + TruncateSafe(remoteOrderNoStr, 50);
                 try
                 {
+                    await localConn.ExecuteScalarAsync<int?>("SELECT GET_LOCK(@LockName, 30);", new { LockName = supplierOrderLockName }, tx);
+
+                    var lockedLinkedOrderNo = await localConn.QueryFirstOrDefaultAsync<int?>(@"
+                        SELECT ORDERNO
+                        FROM washbaytrans
+                        WHERE COALESCE(CANCELORDER, 'N') != 'Y'
+                          AND (
+                              TRIM(COALESCE(PASTELREF, '')) = @RemoteStr
+                              OR TRIM(COALESCE(CAST(stsuborderno AS CHAR), '')) = @RemoteStr
+                              OR TRIM(COALESCE(externalorderno, '')) = @RemoteStr
+                          )
+                        LIMIT 1;", new { RemoteStr = remoteOrderNoStr }, tx);
+
+                    if (lockedLinkedOrderNo.HasValue && lockedLinkedOrderNo.Value > 0)
+                    {
+                        tx.Rollback();
+                        failedCount++;
+                        results.Add(new
+                        {
+                            RemoteOrderNo = remoteOrderNoStr,
+                            Success = false,
+                            LocalOrderNo = lockedLinkedOrderNo.Value,
+                            Message = $"Skipped — already linked to local Washbay Order #{lockedLinkedOrderNo.Value}."
+                        });
+                        continue;
+                    }
+
                     var insertOrderSql = @"
                         INSERT INTO washbaytrans (
                             HORSEREGNO, FLEETNO, ORDERDATE, MANUALTRAN, DEPOTCODE,
@@ -429,6 +459,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         Success = false,
                         Message = $"Database error creating washbay order: {exInner.Message}"
                     });
+                }
+                finally
+                {
+                    await localConn.ExecuteAsync("DO RELEASE_LOCK(@LockName);", new { LockName = supplierOrderLockName });
                 }
             }
 
