@@ -702,7 +702,7 @@ SELECT `Cost_Price`, `Price_KMS`
                     }
                 }
 
-                var requestJson = JsonSerializer.Serialize(payload);
+                var requestJson = JsonSerializer.Serialize(new List<PayloadModel> { payload });
 
                 var jsonOptions = new System.Text.Json.JsonSerializerOptions
                 {
