@@ -149,13 +149,14 @@ SELECT
 FROM new_pump_transactions t
 LEFT JOIN pump_nozzles pn ON t.pump_nozzle_id = pn.id
 LEFT JOIN pumps p ON pn.pump_id = p.id
+LEFT JOIN product f ON p.product_id = f.id
 WHERE COALESCE(t.is_void, false) = false
   AND COALESCE(t.is_integrated, false) = false
   AND COALESCE(t.is_integration_block, false) = false
   AND {transactionDateColumn} >= @OrderDateFrom::date
   AND {transactionDateColumn} <= @OrderDateTo::date
   AND pn.nozzle_no IS NOT NULL
-  AND p.product_code IS NOT NULL
+  AND f.product_code IS NOT NULL
   AND NOT EXISTS (
       SELECT 1
       FROM public.talnomex_external_order_intake_log l
