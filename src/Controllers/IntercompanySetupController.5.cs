@@ -551,7 +551,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                         // The delete runs only once the response holds a depots
                                         // array. An empty array still clears all of this
                                         // supplier's depots.
-                                        await conn.ExecuteAsync("DELETE FROM st_depots WHERE TRIM(suppliercode) = TRIM(@SupplierCode);", new { SupplierCode = supplierCode });
+                                        if (conn.State != ConnectionState.Open) conn.Open();
+                                        using var depotTx = conn.BeginTransaction();
+                                        int depotsInTx = 0;
+                                        await conn.ExecuteAsync("DELETE FROM st_depots WHERE TRIM(suppliercode) = TRIM(@SupplierCode);", new { SupplierCode = supplierCode }, depotTx);
                                         foreach (var d in depotsArr.EnumerateArray())
                                         {
                                             // The depot code may arrive as a number or as a
@@ -568,9 +571,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                             INSERT INTO st_depots (autono, depotname, suppliercode)
                                             VALUES (@AutoNo, @DepotName, @SupplierCode)
                                             ON DUPLICATE KEY UPDATE depotname = VALUES(depotname);",
-                                                    new { AutoNo = (int)code, DepotName = (string)name, SupplierCode = (string)supplierCode }
+                                                    new { AutoNo = (int)code, DepotName = (string)name, SupplierCode = (string)supplierCode }, depotTx
                                                 );
-                                                syncedDepots++;
+                                                depotsInTx++;
 
                                                 if (d.TryGetProperty("products", out var prodsEl) && prodsEl.ValueKind == JsonValueKind.Array)
                                                 {
@@ -606,12 +609,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                                             STDPRICE = VALUES(STDPRICE),
                                                             COSTPRICE = VALUES(COSTPRICE),
                                                             PRICECONFIRMED = 'Y';",
-                                                                new { DepotCode = (int)code, FuelType = (int)fuelTypeId, StdPrice = (decimal)pricePerLitre, CostPrice = (decimal)costPrice });
+                                                                new { DepotCode = (int)code, FuelType = (int)fuelTypeId, StdPrice = (decimal)pricePerLitre, CostPrice = (decimal)costPrice }, depotTx);
                                                         }
                                                     }
                                                 }
                                             }
                                         }
+                                        depotTx.Commit();
+                                        syncedDepots += depotsInTx;
                                     }
                                 }
                             }
