@@ -170,21 +170,20 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 await EnsureCategoryColumnAsync(connection);
 
-                // Prefix and Suffix are always overwritten, so an omitted Prefix becomes an empty
-                // string and an omitted Suffix becomes 0. Description and Category keep their
-                // stored values when the request leaves them null.
+                // Prefix, Suffix, Description and Category keep their stored values when the
+                // request leaves them null.
                 await connection.ExecuteAsync(@"
                     UPDATE invoicenumber 
-                    SET PREFIX = @Prefix,
-                        SUFFIX = @Suffix,
+                    SET PREFIX = COALESCE(@Prefix, PREFIX),
+                        SUFFIX = COALESCE(@Suffix, SUFFIX),
                         DESCRIPTION = COALESCE(@Description, DESCRIPTION),
                         CATEGORY = COALESCE(@Category, CATEGORY)
                     WHERE TRANTYPE = @TranType;",
                     new 
                     { 
                         TranType = tranType.Trim().ToUpper(),
-                        Prefix = (request.Prefix ?? string.Empty).Trim(),
-                        Suffix = request.Suffix ?? 0,
+                        Prefix = request.Prefix?.Trim(),
+                        Suffix = request.Suffix,
                         Description = request.Description?.Trim(),
                         Category = request.Category?.Trim()
                     });
@@ -251,9 +250,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // updated.
                         if (string.IsNullOrWhiteSpace(item.TranType)) continue;
 
-                        // Same overwrite rules as the single update: a missing Prefix clears it
-                        // and a missing Suffix resets the counter to 0. An unknown TranType
-                        // matches no row and raises no error.
+                        // Unlike the single update, each item is a full row: a missing Prefix
+                        // clears it and a missing Suffix resets the counter to 0. An unknown
+                        // TranType matches no row and raises no error.
                         await connection.ExecuteAsync(@"
                             UPDATE invoicenumber 
                             SET PREFIX = @Prefix,
@@ -624,8 +623,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         }
 
         /// <summary>
-        /// All fields are optional. Null Description or Category keep stored values; null Prefix or
-        /// Suffix reset them.
+        /// All fields are optional. Null fields keep their stored values.
         /// </summary>
         public class UpdateInvoiceNumberRequest
         {

@@ -31,4 +31,21 @@ public class InvoiceNumberTests(TestApp app)
         var format = await client.GetFromJsonAsync<JsonElement>("/api/invoicenumber/TIV");
         Assert.Equal(43, format.GetProperty("suffix").GetInt32());
     }
+
+    [Fact]
+    public async Task Changing_only_the_description_keeps_the_prefix_and_the_counter()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM invoicenumber WHERE TRANTYPE = 'TCR'; DELETE FROM audittrans WHERE TRANNO LIKE 'TCR%';");
+        var client = app.CreateClient();
+
+        (await client.PostAsJsonAsync("/api/invoicenumber", new { tranType = "TCR", prefix = "TCR", suffix = 120, description = "credit notes" })).EnsureSuccessStatusCode();
+        (await client.PutAsJsonAsync("/api/invoicenumber/TCR", new { description = "transport credit notes" })).EnsureSuccessStatusCode();
+
+        var format = await client.GetFromJsonAsync<JsonElement>("/api/invoicenumber/TCR");
+        Assert.Equal("transport credit notes", format.GetProperty("description").GetString());
+        Assert.Equal(120, format.GetProperty("suffix").GetInt32());
+        var next = await (await client.PostAsync("/api/invoicenumber/next/TCR", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("TCR00121", next.GetProperty("documentNumber").GetString());
+    }
 }
