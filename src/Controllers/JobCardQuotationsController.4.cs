@@ -69,7 +69,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         foreach (var line in request.Lines)
                         {
                             var lineExcl = Math.Round(line.Qty * line.UnitPrice, 2);
-                            var lineVat = line.VatItem == "Y" 
+                            var lineVat = (line.VatItem ?? "Y") == "Y" 
                                 ? Math.Round(lineExcl * (line.VatPerc / 100m), 2) 
                                 : 0;
                             var lineIncl = lineExcl + lineVat;

@@ -89,7 +89,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 foreach (var l in parsedLines)
                 {
                     var le = Math.Round(l.Qty * l.UnitPrice, 2);
-                    var lv = l.VatItem == "Y" ? Math.Round(le * (l.VatPerc / 100m), 2) : 0m;
+                    var lv = (l.VatItem ?? "Y") == "Y" ? Math.Round(le * (l.VatPerc / 100m), 2) : 0m;
                     excl += le;
                     vat += lv;
                 }
@@ -236,7 +236,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 foreach (var l in parsedLines)
                 {
                     var le = Math.Round(l.Qty * l.UnitPrice, 2);
-                    var lv = l.VatItem == "Y" ? Math.Round(le * (l.VatPerc / 100m), 2) : 0m;
+                    var lv = (l.VatItem ?? "Y") == "Y" ? Math.Round(le * (l.VatPerc / 100m), 2) : 0m;
                     var linc = le + lv;
 
                     await conn.ExecuteAsync(@"

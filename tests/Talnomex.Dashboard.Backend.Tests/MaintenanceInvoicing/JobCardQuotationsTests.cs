@@ -54,4 +54,25 @@ public class JobCardQuotationsTests(TestApp app)
         Assert.Equal("ORDERED", quotes[1].GetProperty("status").GetString());
         Assert.Equal(orderNo, quotes[1].GetProperty("linkedOrderNo").GetInt32());
     }
+
+    [Fact]
+    public async Task A_requested_line_without_a_vat_flag_is_stored_with_its_vat()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM jobcard_quotations; DELETE FROM jobcard_quotation_lines; DELETE FROM subgeneralinfo; INSERT INTO subgeneralinfo (CRNUMBER, CRNAME) VALUES ('S1', 'Fast Tyres');");
+        var client = app.CreateClient();
+
+        var requested = await client.PostAsJsonAsync("/api/jobcardquotations/request", new
+        {
+            jobCardNo = 901, supplierCodes = new[] { "S1" }, userCode = "Q1",
+            lines = new[] { new { description = "Tyre", qty = 2m, unitPrice = 100m, vatItem = (string?)null, vatPerc = 15m } }
+        });
+        requested.EnsureSuccessStatusCode();
+
+        await using (var db = app.Db())
+        {
+            var line = await db.QuerySingleAsync<(string VatItem, decimal LineVat, decimal LineIncl)>("SELECT vat_item, line_vat, line_incl FROM jobcard_quotation_lines");
+            Assert.Equal(("Y", 30m, 230m), line);
+        }
+    }
 }
