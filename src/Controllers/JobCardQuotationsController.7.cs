@@ -20,6 +20,10 @@ public partial class JobCardQuotationsController : ControllerBase
         if (quote == null)
             return NotFound(new { message = $"Quotation #{id} not found." });
 
+        string currentStatus = quote.status?.ToString() ?? "";
+        if (string.Equals(currentStatus, "ORDERED", StringComparison.OrdinalIgnoreCase))
+            return BadRequest(new { message = $"Quotation #{id} has already been ordered and cannot be changed." });
+
         decimal totalIncl = Convert.ToDecimal(quote.total_incl ?? 0);
 
         // Enforce maintenance quotation approval limit
@@ -72,11 +76,15 @@ public partial class JobCardQuotationsController : ControllerBase
         using var conn = _dbConnectionFactory.CreateConnection();
 
         var quote = await conn.QueryFirstOrDefaultAsync<dynamic>(
-            "SELECT id, jobcard_no, supplier_name FROM jobcard_quotations WHERE id = @Id LIMIT 1",
+            "SELECT id, jobcard_no, status, supplier_name FROM jobcard_quotations WHERE id = @Id LIMIT 1",
             new { Id = id });
 
         if (quote == null)
             return NotFound(new { message = $"Quotation #{id} not found." });
+
+        string currentStatus = quote.status?.ToString() ?? "";
+        if (string.Equals(currentStatus, "ORDERED", StringComparison.OrdinalIgnoreCase))
+            return BadRequest(new { message = $"Quotation #{id} has already been ordered and cannot be changed." });
 
         await conn.ExecuteAsync(@"
                 UPDATE jobcard_quotations
