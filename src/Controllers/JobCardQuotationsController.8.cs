@@ -44,7 +44,7 @@ public partial class JobCardQuotationsController : ControllerBase
                 // 1. Load & verify quotation
                 var q = await conn.QueryFirstOrDefaultAsync<dynamic>(@"
                     SELECT * FROM jobcard_quotations 
-                    WHERE id = @Id AND jobcard_no = @JobCardNo LIMIT 1",
+                    WHERE id = @Id AND jobcard_no = @JobCardNo LIMIT 1 FOR UPDATE",
                     new { Id = qId, JobCardNo = request.JobCardNo }, tx);
 
                 if (q == null)

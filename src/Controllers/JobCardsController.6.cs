@@ -73,7 +73,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 if (request.QuotationId.HasValue)
                 {
                     var quote = await connection.QueryFirstOrDefaultAsync<dynamic>(
-                        "SELECT id, status, supplier_code, linked_order_no FROM jobcard_quotations WHERE id = @Id LIMIT 1",
+                        "SELECT id, status, supplier_code, linked_order_no FROM jobcard_quotations WHERE id = @Id LIMIT 1 FOR UPDATE",
                         new { Id = request.QuotationId.Value }, transaction: tx);
 
                     if (quote == null)
