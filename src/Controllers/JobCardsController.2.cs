@@ -85,9 +85,8 @@ public partial class JobCardsController : ControllerBase
         var conditions = new List<string>();
         var parameters = new DynamicParameters();
 
-        // A row whose JOBCARDCANCEL is NULL fails this comparison in SQL, so it is not listed
-        // either.
-        conditions.Add("j.JOBCARDCANCEL != 'Y'");
+        // A row whose JOBCARDCANCEL is NULL is treated as not cancelled, so it is listed.
+        conditions.Add("COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'");
 
         if (plannerId.HasValue && plannerId.Value > 0)
         {
@@ -319,7 +318,7 @@ public partial class JobCardsController : ControllerBase
         using var connection = _dbConnectionFactory.CreateConnection();
         // Cancelled cards are hidden here the same way as in the list, so they return 404.
         var jobCard = await connection.QueryFirstOrDefaultAsync<dynamic>(
-            "SELECT * FROM jobcards WHERE JOBCARDNO = @Id AND JOBCARDCANCEL != 'Y'", new { Id = id });
+            "SELECT * FROM jobcards WHERE JOBCARDNO = @Id AND COALESCE(JOBCARDCANCEL, 'N') != 'Y'", new { Id = id });
         if (jobCard == null) return NotFound(new { message = "Job Card not found" });
 
         return Ok(jobCard);

@@ -170,7 +170,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     ms.trailerb_regno AS TrailerBRegNo,
                     COUNT(j.JOBCARDNO) AS LinkedJobCardsCount
                 FROM maintenance_schedules ms
-                LEFT JOIN jobcards j ON j.maintenancescheduleid = ms.autono AND j.JOBCARDCANCEL != 'Y'
+                LEFT JOIN jobcards j ON j.maintenancescheduleid = ms.autono AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'
                 {whereSql}
                 GROUP BY ms.autono
                 ORDER BY ms.scheduledate DESC, ms.autono DESC

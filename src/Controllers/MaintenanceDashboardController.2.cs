@@ -136,7 +136,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     LEFT JOIN (
                         SELECT COALESCE(NULLIF(j.TRUCKREGNO, ''), j.FLEETNO) AS REGNO, YEAR(j.JOBCARDDATE) AS Y, MONTH(j.JOBCARDDATE) AS M, MAX(j.KMREADING) AS max_jc_odo
                         FROM jobcards j
-                        WHERE j.JOBCARDCANCEL = 'N' AND j.KMREADING > 0 AND j.JOBCARDDATE >= @StartKiloDate AND j.JOBCARDDATE <= @EndKiloDate
+                        WHERE COALESCE(j.JOBCARDCANCEL, 'N') = 'N' AND j.KMREADING > 0 AND j.JOBCARDDATE >= @StartKiloDate AND j.JOBCARDDATE <= @EndKiloDate
                         GROUP BY COALESCE(NULLIF(j.TRUCKREGNO, ''), j.FLEETNO), YEAR(j.JOBCARDDATE), MONTH(j.JOBCARDDATE)
                     ) jc ON (jc.REGNO = tk.REGISTRATIONO OR jc.REGNO = tk.FLEETNO) AND jc.Y = m.Y AND jc.M = m.M
                     {kiloWhere}

@@ -35,7 +35,7 @@ public partial class MaintenanceDashboardController : ControllerBase
         var yearMonthsQuery = @"
                 SELECT DISTINCT YEAR(JOBCARDDATE) AS YearVal, MONTH(JOBCARDDATE) AS MonthVal
                 FROM jobcards
-                WHERE JOBCARDCANCEL = 'N' AND JOBCARDDATE IS NOT NULL";
+                WHERE COALESCE(JOBCARDCANCEL, 'N') = 'N' AND JOBCARDDATE IS NOT NULL";
 
         // Unified fleets from both truckinfo and trailerainfo
         var unifiedFleetsQuery = @"
@@ -106,7 +106,7 @@ public partial class MaintenanceDashboardController : ControllerBase
     {
         // Cancelled job cards are always excluded. Because this condition is always present, the
         // WHERE prefix below is never empty.
-        var conditions = new List<string> { "j.JOBCARDCANCEL = 'N'" };
+        var conditions = new List<string> { "COALESCE(j.JOBCARDCANCEL, 'N') = 'N'" };
         var parameters = new DynamicParameters();
 
         if (financialYears != null && financialYears.Count > 0)

@@ -123,7 +123,7 @@ public partial class MaintenancePlannerController : ControllerBase
                         j.TRUCKREGNO as TruckRegNo
                     FROM jobcards j
                     LEFT JOIN jobcardtypes jt ON j.JOBCARDTYPE = jt.autono
-                    WHERE j.maintenancescheduleid IN @ScheduleIds AND j.JOBCARDCANCEL != 'Y'
+                    WHERE j.maintenancescheduleid IN @ScheduleIds AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'
                     ORDER BY j.JOBCARDNO ASC";
 
             // Cancelled job cards are excluded here just as in the main queries. A job card with a
@@ -295,12 +295,12 @@ public partial class MaintenancePlannerController : ControllerBase
                   AND (
                     NOT EXISTS (
                         SELECT 1 FROM jobcards j 
-                        WHERE j.maintenancescheduleid = ms.autono AND j.JOBCARDCANCEL != 'Y'
+                        WHERE j.maintenancescheduleid = ms.autono AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'
                     )
                     OR EXISTS (
                         SELECT 1 FROM jobcards j 
                         WHERE j.maintenancescheduleid = ms.autono 
-                          AND j.JOBCARDCANCEL != 'Y' 
+                          AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y' 
                           AND COALESCE(j.COMPLETED, 'N') != 'Y'
                     )
                   )";
@@ -361,7 +361,7 @@ public partial class MaintenancePlannerController : ControllerBase
                         j.TRUCKREGNO as TruckRegNo
                     FROM jobcards j
                     LEFT JOIN jobcardtypes jt ON j.JOBCARDTYPE = jt.autono
-                    WHERE j.maintenancescheduleid IN @ScheduleIds AND j.JOBCARDCANCEL != 'Y'
+                    WHERE j.maintenancescheduleid IN @ScheduleIds AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'
                     ORDER BY j.JOBCARDNO ASC";
 
             var linkedJobCardsRaw = await connection.QueryAsync<LinkedJobCardDto>(linkedJobcardsQuery, new { ScheduleIds = scheduleIds });

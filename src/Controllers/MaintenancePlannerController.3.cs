@@ -31,19 +31,19 @@ public partial class MaintenancePlannerController : ControllerBase
         var jobcardsIncompleteSql = @"
                 SELECT 
                     COUNT(*) as TotalIncomplete,
-                    SUM(CASE WHEN NOT EXISTS (SELECT 1 FROM jobcards j WHERE j.maintenancescheduleid = ms.autono AND j.JOBCARDCANCEL != 'Y') THEN 1 ELSE 0 END) as NoJobcardsCount,
-                    SUM(CASE WHEN EXISTS (SELECT 1 FROM jobcards j WHERE j.maintenancescheduleid = ms.autono AND j.JOBCARDCANCEL != 'Y' AND COALESCE(j.COMPLETED, 'N') != 'Y') THEN 1 ELSE 0 END) as OpenJobcardsCount
+                    SUM(CASE WHEN NOT EXISTS (SELECT 1 FROM jobcards j WHERE j.maintenancescheduleid = ms.autono AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y') THEN 1 ELSE 0 END) as NoJobcardsCount,
+                    SUM(CASE WHEN EXISTS (SELECT 1 FROM jobcards j WHERE j.maintenancescheduleid = ms.autono AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y' AND COALESCE(j.COMPLETED, 'N') != 'Y') THEN 1 ELSE 0 END) as OpenJobcardsCount
                 FROM maintenance_schedules ms
                 WHERE UPPER(COALESCE(ms.status, '')) = 'COMPLETED'
                   AND (
                     NOT EXISTS (
                         SELECT 1 FROM jobcards j 
-                        WHERE j.maintenancescheduleid = ms.autono AND j.JOBCARDCANCEL != 'Y'
+                        WHERE j.maintenancescheduleid = ms.autono AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'
                     )
                     OR EXISTS (
                         SELECT 1 FROM jobcards j 
                         WHERE j.maintenancescheduleid = ms.autono 
-                          AND j.JOBCARDCANCEL != 'Y' 
+                          AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y' 
                           AND COALESCE(j.COMPLETED, 'N') != 'Y'
                     )
                   )";

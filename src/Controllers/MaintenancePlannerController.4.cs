@@ -157,7 +157,7 @@ public partial class MaintenancePlannerController : ControllerBase
                     j.TRUCKREGNO as TruckRegNo
                 FROM jobcards j
                 LEFT JOIN jobcardtypes jt ON j.JOBCARDTYPE = jt.autono
-                WHERE j.maintenancescheduleid = @Id AND j.JOBCARDCANCEL != 'Y'
+                WHERE j.maintenancescheduleid = @Id AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'
                 ORDER BY j.JOBCARDNO ASC";
         
         var jobCards = await connection.QueryAsync<LinkedJobCardDto>(sqlJobCards, new { Id = id });
@@ -274,7 +274,7 @@ public partial class MaintenancePlannerController : ControllerBase
         
         // Check if there are any linked job cards
         var linkedJobCards = await connection.ExecuteScalarAsync<int>(
-            "SELECT COUNT(*) FROM jobcards WHERE maintenancescheduleid = @Id AND JOBCARDCANCEL != 'Y'",
+            "SELECT COUNT(*) FROM jobcards WHERE maintenancescheduleid = @Id AND COALESCE(JOBCARDCANCEL, 'N') != 'Y'",
             new { Id = id }
         );
 

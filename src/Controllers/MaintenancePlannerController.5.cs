@@ -15,8 +15,8 @@ public partial class MaintenancePlannerController : ControllerBase
     public async Task<IActionResult> GetScheduleJobCards(int id)
     {
         using var connection = _dbConnectionFactory.CreateConnection();
-        // JOBCARDCANCEL != 'Y' is false for NULL in SQL, so job cards whose cancel flag is NULL
-        // are left out as well as cancelled ones. The LEFT JOIN keeps cards with no matching type,
+        // A job card whose cancel flag is NULL counts as not cancelled, so only cancelled ones
+        // are left out. The LEFT JOIN keeps cards with no matching type,
         // with a null JobTypeName.
         var sql = @"
                 SELECT 
@@ -31,7 +31,7 @@ public partial class MaintenancePlannerController : ControllerBase
                     j.TRUCKREGNO as TruckRegNo
                 FROM jobcards j
                 LEFT JOIN jobcardtypes jt ON j.JOBCARDTYPE = jt.autono
-                WHERE j.maintenancescheduleid = @Id AND j.JOBCARDCANCEL != 'Y'
+                WHERE j.maintenancescheduleid = @Id AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'
                 ORDER BY j.JOBCARDNO ASC";
 
         var results = await connection.QueryAsync<LinkedJobCardDto>(sql, new { Id = id });

@@ -219,7 +219,7 @@ public partial class MaintenancePlannerController : ControllerBase
                         j.TRUCKREGNO as TruckRegNo
                     FROM jobcards j
                     LEFT JOIN jobcardtypes jt ON j.JOBCARDTYPE = jt.autono
-                    WHERE j.maintenancescheduleid IN @ScheduleIds AND j.JOBCARDCANCEL != 'Y'
+                    WHERE j.maintenancescheduleid IN @ScheduleIds AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'
                     ORDER BY j.JOBCARDNO ASC";
 
             var scheduleIds = items.Select(x => x.Id).ToList();

@@ -172,7 +172,7 @@ public class MetricsController : ControllerBase
                 NULLIF(j.TRUCKREGNO, ''), 
                 (SELECT REGISTRATIONO FROM truckinfo WHERE FLEETNO = j.FLEETNO LIMIT 1)
             ) = t.REGISTRATIONO
-            WHERE j.JOBCARDCANCEL = 'N'
+            WHERE COALESCE(j.JOBCARDCANCEL, 'N') = 'N'
               AND j.JOBCARDDATE >= @MonthStart AND j.JOBCARDDATE <= @MonthEnd";
         // The truck is matched by registration. When TRUCKREGNO is empty, the registration of the
         // first truck with the same FLEETNO is used instead. Job cards that match no truck count
@@ -184,7 +184,7 @@ public class MetricsController : ControllerBase
             SELECT COUNT(DISTINCT Fleet) FROM (
                 SELECT FLEETNO as Fleet FROM dieseltrans WHERE FLEETNO != '' AND CANCELORDER != 'Y' AND ORDERDATE >= @MonthStart AND ORDERDATE <= @MonthEnd
                 UNION
-                SELECT FLEETNO as Fleet FROM jobcards WHERE FLEETNO != '' AND JOBCARDCANCEL = 'N' AND JOBCARDDATE >= @MonthStart AND JOBCARDDATE <= @MonthEnd
+                SELECT FLEETNO as Fleet FROM jobcards WHERE FLEETNO != '' AND COALESCE(JOBCARDCANCEL, 'N') = 'N' AND JOBCARDDATE >= @MonthStart AND JOBCARDDATE <= @MonthEnd
                 UNION
                 SELECT COALESCE(t.FLEETNO, l.FLEETNO) as Fleet 
                 FROM loadcons l
@@ -286,7 +286,7 @@ public class MetricsController : ControllerBase
                 FLEETNO as FleetNo, 
                 COALESCE(SUM(TOTALCOSTEXCL), 0) as MaintenanceCost 
             FROM jobcards 
-            WHERE FLEETNO != '' AND JOBCARDCANCEL != 'Y'
+            WHERE FLEETNO != '' AND COALESCE(JOBCARDCANCEL, 'N') != 'Y'
               AND JOBCARDDATE >= @MonthStart AND JOBCARDDATE <= @MonthEnd
             GROUP BY FLEETNO 
             ORDER BY MaintenanceCost DESC 

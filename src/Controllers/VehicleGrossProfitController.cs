@@ -316,7 +316,7 @@ public class VehicleGrossProfitController : ControllerBase
                         COALESCE(d.TOTALEXCL, 0) AS DetailCost
                     FROM jobcards j
                     LEFT JOIN jobcarddetail d ON d.JOBCARDNO = j.JOBCARDNO
-                    WHERE j.JOBCARDCANCEL != 'Y'
+                    WHERE COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'
                       AND j.JOBCARDDATE >= @StartDate AND j.JOBCARDDATE <= @EndDate";
 
             var jobRows = (await connection.QueryAsync<dynamic>(mainJobSql, new { StartDate = startDate, EndDate = endDate })).ToList();
