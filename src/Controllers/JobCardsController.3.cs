@@ -89,7 +89,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     GROUP BY d.jobcardno
                 ) det_po ON det_po.jobcardno = j.JOBCARDNO
                 LEFT JOIN maintenance_schedules ms ON j.maintenancescheduleid = ms.autono
-                WHERE j.JOBCARDNO = @Id AND j.JOBCARDCANCEL != 'Y'";
+                WHERE j.JOBCARDNO = @Id AND COALESCE(j.JOBCARDCANCEL, 'N') != 'Y'";
 
             // Cancelled cards are filtered out in the WHERE clause, so a cancelled card and an
             // unknown id both give the same not-found reply. The detail subquery is grouped by
