@@ -28,6 +28,7 @@ public partial class JobCardQuotationsController : ControllerBase
             decimal userLimit = -1.00m;
             if (orderApprovalActive)
             {
+                userLimit = 0.00m;
                 var limit = await conn.QueryFirstOrDefaultAsync<decimal?>(@"SELECT maxorderconfirmamount FROM workemail WHERE SLNCODE = @Code OR EMAIL = @Code LIMIT 1", new { Code = user }, tx);
                 if (limit.HasValue) userLimit = limit.Value;
             }

@@ -104,6 +104,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 if (orderApprovalActive)
                 {
+                    userLimit = 0.00m;
                     // Fetch authorization limit for submitter from workemail
                     if (!string.IsNullOrWhiteSpace(request.UserCode))
                     {
