@@ -12,14 +12,16 @@ namespace Talnomex.Dashboard.Backend.Controllers
         public async Task<IActionResult> Create([FromBody] JobCard item)
         {
             using var connection = _dbConnectionFactory.CreateConnection();
+            connection.Open();
+            using var transaction = connection.BeginTransaction();
 
             // A JOBCARDNO of zero means the caller wants the next number. It is taken as one more
             // than the current maximum, or 1 on an empty table, e.g. a highest number of 57 gives
             // 58.
             if (item.JOBCARDNO == 0)
             {
-                var maxSql = "SELECT COALESCE(MAX(JOBCARDNO), 0) + 1 FROM jobcards";
-                item.JOBCARDNO = await connection.ExecuteScalarAsync<int>(maxSql);
+                var maxSql = "SELECT JOBCARDNO FROM jobcards ORDER BY JOBCARDNO DESC LIMIT 1 FOR UPDATE";
+                item.JOBCARDNO = (await connection.ExecuteScalarAsync<int?>(maxSql, transaction: transaction) ?? 0) + 1;
             }
 
             // TOTALHOURS always starts at '00:00:00', and a new card always starts uncancelled
@@ -28,7 +30,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 INSERT INTO jobcards (JOBCARDNO, maintenancescheduleid, JOBCARDTYPE, JOBCARDDATE, TRUCKREGNO, COMPLETED, COMPLETEDDATE, TOTALHOURS, TOTALDAYS, TOTALCOSTEXCL, TOTALCOSTVAT, TOTALCOSTINCL, TOTALMANCOST, TOTALMATERIALCOST, FLEETNO, REFERENCENO, JOBCARDCANCEL, CANCELUSER, CANCELREASON)
                 VALUES (@JOBCARDNO, @MAINTENANCESCHEDULEID, @JOBCARDTYPE, @JOBCARDDATE, @TRUCKREGNO, @COMPLETED, @COMPLETEDDATE, '00:00:00', @TOTALDAYS, @TOTALCOSTEXCL, @TOTALCOSTVAT, @TOTALCOSTINCL, @TOTALMANCOST, @TOTALMATERIALCOST, @FLEETNO, @REFERENCENO, 'N', '', '');";
 
-            await connection.ExecuteAsync(sql, item);
+            await connection.ExecuteAsync(sql, item, transaction);
+            transaction.Commit();
             // The response Location points at GetById with the number actually stored, including
             // one generated above.
             return CreatedAtAction(nameof(GetById), new { id = item.JOBCARDNO }, item);
