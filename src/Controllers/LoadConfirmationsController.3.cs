@@ -95,11 +95,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // A missing column or a NULL value both count as zero tons.
             decimal tons = Convert.ToDecimal(d.TryGetValue("CINVTONS", out var ton) ? ton ?? 0 : 0);
             decimal ratePerTon = Convert.ToDecimal(d.TryGetValue("CINVRATE", out var rate) ? rate ?? 0 : 0);
-            // A present but NULL CINVSUBT yields 0 here. Tons times rate is used only when the
-            // column is absent from the row, which differs from SUBTOTAL below.
-            decimal subtotal = Convert.ToDecimal(d.TryGetValue("CINVSUBT", out var sub) ? sub ?? 0 : (tons * ratePerTon));
+            // A missing or NULL CINVSUBT falls back to tons times rate, as SUBTOTAL does below.
+            decimal subtotal = Convert.ToDecimal(d.TryGetValue("CINVSUBT", out var sub) ? sub ?? (tons * ratePerTon) : (tons * ratePerTon));
             decimal vat = Convert.ToDecimal(d.TryGetValue("CINVVAT", out var vat0) ? vat0 ?? 0 : 0);
-            decimal total = Convert.ToDecimal(d.TryGetValue("CINVTOTAL", out var tot) ? tot ?? 0 : (subtotal + vat));
+            decimal total = Convert.ToDecimal(d.TryGetValue("CINVTOTAL", out var tot) ? tot ?? (subtotal + vat) : (subtotal + vat));
             // If the VAT percentage is missing or NULL, 15 is assumed.
             decimal vatPerc = Convert.ToDecimal(d.TryGetValue("CINVVATPERC", out var vatP) ? vatP ?? 15 : 15);
             
