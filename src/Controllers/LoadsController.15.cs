@@ -191,6 +191,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // VAT is 15% only when the company has a VAT value and the contract's INVVAT flag is
             // not "Y"; "Y" here turns VAT off.
             decimal cinvVatPerc = !string.IsNullOrWhiteSpace(vatFlowString) && !invVat.Equals("Y", StringComparison.OrdinalIgnoreCase) ? 15m : 0m;
+            decimal cinvVat = Math.Round(cinvTotalBeforeVat * (cinvVatPerc / 100m), 2);
+            decimal cinvTotal = cinvTotalBeforeVat + cinvVat;
 
             // Subcontractor invoice calculation
             string regNo = string.IsNullOrEmpty(request.RegNo) ? (loadData.REGNO as string ?? "") : request.RegNo;
@@ -276,6 +278,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     CINVTONS = @CinvTons,
                     CINVSUBT = @CinvSubt,
                     CINVVATPERC = @CinvVatPerc,
+                    CINVVAT = @CinvVat,
+                    CINVTOTAL = @CinvTotal,
                     Kmrate = @Kmrate,
                     kms = @Kms,
                     kmstotal = @KmsTotal,
@@ -295,6 +299,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             parameters.Add("CinvTons", cinvTons);
             parameters.Add("CinvSubt", cinvSubT);
             parameters.Add("CinvVatPerc", cinvVatPerc);
+            parameters.Add("CinvVat", cinvVat);
+            parameters.Add("CinvTotal", cinvTotal);
             parameters.Add("Kmrate", kmRate);
             parameters.Add("Kms", kms);
             parameters.Add("KmsTotal", kmsTotal);

@@ -162,6 +162,22 @@ public class LoadsTests(TestApp app)
     }
 
     [Fact]
+    public async Task Moving_a_load_into_a_new_price_period_restates_its_vat_and_invoice_total()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+        var id = await CaptureAsync(client, new { contractNo = 1701, debCode = "AGR17", loadedDate = "2026-05-30T07:30:00", regNo = "LT01GP", loadTare = 12, loadGross = 46 });
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PatchAsJsonAsync($"/api/loads/{id}/date", new { newDate = "2026-06-02" })).StatusCode);
+
+        await using var db = app.Db();
+        var load = await db.QuerySingleAsync("SELECT CINVSUBT, CINVVAT, CINVTOTAL FROM loadcons WHERE LOADCONNO = @id", new { id });
+        Assert.Equal(17000m, (decimal)load.CINVSUBT); // 34 tons at June's 500
+        Assert.Equal(2550m, (decimal)load.CINVVAT);
+        Assert.Equal(19550m, (decimal)load.CINVTOTAL); // not May's 15300 plus VAT
+    }
+
+    [Fact]
     public async Task Planner_movements_update_their_slots_and_an_emptied_leg_drops_its_costs_but_keeps_the_slot()
     {
         await SeedAsync();
