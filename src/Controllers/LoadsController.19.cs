@@ -82,8 +82,8 @@ public class LoadsController(ISqlConnectionFactory connectionFactory, IAuditServ
     {
         const string UpdateSql = """
             UPDATE `Loads`
-               SET `ManualStatusId` = @ManualStatusId,
-                   `StatusDescription` = @StatusDescription
+               SET `ManualStatusId` = COALESCE(@ManualStatusId, `ManualStatusId`),
+                   `StatusDescription` = IF(@HasDescription, @StatusDescription, `StatusDescription`)
              WHERE `Id` = @Id;
             """;
         const string StatusExistsSql = """
@@ -122,6 +122,7 @@ public class LoadsController(ISqlConnectionFactory connectionFactory, IAuditServ
         {
             Id                = id,
             ManualStatusId    = request?.ManualStatusId,
+            HasDescription    = request?.StatusDescription is not null,
             StatusDescription = request?.StatusDescription is null
                 ? null
                 : NormalizeOptionalString(request.StatusDescription)
