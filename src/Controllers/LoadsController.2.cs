@@ -60,7 +60,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     trucksQuery += " AND t.CRNUMBER = '999999'";
                 }
-                if (!string.IsNullOrWhiteSpace(vehGroup))
+                if (!string.IsNullOrWhiteSpace(vehGroup) && vehGroup != "ALL_OPS" && vehGroup != "UNASSIGNED_SUBS")
                 {
                     trucksQuery += " AND t.VEHGROUP = @VehGroup";
                 }
