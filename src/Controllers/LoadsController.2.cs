@@ -20,7 +20,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             {
                 monthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
             }
-            var monthEnd = monthStart.AddMonths(1).AddDays(-1);
+            var monthEnd = monthStart.AddMonths(1);
             var lookbackDate = monthStart.AddDays(-30);
 
             using var connection = _dbConnectionFactory.CreateConnection();
@@ -97,29 +97,29 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 COALESCE(t.VEHGROUP, 0) = 0
                                 OR t.REGISTRATIONO IN (
                                     SELECT DISTINCT REGNO FROM loadcons 
-                                    WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE <= @MonthEnd)
-                                           OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, LOADEDDATE) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
+                                    WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE < @MonthEnd)
+                                           OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, @MonthStart) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
                                       AND CANCEL != 'Y' AND (VEHGROUP = @VehGroup OR COALESCE(VEHGROUP, 0) = 0) AND REGNO != '' AND REGNO IS NOT NULL
                                 )
                                 OR t.FLEETNO IN (
                                     SELECT DISTINCT FLEETNO FROM loadcons 
-                                    WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE <= @MonthEnd)
-                                           OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, LOADEDDATE) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
+                                    WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE < @MonthEnd)
+                                           OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, @MonthStart) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
                                       AND CANCEL != 'Y' AND (VEHGROUP = @VehGroup OR COALESCE(VEHGROUP, 0) = 0) AND (REGNO = '' OR REGNO IS NULL) AND FLEETNO != '' AND FLEETNO IS NOT NULL
                                 )
                             )
                         )
                         OR t.REGISTRATIONO IN (
                             SELECT DISTINCT REGNO FROM loadcons 
-                            WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE <= @MonthEnd)
-                                   OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, LOADEDDATE) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
+                            WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE < @MonthEnd)
+                                   OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, @MonthStart) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
                               AND CANCEL != 'Y' AND VEHGROUP = @VehGroup AND REGNO != '' AND REGNO IS NOT NULL
                         )
                         OR (
                             t.FLEETNO IN (
                                 SELECT DISTINCT FLEETNO FROM loadcons 
-                                WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE <= @MonthEnd)
-                                       OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, LOADEDDATE) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
+                                WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE < @MonthEnd)
+                                       OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, @MonthStart) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
                                   AND CANCEL != 'Y' AND VEHGROUP = @VehGroup AND (REGNO = '' OR REGNO IS NULL) AND FLEETNO != '' AND FLEETNO IS NOT NULL
                             )
                         )
@@ -141,15 +141,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         OR (t.CRNUMBER != '999999')
                         OR t.REGISTRATIONO IN (
                             SELECT DISTINCT REGNO FROM loadcons 
-                            WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE <= @MonthEnd)
-                                   OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, LOADEDDATE) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
+                            WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE < @MonthEnd)
+                                   OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, @MonthStart) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
                               AND CANCEL != 'Y' AND REGNO != '' AND REGNO IS NOT NULL
                         )
                         OR (
                             t.FLEETNO IN (
                                 SELECT DISTINCT FLEETNO FROM loadcons 
-                                WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE <= @MonthEnd)
-                                       OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, LOADEDDATE) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
+                                WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE < @MonthEnd)
+                                       OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, @MonthStart) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
                                   AND CANCEL != 'Y' AND (REGNO = '' OR REGNO IS NULL) AND FLEETNO != '' AND FLEETNO IS NOT NULL
                             )
                         )
@@ -183,7 +183,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                            COALESCE(SUM(CASE WHEN TOTALKILO > 0 THEN TOTALKILO ELSE 0 END), 0) as MtdDistance,
                            COUNT(LOADCONNO) as LoadCount
                     FROM loadcons
-                    WHERE LOADEDDATE >= @MonthStart AND LOADEDDATE <= @MonthEnd
+                    WHERE LOADEDDATE >= @MonthStart AND LOADEDDATE < @MonthEnd
                       AND CANCEL != 'Y'
                       AND REGNO IN @RegNos
                     GROUP BY REGNO", new { MonthStart = monthStart, MonthEnd = monthEnd, RegNos = regNos });
@@ -213,7 +213,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                            COALESCE(SUM(CASE WHEN TOTALKILO > 0 THEN TOTALKILO ELSE 0 END), 0) as MtdDistance,
                            COUNT(LOADCONNO) as LoadCount
                     FROM loadcons
-                    WHERE LOADEDDATE >= @MonthStart AND LOADEDDATE <= @MonthEnd
+                    WHERE LOADEDDATE >= @MonthStart AND LOADEDDATE < @MonthEnd
                       AND CANCEL != 'Y'
                       AND (REGNO = '' OR REGNO IS NULL)
                       AND FLEETNO IN @FleetNos

@@ -15,12 +15,12 @@ public partial class LoadsController : ControllerBase
         {
             monthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
         }
-        // The month end is the last calendar day at midnight. Any load time later than midnight on
-        // that day fails the <= test in the queries. For example, 2024-02 gives 2024-02-29 00:00.
-        DateTime monthEnd = monthStart.AddMonths(1).AddDays(-1);
+        // The month end is midnight on the first day of the next month, and the queries use a <
+        // test, so any time on the last calendar day is included. For example, 2024-02 gives 2024-03-01 00:00.
+        DateTime monthEnd = monthStart.AddMonths(1);
         // This catches loads that started up to 30 days before the month and were still open or
         // offloaded on or after its first day, so trips spanning the month boundary still show. A
-        // load with no offloaded date counts as ending on its loaded date.
+        // load with no offloaded date counts as still open.
         DateTime lookbackDate = monthStart.AddDays(-30);
 
         using var connection = _dbConnectionFactory.CreateConnection();
@@ -79,8 +79,8 @@ public partial class LoadsController : ControllerBase
                 LEFT JOIN city c_off ON l.OFFLOADCITYNO = c_off.NO
                 LEFT JOIN loadinginfo lp_off ON l.OFFLOADINGNO = lp_off.LOADINGNO
                 WHERE l.REGNO = @RegNo 
-                  AND ((l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE <= @MonthEnd)
-                       OR (l.LOADEDDATE < @MonthStart AND COALESCE(l.OFFLOADEDDATE, l.LOADEDDATE) >= @MonthStart AND l.LOADEDDATE >= @LookbackDate))
+                  AND ((l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE < @MonthEnd)
+                       OR (l.LOADEDDATE < @MonthStart AND COALESCE(l.OFFLOADEDDATE, @MonthStart) >= @MonthStart AND l.LOADEDDATE >= @LookbackDate))
                   AND l.CANCEL != 'Y'
                 ORDER BY l.LOADEDDATE ASC";
 
@@ -91,8 +91,8 @@ public partial class LoadsController : ControllerBase
                 FROM loadconslots ls
                 INNER JOIN loadcons l ON ls.loadconno = l.LOADCONNO
                 WHERE l.REGNO = @RegNo 
-                  AND ((l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE <= @MonthEnd)
-                       OR (l.LOADEDDATE < @MonthStart AND COALESCE(l.OFFLOADEDDATE, l.LOADEDDATE) >= @MonthStart AND l.LOADEDDATE >= @LookbackDate))
+                  AND ((l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE < @MonthEnd)
+                       OR (l.LOADEDDATE < @MonthStart AND COALESCE(l.OFFLOADEDDATE, @MonthStart) >= @MonthStart AND l.LOADEDDATE >= @LookbackDate))
                   AND l.CANCEL != 'Y'";
 
         var loadsResult = await connection.QueryAsync<dynamic>(loadsSql, new { RegNo = regNo, MonthStart = monthStart, MonthEnd = monthEnd, LookbackDate = lookbackDate });
