@@ -21,10 +21,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
             {
                 monthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
             }
-            // monthEnd is the last day at midnight, so with LOADEDDATE <= @MonthEnd a load
-            // carrying a time later on that day falls outside the range. Example: month "2024-02"
-            // gives 2024-02-01 to 2024-02-29.
-            DateTime monthEnd = monthStart.AddMonths(1).AddDays(-1);
+            // monthEnd is the first day of the next month at midnight and is used as an exclusive
+            // bound (LOADEDDATE < @MonthEnd), so every time on the last day is included. Example:
+            // month "2024-02" gives 2024-02-01 up to, but not including, 2024-03-01.
+            DateTime monthEnd = monthStart.AddMonths(1);
             // Loads that started before the month count only if they are still open or were
             // offloaded inside it, and only if they started within the 30 days before monthStart;
             // for February 2024 that is 2024-01-02 onward.
@@ -178,8 +178,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         OR (CRNUMBER != '999999' AND COALESCE(VEHGROUP, 0) = 0)
                         OR REGISTRATIONO IN (
                             SELECT DISTINCT REGNO FROM loadcons 
-                            WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE <= @MonthEnd)
-                                   OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, LOADEDDATE) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
+                            WHERE ((LOADEDDATE >= @MonthStart AND LOADEDDATE < @MonthEnd)
+                                   OR (LOADEDDATE < @MonthStart AND COALESCE(OFFLOADEDDATE, @MonthStart) >= @MonthStart AND LOADEDDATE >= @LookbackDate))
                               AND CANCEL != 'Y' AND (VEHGROUP = @VehGroup OR COALESCE(VEHGROUP, 0) = 0)
                         )
                     )
@@ -233,8 +233,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         LEFT JOIN loadinginfo lp_load ON l.LOADINGNO = lp_load.LOADINGNO
                         LEFT JOIN city c_off ON l.OFFLOADCITYNO = c_off.NO
                         LEFT JOIN loadinginfo lp_off ON l.OFFLOADINGNO = lp_off.LOADINGNO
-                        WHERE ((l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE <= @MonthEnd)
-                               OR (l.LOADEDDATE < @MonthStart AND COALESCE(l.OFFLOADEDDATE, l.LOADEDDATE) >= @MonthStart AND l.LOADEDDATE >= @LookbackDate))
+                        WHERE ((l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE < @MonthEnd)
+                               OR (l.LOADEDDATE < @MonthStart AND COALESCE(l.OFFLOADEDDATE, @MonthStart) >= @MonthStart AND l.LOADEDDATE >= @LookbackDate))
                           AND l.CANCEL != 'Y'
                           AND (
                               l.REGNO IN @RegNos
@@ -282,8 +282,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         LEFT JOIN loadinginfo lp_load ON l.LOADINGNO = lp_load.LOADINGNO
                         LEFT JOIN city c_off ON l.OFFLOADCITYNO = c_off.NO
                         LEFT JOIN loadinginfo lp_off ON l.OFFLOADINGNO = lp_off.LOADINGNO
-                        WHERE ((l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE <= @MonthEnd)
-                               OR (l.LOADEDDATE < @MonthStart AND COALESCE(l.OFFLOADEDDATE, l.LOADEDDATE) >= @MonthStart AND l.LOADEDDATE >= @LookbackDate))
+                        WHERE ((l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE < @MonthEnd)
+                               OR (l.LOADEDDATE < @MonthStart AND COALESCE(l.OFFLOADEDDATE, @MonthStart) >= @MonthStart AND l.LOADEDDATE >= @LookbackDate))
                           AND l.CANCEL != 'Y'
                           AND (
                               l.VEHGROUP = @VehGroup
@@ -324,8 +324,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     LEFT JOIN loadinginfo lp_load ON l.LOADINGNO = lp_load.LOADINGNO
                     LEFT JOIN city c_off ON l.OFFLOADCITYNO = c_off.NO
                     LEFT JOIN loadinginfo lp_off ON l.OFFLOADINGNO = lp_off.LOADINGNO
-                    WHERE ((l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE <= @MonthEnd)
-                           OR (l.LOADEDDATE < @MonthStart AND COALESCE(l.OFFLOADEDDATE, l.LOADEDDATE) >= @MonthStart AND l.LOADEDDATE >= @LookbackDate))
+                    WHERE ((l.LOADEDDATE >= @MonthStart AND l.LOADEDDATE < @MonthEnd)
+                           OR (l.LOADEDDATE < @MonthStart AND COALESCE(l.OFFLOADEDDATE, @MonthStart) >= @MonthStart AND l.LOADEDDATE >= @LookbackDate))
                       AND l.CANCEL != 'Y'
                     ORDER BY l.LOADEDDATE ASC";
 
