@@ -279,10 +279,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 int? categoryVal = null;
                 int? siteVal = null;
 
-                if (!string.IsNullOrEmpty(request.RegNo))
+                if (!string.IsNullOrEmpty(request.RegNo) || !string.IsNullOrEmpty(request.FleetNo))
                 {
                     var truckSql = @"SELECT CRNUMBER, VEHGROUP, CATEGORY, SITECODE FROM truckinfo WHERE REGISTRATIONO = @RegNo OR FLEETNO = @RegNo LIMIT 1";
-                    var truck = await connection.QueryFirstOrDefaultAsync<object>(truckSql, new { RegNo = request.RegNo });
+                    var truck = await connection.QueryFirstOrDefaultAsync<object>(truckSql, new { RegNo = !string.IsNullOrEmpty(request.RegNo) ? request.RegNo : request.FleetNo });
                     
                     if (truck != null)
                     {
@@ -338,7 +338,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 LIMIT 1";
                             var subPriceCard = await connection.QueryFirstOrDefaultAsync<object>(
                                 subPriceSql, 
-                                new { ContractNo = request.ContractNo, LoadedDate = request.LoadedDate });
+                                new { ContractNo = request.ContractNo, LoadedDate = request.LoadedDate.Date });
 
                             if (subPriceCard != null)
                             {
