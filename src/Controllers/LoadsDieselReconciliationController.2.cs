@@ -396,9 +396,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     if (item.IsInvoiced)
                     {
                         summary.InvoicedCount++;
-                        // The excl. total is filled with the same InvoicedAmount as the incl.
-                        // total, so the two invoiced sums come out equal.
-                        summary.TotalInvoicedAmountExcl += item.InvoicedAmount; // simplified based on stored invoice values or order
+                        // The excl. total scales InvoicedAmount by the order's excl./incl. ratio,
+                        // so it leaves out VAT in the same proportion as the order.
+                        summary.TotalInvoicedAmountExcl += item.OrderAmountIncl != 0 ? Math.Round(item.InvoicedAmount * item.OrderAmountExcl / item.OrderAmountIncl, 2) : item.InvoicedAmount; // simplified based on stored invoice values or order
                         summary.TotalInvoicedAmountIncl += item.InvoicedAmount;
                     }
                     else
