@@ -338,6 +338,27 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }
             }
 
+            // Invoice totals across all non-cancelled loads, so amounts linked to a multi-load
+            // invoice are shared between its loads in proportion to each load's value.
+            var invoiceTotals = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+            if (invoiceNos.Count > 0)
+            {
+                string invCol = isClientView ? "CINVOICENO" : "SINVOICENO";
+                string totCol = isClientView ? "CINVTOTAL" : "SINVTOTAL";
+                var totalRows = await connection.QueryAsync<dynamic>($@"
+                    SELECT TRIM(l.{invCol}) AS InvoiceNo, SUM(COALESCE(l.{totCol}, 0)) AS InvoiceTotal
+                    FROM loadcons l
+                    WHERE (l.CANCEL != 'Y' OR l.CANCEL IS NULL) AND TRIM(l.{invCol}) IN @Invoices
+                    GROUP BY TRIM(l.{invCol});", new { Invoices = invoiceNos });
+                foreach (var r in totalRows)
+                {
+                    string key = r.InvoiceNo?.ToString()?.Trim() ?? "";
+                    decimal amt = Convert.ToDecimal(r.InvoiceTotal ?? 0);
+                    invoiceTotals.TryGetValue(key, out var prevTotal);
+                    invoiceTotals[key] = prevTotal + amt;
+                }
+            }
+
             // Steps 1 and 3 must run in this order: both maps are filled before any load looks up
             // its links.
             var loads = new List<LoadReconciliationItemDto>();
@@ -371,6 +392,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 string invNo = item.InvoiceNo;
                 int loadNo = item.LoadConNo;
 
+                // Share of invoice-linked amounts that belongs to this load.
+                decimal invShare = 1m;
+                if (!string.IsNullOrEmpty(invNo) && invoiceTotals.TryGetValue(invNo, out var invTotal) && invTotal != 0)
+                {
+                    invShare = item.InvoiceAmountIncl / invTotal;
+                }
+
                 // Gather linked Credit Notes (from both invoice number and load key to prevent duplicates)
                 var crditNotesList = new List<Models.LinkedCreditNoteDto>();
                 // Invoice-key matches come first. Load-key matches are then added only if their
@@ -378,7 +406,16 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // totals.
                 if (!string.IsNullOrEmpty(invNo) && creditNotesMap.TryGetValue(invNo, out var invCns))
                 {
-                    crditNotesList.AddRange(invCns);
+                    crditNotesList.AddRange(invCns.Select(c => new Models.LinkedCreditNoteDto
+                    {
+                        AutoNo = c.AutoNo,
+                        CreditNoteNo = c.CreditNoteNo,
+                        CreditNoteDate = c.CreditNoteDate,
+                        AmountExcl = Math.Round(c.AmountExcl * invShare, 2),
+                        VatAmount = Math.Round(c.VatAmount * invShare, 2),
+                        AmountIncl = Math.Round(c.AmountIncl * invShare, 2),
+                        Reason = c.Reason
+                    }));
                 }
                 if (creditNotesMap.TryGetValue($"L_{loadNo}", out var linkedCns))
                 {
@@ -399,7 +436,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 var paymentsList = new List<Models.LinkedPaymentDto>();
                 if (!string.IsNullOrEmpty(invNo) && paymentsMap.TryGetValue(invNo, out var invPys))
                 {
-                    paymentsList.AddRange(invPys);
+                    paymentsList.AddRange(invPys.Select(p => new Models.LinkedPaymentDto
+                    {
+                        AutoNo = p.AutoNo,
+                        PaymentNo = p.PaymentNo,
+                        PaymentDate = p.PaymentDate,
+                        Amount = Math.Round(p.Amount * invShare, 2),
+                        Reference = p.Reference,
+                        PaymentType = p.PaymentType
+                    }));
                 }
                 if (paymentsMap.TryGetValue($"L_{loadNo}", out var linkedPys))
                 {

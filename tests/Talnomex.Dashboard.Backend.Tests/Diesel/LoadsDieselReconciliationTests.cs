@@ -50,4 +50,22 @@ public class LoadsDieselReconciliationTests(TestApp app)
         var order = diesel.RootElement.GetProperty("dieselOrders").EnumerateArray().Single(o => o.GetProperty("orderNo").GetInt32() == 61001);
         Assert.Equal(400m, order.GetProperty("remainingBalance").GetDecimal()); // 8600 - 200 credit - 8000 paid
     }
+
+    [Fact]
+    public async Task A_receipt_on_an_invoice_of_two_loads_is_shared_between_them()
+    {
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"DELETE FROM loadcons WHERE DEBCODE = 'RK2'; DELETE FROM audittrans WHERE TRANNO = 'RC-62';
+                INSERT INTO loadcons (LOADCONNO, DEBCODE, LOADEDDATE, CINVTONS, CINVSUBT, CINVVAT, CINVTOTAL, CINVOICENO) VALUES
+                    (62001, 'RK2', '2019-06-04', 30, 1000, 150, 1150, '72001'), (62002, 'RK2', '2019-06-05', 30, 1000, 150, 1150, '72001');
+                INSERT INTO audittrans (TRANTYPE, TRANNO, TRANDATE, CREDITAMOUNT, LINKEDINVNO, SYSTEMTYPE) VALUES ('DR', 'RC-62', '2019-06-21', 1150, '72001', 1);");
+        }
+
+        using var loads = JsonDocument.Parse(await app.CreateClient().GetStringAsync(Report + "&section=LOADS&entityCode=RK2"));
+        var rows = loads.RootElement.GetProperty("loads").EnumerateArray().ToList();
+        Assert.Equal(2, rows.Count);
+        Assert.All(rows, load => Assert.Equal((575m, "PARTIALLY_PAID"), (load.GetProperty("remainingBalance").GetDecimal(), load.GetProperty("status").GetString())));
+        Assert.Equal(1150m, loads.RootElement.GetProperty("summary").GetProperty("netOutstandingBalance").GetDecimal()); // 2300 less the one 1150 receipt
+    }
 }
