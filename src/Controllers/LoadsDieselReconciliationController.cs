@@ -172,6 +172,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             IFNULL(c.DEB_NAME, L.DebCode) AS CompName,
                             IFNULL(s.CRNAME, L.CRNUMBER) AS SubCrName,
                             IFNULL(CAST(L.TMBINVOICE AS CHAR), '') AS InvoiceNo,
+                            L.CRNUMBER AS CRNUMBER,
                             L.SCRAmountExc AS AmountExcl,
                             L.SCRTotVatAmount AS VatAmount,
                             L.SCRAmountInc AS AmountIncl,
@@ -269,6 +270,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // Compile & Filter in memory
                 var lowSearch = search?.ToLowerInvariant();
+                var linkedCnAutoNos = new HashSet<int>();
                 // Entity keys compare case-insensitively, so "abc01" and "ABC01" collect into one
                 // entity.
                 var allEntities = new Dictionary<string, ReconciliationEntityDto>(StringComparer.OrdinalIgnoreCase);
@@ -302,6 +304,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     if (!string.IsNullOrWhiteSpace(invoiceNo) && cnByInvoice.TryGetValue(invoiceNo, out var clCns))
                     {
                         childCns = clCns.ToList();
+                        foreach (var c in childCns) linkedCnAutoNos.Add(c.AutoNo);
                     }
 
                     var childPays = new List<LinkedPaymentDto>();
@@ -410,6 +413,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     decimal amtExcl = r.AmountExcl == null ? 0m : Convert.ToDecimal(r.AmountExcl);
                     decimal amtIncl = r.AmountIncl == null ? 0m : Convert.ToDecimal(r.AmountIncl);
 
+                    if (linkedCnAutoNos.Contains(autoNo)) continue;
+
                     string entKey = perspective == "CLIENT" ? compCode : (!string.IsNullOrWhiteSpace(subCrNum) ? subCrNum : compCode);
 
                     if (lowSearch != null)
@@ -445,7 +450,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     entDto.OrphanCreditNotesCount++;
                     entDto.OrphanCreditNotesAmountExcl += amtExcl;
                     entDto.OrphanCreditNotesAmountIncl += amtIncl;
-                    entDto.Balance += amtIncl;
+                    entDto.Balance -= amtIncl;
                     entDto.Transactions.Add(dto);
                 }
 
@@ -588,9 +593,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 LEFT JOIN diesel_depots dp ON dp.DEPOTCODE = d.DEPOT
                 WHERE d.DTADATE >= @Start
                   AND d.DTADATE < @End
+                  AND (@EntityCode IS NULL OR @EntityCode = '' OR d.DEPOT = @EntityCode)
                   AND (d.tanktoloads IS NULL OR TRIM(d.tanktoloads) = '' OR LOWER(TRIM(d.tanktoloads)) != 'tanktoloads');";
 
-            var rawRows = (await connection.QueryAsync(sql, new { Start = start, End = end })).ToList();
+            var rawRows = (await connection.QueryAsync(sql, new { Start = start, End = end, EntityCode = entityCode })).ToList();
             var allEntities = new Dictionary<string, ReconciliationEntityDto>(StringComparer.OrdinalIgnoreCase);
 
             var lowSearch = search?.ToLowerInvariant();
@@ -707,7 +713,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     AmountIncl AS AmountIncl,
                     cast(fuelprice as decimal (12,2)) AS FuelPriceCperL
                 FROM suppliercreditnote
-                WHERE DeliveryDate >= @Start AND DeliveryDate < @End;";
+                WHERE DeliveryDate >= @Start AND DeliveryDate < @End
+                  AND (@EntityCode IS NULL OR @EntityCode = '' OR Depotcode = @EntityCode);";
 
             const string suppPaySql = @"
                 SELECT 
@@ -716,10 +723,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     Fueldespatchedfrom AS Date,
                     Amount AS Amount
                 FROM diesel_depots_payments
-                WHERE Fueldespatchedfrom >= @Start AND Fueldespatchedfrom < @End;";
+                WHERE Fueldespatchedfrom >= @Start AND Fueldespatchedfrom < @End
+                  AND (@EntityCode IS NULL OR @EntityCode = '' OR DEPOTCODE = @EntityCode);";
 
-            var creditsRaw = (await connection.QueryAsync(suppCnSql, new { Start = start, End = end })).ToList();
-            var paysRaw = (await connection.QueryAsync(suppPaySql, new { Start = start, End = end })).ToList();
+            var creditsRaw = (await connection.QueryAsync(suppCnSql, new { Start = start, End = end, EntityCode = entityCode })).ToList();
+            var paysRaw = (await connection.QueryAsync(suppPaySql, new { Start = start, End = end, EntityCode = entityCode })).ToList();
 
             var getSupplierCredit = new Dictionary<string, List<LinkedCreditNoteDto>>();
             foreach (var r in creditsRaw)
@@ -796,6 +804,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 getSupplierPayment[refNo].Add(dto);
             }
 
+            var linkedCreditKeys = new HashSet<string>();
+            var linkedPaymentKeys = new HashSet<string>();
             // Link credit notes and payments to transactions & finalize entities
             foreach (var entDto in allEntities.Values)
             {
@@ -809,6 +819,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         if (getSupplierCredit.TryGetValue(txNo, out var cn))
                         {
+                            linkedCreditKeys.Add(txNo);
                             // The list is copied, so each linked transaction holds its own list.
                             // One credit list matched by two transactions is counted against both.
                             tx.LinkedCreditNotes = cn.ToList();
@@ -823,6 +834,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                         if (getSupplierPayment.TryGetValue(txNo, out var pay))
                         {
+                            linkedPaymentKeys.Add(txNo);
                             tx.LinkedPayments = pay.ToList();
                             foreach (var p in pay)
                             {
@@ -838,6 +850,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // Compute orphan balances
             foreach (var cnGroups in getSupplierCredit)
             {
+                if (linkedCreditKeys.Contains(cnGroups.Key)) continue;
                 foreach (var cn in cnGroups.Value)
                 {
                     // Depot codes and fleet codes share the same key space, so a depot code that
@@ -858,6 +871,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             foreach (var payGroups in getSupplierPayment)
             {
+                if (linkedPaymentKeys.Contains(payGroups.Key)) continue;
                 foreach (var p in payGroups.Value)
                 {
                     string entKey = p.DepotCode;
