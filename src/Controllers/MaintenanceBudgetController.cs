@@ -24,7 +24,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
         private async Task<bool> CheckUserCanManageBudgetAsync(IDbConnection conn, string? userKey)
         {
-            if (string.IsNullOrWhiteSpace(userKey)) return true;
+            if (string.IsNullOrWhiteSpace(userKey)) return false;
             string u = userKey.Trim();
             if (string.Equals(u, "SUPPORT", System.StringComparison.OrdinalIgnoreCase) || 
                 string.Equals(u, "support@vendor.example", System.StringComparison.OrdinalIgnoreCase) ||
@@ -48,7 +48,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         WHERE SLNCODE = @User OR EMAIL = @User OR SLNNAME = @User
                         LIMIT 1";
                     dynamic? row = await conn.QueryFirstOrDefaultAsync<dynamic>(sql, new { User = u }, commandTimeout: 30);
-                    if (row == null) return true;
+                    if (row == null) return false;
                     string perm = Convert.ToString(row.Perm)?.Trim().ToUpper() ?? "1";
                     return perm == "Y" || perm == "TRUE" || perm == "1";
                 }
@@ -56,13 +56,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch
             {
-                return true;
+                return false;
             }
         }
 
         private async Task<bool> CheckUserCanDeleteBudgetAsync(IDbConnection conn, string? userKey)
         {
-            if (string.IsNullOrWhiteSpace(userKey)) return true;
+            if (string.IsNullOrWhiteSpace(userKey)) return false;
             string u = userKey.Trim();
             if (string.Equals(u, "SUPPORT", System.StringComparison.OrdinalIgnoreCase) || 
                 string.Equals(u, "support@vendor.example", System.StringComparison.OrdinalIgnoreCase) ||
@@ -97,7 +97,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch
             {
-                return true;
+                return false;
             }
         }
 

@@ -12,7 +12,7 @@ public class MaintenanceBudgetTests(TestApp app)
     public async Task A_months_budget_is_saved_then_changed_and_measured_against_approved_order_spend()
     {
         await using (var db = app.Db())
-            await db.ExecuteAsync(@"DELETE FROM maintbudget; DELETE FROM purchorder; DELETE FROM jobcards;
+            await db.ExecuteAsync(@"DELETE FROM maintbudget; DELETE FROM purchorder; DELETE FROM jobcards; INSERT IGNORE INTO workemail (SLNCODE) VALUES ('U1');
                 INSERT INTO purchorder (ORDERNO, approved, approveddate, TOTALCOSTEXCL) VALUES (1, 'Y', '2025-01-15', 900), (2, 'Y', '2025-01-20', 400), (3, 'N', '2025-01-20', 5000), (4, 'Y', '2025-02-01', 50);
                 INSERT INTO jobcards (JOBCARDNO, ORDERNO, JOBCARDDATE, JOBCARDCANCEL) VALUES (10, 4, '2025-02-28', 'N');");
         var client = app.CreateClient();
