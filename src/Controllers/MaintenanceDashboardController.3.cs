@@ -112,7 +112,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // The job duration runs to NOW() while the end date is null, so the value for
                     // an open job card changes between requests. A start date before 2000-01-01
                     // gives 0.
-                    additionalFilters.Add("CAST(CASE WHEN j.JOBCARDDATE >= '2000-01-01' THEN TIMESTAMPDIFF(HOUR, j.JOBCARDDATE, COALESCE(j.JOBCARDENDDATE, NOW())) ELSE 0 END AS CHAR) LIKE @FilterDurationSeconds");
+                    additionalFilters.Add("CAST(CASE WHEN j.JOBCARDDATE >= '2000-01-01' THEN TIMESTAMPDIFF(SECOND, j.JOBCARDDATE, COALESCE(j.JOBCARDENDDATE, NOW())) ELSE 0 END AS CHAR) LIKE @FilterDurationSeconds");
                     parameters.Add("FilterDurationSeconds", $"%{filterDurationSeconds}%");
                 }
 
