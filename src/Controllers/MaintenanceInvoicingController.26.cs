@@ -293,17 +293,25 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 transaction.Commit();
 
-                var archivedDocumentAutoNo = await ArchiveStagedSupplierInvoiceDocumentAsync(
-                    connection,
-                    request.StagedDocumentToken,
-                    request.StagedDocumentFileName,
-                    suppCode,
-                    invoiceNo,
-                    null,
-                    "MISC");
-                var effectiveDocumentAutoNo = archivedDocumentAutoNo ?? request.ExistingDocumentAutoNo;
+                var effectiveDocumentAutoNo = request.ExistingDocumentAutoNo;
+                try
+                {
+                    var archivedDocumentAutoNo = await ArchiveStagedSupplierInvoiceDocumentAsync(
+                        connection,
+                        request.StagedDocumentToken,
+                        request.StagedDocumentFileName,
+                        suppCode,
+                        invoiceNo,
+                        null,
+                        "MISC");
+                    effectiveDocumentAutoNo = archivedDocumentAutoNo ?? request.ExistingDocumentAutoNo;
 
-                await MarkDraftPostedIfPresentAsync(connection, request.DraftId, invoiceNo, suppCode, sTranUser, effectiveDocumentAutoNo);
+                    await MarkDraftPostedIfPresentAsync(connection, request.DraftId, invoiceNo, suppCode, sTranUser, effectiveDocumentAutoNo);
+                }
+                catch (Exception)
+                {
+                    // The invoice is already committed; document archiving and draft status do not affect the posted result.
+                }
 
                 return Ok(new
                 {
