@@ -25,6 +25,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             using var conn = _dbConnectionFactory.CreateConnection();
             if (conn.State != ConnectionState.Open) conn.Open();
             using var tx = conn.BeginTransaction();
+            var committed = false;
             try
             {
                 // 1. Verify job card exists
@@ -221,6 +222,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     4);
 
                 tx.Commit();
+                committed = true;
 
                 var storedDocumentNo = await ArchiveStagedSupplierInvoiceDocumentAsync(
                     conn,
@@ -259,7 +261,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (Exception ex)
             {
-                tx.Rollback();
+                if (!committed) tx.Rollback();
                 return StatusCode(500, new { error = "Failed to invoice supplier job card", details = ex.Message });
             }
         }
