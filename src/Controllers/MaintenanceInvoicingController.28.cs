@@ -27,6 +27,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 conn.Open();
 
             using var transaction = conn.BeginTransaction();
+            bool committed = false;
             try
             {
                 // 1. Lock and fetch PurchOrder
@@ -89,7 +90,6 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 decimal orderVat = (decimal)Convert.ToDecimal(order.TOTALCOSTVAT ?? 0m);
                 decimal variance = Math.Round(totalIncl - orderIncl, 2);
 
-                if (!request.BypassBalanceHold)
                 {
                     // FETCH CLEAN SYSTEM SETTINGS
                 const string settingsSql = @"
@@ -112,7 +112,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }
 
                 // BLOCK: Order summarized balance variance exceeds configured clean tolerance cap
-                if (balanceCheckEnabled && Math.Abs(variance) > tolerance)
+                if (!request.BypassBalanceHold && balanceCheckEnabled && Math.Abs(variance) > tolerance)
                     {
                     var jcNoVar = await conn.ExecuteScalarAsync<int?>(@"
                             SELECT JOBCARDNO FROM jobcards WHERE ORDERNO = @OrderNo AND COALESCE(JOBCARDCANCEL, 'N') != 'Y'
@@ -378,6 +378,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     4);
 
                 transaction.Commit();
+                committed = true;
 
                 // 6. Auto-archive staged draft + linked uploaded digital image to permanent document vault
                 var archivedDocId = await ArchiveStagedSupplierInvoiceDocumentAsync(conn,
@@ -407,7 +408,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (Exception ex)
             {
-                transaction.Rollback();
+                if (!committed)
+                    transaction.Rollback();
                 return StatusCode(500, new { error = "Failed to invoice supplier order", detail = ex.Message });
             }
         }
