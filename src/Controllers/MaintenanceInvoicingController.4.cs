@@ -42,14 +42,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     filters.Add("p.ORDERDATE >= @DateFrom");
                     // Only the date part is kept, so a dateTo of a given day matches ORDERDATE up
-                    // to midnight at the start of that day, not the whole day.
+                    // to midnight at the end of that day, covering the whole day.
                     parameters.Add("DateFrom", dateFrom.Value.Date);
                 }
 
                 if (dateTo.HasValue)
                 {
-                    filters.Add("p.ORDERDATE <= @DateTo");
-                    parameters.Add("DateTo", dateTo.Value.Date);
+                    filters.Add("p.ORDERDATE < @DateTo");
+                    parameters.Add("DateTo", dateTo.Value.Date.AddDays(1));
                 }
 
                 if (!string.IsNullOrWhiteSpace(search))
