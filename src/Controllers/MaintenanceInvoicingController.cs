@@ -73,7 +73,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 return explicitCode.Trim();
             }
 
-            // 1. Check X-User-Code header first (exact match for database SLNs)
+            if (User?.Identity?.IsAuthenticated == true && !string.IsNullOrWhiteSpace(User.Identity.Name))
+            {
+                return User.Identity.Name.Trim();
+            }
+
+            // 1. Check X-User-Code header next (exact match for database SLNs)
             if (Request.Headers.TryGetValue("X-User-Code", out var userCodeHeader) && !string.IsNullOrWhiteSpace(userCodeHeader))
             {
                 return userCodeHeader.ToString().Trim();
@@ -246,6 +251,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             catch (Exception ex)
             {
                 Console.WriteLine($"Notice recording financial audittrans for {tranNo}: {ex.Message}");
+                throw;
             }
         }
 
