@@ -70,8 +70,10 @@ public partial class MaintenancePlannerController : ControllerBase
                 ORDER BY tr.FLEETNO ASC";
 
         // Run these independent database queries in parallel
-        var trucksTask = _dbConnectionFactory.CreateConnection().QueryAsync<dynamic>(trucksSql, commandTimeout: 60);
-        var trailersTask = _dbConnectionFactory.CreateConnection().QueryAsync<dynamic>(trailersSql, commandTimeout: 60);
+        using var trucksConnection = _dbConnectionFactory.CreateConnection();
+        using var trailersConnection = _dbConnectionFactory.CreateConnection();
+        var trucksTask = trucksConnection.QueryAsync<dynamic>(trucksSql, commandTimeout: 60);
+        var trailersTask = trailersConnection.QueryAsync<dynamic>(trailersSql, commandTimeout: 60);
 
         var maxKmMap = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
 
@@ -152,9 +154,9 @@ public partial class MaintenancePlannerController : ControllerBase
         {
             monthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
         }
-        // monthEnd is midnight at the start of the month's last day. For example, "2024-02" gives
-        // 2024-02-01 to 2024-02-29 00:00.
-        var monthEnd = monthStart.AddMonths(1).AddDays(-1);
+        // monthEnd is 23:59:59 on the month's last day. For example, "2024-02" gives
+        // 2024-02-01 to 2024-02-29 23:59:59.
+        var monthEnd = monthStart.AddMonths(1).AddSeconds(-1);
 
         // A schedule is returned when its span overlaps the month (start <= MonthEnd and end >=
         // MonthStart), so one that crosses a month boundary appears in both months. A null status
