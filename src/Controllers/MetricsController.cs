@@ -205,7 +205,7 @@ public class MetricsController : ControllerBase
                 ownFleetRevenue = (decimal)logistics.OwnRevenue,
                 outpostRevenue = (decimal)logistics.SubRevenue,
                 outpostCost = (decimal)logistics.SubCost,
-                netThirdPartyEarnings = (decimal)logistics.TotalRevenue - (decimal)logistics.SubCost,
+                netThirdPartyEarnings = (decimal)logistics.SubRevenue - (decimal)logistics.SubCost,
                 totalLoads = (long)logistics.TotalLoads
             },
             fuel = new
@@ -352,11 +352,11 @@ public class MetricsController : ControllerBase
         // Offloaded, Loaded, Allocated, Pending.
         var sql = @"
             SELECT 
-                SUM(CASE WHEN COMPLETED = 'Y' THEN 1 ELSE 0 END) as Completed,
-                SUM(CASE WHEN OFFLOADED = 'Y' AND COMPLETED != 'Y' THEN 1 ELSE 0 END) as Offloaded,
-                SUM(CASE WHEN LOADED = 'Y' AND OFFLOADED != 'Y' AND COMPLETED != 'Y' THEN 1 ELSE 0 END) as Loaded,
-                SUM(CASE WHEN ALLOCATED = 'Y' AND LOADED != 'Y' AND OFFLOADED != 'Y' AND COMPLETED != 'Y' THEN 1 ELSE 0 END) as Allocated,
-                SUM(CASE WHEN ALLOCATED != 'Y' AND LOADED != 'Y' AND OFFLOADED != 'Y' AND COMPLETED != 'Y' THEN 1 ELSE 0 END) as Pending
+                SUM(CASE WHEN COALESCE(COMPLETED, 'N') = 'Y' THEN 1 ELSE 0 END) as Completed,
+                SUM(CASE WHEN COALESCE(OFFLOADED, 'N') = 'Y' AND COALESCE(COMPLETED, 'N') != 'Y' THEN 1 ELSE 0 END) as Offloaded,
+                SUM(CASE WHEN COALESCE(LOADED, 'N') = 'Y' AND COALESCE(OFFLOADED, 'N') != 'Y' AND COALESCE(COMPLETED, 'N') != 'Y' THEN 1 ELSE 0 END) as Loaded,
+                SUM(CASE WHEN COALESCE(ALLOCATED, 'N') = 'Y' AND COALESCE(LOADED, 'N') != 'Y' AND COALESCE(OFFLOADED, 'N') != 'Y' AND COALESCE(COMPLETED, 'N') != 'Y' THEN 1 ELSE 0 END) as Allocated,
+                SUM(CASE WHEN COALESCE(ALLOCATED, 'N') != 'Y' AND COALESCE(LOADED, 'N') != 'Y' AND COALESCE(OFFLOADED, 'N') != 'Y' AND COALESCE(COMPLETED, 'N') != 'Y' THEN 1 ELSE 0 END) as Pending
             FROM loadcons
             WHERE CANCEL != 'Y'
               AND LOADEDDATE >= @MonthStart AND LOADEDDATE <= @MonthEnd";

@@ -47,6 +47,22 @@ public class ReportsAndDiscoveryTests(TestApp app)
     }
 
     [Fact]
+    public async Task Net_third_party_earnings_are_the_subcontracted_loads_revenue_less_their_cost()
+    {
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync("DELETE FROM loadcons");
+            await db.ExecuteAsync(@"INSERT INTO loadcons (LOADEDDATE, CANCEL, LOADED, SUBCODE, CINVSUBT, SINVSUBT) VALUES
+                ('2026-02-03', 'N', 'Y', '999999', 1000, 0), ('2026-02-04', 'N', 'Y', 'SUB1', 500, 400)");
+        }
+
+        var logistics = JsonDocument.Parse(await app.CreateClient().GetStringAsync("/api/metrics/summary?year=2026&month=2")).RootElement.GetProperty("logistics");
+
+        Assert.Equal(1500m, logistics.GetProperty("totalRevenue").GetDecimal());
+        Assert.Equal(100m, logistics.GetProperty("netThirdPartyEarnings").GetDecimal());
+    }
+
+    [Fact]
     public async Task Stores_sales_analysis_nets_credit_notes_against_invoices_per_store()
     {
         await using (var db = app.Db())
