@@ -342,6 +342,18 @@ public class MobileTrackingController : ControllerBase
         var settings = await connection.QueryFirstOrDefaultAsync<dynamic>("SELECT * FROM mobile_tracking_settings ORDER BY id ASC LIMIT 1;")
             ?? new { ping_interval_moving_seconds = 120, ping_interval_stopped_seconds = 600, speed_threshold_moving_kmh = 10.0m, speeding_alert_kmh = 85.0m, track_only_active_trips = 1 };
 
+        bool hasGpsAccess = currentUser != null && Convert.ToInt32(currentUser.AccessGpsTracking) == 1;
+        if (!hasGpsAccess)
+        {
+            return Ok(new
+            {
+                tracking = false,
+                success = true,
+                message = "Tracking disabled: GPS tracking access is not enabled for this user.",
+                next_ping_seconds = Convert.ToInt32(settings.ping_interval_stopped_seconds)
+            });
+        }
+
         // If trips-only mode is enabled, automatically resolve active trip if loadConNo is missing
         int? loadConNo = dto.LoadConNo;
         string regNo = dto.RegNo?.Trim().ToUpper() ?? "";
@@ -370,6 +382,26 @@ public class MobileTrackingController : ControllerBase
                     tracking = false,
                     success = true,
                     message = "Tracking disabled: No active trip currently assigned to driver (POPIA privacy guard active).",
+                    next_ping_seconds = Convert.ToInt32(settings.ping_interval_stopped_seconds)
+                });
+            }
+        }
+
+        if (loadConNo.HasValue)
+        {
+            var approvedPause = await connection.QueryFirstOrDefaultAsync<dynamic>(
+                @"SELECT id FROM mobile_shift_pause_requests
+                    WHERE load_con_no = @LoadConNo AND status = 'APPROVED' AND resumed_at IS NULL
+                    ORDER BY requested_at DESC LIMIT 1;",
+                new { LoadConNo = loadConNo.Value });
+
+            if (approvedPause != null)
+            {
+                return Ok(new
+                {
+                    tracking = false,
+                    success = true,
+                    message = "Tracking disabled: Shift pause is currently approved for this trip.",
                     next_ping_seconds = Convert.ToInt32(settings.ping_interval_stopped_seconds)
                 });
             }
@@ -665,10 +697,13 @@ public class MobileTrackingController : ControllerBase
         parameters.Add("Limit", Math.Min(500, Math.Max(10, limit)));
 
         var historySql = $@"
-                SELECT * FROM truck_telemetry
-                {whereClause}
-                ORDER BY recorded_at ASC
-                LIMIT @Limit;";
+                SELECT * FROM (
+                    SELECT * FROM truck_telemetry
+                    {whereClause}
+                    ORDER BY recorded_at DESC
+                    LIMIT @Limit
+                ) h
+                ORDER BY recorded_at ASC;";
 
         var history = await connection.QueryAsync<dynamic>(historySql, parameters);
         return Ok(history);
