@@ -294,16 +294,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 int maxDays = totalGroupsCount > 0 ? items.Max(x => x.LastDays) : 0;
                 int minDays = totalGroupsCount > 0 ? items.Min(x => x.LastDays) : 0;
 
-                // FirstOrDefault takes the first item of each type in the SQL ordering. With
-                // overall grouping there is one row per flag combination, but types 0-4 can share
-                // type 2 with several fallthrough rows. Under other groupings this is whichever
-                // group sorts first, not the lowest or highest day count. Each is null when no
+                // Each type takes the lowest day count among its items, i.e. the most recent entry
+                // of that type. With overall grouping there is one row per flag combination, but
+                // type 2 can be shared by several fallthrough rows. Each is null when no
                 // item has that type.
-                var incidentDays = items.FirstOrDefault(x => x.AiType == 0)?.LastDays;
-                var accidentDays = items.FirstOrDefault(x => x.AiType == 1)?.LastDays;
-                var ncrDays = items.FirstOrDefault(x => x.AiType == 2)?.LastDays;
-                var incidentNcrDays = items.FirstOrDefault(x => x.AiType == 3)?.LastDays;
-                var accidentNcrDays = items.FirstOrDefault(x => x.AiType == 4)?.LastDays;
+                var incidentDays = items.Where(x => x.AiType == 0).Select(x => (int?)x.LastDays).Min();
+                var accidentDays = items.Where(x => x.AiType == 1).Select(x => (int?)x.LastDays).Min();
+                var ncrDays = items.Where(x => x.AiType == 2).Select(x => (int?)x.LastDays).Min();
+                var incidentNcrDays = items.Where(x => x.AiType == 3).Select(x => (int?)x.LastDays).Min();
+                var accidentNcrDays = items.Where(x => x.AiType == 4).Select(x => (int?)x.LastDays).Min();
 
                 var response = new AiTypesDaysReportResponseDto
                 {
