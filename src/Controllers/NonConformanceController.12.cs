@@ -37,8 +37,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                     // The query left-joins companies, vehicles, employees and costs. A record with
                     // several of any of these returns one row per combination. Each cost line then
-                    // appears once for every matching vehicle and employee row, and all later sums
-                    // run over these rows.
+                    // appears once for every matching vehicle and employee row. Later sums count
+                    // each cost line once, keyed on its record and cost line id.
                     var sql = new StringBuilder(@"
                     SELECT 
                         ar.AUTONO AS AutoNo,
@@ -63,7 +63,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         s.DESCRIPTION AS SiteName,
                         c.QUOTENO AS QuoteNo,
                         c.ORDERNO AS OrderNo,
-                        c.INVOICENO AS InvoiceNo
+                        c.INVOICENO AS InvoiceNo,
+                        c.AUTOINC AS CostId
                     FROM airegister ar
                     LEFT OUTER JOIN aicompanies ac ON ac.AINO = ar.AUTONO
                     LEFT OUTER JOIN subgeneralinfo si ON si.CRNUMBER = ac.SUBCODE
@@ -150,6 +151,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                     // Map results directly into typed objects
                     var detailItems = new List<AiCausesCostReportItemDto>();
+                    var costKeyOf = new Dictionary<AiCausesCostReportItemDto, string>();
                     foreach (var x in rawDataList)
                     {
                         int autoNo = Convert.ToInt32(x.AutoNo);
@@ -177,7 +179,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // counts toward records but adds no cost.
                         if (x.Cost != null) decimal.TryParse(x.Cost.ToString(), out cost);
 
-                        detailItems.Add(new AiCausesCostReportItemDto
+                        var detailItem = new AiCausesCostReportItemDto
                         {
                             AutoNo = autoNo,
                             CauseCode = causeCode,
@@ -201,12 +203,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             QuoteNo = x.QuoteNo?.ToString(),
                             OrderNo = x.OrderNo?.ToString(),
                             InvoiceNo = x.InvoiceNo?.ToString()
-                        });
+                        };
+                        detailItems.Add(detailItem);
+                        costKeyOf[detailItem] = $"{autoNo}|{x.CostId}";
                     }
 
                     // 2. Build Summary Groupings in C#
                     var summaryDict = new Dictionary<string, AiCausesCostSummaryGroupDto>(StringComparer.OrdinalIgnoreCase);
                     var distinctNcrsDict = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+                    var countedCostsDict = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
 
                     foreach (var item in detailItems)
                     {
@@ -273,6 +278,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             };
                             summaryDict[combinedKey] = summaryItem;
                             distinctNcrsDict[combinedKey] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                            countedCostsDict[combinedKey] = new HashSet<string>();
                         }
 
                         // A record number is counted once per cause and group, because the set is
@@ -289,10 +295,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             }
                         }
 
-                        // Cost is added for every row, including repeats of a record already
-                        // counted. Because of this, Cost over AiCount can be more than the cost of
-                        // a single record.
-                        summaryItem.Cost += item.Cost;
+                        // Cost is added once per cost line in the group, so repeats of a line on
+                        // other joined rows add nothing.
+                        if (countedCostsDict[combinedKey].Add(costKeyOf[item])) summaryItem.Cost += item.Cost;
                     }
 
                     // Sort the summaries in memory & compute aggregate summary fields
@@ -318,18 +323,19 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     int totalRecords = distinctNcrDetails.Count;
                     int totalClosed = distinctNcrDetails.Count(x => x.ClosedOff == "Y");
                     int totalOpen = totalRecords - totalClosed;
-                    // The total is summed over every detail row, not one row per record. Each
+                    // The total is summed over one row per cost line, not one row per record. Each
                     // aicosts line under a record adds its amount once. The per-record totals
                     // above count each record once, so AvgCostPerRecord is total cost divided by
                     // distinct records. For example, two cost lines of 100 and 50 on one record
                     // give TotalRecords 1, TotalCost 150 and an average of 150.
-                    decimal totalCost = detailItems.Sum(x => x.Cost);
+                    var costLineRows = detailItems.GroupBy(x => costKeyOf[x]).Select(g => g.First()).ToList();
+                    decimal totalCost = costLineRows.Sum(x => x.Cost);
                     decimal resolutionPct = totalRecords > 0 ? Math.Round((decimal)totalClosed / totalRecords * 100, 1) : 0;
                     decimal avgCostPerRecord = totalRecords > 0 ? Math.Round(totalCost / totalRecords, 2) : 0;
 
                     // Ties on total cost are broken by the order in which the groups first appear.
                     // With no rows at all, the name falls back to "-" and the amount to 0.
-                    var topCost = detailItems.GroupBy(x => x.CauseName)
+                    var topCost = costLineRows.GroupBy(x => x.CauseName)
                                              .Select(g => new { CauseName = g.Key, TotalCost = g.Sum(x => x.Cost) })
                                              .OrderByDescending(x => x.TotalCost)
                                              .FirstOrDefault();
