@@ -326,12 +326,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             : 0;
                     }
 
-                    // Overall totals dedupe by NcrNo alone, keeping the first item of each number,
-                    // so a record counts once however many subcontractors, vehicles or drivers it
-                    // carries. Blank NcrNo values all fall into one group and count as a single
-                    // record.
+                    // Overall totals dedupe by NcrNo, keeping the first item of each number, so a
+                    // record counts once however many subcontractors, vehicles or drivers it
+                    // carries. Records with a blank NcrNo are told apart by their AutoNo.
                     var overallAiNumbers = detailItems
-                        .GroupBy(x => x.NcrNo)
+                        .GroupBy(x => string.IsNullOrWhiteSpace(x.NcrNo) ? (x.AutoNo, "") : (0, x.NcrNo))
                         .Select(g => g.First())
                         .ToList();
 

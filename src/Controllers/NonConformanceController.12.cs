@@ -318,7 +318,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
 
                     // 3. Calculate Grand Totals
-                    var distinctNcrDetails = detailItems.GroupBy(x => x.NcrNo).Select(g => g.First()).ToList();
+                    var distinctNcrDetails = detailItems.GroupBy(x => string.IsNullOrWhiteSpace(x.NcrNo) ? (x.AutoNo, "") : (0, x.NcrNo)).Select(g => g.First()).ToList();
 
                     int totalRecords = distinctNcrDetails.Count;
                     int totalClosed = distinctNcrDetails.Count(x => x.ClosedOff == "Y");

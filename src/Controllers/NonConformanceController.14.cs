@@ -289,7 +289,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }
 
                 // Totals
-                var distinctDetails = detailItems.GroupBy(x => x.NcrNo).Select(g => g.First()).ToList();
+                var distinctDetails = detailItems.GroupBy(x => string.IsNullOrWhiteSpace(x.NcrNo) ? (x.AutoNo, "") : (0, x.NcrNo)).Select(g => g.First()).ToList();
                 int totalRecords = distinctDetails.Count;
                 int totalClosed = distinctDetails.Count(x => x.ClosedOff == "Y");
                 int totalOpen = totalRecords - totalClosed;

@@ -302,7 +302,7 @@ public partial class NonConformanceController : ControllerBase
             }
 
             // Totals
-            var uniqueRecords = detailItems.GroupBy(x => x.NcrNo).Select(g => g.First()).ToList();
+            var uniqueRecords = detailItems.GroupBy(x => string.IsNullOrWhiteSpace(x.NcrNo) ? (x.AutoNo, "") : (0, x.NcrNo)).Select(g => g.First()).ToList();
 
             int totalRecords = uniqueRecords.Count;
             int totalClosed = uniqueRecords.Count(x => x.ClosedOff == "Y");

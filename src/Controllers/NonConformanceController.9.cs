@@ -324,7 +324,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
 
                     // Distinct unique file report lists for UI Grid (prevents duplicates)
-                    var displayList = detailItems.GroupBy(x => x.NcrNo).Select(g => g.First()).ToList();
+                    var displayList = detailItems.GroupBy(x => string.IsNullOrWhiteSpace(x.NcrNo) ? (x.AutoNo, "") : (0, x.NcrNo)).Select(g => g.First()).ToList();
 
                     // Precise Sum definitions running exactly on sums across filtered records
                     int totalRecords = displayList.Count;
