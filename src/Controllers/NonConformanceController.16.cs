@@ -130,7 +130,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         sql.Append(" ORDER BY ar.AITYPE, ae.DRIVERNO");
                         break;
                     default:
-                        sql.Append(" GROUP BY ar.AITYPE, si.CRNUMBER, si.CRNAME");
+                        sql.Append(" GROUP BY ar.AITYPE");
                         sql.Append(" ORDER BY ar.AITYPE");
                         break;
                 }
