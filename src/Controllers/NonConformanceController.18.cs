@@ -98,9 +98,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // 1) Reviewed visibility
                 if (!includeReviewed)
                 {
-                    // The test is against the raw column, while the IFNULL in the select only
-                    // affects the displayed value.
-                    sb.Append(" AND ar.REVEIWED = 'N'");
+                    // The test uses the same IFNULL as the select, so a null counts as not
+                    // reviewed.
+                    sb.Append(" AND IFNULL(ar.REVEIWED, 'N') = 'N'");
                 }
 
                 // 2) Compute date boundaries on the server using server's local 'Today'
@@ -241,7 +241,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 sb.Append(" ORDER BY ar.AIDATE DESC, ar.NCRNO DESC");
 
                 var rows = await connection.QueryAsync<dynamic>(sb.ToString(), parameters);
-                var list = rows.ToList();
+                var list = rows.GroupBy(r => (object)r.AutoNo).Select(g => g.First()).ToList();
 
                 // Build structured output objects
                 var items = new List<AiReviewReportItemDto>();

@@ -58,11 +58,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // yet reviewed; the closed tab takes the other closed-off cases where both
                     // review flags agree, so a closed record with TOBEREVIEWED 'N' and REVEIWED
                     // 'Y' appears under neither tab.
-                    conditions.Add("ar.CLOSEDOFF = 'Y' AND ar.TOBEREVIEWED = 'Y' AND ar.REVEIWED = 'N'");
+                    conditions.Add("ar.CLOSEDOFF = 'Y' AND ar.TOBEREVIEWED = 'Y' AND IFNULL(ar.REVEIWED, 'N') = 'N'");
                 }
                 else if (string.Equals(statusTab, "closed", StringComparison.OrdinalIgnoreCase))
                 {
-                    conditions.Add("ar.CLOSEDOFF = 'Y' AND ((ar.TOBEREVIEWED = 'Y' AND ar.REVEIWED = 'Y') OR (ar.TOBEREVIEWED = 'N' AND ar.REVEIWED = 'N'))");
+                    conditions.Add("ar.CLOSEDOFF = 'Y' AND ((ar.TOBEREVIEWED = 'Y' AND ar.REVEIWED = 'Y') OR (ar.TOBEREVIEWED = 'N' AND IFNULL(ar.REVEIWED, 'N') = 'N'))");
                 }
 
                 if (!string.IsNullOrWhiteSpace(ncrNo))
@@ -172,8 +172,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 const string statsQuery = @"
                     SELECT 
                         COUNT(CASE WHEN CLOSEDOFF = 'N' THEN 1 END) AS ActiveCount,
-                        COUNT(CASE WHEN CLOSEDOFF = 'Y' AND TOBEREVIEWED = 'Y' AND REVEIWED = 'N' THEN 1 END) AS ReviewCount,
-                        COUNT(CASE WHEN CLOSEDOFF = 'Y' AND ((TOBEREVIEWED = 'Y' AND REVEIWED = 'Y') OR (TOBEREVIEWED = 'N' AND REVEIWED = 'N')) THEN 1 END) AS ClosedCount,
+                        COUNT(CASE WHEN CLOSEDOFF = 'Y' AND TOBEREVIEWED = 'Y' AND IFNULL(REVEIWED, 'N') = 'N' THEN 1 END) AS ReviewCount,
+                        COUNT(CASE WHEN CLOSEDOFF = 'Y' AND ((TOBEREVIEWED = 'Y' AND REVEIWED = 'Y') OR (TOBEREVIEWED = 'N' AND IFNULL(REVEIWED, 'N') = 'N')) THEN 1 END) AS ClosedCount,
                         COUNT(CASE WHEN NCRINCIDENT = 'Y' THEN 1 END) AS TotalIncidents,
                         COUNT(CASE WHEN NCRACCIDENT = 'Y' THEN 1 END) AS TotalAccidents,
                         COUNT(CASE WHEN NCRNCR = 'Y' THEN 1 END) AS TotalNcrs
