@@ -29,7 +29,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Only entries with a non-empty NCRNO count toward any date bound, and open,
                 // closed and all are counted separately.
                 dynamic? openDates = await connection.QueryFirstOrDefaultAsync<dynamic>(
-                    @"SELECT MIN(AIDATE) AS MinDate, MAX(AIDATE) AS MaxDate FROM airegister WHERE CLOSEDOFF = 'N' AND NCRNO <> ''");
+                    @"SELECT MIN(AIDATE) AS MinDate, MAX(AIDATE) AS MaxDate FROM airegister WHERE IFNULL(CLOSEDOFF, 'N') = 'N' AND NCRNO <> ''");
                 dynamic? closedDates = await connection.QueryFirstOrDefaultAsync<dynamic>(
                     @"SELECT MIN(AIDATE) AS MinDate, MAX(AIDATE) AS MaxDate FROM airegister WHERE CLOSEDOFF = 'Y' AND NCRNO <> ''");
                 dynamic? allDates = await connection.QueryFirstOrDefaultAsync<dynamic>(

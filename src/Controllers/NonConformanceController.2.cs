@@ -50,7 +50,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // statusTab filter
                 if (string.Equals(statusTab, "active", StringComparison.OrdinalIgnoreCase))
                 {
-                    conditions.Add("ar.CLOSEDOFF = 'N'");
+                    conditions.Add("IFNULL(ar.CLOSEDOFF, 'N') = 'N'");
                 }
                 else if (string.Equals(statusTab, "review", StringComparison.OrdinalIgnoreCase))
                 {
@@ -171,7 +171,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Query 2: Summary stats
                 const string statsQuery = @"
                     SELECT 
-                        COUNT(CASE WHEN CLOSEDOFF = 'N' THEN 1 END) AS ActiveCount,
+                        COUNT(CASE WHEN IFNULL(CLOSEDOFF, 'N') = 'N' THEN 1 END) AS ActiveCount,
                         COUNT(CASE WHEN CLOSEDOFF = 'Y' AND TOBEREVIEWED = 'Y' AND IFNULL(REVEIWED, 'N') = 'N' THEN 1 END) AS ReviewCount,
                         COUNT(CASE WHEN CLOSEDOFF = 'Y' AND ((TOBEREVIEWED = 'Y' AND REVEIWED = 'Y') OR (TOBEREVIEWED = 'N' AND IFNULL(REVEIWED, 'N') = 'N')) THEN 1 END) AS ClosedCount,
                         COUNT(CASE WHEN NCRINCIDENT = 'Y' THEN 1 END) AS TotalIncidents,

@@ -77,7 +77,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Report Type (Open vs Closed)
                 if (reportType == 0)
                 {
-                    getListSql += " AND a.CLOSEDOFF = 'N'";
+                    getListSql += " AND IFNULL(a.CLOSEDOFF, 'N') = 'N'";
                 }
                 else if (reportType == 1)
                 {
@@ -370,33 +370,34 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         GroupKey = g.Key.GroupKey ?? "",
                         GroupTitle = g.Key.GroupTitle ?? "UNSPECIFIED",
-                        TotalCount = g.Count(),
-                        OpenCount = g.Count(x => x.ClosedOff != "Y"),
-                        ClosedCount = g.Count(x => x.ClosedOff == "Y"),
-                        TotalCostExcl = g.Sum(x => x.TotalCostExcl),
-                        TotalCostIncl = g.Sum(x => x.TotalCostIncl),
+                        TotalCount = g.DistinctBy(x => x.AutoNo).Count(),
+                        OpenCount = g.DistinctBy(x => x.AutoNo).Count(x => x.ClosedOff != "Y"),
+                        ClosedCount = g.DistinctBy(x => x.AutoNo).Count(x => x.ClosedOff == "Y"),
+                        TotalCostExcl = g.DistinctBy(x => x.AutoNo).Sum(x => x.TotalCostExcl),
+                        TotalCostIncl = g.DistinctBy(x => x.AutoNo).Sum(x => x.TotalCostIncl),
                         Items = g.ToList()
                     })
                     .ToList();
 
-                int totalCount = items.Count;
+                var uniqueItems = items.GroupBy(i => i.AutoNo).Select(g => g.First()).ToList();
+                int totalCount = uniqueItems.Count;
                 // ClosedOff is coalesced to "N" in SQL and in the mapping. Any value other than
                 // "Y" counts as open, so open and closed always add up to the total.
-                int totalOpen = items.Count(i => i.ClosedOff != "Y");
-                int totalClosed = items.Count(i => i.ClosedOff == "Y");
+                int totalOpen = uniqueItems.Count(i => i.ClosedOff != "Y");
+                int totalClosed = uniqueItems.Count(i => i.ClosedOff == "Y");
                 // Cast to decimal before dividing, to avoid integer division. For example, 7
                 // closed out of 9 gives 77.777… and rounds to 77.8. An empty result gives 0 rather
                 // than dividing by zero.
                 decimal resolutionRatePct = totalCount > 0 ? Math.Round((decimal)totalClosed / totalCount * 100m, 1) : 0m;
 
-                decimal totalCostExcl = items.Sum(i => i.TotalCostExcl);
-                decimal totalCostIncl = items.Sum(i => i.TotalCostIncl);
+                decimal totalCostExcl = uniqueItems.Sum(i => i.TotalCostExcl);
+                decimal totalCostIncl = uniqueItems.Sum(i => i.TotalCostIncl);
 
                 // These counts compare against the exact labels set above. Renaming a label there
                 // would silently zero the matching total.
-                int totalIncidents = items.Count(i => i.Classification == "INCIDENT");
-                int totalAccidents = items.Count(i => i.Classification == "ACCIDENT");
-                int totalNcrs = items.Count(i => i.Classification == "NON-CONFORMANCE");
+                int totalIncidents = uniqueItems.Count(i => i.Classification == "INCIDENT");
+                int totalAccidents = uniqueItems.Count(i => i.Classification == "ACCIDENT");
+                int totalNcrs = uniqueItems.Count(i => i.Classification == "NON-CONFORMANCE");
 
                 return Ok(new AiRegisterReportResponseDto
                 {

@@ -170,6 +170,25 @@ public class NonConformanceTests(TestApp app)
     }
 
     [Fact]
+    public async Task Register_report_counts_a_record_and_its_costs_once_when_it_has_two_vehicles()
+    {
+        await ResetAsync();
+        var client = app.CreateClient();
+        int id = await CreateAsync(client, new { title = "Reversed into gate", aiDate = "2024-08-04", aiCauseType = 1 });
+        await JsonAsync(await client.PostAsJsonAsync($"{Api}/{id}/costs", new { costType = 1, description = "Gate", amountExcl = 300 }));
+        await JsonAsync(await client.PostAsJsonAsync($"{Api}/{id}/vehicles", new { truckReg = "REG1GP", subCode = "999999" }));
+        await JsonAsync(await client.PostAsJsonAsync($"{Api}/{id}/vehicles", new { truckReg = "REG2GP", subCode = "999999" }));
+
+        var report = await JsonAsync(await client.GetAsync($"{Api}/register-report?reportType=2&dimension=1"));
+        var totals = report.GetProperty("totals");
+        Assert.Equal(1, totals.GetProperty("totalRecords").GetInt32());
+        Assert.Equal(300m, totals.GetProperty("totalCostExcl").GetDecimal());
+        var group = Assert.Single(report.GetProperty("groups").EnumerateArray());
+        Assert.Equal(1, group.GetProperty("totalCount").GetInt32());
+        Assert.Equal(300m, group.GetProperty("totalCostExcl").GetDecimal());
+    }
+
+    [Fact]
     public async Task Cost_report_titles_by_the_flags_and_takes_only_billed_assessors()
     {
         await ResetAsync();
