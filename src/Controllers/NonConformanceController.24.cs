@@ -82,9 +82,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 using var connection = _dbConnectionFactory.CreateConnection();
                 
                 // File rows go first, so no aicostfiles rows are left pointing at a deleted cost.
-                // The file delete filters only on AICOSTNO. It runs even when the cost does not
-                // belong to id, and the two statements do not share a transaction.
-                await connection.ExecuteAsync("DELETE FROM aicostfiles WHERE AICOSTNO = @CostId", new { CostId = costId });
+                // The file delete only removes rows when the cost belongs to id. The two
+                // statements do not share a transaction.
+                await connection.ExecuteAsync("DELETE FROM aicostfiles WHERE AICOSTNO = @CostId AND EXISTS (SELECT 1 FROM aicosts WHERE AUTOINC = @CostId AND AINO = @AiNo)", new { CostId = costId, AiNo = id });
                 await connection.ExecuteAsync("DELETE FROM aicosts WHERE AUTOINC = @CostId AND AINO = @AiNo", new { CostId = costId, AiNo = id });
 
                 return Ok(new { message = "Cost record deleted." });
