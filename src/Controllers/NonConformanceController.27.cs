@@ -54,10 +54,10 @@ public partial class NonConformanceController : ControllerBase
             using var connection = _dbConnectionFactory.CreateConnection();
 
             // Files go first so that no aiannexuresadd row is left pointing at a removed annexure.
-            // This delete is keyed on the annexure id alone, without the report id, and the two
+            // This delete only matches when the annexure belongs to the report, and the two
             // statements run without a transaction, so a failure between them leaves the files
             // gone and the annexure in place.
-            await connection.ExecuteAsync("DELETE FROM aiannexuresadd WHERE AIANNEXURESNO = @AnnexId", new { AnnexId = annexId });
+            await connection.ExecuteAsync("DELETE FROM aiannexuresadd WHERE AIANNEXURESNO = @AnnexId AND EXISTS (SELECT 1 FROM aiannexures WHERE AUTONO = @AnnexId AND AINO = @AiNo)", new { AnnexId = annexId, AiNo = id });
             await connection.ExecuteAsync("DELETE FROM aiannexures WHERE AUTONO = @AnnexId AND AINO = @AiNo", new { AnnexId = annexId, AiNo = id });
 
             return Ok(new { message = "Annexure deleted." });
