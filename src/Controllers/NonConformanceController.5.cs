@@ -33,6 +33,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     var activeCosts = await connection.ExecuteScalarAsync<int>(@"
                         SELECT COUNT(1) FROM aicosts 
                         WHERE AINO = @Id AND (ORDERCONFIRM = 'N' OR ORDERCONFIRM IS NULL)", new { Id = id }, tran);
+                    // Only a record being closed now is refused; saving one that is already
+                    // closed keeps working.
+                    if (activeCosts > 0 && await connection.ExecuteScalarAsync<string>("SELECT CLOSEDOFF FROM airegister WHERE AUTONO = @Id", new { Id = id }, tran) != "Y")
+                    {
+                        tran.Rollback();
+                        return BadRequest(new { error = "Cannot close a record that has unconfirmed cost entries." });
+                    }
                 }
 
                 // When ClosedOff is 'Y', a supplied CoDate always overwrites the stored close
