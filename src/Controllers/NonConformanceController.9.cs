@@ -193,11 +193,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         string truckRegVal = row.RegNo != null ? row.RegNo.ToString() : "";
                         string driverNoVal = row.DriverCode != null ? row.DriverCode.ToString() : "";
 
-                        // The key includes the current groupBy and every grouping column, so the
-                        // same cost line survives once per distinct sub, client, vehicle or driver
-                        // combination produced by the joins; rows with no cost line share a 0 cost
-                        // id, so one incident without costs yields one detail row per combination.
-                        string dedupeKeyVal = costIdVal != null ? $"{autoNoVal}_{costIdVal.Value}_{groupBy}_{subCodeVal}_{debCodeVal}_{truckRegVal}_{driverNoVal}" : $"{autoNoVal}_0_{groupBy}_{subCodeVal}_{debCodeVal}_{truckRegVal}_{driverNoVal}";
+                        // A cost line is kept once per value of the current grouping column (once
+                        // per incident in the overall view), however many other combinations the
+                        // joins produce; rows with no cost line share a 0 cost id and keep the
+                        // current groupBy and every grouping column in the key, so one incident
+                        // without costs yields one detail row per combination.
+                        string groupVal = groupBy == 0 ? subCodeVal : groupBy == 1 ? debCodeVal : groupBy == 2 ? truckRegVal : groupBy == 3 ? driverNoVal : "";
+                        string dedupeKeyVal = costIdVal != null ? $"{autoNoVal}_{costIdVal.Value}_{groupVal}" : $"{autoNoVal}_0_{groupBy}_{subCodeVal}_{debCodeVal}_{truckRegVal}_{driverNoVal}";
 
                         if (seenKeys.Add(dedupeKeyVal))
                         {
@@ -330,25 +332,27 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     int totalRecords = displayList.Count;
                     int totalClosed = displayList.Count(x => x.ClosedOff == "Y");
                     int totalOpen = totalRecords - totalClosed;
-                    // Costs are summed over detailItems, not displayList, so an incident with
-                    // three cost lines contributes all three amounts but counts as one record; for
-                    // example 3 lines of 100 give TotalCost 300 and AvgCostPerRecord 300.00.
-                    decimal totalCost = detailItems.Sum(x => x.Cost);
+                    // Costs are summed over one detail row per cost line, not displayList, so an
+                    // incident with three cost lines contributes all three amounts but counts as
+                    // one record; for example 3 lines of 100 give TotalCost 300 and
+                    // AvgCostPerRecord 300.00.
+                    var costLines = detailItems.GroupBy(x => (x.AutoNo, x.CostId)).Select(g => g.First()).ToList();
+                    decimal totalCost = costLines.Sum(x => x.Cost);
 
                     int totalIncidents = displayList.Count(x => x.AiType == 0);
-                    decimal totalIncidentCost = detailItems.Where(x => x.AiType == 0).Sum(x => x.Cost);
+                    decimal totalIncidentCost = costLines.Where(x => x.AiType == 0).Sum(x => x.Cost);
 
                     int totalAccidents = displayList.Count(x => x.AiType == 1);
-                    decimal totalAccidentCost = detailItems.Where(x => x.AiType == 1).Sum(x => x.Cost);
+                    decimal totalAccidentCost = costLines.Where(x => x.AiType == 1).Sum(x => x.Cost);
 
                     int totalNcrs = displayList.Count(x => x.AiType == 2);
-                    decimal totalNcrCost = detailItems.Where(x => x.AiType == 2).Sum(x => x.Cost);
+                    decimal totalNcrCost = costLines.Where(x => x.AiType == 2).Sum(x => x.Cost);
 
                     int totalIncidentNcrs = displayList.Count(x => x.AiType == 3);
-                    decimal totalIncidentNcrCost = detailItems.Where(x => x.AiType == 3).Sum(x => x.Cost);
+                    decimal totalIncidentNcrCost = costLines.Where(x => x.AiType == 3).Sum(x => x.Cost);
 
                     int totalAccidentNcrs = displayList.Count(x => x.AiType == 4);
-                    decimal totalAccidentNcrCost = detailItems.Where(x => x.AiType == 4).Sum(x => x.Cost);
+                    decimal totalAccidentNcrCost = costLines.Where(x => x.AiType == 4).Sum(x => x.Cost);
 
                     // Rounded to one decimal place; with no records the rate and average are 0
                     // rather than dividing by zero.
