@@ -88,7 +88,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             // Check if ainumber record exists for current month/year
             var trackerRecord = await conn.QueryFirstOrDefaultAsync<dynamic>(
-                "SELECT * FROM ainumber WHERE MONTHNO = @m AND YEARNO = @y",
+                "SELECT * FROM ainumber WHERE MONTHNO = @m AND YEARNO = @y FOR UPDATE",
                 new { m = month, y = year }, transaction: tran
             );
 
