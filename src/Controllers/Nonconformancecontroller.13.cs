@@ -130,7 +130,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         sql.Append(" ORDER BY ar.AICAUSETYPE, ae.DRIVERNO");
                         break;
                     default:
-                        sql.Append(" GROUP BY ar.AICAUSETYPE, arc.`NAME`, si.CRNUMBER, si.CRNAME");
+                        sql.Append(" GROUP BY ar.AICAUSETYPE, arc.`NAME`");
                         sql.Append(" ORDER BY ar.AICAUSETYPE");
                         break;
                 }
