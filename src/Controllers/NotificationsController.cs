@@ -167,6 +167,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         [HttpGet("reports/{id}/pdf")]
         public async Task<IActionResult> GetReportPdf(int id, [FromQuery] bool download = false)
         {
+            var userCode = GetCallerUserCode();
             using var conn = _dbConnectionFactory.CreateConnection();
             var report = await conn.QueryFirstOrDefaultAsync(@"
                 SELECT AUTONO, UNDESCRIPTION, UNREPORT, UNVIEWED 
@@ -182,7 +183,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             await conn.ExecuteAsync(@"
                 UPDATE usernotification 
                 SET UNVIEWED = 'Y', UNVDATE = CURRENT_DATE(), UNVTIME = CURRENT_TIME() 
-                WHERE AUTONO = @Id", new { Id = id });
+                WHERE AUTONO = @Id AND UNUSER = @UserCode", new { Id = id, UserCode = userCode });
 
             byte[] pdfData = (byte[])report.UNREPORT;
             string desc = report.UNDESCRIPTION ?? $"Report_{id}";
@@ -202,19 +203,21 @@ namespace Talnomex.Dashboard.Backend.Controllers
         [HttpPost("reports/{id}/viewed")]
         public async Task<IActionResult> MarkReportViewed(int id)
         {
+            var userCode = GetCallerUserCode();
             using var conn = _dbConnectionFactory.CreateConnection();
             await conn.ExecuteAsync(@"
                 UPDATE usernotification 
                 SET UNVIEWED = 'Y', UNVDATE = CURRENT_DATE(), UNVTIME = CURRENT_TIME() 
-                WHERE AUTONO = @Id", new { Id = id });
+                WHERE AUTONO = @Id AND UNUSER = @UserCode", new { Id = id, UserCode = userCode });
             return Ok(new { message = "Report marked as viewed" });
         }
 
         [HttpDelete("reports/{id}")]
         public async Task<IActionResult> DeleteReport(int id)
         {
+            var userCode = GetCallerUserCode();
             using var conn = _dbConnectionFactory.CreateConnection();
-            var rows = await conn.ExecuteAsync("DELETE FROM usernotification WHERE AUTONO = @Id", new { Id = id });
+            var rows = await conn.ExecuteAsync("DELETE FROM usernotification WHERE AUTONO = @Id AND UNUSER = @UserCode", new { Id = id, UserCode = userCode });
             return Ok(new { success = rows > 0, message = "Report removed" });
         }
 
@@ -360,7 +363,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             {
                 await conn.ExecuteAsync(@"
                     UPDATE usermessages SET is_deleted_by_recipient = 1 
-                    WHERE id = @Id AND (to_user = @UserCode OR to_user = 'ALL')", new { Id = id, UserCode = userCode });
+                    WHERE id = @Id AND to_user = @UserCode", new { Id = id, UserCode = userCode });
             }
             return Ok(new { message = "Message deleted" });
         }
