@@ -469,7 +469,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
         {
             // An empty month list is rejected. A partial list is accepted, and months left out
             // keep whatever is already stored.
-            if (request == null || request.YearNo < 2000 || request.Months == null || request.Months.Count == 0)
+            if (request == null || request.YearNo < 2000 || request.Months == null || request.Months.Count == 0
+                || request.Months.Any(m => m != null && (m.MonthNo < 1 || m.MonthNo > 12)))
             {
                 return BadRequest(new { error = "Invalid year budget data" });
             }
