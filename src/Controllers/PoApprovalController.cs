@@ -709,7 +709,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             // Look up user's approval limit
             string userKey = !string.IsNullOrWhiteSpace(userCodeOrEmail) ? userCodeOrEmail.Trim() : "";
-            decimal userLimit = -1;
+            decimal userLimit = 0;
             if (!string.IsNullOrWhiteSpace(userKey))
             {
                 const string limitQuery = @"
