@@ -264,6 +264,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
             bool hasProblems = problemCount > 0;
 
             // 4. Create Inspection Header
+            if (conn.State != ConnectionState.Open) conn.Open();
+            using var tx = conn.BeginTransaction();
+            var locked = await conn.QueryFirstOrDefaultAsync<dynamic>("SELECT inspection_id FROM pretrip_uploaded_documents WHERE id = @Id FOR UPDATE;", new { Id = id }, transaction: tx);
+            if (locked == null || locked.inspection_id != null)
+            {
+                return Conflict(new { message = $"Uploaded document #{id} has already been confirmed." });
+            }
             var inspId = await conn.QuerySingleAsync<int>(@"
                 INSERT INTO pretrip_inspections 
                 (template_id, source_channel, inspection_date, fleetno, regno, trailer_reg_1, trailer_reg_2,
@@ -291,7 +298,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     DocId = id,
                     DocPath = (string)(doc.file_path ?? ""),
                     Notes = request.GeneralNotes
-                });
+                }, transaction: tx);
 
             // Insert Answers
             foreach (var ans in answers)
@@ -310,7 +317,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         Answer = ans.Answer ?? "YES",
                         IsProblem = ans.IsProblem ? 1 : 0,
                         DriverComment = ans.DriverComment
-                    });
+                    }, transaction: tx);
             }
 
             // 5. Update Uploaded Documents table as linked
@@ -321,7 +328,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     regno = @RegNo, 
                     status = 'APPROVED'
                 WHERE id = @Id;",
-                new { InspectionId = inspId, FleetNo = fleetNo, RegNo = regNo, Id = id });
+                new { InspectionId = inspId, FleetNo = fleetNo, RegNo = regNo, Id = id }, transaction: tx);
+            tx.Commit();
 
             // 6. Auto schedule maintenance if defects detected
             int? schedId = null;
