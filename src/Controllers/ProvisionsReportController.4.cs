@@ -148,7 +148,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 SUM(COALESCE(a.VATAMOUNT, 0)) as TotalVat,
                                 SUM(COALESCE(a.DEBITAMOUNT + a.CREDITAMOUNT, a.SUBTOTAL, 0)) as TotalIncl
                             FROM audittrans a
-                            JOIN loadcons l ON (a.LOADDIESELORDER = l.LOADCONNO OR a.TRANNO = l.CINVOICENO)
+                            JOIN loadcons l ON (a.LOADDIESELORDER = l.LOADCONNO OR (a.TRANNO = l.CINVOICENO AND NOT EXISTS (SELECT 1 FROM loadcons l2 WHERE l2.LOADCONNO = a.LOADDIESELORDER)))
                             LEFT JOIN clients c ON l.DEBCODE = c.DEB_CODE
                             LEFT JOIN subgeneralinfo s ON l.SUBCODE = s.CRNUMBER
                             WHERE {tranTypeFilter}
@@ -198,7 +198,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 COALESCE(a.DEBITAMOUNT + a.CREDITAMOUNT, a.SUBTOTAL, 0) AS AmountIncl,
                                 'Credit Note' AS StatusLabel
                             FROM audittrans a
-                            JOIN loadcons l ON (a.LOADDIESELORDER = l.LOADCONNO OR a.TRANNO = l.CINVOICENO)
+                            JOIN loadcons l ON (a.LOADDIESELORDER = l.LOADCONNO OR (a.TRANNO = l.CINVOICENO AND NOT EXISTS (SELECT 1 FROM loadcons l2 WHERE l2.LOADCONNO = a.LOADDIESELORDER)))
                             LEFT JOIN clients c ON l.DEBCODE = c.DEB_CODE
                             LEFT JOIN subgeneralinfo s ON l.SUBCODE = s.CRNUMBER
                             WHERE {tranTypeFilter}

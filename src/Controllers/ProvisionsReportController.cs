@@ -85,7 +85,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COUNT(CASE WHEN l.LOADEDDATE < @StartDate OR l.LOADEDDATE IS NULL THEN 1 END) as NotCurCnCount,
                         SUM(CASE WHEN l.LOADEDDATE < @StartDate OR l.LOADEDDATE IS NULL THEN COALESCE(a.SUBTOTAL, a.DEBITAMOUNT + a.CREDITAMOUNT, 0) ELSE 0 END) as NotCurCnAmt
                     FROM audittrans a
-                    JOIN loadcons l ON (a.LOADDIESELORDER = l.LOADCONNO OR a.TRANNO = l.CINVOICENO)
+                    JOIN loadcons l ON (a.LOADDIESELORDER = l.LOADCONNO OR (a.TRANNO = l.CINVOICENO AND NOT EXISTS (SELECT 1 FROM loadcons l2 WHERE l2.LOADCONNO = a.LOADDIESELORDER)))
                     WHERE a.TRANTYPE IN ('DC', 'DCN')
                       AND (l.SUBCODE = '999999' OR l.SUBCODE IS NULL OR TRIM(l.SUBCODE) = '')
                       AND a.TRANDATE BETWEEN @StartDate AND @EndDate;",
@@ -130,7 +130,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // load number or the client invoice number. Supplier credits (CC, CCN) may also
                 // link through SINVOICENO. As in the own-fleet query, TRANDATE picks the period,
                 // LOADEDDATE picks current or not current, and a null LOADEDDATE counts as not
-                // current.
+                // current. An invoice-number link counts only when the load number matches no
+                // load, so one credit is not counted against two loads.
                 var tCn = await conn.QueryFirstOrDefaultAsync<dynamic>(@"
                     SELECT 
                         -- Client Credit Notes
@@ -145,7 +146,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COUNT(CASE WHEN a.TRANTYPE IN ('CC', 'CCN') AND (l.LOADEDDATE < @StartDate OR l.LOADEDDATE IS NULL) THEN 1 END) as SupNotCurCnCount,
                         SUM(CASE WHEN a.TRANTYPE IN ('CC', 'CCN') AND (l.LOADEDDATE < @StartDate OR l.LOADEDDATE IS NULL) THEN COALESCE(a.SUBTOTAL, a.DEBITAMOUNT + a.CREDITAMOUNT, 0) ELSE 0 END) as SupNotCurCnAmt
                     FROM audittrans a
-                    JOIN loadcons l ON (a.LOADDIESELORDER = l.LOADCONNO OR a.TRANNO = l.CINVOICENO OR (a.TRANTYPE IN ('CC', 'CCN') AND a.TRANNO = l.SINVOICENO))
+                    JOIN loadcons l ON (a.LOADDIESELORDER = l.LOADCONNO OR ((a.TRANNO = l.CINVOICENO OR (a.TRANTYPE IN ('CC', 'CCN') AND a.TRANNO = l.SINVOICENO)) AND NOT EXISTS (SELECT 1 FROM loadcons l2 WHERE l2.LOADCONNO = a.LOADDIESELORDER)))
                     WHERE a.TRANTYPE IN ('DC', 'DCN', 'CC', 'CCN')
                       AND (l.SUBCODE != '999999' AND l.SUBCODE IS NOT NULL AND TRIM(l.SUBCODE) != '')
                       AND a.TRANDATE BETWEEN @StartDate AND @EndDate;",
