@@ -157,8 +157,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                               {tfFilter}
                               {searchFilter};";
 
-                        // .Date removes any time part, and BETWEEN is inclusive at both ends.
-                        var countRes = await conn.QueryFirstOrDefaultAsync<dynamic>(countSql, new { StartDate = startDate.Date, EndDate = endDate.Date, Search = $"%{cleanSearch}%" });
+                        // The start loses any time part and the end is the last second of its
+                        // day. BETWEEN is inclusive at both ends, so any time on the last day counts.
+                        var countRes = await conn.QueryFirstOrDefaultAsync<dynamic>(countSql, new { StartDate = startDate.Date, EndDate = endDate.Date.AddDays(1).AddSeconds(-1), Search = $"%{cleanSearch}%" });
                         if (countRes != null)
                         {
                             // SUM over zero rows returns NULL, so each value is replaced with 0
@@ -212,7 +213,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         var data = await conn.QueryAsync<ProvisionsDetailItemDto>(sql, new
                         {
                             StartDate = startDate.Date,
-                            EndDate = endDate.Date,
+                            EndDate = endDate.Date.AddDays(1).AddSeconds(-1),
                             Search = $"%{cleanSearch}%",
                             PageSize = pageSize,
                             Offset = offset
@@ -294,7 +295,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                               {tranTypeFilter}
                               {searchFilter};";
 
-                        var countRes = await conn.QueryFirstOrDefaultAsync<dynamic>(countSql, new { StartDate = startDate.Date, EndDate = endDate.Date, Search = $"%{cleanSearch}%" });
+                        var countRes = await conn.QueryFirstOrDefaultAsync<dynamic>(countSql, new { StartDate = startDate.Date, EndDate = endDate.Date.AddDays(1).AddSeconds(-1), Search = $"%{cleanSearch}%" });
                         if (countRes != null)
                         {
                             totalCount = Convert.ToInt32(countRes.TotalCount ?? 0);
@@ -348,7 +349,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         var data = await conn.QueryAsync<ProvisionsDetailItemDto>(sql, new
                         {
                             StartDate = startDate.Date,
-                            EndDate = endDate.Date,
+                            EndDate = endDate.Date.AddDays(1).AddSeconds(-1),
                             Search = $"%{cleanSearch}%",
                             PageSize = pageSize,
                             Offset = offset
@@ -439,7 +440,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                           {tranTypeFilter}
                           {searchFilter};";
 
-                    var countRes = await conn.QueryFirstOrDefaultAsync<dynamic>(countSql, new { StartDate = startDate.Date, EndDate = endDate.Date, Search = $"%{cleanSearch}%" });
+                    var countRes = await conn.QueryFirstOrDefaultAsync<dynamic>(countSql, new { StartDate = startDate.Date, EndDate = endDate.Date.AddDays(1).AddSeconds(-1), Search = $"%{cleanSearch}%" });
                     if (countRes != null)
                     {
                         totalCount = Convert.ToInt32(countRes.TotalCount ?? 0);
@@ -491,7 +492,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     var data = await conn.QueryAsync<ProvisionsDetailItemDto>(sql, new
                     {
                         StartDate = startDate.Date,
-                        EndDate = endDate.Date,
+                        EndDate = endDate.Date.AddDays(1).AddSeconds(-1),
                         Search = $"%{cleanSearch}%",
                         PageSize = pageSize,
                         Offset = offset
@@ -565,7 +566,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                           {tranTypeFilter}
                           {searchFilter};";
 
-                    var countRes = await conn.QueryFirstOrDefaultAsync<dynamic>(countSql, new { StartDate = startDate.Date, EndDate = endDate.Date, Search = $"%{cleanSearch}%" });
+                    var countRes = await conn.QueryFirstOrDefaultAsync<dynamic>(countSql, new { StartDate = startDate.Date, EndDate = endDate.Date.AddDays(1).AddSeconds(-1), Search = $"%{cleanSearch}%" });
                     if (countRes != null)
                     {
                         totalCount = Convert.ToInt32(countRes.TotalCount ?? 0);
@@ -617,7 +618,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     var data = await conn.QueryAsync<ProvisionsDetailItemDto>(sql, new
                     {
                         StartDate = startDate.Date,
-                        EndDate = endDate.Date,
+                        EndDate = endDate.Date.AddDays(1).AddSeconds(-1),
                         Search = $"%{cleanSearch}%",
                         PageSize = pageSize,
                         Offset = offset
@@ -684,7 +685,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                           {tranTypeFilter}
                           {searchFilter};";
 
-                    var countRes = await conn.QueryFirstOrDefaultAsync<dynamic>(countSql, new { StartDate = startDate.Date, EndDate = endDate.Date, Search = $"%{cleanSearch}%" });
+                    var countRes = await conn.QueryFirstOrDefaultAsync<dynamic>(countSql, new { StartDate = startDate.Date, EndDate = endDate.Date.AddDays(1).AddSeconds(-1), Search = $"%{cleanSearch}%" });
                     if (countRes != null)
                     {
                         totalCount = Convert.ToInt32(countRes.TotalCount ?? 0);
@@ -735,7 +736,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     var data = await conn.QueryAsync<ProvisionsDetailItemDto>(sql, new
                     {
                         StartDate = startDate.Date,
-                        EndDate = endDate.Date,
+                        EndDate = endDate.Date.AddDays(1).AddSeconds(-1),
                         Search = $"%{cleanSearch}%",
                         PageSize = pageSize,
                         Offset = offset

@@ -51,10 +51,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // disposes it when the method exits, including the error path.
                 using var conn = _dbConnectionFactory.CreateConnection();
 
-                // Both bounds have their time part dropped, and every SQL BETWEEN below includes
-                // both ends. EndDate is midnight at the start of the last day, so a timestamp
-                // later on that day sorts after it.
-                var dateParams = new { StartDate = startDate.Date, EndDate = endDate.Date };
+                // StartDate has its time part dropped, and every SQL BETWEEN below includes
+                // both ends. EndDate is the last second of the last day, so a timestamp
+                // later on that day still falls inside the period.
+                var dateParams = new { StartDate = startDate.Date, EndDate = endDate.Date.AddDays(1).AddSeconds(-1) };
 
                 // Transport (loadcons) Queries
                 var tOwnData = await conn.QueryFirstOrDefaultAsync<dynamic>(@"
@@ -113,9 +113,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         -- Suppliers Current Invoiced (all loads invoiced to client in period or marked sinvoiced)
                         COUNT(CASE WHEN (CINVOICED = 'Y' AND CINVOICEDDATE BETWEEN @StartDate AND @EndDate OR (SINVOICED = 'Y' AND SINVOICEDDATE BETWEEN @StartDate AND @EndDate)) AND LOADEDDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as SupCurInvCount,
                         SUM(CASE WHEN (CINVOICED = 'Y' AND CINVOICEDDATE BETWEEN @StartDate AND @EndDate OR (SINVOICED = 'Y' AND SINVOICEDDATE BETWEEN @StartDate AND @EndDate)) AND LOADEDDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(SINVSUBT, 0) ELSE 0 END) as SupCurInvAmt,
-                        -- Suppliers Current Provision (loads still uninvoiced to client)
-                        COUNT(CASE WHEN (COALESCE(CINVOICED, 'N') != 'Y' OR CINVOICEDDATE > @EndDate) AND COALESCE(CANCEL, 'N') != 'Y' AND LOADEDDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as SupCurProvCount,
-                        SUM(CASE WHEN (COALESCE(CINVOICED, 'N') != 'Y' OR CINVOICEDDATE > @EndDate) AND COALESCE(CANCEL, 'N') != 'Y' AND LOADEDDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(SINVSUBT, 0) ELSE 0 END) as SupCurProvAmt,
+                        -- Suppliers Current Provision (loads still uninvoiced to client and not supplier-invoiced in period)
+                        COUNT(CASE WHEN (COALESCE(CINVOICED, 'N') != 'Y' OR CINVOICEDDATE > @EndDate) AND (COALESCE(SINVOICED, 'N') != 'Y' OR SINVOICEDDATE IS NULL OR SINVOICEDDATE < @StartDate OR SINVOICEDDATE > @EndDate) AND COALESCE(CANCEL, 'N') != 'Y' AND LOADEDDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as SupCurProvCount,
+                        SUM(CASE WHEN (COALESCE(CINVOICED, 'N') != 'Y' OR CINVOICEDDATE > @EndDate) AND (COALESCE(SINVOICED, 'N') != 'Y' OR SINVOICEDDATE IS NULL OR SINVOICEDDATE < @StartDate OR SINVOICEDDATE > @EndDate) AND COALESCE(CANCEL, 'N') != 'Y' AND LOADEDDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(SINVSUBT, 0) ELSE 0 END) as SupCurProvAmt,
                         -- Suppliers Not Current Invoiced
                         COUNT(CASE WHEN (SINVOICED = 'Y' AND SINVOICEDDATE BETWEEN @StartDate AND @EndDate) AND LOADEDDATE < @StartDate THEN 1 END) as SupNotCurInvCount,
                         SUM(CASE WHEN (SINVOICED = 'Y' AND SINVOICEDDATE BETWEEN @StartDate AND @EndDate) AND LOADEDDATE < @StartDate THEN COALESCE(SINVSUBT, 0) ELSE 0 END) as SupNotCurInvAmt,
@@ -426,7 +426,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     TotalSuppliersCreditNotesExcl = masterTotalRow.Suppliers.CreditNotesAmount
                 };
 
-                // The response echoes the date-only bounds actually used, including any defaults
+                // The response echoes the first and last days of the period, including any defaults
                 // filled in above, so the caller can see which period was applied.
                 var response = new ProvisionsReportSummaryResponse
                 {
