@@ -509,11 +509,30 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
 
                     // The load and diesel SQL groups by registration and fleet number, so one
-                    // registration can return several rows. Only the first is kept here.
+                    // registration can return several rows. Their totals are combined here.
                     var loadsMap = loadRows.GroupBy(l => l.RegNo, StringComparer.OrdinalIgnoreCase)
-                                           .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+                                           .ToDictionary(g => g.Key, g => new LoadAggregationDto
+                                           {
+                                               RegNo = g.First().RegNo,
+                                               FleetNo = g.First().FleetNo,
+                                               Turnover = g.Sum(x => x.Turnover),
+                                               CapturedKm = g.Sum(x => x.CapturedKm),
+                                               LoadCount = g.Sum(x => x.LoadCount),
+                                               TotalTons = g.Sum(x => x.TotalTons),
+                                               TotalGrossTons = g.Sum(x => x.TotalGrossTons)
+                                           }, StringComparer.OrdinalIgnoreCase);
                     var dieselMap = dieselRows.GroupBy(d => d.RegNo, StringComparer.OrdinalIgnoreCase)
-                                              .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+                                              .ToDictionary(g => g.Key, g => new DieselAggregationDto
+                                              {
+                                                  RegNo = g.First().RegNo,
+                                                  FleetNo = g.First().FleetNo,
+                                                  DieselCost = g.Sum(x => x.DieselCost),
+                                                  DieselLiters = g.Sum(x => x.DieselLiters),
+                                                  PriorOdo = g.First().PriorOdo,
+                                                  MinOdo = g.First().MinOdo,
+                                                  MaxOdo = g.First().MaxOdo,
+                                                  OrderCount = g.Sum(x => x.OrderCount)
+                                              }, StringComparer.OrdinalIgnoreCase);
 
                     foreach (var reg in allRegs)
                     {
@@ -994,8 +1013,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     var allOrders = (await connection.QueryAsync<DetailFuelRowRawDto>(ordersSql, queryParams)).ToList();
 
                     // This picks readings on each truck's last fill day before StartDate. Several
-                    // fills that day give several rows, and only the first row per truck is kept
-                    // below.
+                    // fills that day give several rows, ordered latest first, and only the first
+                    // row per truck is kept below.
                     var priorOdoSql = $@"
                     SELECT d.HORSEREGNO, d.ODOREADING
                     FROM dieseltrans d
@@ -1005,7 +1024,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         WHERE ORDERDATE < @StartDate AND CANCELORDER != 'Y' AND ODOREADING > 0
                         GROUP BY HORSEREGNO
                     ) d2 ON d.HORSEREGNO = d2.HORSEREGNO AND d.ORDERDATE = d2.MaxDate
-                    WHERE d.CANCELORDER != 'Y' AND d.ODOREADING > 0";
+                    WHERE d.CANCELORDER != 'Y' AND d.ODOREADING > 0
+                    ORDER BY d.HORSEREGNO ASC, d.ODOREADING DESC, d.ORDERTIME DESC, d.ODERNO DESC";
 
                     var priorOdoRows = (await connection.QueryAsync<(string RegNo, int OdoReading)>(priorOdoSql, queryParams)).ToList();
                     var priorOdoByTruck = priorOdoRows.GroupBy(x => x.RegNo, StringComparer.OrdinalIgnoreCase)
@@ -1184,7 +1204,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
         [HttpGet("vehicle-detail")]
         public async Task<IActionResult> GetVehicleDetail(
-            [FromQuery] string regNo,
+            [FromQuery] string? regNo = null,
             [FromQuery] string? fleetNo = null,
             [FromQuery] DateTime? startDate = null,
             [FromQuery] DateTime? endDate = null,
