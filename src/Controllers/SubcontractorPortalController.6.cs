@@ -179,13 +179,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 FROM loadcons
                 WHERE SUBCODE = @SubCode " + loadDateClause;
             
-            // Both bounds are sent as "yyyy-MM-dd" strings, so the time part added to the end
-            // bound is lost: against a datetime column the end compares as midnight, and rows
-            // later on the end day can be excluded. When the filter is off these parameters are
-            // passed but not referenced.
+            // The start bound is sent as a "yyyy-MM-dd" string; the end bound keeps its time of
+            // day, so against a datetime column rows later on the end day are included. When the
+            // filter is off these parameters are passed but not referenced.
             var loadsStats = await connection.QueryFirstOrDefaultAsync<dynamic>(
                 loadsStatsQuery,
-                new { SubCode = subCode, StartDate = parsedStart.ToString("yyyy-MM-dd"), EndDate = parsedEnd.ToString("yyyy-MM-dd") }
+                new { SubCode = subCode, StartDate = parsedStart.ToString("yyyy-MM-dd"), EndDate = parsedEnd.ToString("yyyy-MM-dd HH:mm:ss") }
             );
 
             // 3) Recent Loads List (up to 500 for exhaustive historical reporting)
@@ -223,7 +222,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // 500 rows are returned, while the stats query counts all matching rows.
             var recentLoads = (await connection.QueryAsync<dynamic>(
                 loadsListQuery,
-                new { SubCode = subCode, StartDate = parsedStart.ToString("yyyy-MM-dd"), EndDate = parsedEnd.ToString("yyyy-MM-dd") }
+                new { SubCode = subCode, StartDate = parsedStart.ToString("yyyy-MM-dd"), EndDate = parsedEnd.ToString("yyyy-MM-dd HH:mm:ss") }
             )).ToList();
 
             // 4) Diesel Stats (FILTERED by date)
