@@ -322,17 +322,21 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     w.CINVOICED AS Invoiced
                 FROM washbaytrans w
                 LEFT JOIN washbay_depots d ON d.DEPOTCODE = w.DEPOTCODE
-                LEFT JOIN washordertypes wot ON wot.ORDERNO = w.ORDERNO
-                LEFT JOIN washtypes wt ON wt.NO = wot.WASHTYPE
+                LEFT JOIN (
+                    SELECT wot.ORDERNO, GROUP_CONCAT(wtn.NAME SEPARATOR ', ') AS NAME
+                    FROM washordertypes wot
+                    LEFT JOIN washtypes wtn ON wtn.NO = wot.WASHTYPE
+                    GROUP BY wot.ORDERNO
+                ) wt ON wt.ORDERNO = w.ORDERNO
                 WHERE w.SUBCODE = @SubCode 
                   AND TRIM(UPPER(w.HORSEREGNO)) = TRIM(UPPER(@RegNo))
                   AND (w.CANCELORDER IS NULL OR w.CANCELORDER != 'Y')
                   {washbayDateClause}
                 ORDER BY COALESCE(w.SINVDATE, w.CINVDATE, w.ORDERDATE) DESC, w.ORDERNO DESC";
 
-            // Washbay rows are already sorted newest-first in SQL and need no reversal. A LEFT
-            // JOIN to washordertypes can repeat an order once per wash type, and each repeat adds
-            // to the count and totals.
+            // Washbay rows are already sorted newest-first in SQL and need no reversal. The wash
+            // types of an order are combined into one row, so each order counts once in the
+            // count and totals.
             var rawWashbay = await connection.QueryAsync(washbayQuery, queryParams);
             var washbayList = rawWashbay.ToList();
 
