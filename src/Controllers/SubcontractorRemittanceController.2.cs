@@ -151,14 +151,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 FROM loadcons
                 WHERE SUBCODE = @SubCode
                   AND (SINVOICED != 'Y' OR SINVOICED IS NULL)
-                  AND CANCEL != 'Y';", new { SubCode = subCode });
+                  AND (CANCEL != 'Y' OR CANCEL IS NULL);", new { SubCode = subCode });
 
             decimal loadsInvoiced = await conn.ExecuteScalarAsync<decimal>(@"
                 SELECT COALESCE(SUM(SINVTOTAL), 0)
                 FROM loadcons
                 WHERE SUBCODE = @SubCode
                   AND SINVOICED = 'Y'
-                  AND CANCEL != 'Y';", new { SubCode = subCode });
+                  AND (CANCEL != 'Y' OR CANCEL IS NULL);", new { SubCode = subCode });
 
             // 4. Fetch Eligible Loads Query
             var linkedLoadNos = jsonLinkedLoads.Keys.ToList();
