@@ -185,11 +185,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             if (toDate.HasValue)
             {
-                whereClauses.Add("sr.CREATEDATE <= @ToDate");
-                // ToDate is cut to midnight, so if CREATEDATE holds a time of day, rows created
-                // later on the end date fall outside the range. For example, toDate=2024-03-10
-                // keeps 10:00 on the 9th but drops 10:00 on the 10th.
-                parameters.Add("ToDate", toDate.Value.Date);
+                whereClauses.Add("sr.CREATEDATE < @ToDate");
+                // ToDate is moved to midnight after the end date, so rows created at any time of
+                // day on the end date fall inside the range. For example, toDate=2024-03-10
+                // keeps 10:00 on the 9th and 10:00 on the 10th.
+                parameters.Add("ToDate", toDate.Value.Date.AddDays(1));
             }
 
             // Only fixed clause text is joined into the SQL. Every user value goes in through a
