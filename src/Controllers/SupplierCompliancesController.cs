@@ -223,7 +223,7 @@ public class SupplierCompliancesController : ControllerBase
                 FROM subslelgalgroups g
                 LEFT JOIN subslegalinformation sli ON sli.SLGNUMBER = g.SLGNUMBER AND TRIM(sli.SUBCODE) = @Code
                 LEFT JOIN scancssubs sc ON sc.SCANTYPE = g.SLGNUMBER AND TRIM(sc.SUBCODE) = @Code AND sc.LINKNO = sli.SLINUMBER
-                ORDER BY g.COMPULSARY DESC, g.SGLDESC ASC, sli.CAPTUREDATE DESC;";
+                ORDER BY g.COMPULSARY DESC, g.SGLDESC ASC, sli.CAPTUREDATE DESC, sc.AUTONO DESC;";
                 
         var rawResults = (await connection.QueryAsync<dynamic>(complianceSql, new { Code = subCode.Trim() })).ToList();
 
