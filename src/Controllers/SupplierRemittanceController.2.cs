@@ -246,7 +246,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                           AND COALESCE(a.FULLPAID, 'N') != 'Y'
                           AND (
                               COALESCE(a.BALANCEDUE, 0) > 0.005
-                              OR (COALESCE(a.CREDITAMOUNT, 0) + COALESCE(a.DEBITAMOUNT, 0) + COALESCE(a.SUBTOTAL, 0) - COALESCE(a.PAYAMOUNT, 0)) > 0.005
+                              OR (COALESCE(NULLIF(a.CREDITAMOUNT, 0), NULLIF(a.DEBITAMOUNT, 0), COALESCE(a.SUBTOTAL, 0) + COALESCE(a.VATAMOUNT, 0)) - COALESCE(a.PAYAMOUNT, 0)) > 0.005
                           )
                           AND (
                               (a.duedate IS NOT NULL AND a.duedate > '1900-01-01' AND a.duedate <= @DueDate)
