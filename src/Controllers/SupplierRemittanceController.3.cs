@@ -137,6 +137,17 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 if (selectedIds.Count > 0)
                 {
+                    var takenCount = await conn.ExecuteScalarAsync<int>(@"
+                        SELECT COUNT(*) FROM audittrans 
+                        WHERE AUTONO IN @SelectedIds AND COALESCE(REMITTANCENO, 0) NOT IN (0, @RemitNo) FOR UPDATE;",
+                        new { RemitNo = remitNo, SelectedIds = selectedIds }, tx);
+
+                    if (takenCount > 0)
+                    {
+                        tx.Rollback();
+                        return BadRequest(new { Error = "One or more selected lines already belong to another remittance." });
+                    }
+
                     await conn.ExecuteAsync(@"
                         UPDATE audittrans 
                         SET REMITTANCENO = 0, TPAYAMOUNT = 0 
