@@ -235,11 +235,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             if (toDate.HasValue)
             {
-                // Only the date part is bound. If CREATEDATE holds a time of day, rows created
-                // after midnight on toDate are left out. For example, toDate 2024-03-05 excludes a
-                // row at 2024-03-05 09:00.
-                filterClauses.Add("sr.CREATEDATE <= @ToDate");
-                parameters.Add("ToDate", toDate.Value.Date);
+                // The bound is the start of the day after toDate, so rows created at any time
+                // on toDate are included. For example, toDate 2024-03-05 includes a row at
+                // 2024-03-05 09:00.
+                filterClauses.Add("sr.CREATEDATE < @ToDate");
+                parameters.Add("ToDate", toDate.Value.Date.AddDays(1));
             }
 
             // Every clause is a fixed SQL fragment, and user values reach the query only as
