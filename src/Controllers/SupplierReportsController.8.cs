@@ -190,7 +190,7 @@ public partial class SupplierReportsController : ControllerBase
                                 THEN (COALESCE(a.CREDITAMOUNT, 0) - COALESCE(a.DEBITAMOUNT, 0))
                                 WHEN a.TRANTYPE IN ('CI', 'CD') THEN (COALESCE(a.SUBTOTAL, 0) + COALESCE(a.VATAMOUNT, 0))
                                 WHEN a.TRANTYPE IN ('CC', 'CE', 'CP', 'CZ', 'CB', 'DB', 'DZ') THEN -(COALESCE(a.SUBTOTAL, 0) + COALESCE(a.VATAMOUNT, 0))
-                                ELSE 0 
+                                ELSE -(COALESCE(a.SUBTOTAL, 0) + COALESCE(a.VATAMOUNT, 0))
                             END
                         ), 0) AS AuditOpening
                     FROM audittrans a
@@ -200,14 +200,17 @@ public partial class SupplierReportsController : ControllerBase
             decimal auditOpening = await connection.ExecuteScalarAsync<decimal>(auditOpeningSql, ledgerParams);
 
             // In unalltrans the sign is taken as debit minus credit, the reverse of audittrans.
-            // With no debit or credit, the subtotal alone is used.
+            // With no debit or credit, subtotal plus VAT is used with the same sign as the detail
+            // lines, and the subtotal alone when that sum is zero.
             string unallOpeningSql = $@"
                     SELECT 
                         COALESCE(SUM(
                             CASE 
                                 WHEN (COALESCE(u.DEBITAMOUNT, 0) + COALESCE(u.CREDITAMOUNT, 0)) != 0 
                                 THEN (COALESCE(u.DEBITAMOUNT, 0) - COALESCE(u.CREDITAMOUNT, 0))
-                                ELSE COALESCE(u.SUBTOTAL, 0)
+                                WHEN (COALESCE(u.SUBTOTAL, 0) + COALESCE(u.VATAMOUNT, 0)) = 0 THEN COALESCE(u.SUBTOTAL, 0)
+                                WHEN u.TRANTYPE IN ('CI', 'CD') THEN -(COALESCE(u.SUBTOTAL, 0) + COALESCE(u.VATAMOUNT, 0))
+                                ELSE (COALESCE(u.SUBTOTAL, 0) + COALESCE(u.VATAMOUNT, 0))
                             END
                         ), 0) AS UnallOpening
                     FROM unalltrans u
