@@ -86,11 +86,17 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 var cleanSupplier = request.Supplier.Trim();
                 var cleanAccount = request.DieselAccount.Trim();
 
+                if (connection.State != System.Data.ConnectionState.Open)
+                {
+                    connection.Open();
+                }
+                using var transaction = connection.BeginTransaction();
+
                 // 1. If OldSupplier and OldDieselAccount are given, delete the old record first (to support editing)
                 if (!string.IsNullOrWhiteSpace(request.OldSupplier) && !string.IsNullOrWhiteSpace(request.OldDieselAccount))
                 {
-                    // The delete and the insert run as separate statements with no transaction
-                    // between them. If the insert fails, the old line is already gone.
+                    // The delete and the insert run in one transaction, so if the insert fails
+                    // the old line is kept.
                     const string deleteSql = @"
                         DELETE FROM subsowndiesel 
                         WHERE TRIM(crnumber) = @Code AND TRIM(supplier) = @OldSupplier AND TRIM(dieselaccount) = @OldAccount;";
@@ -100,7 +106,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         Code = cleanCode,
                         OldSupplier = request.OldSupplier.Trim(),
                         OldAccount = request.OldDieselAccount.Trim()
-                    });
+                    }, transaction);
                 }
 
                 // 2. Upsert the new/updated record
@@ -115,7 +121,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     CrNumber = cleanCode,
                     Supplier = cleanSupplier,
                     DieselAccount = cleanAccount
-                });
+                }, transaction);
+
+                transaction.Commit();
 
                 // The entity key joins code and supplier, e.g. code "AB1" and supplier "S9" give
                 // "AB1_S9". Two accounts under one supplier therefore share the same audit key.
