@@ -1,3 +1,4 @@
+using System.Data;
 using Dapper;
 using MySqlConnector;
 using Microsoft.AspNetCore.Authorization;
@@ -274,15 +275,17 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // Runs after any approval-table writes. If it fails, those writes stay in place
                 // because each statement runs on its own.
-                await conn.ExecuteAsync(updateSql, parameters);
+                if (conn.State != ConnectionState.Open) conn.Open();
+                using var tx = conn.BeginTransaction();
+                await conn.ExecuteAsync(updateSql, parameters, tx);
 
                 // Update Linked Age Groups
                 if (request.LinkedAgeGroupIds != null)
                 {
                     // A null list leaves existing links untouched. An empty list removes them all.
-                    await conn.ExecuteAsync("DELETE FROM supplier_age_analysis_links WHERE crnumber = @Code", new { Code = code });
+                    await conn.ExecuteAsync("DELETE FROM supplier_age_analysis_links WHERE crnumber = @Code", new { Code = code }, tx);
                     // sublinkgroup is rebuilt from the same IDs so both link tables stay in step.
-                    await conn.ExecuteAsync("DELETE FROM sublinkgroup WHERE crnumber = @Code", new { Code = code });
+                    await conn.ExecuteAsync("DELETE FROM sublinkgroup WHERE crnumber = @Code", new { Code = code }, tx);
                     // Distinct stops the same group from being inserted twice into
                     // supplier_age_analysis_links.
                     foreach (var grpId in request.LinkedAgeGroupIds.Distinct())
@@ -292,14 +295,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         string linkSql = @"
                             INSERT INTO supplier_age_analysis_links (crnumber, group_id, is_default, linked_at, linked_by)
                             VALUES (@CrNumber, @GroupId, @IsDefault, NOW(), @LinkedBy);";
-                        await conn.ExecuteAsync(linkSql, new { CrNumber = code, GroupId = grpId, IsDefault = isDefault ? 1 : 0, LinkedBy = actor });
+                        await conn.ExecuteAsync(linkSql, new { CrNumber = code, GroupId = grpId, IsDefault = isDefault ? 1 : 0, LinkedBy = actor }, tx);
 
                         // INSERT IGNORE skips rows that would break a unique key instead of
                         // failing the request.
                         string supLinkSql = @"
                             INSERT IGNORE INTO sublinkgroup (crnumber, groupno)
                             VALUES (@CrNumber, @GroupNo);";
-                        await conn.ExecuteAsync(supLinkSql, new { CrNumber = code, GroupNo = grpId });
+                        await conn.ExecuteAsync(supLinkSql, new { CrNumber = code, GroupNo = grpId }, tx);
                     }
                 }
 
@@ -308,7 +311,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     // As with groups, null keeps the stored e-mails and an empty list deletes
                     // them. Blank addresses are dropped rather than saved.
-                    await conn.ExecuteAsync("DELETE FROM subsemail WHERE TRIM(SUBCODE) = @Code", new { Code = code });
+                    await conn.ExecuteAsync("DELETE FROM subsemail WHERE TRIM(SUBCODE) = @Code", new { Code = code }, tx);
                     foreach (var mail in request.Emails.Where(e => !string.IsNullOrWhiteSpace(e.MailAddress)))
                     {
                         // A zero or negative mail type is saved as 1.
@@ -322,7 +325,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             MailType = mailTypeVal,
                             MailName = mail.MailName?.Trim() ?? string.Empty,
                             MailAddress = mail.MailAddress.Trim()
-                        });
+                        }, tx);
                     }
                 }
 
@@ -333,8 +336,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     string webAccessSql = @"
                         UPDATE subgeneralinfo SET subwebaccess = @SubWebAccess 
                         WHERE TRIM(CRNUMBER) = @Code;";
-                    await conn.ExecuteAsync(webAccessSql, new { SubWebAccess = webAccessVal, Code = code });
+                    await conn.ExecuteAsync(webAccessSql, new { SubWebAccess = webAccessVal, Code = code }, tx);
                 }
+                tx.Commit();
 
                 // The label follows the requested SubTypes: 0 is a subcontractor, anything else a
                 // supplier.
@@ -344,8 +348,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (Exception ex)
             {
-                // The exception message is returned to the caller. Writes made before the failure
-                // are not undone.
+                // The exception message is returned to the caller. Approval-table writes made
+                // before the failure are not undone.
                 return StatusCode(500, new { message = "Failed to update supplier: " + ex.Message });
             }
         }
