@@ -63,13 +63,15 @@ public partial class SuppliersController : ControllerBase
         try
         {
             using var connection = _dbConnectionFactory.CreateConnection();
+            if (connection.State != System.Data.ConnectionState.Open) connection.Open();
+            using var transaction = connection.BeginTransaction();
 
             // Remove existing linked age analysis groups and legacy age analysis group links
-            await connection.ExecuteAsync("DELETE FROM supplier_age_analysis_links WHERE crnumber = @Code", new { Code = cleanCode });
+            await connection.ExecuteAsync("DELETE FROM supplier_age_analysis_links WHERE crnumber = @Code", new { Code = cleanCode }, transaction);
             // This is a full replace, not a merge. Every existing link in both the current and the
             // legacy table is removed first, so any group left out of the request ends up
             // unlinked.
-            await connection.ExecuteAsync("DELETE FROM sublinkgroup WHERE crnumber = @Code", new { Code = cleanCode });
+            await connection.ExecuteAsync("DELETE FROM sublinkgroup WHERE crnumber = @Code", new { Code = cleanCode }, transaction);
 
             // A missing body gives an empty list, so a PUT without a request clears all links for
             // the supplier.
@@ -100,7 +102,7 @@ public partial class SuppliersController : ControllerBase
                         GroupId = groupId,
                         IsDefault = isDefault ? 1 : 0,
                         LinkedBy = currentUserCode
-                    });
+                    }, transaction);
 
                     // Link to legacy sublinkgroup (groupno = integer group id)
                     const string legacyLinkSql = @"
@@ -113,9 +115,11 @@ public partial class SuppliersController : ControllerBase
                     {
                         CrNumber = cleanCode,
                         GroupNo = groupId
-                    });
+                    }, transaction);
                 }
             }
+
+            transaction.Commit();
 
             // The linked count comes from the normalized list before Distinct, so duplicate ids in
             // the request are counted.
