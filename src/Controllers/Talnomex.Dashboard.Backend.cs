@@ -309,7 +309,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         END AS AmountIncl
                     FROM audittrans a
                     LEFT JOIN loadcons l ON (a.LOADDIESELORDER > 0 AND a.LOADDIESELORDER = l.LOADCONNO)
-                                         OR (a.LOADDIESELORDER = 0 AND a.TRANNO = l.CINVOICENO)
+                                         OR (a.LOADDIESELORDER = 0 AND l.LOADCONNO = (
+                                                SELECT MIN(l2.LOADCONNO) FROM loadcons l2
+                                                WHERE l2.CINVOICENO = a.TRANNO))
                     LEFT JOIN contracts ct ON l.CONTRACTNO = ct.CONTRACTNO
                     LEFT JOIN commodities cm ON COALESCE(l.COMMODITIESNO, ct.COMMODITIESNO) = cm.NO
                     LEFT JOIN clients c ON a.ACCOUNT = c.DEB_CODE

@@ -257,9 +257,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // example 1000 invoiced - 200 credited + 50 debited = 850. AmountIncl falls back
                 // to SUBTOTAL+VATAMOUNT; if either part is NULL that sum is NULL too, and the
                 // value becomes 0. Loads are joined by load number when LOADDIESELORDER > 0,
-                // otherwise by invoice number. Each matching load gives its own output row. Rows
-                // without a load get RegNo 'UNASSIGNED', and the ORDER BY uses the same expression
-                // as the grouping key below.
+                // otherwise by invoice number to the lowest load number on that invoice, so each
+                // transaction gives one output row. Rows without a load get RegNo 'UNASSIGNED',
+                // and the ORDER BY uses the same expression as the grouping key below.
                 var query = $@"
                     SELECT 
                         a.AUTONO AS AutoNo,
@@ -299,7 +299,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         END AS AmountIncl
                     FROM audittrans a
                     LEFT JOIN loadcons l ON (a.LOADDIESELORDER > 0 AND a.LOADDIESELORDER = l.LOADCONNO)
-                                         OR (a.LOADDIESELORDER = 0 AND a.TRANNO = l.CINVOICENO)
+                                         OR (a.LOADDIESELORDER = 0 AND l.LOADCONNO = (
+                                                SELECT MIN(l2.LOADCONNO) FROM loadcons l2
+                                                WHERE l2.CINVOICENO = a.TRANNO))
                     LEFT JOIN contracts ct ON l.CONTRACTNO = ct.CONTRACTNO
                     LEFT JOIN commodities cm ON COALESCE(l.COMMODITIESNO, ct.COMMODITIESNO) = cm.NO
                     LEFT JOIN clients c ON a.ACCOUNT = c.DEB_CODE

@@ -87,4 +87,26 @@ public class ReportsAndDiscoveryTests(TestApp app)
         Assert.Equal(2, store.GetProperty("storeNo").GetInt32());
         Assert.Equal(25m, store.GetProperty("totalQuantity").GetDecimal());
     }
+
+    [Fact]
+    public async Task Stores_sales_analysis_counts_an_invoice_of_several_loads_once()
+    {
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync("DELETE FROM audittrans; DELETE FROM loadcons; DELETE FROM contracts; DELETE FROM commodities; DELETE FROM clients;");
+            await db.ExecuteAsync(@"INSERT INTO commodities (NO, NAME, ITEMCODE, STORE) VALUES (7, 'Maize', 'MZ', 2);
+                INSERT INTO contracts (CONTRACTNO, COMMODITIESNO) VALUES (61, 7);
+                INSERT INTO clients (DEB_CODE, DEB_NAME) VALUES ('CL1', 'Client One');
+                INSERT INTO loadcons (LOADCONNO, CONTRACTNO, REGNO, CANCEL, CINVOICENO) VALUES (811, 61, 'ABC123', 'N', 'MI1'), (812, 61, 'DEF456', 'N', 'MI1');
+                INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, LOADDIESELORDER, QTY, SUBTOTAL, VATAMOUNT, DEBITAMOUNT, CREDITAMOUNT) VALUES
+                    ('DI', 'MI1', 'CL1', '2026-05-10', 202605, 0, 60, 6000, 900, 6900, NULL);");
+        }
+
+        var report = JsonDocument.Parse(await app.CreateClient().GetStringAsync("/api/reports/stores-sales-analysis?periodFrom=202605")).RootElement;
+
+        var summary = report.GetProperty("summary");
+        Assert.Equal(1, summary.GetProperty("invoiceCount").GetInt32());
+        Assert.Equal(6900m, summary.GetProperty("netSalesAmountIncl").GetDecimal());
+        Assert.Equal(60m, report.GetProperty("stores")[0].GetProperty("totalQuantity").GetDecimal());
+    }
 }
