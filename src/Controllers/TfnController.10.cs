@@ -27,10 +27,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // ================================================================
             // Access control: Check workemail.access_tfn_balance_diesel / access_tfn_balance_washbay
             // ================================================================
-            string? userCode = Request.Headers["X-User-Code"].FirstOrDefault();
-            if (string.IsNullOrWhiteSpace(userCode))
+            string? userCode = User?.FindFirst("slncode")?.Value ?? User?.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? User?.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value;
+            if (string.IsNullOrWhiteSpace(userCode) && User?.Identity?.IsAuthenticated != true)
             {
-                userCode = User?.FindFirst("slncode")?.Value ?? User?.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
+                userCode = Request.Headers["X-User-Code"].FirstOrDefault();
             }
             if (!string.IsNullOrWhiteSpace(userCode) && !string.IsNullOrWhiteSpace(module))
             {

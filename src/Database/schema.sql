@@ -4462,7 +4462,7 @@ ALTER TABLE diesel_depots ADD COLUMN IF NOT EXISTS tfndepotcode VARCHAR(20) NULL
     ADD COLUMN IF NOT EXISTS xfuelssuppliers VARCHAR(20) NULL, ADD COLUMN IF NOT EXISTS tfflsupplier VARCHAR(20) NULL,
     ADD COLUMN IF NOT EXISTS tungstenonlinelink VARCHAR(1) NULL, ADD COLUMN IF NOT EXISTS tungstenDepot VARCHAR(20) NULL,
     ADD COLUMN IF NOT EXISTS tungstenSupplier VARCHAR(20) NULL, ADD COLUMN IF NOT EXISTS tugstensupplier VARCHAR(20) NULL;
-ALTER TABLE workemail ADD COLUMN IF NOT EXISTS access_tfn_balance_diesel INT NULL, ADD COLUMN IF NOT EXISTS access_tfn_balance_washbay INT NULL;
+ALTER TABLE workemail ADD COLUMN IF NOT EXISTS access_tfn_balance_diesel INT NULL, ADD COLUMN IF NOT EXISTS access_tfn_balance_washbay INT NULL, ADD COLUMN IF NOT EXISTS WORKEMAIL VARCHAR(255) NULL;
 ALTER TABLE washbay_depots ADD COLUMN IF NOT EXISTS tfn_supplier VARCHAR(20) NULL;
 ALTER TABLE supplierapiaccessinfo ADD COLUMN IF NOT EXISTS suppliercode VARCHAR(20) NULL;
 -- end area: fuel-tfn-pulls
