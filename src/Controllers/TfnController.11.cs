@@ -67,7 +67,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                       dbAccount;
             string resolvedApiVersion = !string.IsNullOrWhiteSpace(apiVersion) ? apiVersion.Trim() : "3";
 
-            if (string.IsNullOrWhiteSpace(resolvedUser) || string.IsNullOrWhiteSpace(resolvedPass))
+            if (!isTrustedHost || string.IsNullOrWhiteSpace(resolvedUser) || string.IsNullOrWhiteSpace(resolvedPass))
             {
                 return BadRequest(new { message = "TFN API credentials are not configured or an untrusted target host was specified." });
             }
