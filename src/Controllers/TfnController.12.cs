@@ -300,7 +300,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 {
                                     if (item.TryGetProperty(k, out var val))
                                     {
-                                        return val.GetString() ?? val.ToString();
+                                        return val.ValueKind == JsonValueKind.String ? (val.GetString() ?? "") : val.ToString();
                                     }
                                 }
                                 return defaultValue;
@@ -371,14 +371,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                     {
                                         if (uo.TryGetProperty("OrderNumber", out var uoOrderNo) || uo.TryGetProperty("orderNumber", out uoOrderNo))
                                         {
-                                            utilisedOrderNo = uoOrderNo.GetString() ?? uoOrderNo.ToString();
+                                            utilisedOrderNo = uoOrderNo.ValueKind == JsonValueKind.String ? (uoOrderNo.GetString() ?? "") : uoOrderNo.ToString();
                                         }
                                         if (uo.TryGetProperty("CustomerReferences", out var uoCustRef) ||
                                             uo.TryGetProperty("customerReferences", out uoCustRef) ||
                                             uo.TryGetProperty("CustomerReference", out uoCustRef) ||
                                             uo.TryGetProperty("customerReference", out uoCustRef))
                                         {
-                                            customerReference = uoCustRef.GetString() ?? uoCustRef.ToString();
+                                            customerReference = uoCustRef.ValueKind == JsonValueKind.String ? (uoCustRef.GetString() ?? "") : uoCustRef.ToString();
                                         }
                                         if (!string.IsNullOrWhiteSpace(utilisedOrderNo) || !string.IsNullOrWhiteSpace(customerReference))
                                         {
