@@ -339,14 +339,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
             TfnOnboardingService.UpdateSyncProgress("running", currentIndex, totalTransactions, "Merging orders with historical transactions", resolvedCustomerNumber);
             var historicalTransactions = historicalTransactionsResult.Transactions;
 
-            // Only the first utilised order of each transaction is used as the key. If two
-            // transactions share that order number (ignoring case), ToDictionary throws.
+            // Only the first utilised order of each transaction is used as the key. Transactions
+            // sharing that order number (ignoring case) produce a single entry.
             var historicalSourceByOrderNo = historicalTransactions
                 .Where(tx => !string.IsNullOrWhiteSpace(tx.UtilisedOrders?.FirstOrDefault()?.OrderNumber))
-                .ToDictionary(tx => tx.UtilisedOrders.First().OrderNumber, tx => "OpenOrHistory", StringComparer.OrdinalIgnoreCase);
+                .GroupBy(tx => tx.UtilisedOrders.First().OrderNumber, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => "OpenOrHistory", StringComparer.OrdinalIgnoreCase);
 
-            // The open-order list passed to the merge starts empty.
-            List<TfnOnboardingOrderItemRequest> todayOpenOrdersForMerge = new List<TfnOnboardingOrderItemRequest>();
+            // The open-order list passed to the merge is the ordered order list.
+            List<TfnOnboardingOrderItemRequest> todayOpenOrdersForMerge = new List<TfnOnboardingOrderItemRequest>(orderedOrders);
             var mergedSourceByOrderNo = historicalSourceByOrderNo;
             
             var mergedResult = await TfnOnboardingService.MergeHistoricalAndOpenOrdersAsync(
