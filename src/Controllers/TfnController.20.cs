@@ -95,6 +95,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     t.tfnorderno,
                     t.tfnpushed,
                     t.tfnerrormsg,
+                    t.CRE_INVNO,
+                    t.tfnvirtualcardnumber,
                     t.INVOICED,
                     d.DEPOTNAME AS DepotName,
                     d.tfnonlinelink AS TfnOnlineLink,
@@ -142,6 +144,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 : defaultHost;
 
             bool isTrustedHost = IsTrustedTfnHost(targetHost, defaultHost);
+            if (!isTrustedHost)
+                return BadRequest(new ApiResponse<string>("The specified target host is not a recognised TFN host."));
 
             var user = !string.IsNullOrWhiteSpace(username) 
                 ? username.Trim() 
