@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Dapper;
 using Talnomex.Dashboard.Backend.Data;
 using Talnomex.Dashboard.Backend.Services;
@@ -7,11 +8,25 @@ namespace Talnomex.Dashboard.Backend.Controllers
 {
     public partial class TfnController : ControllerBase
     {
+        private static readonly ConcurrentDictionary<string, SemaphoreSlim> _tfnPushLocks =
+            new ConcurrentDictionary<string, SemaphoreSlim>(StringComparer.OrdinalIgnoreCase);
+
+        private sealed class TfnPushLockReleaser : IDisposable
+        {
+            private readonly SemaphoreSlim _semaphore;
+            public TfnPushLockReleaser(SemaphoreSlim semaphore) => _semaphore = semaphore;
+            public void Dispose() => _semaphore.Release();
+        }
+
         [HttpPost("push/{orderNo}")]
         public async Task<IActionResult> PushOrder(string orderNo)
         {
             if (string.IsNullOrWhiteSpace(orderNo))
                 return BadRequest(new { error = "Order number is required." });
+
+            var pushLock = _tfnPushLocks.GetOrAdd(orderNo.Trim(), _ => new SemaphoreSlim(1, 1));
+            await pushLock.WaitAsync();
+            using var pushLockReleaser = new TfnPushLockReleaser(pushLock);
 
             using var connection = _dbConnectionFactory.CreateConnection();
 
@@ -47,8 +62,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             // Either a stored CRE_INVNO or a stored tfnorderno counts as already sent, so a
             // repeated push returns the stored number instead of creating a second external order.
-            // The check and the later update are separate statements, so two concurrent calls can
-            // both pass it.
+            // The check and the later update are separate statements, so calls for the same order
+            // are serialised by the per-order lock taken above.
             if (!string.IsNullOrWhiteSpace(existingCreInvNo) || !string.IsNullOrWhiteSpace(existingTfnOrderNo))
             {
                 // The TFN order number is preferred; CRE_INVNO is the fallback because a
