@@ -1,3 +1,4 @@
+using System.Data;
 using Dapper;
 using Microsoft.AspNetCore.Mvc;
 using Talnomex.Dashboard.Backend.Database;
@@ -26,16 +27,20 @@ public partial class TollsController : ControllerBase
             string invoiceNo = $"INV{orderNo:D6}";
             try
             {
+                if (connection.State != ConnectionState.Open)
+                    connection.Open();
+                using var tx = connection.BeginTransaction();
                 var tranTypeVal = await connection.QueryFirstOrDefaultAsync<dynamic>("""
-                        SELECT Prefix, Suffix FROM invoicenumber WHERE TranType = 'TOLL' LIMIT 1;
-                    """);
+                        SELECT Prefix, Suffix FROM invoicenumber WHERE TranType = 'TOLL' LIMIT 1 FOR UPDATE;
+                    """, transaction: tx);
                 if (tranTypeVal != null)
                 {
                     int newSuffix = Convert.ToInt32(tranTypeVal.Suffix) + 1;
                     string prefix = (string)tranTypeVal.Prefix ?? "TL";
                     await connection.ExecuteAsync("""
                             UPDATE invoicenumber SET Suffix = @Suffix WHERE TranType = 'TOLL';
-                        """, new { Suffix = newSuffix });
+                        """, new { Suffix = newSuffix }, tx);
+                    tx.Commit();
                     invoiceNo = $"{prefix}{newSuffix:D6}";
                 }
             }
