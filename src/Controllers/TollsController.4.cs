@@ -190,15 +190,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     catch { }
 
                     // Falls back to last month, this month and next month when the month-end row
-                    // is missing, has null periods or the query failed. The plain -1 and +1 on
-                    // yyyyMM do not roll the year, so in January 202501 the list is 202500,
-                    // 202501, 202502.
+                    // is missing, has null periods or the query failed. The year rolls over,
+                    // so in January 202501 the list is 202412, 202501, 202502.
                     if (periods.Count == 0)
                     {
                         int today = int.Parse(DateTime.Today.ToString("yyyyMM"));
-                        periods.Add(today - 1);
+                        periods.Add(int.Parse(DateTime.Today.AddMonths(-1).ToString("yyyyMM")));
                         periods.Add(today);
-                        periods.Add(today + 1);
+                        periods.Add(int.Parse(DateTime.Today.AddMonths(1).ToString("yyyyMM")));
                     }
 
                     return Ok(new TollAllLookupsResponse
