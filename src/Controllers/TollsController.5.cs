@@ -28,6 +28,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 using var connection = _dbConnectionFactory.CreateConnection();
                 
                 // Generate a timestamp-based code when none is provided
+                bool generatedCode = string.IsNullOrWhiteSpace(request.MerchantNo);
                 string merchantNo = string.IsNullOrWhiteSpace(request.MerchantNo) 
                     ? "TM" + DateTime.UtcNow.ToString("yyMMddHHmmss") 
                     : request.MerchantNo.Trim();
@@ -39,11 +40,28 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     VALUES (@MerchantNo, @MerchantName)
                     ON DUPLICATE KEY UPDATE merchantname = @MerchantName;";
 
-                await connection.ExecuteAsync(insertQuery, new
+                // A generated code never overwrites an existing merchant; if it is taken, a new
+                // code is generated in the next second.
+                while (generatedCode && await connection.ExecuteAsync(@"
+                    INSERT IGNORE INTO tollmerchant (merchantno, merchantname)
+                    VALUES (@MerchantNo, @MerchantName);", new
                 {
                     MerchantNo = merchantNo,
                     MerchantName = request.MerchantName.Trim()
-                });
+                }) == 0)
+                {
+                    await Task.Delay(1000);
+                    merchantNo = "TM" + DateTime.UtcNow.ToString("yyMMddHHmmss");
+                }
+
+                if (!generatedCode)
+                {
+                    await connection.ExecuteAsync(insertQuery, new
+                    {
+                        MerchantNo = merchantNo,
+                        MerchantName = request.MerchantName.Trim()
+                    });
+                }
 
                 // The returned code is the one actually stored, either the generated or the
                 // trimmed supplied one, so callers should keep it for later updates and deletes.
