@@ -87,9 +87,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
             if (!string.IsNullOrWhiteSpace(userCode) && !userCode.Equals("all", StringComparison.OrdinalIgnoreCase))
             {
                 // A load belongs to a user by its own user code, or by its controller only when
-                // the user code is null or empty. This matches the fallback used for the displayed
-                // user code. The untrimmed column is compared against the trimmed input, though.
-                conditions.Add("(l.USERCODE = @UserCode OR (COALESCE(l.USERCODE, '') = '' AND l.CONTROLLER = @UserCode))");
+                // the user code is null or blank, else to 'SYSTEM'. This matches the fallback used
+                // for the displayed user code, compared against the trimmed input.
+                conditions.Add("COALESCE(NULLIF(TRIM(l.USERCODE), ''), NULLIF(TRIM(l.CONTROLLER), ''), 'SYSTEM') = @UserCode");
                 parameters.Add("UserCode", userCode.Trim());
             }
 
