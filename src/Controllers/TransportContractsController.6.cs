@@ -163,10 +163,9 @@ public partial class TransportContractsController : ControllerBase
 
             // 2. Persist Multi-Route Lines (transport_contract_lines)
             var linesToInsert = new List<ContractLineDto>();
-            // This calls Equals directly on ContractType, so a null ContractType throws here even
-            // though the insert above defaulted it to "SINGLE". That exception rolls back the
-            // whole create.
-            if (request.ContractType.Equals("MULTI", StringComparison.OrdinalIgnoreCase))
+            // A null ContractType is treated as "SINGLE", matching the default used by the insert
+            // above.
+            if ((request.ContractType ?? "SINGLE").Equals("MULTI", StringComparison.OrdinalIgnoreCase))
             {
                 if (request.Lines != null && request.Lines.Any())
                 {
@@ -385,9 +384,9 @@ public partial class TransportContractsController : ControllerBase
             await connection.ExecuteAsync("DELETE FROM transport_contract_lines WHERE contractno = @ContractNo;", new { ContractNo = contractNo }, transaction);
 
             var linesToInsert = new List<ContractLineDto>();
-            // A null ContractType throws here after the master update, and the catch rolls back
-            // the update.
-            if (request.ContractType.Equals("MULTI", StringComparison.OrdinalIgnoreCase))
+            // A null ContractType is treated as "SINGLE", matching the default used by the master
+            // update.
+            if ((request.ContractType ?? "SINGLE").Equals("MULTI", StringComparison.OrdinalIgnoreCase))
             {
                 if (request.Lines != null && request.Lines.Any())
                 {
@@ -617,12 +616,15 @@ public partial class TransportContractsController : ControllerBase
         try
         {
             string deleteSql = "DELETE FROM contracts WHERE CONTRACTNO = @ContractNo;";
-            // Only the contracts row is removed here. Lines and price rows for this number are not
-            // deleted by this method.
+            // The contracts row is removed first. Lines and price rows for this number are
+            // deleted once the contract is known to exist.
             int rows = await connection.ExecuteAsync(deleteSql, new { ContractNo = contractNo });
 
             if (rows == 0)
                 return NotFound(new { error = $"Contract #{contractNo} not found." });
+
+            await connection.ExecuteAsync("DELETE FROM transport_contract_lines WHERE contractno = @ContractNo;", new { ContractNo = contractNo });
+            await connection.ExecuteAsync("DELETE FROM contract_price_list WHERE CONTRACTNO = @ContractNo;", new { ContractNo = contractNo });
 
             // Fetch transport_contract ID for clean history closure/deletion
             var tcId = await connection.QueryFirstOrDefaultAsync<int?>(
@@ -630,7 +632,7 @@ public partial class TransportContractsController : ControllerBase
                 new { ContractNo = contractNo });
 
             // transport_contract is looked up by the same contract number. When it has no row,
-            // only the contracts row is deleted.
+            // only the contracts row and its lines and price rows are deleted.
             if (tcId != null)
             {
                 // Delete future contract overrides in this series

@@ -101,4 +101,20 @@ public class TransportContractsTests(TestApp app)
         await using var check = app.Db();
         Assert.Equal("UN1759", await check.ExecuteScalarAsync<string>("SELECT UNITNUMBER FROM commodities WHERE NAME = 'Chrome Ore'"));
     }
+
+    [Fact]
+    public async Task A_deleted_contract_leaves_no_route_lines_or_prices_under_its_number()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM contracts WHERE CONTRACTNO = 7302; DELETE FROM contract_price_list WHERE CONTRACTNO = 7302; DELETE FROM transport_contract_lines WHERE contractno = 7302;");
+        var client = app.CreateClient();
+        (await client.PostAsJsonAsync(Base, new
+        {
+            contractNo = 7302, contractName = "Chrome Haul", debCode = "TCX01", contractType = "MULTI", costPrice = 300, effectiveDate = "2026-01-01",
+            lines = new[] { new { lineName = "Pit 1", costPrice = 300m }, new { lineName = "Pit 2", costPrice = 320m } }
+        })).EnsureSuccessStatusCode();
+        (await client.DeleteAsync($"{Base}/7302")).EnsureSuccessStatusCode();
+        await using var check = app.Db();
+        Assert.Equal(0, await check.ExecuteScalarAsync<int>("SELECT (SELECT COUNT(*) FROM transport_contract_lines WHERE contractno = 7302) + (SELECT COUNT(*) FROM contract_price_list WHERE CONTRACTNO = 7302)"));
+    }
 }
