@@ -177,20 +177,25 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }
                 else
                 {
-                    // The full credit amount is added to every load on the invoice, not a per-load
-                    // share. With three loads, each load's CCREDITAMOUNT grows by the whole
-                    // creditTotal.
+                    // The credit total is split evenly over the invoice's loads; the last load takes
+                    // any rounding remainder so the load amounts add up to the credit total.
                     string applyCreditSql = @"
                         UPDATE loadcons 
                         SET CCREDIT = 'Y',
                             CCREDITDATE = @CreditDate,
                             CCREDITAMOUNT = COALESCE(CCREDITAMOUNT, 0) + @CreditPortion
-                        WHERE CINVOICENO = @InvoiceNo;";
-                    await conn.ExecuteAsync(applyCreditSql, new { 
-                        CreditDate = creditDate,
-                        CreditPortion = creditTotal,
-                        InvoiceNo = request.InvoiceNo 
-                    }, tran);
+                        WHERE CINVOICENO = @InvoiceNo AND LOADCONNO = @LoadNo;";
+                    decimal creditPortion = affectedLoads.Count > 0 ? Math.Round(creditTotal / affectedLoads.Count, 2) : 0m;
+                    for (int i = 0; i < affectedLoads.Count; i++)
+                    {
+                        int loadNo = Convert.ToInt32(affectedLoads[i].LOADCONNO);
+                        await conn.ExecuteAsync(applyCreditSql, new { 
+                            CreditDate = creditDate,
+                            CreditPortion = i == affectedLoads.Count - 1 ? creditTotal - creditPortion * (affectedLoads.Count - 1) : creditPortion,
+                            InvoiceNo = request.InvoiceNo,
+                            LoadNo = loadNo
+                        }, tran);
+                    }
                 }
 
                 // 7. Update accumulated multiloadinvoices fields

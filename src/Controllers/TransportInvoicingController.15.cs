@@ -82,13 +82,21 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 string debitDocNo = await GetNextDocNumberAsync(conn, tran!, "DDN", "DN");
 
+                // The debit total is split evenly over the invoice's loads; the last load takes
+                // any rounding remainder so the load amounts add up to the debit total.
+                var debitLoadNos = (await conn.QueryAsync<int>("SELECT LOADCONNO FROM loadcons WHERE CINVOICENO = @InvNo ORDER BY LOADCONNO;", new { InvNo = request.InvoiceNo }, tran)).ToList();
                 string sqlUpdateLoads = @"
                     UPDATE loadcons 
                     SET CDEBIT = 'Y',
                         CDEBITDATE = @DebitDate,
                         CDEBITAMOUNT = COALESCE(CDEBITAMOUNT, 0) + @DebitPortion
-                    WHERE CINVOICENO = @InvoiceNo;";
-                await conn.ExecuteAsync(sqlUpdateLoads, new { DebitDate = debitDate, DebitPortion = debitTotal, InvoiceNo = request.InvoiceNo }, tran);
+                    WHERE CINVOICENO = @InvoiceNo AND LOADCONNO = @LoadNo;";
+                decimal debitPortion = debitLoadNos.Count > 0 ? Math.Round(debitTotal / debitLoadNos.Count, 2) : 0m;
+                for (int i = 0; i < debitLoadNos.Count; i++)
+                {
+                    decimal portion = i == debitLoadNos.Count - 1 ? debitTotal - debitPortion * (debitLoadNos.Count - 1) : debitPortion;
+                    await conn.ExecuteAsync(sqlUpdateLoads, new { DebitDate = debitDate, DebitPortion = portion, InvoiceNo = request.InvoiceNo, LoadNo = debitLoadNos[i] }, tran);
+                }
 
                 string sqlUpdateMult = @"
                     UPDATE multiloadinvoices 

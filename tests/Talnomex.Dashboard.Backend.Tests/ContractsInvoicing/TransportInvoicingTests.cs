@@ -140,4 +140,18 @@ public class TransportInvoicingTests(TestApp app)
         var listed = Assert.Single((await client.GetFromJsonAsync<JsonElement>($"{Base}/invoices?debCode=TIN01")).GetProperty("items").EnumerateArray());
         Assert.Equal((12300m, 1800m, 14100m), (listed.GetProperty("TotalExcl").GetDecimal(), listed.GetProperty("TotalVat").GetDecimal(), listed.GetProperty("TotalIncl").GetDecimal())); // VAT on the R12000 freight only
     }
+
+    [Fact]
+    public async Task Debit_and_partial_credit_notes_are_shared_over_the_loads_of_the_invoice()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+        var res = await client.PostAsJsonAsync($"{Base}/invoice-consolidated", new { loadconNos = new[] { 74001, 74002 }, debCode = "TIN01", invoiceDate = "2026-03-31" });
+        string invoiceNo = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("invoiceNo").GetString()!;
+        (await client.PostAsJsonAsync($"{Base}/debit-note", new { invoiceNo, debitLines = new[] { new { description = "Standing time", qty = 1, rate = 1000, vatPerc = 15 } } })).EnsureSuccessStatusCode();
+        (await client.PostAsJsonAsync($"{Base}/credit-note", new { invoiceNo, creditType = "PARTIAL", creditAmountExcl = 1000 })).EnsureSuccessStatusCode();
+        await using var db = app.Db();
+        var sums = await db.QuerySingleAsync("SELECT SUM(CDEBITAMOUNT) AS Debit, SUM(CCREDITAMOUNT) AS Credit FROM loadcons WHERE CINVOICENO = @invoiceNo", new { invoiceNo });
+        Assert.Equal((1150m, 1150m), ((decimal)sums.Debit, (decimal)sums.Credit));
+    }
 }
