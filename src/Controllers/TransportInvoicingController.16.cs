@@ -42,7 +42,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // against EMAIL too; LIMIT 1 takes whichever row the server returns first when
                     // several match.
                     var staffRecord = await conn.QueryFirstOrDefaultAsync<dynamic>(
-                        "SELECT SLNCODE, SLNNAME, EMAIL FROM workemail WHERE SLNCODE = @Code OR EMAIL = @Email OR EMAIL = @Code LIMIT 1;",
+                        "SELECT SLNCODE, SLNNAME, EMAIL FROM workemail WHERE (@Code <> '' AND (SLNCODE = @Code OR EMAIL = @Code)) OR (@Email <> '' AND EMAIL = @Email) LIMIT 1;",
                         new { Code = userCode, Email = userEmail });
 
                     if (staffRecord != null)
