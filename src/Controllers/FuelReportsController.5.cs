@@ -79,7 +79,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 LEFT JOIN drivers dr ON l.DRIVER = dr.DRIVERNO
                 WHERE COALESCE(l.CANCEL, 'N') != 'Y'
                   AND COALESCE(l.LOADEDDATE, l.ALLOCATEDDATE, l.OFFLOADEDDATE) >= @StartDate
-                  AND COALESCE(l.LOADEDDATE, l.ALLOCATEDDATE, l.OFFLOADEDDATE) <= @EndDate
+                  AND COALESCE(l.LOADEDDATE, l.ALLOCATEDDATE, l.OFFLOADEDDATE) < @EndDate + INTERVAL 1 DAY
                   AND (l.REGNO = @RegNo OR (@FleetNo <> '' AND COALESCE(TRIM(l.REGNO), '') = '' AND l.FLEETNO = @FleetNo) OR (@FleetNo <> '' AND l.FLEETNO = @FleetNo))
                 ORDER BY LoadDate ASC, l.LOADCONNO ASC
                 """,

@@ -67,10 +67,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 if (dateTo.HasValue)
                 {
-                    conditions.Add("COALESCE(l.LOADEDDATE, l.ALLOCATEDDATE) <= @DateTo");
-                    // Only the date part is kept, and loaded dates with a time of day later than
-                    // midnight on the end date are left out under this comparison.
-                    parameters.Add("DateTo", dateTo.Value.Date);
+                    conditions.Add("COALESCE(l.LOADEDDATE, l.ALLOCATEDDATE) < @DateTo");
+                    // Only the date part is kept, and the bound is the start of the following day,
+                    // so loads at any time of day on the end date are included.
+                    parameters.Add("DateTo", dateTo.Value.Date.AddDays(1));
                 }
 
                 if (!string.IsNullOrWhiteSpace(search))

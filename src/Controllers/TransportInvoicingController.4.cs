@@ -133,10 +133,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }
                 if (dateTo.HasValue)
                 {
-                    // Only the date part is bound. If the column holds times, loads later on the
-                    // dateTo day are excluded.
-                    whereConditions.Add("COALESCE(l.LOADEDDATE, l.ALLOCATEDDATE) <= @DateTo");
-                    parameters.Add("DateTo", dateTo.Value.Date);
+                    // The bound is the start of the day after dateTo, so loads at any time of
+                    // day on the dateTo day are included.
+                    whereConditions.Add("COALESCE(l.LOADEDDATE, l.ALLOCATEDDATE) < @DateTo");
+                    parameters.Add("DateTo", dateTo.Value.Date.AddDays(1));
                 }
 
                 // Text search filter

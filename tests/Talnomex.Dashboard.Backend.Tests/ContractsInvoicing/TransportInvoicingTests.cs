@@ -154,4 +154,14 @@ public class TransportInvoicingTests(TestApp app)
         var sums = await db.QuerySingleAsync("SELECT SUM(CDEBITAMOUNT) AS Debit, SUM(CCREDITAMOUNT) AS Credit FROM loadcons WHERE CINVOICENO = @invoiceNo", new { invoiceNo });
         Assert.Equal((1150m, 1150m), ((decimal)sums.Debit, (decimal)sums.Credit));
     }
+
+    [Fact]
+    public async Task Uninvoiced_loads_up_to_a_date_include_loads_later_on_that_day()
+    {
+        await SeedAsync();
+        await using (var db = app.Db())
+            await db.ExecuteAsync("UPDATE loadcons SET LOADEDDATE = '2026-03-02 14:30' WHERE LOADCONNO = 74001");
+        var open = await app.CreateClient().GetFromJsonAsync<JsonElement>($"{Base}/uninvoiced-loads?debCode=TIN01&dateTo=2026-03-02");
+        Assert.Equal(74001, Assert.Single(open.GetProperty("items").EnumerateArray()).GetProperty("loadconNo").GetInt32());
+    }
 }
