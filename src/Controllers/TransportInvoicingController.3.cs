@@ -141,11 +141,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 var statsSql = $@"
                     SELECT 
                         COUNT(*) AS TotalCount,
-                        COALESCE(SUM(CASE WHEN l.INVOFFLOADING = 'Y' THEN l.OFFMASS ELSE l.LOADMASS END), 0) AS TotalTons,
+                        COALESCE(SUM(CASE WHEN COALESCE(l.INVOFFLOADING, 'Y') = 'Y' THEN l.OFFMASS ELSE l.LOADMASS END), 0) AS TotalTons,
                         COALESCE(SUM(
                             CASE 
                                 WHEN l.CINVSUBT > 0 THEN l.CINVSUBT 
-                                ELSE (CASE WHEN l.INVOFFLOADING = 'Y' THEN l.OFFMASS ELSE l.LOADMASS END) * COALESCE(l.CINVRATE, 0) 
+                                ELSE (CASE WHEN COALESCE(l.INVOFFLOADING, 'Y') = 'Y' THEN l.OFFMASS ELSE l.LOADMASS END) * COALESCE(l.CINVRATE, 0) 
                             END
                         ), 0) AS TotalSubtotal
                     FROM loadcons l
@@ -197,11 +197,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COALESCE(l.OFFMASS, 0) AS OffMass,
                         COALESCE(l.INVLOADING, 'N') AS InvLoading,
                         COALESCE(l.INVOFFLOADING, 'Y') AS InvOffloading,
-                        CASE WHEN l.INVOFFLOADING = 'Y' THEN COALESCE(l.OFFMASS, 0) ELSE COALESCE(l.LOADMASS, 0) END AS EffectiveTons,
+                        CASE WHEN COALESCE(l.INVOFFLOADING, 'Y') = 'Y' THEN COALESCE(l.OFFMASS, 0) ELSE COALESCE(l.LOADMASS, 0) END AS EffectiveTons,
                         COALESCE(l.CINVRATE, 0) AS Rate,
                         CASE 
                             WHEN l.CINVSUBT > 0 THEN l.CINVSUBT 
-                            ELSE (CASE WHEN l.INVOFFLOADING = 'Y' THEN COALESCE(l.OFFMASS, 0) ELSE COALESCE(l.LOADMASS, 0) END) * COALESCE(l.CINVRATE, 0) 
+                            ELSE (CASE WHEN COALESCE(l.INVOFFLOADING, 'Y') = 'Y' THEN COALESCE(l.OFFMASS, 0) ELSE COALESCE(l.LOADMASS, 0) END) * COALESCE(l.CINVRATE, 0) 
                         END AS Subtotal,
                         CASE WHEN COALESCE(NULLIF(TRIM(ct.INVVAT), ''), NULLIF(TRIM(l.INVVAT), ''), 'N') = 'Y' THEN 0.00 ELSE 15.00 END AS VatPerc,
                         COALESCE(l.DOCKETNO, '') AS DocketNo,
