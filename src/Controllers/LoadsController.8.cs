@@ -598,8 +598,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             {
                 return StatusCode(500, new
                 {
-                    Message = "Failed to capture load consignment: " + ex.Message,
-                    Detail = ex.ToString()
+                    Message = "Failed to capture load consignment: " + ex.Message
                 });
             }
         }

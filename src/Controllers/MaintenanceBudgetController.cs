@@ -245,7 +245,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (System.Exception ex)
             {
-                return StatusCode(500, new { Message = "Failed to load maintenance budgets: " + ex.Message, Detail = ex.ToString() });
+                return StatusCode(500, new { Message = "Failed to load maintenance budgets: " + ex.Message });
             }
         }
 
@@ -382,7 +382,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (System.Exception ex)
             {
-                return StatusCode(500, new { Message = "Failed to save maintenance budget: " + ex.Message, Detail = ex.ToString() });
+                return StatusCode(500, new { Message = "Failed to save maintenance budget: " + ex.Message });
             }
         }
 
@@ -465,7 +465,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (System.Exception ex)
             {
-                return StatusCode(500, new { Message = "Failed to delete maintenance budget: " + ex.Message, Detail = ex.ToString() });
+                return StatusCode(500, new { Message = "Failed to delete maintenance budget: " + ex.Message });
             }
         }
 

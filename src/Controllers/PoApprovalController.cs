@@ -397,7 +397,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, new { message = $"Failed to query job cards for PO approval: {ex.Message}", innerError = ex.ToString() });
+                return StatusCode(500, new { message = $"Failed to query job cards for PO approval: {ex.Message}" });
             }
         }
 
@@ -626,7 +626,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, new { message = $"Failed to get details for Job Card #{jobCardNo}: {ex.Message}", innerError = ex.ToString() });
+                return StatusCode(500, new { message = $"Failed to get details for Job Card #{jobCardNo}: {ex.Message}" });
             }
         }
 
@@ -1065,7 +1065,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, new { message = $"Failed to approve Order #{orderNo}: {ex.Message}", innerError = ex.ToString() });
+                return StatusCode(500, new { message = $"Failed to approve Order #{orderNo}: {ex.Message}" });
             }
         }
 
@@ -1131,7 +1131,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, new { message = $"Failed to reject Order #{orderNo}: {ex.Message}", innerError = ex.ToString() });
+                return StatusCode(500, new { message = $"Failed to reject Order #{orderNo}: {ex.Message}" });
             }
         }
 
@@ -1216,7 +1216,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (Exception ex)
             {
-                return StatusCode(500, new { message = $"Batch action failed: {ex.Message}", innerError = ex.ToString() });
+                return StatusCode(500, new { message = $"Batch action failed: {ex.Message}" });
             }
         }
     }

@@ -450,9 +450,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (Exception ex)
             {
-                // Any failure is returned as 500 with the exception message and stack trace in the
-                // body.
-                return StatusCode(500, new { error = ex.Message, details = ex.StackTrace });
+                // Any failure is returned as 500 with the exception message in the body.
+                return StatusCode(500, new { error = ex.Message });
             }
         }
     }

@@ -334,7 +334,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             catch (Exception ex)
             {
                 Console.WriteLine($"[SaveLoadConfirmation ERROR] Failed to save load #{request.LoadconNo}: {ex}");
-                return StatusCode(500, new { error = "Failed to save load confirmation: " + ex.Message, detail = ex.Message, stackTrace = ex.ToString() });
+                return StatusCode(500, new { error = "Failed to save load confirmation." });
             }
         }
     }

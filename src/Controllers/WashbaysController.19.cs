@@ -196,7 +196,7 @@ public partial class WashbaysController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { error = "Failed to sync TFN Washbay depots: " + ex.Message, inner = ex.ToString() });
+            return StatusCode(500, new { error = "Failed to sync TFN Washbay depots: " + ex.Message });
         }
     }
 
@@ -245,7 +245,7 @@ public partial class WashbaysController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { success = false, error = "Error requesting TFN pricing: " + ex.Message, details = ex.ToString() });
+            return StatusCode(500, new { success = false, error = "Error requesting TFN pricing: " + ex.Message });
         }
     }
 
@@ -272,7 +272,7 @@ public partial class WashbaysController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { error = "Failed to sync live TFN depot products: " + ex.Message, details = ex.ToString() });
+            return StatusCode(500, new { error = "Failed to sync live TFN depot products: " + ex.Message });
         }
     }
 

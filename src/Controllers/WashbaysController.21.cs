@@ -518,8 +518,8 @@ public partial class WashbaysController : ControllerBase
         catch (Exception ex)
         {
             // Any failure, including a duplicate-key error from the lookup maps, returns a 500
-            // that carries the exception text and the full stack.
-            return StatusCode(500, new { error = "Failed to fetch washbay orders: " + ex.Message, details = ex.ToString() });
+            // that carries the exception message.
+            return StatusCode(500, new { error = "Failed to fetch washbay orders: " + ex.Message });
         }
     }
 }

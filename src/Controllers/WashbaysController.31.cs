@@ -299,7 +299,7 @@ public partial class WashbaysController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { success = false, message = $"Error syncing TFN washbay depots: {ex.Message}", details = ex.ToString() });
+            return StatusCode(500, new { success = false, message = $"Error syncing TFN washbay depots: {ex.Message}" });
         }
     }
 }
