@@ -73,6 +73,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 DateTime? minDate = null;
                 DateTime? maxDate = null;
                 int primaryContract = 0;
+                decimal grandVatRatedSubtotal = 0;
+                var billedLoads = request.LoadconNos.Take(0).ToList();
                 decimal defaultVatPerc = await GetEffectiveVatRateAsync(conn, invDate, request.WithoutVat ? "Y" : "N", tran);
 
                 foreach (var loadNo in request.LoadconNos)
@@ -128,6 +130,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         grandSubtotal += subtotal;
                         grandVat += vat;
                         grandTotal += total;
+                        if (vatPerc > 0) grandVatRatedSubtotal += subtotal;
+                        billedLoads.Add(loadNo);
 
                         // Update Loadconsschema
                         var (hasWithoutInvoiceVat, hasStatus) = await CheckLoadconsSchemaAsync(conn, tran);
@@ -178,6 +182,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
                 }
 
+                if (billedLoads.Count == 0)
+                {
+                    tran.Rollback();
+                    return Conflict(new { error = "None of the selected loads could be invoiced; they are already invoiced or were not found." });
+                }
+
                 // Determine Final Unified Header Values
                 decimal headerVatPerc = grandVat > 0 ? (defaultVatPerc > 0 ? defaultVatPerc : await GetEffectiveVatRateAsync(conn, invDate, "N", tran)) : 0.00m;
                 decimal discountAmt = request.DiscountAmount ?? 0.00m;
@@ -189,7 +199,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Header VAT is worked again on the discounted amount at one rate, so it can
                 // differ from the per-load VAT stored on each load, e.g. 1000.00 less 100.00 at 15
                 // gives 135.00 rather than 150.00.
-                decimal finalVat = headerVatPerc > 0 ? Math.Round(finalExcl * (headerVatPerc / 100m), 2) : 0.00m;
+                decimal finalVat = headerVatPerc > 0 ? Math.Round(Math.Max(0, grandVatRatedSubtotal - discountAmt) * (headerVatPerc / 100m), 2) : 0.00m;
                 decimal finalTotal = finalExcl + finalVat;
 
                 // Create Unified Multiloadinvoices Header record
@@ -228,8 +238,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     Qty = grandTons,
                     Description = invDesc,
                     VatPerc = headerVatPerc,
-                    AmountVatRate = headerVatPerc > 0 ? grandSubtotal : 0.00m,
-                    AmountZeroVat = headerVatPerc > 0 ? 0.00m : grandSubtotal,
+                    AmountVatRate = headerVatPerc > 0 ? grandVatRatedSubtotal : 0.00m,
+                    AmountZeroVat = headerVatPerc > 0 ? grandSubtotal - grandVatRatedSubtotal : grandSubtotal,
                     DiscountVatRate = (discountAmt > 0 && headerVatPerc > 0) ? -discountAmt : 0.00m,
                     DiscountZeroRate = (discountAmt > 0 && headerVatPerc == 0) ? -discountAmt : 0.00m,
                     Discount = discountAmt,
@@ -272,7 +282,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // Each load is dispatched on its own and failures are only logged, so one failing
                 // load neither stops the rest nor changes the successful response.
-                foreach (var loadNo in request.LoadconNos)
+                foreach (var loadNo in billedLoads)
                 {
                     try
                     {

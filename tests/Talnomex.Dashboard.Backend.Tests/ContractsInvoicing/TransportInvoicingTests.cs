@@ -164,4 +164,32 @@ public class TransportInvoicingTests(TestApp app)
         var open = await app.CreateClient().GetFromJsonAsync<JsonElement>($"{Base}/uninvoiced-loads?debCode=TIN01&dateTo=2026-03-02");
         Assert.Equal(74001, Assert.Single(open.GetProperty("items").EnumerateArray()).GetProperty("loadconNo").GetInt32());
     }
+
+    [Fact]
+    public async Task A_consolidated_invoice_charges_vat_only_on_its_vat_rated_loads()
+    {
+        await SeedAsync();
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM contracts WHERE CONTRACTNO = '7402';
+                INSERT INTO contracts (CONTRACTNO, CONTRACTNAME, DEBCODE, INVVAT) VALUES ('7402', 'Export Run', 'TIN01', 'Y');
+                UPDATE loadcons SET CONTRACTNO = '7402' WHERE LOADCONNO = 74002;");
+        var res = await app.CreateClient().PostAsJsonAsync($"{Base}/invoice-consolidated", new { loadconNos = new[] { 74001, 74002 }, debCode = "TIN01", invoiceDate = "2026-03-31" });
+        res.EnsureSuccessStatusCode();
+        string invoiceNo = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("invoiceNo").GetString()!;
+        await using var check = app.Db();
+        var header = await check.QuerySingleAsync("SELECT TOTALEXCL, TOTALVAT FROM multiloadinvoices WHERE INVOICENO = @invoiceNo", new { invoiceNo });
+        Assert.Equal((25600m, 2040m), ((decimal)header.TOTALEXCL, (decimal)header.TOTALVAT)); // VAT on the R13600 of 74001 only
+    }
+
+    [Fact]
+    public async Task Consolidating_only_already_invoiced_loads_makes_no_second_invoice()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+        var request = new { loadconNos = new[] { 74001 }, debCode = "TIN01", invoiceDate = "2026-03-31" };
+        (await client.PostAsJsonAsync($"{Base}/invoice-consolidated", request)).EnsureSuccessStatusCode();
+        Assert.Equal(System.Net.HttpStatusCode.Conflict, (await client.PostAsJsonAsync($"{Base}/invoice-consolidated", request)).StatusCode);
+        await using var db = app.Db();
+        Assert.Equal(1, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM multiloadinvoices WHERE CLIENTCODE = 'TIN01'"));
+    }
 }
