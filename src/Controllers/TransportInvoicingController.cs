@@ -297,8 +297,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             string linkedInvNo = null, int? loadconNo = null, string reason = null,
             DateTime? dueDate = null, string fincode = null)
         {
-            // A failure here is only logged. The business transaction can commit with the
-            // audittrans header or its detail lines missing.
+            // A failure here is logged and rethrown, so the caller's transaction can roll back
+            // rather than commit without the audittrans header or its detail lines.
             try
             {
                 // The period is Year*100+Month. For example, month 7 of year 2024 gives 202407. It
@@ -426,6 +426,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             catch (Exception ex)
             {
                 Console.WriteLine($"[RecordFinancialAuditAsync ERROR] Notice recording financial audittrans for {tranNo}: {ex.Message}");
+                throw;
             }
         }
 
