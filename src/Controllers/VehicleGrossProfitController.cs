@@ -473,7 +473,7 @@ public class VehicleGrossProfitController : ControllerBase
                 {
                     truckMaintenance += jref.Cost; jobCardCount += jref.Cnt;
                 }
-                else if (!string.IsNullOrWhiteSpace(fleetNo) && headerJobByFleet.TryGetValue(fleetNo, out var fref))
+                else if (!string.IsNullOrWhiteSpace(fleetNo) && fleetNo != "0" && fleetNo != "NONE" && fleetNo != "SUB" && fleetNo != "RENTAL" && fleetNo != "SLT" && headerJobByFleet.TryGetValue(fleetNo, out var fref))
                 {
                     truckMaintenance += fref.Cost; jobCardCount += fref.Cnt;
                 }
@@ -491,7 +491,7 @@ public class VehicleGrossProfitController : ControllerBase
                     else if (trailerByReg.TryGetValue(lt, out var tobj))
                     {
                         string lFleet = ((string?)tobj.FleetNo ?? "").Trim();
-                        if (!string.IsNullOrWhiteSpace(lFleet) && headerJobByFleet.TryGetValue(lFleet, out var fl))
+                        if (!string.IsNullOrWhiteSpace(lFleet) && lFleet != "0" && lFleet != "NONE" && lFleet != "SUB" && lFleet != "RENTAL" && lFleet != "SLT" && headerJobByFleet.TryGetValue(lFleet, out var fl))
                         {
                             trailerMaintenance += fl.Cost; jobCardCount += fl.Cnt;
                         }

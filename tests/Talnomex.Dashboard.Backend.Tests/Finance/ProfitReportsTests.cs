@@ -40,6 +40,21 @@ public class ProfitReportsTests(TestApp app)
     }
 
     [Fact]
+    public async Task Vehicle_gross_profit_books_no_placeholder_fleet_job_card_to_a_truck()
+    {
+        await SeedAsync();
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM truckinfo WHERE REGISTRATIONO = 'PRN'; DELETE FROM vehgroups WHERE CODE = 43;
+            INSERT INTO vehgroups (CODE, DESCRIPTION, SUSPENDED) VALUES (43, 'Spares', 'N');
+            INSERT INTO truckinfo (REGISTRATIONO, FLEETNO, CRNUMBER, VEHGROUP, SUSPENDED) VALUES ('PRN', 'NONE', '999999', 43, 'N');
+            INSERT INTO jobcards (JOBCARDNO, JOBCARDDATE, TRUCKREGNO, FLEETNO, ACCOUNTCODE, TOTALCOSTEXCL, JOBCARDCANCEL) VALUES (8802, '2026-03-16', 'OTHER1', 'NONE', '999999', 700, 'N');");
+        using var report = JsonDocument.Parse(await app.CreateClient().GetStringAsync("/api/vehiclegrossprofit/group-vehicles?year=2026&month=3&groupCode=43"));
+        await db.ExecuteAsync("DELETE FROM truckinfo WHERE REGISTRATIONO = 'PRN'; DELETE FROM vehgroups WHERE CODE = 43;");
+        var truck = Assert.Single(report.RootElement.GetProperty("vehicles").EnumerateArray());
+        Assert.Equal(0m, truck.GetProperty("totalMaintenance").GetDecimal());
+    }
+
+    [Fact]
     public async Task Vehicle_sales_analysis_nets_credit_notes_off_the_invoices_of_each_truck()
     {
         await SeedAsync();
