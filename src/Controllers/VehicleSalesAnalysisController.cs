@@ -140,10 +140,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // response reports the filter that was actually applied.
                 if (mode == "date" && (request.DateFrom.HasValue || request.DateTo.HasValue))
                 {
-                    // A missing bound defaults to one month back or to today, so a one-sided date
+                    // A missing bound defaults to one month before the end date or to today, so a one-sided date
                     // range still produces a closed interval.
-                    var dFrom = request.DateFrom ?? DateTime.Today.AddMonths(-1);
                     var dTo = request.DateTo ?? DateTime.Today;
+                    var dFrom = request.DateFrom ?? dTo.AddMonths(-1);
                     conditions.Add("a.TRANDATE >= @DateFrom AND a.TRANDATE <= @DateTo");
                     parameters.Add("DateFrom", dFrom.Date);
                     // This widens DateTo to the last tick of that day. Rows stamped with a time on
@@ -270,7 +270,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         a.TRANDATE AS TranDate,
                         a.TRANPERIOD AS TranPeriod,
                         COALESCE(a.LINKEDINVNO, '') AS LinkedInvNo,
-                        COALESCE(a.LOADDIESELORDER, 0) AS LoadconNo,
+                        COALESCE(l.LOADCONNO, 0) AS LoadconNo,
                         COALESCE(a.REASON, '') AS Reason,
                         COALESCE(NULLIF(TRIM(l.REGNO), ''), 'UNASSIGNED') AS RegNo,
                         COALESCE(l.FLEETNO, '') AS FleetNo,

@@ -70,6 +70,15 @@ public class ProfitReportsTests(TestApp app)
     }
 
     [Fact]
+    public async Task Vehicle_sales_analysis_with_only_a_past_end_date_covers_the_month_before_it()
+    {
+        await SeedAsync();
+        using var report = JsonDocument.Parse(await app.CreateClient().GetStringAsync("/api/reports/vehicle-sales-analysis?filterMode=date&dateTo=2026-03-31"));
+        var truck = Assert.Single(report.RootElement.GetProperty("vehicleSummaries").EnumerateArray());
+        Assert.Equal(("PR1", 800m), (truck.GetProperty("regNo").GetString(), truck.GetProperty("netSalesAmountExcl").GetDecimal()));
+    }
+
+    [Fact]
     public async Task Weekly_flash_revenue_prices_each_load_and_adds_it_to_the_weeks_from_its_loading_date()
     {
         await SeedAsync();
