@@ -128,7 +128,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 else
                 {
                     var invNum = await connection.QueryFirstOrDefaultAsync<dynamic>(
-                        @"SELECT PREFIX, SUFFIX FROM invoicenumber WHERE TRANTYPE = @Key LIMIT 1;",
+                        @"SELECT PREFIX, SUFFIX FROM invoicenumber WHERE TRANTYPE = @Key LIMIT 1 FOR UPDATE;",
                         new { Key = invNumberKey },
                         transaction: transaction
                     );
@@ -167,12 +167,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // Determine VAT rates
                     decimal vatRate = line.VatPerc > 0 ? line.VatPerc : 15.00m; // Default 15.00% if missing
                     decimal incl = line.CnAmount;
-                    // When no subtotal is supplied, the exclusive amount is backed out of the
+                    // When the supplied subtotal and VAT do not add up to the credited amount,
+                    // the exclusive amount is backed out of the
                     // inclusive one and rounded to cents. At 15%, 1,150.00 becomes 1,150.00 / 1.15
                     // = 1,000.00, and the VAT below is the 150.00 difference, so excl + vat always
                     // equals incl.
-                    decimal excl = line.Subtotal > 0 ? line.Subtotal : Math.Round(incl / (1m + vatRate / 100m), 2);
-                    decimal vat = line.VatAmount > 0 ? line.VatAmount : (incl - excl);
+                    decimal excl = line.Subtotal > 0 && line.Subtotal + line.VatAmount == incl ? line.Subtotal : Math.Round(incl / (1m + vatRate / 100m), 2);
+                    decimal vat = line.VatAmount > 0 && excl + line.VatAmount == incl ? line.VatAmount : (incl - excl);
 
                     totalCreditIncl += incl;
                     totalCreditVat += vat;

@@ -483,7 +483,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 else
                 {
                     var numberConfig = await connection.QueryFirstOrDefaultAsync<dynamic>(
-                        "SELECT PREFIX, SUFFIX FROM invoicenumber WHERE TRANTYPE = @Key LIMIT 1;",
+                        "SELECT PREFIX, SUFFIX FROM invoicenumber WHERE TRANTYPE = @Key LIMIT 1 FOR UPDATE;",
                         new { Key = invNumberKey },
                         transaction);
 
@@ -514,8 +514,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     decimal vatPerc = line.VatPerc > 0 ? line.VatPerc : 15.00m;
                     decimal dnAmountIncl = line.DnAmount;
-                    decimal subtotalExcl = line.Subtotal > 0 ? line.Subtotal : Math.Round(dnAmountIncl / (1.0m + (vatPerc / 100.0m)), 2);
-                    decimal vatAmount = line.VatAmount > 0 ? line.VatAmount : (dnAmountIncl - subtotalExcl);
+                    decimal subtotalExcl = line.Subtotal > 0 && line.Subtotal + line.VatAmount == dnAmountIncl ? line.Subtotal : Math.Round(dnAmountIncl / (1.0m + (vatPerc / 100.0m)), 2);
+                    decimal vatAmount = line.VatAmount > 0 && subtotalExcl + line.VatAmount == dnAmountIncl ? line.VatAmount : (dnAmountIncl - subtotalExcl);
 
                     totalDebitIncl += dnAmountIncl;
                     totalDebitVat += vatAmount;

@@ -40,6 +40,20 @@ public class WashbayNotesTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_part_credit_of_an_invoice_books_its_own_exclusive_amount_and_vat()
+    {
+        var autoNo = await InvoiceAsync("WBINV-P");
+        var line = new { autoNo, tranNo = "WBINV-P", loadDieselOrder = 1, cnAmount = 115m, subtotal = 520m, vatAmount = 78m };
+        var request = new { selectionType = 0, account = "WBSUB2", tranDate = "2025-03-20", tranPeriod = 202503, reason1 = "Part credit", lines = new[] { line } };
+
+        var done = await (await app.CreateClient().PostAsJsonAsync("/api/washbay-credit-notes/process", request)).Content.ReadFromJsonAsync<JsonElement>();
+        await using var db = app.Db();
+        var note = await db.QuerySingleAsync("SELECT SUBTOTAL, VATAMOUNT FROM audittrans WHERE TRANNO = @no", new { no = done.GetProperty("creditNoteNo").GetString() });
+        Assert.Equal(100m, (decimal)note.SUBTOTAL);
+        Assert.Equal(15m, (decimal)note.VATAMOUNT);
+    }
+
+    [Fact]
     public async Task A_posted_washbay_invoice_is_offered_for_a_credit_note()
     {
         await using (var db = app.Db())
