@@ -431,6 +431,13 @@ public class WashbayImportOrdersController : ControllerBase
                             LIMIT 1;",
                         new { DepotCode = request.DepotCode, RegNo = cleanReg, OrderDate = orderDate.ToString("yyyy-MM-dd"), Docket = docket }, transaction);
 
+                    if (existingOrders != null && (existingOrders.CINVOICED?.ToString() == "Y" || existingOrders.SINVOICED?.ToString() == "Y"))
+                    {
+                        // Already invoiced order exists for this wash; leave it untouched
+                        existingUpdatedCount++;
+                        continue;
+                    }
+
                     int activeOrderNo;
 
                     if (existingOrders != null && existingOrders.CINVOICED?.ToString() != "Y" && existingOrders.SINVOICED?.ToString() != "Y")

@@ -52,4 +52,21 @@ public class WashbayImportAndReportTests(TestApp app)
         Assert.Equal(50m, report.GetProperty("grossProfit").GetDecimal());
         Assert.Equal("WB-I2", report.GetProperty("orders")[0].GetProperty("docketNo").GetString());
     }
+
+    [Fact]
+    public async Task Importing_an_already_invoiced_wash_again_adds_no_second_order()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"
+                DELETE FROM washbay_depots WHERE DEPOTCODE = 9204; DELETE FROM washbaytrans WHERE DEPOTCODE = 9204;
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (9204, 'Reimport Bay');");
+        var client = app.CreateClient();
+        var batch = new { depotCode = 9204, washType = 9101, doCustomerInvoice = true,
+            items = new[] { new { horseRegNo = "RE44XY", subCode = "WBSUB1", orderDate = "2025-04-03", docket = "WB-R1", depotPrice = 400m, stdPrice = 520m } } };
+
+        (await client.PostAsJsonAsync("/api/washbay-import-orders/process-batch", batch)).EnsureSuccessStatusCode();
+        (await client.PostAsJsonAsync("/api/washbay-import-orders/process-batch", batch)).EnsureSuccessStatusCode();
+        await using var check = app.Db();
+        Assert.Equal(1, await check.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM washbaytrans WHERE DEPOTCODE = 9204"));
+    }
 }
