@@ -38,7 +38,7 @@ public partial class CustomerReceiptsController : ControllerBase
 
     private string GetCurrentUserCode()
     {
-        if (Request.Headers.TryGetValue("X-User-Code", out var headerValue)
+        if (string.IsNullOrWhiteSpace(User?.Identity?.Name) && Request.Headers.TryGetValue("X-User-Code", out var headerValue)
             && !string.IsNullOrWhiteSpace(headerValue))
         {
             var trimmed = headerValue.ToString().Trim();

@@ -1,5 +1,6 @@
 using Dapper;
 using System.Data;
+using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Talnomex.Dashboard.Backend.Database;
@@ -63,9 +64,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
         {
             string userCode = "SYSTEM";
             string userName = "System";
-            if (Request.Headers.TryGetValue("X-User-Code", out var codeHeader) && !string.IsNullOrWhiteSpace(codeHeader)) userCode = codeHeader.ToString().Trim().ToUpper();
-            else if (Request.Headers.TryGetValue("X-User-Email", out var emailHeader) && !string.IsNullOrWhiteSpace(emailHeader)) userCode = emailHeader.ToString().Trim().ToUpper();
-            if (Request.Headers.TryGetValue("X-User-Name", out var nameHeader) && !string.IsNullOrWhiteSpace(nameHeader)) userName = nameHeader.ToString().Trim();
+            if (User.FindFirst(ClaimTypes.Name)?.Value is string codeClaim && !string.IsNullOrWhiteSpace(codeClaim)) userCode = codeClaim.Trim().ToUpper();
+            else if (User.FindFirst(ClaimTypes.Email)?.Value is string emailClaim && !string.IsNullOrWhiteSpace(emailClaim)) userCode = emailClaim.Trim().ToUpper();
+            if ((User.FindFirst(ClaimTypes.Name)?.Value ?? User.Identity?.Name) is string nameClaim && !string.IsNullOrWhiteSpace(nameClaim)) userName = nameClaim.Trim();
             return (userCode, userName);
         }
 
