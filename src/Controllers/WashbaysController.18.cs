@@ -88,10 +88,9 @@ public partial class WashbaysController : ControllerBase
                         wot.WASHTYPE AS washtype,
                         'Washbay' AS category,
                         1 AS quantity,
-                        COALESCE(pl.STDPRICE, pl.DEBSUBPRICE, 0) AS price
+                        COALESCE((SELECT COALESCE(pl.STDPRICE, pl.DEBSUBPRICE, 0) FROM washbay_pricelist pl WHERE pl.DEPOTCODE = wot.DEPOTCODE AND pl.WASHTYPE = wot.WASHTYPE AND pl.FROMDATE <= @OrderDate AND (pl.TODATE >= @OrderDate OR pl.TODATE IS NULL) ORDER BY CASE WHEN UPPER(TRIM(COALESCE(pl.PRICECONFIRMED, 'N'))) = 'Y' THEN 0 ELSE 1 END, pl.TODATE DESC, pl.FROMDATE DESC LIMIT 1), 0) AS price
                     FROM washordertypes wot
                     LEFT OUTER JOIN washtypes wt ON wt.`NO` = wot.WASHTYPE
-                    LEFT OUTER JOIN washbay_pricelist pl ON pl.DEPOTCODE = wot.DEPOTCODE AND pl.WASHTYPE = wot.WASHTYPE
                     WHERE wot.ORDERNO = @OrderNo;",
                     new { OrderNo = orderNo, DepotCode = Convert.ToInt32(order.DepotCode ?? 0), OrderDate = order.OrderDate != null ? Convert.ToDateTime(order.OrderDate).Date : DateTime.Today });
             // Fetch trailers

@@ -96,4 +96,19 @@ public class WashbayOrderTests(TestApp app)
         Assert.Equal("Y", await check.ExecuteScalarAsync<string>("SELECT CANCELORDER FROM washbaytrans WHERE ORDERNO = @orderNo", new { orderNo }));
         Assert.Equal("Y", await check.ExecuteScalarAsync<string>("SELECT CANCELORDER FROM washbaytranshist WHERE ORDERNO = @orderNo ORDER BY AUTONO DESC LIMIT 1", new { orderNo }));
     }
+
+    [Fact]
+    public async Task A_reprint_lists_each_wash_once_at_the_price_of_the_order_date()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM washbay_depots WHERE DEPOTCODE = 9109; DELETE FROM washtypes WHERE `NO` = 9109; DELETE FROM washbay_pricelist WHERE DEPOTCODE = 9109;
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (9109, 'Period Wash'); INSERT INTO washtypes (`NO`, NAME) VALUES (9109, 'Rigid Wash');
+                INSERT INTO washbay_pricelist (DEPOTCODE, WASHTYPE, FROMDATE, TODATE, STDPRICE) VALUES (9109, 9109, '2025-01-01', '2025-02-28', 300), (9109, 9109, '2025-03-01', NULL, 350);");
+        var client = await SignedInAsync(app);
+        var orderNo = await CreateOrderAsync(client, new { horseRegNo = "PW09GP", orderDate = "2025-03-14", depotCode = 9109, amount = 350, washTypes = new[] { 9109 } });
+
+        var reprint = await client.GetFromJsonAsync<JsonElement>($"/api/washbays/transactions/{orderNo}/reprint-data");
+        var wash = Assert.Single(reprint.GetProperty("washTypes").EnumerateArray());
+        Assert.Equal(350m, wash.GetProperty("price").GetDecimal());
+    }
 }
