@@ -112,7 +112,7 @@ public partial class WashbaysController : ControllerBase
                         FROM audittrans
                         WHERE (SYSTEMTYPE = 7 OR SYSTEMTYPE = '7')
                           AND TRANTYPE = 'DI'
-                          AND (LOADDIESELORDER = @OrderNo OR (TRANNO = @TranNo AND ACCOUNT = @Account))
+                          AND (LOADDIESELORDER = @OrderNo OR (@TranNo <> '' AND TRANNO = @TranNo AND ACCOUNT = @Account))
                         ORDER BY AUTONO DESC
                         LIMIT 1;",
                         new { OrderNo = orderNo, TranNo = cinvNo, Account = subCode }, tran)) ?? 0;
@@ -244,7 +244,7 @@ public partial class WashbaysController : ControllerBase
                     FROM audittrans
                     WHERE (SYSTEMTYPE = 7 OR SYSTEMTYPE = '7')
                       AND TRANTYPE = 'CI'
-                      AND (LOADDIESELORDER = @OrderNo OR (TRANNO = @TranNo AND ACCOUNT = @Account))
+                      AND (LOADDIESELORDER = @OrderNo OR (@TranNo <> '' AND TRANNO = @TranNo AND ACCOUNT = @Account))
                     ORDER BY AUTONO DESC
                     LIMIT 1;",
                     new { OrderNo = orderNo, TranNo = sinvNo, Account = supplierCode }, tran)) ?? 0;

@@ -111,4 +111,22 @@ public class WashbayOrderTests(TestApp app)
         var wash = Assert.Single(reprint.GetProperty("washTypes").EnumerateArray());
         Assert.Equal(350m, wash.GetProperty("price").GetDecimal());
     }
+
+    [Fact]
+    public async Task Orders_invoiced_without_an_invoice_number_each_keep_their_own_ledger_entry()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM washbay_depots WHERE DEPOTCODE = 9108; DELETE FROM subgeneralinfo WHERE CRNUMBER = 'WBSUB8'; DELETE FROM audittrans WHERE ACCOUNT = 'WBSUB8';
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (9108, 'Flag Wash'); INSERT INTO subgeneralinfo (CRNUMBER, CRNAME) VALUES ('WBSUB8', 'Flag Haulage');");
+        var client = await SignedInAsync(app);
+        var first = await CreateOrderAsync(client, new { horseRegNo = "FL08GP", orderDate = "2025-03-13", depotCode = 9108, amount = 100, subCode = "WBSUB8" });
+        var second = await CreateOrderAsync(client, new { horseRegNo = "FL09GP", orderDate = "2025-03-13", depotCode = 9108, amount = 200, subCode = "WBSUB8" });
+        await using (var db = app.Db())
+            await db.ExecuteAsync("UPDATE washbaytrans SET CINVOICED = 'Y', CINVNO = '', CINVEXCL = AMOUNT WHERE ORDERNO IN @orders", new { orders = new[] { first, second } });
+
+        foreach (var orderNo in new[] { first, second })
+            (await client.PostAsJsonAsync($"/api/washbays/{orderNo}/invoice-supplier", new { })).EnsureSuccessStatusCode();
+        await using var check = app.Db();
+        Assert.Equal(2, await check.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM audittrans WHERE TRANTYPE = 'DI' AND ACCOUNT = 'WBSUB8'"));
+    }
 }
