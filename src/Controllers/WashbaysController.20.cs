@@ -95,7 +95,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             SET `total_products_count` = @totalProds,
                                 `washbay_products_count` = @washProds
                             WHERE `depot_number` = @depotNumber;",
-                        new { depotNumber = depotNumber, totalProds = result.Count, washProds = result.Count });
+                        new { depotNumber = depotNumber, totalProds = elProducts.GetArrayLength(), washProds = result.Count });
                     break;
                 }
             }
