@@ -381,7 +381,7 @@ public partial class WashbaysController : ControllerBase
                             LIMIT 1;",
                         new { LocalOrder = item.LocalOrder, SupplierOrder = item.SupplierOrder.ToString(), InvoiceNo = item.InvoiceNo ?? "" });
 
-                    item.LocalInvoiced = repoMatch == null ? "Y" : "N";
+                    item.LocalInvoiced = repoMatch != null ? "Y" : "N";
                 }
 
                 // Invoice Linkage
