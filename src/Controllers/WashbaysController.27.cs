@@ -214,7 +214,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 if (servType == "Credit" && !request.creditAccountYes)
                 {
                     await connection.ExecuteAsync(
-                        "UPDATE JOBCARD SET jobstatus = 5 WHERE jobno = @JobNo",
+                        "UPDATE job SET jobstatus = 5 WHERE jobno = @JobNo",
                         new { JobNo = createdJobCardNo }
                     );
                 }
@@ -241,7 +241,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // Close the job card immediately for cash payments
                 await connection.ExecuteAsync(
-                    "UPDATE JOBCARD SET jobstatus = 5 WHERE jobno = @JobNo",
+                    "UPDATE job SET jobstatus = 5 WHERE jobno = @JobNo",
                     new { JobNo = createdJobCardNo }
                 );
             }
@@ -306,7 +306,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     taxcode, taxrate, inputby, forcurrency, jobtype, quoted, trailer, trace, readytime)
                    VALUES (@orderno, @workshop, @fixrejobno, @description, @regno, @servtype, @vehicleclass, @modtype, 
                     @taxcode, @taxrate, @inputby, @forcurrency, @jobtype, @quoted, @trailer, @trace, @readytime);
-                    SELECT CAST(LAST_INSERT_ID() AS CHAR)";
+                    SELECT CAST(SCOPE_IDENTITY() AS VARCHAR(20))";
 
             return await connection.QuerySingleAsync<string>(sql, order);
         }
@@ -316,7 +316,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // Operation numbers: 107 = Cash Admin Charge, 108 = Credit Admin Charge
             string sql = @"INSERT INTO serviceline (orderno, opno, description,qty, unitprice, repster, taxcode, costgroup, taxrate)
                         VALUES (@Ono, @Opno, @Desc, @Qty, @Unitprice, @Repster, @Taxcode,
-                        (Select case when(select top 1 vehclass from truckinfo where registrationo = @REG) = 1 Then 5400 * @Qty When(select top 1 vehclass from truckinfo where registrationo = @REG) = 2 Then 10000 * @Qty else 10800 * @Qty end as price),
+                        (select top 1 costgroup from truckinfo where registrationo = @REG),
                         @TaxRate)";
 
             await _context.ExecuteAsync(sql, new
@@ -338,7 +338,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // Calculate the next job number based on the jobnotype
             if (jobCardData.jobnotype != 1)
             {
-                string calcSql = @"SELECT IFNULL(MAX(CAST(jobno AS UNSIGNED)), 0) + 1 FROM job WHERE jobnotype = @jobnotype;";
+                string calcSql = @"SELECT ISNULL(MAX(CAST(jobno AS INT)), 0) + 1 FROM job WHERE jobnotype = @jobnotype;";
                 var nextNo = await connection.ExecuteScalarAsync<int>(calcSql, new { jobnotype = jobCardData.jobnotype });
                 jobCardData.jobno = nextNo.ToString();
             }
