@@ -67,7 +67,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         }, tran);
                 }
             }
-            catch { }
+            catch { throw; }
         }
 
         private static async System.Threading.Tasks.Task DeleteWashbayAuditTransByTypeAsync(
