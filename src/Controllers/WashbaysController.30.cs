@@ -215,7 +215,7 @@ INSERT INTO tblWashbayStatus (
                         await cmd.ExecuteNonQueryAsync(HttpContext.RequestAborted);
                         inserted++;
                     } else {
-                        // Check for AGV ID changes and clear is_active if necessary
+                        // Check for AGV ID changes and reset wash status if necessary
                         using var checkAgvCmd = conn.CreateCommand();
                         checkAgvCmd.Transaction = transaction;
                         checkAgvCmd.CommandText = "SELECT AgvId FROM tblWashbayStatus WHERE DriverID = @DriverID AND is_active = 1";
@@ -225,7 +225,7 @@ INSERT INTO tblWashbayStatus (
                             if (existingAgvId != agvId) {
                                 using var clearActiveCmd = conn.CreateCommand();
                                 clearActiveCmd.Transaction = transaction;
-                                clearActiveCmd.CommandText = "UPDATE tblWashbayStatus SET is_active = 0, AgvId = @AgvId, WashStatus = 0 WHERE DriverID = @DriverID AND is_active = 1";
+                                clearActiveCmd.CommandText = "UPDATE tblWashbayStatus SET AgvId = @AgvId, WashStatus = 0 WHERE DriverID = @DriverID AND is_active = 1";
                                 clearActiveCmd.Parameters.AddWithValue("@AgvId", agvId);
                                 clearActiveCmd.Parameters.AddWithValue("@DriverID", driverId);
                                 await clearActiveCmd.ExecuteNonQueryAsync(HttpContext.RequestAborted);
