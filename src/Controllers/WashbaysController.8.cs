@@ -253,12 +253,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
             catch (Exception ex)
             {
-                // The response body includes the exception message and the full exception text,
-                // stack trace included.
+                // The response body carries the exception message only; the full exception text
+                // and stack trace are not returned to the client.
                 return StatusCode(500, new
                 {
                     message = "Failed to import TFN products: " + ex.Message,
-                    details = ex.ToString()
+                    details = "An internal error occurred while importing TFN products."
                 });
             }
         }
