@@ -715,11 +715,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     decimal actRev = Math.Round(loadsToDate.Sum(l => l.CalculatedRevenue), 2);
 
                     decimal actKm = 0;
-                    // Kilometres per registration run from the first positive start baseline to
+                    // Kilometres per registration segment run from the segment's start baseline to
                     // the latest positive offload reading up to the cutoff. Example: start 120,000
-                    // and last offload 123,500 give 3,500. A registration with no baseline, or
+                    // and last offload 123,500 give 3,500. A segment with no baseline, or
                     // with no reading above it, adds nothing.
-                    foreach (var trailerGroup in loadsToDate.GroupBy(l => l.RegNo, StringComparer.OrdinalIgnoreCase))
+                    foreach (var trailerGroup in loadsToDate.GroupBy(l => ((l.RegNo ?? "").ToUpperInvariant(), l.StartPeriodKilo)))
                     {
                         var lastLoadForReg = trailerGroup.Where(l => l.KiloOffload > 0).OrderBy(l => l.LoadedDate).ThenBy(l => l.ConsignmentNo).LastOrDefault();
                         decimal startKiloForReg = trailerGroup.OrderBy(l => l.LoadedDate).ThenBy(l => l.ConsignmentNo).Select(l => l.StartPeriodKilo).FirstOrDefault(k => k > 0);
