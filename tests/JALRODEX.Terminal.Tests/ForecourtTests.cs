@@ -66,4 +66,17 @@ public class ForecourtTests(TerminalApp app)
         Assert.Equal(200, status);
         Assert.Equal(1000.00m, body.GetProperty("order").GetProperty("orderAmount").GetDecimal());
     }
+
+    [Fact]
+    public async Task AnOrderThePumpRefusesIsNotLeftAuthorized()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync("INSERT INTO subgeneralinfo (crnumber, crname, subtypes, dieselallow, suspended) VALUES ('FC09', 'Pump Nine Haulage', 1, 'Y', 'N')");
+        var orderNo = await db.ExecuteScalarAsync<int>(@"INSERT INTO dieseltrans (HORSEREGNO, ORDERDATE, ORDERLITER, DEPOTCODE, DEPOTPRICE, ORDERAMOUNT, SUBCODE, CANCELORDER, INVOICED, busydispense)
+            VALUES ('FC 109-GP', CURDATE(), 100, 12, 10, 1000, 'FC09', 'N', 'N', 'N'); SELECT LAST_INSERT_ID();");
+
+        var (status, _) = await app.PostAsync("/api/forecourt/authorize-order", new { orderNo, pumpNumber = 9, driverName = "Sipho" });
+        Assert.Equal(400, status);
+        Assert.Equal("N", await db.ExecuteScalarAsync<string>("SELECT busydispense FROM dieseltrans WHERE ODERNO = @orderNo", new { orderNo }));
+    }
 }

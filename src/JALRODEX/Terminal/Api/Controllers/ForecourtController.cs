@@ -144,12 +144,17 @@ namespace JALRODEX.Terminal.Api.Controllers
                 );
 
                 int pumpNo = req.PumpNumber > 0 ? req.PumpNumber : 1;
-                await _forecourtService.AuthorizePumpAsync(
+                bool authorized = await _forecourtService.AuthorizePumpAsync(
                     pumpNo, 
                     order, 
                     order.OrderLiters, 
                     order.DepotPrice
                 );
+                if (!authorized)
+                {
+                    await ReverseOrderAfterFailedAuthAsync(order.OrderNo);
+                    return BadRequest(new { success = false, message = $"Pump {pumpNo} rejected authorization for Order #{order.OrderNo}." });
+                }
                 
                 return Ok(new 
                 { 
@@ -176,12 +181,17 @@ namespace JALRODEX.Terminal.Api.Controllers
                 );
 
                 int pumpNo = req.PumpNumber > 0 ? req.PumpNumber : 1;
-                await _forecourtService.AuthorizePumpAsync(
+                bool authorized = await _forecourtService.AuthorizePumpAsync(
                     pumpNo, 
                     order, 
                     order.OrderLiters, 
                     order.DepotPrice
                 );
+                if (!authorized)
+                {
+                    await ReverseOrderAfterFailedAuthAsync(order.OrderNo);
+                    return BadRequest(new { success = false, message = $"Pump {pumpNo} rejected authorization for Non-Order #{order.OrderNo}." });
+                }
                 
                 return Ok(new 
                 { 
@@ -297,6 +307,19 @@ namespace JALRODEX.Terminal.Api.Controllers
                 }
             }
             return Ok(new { success = true, message = $"Pre-authorization reversed for Order #{req.OrderNo}." });
+        }
+
+        private async Task ReverseOrderAfterFailedAuthAsync(int orderNo)
+        {
+            if (orderNo < 0 || !_syncService.IsOnline)
+            {
+                await _localRepo.ReverseFuelOrderOfflineAsync(orderNo, true);
+                return;
+            }
+            await _syncService.ExecuteWithOfflineFallbackAsync(
+                onlineFunc: async () => { await _cloudRepo.ReverseFuelOrderAsync(orderNo); return true; },
+                offlineFunc: async () => { await _localRepo.ReverseFuelOrderOfflineAsync(orderNo, true); return true; }
+            );
         }
 
         [HttpPost("emergency-abort")]
