@@ -1,3 +1,8 @@
+using System.Text.Json;
+using Dapper;
+using JALRODEX.Terminal.Data;
+using Microsoft.Extensions.DependencyInjection;
+
 namespace JALRODEX.Terminal.Tests;
 
 [Collection("terminal")]
@@ -20,5 +25,17 @@ public class ShopTests(TerminalApp app)
 
         Assert.Equal(400, (await app.PostAsync("/api/shop/checkout", new { paymentMode = "CASH", items = Array.Empty<object>() })).Status);
         Assert.Equal(404, (int)(await app.CreateClient().GetAsync("/api/shop/search?q=no-such-product")).StatusCode);
+    }
+
+    [Fact]
+    public async Task AScannedBarcodeFindsItsOwnProductBeforeOneThatMentionsItsDigits()
+    {
+        await app.GetAsync("/api/shop/products");
+        using (var conn = await app.Services.GetRequiredService<LocalSqliteDatabase>().OpenConnectionAsync())
+            await conn.ExecuteAsync(@"INSERT INTO local_shop_products (stock_code, department, barcode, description, stock_on_hand, json_data)
+                VALUES ('BNDL-6001234567801', 'Oils', '6009999000017', 'Engine Oil 15W40 (5 Litre) x2 Bundle', 5, @Json)",
+                new { Json = JsonSerializer.Serialize(new { StockCode = "BNDL-6001234567801", Description = "Engine Oil 15W40 (5 Litre) x2 Bundle", Department = "Oils", Barcode = "6009999000017", UnitPriceExcl = 550m, StockOnHand = 5 }) });
+
+        Assert.Equal("OIL-15W40-5L", (await app.GetAsync("/api/shop/search?q=6001234567801")).GetProperty("stockCode").GetString());
     }
 }

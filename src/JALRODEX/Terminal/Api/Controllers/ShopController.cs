@@ -50,7 +50,8 @@ public class ShopController : ControllerBase
         
         // Scanned barcodes match Barcode field, StockCode or Description
         var match = products.FirstOrDefault(p => 
-            p.Barcode.Equals(q.Trim().ToLowerInvariant(), StringComparison.OrdinalIgnoreCase) ||
+            p.Barcode.Equals(q.Trim().ToLowerInvariant(), StringComparison.OrdinalIgnoreCase)) ??
+            products.FirstOrDefault(p =>
             p.StockCode.ToLowerInvariant().Contains(q.Trim().ToLowerInvariant()) ||
             p.Description.ToLowerInvariant().Contains(q.Trim().ToLowerInvariant()));
 
