@@ -42,14 +42,21 @@ public class SyncTests(TerminalApp app)
     }
 
     [Fact]
+    public async Task TheSyncSwitchesAnswerOnlyASiteWithItsKey()
+    {
+        Assert.Equal(401, (await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = false })).Status);
+        Assert.Equal(401, (await app.PostAsync("/api/sync/retry-failed", new { })).Status);
+    }
+
+    [Fact]
     public async Task FuelingWhileOfflineIsQueuedLocallyAndSyncedToTheCloudOnReconnect()
     {
         await using var db = app.Db();
         await db.ExecuteAsync("INSERT INTO subgeneralinfo (crnumber, crname, subtypes, dieselallow, suspended) VALUES ('OFF01', 'Offline Carriers', 1, 'Y', 'N')");
-        await app.PostAsync("/api/sync/trigger?forceSnapshot=true", new { });
+        await app.PostAsync("/api/sync/trigger?forceSnapshot=true", new { }, SiteClient());
         try
         {
-            Assert.False((await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = true })).Body.GetProperty("effectiveOnline").GetBoolean());
+            Assert.False((await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = true }, SiteClient())).Body.GetProperty("effectiveOnline").GetBoolean());
             var (status, auth) = await app.PostAsync("/api/forecourt/authorize-non-order", new { subCode = "OFF01", horseRegNo = "OFF 9-GP", orderLiters = 40, pumpNumber = 6, driverName = "Vusi" });
             Assert.Equal(200, status);
             Assert.True(auth.GetProperty("isOffline").GetBoolean());
@@ -63,7 +70,7 @@ public class SyncTests(TerminalApp app)
         }
         finally
         {
-            await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = false });
+            await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = false }, SiteClient());
         }
 
         var status2 = await app.GetAsync("/api/sync/status");

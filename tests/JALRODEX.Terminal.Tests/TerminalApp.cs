@@ -62,7 +62,7 @@ public class TerminalApp : WebApplicationFactory<Program>, IAsyncLifetime
         }
         _ = Services;
         // Waits for the background service's start-up sync cycle, so it does not run beside the first tests.
-        await CreateClient().PostAsync("/api/sync/trigger?forceSnapshot=false", null);
+        await SiteClient().PostAsync("/api/sync/trigger?forceSnapshot=false", null);
 
         // The company (with its Sage Online link), the terminal's depot 12 and its diesel price.
         await using var seed = Db();
@@ -83,6 +83,14 @@ public class TerminalApp : WebApplicationFactory<Program>, IAsyncLifetime
     }
 
     public async Task<JsonElement> GetAsync(string url) => await CreateClient().GetFromJsonAsync<JsonElement>(url);
+
+    /// <summary>A client that sends the site key, as the sync endpoints require.</summary>
+    public HttpClient SiteClient()
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Add("X-Site-Api-Key", SiteApiKey);
+        return client;
+    }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

@@ -56,8 +56,8 @@ public class WashbayTests(TerminalApp app)
         await using var db = app.Db();
         await db.ExecuteAsync(@"INSERT INTO washtypes VALUES (33, 'Tipper Wash');
             INSERT INTO washbay_pricelist (WASHTYPE, DEPOTCODE, FROMDATE, COSTPRICE, STDPRICE, DEBSUBPRICE) VALUES (33, 12, '2020-01-01', 100, 200, 190);");
-        await app.PostAsync("/api/sync/trigger?forceSnapshot=true", new { });
-        await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = true });
+        await app.PostAsync("/api/sync/trigger?forceSnapshot=true", new { }, app.SiteClient());
+        await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = true }, app.SiteClient());
         try
         {
             var staged = (await app.PostAsync("/api/washbay/authorize-non-order", new { subCode = "CASH", horseRegNo = "WB 33-GP", washTypeIds = new[] { 33 }, bayNumber = 1 })).Body;
@@ -67,7 +67,7 @@ public class WashbayTests(TerminalApp app)
         }
         finally
         {
-            await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = false });
+            await app.PostAsync("/api/sync/simulate-offline", new { simulateOffline = false }, app.SiteClient());
         }
 
         Assert.Equal("RINSE", await db.ExecuteScalarAsync<string>("SELECT a.washstatus FROM washbayauthorized a JOIN washbaytrans w ON w.ORDERNO = a.washorder WHERE w.HORSEREGNO = 'WB 33-GP'"));

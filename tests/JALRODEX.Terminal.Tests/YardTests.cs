@@ -74,9 +74,9 @@ public class YardTests(TerminalApp app)
     public async Task ACheckedOutVisitIsOneClearedRowInTheCloud()
     {
         var visitId = (await app.PostAsync("/api/yard/check-in", new { vehicleReg = "YD 88-GP", purpose = (int)VisitPurpose.Parking })).Body.GetProperty("visitId").GetInt32();
-        await app.PostAsync("/api/sync/trigger?forceSnapshot=false", new { });
+        await app.PostAsync("/api/sync/trigger?forceSnapshot=false", new { }, app.SiteClient());
         await app.PostAsync("/api/yard/checkout", new { visitId, paymentMethod = "CASH" });
-        await app.PostAsync("/api/sync/trigger?forceSnapshot=false", new { });
+        await app.PostAsync("/api/sync/trigger?forceSnapshot=false", new { }, app.SiteClient());
         await using var db = app.Db();
         Assert.Equal("Y", Assert.Single(await db.QueryAsync<string>("SELECT is_cleared FROM truckstop_yard_visits WHERE vehicle_reg = 'YD 88-GP'")));
     }

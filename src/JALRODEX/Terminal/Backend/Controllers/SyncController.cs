@@ -116,6 +116,9 @@ public class SyncController : ControllerBase
     [HttpPost("trigger")]
     public async Task<IActionResult> TriggerSyncNow([FromQuery] bool forceSnapshot = true)
     {
+        if (!ValidateSiteApiKey())
+            return Unauthorized(new { success = false, message = "Invalid X-Site-Api-Key header." });
+
         var status = await _syncService.TriggerImmediateSyncAsync(forceSnapshot);
         return Ok(new
         {
@@ -128,6 +131,9 @@ public class SyncController : ControllerBase
     [HttpPost("retry-failed")]
     public async Task<IActionResult> RetryFailed()
     {
+        if (!ValidateSiteApiKey())
+            return Unauthorized(new { success = false, message = "Invalid X-Site-Api-Key header." });
+
         var resetCount = await _localRepo.RetryFailedOutboxItemsAsync();
         var status = await _syncService.TriggerImmediateSyncAsync(false);
         return Ok(new
@@ -141,6 +147,9 @@ public class SyncController : ControllerBase
     [HttpPost("simulate-offline")]
     public async Task<IActionResult> SetSimulateOffline([FromBody] SimulateOfflineRequest request)
     {
+        if (!ValidateSiteApiKey())
+            return Unauthorized(new { success = false, message = "Invalid X-Site-Api-Key header." });
+
         await _syncService.SetSimulateOfflineModeAsync(request.SimulateOffline);
         var status = await _syncService.GetFullStatusAsync();
         return Ok(new
