@@ -188,14 +188,16 @@ namespace JALRODEX.Terminal.Core.Engines
             {
                 // The first "Balance": key anywhere in the response wins, matched
                 // case-insensitively, so a nested or earlier field with that name is taken
-                // instead. The value runs to the next comma, brace, bracket or line break, and
-                // surrounding quotes are stripped. For example, {"Balance": "1234.50"} gives
-                // 1234.50.
+                // instead. A quoted value runs to its closing quote; otherwise the value runs to
+                // the next comma, brace, bracket or line break. Surrounding quotes are stripped.
+                // For example, {"Balance": "1234.50"} gives 1234.50.
                 int idx = json.IndexOf("\"Balance\":", StringComparison.OrdinalIgnoreCase);
                 if (idx < 0) return false;
 
                 string sub = json.Substring(idx + "\"Balance\":".Length).Trim();
-                int endIdx = sub.IndexOfAny(new char[] { ',', '}', ']', '\r', '\n' });
+                int endIdx = sub.StartsWith("\"") && sub.IndexOf('"', 1) > 0
+                    ? sub.IndexOf('"', 1)
+                    : sub.IndexOfAny(new char[] { ',', '}', ']', '\r', '\n' });
                 string val = (endIdx >= 0 ? sub.Substring(0, endIdx) : sub).Trim().Trim('"');
                 // Invariant culture makes "1,234.50" read as 1234.50 whatever the machine locale
                 // is. NumberStyles.Any also accepts currency symbols and parentheses for
