@@ -173,16 +173,16 @@ namespace JALRODEX.Terminal.Core.Engines
             }
             
             sb.AppendLine(Divider('-'));
-            sb.AppendLine($"{"ITEM",-20} {"QTY",4} {"PRICE",8} {"TOTAL",8}");
+            sb.AppendLine($"{"ITEM",-19} {"QTY",4} {"PRICE",8} {"TOTAL",8}");
             sb.AppendLine(Divider('-'));
             
             foreach (var item in sale.Items)
             {
-                // Descriptions are cut to 20 characters to fit the item column. The row is 20 + 1
-                // + 4 + 1 + 8 + 1 + 8, which is 43 characters, so it may wrap on a 42-character
+                // Descriptions are cut to 19 characters to fit the item column. The row is 19 + 1
+                // + 4 + 1 + 8 + 1 + 8, which is 42 characters, so it fits a 42-character
                 // line.
-                string name = item.Product.Description.Length > 20 ? item.Product.Description.Substring(0, 20) : item.Product.Description;
-                sb.AppendLine($"{name,-20} {item.Quantity,4} {item.Product.UnitPriceIncl,8:F2} {item.LineTotalIncl,8:F2}");
+                string name = item.Product.Description.Length > 19 ? item.Product.Description.Substring(0, 19) : item.Product.Description;
+                sb.AppendLine($"{name,-19} {item.Quantity,4} {item.Product.UnitPriceIncl,8:F2} {item.LineTotalIncl,8:F2}");
             }
 
             sb.AppendLine(Divider('-'));
@@ -287,6 +287,13 @@ namespace JALRODEX.Terminal.Core.Engines
             sb.AppendLine();
             sb.AppendLine($"DRIVER: {job.DriverName}");
             sb.AppendLine($"SIGN  : ___________________________________");
+
+            // EMBED GATE EXIT QR CHECKOUT PASS inside washbay invoice when requested!
+            if (includeGateRelease)
+            {
+                sb.AppendLine();
+                sb.AppendLine(GenerateGateExitPass(company, depot, job.VehicleReg, validUntil));
+            }
 
             return sb.ToString();
         }
