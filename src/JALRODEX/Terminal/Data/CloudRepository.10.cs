@@ -150,6 +150,16 @@ namespace JALRODEX.Terminal.Data
             if (driverName.Length > 50) driverName = driverName.Substring(0, 50);
             var driverNo = (req.DriverNumber ?? string.Empty).Trim();
 
+            string receiptNo = string.Empty;
+            if (paymentMethod == "CARD" || paymentMethod == "CASH")
+            {
+                if (cardPaidAmount > 0)
+                    receiptNo = await GetNextDocumentNumberAsync(conn, "DR", "DR", 6, req.OrderNo);
+            }
+
+            if (conn.State != System.Data.ConnectionState.Open) conn.Open();
+            using var tx = conn.BeginTransaction();
+
             await conn.ExecuteAsync(@"
             UPDATE dieseltrans 
             SET 
@@ -187,14 +197,7 @@ namespace JALRODEX.Terminal.Data
                 InvoiceNo = invoiceNumber,
                 OdoReading = req.OdoReading,
                 CostPrice = cCostPrice
-            });
-
-            string receiptNo = string.Empty;
-            if (paymentMethod == "CARD" || paymentMethod == "CASH")
-            {
-                if (cardPaidAmount > 0)
-                    receiptNo = await GetNextDocumentNumberAsync(conn, "DR", "DR", 6, req.OrderNo);
-            }
+            }, tx);
 
             try
             {
@@ -226,7 +229,7 @@ namespace JALRODEX.Terminal.Data
                     UnitPrice = cInvoicePrice,
                     OrderNo = req.OrderNo,
                     PayAmount = (paymentMethod == "CARD" || paymentMethod == "CASH") ? totalAmount : 0m
-                });
+                }, tx);
 
                 if (paymentMethod == "CARD" || paymentMethod == "CASH")
                 {
@@ -264,11 +267,17 @@ namespace JALRODEX.Terminal.Data
                             Reason = dReason,
                             Reason2 = dReason2,
                             FinCode = dFin
-                        });
+                        }, tx);
                     }
                 }
+
+                tx.Commit();
             }
-            catch { }
+            catch
+            {
+                tx.Rollback();
+                throw;
+            }
 
             try
             {
