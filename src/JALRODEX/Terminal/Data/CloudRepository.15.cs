@@ -30,7 +30,10 @@ public partial class CloudRepository
         var authRow = await conn.QueryFirstOrDefaultAsync<dynamic>(
             @"SELECT id, washorder, is_non_order, completed
               FROM washbayauthorized
-              WHERE (id = @JobId OR washorder = @OrderNo) AND completed = 'N'
+              WHERE (id = @JobId
+                     OR (washorder = @OrderNo
+                         AND NOT EXISTS (SELECT 1 FROM washbayauthorized w2 WHERE w2.id = @JobId)))
+                AND completed = 'N'
               LIMIT 1;",
             new { request.JobId, request.OrderNo });
 
