@@ -142,8 +142,12 @@ namespace JALRODEX.Terminal.Data
 
         // 5. Compose shift reconciliation object
         var company = await GetCompanyInfoAsync();
-        // Depot settings use the machine's depot code, not the shift row's depotcode; with code 0
-        // the lookup above accepts a shift from any depot.
+        // Depot settings use the machine's depot code; with code 0 the lookup above accepts a
+        // shift from any depot, so the shift row's depotcode is used instead.
+        if (targetDepot == 0 && shiftRow.depotcode != null)
+        {
+            targetDepot = Convert.ToInt32(shiftRow.depotcode);
+        }
         var depot = await GetDepotSettingsAsync(targetDepot);
 
         var shiftRecon = new ShiftReconciliation
