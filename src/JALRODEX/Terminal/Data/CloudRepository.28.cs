@@ -65,7 +65,8 @@ public partial class CloudRepository
         }
         catch
         {
-            // Never break the caller's flow.
+            // Failures are passed on so the caller does not treat the audit line as recorded.
+            throw;
         }
     }
 
