@@ -49,6 +49,17 @@ public class SyncTests(TerminalApp app)
     }
 
     [Fact]
+    public async Task OfflineYardCheckoutsPushedInOneBatchGetTheirOwnReceipts()
+    {
+        var items = new[] { "SYNC 2-GP", "SYNC 3-GP" }.Select(reg => new { transactionGuid = Guid.NewGuid().ToString(), module = "YARD", operationType = "YARD_CHECKOUT",
+            payloadJson = JsonSerializer.Serialize(new { vehicleReg = reg, driverName = "Remote", purpose = 1, arrivalTime = DateTime.Now.AddHours(-1), isCleared = true, facilityFee = 25m, receiptNumber = "OFF-YRD-" + reg }),
+            tempInvoiceNo = "OFF-YRD-" + reg }).ToArray();
+        var (_, result) = await app.PostAsync("/api/sync/push-batch", new { depotCode = 12, items }, SiteClient());
+        var receipts = result.GetProperty("results").EnumerateArray().Select(r => r.GetProperty("liveInvoiceNo").GetString()).ToList();
+        Assert.Equal(2, receipts.Distinct().Count());
+    }
+
+    [Fact]
     public async Task FuelingWhileOfflineIsQueuedLocallyAndSyncedToTheCloudOnReconnect()
     {
         await using var db = app.Db();

@@ -222,7 +222,7 @@ public partial class CloudRepository
                         var receiptStr = visit.ReceiptNumber;
                         if (op == "YARD_CHECKOUT" && (string.IsNullOrWhiteSpace(receiptStr) || receiptStr.StartsWith("OFF-", StringComparison.OrdinalIgnoreCase)))
                         {
-                            receiptStr = $"REC{DateTime.Now:yyyyMMddHHmmss}";
+                            receiptStr = $"REC{DateTime.Now:yyyyMMddHHmmss}-{response.Results.Count}";
                         }
                         // Check-out updates the row its check-in stored (same security token); only a
                         // visit whose check-in row is not in the cloud is inserted.
@@ -276,6 +276,10 @@ public partial class CloudRepository
                         var sale = System.Text.Json.JsonSerializer.Deserialize<ShopSale>(item.PayloadJson, jsonOpts);
                         if (sale == null) break;
                         var shopInv = $"SHP-{DateTime.Now:yyyyMMdd}-{System.Random.Shared.Next(1000, 9999)}";
+                        while (await conn.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM shop_sales_cloud WHERE invoice_number = @Inv;", new { Inv = shopInv }) > 0)
+                        {
+                            shopInv = $"SHP-{DateTime.Now:yyyyMMdd}-{System.Random.Shared.Next(1000, 9999)}";
+                        }
                         await conn.ExecuteAsync(@"
                                 INSERT INTO shop_sales_cloud (
                                     depotcode, invoice_number, offline_ref, sale_date, payment_mode,
@@ -341,6 +345,8 @@ public partial class CloudRepository
                 response.SucceededCount++;
 
                 // Log to jalrodex_sync_log for idempotency
+                try
+                {
                 await conn.ExecuteAsync(@"
                     INSERT INTO jalrodex_sync_log (
                         transaction_guid, depotcode, module, operation_type,
@@ -364,6 +370,11 @@ public partial class CloudRepository
                         MatchedApproval = itemResult.MatchedExistingCloudApproval ? "Y" : "N",
                         TerminalId = batch.TerminalId ?? Environment.MachineName
                     });
+                }
+                catch (Exception logEx)
+                {
+                    itemResult.Message += $" (Sync log not recorded: {logEx.Message})";
+                }
             }
             catch (Exception ex)
             {
