@@ -80,7 +80,7 @@ public partial class CloudRepository
                 LIMIT 10;", new { Clean = cleanIdentifier, Raw = rawIdentifier });
             candidates = raw.ToList();
         }
-        catch
+        catch (DbException ex) when (ex.Message.Contains("password_hash", StringComparison.OrdinalIgnoreCase))
         {
             // Fallback if password_hash column missing
             var fallbackRaw = await conn.QueryAsync<dynamic>(@"
