@@ -237,7 +237,7 @@ public partial class CloudRepository
         snapshot.Depot = await GetDepotSettingsAsync(depotCode);
         snapshot.Depots = await GetAllDepotsAsync();
         snapshot.FuelDepots = await GetAllFuelDepotsAsync();
-        snapshot.ActiveDepotFuelPrice = await GetActiveDepotDieselPriceAsync(fuelDepot);
+        try { snapshot.ActiveDepotFuelPrice = await GetActiveDepotDieselPriceAsync(fuelDepot); } catch (InvalidOperationException) { }
         var fuelDebtors = await GetFuelDebtorsAsync(true);
         var washbayDebtors = await GetWashbayDebtorsAsync(true);
         var unifiedDebtors = new Dictionary<string, WashbayDebtorLookup>(StringComparer.OrdinalIgnoreCase);

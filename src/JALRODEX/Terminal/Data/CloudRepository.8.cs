@@ -103,7 +103,7 @@ namespace JALRODEX.Terminal.Data
             }
             catch { }
 
-            return 22.50m; // Safe default
+            throw new InvalidOperationException($"No active diesel price could be resolved for depot {targetDepot}.");
         }
 
         // =====================================================
@@ -495,7 +495,7 @@ namespace JALRODEX.Terminal.Data
                 catch { }
 
                 return new List<Attendant> {
-                    new Attendant { AttNo = "1", AttName = "Supervisor", Password = "123", IsSupervisor = true },
+                    new Attendant { AttNo = "1", AttName = "Supervisor", Password = "123", IsSupervisor = false },
                     new Attendant { AttNo = "2", AttName = "Day Attendant", Password = "123", IsSupervisor = false }
                 };
             }

@@ -50,7 +50,7 @@ namespace JALRODEX.Terminal.Api.Controllers
             );
 
             var depotPrice = await _syncService.ExecuteWithOfflineFallbackAsync(
-                onlineFunc: async () => await _cloudRepo.GetActiveDepotDieselPriceAsync(),
+                onlineFunc: async () => { try { return await _cloudRepo.GetActiveDepotDieselPriceAsync(); } catch (InvalidOperationException) { return 0m; } },
                 offlineFunc: async () => await _localRepo.GetActiveDepotDieselPriceOfflineAsync()
             );
 
