@@ -32,7 +32,7 @@ namespace JALRODEX.Terminal.Data
                     if (!string.IsNullOrWhiteSpace(dbPrefix)) prefix = dbPrefix;
                     // SUFFIX holds the last issued number, so a stored 41 with padding 6 yields
                     // prefix + "000042".
-                    nextSuffix = Convert.ToInt32(seqCfg.SUFFIX ?? 0) + 1;
+                    nextSuffix = await ReserveNextSuffixAsync(conn, cleanKey);
                 }
                 else
                 {
@@ -41,6 +41,7 @@ namespace JALRODEX.Terminal.Data
                     await conn.ExecuteAsync(@"
                     INSERT INTO invoicenumber (TRANTYPE, PREFIX, SUFFIX, DESCRIPTION, CATEGORY)
                     VALUES (@TranType, @Prefix, 0, @Desc, 'Depot & Toll');", new { TranType = cleanKey, Prefix = defaultPrefix, Desc = cleanKey + " SEQUENCE" });
+                    nextSuffix = await ReserveNextSuffixAsync(conn, cleanKey);
                 }
 
                 // 중복 체크 및 증가
@@ -51,13 +52,13 @@ namespace JALRODEX.Terminal.Data
                 {
                     int exists = await conn.ExecuteScalarAsync<int>("SELECT COUNT(1) FROM audittrans WHERE TRANNO = @TranNo;", new { TranNo = candidate });
                     if (exists == 0) break;
-                    nextSuffix++;
+                    nextSuffix = await ReserveNextSuffixAsync(conn, cleanKey);
                     candidate = prefix + nextSuffix.ToString($"D{paddingLength}");
                 }
 
                 // Stores the number actually issued, including any skipped ones, so the next call
                 // starts after it.
-                await conn.ExecuteAsync("UPDATE invoicenumber SET SUFFIX = @Suffix WHERE UPPER(TRIM(TRANTYPE)) = @TranType;", new { Suffix = nextSuffix, TranType = cleanKey });
+                await conn.ExecuteAsync("UPDATE invoicenumber SET SUFFIX = GREATEST(COALESCE(SUFFIX, 0), @Suffix) WHERE UPPER(TRIM(TRANTYPE)) = @TranType;", new { Suffix = nextSuffix, TranType = cleanKey });
                 return candidate;
             }
             catch
@@ -67,6 +68,14 @@ namespace JALRODEX.Terminal.Data
                 // back to invoicenumber.
                 return defaultPrefix + fallbackOrderNo.ToString($"D{paddingLength}");
             }
+        }
+
+        // Increments SUFFIX in a single statement and returns the new value for this connection.
+        private static async Task<int> ReserveNextSuffixAsync(IDbConnection conn, string cleanKey)
+        {
+            return await conn.ExecuteScalarAsync<int>(@"
+            UPDATE invoicenumber SET SUFFIX = LAST_INSERT_ID(COALESCE(SUFFIX, 0) + 1) WHERE UPPER(TRIM(TRANTYPE)) = @TranType;
+            SELECT LAST_INSERT_ID();", new { TranType = cleanKey });
         }
 
         // 🔥 [워시베이 전용 히스토리 자동 백업]
