@@ -36,7 +36,7 @@ public partial class LocalSqliteRepository
         }
         return new List<Attendant>
         {
-            new() { AttNo = "1", AttName = "Supervisor", Password = "123", IsSupervisor = true },
+            new() { AttNo = "1", AttName = "Supervisor", Password = "123", IsSupervisor = false },
             new() { AttNo = "2", AttName = "Day Attendant", Password = "123", IsSupervisor = false }
         };
     }
