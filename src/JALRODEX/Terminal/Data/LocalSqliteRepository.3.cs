@@ -72,14 +72,14 @@ namespace JALRODEX.Terminal.Data
                                      order.OrderNo.ToString() == search ||
                                      order.OrderNo.ToString() == searchNoPrefix ||
                                      (order.StSubOrderNo > 0 && (order.StSubOrderNo.ToString() == search || order.StSubOrderNo.ToString() == searchNoPrefix)) ||
-                                     order.HorseRegNo.Contains(search, StringComparison.OrdinalIgnoreCase) ||
+                                     (order.HorseRegNo ?? string.Empty).Contains(search, StringComparison.OrdinalIgnoreCase) ||
                                      (!string.IsNullOrWhiteSpace(strippedSearch) && orderReg.Contains(strippedSearch, StringComparison.OrdinalIgnoreCase)) ||
-                                     order.DocketRef.Contains(search, StringComparison.OrdinalIgnoreCase) ||
-                                     order.OnlineOrderNo.Contains(search, StringComparison.OrdinalIgnoreCase) ||
-                                     order.ExternalOrderNo.Contains(search, StringComparison.OrdinalIgnoreCase);
+                                     (order.DocketRef ?? string.Empty).Contains(search, StringComparison.OrdinalIgnoreCase) ||
+                                     (order.OnlineOrderNo ?? string.Empty).Contains(search, StringComparison.OrdinalIgnoreCase) ||
+                                     (order.ExternalOrderNo ?? string.Empty).Contains(search, StringComparison.OrdinalIgnoreCase);
                                      
                 bool matchesVehicle = string.IsNullOrWhiteSpace(veh) || 
-                                      order.HorseRegNo.Contains(veh, StringComparison.OrdinalIgnoreCase) || 
+                                      (order.HorseRegNo ?? string.Empty).Contains(veh, StringComparison.OrdinalIgnoreCase) || 
                                       (!string.IsNullOrWhiteSpace(vehNorm) && orderReg.Contains(vehNorm, StringComparison.OrdinalIgnoreCase));
 
                 if (matchesSearch && matchesVehicle)

@@ -91,16 +91,16 @@ public partial class LocalSqliteRepository
             var matchesRef = string.IsNullOrWhiteSpace(trimmedSearchRef) ||
                              order.OrderNo.ToString() == trimmedSearchRef ||
                              order.OrderNo.ToString() == docketNumeric ||
-                             order.StSubOrderNo.Contains(trimmedSearchRef, StringComparison.OrdinalIgnoreCase) ||
-                             (!string.IsNullOrWhiteSpace(docketNumeric) && order.StSubOrderNo.Contains(docketNumeric, StringComparison.OrdinalIgnoreCase)) ||
-                             order.HorseRegNo.Contains(trimmedSearchRef, StringComparison.OrdinalIgnoreCase) ||
+                             (order.StSubOrderNo ?? string.Empty).Contains(trimmedSearchRef, StringComparison.OrdinalIgnoreCase) ||
+                             (!string.IsNullOrWhiteSpace(docketNumeric) && (order.StSubOrderNo ?? string.Empty).Contains(docketNumeric, StringComparison.OrdinalIgnoreCase)) ||
+                             (order.HorseRegNo ?? string.Empty).Contains(trimmedSearchRef, StringComparison.OrdinalIgnoreCase) ||
                              (!string.IsNullOrWhiteSpace(regCheckRef) && horseNoSpaces.Contains(regCheckRef, StringComparison.OrdinalIgnoreCase)) ||
-                             order.Docket.Contains(trimmedSearchRef, StringComparison.OrdinalIgnoreCase) ||
-                             order.PastelRef.Contains(trimmedSearchRef, StringComparison.OrdinalIgnoreCase) ||
-                             order.ExternalOrderNo.Contains(trimmedSearchRef, StringComparison.OrdinalIgnoreCase);
+                             (order.Docket ?? string.Empty).Contains(trimmedSearchRef, StringComparison.OrdinalIgnoreCase) ||
+                             (order.PastelRef ?? string.Empty).Contains(trimmedSearchRef, StringComparison.OrdinalIgnoreCase) ||
+                             (order.ExternalOrderNo ?? string.Empty).Contains(trimmedSearchRef, StringComparison.OrdinalIgnoreCase);
 
             var matchesReg = string.IsNullOrWhiteSpace(trimmedVehicleReg) ||
-                             order.HorseRegNo.Contains(trimmedVehicleReg, StringComparison.OrdinalIgnoreCase) ||
+                             (order.HorseRegNo ?? string.Empty).Contains(trimmedVehicleReg, StringComparison.OrdinalIgnoreCase) ||
                              (!string.IsNullOrWhiteSpace(regCheckVeh) && horseNoSpaces.Contains(regCheckVeh, StringComparison.OrdinalIgnoreCase));
 
             if (matchesRef && matchesReg)
