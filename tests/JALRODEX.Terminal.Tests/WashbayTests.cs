@@ -1,4 +1,6 @@
 using Dapper;
+using JALRODEX.Terminal.Core.Models;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace JALRODEX.Terminal.Tests;
 
@@ -73,5 +75,23 @@ public class WashbayTests(TerminalApp app)
         Assert.Equal("RINSE", await db.ExecuteScalarAsync<string>("SELECT a.washstatus FROM washbayauthorized a JOIN washbaytrans w ON w.ORDERNO = a.washorder WHERE w.HORSEREGNO = 'WB 33-GP'"));
         var slip = Assert.Single((await app.GetAsync("/api/washbay/completed-slips?search=WB 34")).EnumerateArray());
         Assert.Equal(await db.ExecuteScalarAsync<string>("SELECT CINVNO FROM washbaytrans WHERE HORSEREGNO = 'WB 34-GP'"), slip.GetProperty("invoiceNo").GetString());
+    }
+
+    [Fact]
+    public async Task AnOfflineWashCompletedTwiceIsInvoicedOnce()
+    {
+        var settings = app.Services.GetRequiredService<AppsServerSyncSettings>();
+        settings.SimulateOfflineMode = true;
+        try
+        {
+            var job = (await app.PostAsync("/api/washbay/authorize-non-order", new { subCode = "CASH", horseRegNo = "WB 35-GP", washTypeIds = new[] { 1 }, bayNumber = 1 })).Body;
+            var complete = new { jobId = job.GetProperty("jobId").GetInt32(), orderNo = job.GetProperty("orderNo").GetInt32(), paymentMethod = "CASH", amountTendered = 600, driverName = "Bo" };
+            Assert.Equal(200, (await app.PostAsync("/api/washbay/complete", complete)).Status);
+            Assert.Equal(400, (await app.PostAsync("/api/washbay/complete", complete)).Status);
+        }
+        finally
+        {
+            settings.SimulateOfflineMode = false;
+        }
     }
 }

@@ -40,6 +40,8 @@ namespace JALRODEX.Terminal.Data
                 throw new InvalidOperationException("Washbay authorization record was not found in local queue.");
 
             var job = JsonSerializer.Deserialize<WashbayJob>((string)entity.JsonData, _jsonOpts)!;
+            if (string.Equals(job.Status, "COMPLETED", StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException("Wash order has already been completed.");
             // A null subcode falls back to 999999, so jobs without a transporter account are
             // treated as own-account below.
             string subCode = (job.SubCode ?? "999999").Trim();
@@ -327,7 +329,7 @@ namespace JALRODEX.Terminal.Data
             var jsonStr = await conn.ExecuteScalarAsync<string?>(@"
             SELECT slip_result_json
             FROM local_completed_wash_slips
-            WHERE order_no = @OrderNo OR (@InvNo <> '' AND invoice_no = @InvNo)
+            WHERE (order_no = @OrderNo AND @OrderNo != 0) OR (@InvNo <> '' AND invoice_no = @InvNo)
             LIMIT 1;", new { OrderNo = orderNo, InvNo = (invoiceNo ?? string.Empty).Trim() });
 
             if (string.IsNullOrWhiteSpace(jsonStr)) return null;
