@@ -183,11 +183,16 @@ namespace JALRODEX.Terminal.Data
 
             using var conn = await _sqliteDb.OpenConnectionAsync();
 
-            // Online invoice numbers use a four-digit random suffix (1000–9998) per day, so two
-            // sales on the same day can collide.
-            var invoiceNo = isOffline
-                ? await AllocateTempDocumentNoAsync(conn, "SHP", _cloudSettings.DepotCode)
-                : $"SHP-{DateTime.Now:yyyyMMdd}-{Random.Shared.Next(1000, 9999)}";
+            // Online invoice numbers use a four-digit random suffix (1000–9998) per day, redrawn
+            // until it is not already used by a stored sale.
+            string invoiceNo;
+            do
+            {
+                invoiceNo = isOffline
+                    ? await AllocateTempDocumentNoAsync(conn, "SHP", _cloudSettings.DepotCode)
+                    : $"SHP-{DateTime.Now:yyyyMMdd}-{Random.Shared.Next(1000, 9999)}";
+            } while (!isOffline && await conn.ExecuteScalarAsync<int>(
+                "SELECT COUNT(1) FROM local_shop_sales WHERE invoice_number = @Inv;", new { Inv = invoiceNo }) > 0);
 
             var sale = new ShopSale
             {
