@@ -12,7 +12,9 @@ namespace JALRODEX.Terminal.Data
         /// OFFLINE SUPERVISOR Z-CLOSE PROJECTION: Reads the local payment rows that are not yet cashed up
         /// and computes the shift totals per payment type, split into washbay and diesel operations.
         /// </summary>
-        public async Task<ShiftReconciliation> GetShiftReconciliationOfflineAsync()
+        public Task<ShiftReconciliation> GetShiftReconciliationOfflineAsync() => GetShiftReconciliationOfflineAsync(long.MaxValue);
+
+        private async Task<ShiftReconciliation> GetShiftReconciliationOfflineAsync(long maxPaymentId)
         {
             // This connection is only used for the payment query; the shift, company and depot
             // lookups open their own.
@@ -24,7 +26,8 @@ namespace JALRODEX.Terminal.Data
 
             // Ordering by id keeps Transactions in insertion order for the report; only rows not
             // yet cashed up are read, so an already closed shift's payments are never re-counted.
-            var jsonRows = await conn.QueryAsync<string>("SELECT json_data FROM local_depot_payments WHERE cashed_up = 'N' ORDER BY id ASC;");
+            var jsonRows = await conn.QueryAsync<string>("SELECT json_data FROM local_depot_payments WHERE cashed_up = 'N' AND id <= @MaxPaymentId ORDER BY id ASC;",
+                new { MaxPaymentId = maxPaymentId });
             // The non-null filter drops payment rows whose JSON is the literal null; rows that
             // fail to parse throw instead of being skipped.
             var allTransactions = jsonRows.Select(j => JsonSerializer.Deserialize<WashbayDepotPayment>(j, _jsonOpts)!).Where(p => p != null).ToList();
@@ -126,7 +129,10 @@ namespace JALRODEX.Terminal.Data
             var authUser = await AuthenticateWorkEmailUserOfflineAsync(request.UserIdentifier, request.Password);
 
             // 2. Compute current recon projection
-            var recon = await GetShiftReconciliationOfflineAsync();
+            long maxPaymentId;
+            using (var idConn = await _sqliteDb.OpenConnectionAsync())
+                maxPaymentId = await idConn.ExecuteScalarAsync<long?>("SELECT MAX(id) FROM local_depot_payments;") ?? 0;
+            var recon = await GetShiftReconciliationOfflineAsync(maxPaymentId);
             // The projection reads shift state on its own connection; this check must precede
             // every write so a depot without an open shift keeps its payments uncashed.
             if (!recon.HasOpenShift)
@@ -173,10 +179,11 @@ namespace JALRODEX.Terminal.Data
                 });
 
             // 5. Mark local ticket rows as Cashed Up to prevent duplicate tills
-            await conn.ExecuteAsync("UPDATE local_depot_payments SET cashed_up = 'Y', cashup_id = @ShiftNo WHERE cashed_up = 'N';",
+            await conn.ExecuteAsync("UPDATE local_depot_payments SET cashed_up = 'Y', cashup_id = @ShiftNo WHERE cashed_up = 'N' AND id <= @MaxPaymentId;",
                 new
                 {
-                    ShiftNo = recon.ShiftNumber
+                    ShiftNo = recon.ShiftNumber,
+                    MaxPaymentId = maxPaymentId
                 });
 
             // 6. Enqueue cloud SHIFT_CLOSE offline sync
