@@ -161,10 +161,10 @@ namespace JALRODEX.Terminal.Data
 
             // Map to physical pumps 1..8
             var authList = activeAuths.ToList();
-            // ToDictionary throws if two remote_auth rows share a pumpnumber, so one duplicate
-            // makes the whole state read fail. A null pumpnumber converts to 0 and is never
+            // When two remote_auth rows share a pumpnumber, the first row read is used for that
+            // pump. A null pumpnumber converts to 0 and is never
             // matched by the 1..8 loop.
-            var authByPump = authList.ToDictionary(a => (int)Convert.ToInt32(a.pumpnumber), a => a);
+            var authByPump = authList.GroupBy(a => (int)Convert.ToInt32(a.pumpnumber)).ToDictionary(g => g.Key, g => g.First());
 
             // Only pumps 1 to 8 are reported. Authorizations on any other pump number are read but
             // dropped.
