@@ -97,9 +97,9 @@ public class AntiBruteForceMiddleware
             if (context.Request.Headers.TryGetValue("X-Forwarded-For", out StringValues forwardedFor) && !string.IsNullOrEmpty(forwardedFor))
             {
                 var ipList = forwardedFor.ToString().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                if (ipList.Length > 0 && !string.IsNullOrWhiteSpace(ipList[0]))
+                if (ipList.Length > 0 && !string.IsNullOrWhiteSpace(ipList[^1]))
                 {
-                    return ipList[0].Trim();
+                    return ipList[^1].Trim();
                 }
             }
 

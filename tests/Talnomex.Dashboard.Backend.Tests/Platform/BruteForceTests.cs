@@ -28,4 +28,23 @@ public class BruteForceTests(TestApp app)
         Assert.Equal("BLOCKED", blocked.Headers.GetValues("X-Anti-Brute-Force").Single());
         Assert.Equal(HttpStatusCode.OK, (await other.PostAsJsonAsync("/api/auth/login", new { username = "BF1", password = "right" })).StatusCode);
     }
+
+    [Fact]
+    public async Task Failed_logins_through_a_proxy_chain_do_not_ban_another_client_behind_the_same_first_hop()
+    {
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync("DELETE FROM workemail WHERE SLNCODE = 'BF2'");
+            await db.ExecuteAsync("INSERT INTO workemail (SLNCODE, PASSWORD) VALUES ('BF2', 'right')");
+        }
+        var first = app.CreateClient();
+        first.DefaultRequestHeaders.Add("X-Forwarded-For", "10.1.1.1, 198.51.100.81");
+        var second = app.CreateClient();
+        second.DefaultRequestHeaders.Add("X-Forwarded-For", "10.1.1.1, 198.51.100.82");
+
+        for (var i = 0; i < 5; i++)
+            Assert.Equal(HttpStatusCode.Unauthorized, (await first.PostAsJsonAsync("/api/auth/login", new { username = "BF2", password = "wrong" + i })).StatusCode);
+
+        Assert.Equal(HttpStatusCode.OK, (await second.PostAsJsonAsync("/api/auth/login", new { username = "BF2", password = "right" })).StatusCode);
+    }
 }
