@@ -42,7 +42,7 @@ public partial class LoadConfirmationsController : ControllerBase
                 // found is used.
                 var workRow = await conn.QueryFirstOrDefaultAsync<dynamic>(
                     "SELECT SLNCODE, SLNNAME, EMAIL FROM workemail WHERE SLNCODE = @Code OR EMAIL = @Email OR EMAIL = @Code LIMIT 1;",
-                    new { Code = userCode, Email = userEmail });
+                    new { Code = string.IsNullOrWhiteSpace(userCode) ? null : userCode, Email = string.IsNullOrWhiteSpace(userEmail) ? null : userEmail });
 
                 if (workRow != null)
                 {

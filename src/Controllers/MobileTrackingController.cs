@@ -241,7 +241,7 @@ public class MobileTrackingController : ControllerBase
                        COALESCE(access_mobile_gps_tracking, 0) AS AccessGpsTracking
                 FROM workemail
                 WHERE SLNCODE = @UserCode OR EMAIL = @Email LIMIT 1;",
-            new { UserCode = userCode, Email = email });
+            new { UserCode = userCode, Email = string.IsNullOrWhiteSpace(email) ? null : email });
 
         string resolvedUserCode = currentUser?.SLNCODE ?? userCode ?? "";
         string resolvedName = currentUser?.SLNNAME ?? "";
@@ -334,7 +334,7 @@ public class MobileTrackingController : ControllerBase
             @"SELECT SLNCODE, EMAIL, SLNNAME, COALESCE(access_mobile_gps_tracking, 0) AS AccessGpsTracking
                 FROM workemail
                 WHERE SLNCODE = @UserCode OR EMAIL = @Email LIMIT 1;",
-            new { UserCode = userCode, Email = email });
+            new { UserCode = userCode, Email = string.IsNullOrWhiteSpace(email) ? null : email });
 
         string driverUserCode = currentUser?.SLNCODE ?? userCode ?? "UNKNOWN";
         string driverName = currentUser?.SLNNAME ?? userCode ?? "";
@@ -533,7 +533,7 @@ public class MobileTrackingController : ControllerBase
         var currentUser = await connection.QueryFirstOrDefaultAsync<dynamic>(
             @"SELECT SLNCODE, EMAIL, SLNNAME FROM workemail
                 WHERE SLNCODE = @UserCode OR EMAIL = @Email LIMIT 1;",
-            new { UserCode = userCode, Email = email });
+            new { UserCode = userCode, Email = string.IsNullOrWhiteSpace(email) ? null : email });
 
         string driverUserCode = currentUser?.SLNCODE ?? userCode ?? "UNKNOWN";
         string driverName = currentUser?.SLNNAME ?? userCode ?? "";

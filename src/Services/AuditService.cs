@@ -52,7 +52,7 @@ namespace Talnomex.Dashboard.Backend.Services
                         // wins when code and email point at different staff.
                         var user = await connection.QueryFirstOrDefaultAsync<dynamic>(
                             "SELECT SLNCODE, SLNNAME, EMAIL FROM workemail WHERE SLNCODE = @Code OR EMAIL = @Email OR EMAIL = @Code LIMIT 1",
-                            new { Code = userCode, Email = userEmail });
+                            new { Code = string.IsNullOrWhiteSpace(userCode) ? null : userCode, Email = string.IsNullOrWhiteSpace(userEmail) ? null : userEmail });
 
                         if (user != null)
                         {
