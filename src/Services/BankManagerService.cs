@@ -1,3 +1,4 @@
+using System.Data;
 using Dapper;
 using Microsoft.Extensions.Logging;
 using Talnomex.Dashboard.Backend.Database;
@@ -267,10 +268,12 @@ namespace Talnomex.Dashboard.Backend.Services
                 using var process = new System.Diagnostics.Process { StartInfo = psi };
                 process.Start();
 
-                // Stdout is read fully before stderr. A script that fills the stderr pipe first
-                // could block both processes.
-                var stdout = await process.StandardOutput.ReadToEndAsync();
-                var stderr = await process.StandardError.ReadToEndAsync();
+                // Stdout and stderr are read at the same time, so neither pipe can fill and
+                // block the script.
+                var stdoutTask = process.StandardOutput.ReadToEndAsync();
+                var stderrTask = process.StandardError.ReadToEndAsync();
+                var stdout = await stdoutTask;
+                var stderr = await stderrTask;
 
                 await process.WaitForExitAsync();
 
@@ -441,6 +444,8 @@ namespace Talnomex.Dashboard.Backend.Services
         public async Task<PostResultDto> PostToUnalltransAsync(long id, string user)
         {
             using var conn = _dbConnectionFactory.CreateConnection();
+            if (conn.State != ConnectionState.Open) conn.Open();
+            using var tx = conn.BeginTransaction();
 
             // 1. Fetch cashbook item
             var item = await conn.QueryFirstOrDefaultAsync<EvoCashbookDto>(@"
@@ -464,7 +469,8 @@ namespace Talnomex.Dashboard.Backend.Services
                     status AS Status,
                     unalltrans_autono AS UnalltransAutono
                 FROM evo_cashbook 
-                WHERE id = @Id;", new { Id = id });
+                WHERE id = @Id
+                FOR UPDATE;", new { Id = id }, tx);
 
             if (item == null)
             {
@@ -552,7 +558,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 TranUser = tranUser,
                 BatchNoExport = (int)item.EvoAuditNo,
                 BankAccount = bankAccount
-            });
+            }, tx);
 
             // 4. Update cashbook item status to POSTED
             var updateSql = @"
@@ -570,7 +576,9 @@ namespace Talnomex.Dashboard.Backend.Services
                 Id = id,
                 User = tranUser,
                 UnalltransAutono = unalltransAutono
-            });
+            }, tx);
+
+            tx.Commit();
 
             // 5. Update subsremittance PAYMENT status if remittance is linked
             if (item.RemittanceNo.HasValue && item.RemittanceNo.Value > 0)
