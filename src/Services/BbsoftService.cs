@@ -80,16 +80,17 @@ namespace Talnomex.Dashboard.Backend.Services
                     if (doc.RootElement.ValueKind == JsonValueKind.Array && _dbConnectionFactory != null)
                     {
                         using var connection = _dbConnectionFactory.CreateConnection();
-                        // Every existing row is deleted before the new ones are inserted, and
-                        // nothing wraps this in a transaction. If the loop throws part way, the
-                        // table keeps only the rows written so far. An empty array leaves the
-                        // table empty.
-                        await connection.ExecuteAsync("DELETE FROM bbsoft_products");
+                        if (connection.State != ConnectionState.Open) connection.Open();
+                        using var tx = connection.BeginTransaction();
+                        // Every existing row is deleted before the new ones are inserted, all in
+                        // one transaction. If the loop throws part way, the transaction is rolled
+                        // back and the previous rows remain. An empty array leaves the table empty.
+                        await connection.ExecuteAsync("DELETE FROM bbsoft_products", transaction: tx);
 
                         foreach (var item in doc.RootElement.EnumerateArray())
                         {
                             // GetInt32 throws for a non-numeric or out-of-range id. That reaches
-                            // the outer catch after the delete has already run.
+                            // the outer catch, and the uncommitted delete is rolled back.
                             var pid = item.TryGetProperty("id", out var idProp) ? idProp.GetInt32() : 0;
                             var code = item.TryGetProperty("product_code", out var codeProp) ? codeProp.GetString() ?? "" : "";
                             var desc = item.TryGetProperty("product_description", out var descProp) ? descProp.GetString() ?? "" : "";
@@ -102,9 +103,10 @@ namespace Talnomex.Dashboard.Backend.Services
                                     INSERT INTO bbsoft_products (productid, product_code, product_description)
                                     VALUES (@ProductId, @ProductCode, @ProductDescription)
                                     ON DUPLICATE KEY UPDATE product_code = @ProductCode, product_description = @ProductDescription",
-                                    new { ProductId = pid, ProductCode = code, ProductDescription = desc });
+                                    new { ProductId = pid, ProductCode = code, ProductDescription = desc }, transaction: tx);
                             }
                         }
+                        tx.Commit();
                     }
                 }
                 else
@@ -233,10 +235,10 @@ namespace Talnomex.Dashboard.Backend.Services
                 string autoCancelStr = DateTime.UtcNow.AddDays(autoCancelDays).ToString("yyyy-MM-ddTHH:mm:ssZ");
 
                 // The order number is sent twice, in two separate path segments. The litres value
-                // is written with the current culture's decimal separator, so 12.5 litres may
-                // appear as "12,5" under some cultures. Every text segment is escaped, so a
+                // is written with the invariant culture, so 12.5 litres always appears as
+                // "12.5". Every text segment is escaped, so a
                 // registration such as "AB 12 CD" goes out as "AB%2012%20CD".
-                var endpoint = $"/FuelOrder/createorder/{Uri.EscapeDataString(productCode)}/{Uri.EscapeDataString(accountNo)}/{Uri.EscapeDataString(regNo)}/{Uri.EscapeDataString(driverName)}/{orderNo}/{orderNo}/{litres}/{Uri.EscapeDataString(autoCancelStr)}";
+                var endpoint = $"/FuelOrder/createorder/{Uri.EscapeDataString(productCode)}/{Uri.EscapeDataString(accountNo)}/{Uri.EscapeDataString(regNo)}/{Uri.EscapeDataString(driverName)}/{orderNo}/{orderNo}/{litres.ToString(System.Globalization.CultureInfo.InvariantCulture)}/{Uri.EscapeDataString(autoCancelStr)}";
                 var fullUrl = $"{baseUrl}{endpoint}";
 
                 using var request = new HttpRequestMessage(HttpMethod.Post, fullUrl);
