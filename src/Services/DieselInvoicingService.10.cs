@@ -25,7 +25,7 @@ namespace Talnomex.Dashboard.Backend.Services
                         // 1. Fetch the draft invoice
                         dynamic? draft = await connection.QueryFirstOrDefaultAsync<dynamic>(
                             @"
-                    SELECT * FROM diesel_draft_invoices WHERE id = @Id AND status = 'DRAFT'",
+                    SELECT * FROM diesel_draft_invoices WHERE id = @Id AND status = 'DRAFT' FOR UPDATE",
                             new { Id = draftId }, transaction: transaction
                         );
 
