@@ -70,7 +70,11 @@ namespace Talnomex.Dashboard.Backend.Services
                 
                 // IF NOT EXISTS makes this a no-op once the table exists. The column layout must
                 // match the INSERT below.
-                await connection.ExecuteAsync(createTableSql, transaction: transaction);
+                using (var ddlConnection = _dbConnectionFactory.CreateConnection())
+                {
+                    ddlConnection.Open();
+                    await ddlConnection.ExecuteAsync(createTableSql);
+                }
 
                 // Resolve dynamic actual user code
                 var resolvedUser = await ResolveActualUserCodeAsync(connection, request.CreatedByUser, transaction);
@@ -240,7 +244,11 @@ namespace Talnomex.Dashboard.Backend.Services
                         status VARCHAR(50) DEFAULT 'POSTED',
                         createdat DATETIME DEFAULT CURRENT_TIMESTAMP
                     );";
-                await connection.ExecuteAsync(createNotesTableSql, transaction: transaction);
+                using (var ddlConnection = _dbConnectionFactory.CreateConnection())
+                {
+                    ddlConnection.Open();
+                    await ddlConnection.ExecuteAsync(createNotesTableSql);
+                }
 
                 var insertNoteSql = @"
                     INSERT INTO diesel_credit_debit_notes 
