@@ -30,7 +30,8 @@ namespace Talnomex.Dashboard.Backend.Services
                            dt.DEPOTCODE, dt.OILORDER, COALESCE(dd.CONTROLSTOCK, 'N') AS StockControl
                     FROM dieseltrans dt
                     LEFT JOIN diesel_depots dd ON dt.DEPOTCODE = dd.DEPOTCODE
-                    WHERE dt.ODERNO = @OrderNo",
+                    WHERE dt.ODERNO = @OrderNo
+                    FOR UPDATE",
                     new { OrderNo = request.OrderNo },
                     transaction: transaction);
 
