@@ -184,14 +184,14 @@ namespace Talnomex.Dashboard.Backend.Services
                 byte[] pdfBytes;
                 try
                 {
-                    // PDF failure does not stop the send: the mail still goes with an empty byte
-                    // array as the attachment, and the status still becomes SENT.
+                    // PDF failure stops the send: the error is rethrown so the outer catch marks
+                    // the row FAILED and no mail goes out without its attachment.
                     pdfBytes = await GenerateDieselInvoicePdfAsync(orderNo, invoiceNo, effectiveConn!);
                 }
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Failed to generate PDF for diesel invoice #{InvoiceNo}: {Message}", invoiceNo, ex.Message);
-                    pdfBytes = Array.Empty<byte>();
+                    throw;
                 }
 
                 // 4. Fetch detailed diesel transaction parameters for email body
