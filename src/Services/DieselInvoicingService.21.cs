@@ -74,9 +74,9 @@ namespace Talnomex.Dashboard.Backend.Services
                         httpRequest.Headers.Add("X-Intercompany-Token", authToken);
                     }
 
-                    // The response status is never checked, so a 4xx or 5xx reply is neither
-                    // logged nor raised. Only transport errors reach the catch.
-                    await _httpClient.SendAsync(httpRequest);
+                    // A 4xx or 5xx reply is raised here and logged by the catch, like transport errors.
+                    using var httpResponse = await _httpClient.SendAsync(httpRequest);
+                    httpResponse.EnsureSuccessStatusCode();
                 }
             }
             catch (Exception ex)
