@@ -62,13 +62,13 @@ public partial class DieselNotificationService : IDieselNotificationService
                     apiOrderPrefix = Convert.ToString(cfg.apiorderprefix ?? "").Trim();
                 if (!string.IsNullOrWhiteSpace(trimmedSub) && !string.Equals(trimmedSub, "999999", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Prefers the row whose subcontractor matches the sub code; failing that,
-                    // takes the lowest subcontractorno that has any non-blank registration suffix.
+                    // Takes the row whose subcontractor matches the sub code;
+                    // without one, no registration suffix is used.
                     var byOrderSub = await conn.QueryFirstOrDefaultAsync<dynamic>(@"
                             SELECT subsregno
                             FROM apiserverschild
                             WHERE apiserverno = 2
-                              AND (TRIM(subcontractorno) = @SubCode OR TRIM(COALESCE(subsregno, '')) != '')
+                              AND TRIM(subcontractorno) = @SubCode
                             ORDER BY (TRIM(subcontractorno) = @SubCode) DESC, subcontractorno ASC
                             LIMIT 1;",
                         new { SubCode = trimmedSub });

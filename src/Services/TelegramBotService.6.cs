@@ -70,14 +70,14 @@ namespace Talnomex.Dashboard.Backend.Services
                     // registration is built below.
                     if (!string.IsNullOrWhiteSpace(trimmedSub) && !string.Equals(trimmedSub, "999999", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Prefers the exact subcontractor match. Otherwise it takes the
-                        // lowest-numbered child row that has a non-blank suffix.
+                        // Takes the row whose subcontractor matches the sub code;
+                        // without one, no registration suffix is used.
                         var subCfg = await conn.QueryFirstOrDefaultAsync(
                             @"
                             SELECT subsregno
                             FROM apiserverschild
                             WHERE apiserverno = 2
-                              AND (TRIM(subcontractorno) = @SubCode OR TRIM(COALESCE(subsregno, '')) != '')
+                              AND TRIM(subcontractorno) = @SubCode
                             ORDER BY (TRIM(subcontractorno) = @SubCode) DESC, subcontractorno ASC
                             LIMIT 1;", new { SubCode = trimmedSub });
                         if (subCfg != null)

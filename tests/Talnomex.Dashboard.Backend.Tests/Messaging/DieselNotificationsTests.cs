@@ -94,6 +94,23 @@ public class DieselNotificationsTests(TestApp app)
     }
 
     [Fact]
+    public async Task An_FMS_order_of_a_subcontractor_without_a_suffix_row_keeps_its_plain_registration()
+    {
+        await SetUpCompanyAsync("WHATSAPP", "META");
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync("INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, diesel_msg_template, FMSonlinelink) VALUES (7, 'FMS Depot', 'STANDARD', 'Y')");
+            await db.ExecuteAsync("INSERT INTO apiservers (apino, apiorderprefix) VALUES (2, 'FM')");
+            await db.ExecuteAsync("INSERT INTO apiserverschild (apiserverno, subcontractorno, subsregno) VALUES (2, 'S9', 'X9')");
+            await db.ExecuteAsync("INSERT INTO dieseltrans (ODERNO, HORSEREGNO, ORDERLITER, DEPOTCODE, SUBCODE, controllernotification) VALUES (7004, 'FF2', 200, 7, 'S8', 'C2')");
+        }
+
+        await app.CreateClient().PostAsync("/api/notifications/diesel/orders/7004/dispatch", null);
+        var text = (await StoreAsync("WhatsApp/messages")).Last(m => m.GetProperty("to").GetString() == "27834445566").GetProperty("text").GetString();
+        Assert.Contains("Diesel Order : FM7004\nReg No : FF2\n", text);
+    }
+
+    [Fact]
     public async Task Config_lists_the_channels_companyinfo_enables()
     {
         await SetUpCompanyAsync("SMS", "META");
