@@ -54,6 +54,11 @@ public class DriverDocumentStorageService : IDriverDocumentStorageService
         return clean;
     }
 
+    private static bool IsCanonicalStyleName(string fileName)
+    {
+        return int.TryParse(Path.GetFileNameWithoutExtension(fileName), out _);
+    }
+
     /// <summary>
     /// Returns false for blank input. The root gets exactly one trailing separator before the
     /// prefix test, so a root of "C:\scans" does not match "C:\scans2\x". Case is ignored, so this
@@ -140,11 +145,11 @@ public class DriverDocumentStorageService : IDriverDocumentStorageService
 
                     // If custom filename is provided, write the secondary filename alias as well
                     var cleanDisplay = SanitizeSafeSegment(displayName ?? string.Empty);
-                    // No alias is written when it would only overwrite the canonical file under
-                    // the same name.
+                    // No alias is written under a canonical-style name (a record number), so it
+                    // cannot overwrite this or another record's canonical file.
                     if (!string.IsNullOrWhiteSpace(cleanDisplay))
                     {
-                        if (!string.Equals(cleanDisplay, $"{autoNo}.pdf", StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(cleanDisplay, $"{autoNo}.pdf", StringComparison.OrdinalIgnoreCase) && !IsCanonicalStyleName(cleanDisplay))
                         {
                             try
                             {
@@ -202,7 +207,7 @@ public class DriverDocumentStorageService : IDriverDocumentStorageService
                     if (!string.IsNullOrWhiteSpace(cleanDisplay))
                     {
                         var expectedCanonicalName = $"{autoNo}{ext}";
-                        if (!string.Equals(cleanDisplay, expectedCanonicalName, StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(cleanDisplay, expectedCanonicalName, StringComparison.OrdinalIgnoreCase) && !IsCanonicalStyleName(cleanDisplay))
                         {
                             var diskDisplayPath = Path.Combine(baseFolder, cleanDisplay);
                             if (IsPathUnderRoot(diskDisplayPath, baseFolder))
@@ -288,7 +293,7 @@ public class DriverDocumentStorageService : IDriverDocumentStorageService
                     $"/drivers/{autoNo}.pdf"
                 };
 
-                if (!string.IsNullOrWhiteSpace(cleanDisplay))
+                if (!string.IsNullOrWhiteSpace(cleanDisplay) && !IsCanonicalStyleName(cleanDisplay) && (dbBlobFallback == null || dbBlobFallback.Length == 0))
                 {
                     candidatePaths.Add($"/drivers/{cleanDisplay}");
                 }
@@ -348,7 +353,7 @@ public class DriverDocumentStorageService : IDriverDocumentStorageService
                         Path.Combine(baseFolder, $"{autoNo}{ext}")
                     };
 
-                    if (!string.IsNullOrWhiteSpace(cleanDisplay))
+                    if (!string.IsNullOrWhiteSpace(cleanDisplay) && !IsCanonicalStyleName(cleanDisplay) && (dbBlobFallback == null || dbBlobFallback.Length == 0))
                     {
                         diskCandidates.Add(Path.Combine(baseFolder, cleanDisplay));
                     }
@@ -433,6 +438,8 @@ public class DriverDocumentStorageService : IDriverDocumentStorageService
 
             var safeEmpCode = SanitizeSafeSegment(empCode ?? string.Empty);
             var cleanDisplay = SanitizeSafeSegment(displayName ?? string.Empty);
+            // A canonical-style display name of another record is not deleted as an alias.
+            bool deleteAlias = !string.IsNullOrWhiteSpace(cleanDisplay) && (!IsCanonicalStyleName(cleanDisplay) || Path.GetFileNameWithoutExtension(cleanDisplay) == autoNo.ToString());
 
             // 1. Delete from FTP
             if (config is not null && !string.IsNullOrWhiteSpace(config.ftpserver) && !string.IsNullOrWhiteSpace(config.ftpuser))
@@ -455,7 +462,7 @@ public class DriverDocumentStorageService : IDriverDocumentStorageService
                     };
                     // The FTP delete does not include "/drivers/{empCode}/{displayName}", which
                     // download does search.
-                    if (!string.IsNullOrWhiteSpace(cleanDisplay)) candidatePaths.Add($"/drivers/{cleanDisplay}");
+                    if (deleteAlias) candidatePaths.Add($"/drivers/{cleanDisplay}");
                     if (!string.IsNullOrWhiteSpace(safeEmpCode))
                     {
                         candidatePaths.Add($"/drivers/{safeEmpCode}/{autoNo}.pdf");
@@ -505,7 +512,7 @@ public class DriverDocumentStorageService : IDriverDocumentStorageService
                         Path.Combine(baseFolder, $"{autoNo}.pdf"),
                         Path.Combine(baseFolder, $"{autoNo}{ext}")
                     };
-                    if (!string.IsNullOrWhiteSpace(cleanDisplay)) diskCandidates.Add(Path.Combine(baseFolder, cleanDisplay));
+                    if (deleteAlias) diskCandidates.Add(Path.Combine(baseFolder, cleanDisplay));
 
                     foreach (var diskPath in diskCandidates)
                     {

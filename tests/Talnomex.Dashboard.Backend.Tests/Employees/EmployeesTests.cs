@@ -113,6 +113,19 @@ public class EmployeesTests(TestApp app)
         Assert.False(File.Exists(remote));
     }
 
+    [Fact]
+    public async Task A_document_kept_only_in_the_database_is_served_from_it_and_not_from_another_file_of_its_name()
+    {
+        await UseFtpAsync(app);
+        var bytes = "%PDF-1.4 licence scan EM6"u8.ToArray();
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM scancsdrivers WHERE AUTONO = 990001;
+                INSERT INTO scancsdrivers (AUTONO, SCANTYPE, EMPCODE, SCANDATE, FILEDISPLAYNAME, FILENAME) VALUES (990001, 3, 'EM6', NOW(), 'scan.pdf', @Bytes);", new { Bytes = bytes });
+        await File.WriteAllBytesAsync("/tmp/talnomex-ftp/drivers/scan.pdf", "%PDF-1.4 another driver's scan"u8.ToArray());
+
+        Assert.Equal(bytes, await app.CreateClient().GetByteArrayAsync("/api/employees/scanned-documents/990001/file"));
+    }
+
     internal static HttpClient Staff(TestApp app, string userCode)
     {
         var client = app.CreateClient();
