@@ -215,10 +215,11 @@ public class FlexCelReportService : IFlexCelReportService
                 continue;
             }
 
-            // Every comma, tab or semicolon starts a new field, whatever the file's real
-            // separator, so a value containing any of them is split across tokens and shifts every
+            // The separator is taken from the line itself: tab first, then semicolon, otherwise
+            // comma. A value containing that separator is split across tokens and shifts every
             // later column.
-            var tokens = line.Split(new[] { ',', '\t', ';' });
+            char separator = line.Contains('\t') ? '\t' : line.Contains(';') ? ';' : ',';
+            var tokens = line.Split(separator);
 
             if (tokens.Length >= 3)
             {
