@@ -24,8 +24,11 @@ public partial class FtpDocumentStoreService : IFtpDocumentStoreService
             3 => "SCANCSDRIVERS",
             5 => "SCANCSSUBS",
             6 => "SCANCSVEHICLES",
-            _ => "SCANCSLOADS"
+            _ => null
         };
+        
+        if (documentTable == null)
+            return false;
         
         // Delete from database
         var deleteQuery = $@"
@@ -33,8 +36,8 @@ public partial class FtpDocumentStoreService : IFtpDocumentStoreService
             WHERE AUTONO = @AutoNo";
         
         // The table name is interpolated, but it only ever comes from the fixed switch above,
-        // while the row key stays a bound parameter. An unknown entityType falls back to
-        // SCANCSLOADS.
+        // while the row key stays a bound parameter. An unknown entityType deletes nothing
+        // and returns false.
         var rowsAffected = await connection.ExecuteAsync(deleteQuery, new { AutoNo = autoNo });
         
         // A missing AutoNo deletes nothing and returns false rather than throwing.

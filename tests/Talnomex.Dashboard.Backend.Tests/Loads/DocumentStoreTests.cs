@@ -41,4 +41,22 @@ public class DocumentStoreTests(TestApp app)
         // With the database row gone the file is still served from the FTP server.
         Assert.Equal(pdf, await client.GetByteArrayAsync($"/api/documents/{Path.GetFileNameWithoutExtension(name)}?entityType=6"));
     }
+
+    [Fact]
+    public async Task Deleting_a_checklist_document_leaves_the_load_scan_with_the_same_number()
+    {
+        int autoNo;
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"DELETE FROM workemail WHERE SLNCODE = 'DSDOC2';
+                INSERT INTO workemail (SLNCODE, SLNNAME, PASSWORD, access_delete_load_documents) VALUES ('DSDOC2', 'Doc Clerk', 'pw', 1);");
+            autoNo = await db.ExecuteScalarAsync<int>("INSERT INTO scancsloads (SCANTYPE, LOADCONNO, FILEDISPLAYNAME) VALUES (1, 8101, 'pod.pdf'); SELECT LAST_INSERT_ID();");
+        }
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await Platform.AuthTests.LoginAsync(client, "DSDOC2", "pw"));
+
+        Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"/api/documents/{autoNo}?entityType=2")).StatusCode);
+        await using var check = app.Db();
+        Assert.Equal(1, await check.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM scancsloads WHERE AUTONO = @autoNo", new { autoNo }));
+    }
 }
