@@ -242,9 +242,19 @@ public partial class FuelProviderPullService : IFuelProviderPullService
                     continue;
                 }
 
-                // Parse errors are not caught per order. They jump to the outer catch and end the
-                // whole loop.
-                using var document = JsonDocument.Parse(rawResponse);
+                // Parse errors are recorded per order and the loop moves on to the next order.
+                JsonDocument parsedDocument;
+                try
+                {
+                    parsedDocument = JsonDocument.Parse(rawResponse);
+                }
+                catch (JsonException ex)
+                {
+                    result.Errors.Add($"Order #{orderNo}: BB Soft response could not be parsed - {ex.Message}");
+                    continue;
+                }
+
+                using var document = parsedDocument;
                 var root = document.RootElement;
                 // The response may be a bare array or an object wrapping it in "list" or "data".
                 // Either way, one best element is chosen, and an empty list means pending.
