@@ -15,8 +15,8 @@ namespace Talnomex.Dashboard.Backend.Services
     {
         /// <summary>
         /// Runs one pull over every active provider coded NOVA_PRIMA. Errors are caught and logged,
-        /// never rethrown, so callers always get a result; RunStatus and ErrorSummary are never set
-        /// here, only Messages and FinishedAt.
+        /// never rethrown, so callers always get a result; RunStatus, Messages and FinishedAt are
+        /// set here, and ErrorSummary only on failure.
         /// </summary>
         public async Task<FuelProviderPullResultDto> RunPullAsync(
             string? triggerType,
@@ -237,6 +237,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     0);
 
                 result.Messages.Add("[NovaPrima] Pull completed successfully.");
+                result.RunStatus = "SUCCESS";
                 result.FinishedAt = DateTime.UtcNow;
 
                 return result;
@@ -265,6 +266,8 @@ namespace Talnomex.Dashboard.Backend.Services
                     ex.Message);
 
                 result.Messages.Add($"[NovaPrima] {ex.Message}");
+                result.RunStatus = "FAILED";
+                result.ErrorSummary = ex.Message;
                 result.FinishedAt = DateTime.UtcNow;
 
                 return result;
@@ -301,9 +304,8 @@ namespace Talnomex.Dashboard.Backend.Services
                     result.AcknowledgedCount = providerResult.AcknowledgedCount;
                     result.InsertedCount = providerResult.InsertedCount;
                     result.RemovedCount = providerResult.RemovedCount;
-                    // Any status other than SUCCESS, including null, maps to FAILED. Because the
-                    // pull never sets RunStatus, the result follows whatever default the DTO
-                    // carries.
+                    // Any status other than SUCCESS, including null, maps to FAILED. The pull
+                    // sets RunStatus to SUCCESS or FAILED before returning.
                     result.RunStatus = string.Equals(providerResult.RunStatus, "SUCCESS", StringComparison.OrdinalIgnoreCase) ? "SUCCESS" : "FAILED";
                     result.ErrorSummary = providerResult.ErrorSummary;
                     result.FinishedAt = providerResult.FinishedAt;
