@@ -49,10 +49,6 @@ public partial class FuelProviderPullService
             {
                 createdInvoiceIds.Add(username);
             }
-            if (!string.IsNullOrWhiteSpace(apiKey))
-            {
-                createdInvoiceIds.Add($"STID:{apiKey}");
-            }
             var fallbackSupplierCode = await ResolveFallbackSupplierAsync(conn, 13);
 
             var recentCancelCutoff = DateTime.Today.AddDays(-7);
@@ -189,7 +185,7 @@ public partial class FuelProviderPullService
                         // by ODERNO, so when several orders match, the lowest order number is
                         // taken.
                         var order = orders.FirstOrDefault(o => txnKeyMatch(o, transKey) == true);
-                        if (order is null && !string.IsNullOrWhiteSpace(regNo)) order = orders.FirstOrDefault(o => txnKeyMatch(o, voucherNo) == true);
+                        if (order is null && !string.IsNullOrWhiteSpace(voucherNo)) order = orders.FirstOrDefault(o => txnKeyMatch(o, voucherNo) == true);
 
                         if (order is null)
                         {

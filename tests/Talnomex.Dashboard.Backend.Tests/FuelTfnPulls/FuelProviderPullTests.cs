@@ -84,6 +84,29 @@ public class FuelProviderPullTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_Tungsten_transaction_with_only_a_voucher_settles_the_order_of_that_cardless_code()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM companyinfo; INSERT INTO companyinfo (COMPANYNAME, disable_all_api_pull) VALUES ('Haul Co', 'N');
+                DELETE FROM apiservers WHERE apino = 13; INSERT INTO apiservers (apino, apidescription, apiuser, apipassword, apikey) VALUES (13, 'Tungsten', 'tg-user', 'tg-pw', 'ST6');
+                DELETE FROM diesel_depots WHERE DEPOTCODE = 72; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, tungstenLink, tungstenSupplier) VALUES (72, 'TG Depot 2', 'Y', 'TGS');
+                DELETE FROM dieseltrans WHERE DEPOTCODE = 72 OR ODERNO = 9402;
+                INSERT INTO dieseltrans (ODERNO, ORDERDATE, DEPOTCODE, SUBCODE, HORSEREGNO, ORDERLITER, DEPOTPRICE, ORDERAMOUNT, PASTELREF, INVOICED, SINVOICED, CANCELORDER) VALUES
+                    (9402, CURDATE(), 72, 'SUB2', 'TG12GP', 300, 22, 6600, 'CL9402', 'N', 'N', 'N');");
+        Store.Add("Tungsten/transactions", JsonNode.Parse($$"""
+            {"stid": "ST6", "VoucherNo": "CL9402", "Quantity": 240, "UnitPrice": 20, "Amount": 4800, "TransDate": "{{DateTime.Today:yyyy-MM-dd}}"}
+            """)!.AsObject());
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
+            app.Services.GetRequiredService<ISessionTokenService>().CreateStaffToken("tg2", "tg2@example.com", TestApp.DatabaseName));
+
+        await client.PostAsync("/api/fuel-pulls/tungsten/pull-invoices", null);
+
+        await using var check = app.Db();
+        Assert.Equal(("Y", 240m), await check.QuerySingleAsync<(string, decimal)>("SELECT SINVOICED, ORDERLITER FROM dieseltrans WHERE ODERNO = 9402"));
+    }
+
+    [Fact]
     public async Task Rps_Tffl_and_Melnezo_pulls_settle_the_order_at_what_the_provider_dispensed()
     {
         await using (var db = app.Db())
