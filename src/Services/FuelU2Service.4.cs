@@ -83,7 +83,7 @@ namespace Talnomex.Dashboard.Backend.Services
                         if (root.TryGetProperty("orderId", out JsonElement oIdProp))
                         {
                             // The orderId may be numeric or a string. If parsing fails it stays 0,
-                            // and the order number is used in its place further down.
+                            // and no remote ID is stored further down.
                             if (oIdProp.ValueKind == JsonValueKind.Number) remoteOrderId = oIdProp.GetInt32();
                             else int.TryParse(oIdProp.ToString(), out remoteOrderId);
                         }
@@ -95,10 +95,9 @@ namespace Talnomex.Dashboard.Backend.Services
                         }
                     }
 
-                    // When the response carries no positive orderId, the local order number is
-                    // stored in CRE_INVNO instead, so CancelOrderAsync later parses it as a
-                    // positive remote ID and sends a cancel for it.
-                    string remoteOrderStr = (remoteOrderId > 0) ? remoteOrderId.ToString(CultureInfo.InvariantCulture) : orderNo.ToString(CultureInfo.InvariantCulture);
+                    // When the response carries no positive orderId, CRE_INVNO is left empty,
+                    // so CancelOrderAsync does not send a cancel for an unknown remote ID.
+                    string remoteOrderStr = (remoteOrderId > 0) ? remoteOrderId.ToString(CultureInfo.InvariantCulture) : string.Empty;
 
                     // The OTP goes into PASTELREF as given, but tdnotp is overwritten only when
                     // the OTP is non-empty. A blank OTP keeps the previous tdnotp value.
