@@ -439,7 +439,7 @@ Rules:
         /// The pattern counts "/Type /Page" entries, and the negative lookahead skips the "/Type
         /// /Pages" tree nodes.
         /// </summary>
-        private static readonly Regex PdfPageCountRegex = new(@"\b/Type\s*/Page\b(?!s)", RegexOptions.Compiled);
+        private static readonly Regex PdfPageCountRegex = new(@"/Type\s*/Page\b(?!s)", RegexOptions.Compiled);
 
         private sealed class CachedCentralAccount
         {

@@ -115,4 +115,12 @@ public class DocumentIngestionTests(TestApp app)
         var row = await WaitForWorkerAsync(JsonDocument.Parse(await upload.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetInt64());
         Assert.Equal(34.010m, (decimal)row.calculated_invoice_mass);
     }
+
+    [Fact]
+    public void A_two_page_pdf_is_billed_as_two_pages()
+    {
+        var pdf = Encoding.Latin1.GetBytes("%PDF-1.4\n1 0 obj\n<< /Type /Pages /Kids [2 0 R 3 0 R] /Count 2 >>\nendobj\n2 0 obj\n<< /Type /Page /Parent 1 0 R >>\nendobj\n3 0 obj\n<< /Type /Page /Parent 1 0 R >>\nendobj\n");
+
+        Assert.Equal(2, GeminiDocumentExtractionService.CountDocumentPages(pdf, "ticket.pdf"));
+    }
 }
