@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -173,7 +174,17 @@ namespace Talnomex.Dashboard.Backend.Services
                         // the client API can read either header.
                         req.Headers.Add("X-Intercompany-Token", partner.ApiKey.Trim());
                     }
-                    var response = await _httpClient.SendAsync(req);
+                    HttpResponseMessage response;
+                    try
+                    {
+                        response = await _httpClient.SendAsync(req);
+                    }
+                    catch (Exception ex) when ((ex is HttpRequestException || ex is TaskCanceledException) && !string.IsNullOrWhiteSpace(partner.TargetDatabase))
+                    {
+                        // An unreachable or timed-out API is handled like a non-success status.
+                        _logger.LogWarning(ex, "Token API credit note dispatch to {Endpoint} could not be completed.", endpoint);
+                        response = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) { Content = new StringContent(ex.Message) };
+                    }
                     var respBody = await response.Content.ReadAsStringAsync();
 
                     // A non-success status ends the call only when there is no TargetDatabase.
@@ -306,6 +317,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 // ===============================================
                 bool creditorCreditPosted = false;
                 bool subLoadReopened = false;
+                bool creditAlreadyPosted = false;
 
                 // All ledger rows and load changes commit or roll back together. The exception is
                 // rethrown to the outer catch, which turns it into a failed result.
@@ -323,7 +335,7 @@ namespace Talnomex.Dashboard.Backend.Services
                         if (!string.IsNullOrWhiteSpace(origInvNo))
                         {
                             existingCi = await clientConn.QueryFirstOrDefaultAsync<dynamic>(@"
-                                SELECT AUTONO, TRANNO, ACCOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT, BALANCEDUE
+                                SELECT AUTONO, TRANNO, ACCOUNT, CREDITAMOUNT, SUBTOTAL, VATAMOUNT, BALANCEDUE, CNAMOUNT
                                 FROM audittrans
                                 WHERE TRANTYPE = 'CI'
                                   AND TRIM(TRANNO) = @OrigInvNo
@@ -351,7 +363,8 @@ namespace Talnomex.Dashboard.Backend.Services
 
                             // The duplicate check keys on credit note number plus account. A
                             // re-sent credit note therefore skips steps A.2 to e and leaves
-                            // creditorCreditPosted false, but step B still runs again.
+                            // creditorCreditPosted false, and step B does not add its amount again.
+                            creditAlreadyPosted = existingCcCount > 0;
                             if (existingCcCount == 0)
                             {
                                 // A.2 Insert supplier credit note (CC) in client audittrans
@@ -423,7 +436,9 @@ namespace Talnomex.Dashboard.Backend.Services
                                 // Uses BALANCEDUE, or CREDITAMOUNT when that is null. A failed
                                 // conversion leaves 0, which marks the CI fully paid.
                                 try { balanceDue = Convert.ToDecimal(existingCi.BALANCEDUE ?? existingCi.CREDITAMOUNT ?? 0m); } catch { }
-                                decimal remainingBalance = Math.Max(0m, balanceDue - syncRequest.Total);
+                                decimal priorCredits = 0m;
+                                try { priorCredits = Convert.ToDecimal(existingCi.CNAMOUNT ?? 0m); } catch { }
+                                decimal remainingBalance = Math.Max(0m, balanceDue - priorCredits - syncRequest.Total);
                                 // The balance is floored at zero, and anything up to 0.01 counts
                                 // as settled. For example, a balance due of 200.00 less a 199.995
                                 // credit gives "Y".
@@ -470,7 +485,7 @@ namespace Talnomex.Dashboard.Backend.Services
                                 new { CreditDate = crDate, ClientLoadConNo = clientLoadConNo }, transaction: clientTran);
                             subLoadReopened = true;
                         }
-                        else
+                        else if (!creditAlreadyPosted)
                         {
                             // A partial credit adds to SCREDITAMOUNT, so repeated partial credits
                             // accumulate on the load.

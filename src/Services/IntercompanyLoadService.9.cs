@@ -235,7 +235,17 @@ namespace Talnomex.Dashboard.Backend.Services
                         req.Headers.Add("X-Intercompany-Token", partner.ApiKey.Trim());
                     }
 
-                    var response = await _httpClient.SendAsync(req);
+                    HttpResponseMessage response;
+                    try
+                    {
+                        response = await _httpClient.SendAsync(req);
+                    }
+                    catch (Exception ex) when ((ex is HttpRequestException || ex is TaskCanceledException) && !string.IsNullOrWhiteSpace(partner.TargetDatabase))
+                    {
+                        // An unreachable or timed-out API is handled like a non-success status.
+                        _logger.LogWarning(ex, "Token API invoice dispatch to {Endpoint} could not be completed.", endpoint);
+                        response = new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable) { Content = new StringContent(ex.Message) };
+                    }
                     string responseContent = await response.Content.ReadAsStringAsync();
 
                     // When the API fails, the direct-database path runs only if a TargetDatabase

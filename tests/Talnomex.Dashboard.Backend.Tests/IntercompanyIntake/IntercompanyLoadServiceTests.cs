@@ -96,6 +96,42 @@ public class IntercompanyLoadServiceTests(TestApp app) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Partial_credit_notes_count_once_each_and_settle_the_invoice_they_use_up()
+    {
+        await using (var partner = app.Db(PartnerDb))
+            await partner.ExecuteAsync(@"INSERT INTO loadcons (LOADCONNO, CONTRACTNO, SUBCODE, SINVOICED, SINVOICENO) VALUES (503, '900', 'ICCARR', 'Y', 'SI-503');
+                INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, CREDITAMOUNT, BALANCEDUE, LOADDIESELORDER, FULLPAID) VALUES ('CI', 'SI-503', 'ICCARR', 1150, 1150, 503, 'N');");
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM loadcons WHERE LOADCONNO = 88004; INSERT INTO loadcons (LOADCONNO, CONTRACTNO, DEBCODE, CLIENTLC, LINKEDLOADCON) VALUES (88004, '7701', 'ICCLI1', 'Y', 503);");
+        using var scope = app.Services.CreateScope();
+        var service = Service(scope.ServiceProvider);
+
+        foreach (var cn in new[] { "CN-1", "CN-1", "CN-2" })
+            Assert.True((await service.DispatchClientCreditNoteAsync(88004, cn, "SI-503", new DateTime(2026, 3, 6), "PARTIAL", 17, 29.41m, 500, 75, 575)).Success);
+
+        await using var check = app.Db(PartnerDb);
+        Assert.Equal(1150m, await check.ExecuteScalarAsync<decimal>("SELECT SCREDITAMOUNT FROM loadcons WHERE LOADCONNO = 503;"));
+        Assert.Equal("Y", await check.ExecuteScalarAsync<string>("SELECT FULLPAID FROM audittrans WHERE TRANTYPE = 'CI' AND TRANNO = 'SI-503';"));
+    }
+
+    [Fact]
+    public async Task A_credit_note_goes_to_the_clients_database_when_the_clients_api_cannot_be_reached()
+    {
+        await using (var partner = app.Db(PartnerDb))
+            await partner.ExecuteAsync("INSERT INTO loadcons (LOADCONNO, CONTRACTNO, SUBCODE, SINVOICED, SINVOICENO) VALUES (504, '900', 'ICCARR', 'Y', 'SI-504');");
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"UPDATE intercompany_partners SET connection_mode = 'TOKEN_API', api_url = 'http://127.0.0.1:9' WHERE client_code = 'ICCLI1';
+                DELETE FROM loadcons WHERE LOADCONNO = 88005; INSERT INTO loadcons (LOADCONNO, CONTRACTNO, DEBCODE, CLIENTLC, LINKEDLOADCON) VALUES (88005, '7701', 'ICCLI1', 'Y', 504);");
+        using var scope = app.Services.CreateScope();
+
+        var result = await Service(scope.ServiceProvider).DispatchClientCreditNoteAsync(88005, "CN-4", "SI-504", new DateTime(2026, 3, 6), "FULL", 34, 120.50m, 4097, 614.55m, 4711.55m);
+
+        Assert.True(result.Success, result.Message);
+        await using var check = app.Db(PartnerDb);
+        Assert.Equal("N", await check.ExecuteScalarAsync<string>("SELECT SINVOICED FROM loadcons WHERE LOADCONNO = 504;"));
+    }
+
+    [Fact]
     public async Task The_clients_contracts_are_read_only_with_a_live_pairing_token_for_loads()
     {
         using var scope = app.Services.CreateScope();
