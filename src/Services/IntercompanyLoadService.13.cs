@@ -54,7 +54,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 // or a linked load. Rows come newest first, at most 50 per run, so any remainder
                 // waits for a later run.
                 const string unpushedSql = @"
-                    SELECT
+                    SELECT DISTINCT
                         l.LOADCONNO AS LoadConNo,
                         TRIM(COALESCE(l.CINVOICENO, '')) AS InvoiceNo,
                         l.CINVOICEDDATE AS InvoiceDate,
