@@ -72,7 +72,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 bool isSerialized = string.Equals(stockMain.SERIALIZED?.ToString() ?? "", "Y", StringComparison.OrdinalIgnoreCase);
 
                 // 2. Verify available balance at the SOURCE Site & Warehouse
-                string stockBalQuery = "SELECT * FROM stock WHERE STOCKCODE = @StockCode AND SITECODE = @FromSiteCode AND WAREHOUSE = @FromWarehouse";
+                string stockBalQuery = "SELECT * FROM stock WHERE STOCKCODE = @StockCode AND SITECODE = @FromSiteCode AND WAREHOUSE = @FromWarehouse FOR UPDATE";
                 var stockBal = await connection.QueryFirstOrDefaultAsync(stockBalQuery, new { StockCode = request.StockCode.Trim(), request.FromSiteCode, request.FromWarehouse }, transaction);
                 if (stockBal == null)
                 {
@@ -133,7 +133,7 @@ namespace Talnomex.Dashboard.Backend.Services
                         // warehouse of this stock code, or the transfer aborts at the first one
                         // that is not.
                         int serialCount = await connection.ExecuteScalarAsync<int>(serialCheck, new { StockCode = request.StockCode.Trim(), request.FromSiteCode, request.FromWarehouse, SerialNo = serialNo.Trim() }, transaction);
-                        if (serialCount == 0)
+                        if (serialCount == 0 || transferredSerials.Contains(serialNo.Trim()))
                         {
                             // The transaction is rolled back before returning, so no balance or
                             // serial change from this call remains.

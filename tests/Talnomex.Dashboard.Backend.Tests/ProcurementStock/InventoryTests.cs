@@ -68,4 +68,16 @@ public class InventoryTests(TestApp app)
         Assert.Equal("INV-L", row.GetProperty("StockCode").GetString());
         Assert.Equal(8m, row.GetProperty("MaxLevel").GetDecimal());
     }
+
+    [Fact]
+    public async Task A_serial_named_twice_in_one_transfer_is_refused()
+    {
+        var client = app.CreateClient();
+        await client.PostAsJsonAsync("/api/inventory/stockmain", new { stockCode = "INV-D", stockDesc = "Radio", serialized = true });
+        await client.PostAsJsonAsync("/api/inventory/grn-post", new { stockCode = "INV-D", siteCode = 1, warehouse = 1, qtyReceived = 2, unitCost = 300, serialNumbers = new[] { "D-1", "D-2" } });
+
+        var moved = await client.PostAsJsonAsync("/api/inventory/transfer", new { stockCode = "INV-D", fromSiteCode = 1, fromWarehouse = 1, toSiteCode = 1, toWarehouse = 2, transferQty = 2, serialNumbers = new[] { "D-1", "D-1" } });
+
+        Assert.Equal(HttpStatusCode.BadRequest, moved.StatusCode);
+    }
 }
