@@ -50,30 +50,36 @@ public partial class InventoryService : IInventoryService
             Sites = []
         };
 
-        // Every site from GetAvailableSitesAsync gets an entry, linked or not, so the list's
-        // length and order follow the site list rather than the stock rows.
+        // Every site from GetAvailableSitesAsync gets an entry, linked or not, plus one entry per
+        // further warehouse at that site, so the order follows the site list rather than the stock rows.
         foreach (var site in allSites)
         {
             // Find stock data for this site
-            var stockInSite = linkedSites.FirstOrDefault(r => Convert.ToInt32(r.SITECODE) == site.SiteCode);
-            bool isLinked = stockInSite != null;
+            var stockRowsInSite = linkedSites.Where(r => Convert.ToInt32(r.SITECODE) == site.SiteCode).ToList();
+            if (stockRowsInSite.Count == 0)
+                stockRowsInSite.Add(null);
 
-            result.Sites.Add(new StockSiteLinkDto
+            foreach (var stockInSite in stockRowsInSite)
             {
-                SiteCode = site.SiteCode,
-                SiteName = site.SiteName,
-                Warehouse = stockInSite != null ? Convert.ToInt32(stockInSite.WAREHOUSE) : 1,
-                Location = stockInSite?.LOCATION != null ? Convert.ToInt32(stockInSite.LOCATION) : null,
-                StockQty = stockInSite != null ? 
-                    Convert.ToDecimal(stockInSite.STOCKQTY) : 0m,
-                AvailableQty = stockInSite != null ? 
-                    Convert.ToDecimal(stockInSite.AVAILABLE_QTY) : 0m,
-                MinLevel = stockInSite != null ? 
-                    Convert.ToDecimal(stockInSite.MINLEVEL) : 0m,
-                MaxLevel = stockInSite != null ? 
-                    Convert.ToDecimal(stockInSite.MAXLEVEL) : 0m,
-                IsLinked = isLinked
-            });
+                bool isLinked = stockInSite != null;
+
+                result.Sites.Add(new StockSiteLinkDto
+                {
+                    SiteCode = site.SiteCode,
+                    SiteName = site.SiteName,
+                    Warehouse = stockInSite != null ? Convert.ToInt32(stockInSite.WAREHOUSE) : 1,
+                    Location = stockInSite?.LOCATION != null ? Convert.ToInt32(stockInSite.LOCATION) : null,
+                    StockQty = stockInSite != null ? 
+                        Convert.ToDecimal(stockInSite.STOCKQTY) : 0m,
+                    AvailableQty = stockInSite != null ? 
+                        Convert.ToDecimal(stockInSite.AVAILABLE_QTY) : 0m,
+                    MinLevel = stockInSite != null ? 
+                        Convert.ToDecimal(stockInSite.MINLEVEL) : 0m,
+                    MaxLevel = stockInSite != null ? 
+                        Convert.ToDecimal(stockInSite.MAXLEVEL) : 0m,
+                    IsLinked = isLinked
+                });
+            }
         }
 
         return result;

@@ -80,4 +80,18 @@ public class InventoryTests(TestApp app)
 
         Assert.Equal(HttpStatusCode.BadRequest, moved.StatusCode);
     }
+
+    [Fact]
+    public async Task The_site_links_of_an_item_show_every_warehouse_of_a_site()
+    {
+        var client = app.CreateClient();
+        await client.PostAsJsonAsync("/api/inventory/stockmain", new { stockCode = "INV-W", stockDesc = "Filter" });
+        foreach (var (warehouse, qty) in new[] { (1, 3), (2, 5) })
+            await client.PostAsJsonAsync("/api/inventory/grn-post", new { stockCode = "INV-W", siteCode = 1, warehouse, qtyReceived = qty, unitCost = 40 });
+
+        var links = JsonDocument.Parse(await client.GetStringAsync("/api/inventory/stockmain/INV-W/sites")).RootElement;
+
+        Assert.Equal(new[] { (1, 3m), (2, 5m) }, links.GetProperty("sites").EnumerateArray().Where(s => s.GetProperty("siteCode").GetInt32() == 1)
+            .Select(s => (s.GetProperty("warehouse").GetInt32(), s.GetProperty("stockQty").GetDecimal())).OrderBy(x => x.Item1).ToArray());
+    }
 }
