@@ -41,6 +41,7 @@ public class LoadDocumentStorageService : ILoadDocumentStorageService
                 @"SELECT ftpserver, ftpport, ftpuser, ftppassword, basescanfolder, usenewscan FROM companyinfo LIMIT 1;");
 
             string ext = Path.GetExtension(displayName);
+            bool ftpOk = false;
             if (string.IsNullOrWhiteSpace(ext)) ext = ".pdf";
 
             // 1. FTP Upload Path Setup
@@ -86,6 +87,7 @@ public class LoadDocumentStorageService : ILoadDocumentStorageService
 
                     await ftpClient.Disconnect();
                     _logger.LogInformation("Successfully uploaded load scan #{AutoNo} (Load #{LoadConNo}) to FTP {RemotePath}", autoNo, loadConNo, remoteCanonicalPath);
+                    ftpOk = true;
                 }
                 catch (Exception ex)
                 {
@@ -127,6 +129,7 @@ public class LoadDocumentStorageService : ILoadDocumentStorageService
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Local disk write failed for load document #{AutoNo}", autoNo);
+                if (!ftpOk) return false;
             }
 
             return true;
@@ -343,17 +346,26 @@ public class LoadDocumentStorageService : ILoadDocumentStorageService
             }
 
             // 2. Local Disk Deletion
-            if (!string.IsNullOrWhiteSpace(config?.basescanfolder))
+            string b = !string.IsNullOrWhiteSpace(config?.basescanfolder)
+                ? config.basescanfolder.Trim()
+                : Path.Combine(AppContext.BaseDirectory, "uploads");
             {
                 try
                 {
-                    string b = config.basescanfolder.Trim();
+                    string ext = Path.GetExtension(displayName);
+                    if (string.IsNullOrWhiteSpace(ext)) ext = ".pdf";
                     var localPaths = new List<string>
                     {
                         Path.Combine(b, "loads", $"{autoNo}.pdf"),
                         Path.Combine(b, $"{autoNo}.pdf"),
-                        Path.Combine(b, "loads", "archive", $"{autoNo}.pdf")
+                        Path.Combine(b, "loads", "archive", $"{autoNo}.pdf"),
+                        Path.Combine(b, "loads", $"{autoNo}{ext}"),
+                        Path.Combine(b, $"{autoNo}{ext}")
                     };
+                    if (!string.IsNullOrWhiteSpace(displayName))
+                    {
+                        localPaths.Add(Path.Combine(b, "loads", Path.GetFileName(displayName)));
+                    }
 
                     foreach (var path in localPaths)
                     {

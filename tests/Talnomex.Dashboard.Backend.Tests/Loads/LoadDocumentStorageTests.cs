@@ -45,4 +45,18 @@ public class LoadDocumentStorageTests(TestApp app)
 
         Assert.Equal(bytes, read);
     }
+
+    [Fact]
+    public async Task A_deleted_scan_kept_on_local_disk_only_is_not_read_back()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM companyinfo; INSERT INTO companyinfo (COMPANYNAME) VALUES ('Test Co'); DELETE FROM scancsloads WHERE AUTONO = 990003;");
+        using var scope = app.Services.CreateScope();
+        var storage = scope.ServiceProvider.GetRequiredService<ILoadDocumentStorageService>();
+
+        Assert.True(await storage.UploadLoadDocumentAsync(990003, 4712, "pod-990003.pdf", "%PDF-1.4 pod"u8.ToArray()));
+        Assert.True(await storage.DeleteLoadDocumentAsync(990003, 4712, "pod-990003.pdf"));
+
+        Assert.Null(await storage.DownloadLoadDocumentAsync(990003, 4712, "pod-990003.pdf", "N"));
+    }
 }
