@@ -180,10 +180,9 @@ public class LoadconPdfService : ILoadconPdfService
         // value, and that exception escapes without being handled here.
         decimal tons = Convert.ToDecimal(loadcon!.TryGetValue("CINVTONS", out var t) ? (t ?? 0) : 0);
         decimal rate = Convert.ToDecimal(loadcon!.TryGetValue("CINVRATE", out var r) ? (r ?? 0) : 0);
-        // The subtotal is only computed as tons × rate when the CINVSUBT column is absent
-        // entirely. When the column exists but is NULL, the subtotal is 0. For example, 34 t × R
-        // 450.00 gives R 15 300.00, but only without the column.
-        decimal totalExcl = Convert.ToDecimal(loadcon!.TryGetValue("CINVSUBT", out var s) ? (s ?? 0) : (tons * rate));
+        // The subtotal is computed as tons × rate when the CINVSUBT column is absent or NULL.
+        // For example, 34 t × R 450.00 gives R 15 300.00.
+        decimal totalExcl = Convert.ToDecimal(loadcon!.TryGetValue("CINVSUBT", out var s) ? (s ?? (tons * rate)) : (tons * rate));
         decimal vat = Convert.ToDecimal(loadcon!.TryGetValue("CINVVAT", out var v) ? (v ?? 0) : 0);
         // A stored percentage of zero or more is used as is. Otherwise it is derived from the
         // amounts. For example, VAT 2 295 on 15 300 gives 15.00. With a zero subtotal it defaults
@@ -191,9 +190,8 @@ public class LoadconPdfService : ILoadconPdfService
         decimal vatPerc = (loadcon!.TryGetValue("CINVVATPERC", out var vp) && vp != null && Convert.ToDecimal(vp) >= 0)
             ? Convert.ToDecimal(vp)
             : (totalExcl > 0 ? Math.Round((vat / totalExcl) * 100, 2) : 15.0m);
-        // As with the subtotal, the excl + VAT sum applies only when CINVTOTAL is absent, not when
-        // it is NULL.
-        decimal totalIncl = Convert.ToDecimal(loadcon!.TryGetValue("CINVTOTAL", out var ti) ? (ti ?? 0) : (totalExcl + vat));
+        // As with the subtotal, the excl + VAT sum applies when CINVTOTAL is absent or NULL.
+        decimal totalIncl = Convert.ToDecimal(loadcon!.TryGetValue("CINVTOTAL", out var ti) ? (ti ?? (totalExcl + vat)) : (totalExcl + vat));
 
         string status = "PLANNED";
         // The flags are compared with an exact, case-sensitive "Y", so "y" or "Yes" counts as not

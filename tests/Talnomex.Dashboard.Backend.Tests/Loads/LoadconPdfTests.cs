@@ -36,4 +36,17 @@ public class LoadconPdfTests(TestApp app)
         Assert.Contains("IN TRANSIT", text);
         await Assert.ThrowsAsync<KeyNotFoundException>(() => pdfService.GenerateLoadconPdfAsync(8999));
     }
+
+    [Fact]
+    public async Task A_load_not_yet_invoiced_shows_tons_times_rate()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM loadcons WHERE LOADCONNO = 8002;
+                INSERT INTO loadcons (LOADCONNO, REGNO, LOADED, LOADEDDATE, CINVTONS, CINVRATE, CINVSUBT, CINVVAT, CINVTOTAL) VALUES (8002, 'KH45GP', 'Y', '2026-05-04', 34, 450, NULL, NULL, NULL);");
+        using var scope = app.Services.CreateScope();
+
+        var text = PdfText.Extract(await scope.ServiceProvider.GetRequiredService<ILoadconPdfService>().GenerateLoadconPdfAsync(8002));
+
+        Assert.Contains("R 15 300.00", text);
+    }
 }
