@@ -58,8 +58,8 @@ public class PreTripMaintenanceService : IPreTripMaintenanceService
                 WHERE inspection_id = @InspectionId AND is_problem = 1
                 ORDER BY id ASC;", new { InspectionId = inspectionId })).ToList();
 
-        // Nulls become empty strings, so a vehicle with no fleet number matches schedules whose
-        // fleetno is also empty in the lookup below.
+        // Nulls become empty strings; an empty field is not used to match schedules in the
+        // lookup below.
         string fleetNo = (string)(inspection.fleetno ?? "");
         string regNo = (string)(inspection.regno ?? "");
         string driverName = (string)(inspection.driver_name ?? "Unknown Driver");
@@ -113,7 +113,7 @@ public class PreTripMaintenanceService : IPreTripMaintenanceService
         var existingSchedule = await conn.QueryFirstOrDefaultAsync<dynamic>($@"
                 SELECT autono, notes, scheduledate, status, trailera_regno, trailerb_regno
                 FROM {maintenanceTable}
-                WHERE (fleetno = @FleetNo OR regno = @RegNo)
+                WHERE ((fleetno = @FleetNo AND @FleetNo <> '') OR (regno = @RegNo AND @RegNo <> ''))
                   AND UPPER(COALESCE(status, 'PLANNED')) NOT IN ('COMPLETED', 'CANCELLED', 'SKIPPED', 'CLOSED')
                 ORDER BY autono DESC
                 LIMIT 1;", new { FleetNo = fleetNo, RegNo = regNo });

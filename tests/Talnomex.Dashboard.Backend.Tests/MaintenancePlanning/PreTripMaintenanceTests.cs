@@ -46,4 +46,21 @@ public class PreTripMaintenanceTests(TestApp app)
             Assert.Equal(first, await db.ExecuteScalarAsync<int>("SELECT maintenance_schedule_id FROM pretrip_inspections WHERE id = 2"));
         }
     }
+
+    [Fact]
+    public async Task A_vehicle_without_a_fleet_number_does_not_join_another_vehicles_schedule()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM pretrip_inspections; DELETE FROM pretrip_inspection_answers; DELETE FROM maintenance_schedules;
+                INSERT INTO maintenance_schedules (autono, fleetno, regno, status, notes) VALUES (1, '', 'OTHER1', 'PLANNED', 'other truck');
+                INSERT INTO pretrip_inspections (id, fleetno, regno, has_problems, problem_count) VALUES (5, NULL, 'R5', 1, 1);
+                INSERT INTO pretrip_inspection_answers (inspection_id, category, question_text, answer, is_problem) VALUES (5, 'Brakes', 'Air leaks?', 'YES', 1);");
+        using var scope = app.Services.CreateScope();
+
+        var id = await scope.ServiceProvider.GetRequiredService<IPreTripMaintenanceService>().ProcessPreTripDefectsAsync("", 5);
+
+        Assert.NotEqual(1, id);
+        await using (var db = app.Db())
+            Assert.Equal("other truck", await db.ExecuteScalarAsync<string>("SELECT notes FROM maintenance_schedules WHERE autono = 1"));
+    }
 }
