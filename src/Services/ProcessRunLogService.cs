@@ -500,7 +500,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 {
                     "TALNOMEX_DIESEL_PULL" => dieselEnabled,
                     "TALNOMEX_WASHBAY_PULL" => washbayEnabled,
-                    "TALNOMEX_LOAD_PUSH" => !pullDisabled,
+                    "TALNOMEX_LOAD_PUSH" => loadPushEnabled,
                     "TFN_INVOICE_PULL" => tfnEnabled,
                     "FUELU2_INVOICE_PULL" => fuelU2Enabled,
                     "FMS_INVOICE_PULL" => fmsEnabled,
