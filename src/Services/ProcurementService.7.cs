@@ -57,7 +57,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     JOIN (
                         SELECT STOCKCODE, MAX(AUTONO) AS MaxAuto
                         FROM stockprices
-                        WHERE CONFIRMED = 'Y' AND (SITECODE = 0 OR SITECODE IS NULL OR SITECODE = 6)
+                        WHERE CONFIRMED = 'Y' AND (SITECODE = 0 OR SITECODE IS NULL)
                         GROUP BY STOCKCODE
                     ) g_max ON sp2.AUTONO = g_max.MaxAuto
                 ) sp_global ON sm.STOCKCODE = sp_global.STOCKCODE
