@@ -61,8 +61,8 @@ namespace Talnomex.Dashboard.Backend.Services
                     // is 29.04. Math.Round uses banker's rounding at midpoints, so 0.125 becomes
                     // 0.12.
                     decimal extended = Math.Round(line.StockQty * line.StockUnitPrice, 2);
-                    // VAT applies only when VatItem is exactly "Y". A null here means no VAT, even
-                    // though the insert below stores null as "Y".
+                    // VAT applies only when VatItem is exactly "Y". A null here means no VAT, and
+                    // the insert below stores null as "N".
                     decimal vat = (line.VatItem == "Y") ? Math.Round(extended * (line.VatPerc / 100m), 2) : 0;
                     decimal total = extended + vat;
 
@@ -122,7 +122,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     decimal vat = (line.VatItem == "Y") ? Math.Round(extended * (line.VatPerc / 100m), 2) : 0;
                     decimal total = extended + vat;
 
-                    // Defaults: StockItem and VatItem become "Y" when null, the description falls
+                    // Defaults: StockItem becomes "Y" and VatItem "N" when null, the description falls
                     // back to the stock code, and a warehouse of zero or less becomes 1. StockCode
                     // and AccountCode are trimmed without a null check, so a null throws and rolls
                     // back.
@@ -134,7 +134,7 @@ namespace Talnomex.Dashboard.Backend.Services
                         StockDescription = line.StockDescription?.Trim() ?? line.StockCode.Trim(),
                         StockQty = line.StockQty,
                         StockUnitPrice = line.StockUnitPrice,
-                        VatItem = line.VatItem ?? "Y",
+                        VatItem = line.VatItem ?? "N",
                         VatPerc = line.VatPerc,
                         TotalExcl = extended,
                         TotalVat = vat,

@@ -328,7 +328,7 @@ public partial class ProcurementService : IProcurementService
                     StockDescription = line.StockDescription?.Trim() ?? line.StockCode.Trim(),
                     StockQty = line.StockQty,
                     StockUnitPrice = line.StockUnitPrice,
-                    VatItem = line.VatItem ?? "Y",
+                    VatItem = line.VatItem ?? "N",
                     VatPerc = line.VatPerc,
                     TotalExcl = lineExcl,
                     TotalVat = lineVat,
