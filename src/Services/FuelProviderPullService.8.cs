@@ -36,12 +36,12 @@ namespace Talnomex.Dashboard.Backend.Services
             string pastelRef = Convert.ToString(ord.PASTELREF ?? "").Trim();
             string creInvNo = Convert.ToString(ord.CRE_INVNO ?? "").Trim();
 
-            // Id precedence: a positive rpsid column wins, then a positive numeric PASTELREF, then
-            // a positive numeric CRE_INVNO; zero, negative or non-numeric values fall through, and
-            // 0 means no usable id.
+            // Id precedence: a positive rpsid column wins, then a positive numeric PASTELREF other
+            // than the local order number, then a positive numeric CRE_INVNO; zero, negative or
+            // non-numeric values fall through, and 0 means no usable id.
             int rpsId = rpsIdFromColumn > 0
                 ? rpsIdFromColumn
-                : int.TryParse(pastelRef, out var pastelId) && pastelId > 0
+                : int.TryParse(pastelRef, out var pastelId) && pastelId > 0 && pastelId != orderNo
                     ? pastelId
                     : int.TryParse(creInvNo, out var creId) && creId > 0 ? creId : 0;
 

@@ -107,7 +107,9 @@ namespace Talnomex.Dashboard.Backend.Services
                         }
                         if (childDict.TryGetValue("apikey", out object? keyObj) && !string.IsNullOrWhiteSpace(keyObj?.ToString()))
                         {
-                            apiKey = keyObj.ToString()!;
+                            var childKeyStr = keyObj.ToString()!.Trim();
+                            var decryptedChildKey = CryptoHelper.Decrypt(childKeyStr);
+                            apiKey = !string.IsNullOrWhiteSpace(decryptedChildKey) ? decryptedChildKey : childKeyStr;
                         }
                         if (childDict.TryGetValue("apiaccountno", out object? accObj) && !string.IsNullOrWhiteSpace(accObj?.ToString()))
                         {
@@ -372,8 +374,9 @@ namespace Talnomex.Dashboard.Backend.Services
                 // The provider order id is taken from rpsid first, then PASTELREF, then CRE_INVNO,
                 // using the first positive integer. This matches CreateOrderAsync, which stores
                 // the provider id in PASTELREF whenever it is positive. For example, rpsid 0,
-                // PASTELREF "4812" and CRE_INVNO "ORD-77" give 4812.
-                int rpsId = savedRpsId > 0 ? savedRpsId : (int.TryParse(pastelRef, out int pRef) && pRef > 0 ? pRef : (int.TryParse(creInvNo, out int cRef) && cRef > 0 ? cRef : 0));
+                // PASTELREF "4812" and CRE_INVNO "ORD-77" give 4812. A PASTELREF equal to the local
+                // order number is not a provider id and is skipped.
+                int rpsId = savedRpsId > 0 ? savedRpsId : (int.TryParse(pastelRef, out int pRef) && pRef > 0 && pRef != orderNo ? pRef : (int.TryParse(creInvNo, out int cRef) && cRef > 0 ? cRef : 0));
 
                 if (rpsId <= 0)
                 {

@@ -93,6 +93,23 @@ public class FuelProviderOrdersTests(TestApp app)
     }
 
     [Fact]
+    public async Task Rps_cancel_of_an_order_that_kept_its_own_number_as_reference_leaves_the_provider_order_alone()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM apiservers WHERE apino = 10;
+                INSERT INTO apiservers (apino, apiurl, apikey, apiaccount) VALUES (10, 'http://127.0.0.1:1/ignored', 'rps-key', 'CONTR-9');");
+        Stub.Add("Rps/orders", new JsonObject { ["id"] = 3202, ["status"] = "open" });
+        await OrderAsync(3202, 32, "RP 3 GP", 100);
+        await using (var db = app.Db())
+            await db.ExecuteAsync("UPDATE dieseltrans SET rpsid = 0, PASTELREF = '3202', CRE_INVNO = '' WHERE ODERNO = 3202");
+
+        var cancel = await JsonAsync(await app.CreateClient().PostAsync("/api/rps/cancel-order/3202", null));
+
+        Assert.False(cancel.GetProperty("status").GetBoolean());
+        Assert.Equal("open", Stub.List("Rps/orders").Single(o => o["id"]!.GetValue<int>() == 3202)["status"]!.ToString());
+    }
+
+    [Fact]
     public async Task Tdn_registers_an_unknown_vehicle_and_driver_then_places_the_order_once_more()
     {
         await using (var db = app.Db())
