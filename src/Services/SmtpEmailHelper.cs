@@ -353,7 +353,8 @@ namespace Talnomex.Dashboard.Backend.Services
 
                 await SendCommandAsync(activeStream, "DATA", "354");
                 var payloadStr = Encoding.ASCII.GetString(mimeBytes);
-                payloadStr = payloadStr.Replace("\r\n.\r\n", "\r\n..\r\n");
+                payloadStr = payloadStr.Replace("\r\n.", "\r\n..");
+                if (payloadStr.StartsWith(".")) payloadStr = "." + payloadStr;
                 var endData = Encoding.ASCII.GetBytes(payloadStr + "\r\n.\r\n");
                 await activeStream.WriteAsync(endData, 0, endData.Length);
                 await activeStream.FlushAsync();
