@@ -91,7 +91,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 string jsonPayload = JsonSerializer.Serialize(payload);
                 // The token is sent inside the JSON body, so it is masked here before the payload
                 // goes to the error log; every log call below uses this copy, never jsonPayload.
-                string loggedPayload = jsonPayload.Replace(apiToken, "***");
+                string loggedPayload = jsonPayload.Replace(JsonSerializer.Serialize(apiToken), "\"***\"");
                 using var request = new HttpRequestMessage(HttpMethod.Post, endpoint);
                 request.Content = new StringContent(jsonPayload, Encoding.UTF8, "application/json");
 
