@@ -187,8 +187,8 @@ namespace Talnomex.Dashboard.Backend.Services
 
             var resultBody = await resp.Content.ReadAsStringAsync();
 
-            // Only a success status combined with a controllationNo element takes this path; any
-            // other body falls through to XML parsing, even when the status is an error.
+            // Only a success status combined with a controllationNo element takes this path; an
+            // error status is reported as a failure, and any other body falls through to parsing.
             if (resp.IsSuccessStatusCode && resultBody.Contains("controllationNo"))
             {
                 // A body that mentions controllationNo but has no matching element pair still
@@ -198,14 +198,21 @@ namespace Talnomex.Dashboard.Backend.Services
                 return (true, lpon, null, null!, false);
             }
 
-            XmlDocument xmlDoc = new XmlDocument();
-            // LoadXml throws on a non-XML body, such as JSON, so the JSON branch below is reached
-            // only when the body parses as XML without a BURequests element. PushRefuelAsync has
-            // no catch of its own; the exception reaches the catch in PushOrderAsync.
-            xmlDoc.LoadXml(resultBody);
-            var buRequests = xmlDoc.GetElementsByTagName("BURequests");
+            if (!resp.IsSuccessStatusCode)
+                return (false, null, string.IsNullOrWhiteSpace(resultBody) ? $"HTTP Hatası: {resp.StatusCode}" : resultBody, null, false);
 
-            if (buRequests.Count > 0)
+            XmlDocument xmlDoc = new XmlDocument();
+            // Only a body that starts with '<' is loaded as XML; any other body, such as JSON,
+            // goes to the JSON branch below. PushRefuelAsync has no catch of its own; parse
+            // exceptions reach the catch in PushOrderAsync.
+            XmlNodeList? buRequests = null;
+            if (resultBody.TrimStart().StartsWith("<"))
+            {
+                xmlDoc.LoadXml(resultBody);
+                buRequests = xmlDoc.GetElementsByTagName("BURequests");
+            }
+
+            if (buRequests != null && buRequests.Count > 0)
             {
                 var serializer = new XmlSerializer(typeof(FmsBuRequestResponse));
                 FmsBuRequestResponse buRequest;
