@@ -146,7 +146,7 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
                 // ─────────────────────────────────────────────────────
 
                 // Attempt 1: the target supplier
-                dynamic? dbRow = await connection.QueryFirstOrDefaultAsync<dynamic>(@"
+                dynamic? dbRow = string.IsNullOrWhiteSpace(targetSuppCode) ? null : await connection.QueryFirstOrDefaultAsync<dynamic>(@"
                         SELECT api_url, api_key, api_secret, supplier_code, washbay_supplier_code, client_code, partner_name, connection_mode, target_database
                         FROM intercompany_partners
                         WHERE (TRIM(supplier_code) = @Code 
@@ -201,7 +201,7 @@ public partial class TalnoMexFmsService : ITalnoMexFmsService
                 // ─────────────────────────────────────────────────────
                 if (string.IsNullOrWhiteSpace(info.ApiKey) && string.IsNullOrWhiteSpace(info.TargetDatabase))
                 {
-                    dynamic? creds = await connection.QueryFirstOrDefaultAsync<dynamic>(@"
+                    dynamic? creds = string.IsNullOrWhiteSpace(targetSuppCode) ? null : await connection.QueryFirstOrDefaultAsync<dynamic>(@"
                             SELECT sub_code, api_key, api_secret_raw, client_name
                             FROM external_api_credentials
                             WHERE (TRIM(sub_code) = @Code OR TRIM(client_name) = @Code OR client_name LIKE CONCAT('%', @Code, '%'))

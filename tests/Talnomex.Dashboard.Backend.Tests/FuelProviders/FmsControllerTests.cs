@@ -48,4 +48,22 @@ public class FmsControllerTests(TestApp app)
         await using (var db = app.Db())
             Assert.Equal("Y", await db.ExecuteScalarAsync<string>("SELECT CANCELORDER FROM dieseltrans WHERE ODERNO = 4501"));
     }
+
+    [Fact]
+    public async Task An_order_at_a_depot_with_no_supplier_code_is_not_pushed_to_an_unrelated_partner()
+    {
+        var otherDb = TestApp.DatabaseName + "_fmsother";
+        await app.CreateCompanyDatabaseAsync(otherDb);
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM intercompany_partners;
+                INSERT INTO intercompany_partners (partner_name, supplier_code, connection_mode, target_database, is_active) VALUES ('Other Co', 'OTHER1', 'DIRECT_DB', @Other, 'Y');
+                DELETE FROM diesel_depots WHERE DEPOTCODE = 46; INSERT INTO diesel_depots (DEPOTCODE, DEPOTNAME, ownfleetaccount, stdepotcode) VALUES (46, 'Own fleet only', 'OWN1', 7);
+                DELETE FROM dieseltrans WHERE ODERNO = 4601; INSERT INTO dieseltrans (ODERNO, DEPOTCODE, HORSEREGNO, ORDERLITER, ORDERDATE, SUBCODE, CANCELORDER) VALUES (4601, 46, 'PR 47 GP', 100, '2026-03-05', 'S1', 'N');",
+                new { Other = otherDb });
+
+        await app.CreateClient().PostAsync("/api/fms/push-order/4601", null);
+
+        await using (var other = app.Db(otherDb))
+            Assert.Equal(0, await other.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM dieseltrans WHERE stsuborderno = 4601"));
+    }
 }
