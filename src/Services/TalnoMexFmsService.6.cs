@@ -79,11 +79,11 @@ namespace Talnomex.Dashboard.Backend.Services
                 catch { }
 
                 // Success markers are checked case-insensitively in both spellings, and any body
-                // not starting with "error:" also counts as success, including an empty reply or
-                // an HTTP error status with a non-error body.
+                // not starting with "error:" also counts as success when the HTTP status is
+                // successful, including an empty reply.
                 if (body.Contains("sucess:200:ok", StringComparison.OrdinalIgnoreCase) ||
                     body.Contains("success:200:ok", StringComparison.OrdinalIgnoreCase) ||
-                    !body.StartsWith("error:", StringComparison.OrdinalIgnoreCase))
+                    (resp.IsSuccessStatusCode && !body.StartsWith("error:", StringComparison.OrdinalIgnoreCase)))
                 {
                     return (true, "FMS order #" + remoteFmsOrderNo + " cancelled");
                 }
