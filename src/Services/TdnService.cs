@@ -142,7 +142,9 @@ public class TdnService : ITdnService
             }
 
             // Clear current depots table
-            await connection.ExecuteAsync("DELETE FROM tdndepots");
+            if (connection.State != ConnectionState.Open) connection.Open();
+            using var transaction = connection.BeginTransaction();
+            await connection.ExecuteAsync("DELETE FROM tdndepots", transaction: transaction);
 
             int count = 0;
             foreach (var depot in depotsElem.EnumerateArray())
@@ -189,10 +191,11 @@ public class TdnService : ITdnService
                 // Insert depot into tdndepots
                 await connection.ExecuteAsync(@"INSERT INTO tdndepots (depotid, depotname, hasStock) 
                                                 VALUES (@depotid, @depotname, @hasStock)",
-                    new { depotid = depotId, depotname = depotName, hasStock });
+                    new { depotid = depotId, depotname = depotName, hasStock }, transaction);
                 count++;
             }
 
+            transaction.Commit();
             return new TdnResponse { Status = true, Msg = $"{count} TDN depots synchronised successfully." };
         }
         catch (Exception ex)
