@@ -25,10 +25,13 @@ namespace Talnomex.Dashboard.Backend.Services
             if (parts.Length < 2) return false;
 
             string action = parts[0];
-            string db = parts.Length >= 3 ? parts[1] : (string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb);
+            string botDb = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;
+            string db = parts.Length >= 3 ? parts[1] : botDb;
             string entityId = parts.Length >= 3 ? parts[2] : parts[1];
 
             var (token, _, _) = await ResolveBotCredentialsAsync(db);
+            // Another company's database is used only when its bot is the bot this update came to.
+            if (!string.Equals(db, botDb, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrEmpty(token) || token != (await ResolveBotCredentialsAsync(botDb)).botToken)) return false;
             using var conn = _dbConnectionFactory.CreateConnectionForDatabase(db);
 
             // Handle Pre-Trip Inspection
