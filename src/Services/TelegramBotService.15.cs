@@ -84,6 +84,9 @@ namespace Talnomex.Dashboard.Backend.Services
                 _logger.LogWarning("Telegram Bot Token is not configured for database {Db}. Refusing to process on fallback bot.", db2);
                 return false;
             }
+            // Another company's database is used only when its bot is the bot this update came to.
+            string hookDb = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;
+            if (!string.Equals(db2, hookDb, StringComparison.OrdinalIgnoreCase) && botToken2 != (await ResolveBotCredentialsAsync(hookDb)).botToken) return false;
 
             using var conn = _dbConnectionFactory.CreateConnectionForDatabase(db2);
             
