@@ -129,7 +129,7 @@ namespace Talnomex.Dashboard.Backend.Services
             string? parsedDocket = null;
 
             // 1) Try matching common prefix/suffix patterns for Litres
-            var litresMatch = System.Text.RegularExpressions.Regex.Match(input, @"(?:lit(?:res?|ers?|rs?|r)?|vol(?:ume)?|filled|fuel)\s*[:=]?\s*(\d+(?:[.,]\d+)?)|(\d+(?:[.,]\d+)?)\s*(?:lit(?:res?|ers?|rs?|r)?|l)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var litresMatch = System.Text.RegularExpressions.Regex.Match(input, @"(?:lit(?:res?|ers?|rs?|r)?|vol(?:ume)?|filled|fuel)\s*[:=]?\s*(\d+(?:[.,]\d+)?)|(?<![\d.,]|(?:odo(?:meter)?|reading|(?:km|kilos?)\s*[:=])\s*[:=]?\s*)(\d+(?:[.,]\d+)?)\s*(?:lit(?:res?|ers?|rs?|r)?|l)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             if (litresMatch.Success)
             {
                 // Group 1 holds the value after a label, group 2 the value before a unit suffix;
@@ -152,7 +152,7 @@ namespace Talnomex.Dashboard.Backend.Services
             }
 
             // 3) Try matching common prefix/suffix patterns for Docket
-            var docketMatch = System.Text.RegularExpressions.Regex.Match(input, @"(?:docket|slip|ref|doc(?:ket)?no|inv(?:oice)?)\s*[:=]?\s*([A-Za-z0-9\-_/]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var docketMatch = System.Text.RegularExpressions.Regex.Match(input, @"(?:docket|slip|ref|doc(?:ket)?no|inv(?:oice)?)\s*[:=]?\s*(?:no\b\.?\s*[:=]?\s*)?([A-Za-z0-9\-_/]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             if (docketMatch.Success)
             {
                 // The docket token stops at the first character outside letters, digits and - _ /.

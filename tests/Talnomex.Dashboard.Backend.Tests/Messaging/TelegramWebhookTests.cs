@@ -114,6 +114,28 @@ public class TelegramWebhookTests(TestApp app)
     }
 
     [Fact]
+    public async Task Fill_details_with_the_odometer_first_keep_the_litres_and_docket_apart()
+    {
+        await SetUpBotAsync();
+        await using (var db = app.Db())
+            await db.ExecuteAsync("INSERT INTO dieseltrans (ODERNO, HORSEREGNO, ORDERLITER, ORDERAMOUNT, DEPOTPRICE) VALUES (7202, 'CC2', 420, 8400, 20)");
+        var client = app.CreateClient();
+
+        await client.PostAsJsonAsync($"/api/telegram/webhook/{Db}", new
+        {
+            update_id = 4,
+            callback_query = new { id = "cb3", from = new { id = 8804 }, message = new { message_id = 14, chat = new { id = 8804 } }, data = $"fuel_confirm:{Db}:7202" }
+        });
+        await client.PostAsJsonAsync($"/api/telegram/webhook/{Db}", Message(8804, "odo 125550 litres 400 docket no 5521"));
+
+        await using var check = app.Db();
+        var row = await check.QuerySingleAsync("SELECT INVOICELITERS, ODOREADING, KWSORDER FROM dieseltrans WHERE ODERNO = 7202");
+        Assert.Equal(400m, (decimal)row.INVOICELITERS);
+        Assert.Equal(125550, (int)row.ODOREADING);
+        Assert.Equal("5521", (string)row.KWSORDER);
+    }
+
+    [Fact]
     public async Task Settings_mask_the_token_register_the_webhook_and_updates_without_the_secret_are_refused()
     {
         await SetUpBotAsync(secret: "s3cret");
