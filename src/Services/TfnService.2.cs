@@ -71,9 +71,9 @@ namespace Talnomex.Dashboard.Backend.Services
                 {
                     WriteIndented = false
                 };
-                // orderJson holds the order as it is at this point. The vehicle and tank-capacity
-                // retries resend this exact string. The D1 and driver fallbacks re-serialize the
-                // changed order instead.
+                // orderJson holds the order as it is at this point. The vehicle and first
+                // tank-capacity retries resend this exact string. The D1, driver and body-level
+                // tank-capacity fallbacks re-serialize the changed order instead.
                 string orderJson = JsonSerializer.Serialize(order, serializeOptions);
 
                 using var orderRequest = new HttpRequestMessage(HttpMethod.Post, freightPlusUrl);
@@ -638,9 +638,10 @@ namespace Talnomex.Dashboard.Backend.Services
 
                                 using var retryRequest = new HttpRequestMessage(HttpMethod.Post, retryUrl);
                                 retryRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokenResponse.AccessToken);
-                                // This resends orderJson as it was first serialized, so D1 and
-                                // driver changes made earlier are not included in this body.
-                                retryRequest.Content = new StringContent(orderJson, Encoding.UTF8, "application/json");
+                                // The order is re-serialized so D1 and driver changes made
+                                // earlier are included in this body.
+                                string tankRetryJson = JsonSerializer.Serialize(order, serializeOptions);
+                                retryRequest.Content = new StringContent(tankRetryJson, Encoding.UTF8, "application/json");
 
                                 var retryResponse = await _httpClient.SendAsync(retryRequest);
                                 var retryBody = await retryResponse.Content.ReadAsStringAsync();
