@@ -557,9 +557,9 @@ public partial class TfnService : ITfnService
             var response = await _httpClient.SendAsync(request);
             body = await response.Content.ReadAsStringAsync();
 
-            // The upload is reported as successful whenever a reply arrives. The body is
+            // The upload is reported as successful only for a success status code. The body is
             // normalised to "{}" when blank.
-            return (true, (int)response.StatusCode, "Successfully uploaded POD info.", string.IsNullOrWhiteSpace(body) ? "{}" : body); 
+            return (response.IsSuccessStatusCode, (int)response.StatusCode, response.IsSuccessStatusCode ? "Successfully uploaded POD info." : $"TFN API responded with HTTP {(int)response.StatusCode}: {body}", string.IsNullOrWhiteSpace(body) ? "{}" : body); 
         }
         catch (Exception ex)
         {
