@@ -190,6 +190,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
                 var baseUrl = GetBaseUrl(environment);
                 var allItems = new List<TfnTransactionDetailsDto>();
+                var seenItems = new HashSet<string>();
                 string lastRawJson = string.Empty;
                 int lastStatusCode = 200;
 
@@ -251,7 +252,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     // An empty page ends paging without adding rows.
                     if (list.Count == 0) break;
 
-                    allItems.AddRange(list);
+                    allItems.AddRange(list.Where(i => seenItems.Add(JsonSerializer.Serialize(i))));
 
                     // If we got fewer than 100 items, this is the last page of results
                     if (list.Count < 100)
@@ -270,10 +271,9 @@ namespace Talnomex.Dashboard.Backend.Services
                         break;
                     }
 
-                    // The extra second keeps the last row of this page out of the next request.
-                    // For example, a last row captured at 10:15:30 makes the next request ask for
-                    // rows captured after 10:15:31.
-                    currentSearchDate = nextCursorDate.Value.AddSeconds(1);
+                    // The next request starts at the last row's time, so rows captured in the same
+                    // second are fetched too. Rows already collected are skipped when added.
+                    currentSearchDate = nextCursorDate.Value;
                     // A cursor past the current UTC time cannot match anything, so paging stops
                     // without another request.
                     if (currentSearchDate > DateTime.UtcNow)
