@@ -307,7 +307,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     // string, such as a number, is kept as its raw JSON text through ToString.
                     if (root.TryGetProperty("CardlessCode", out var cardCodeProp) || root.TryGetProperty("cardlessCode", out cardCodeProp))
                     {
-                        cardlessCode = cardCodeProp.GetString() ?? cardCodeProp.ToString();
+                        cardlessCode = cardCodeProp.ValueKind == JsonValueKind.String ? (cardCodeProp.GetString() ?? "") : cardCodeProp.ToString();
                     }
                 }
                 catch
