@@ -79,7 +79,11 @@ namespace Talnomex.Dashboard.Backend.Services
                         req.Headers.Add("X-Intercompany-Token", apiKey);
                     }
 
-                    await _httpClient.SendAsync(req);
+                    using var response = await _httpClient.SendAsync(req);
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        _logger.LogError("Sister company rejected intercompany washbay settlement for remote order #{RemoteOrderNo} with status {StatusCode}", remoteOrderNo, (int)response.StatusCode);
+                    }
                 }
             }
             catch (Exception ex)
