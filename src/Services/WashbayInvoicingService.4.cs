@@ -126,9 +126,11 @@ namespace Talnomex.Dashboard.Backend.Services
                     string apiKey = (partner.api_key ?? "").ToString().Trim();
                     // The depot's own supplier code wins. The partner's codes, and finally the
                     // literal INTERCOMPANY, are used only when the depot has none.
-                    string resolvedSupp = string.IsNullOrWhiteSpace(stSupplier)
-                        ? (partner.washbay_supplier_code ?? partner.supplier_code ?? "INTERCOMPANY").ToString().Trim()
-                        : stSupplier;
+                    string partnerWashSupp = (partner.washbay_supplier_code ?? "").ToString().Trim();
+                    string partnerSupp = (partner.supplier_code ?? "").ToString().Trim();
+                    string resolvedSupp = !string.IsNullOrWhiteSpace(stSupplier)
+                        ? stSupplier
+                        : (!string.IsNullOrWhiteSpace(partnerWashSupp) ? partnerWashSupp : (!string.IsNullOrWhiteSpace(partnerSupp) ? partnerSupp : "INTERCOMPANY"));
 
                     // ── 3. Try Direct Database mode first (if target_database is configured) ──
                     if (!string.IsNullOrWhiteSpace(targetDb) || (!string.IsNullOrWhiteSpace(apiUrl) && !string.IsNullOrWhiteSpace(apiKey)))
@@ -208,10 +210,12 @@ namespace Talnomex.Dashboard.Backend.Services
                                         }
 
                                         var peerInvDate = (DateTime?)ParseNullableDate(peerRow.CINVDATE);
-                                        // Only nulls fall through this chain, not zeros. CINVEXCL
-                                        // = 0 with AMOUNT = 150 settles at 0. The API path below
-                                        // would pick 150 instead.
-                                        decimal peerInvDec = Convert.ToDecimal(peerRow.CINVEXCL ?? peerRow.AMOUNT ?? peerRow.DEPOTPRICE ?? 0m);
+                                        // Nulls and zeros both fall through this chain; the first
+                                        // positive amount wins, as on the API path below.
+                                        decimal peerExcl = peerRow.CINVEXCL != null ? Convert.ToDecimal(peerRow.CINVEXCL) : 0m;
+                                        decimal peerAmt = peerRow.AMOUNT != null ? Convert.ToDecimal(peerRow.AMOUNT) : 0m;
+                                        decimal peerDep = peerRow.DEPOTPRICE != null ? Convert.ToDecimal(peerRow.DEPOTPRICE) : 0m;
+                                        decimal peerInvDec = peerExcl > 0m ? peerExcl : (peerAmt > 0m ? peerAmt : peerDep);
                                         decimal? peerInvVat = peerRow.CINVVAT != null ? (decimal?)Convert.ToDecimal(peerRow.CINVVAT) : null;
                                         decimal? peerInvIncl = peerRow.CINVINCL != null ? (decimal?)Convert.ToDecimal(peerRow.CINVINCL) : null;
 
