@@ -381,7 +381,7 @@ CREATE TABLE IF NOT EXISTS subgeneralinfo (CRNUMBER VARCHAR(20) PRIMARY KEY);
 
 -- The tables DbMigrationRunner creates at the start (in the start database only), as it makes them,
 -- so that every company database loaded from this file has them; and the drafts table that the
--- supplier invoice capture (MaintenanceInvoicingController.16) creates on its first save.
+-- supplier invoice capture (MaintenanceInvoicingController.DraftTables.cs) creates on its first save.
 CREATE TABLE IF NOT EXISTS process_qc_actions (
     id INT AUTO_INCREMENT PRIMARY KEY,
     wo_no VARCHAR(255) NOT NULL,
@@ -1053,7 +1053,7 @@ ALTER TABLE jobcardlabour
     ADD COLUMN IF NOT EXISTS EMPLOYEERATE DECIMAL(18,2) NULL DEFAULT 0,
     ADD COLUMN IF NOT EXISTS EMPLOYEECOST DECIMAL(18,2) NULL DEFAULT 0;
 
--- Workshop link tables (MaintenanceInvoicingController.23.cs through Talnomex.Fleetwise.Classes.Sql).
+-- Workshop link tables (MaintenanceInvoicingController.AgingAndBatchInvoicing.cs through Talnomex.Fleetwise.Classes.Sql).
 CREATE TABLE IF NOT EXISTS tblBranch (
     BranchfleetwisecoderId INT NOT NULL PRIMARY KEY,
     BranchID INT NULL DEFAULT 0,
