@@ -1,5 +1,0 @@
-namespace Talnomex.Dashboard.Backend.Services;
-
-public partial class AutoReportPdfService : IAutoReportPdfService
-{
-}
