@@ -23,7 +23,7 @@ public partial class JobCardQuotationsController : ControllerBase
 
         try
         {
-            var (orderApprovalActive, quoteApprovalEnabled) = await connectionSettingsAsync(conn, tx);
+            var (orderApprovalActive, quoteApprovalEnabled) = await GetApprovalSettingsAsync(conn, tx);
 
             decimal userLimit = -1.00m;
             if (orderApprovalActive)

@@ -52,7 +52,7 @@ public partial class JobCardQuotationsController : ControllerBase
         public List<int> QuotationIds { get; set; } = new();
     }
 
-    private static async Task<(bool OrderApprovalEnabled, bool QuoteApprovalEnabled)> connectionSettingsAsync(
+    private static async Task<(bool OrderApprovalEnabled, bool QuoteApprovalEnabled)> GetApprovalSettingsAsync(
       System.Data.IDbConnection conn,
       System.Data.IDbTransaction tx)
     {
