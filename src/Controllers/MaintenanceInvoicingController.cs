@@ -62,8 +62,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
         private async Task<string> GetNextDocNumberAsync(IDbConnection conn, IDbTransaction tran, string tranType, string defaultPrefix)
         {
-            var nextTran = await _documentSequenceService.GetNextDocumentNumberAsync(conn, tran, tranType, defaultPrefix, 100, 6, "Maintenance");
-            return nextTran;
+            return await _documentSequenceService.GetNextDocumentNumberAsync(conn, tran, tranType, defaultPrefix, 100, 6, "Maintenance");
         }
 
         private string GetCurrentUserSln(string? explicitCode = null)

@@ -105,8 +105,7 @@ public class ApiErrorLogger : IApiErrorLogger
                     ORDER BY autono DESC
                     LIMIT @Limit";
 
-            var result = await connection.QueryAsync<ApiErrorLogDto>(query, new { Limit = limit });
-            return result;
+            return await connection.QueryAsync<ApiErrorLogDto>(query, new { Limit = limit });
         }
         catch (Exception ex)
         {
