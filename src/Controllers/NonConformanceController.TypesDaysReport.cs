@@ -151,34 +151,34 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     // Null flags count as "N". Any combination not listed below, such as all three
                     // "N" or incident and accident both "Y", falls through to type 2.
-                    string z = row.NcrIncident?.ToString() ?? "N";
-                    string a = row.NcrAccident?.ToString() ?? "N";
-                    string b = row.NcrNcr?.ToString() ?? "N";
+                    string ncrIncident = row.NcrIncident?.ToString() ?? "N";
+                    string ncrAccident = row.NcrAccident?.ToString() ?? "N";
+                    string ncrNcr = row.NcrNcr?.ToString() ?? "N";
 
                     int type = 2; // Default to Non-Conformance
                     string typeName = "NON-CONFORMANCE";
 
-                    if (z == "Y" && a == "N" && b == "N")
+                    if (ncrIncident == "Y" && ncrAccident == "N" && ncrNcr == "N")
                     {
                         type = 0;
                         typeName = "INCIDENT";
                     }
-                    else if (z == "N" && a == "Y" && b == "N")
+                    else if (ncrIncident == "N" && ncrAccident == "Y" && ncrNcr == "N")
                     {
                         type = 1;
                         typeName = "ACCIDENT";
                     }
-                    else if (z == "N" && a == "N" && b == "Y")
+                    else if (ncrIncident == "N" && ncrAccident == "N" && ncrNcr == "Y")
                     {
                         type = 2;
                         typeName = "NON-CONFORMANCE";
                     }
-                    else if (z == "Y" && a == "N" && b == "Y")
+                    else if (ncrIncident == "Y" && ncrAccident == "N" && ncrNcr == "Y")
                     {
                         type = 3;
                         typeName = "INCIDENT / NCR";
                     }
-                    else if (z == "N" && a == "Y" && b == "Y")
+                    else if (ncrIncident == "N" && ncrAccident == "Y" && ncrNcr == "Y")
                     {
                         type = 4;
                         typeName = "ACCIDENT / NCR";
