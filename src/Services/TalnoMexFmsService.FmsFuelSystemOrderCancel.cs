@@ -41,13 +41,13 @@ namespace Talnomex.Dashboard.Backend.Services
                     return (false, tokenResult.ErrorMessage ?? "FMS token authentication failed.");
 
                 string coreReg = (horseRegNo ?? "").Trim();
-                string sc = (subCode ?? "").Trim();
-                string zc = (credsResult.SubsRegNo ?? "").Trim();
+                string trimmedSub = (subCode ?? "").Trim();
+                string zoneCode = (credsResult.SubsRegNo ?? "").Trim();
                 // The zone code is appended to the registration unless the subcode is "999999" or
                 // no zone code is set, e.g. "ABC123" with zone "GP" becomes "ABC123GP".
-                string combinedReg = string.Equals(sc, "999999", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(zc)
+                string combinedReg = string.Equals(trimmedSub, "999999", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(zoneCode)
                     ? coreReg
-                    : coreReg + zc;
+                    : coreReg + zoneCode;
                     
                 string orderRef = $"{credsResult.OrderPrefix}{orderNo}";
                 // The supplier's own order number is preferred. Without one, the local order
