@@ -19,10 +19,10 @@ namespace Talnomex.Dashboard.Backend.Services
         private static async Task<(string OrderVal, string RegNo)> ResolveFmsOrderAndRegAsync(IDbConnection conn, bool isFmsDepot, string fmsSupplier, string subCode, int orderNo, string horseRegNo, string externalOrderNo)
         {
             string cleanReg = (horseRegNo ?? "").Trim();
-            string b = (fmsSupplier ?? "").Trim();
+            string sup = (fmsSupplier ?? "").Trim();
             string trimmedSub = (subCode ?? "").Trim();
 
-            if (!isFmsDepot && string.IsNullOrWhiteSpace(b))
+            if (!isFmsDepot && string.IsNullOrWhiteSpace(sup))
             {
                 return (FirstNonEmptyOrderVal(externalOrderNo, orderNo.ToString()), cleanReg);
             }
@@ -35,7 +35,7 @@ namespace Talnomex.Dashboard.Backend.Services
             {
                 // Depot status alone counts as configured. A supplier code counts only when a row
                 // joins for it under server 2.
-                if (!string.IsNullOrWhiteSpace(b))
+                if (!string.IsNullOrWhiteSpace(sup))
                 {
                     var cfgCheck = await conn.QueryFirstOrDefaultAsync(
                         @"SELECT a.apiorderprefix, b.subsregno
@@ -43,7 +43,7 @@ namespace Talnomex.Dashboard.Backend.Services
                         LEFT OUTER JOIN apiserverschild b ON b.apiserverno = a.apino
                         WHERE a.apino = 2
                           AND TRIM(b.subcontractorno) = @Code
-                        LIMIT 1;", new { Code = b });
+                        LIMIT 1;", new { Code = sup });
 
                     if (cfgCheck != null)
                     {
