@@ -38,12 +38,12 @@ namespace Talnomex.Dashboard.Backend.Services
             }
 
             // Resolve database from payload carefully
-            string db2 = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;
+            string targetDb = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;
             string remaining = payload.Trim();
 
-            if (remaining.StartsWith(db2 + "_", StringComparison.OrdinalIgnoreCase))
+            if (remaining.StartsWith(targetDb + "_", StringComparison.OrdinalIgnoreCase))
             {
-                remaining = remaining.Substring(db2.Length + 1);
+                remaining = remaining.Substring(targetDb.Length + 1);
             }
             else
             {
@@ -52,7 +52,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 int dbIndex = payload.IndexOf(dbSuffix, StringComparison.OrdinalIgnoreCase);
                 if (dbIndex > 0)
                 {
-                    db2 = payload.Substring(0, dbIndex + dbSuffix.Length - 1);
+                    targetDb = payload.Substring(0, dbIndex + dbSuffix.Length - 1);
                     remaining = payload.Substring(dbIndex + dbSuffix.Length);
                 }
                 else
@@ -69,26 +69,26 @@ namespace Talnomex.Dashboard.Backend.Services
                             firstWord.Contains("talnomex", StringComparison.OrdinalIgnoreCase) ||
                             firstWord.Contains("abnormal", StringComparison.OrdinalIgnoreCase))
                         {
-                            db2 = firstWord.EndsWith("_db", StringComparison.OrdinalIgnoreCase) ? firstWord : firstWord + "_db";
+                            targetDb = firstWord.EndsWith("_db", StringComparison.OrdinalIgnoreCase) ? firstWord : firstWord + "_db";
                             remaining = payload.Substring(firstUnderscore + 1);
                         }
                     }
                 }
             }
 
-            var credentials = await ResolveBotCredentialsAsync(db2);
-            string botToken2 = credentials.botToken;
+            var credentials = await ResolveBotCredentialsAsync(targetDb);
+            string targetBotToken = credentials.botToken;
 
-            if (string.IsNullOrWhiteSpace(botToken2))
+            if (string.IsNullOrWhiteSpace(targetBotToken))
             {
-                _logger.LogWarning("Telegram Bot Token is not configured for database {Db}. Refusing to process on fallback bot.", db2);
+                _logger.LogWarning("Telegram Bot Token is not configured for database {Db}. Refusing to process on fallback bot.", targetDb);
                 return false;
             }
             // Another company's database is used only when its bot is the bot this update came to.
             string hookDb = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;
-            if (!string.Equals(db2, hookDb, StringComparison.OrdinalIgnoreCase) && botToken2 != (await ResolveBotCredentialsAsync(hookDb)).botToken) return false;
+            if (!string.Equals(targetDb, hookDb, StringComparison.OrdinalIgnoreCase) && targetBotToken != (await ResolveBotCredentialsAsync(hookDb)).botToken) return false;
 
-            using var conn = _dbConnectionFactory.CreateConnectionForDatabase(db2);
+            using var conn = _dbConnectionFactory.CreateConnectionForDatabase(targetDb);
             
             // ---- 1. UNIFIED ROBUST TOKEN LOOKUP ----
             try
@@ -105,17 +105,17 @@ namespace Talnomex.Dashboard.Backend.Services
                     
                     if (linkEntity.ToUpperInvariant() == "DIESEL" && int.TryParse(entityId, out int dId))
                     {
-                        var result = await DispatchFuelOrderAsync(db2, dId, chatId);
+                        var result = await DispatchFuelOrderAsync(targetDb, dId, chatId);
                         return result.Success;
                     }
                     else if (linkEntity.ToUpperInvariant() == "WASHBAY" && int.TryParse(entityId, out int wId))
                     {
-                        var result = await DispatchWashbayOrderAsync(db2, wId, chatId);
+                        var result = await DispatchWashbayOrderAsync(targetDb, wId, chatId);
                         return result.Success;
                     }
                     else if (linkEntity.ToUpperInvariant() == "LOAD" && int.TryParse(entityId, out int lId))
                     {
-                        var result = await DispatchLoadAsync(db2, lId);
+                        var result = await DispatchLoadAsync(targetDb, lId);
                         return result.Success;
                     }
                 }
@@ -132,8 +132,8 @@ namespace Talnomex.Dashboard.Backend.Services
                 string idStr = remaining.Substring(8);
                 if (int.TryParse(idStr, out int pretripId))
                 {
-                    bool pretripSuccess = await HandlePreTripCallbackAsync(db2, botToken2, chatId, "pretrip_start", pretripId.ToString(),
-                        new[] { "pretrip_start", db2, pretripId.ToString() },
+                    bool pretripSuccess = await HandlePreTripCallbackAsync(targetDb, targetBotToken, chatId, "pretrip_start", pretripId.ToString(),
+                        new[] { "pretrip_start", targetDb, pretripId.ToString() },
                         new TelegramCallbackQuery { Id = "0", From = from ?? new TelegramUser() });
                     return pretripSuccess;
                 }
@@ -142,7 +142,7 @@ namespace Talnomex.Dashboard.Backend.Services
             if (remaining.StartsWith("TRUCK_", StringComparison.OrdinalIgnoreCase))
             {
                 string truckReg = remaining.Substring(6).Trim().ToUpperInvariant();
-                bool success = await PairTruckDriverWithSignoutAsync(conn, db2, botToken2, chatId, truckReg, from);
+                bool success = await PairTruckDriverWithSignoutAsync(conn, targetDb, targetBotToken, chatId, truckReg, from);
                 return success;
             }
 
@@ -153,7 +153,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             if (!string.IsNullOrEmpty(loadPart) && int.TryParse(loadPart, out int loadId))
             {
-                var result = await DispatchLoadAsync(db2, loadId);
+                var result = await DispatchLoadAsync(targetDb, loadId);
                 return result.Success;
             }
 
@@ -164,7 +164,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             if (!string.IsNullOrEmpty(dieselPart) && int.TryParse(dieselPart, out int orderId))
             {
-                var result = await DispatchFuelOrderAsync(db2, orderId, chatId);
+                var result = await DispatchFuelOrderAsync(targetDb, orderId, chatId);
                 return result.Success;
             }
 
@@ -177,7 +177,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             if (!string.IsNullOrEmpty(washbayPart) && int.TryParse(washbayPart, out int washId))
             {
-                var result = await DispatchWashbayOrderAsync(db2, washId, chatId);
+                var result = await DispatchWashbayOrderAsync(targetDb, washId, chatId);
                 return result.Success;
             }
 
@@ -186,17 +186,17 @@ namespace Talnomex.Dashboard.Backend.Services
             {
                 string userCode = remaining.Substring(5).Trim();
                 string staffName = ((from?.FirstName ?? "") + " " + (from?.LastName ?? "")).Trim();
-                bool userPaired = await PairUserChatIdAsync(db2, userCode, chatId, from?.Username);
+                bool userPaired = await PairUserChatIdAsync(targetDb, userCode, chatId, from?.Username);
                 string userText = userPaired
                     ? $"👤 *Staff Account Paired Successfully!*\n\n" +
                       $"*User Code:* `{userCode}`\n" +
                       $"*Telegram User:* {staffName} (@{from?.Username ?? "N/A"})\n" +
-                      $"*Tenant:* {db2}\n\n" +
+                      $"*Tenant:* {targetDb}\n\n" +
                       $"✅ You are now linked to receive real-time Telegram alerts for:\n" +
                       $"• Fuel orders where you are the 1st or 2nd controller\n" +
                       $"• Washbay orders created by your account"
                     : $"⚠️ Could not find user code `{userCode}` in staff table (`workemail`).";
-                await SendMessageAsync(botToken2, chatId, userText);
+                await SendMessageAsync(targetBotToken, chatId, userText);
                 return true;
             }
 
@@ -208,7 +208,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 $"`/claim <TRUCK_REG>` (e.g. `/claim KC90CGGP`)\n" +
                 $"• Or request a fresh dispatch voucher from your fleet controller.";
 
-            await SendMessageAsync(botToken2, chatId, fallbackText);
+            await SendMessageAsync(targetBotToken, chatId, fallbackText);
             return true;
         }
 
