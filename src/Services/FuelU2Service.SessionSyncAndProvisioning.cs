@@ -442,8 +442,7 @@ namespace Talnomex.Dashboard.Backend.Services
         {
             // With syncCatalog false the supplier is still called in full, but nothing is written
             // to the local tables.
-            var result = await SyncAllAsync(supplierCode, overrideUrl, overrideEmail, overridePassword, persistToDb: syncCatalog);
-            return result;
+            return await SyncAllAsync(supplierCode, overrideUrl, overrideEmail, overridePassword, persistToDb: syncCatalog);
         }
 
         public async Task<FuelU2Response> SyncProductsAsync(string? supplierCode = null)

@@ -78,22 +78,19 @@ namespace Talnomex.Dashboard.Backend.Services
             // This mutates the caller's object. Reusing one request for create and then cancel
             // leaves Action as whatever the last call set.
             request.Action = "CREATE";
-            var result = await ExecuteOrderActionAsync(request, environment);
-            return result;
+            return await ExecuteOrderActionAsync(request, environment);
         }
 
         public async Task<MelnezoOrderResult> UpdateOrderAsync(MelnezoOrderRequestDto request, string environment = "LIVE")
         {
             request.Action = "UPDATE";
-            var result = await ExecuteOrderActionAsync(request, environment);
-            return result;
+            return await ExecuteOrderActionAsync(request, environment);
         }
 
         public async Task<MelnezoOrderResult> CancelOrderAsync(MelnezoOrderRequestDto request, string environment = "LIVE")
         {
             request.Action = "CANCEL";
-            var result = await ExecuteOrderActionAsync(request, environment);
-            return result;
+            return await ExecuteOrderActionAsync(request, environment);
         }
 
         private async Task<MelnezoOrderResult> ExecuteOrderActionAsync(MelnezoOrderRequestDto request, string environment)
@@ -281,8 +278,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
                 // The bytes are returned without checking the content type, so an error page
                 // served with a success status would come back as the "PDF".
-                var pdfBytes = await response.Content.ReadAsByteArrayAsync();
-                return pdfBytes;
+                return await response.Content.ReadAsByteArrayAsync();
             }
             catch
             {

@@ -23,7 +23,6 @@ namespace Talnomex.Dashboard.Backend.Services
         /// </summary>
         private async Task<(string BaseUrl, string Token)> ResolveMelnezoCredentialsAsync(System.Data.IDbConnection conn, dynamic? depotObj, string suppCode)
         {
-            dynamic b = depotObj!;
             string token = string.Empty;
             string env = "LIVE";
             var config = _serviceProvider?.GetService<IConfiguration>();
@@ -35,13 +34,13 @@ namespace Talnomex.Dashboard.Backend.Services
             {
                 // A null depot yields an empty string here, so the step is skipped without
                 // throwing.
-                string tRaw = Convert.ToString((b != null ? b.melnezotoken : "") ?? "")?.Trim() ?? string.Empty;
+                string tRaw = Convert.ToString((depotObj != null ? depotObj.melnezotoken : "") ?? "")?.Trim() ?? string.Empty;
                 if (!string.IsNullOrWhiteSpace(tRaw))
                 {
                     token = CryptoHelper.Decrypt(tRaw);
                 }
 
-                string envRaw = Convert.ToString((b != null ? b.melnezoenvironment : "") ?? "")?.Trim() ?? string.Empty;
+                string envRaw = Convert.ToString((depotObj != null ? depotObj.melnezoenvironment : "") ?? "")?.Trim() ?? string.Empty;
                 if (!string.IsNullOrWhiteSpace(envRaw))
                 {
                     // Upper-cased so the TEST check later compares against one form.

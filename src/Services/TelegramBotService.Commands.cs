@@ -142,8 +142,7 @@ namespace Talnomex.Dashboard.Backend.Services
             if (remaining.StartsWith("TRUCK_", StringComparison.OrdinalIgnoreCase))
             {
                 string truckReg = remaining.Substring(6).Trim().ToUpperInvariant();
-                bool success = await PairTruckDriverWithSignoutAsync(conn, targetDb, targetBotToken, chatId, truckReg, from);
-                return success;
+                return await PairTruckDriverWithSignoutAsync(conn, targetDb, targetBotToken, chatId, truckReg, from);
             }
 
             // Parse load ID
@@ -232,8 +231,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             using var conn = _dbConnectionFactory.CreateConnectionForDatabase(db);
             
-            bool success = await PairTruckDriverWithSignoutAsync(conn, db, botToken, chatId, regno, from);
-            return success;
+            return await PairTruckDriverWithSignoutAsync(conn, db, botToken, chatId, regno, from);
         }
 
         private async Task<bool> HandleSignOutCommandAsync(string companyDb, long chatId, TelegramUser? from)

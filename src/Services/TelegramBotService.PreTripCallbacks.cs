@@ -187,8 +187,7 @@ namespace Talnomex.Dashboard.Backend.Services
                             IsProblem = isProblem ? 1 : 0
                         });
 
-                    bool successOne = await SendPreTripQuestionAsync(db, token, chatId, inspectionId, qIndex + 1);
-                    return successOne;
+                    return await SendPreTripQuestionAsync(db, token, chatId, inspectionId, qIndex + 1);
                 }
             }
 
