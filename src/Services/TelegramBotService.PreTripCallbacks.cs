@@ -143,11 +143,11 @@ namespace Talnomex.Dashboard.Backend.Services
                         EntityId = $"{inspectionId}:{qId}:{qIndex}:{reply}:{(isProblem ? 1 : 0)}:{(needPhoto ? 1 : 0)}"
                     });
 
-                    string rm = !isProblem
+                    string promptText = !isProblem
                         ? $"✍️ *Additional Information Required:*\n_{q.question_text}_\n\nPlease type details/notes:"
                         : $"⚠️ *Defect Reported on Item #{qIndex}:*\n_{q.question_text}_\n\n✍️ *Please type a short explanation / description of the defect:*";
 
-                    await SendMessageAsync(token, chatId, rm, null);
+                    await SendMessageAsync(token, chatId, promptText, null);
                     return true;
                 }
                 else if (needPhoto)
@@ -163,11 +163,11 @@ namespace Talnomex.Dashboard.Backend.Services
                         EntityId = $"{inspectionId}:{qId}:{qIndex}:{reply}:{(isProblem ? 1 : 0)}:none"
                     });
 
-                    string rm = !isProblem
+                    string promptText = !isProblem
                         ? $"📸 *Photo Required:* Please take and send a clear photo for Item #{qIndex}:"
                         : $"⚠️ *Defect Reported on Item #{qIndex}:*\n_{q.question_text}_\n\n📸 *Photo Required:* Please take and send a clear photo of this defect now:";
 
-                    await SendMessageAsync(token, chatId, rm, null);
+                    await SendMessageAsync(token, chatId, promptText, null);
                     return true;
                 }
                 else
