@@ -1,5 +1,5 @@
 -- SQLite tables of uploadsdb.db, the file (in the program's working directory) that the
--- account-holder adjustment endpoints of ContractPriceAdjustmentsController.7.cs open.
+-- account-holder adjustment endpoints of ContractPriceAdjustmentsController.Adjustments.cs open.
 -- start-backend.sh creates it (src/uploadsdb.db).
 CREATE TABLE IF NOT EXISTS ExcelUploads (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
