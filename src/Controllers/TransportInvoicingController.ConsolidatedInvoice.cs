@@ -134,7 +134,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         billedLoads.Add(loadNo);
 
                         // Update Loadconsschema
-                        var (hasWithoutInvoiceVat, hasStatus) = await CheckLoadconsSchemaAsync(conn, tran);
+                        var (cinvVatIsGenerated, hasStatus) = await CheckLoadconsSchemaAsync(conn, tran);
                         // The period is held as yyyymm, e.g. an invoice dated in March 2025 gives
                         // 202503.
                         int invDateInt = (invDate.Year * 100) + invDate.Month;
@@ -151,7 +151,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             CINVRATE = @Rate,
                             CINVSUBT = @Subtotal,
                             CINVVATPERC = @VatPerc,
-                            {(hasWithoutInvoiceVat ? "" : "CINVVAT = @Vat, CINVTOTAL = @Total,")}
+                            {(cinvVatIsGenerated ? "" : "CINVVAT = @Vat, CINVTOTAL = @Total,")}
                             INVOICEPERIOD = @Period,
                             CDUEDATE = @DueDate,
                             {(hasStatus ? "STATUS = 'Invoiced'," : "")}

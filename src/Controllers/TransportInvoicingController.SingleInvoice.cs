@@ -198,12 +198,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         DateTime dueDate = invDate.AddDays(30.0);
 
                         // Schema verification: safeguard against missing columns gracefully
-                        bool hasSaleNoteProof;
+                        bool cinvVatIsGenerated;
                         bool hasStatusColumn;
                         // The schema check runs again for every load in the batch. Its two flags
                         // decide which columns the UPDATE below names.
                         var (snProof, stColumn) = await CheckLoadconsSchemaAsync(conn, tran);
-                        hasSaleNoteProof = snProof;
+                        cinvVatIsGenerated = snProof;
                         hasStatusColumn = stColumn;
                         
                         // Direct sync to loadcons invoice columns with Phase 2 dual-rail supplier preservation guard
@@ -218,7 +218,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 CINVSUBT = @Subtotal,
                                 INVVAT = @InvVatFlag,
                                 CINVVATPERC = @VatPerc,
-                                {(hasSaleNoteProof ? "" : "CINVVAT = @Vat, CINVTOTAL = @Total,")}
+                                {(cinvVatIsGenerated ? "" : "CINVVAT = @Vat, CINVTOTAL = @Total,")}
                                 INVOICEPERIOD = @Period,
                                 CDUEDATE = @DueDate,
                                 {(hasStatusColumn ? "STATUS = 'Invoiced'," : "")}
