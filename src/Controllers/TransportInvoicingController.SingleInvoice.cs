@@ -198,13 +198,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         DateTime dueDate = invDate.AddDays(30.0);
 
                         // Schema verification: safeguard against missing columns gracefully
-                        bool cinvVatIsGenerated;
-                        bool hasStatusColumn;
                         // The schema check runs again for every load in the batch. Its two flags
                         // decide which columns the UPDATE below names.
-                        var (snProof, stColumn) = await CheckLoadconsSchemaAsync(conn, tran);
-                        cinvVatIsGenerated = snProof;
-                        hasStatusColumn = stColumn;
+                        var (cinvVatIsGenerated, hasStatusColumn) = await CheckLoadconsSchemaAsync(conn, tran);
                         
                         // Direct sync to loadcons invoice columns with Phase 2 dual-rail supplier preservation guard
                         // CINVVAT/CINVTOTAL and STATUS are written depending on the schema check.
