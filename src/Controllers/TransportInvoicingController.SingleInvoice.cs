@@ -66,7 +66,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     if ((string)(load.CINVOICED ?? "N") == "Y")
                         continue;
 
-                    // Phase A: explicit block — loads flagged MLREADY='Y' for Multi-Load Invoicing allocation
+                    // Explicit block — loads flagged MLREADY='Y' for Multi-Load Invoicing allocation
                     // cannot be single-invoiced, unless it is a Pro-Forma preview.
                     string mlReady = load.MLREADY ?? "N";
                     if (mlReady.Equals("Y", StringComparison.OrdinalIgnoreCase) && !request.IsProForma)
@@ -112,7 +112,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
                     string contractInvvat = ((string)(load.INVVAT ?? "N")).Trim();
                     if (string.IsNullOrEmpty(contractInvvat)) contractInvvat = "N";
-                    // Phase 6: Deterministic VAT flag calculation — reconciles contract INVVAT with No VAT toggle switches
+                    // Deterministic VAT flag calculation — reconciles contract INVVAT with No VAT toggle switches
                     string calculatedVatFlag;
                     if (!string.IsNullOrWhiteSpace(activeContractInvvat))
                     {
@@ -127,7 +127,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         calculatedVatFlag = request.WithoutVat ? "Y" : contractInvvat.ToUpperInvariant();
                     }
 
-                    // Phase 6: Effective VAT percentage mapped for historical or current effective date
+                    // Effective VAT percentage mapped for historical or current effective date
                     decimal vatPerc = await GetEffectiveVatRateAsync(conn, invDate, calculatedVatFlag, tran);
                     // For example, a subtotal of 1000.00 at 15% gives VAT of 150.00 and a total of
                     // 1150.00. The total is not rounded again because both parts already have two
@@ -141,7 +141,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // never reused within a batch.
                     if (!string.IsNullOrWhiteSpace(request.CustomInvoiceNo) && request.LoadconNos.Count == 1)
                     {
-                        // Phase D validation: enforce uniqueness on user-supplied single-line invoice number
+                        // Validation: enforce uniqueness on user-supplied single-line invoice number
                         string candidate = request.CustomInvoiceNo.Trim();
                         bool invoiceNoInUse = await _documentSequenceService.IsDocumentNumberInUseAsync(
                             candidate, "LOADCON", conn, tran);
@@ -162,7 +162,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             : await GetNextDocNumberAsync(conn, tran, "LOADCON", "NT");
                     }
 
-                    // Phase 2: Backward Compatible Dual-Rail Subcontractor Supplier Invoice Preservation
+                    // Backward Compatible Dual-Rail Subcontractor Supplier Invoice Preservation
                     // SINVOICED != 'Y' constraint guarantees no supplier/subcontractor invoice overwrite for pre-existing records
                     bool hasSupplierInv = !request.IsProForma && isSub && !string.IsNullOrWhiteSpace(request.SupplierInvoiceNo);
                     string suppInvNo = request.SupplierInvoiceNo?.Trim() ?? "";
@@ -202,7 +202,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // decide which columns the UPDATE below names.
                         var (cinvVatIsGenerated, hasStatusColumn) = await CheckLoadconsSchemaAsync(conn, tran);
                         
-                        // Direct sync to loadcons invoice columns with Phase 2 dual-rail supplier preservation guard
+                        // Direct sync to loadcons invoice columns with dual-rail supplier preservation guard
                         // CINVVAT/CINVTOTAL and STATUS are written depending on the schema check.
                         string updateSql = $@"
                             UPDATE loadcons 
@@ -302,7 +302,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             Proforma = request.IsProForma ? "Y" : "N"
                         }, tran);
 
-                    // Phase 4: keep current invoice amounts synced onto client master balances
+                    // Keep current invoice amounts synced onto client master balances
                     if (!request.IsProForma)
                     {
                         // Balances are changed only for tax invoices. Archiving and both audit
@@ -312,7 +312,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // Archive: move the source load record into history within the same transaction
                         await ArchiveLoadToHistAsync(conn, tran, loadNo, false);
 
-                        // Phase B audit extension:
+                        // Audit extension:
                         // 1) Client Sales Invoice - DI (Debit)
                         await RecordFinancialAuditAsync(
                             conn, tran,
