@@ -89,7 +89,7 @@ public partial class LoadConfirmationsController : ControllerBase
     /// <summary>
     /// Amounts formatted with "N" read like 1234567.891 → "1 234 567.89".
     /// </summary>
-    private static readonly NumberFormatInfo ZapFormat = new()
+    private static readonly NumberFormatInfo SpaceGroupedFormat = new()
     {
         NumberGroupSeparator = " ",
         NumberDecimalSeparator = ".",

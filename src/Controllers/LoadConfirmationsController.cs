@@ -38,13 +38,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
             _logger = logger;
         }
 
-        private static string FormatCurrency(decimal val) => "R " + val.ToString("N2", ZapFormat);
+        private static string FormatCurrency(decimal val) => "R " + val.ToString("N2", SpaceGroupedFormat);
 
         private static string FormatNumber(decimal val)
         {
             if (val % 1 == 0)
                 return ((int)val).ToString();
-            return val.ToString("N2", ZapFormat);
+            return val.ToString("N2", SpaceGroupedFormat);
         }
 
         /// <summary>

@@ -30,19 +30,19 @@ public class LoadconPdfService : ILoadconPdfService
     /// This is a fixed format with a space as the thousands separator and a dot for decimals, so
     /// amounts look the same whatever the server culture. For example, 15300 becomes "15 300.00".
     /// </summary>
-    private static readonly System.Globalization.NumberFormatInfo ZapFormat = new System.Globalization.NumberFormatInfo
+    private static readonly System.Globalization.NumberFormatInfo SpaceGroupedFormat = new System.Globalization.NumberFormatInfo
     {
         NumberGroupSeparator = " ",
         NumberDecimalSeparator = ".",
         NumberDecimalDigits = 2
     };
 
-    private static string FormatCurrency(decimal value) => "R " + value.ToString("N2", ZapFormat);
+    private static string FormatCurrency(decimal value) => "R " + value.ToString("N2", SpaceGroupedFormat);
     /// <summary>
     /// Whole numbers print without decimals, such as "34". Fractions use two places, such as
     /// "34.50". The int cast overflows for whole values beyond the int range.
     /// </summary>
-    private static string FormatNumber(decimal value) => value % 1 == 0 ? ((int)value).ToString() : value.ToString("N2", ZapFormat);
+    private static string FormatNumber(decimal value) => value % 1 == 0 ? ((int)value).ToString() : value.ToString("N2", SpaceGroupedFormat);
 
     public async Task<byte[]> GenerateLoadconPdfAsync(int loadconNo)
     {
@@ -214,7 +214,7 @@ public class LoadconPdfService : ILoadconPdfService
         // are null or empty.
         try
         {
-            // The tons value is formatted with the current culture here, unlike ZapFormat on the
+            // The tons value is formatted with the current culture here, unlike SpaceGroupedFormat on the
             // page. So the decimal separator in the QR payload depends on the server locale.
             string qrData = $"TALNOMEX:LOADCON:{loadconNo}|DOC:{formattedDocNo}|REG:{vehicleReg}|TONS:{tons}|DATE:{loadDate:yyyy-MM-dd}";
             qrCodeBytes = _qrCodeService.GenerateQrCodePng(qrData, 5);
