@@ -212,7 +212,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     invDesc = $"Consolidated Freight - {request.LoadconNos.Count} Loads{datesText}";
                 }
 
-                const string multiLoadFinanceInserShared = @"
+                const string multiLoadInvoiceUpsertSql = @"
                     INSERT INTO multiloadinvoices (
                         INVOICENO, CLIENTCODE, CONTRACTNO, INVOICEDATE, ORDERNO,
                         QTY, RATE, DESCRIPTION, VATPERC,
@@ -228,7 +228,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     ) ON DUPLICATE KEY UPDATE 
                         AMOUNTVATRATE = @AmountVatRate, AMOUNTZEROVAT = @AmountZeroVat, AMOUNT = @Amount;";
 
-                await conn.ExecuteAsync(multiLoadFinanceInserShared, new
+                await conn.ExecuteAsync(multiLoadInvoiceUpsertSql, new
                 {
                     InvoiceNo = invoiceNo,
                     ClientCode = request.DebCode.Trim(),
