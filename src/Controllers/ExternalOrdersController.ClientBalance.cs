@@ -166,13 +166,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             if (clientRow != null)
             {
-                decimal creditLimit2 = Math.Round(Convert.ToDecimal(clientRow.CreditLimit ?? decimal.Zero), 2);
-                decimal currentBalance2 = Math.Round(Convert.ToDecimal(clientRow.CurrentBalance ?? decimal.Zero), 2);
-                decimal orderBalance2 = Convert.ToDecimal(clientRow.OrderBalance ?? decimal.Zero);
-                orderBalance2 = Math.Round(orderBalance2 != decimal.Zero ? orderBalance2 : uninvoicedAmount, 2);
-                decimal availableBalance2 = Math.Round(creditLimit2 - currentBalance2 - orderBalance2, 2);
+                decimal clientCreditLimit = Math.Round(Convert.ToDecimal(clientRow.CreditLimit ?? decimal.Zero), 2);
+                decimal clientCurrentBalance = Math.Round(Convert.ToDecimal(clientRow.CurrentBalance ?? decimal.Zero), 2);
+                decimal clientOrderBalance = Convert.ToDecimal(clientRow.OrderBalance ?? decimal.Zero);
+                clientOrderBalance = Math.Round(clientOrderBalance != decimal.Zero ? clientOrderBalance : uninvoicedAmount, 2);
+                decimal clientAvailableBalance = Math.Round(clientCreditLimit - clientCurrentBalance - clientOrderBalance, 2);
 
-                bool accountSuspended2 = string.Equals(Convert.ToString(clientRow.Suspended ?? "N").Trim(), "Y", StringComparison.OrdinalIgnoreCase);
+                bool clientAccountSuspended = string.Equals(Convert.ToString(clientRow.Suspended ?? "N").Trim(), "Y", StringComparison.OrdinalIgnoreCase);
 
                 var response = new ExternalClientBalanceResponseDto
                 {
@@ -180,14 +180,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     AccountCode = Convert.ToString(clientRow.AccountCode ?? effectiveSubCode),
                     AccountName = Convert.ToString(clientRow.AccountName ?? string.Empty),
                     Currency = "ZAR",
-                    CreditLimit = creditLimit2,
-                    CurrentBalance = currentBalance2,
-                    OrderBalance = orderBalance2,
-                    AvailableBalance = availableBalance2,
+                    CreditLimit = clientCreditLimit,
+                    CurrentBalance = clientCurrentBalance,
+                    OrderBalance = clientOrderBalance,
+                    AvailableBalance = clientAvailableBalance,
                     UninvoicedOrdersCount = uninvoicedCount,
                     UninvoicedOrdersAmount = uninvoicedAmount,
-                    AccountStatus = accountSuspended2 ? "Suspended" : "Active",
-                    DieselAllowed = !accountSuspended2,
+                    AccountStatus = clientAccountSuspended ? "Suspended" : "Active",
+                    DieselAllowed = !clientAccountSuspended,
                     Timestamp = DateTime.UtcNow,
                 };
 
