@@ -154,14 +154,14 @@ public partial class LoadsController : ControllerBase
             // A contract number of -1 marks a non-contract load, and a null contract number counts
             // as 0.
             bool isNonContract = Convert.ToInt32(l.CONTRACTNO ?? 0) == -1;
-            string? cName = l.ContractName as string;
-            string? cName2 = l.ClientName as string;
-            string name = cName ?? "";
+            string? contractName = l.ContractName as string;
+            string? clientName = l.ClientName as string;
+            string name = contractName ?? "";
             // Non-contract loads without a contract name are labelled with the client name, or
             // with "SPOT LOAD" when there is no client.
             if (isNonContract && string.IsNullOrWhiteSpace(name))
             {
-                name = $"NON-CONTRACT: {cName2 ?? "SPOT LOAD"}";
+                name = $"NON-CONTRACT: {clientName ?? "SPOT LOAD"}";
             }
 
             string? lSite = l.LoadingPointName as string;
