@@ -190,10 +190,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 foreach (var r in aggRegResult)
                 {
-                    string rr = r.RegNo as string ?? "";
-                    if (!string.IsNullOrEmpty(rr))
+                    string regNo = r.RegNo as string ?? "";
+                    if (!string.IsNullOrEmpty(regNo))
                     {
-                        aggByRegNo[rr] = (Convert.ToDecimal(r.MtdRevenueExcl), Convert.ToDecimal(r.MtdDistance), Convert.ToInt32(r.LoadCount));
+                        aggByRegNo[regNo] = (Convert.ToDecimal(r.MtdRevenueExcl), Convert.ToDecimal(r.MtdDistance), Convert.ToInt32(r.LoadCount));
                     }
                 }
             }
