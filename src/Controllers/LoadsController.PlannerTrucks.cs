@@ -255,8 +255,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 return new
                 {
-                    FleetNo = (string?)fleetNo,
-                    RegistrationNo = (string?)regNo,
+                    FleetNo = fleetNo,
+                    RegistrationNo = regNo,
                     Pbs = t.Pbs,
                     TrailerA = t.TrailerA,
                     TrailerB = t.TrailerB,
