@@ -1,5 +1,5 @@
 // Stand-in for the oil-marketing company's supplier invoice API ("OilMarketingApi:BaseUrl") that the
-// depot screen's supplier invoice check (FuelDepotsController.28) calls with the X-Headers-Email and
+// depot screen's supplier invoice check (FuelDepotsController.SupplierInvoices) calls with the X-Headers-Email and
 // X-Headers-Password headers of "OilMarketingApi:Email"/"Password". Logins live in "OilMarketing/users"
 // (items {"email", "password"}), suppliers in "OilMarketing/suppliers" ({"ocode", "supplierName"}) and
 // invoices in "OilMarketing/invoices" ({"ocode", "INVOICECODE", "invoiceNo", "invoiceDate" yyyy-MM-dd,
