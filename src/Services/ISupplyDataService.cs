@@ -1,7 +1,7 @@
 namespace Talnomex.Dashboard.Backend.Services;
 
 /// <summary>
-/// Fuel supply data behind the fuel reports (FuelReportsController.6).
+/// Fuel supply data behind the fuel reports (FuelReportsController.DriverConsumptionOrders).
 /// </summary>
 public interface ISupplyDataService
 {
