@@ -68,7 +68,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 var row = dt.Rows[0];
 
                 // Un registro
-                var depotBydId = new
+                var depotById = new
                 {
                     Id = Convert.ToInt64(row["Id"]),
                     Nombre = Convert.ToString(row["Nombre"]),
@@ -83,7 +83,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     success = true,
                     message = "Registro obtenido correctamente",
-                    data = depotBydId
+                    data = depotById
                 });
             }
             catch (Exception ex)
