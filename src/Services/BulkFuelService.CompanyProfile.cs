@@ -1,4 +1,4 @@
-// Services/BulkFuelService.cs
+// Services/BulkFuelService.CompanyProfile.cs
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
