@@ -235,12 +235,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // Fleet number falls back from the truck record, to the load, to the diesel
                     // row, and finally to the registration itself.
                     string rawFleet = truck?.FleetNo ?? ld?.FleetNo ?? dl?.FleetNo ?? reg;
-                    // Casts from dynamic are needed so the fields below are typed as strings.
-                    string fleetNo = (string)rawFleet;
+                    string fleetNo = rawFleet;
                     string rawVeh = truck?.VehGroupName ?? "General / Fleet";
-                    string vehGroupNameStr = (string)rawVeh;
+                    string vehGroupNameStr = rawVeh;
                     string rawCr = truck?.CrNumber ?? "999999";
-                    string crNum = (string)rawCr;
+                    string crNum = rawCr;
                     // A vehicle with no truck record counts as own fleet, because CrNumber falls
                     // back to '999999'.
                     bool isOwnFleet = crNum == "999999" || string.IsNullOrWhiteSpace(crNum);
@@ -308,8 +307,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         final_km = odoKm > 0 ? odoKm : (capKm > 0 ? capKm : calcKm);
                     }
 
-                    decimal dieselCpk = final_km > 0 ? Math.Round((decimal)dieselCost / (decimal)final_km, 2) : 0;
-                    decimal rpk = final_km > 0 ? Math.Round((decimal)turnover / (decimal)final_km, 2) : 0;
+                    decimal dieselCpk = final_km > 0 ? Math.Round(dieselCost / (decimal)final_km, 2) : 0;
+                    decimal rpk = final_km > 0 ? Math.Round(turnover / (decimal)final_km, 2) : 0;
                     // The fuel ratio is diesel cost as a percentage of revenue. For example, 8,000
                     // out of 20,000 gives 40. It is zero when there is no revenue, even when fuel
                     // was bought.
@@ -325,7 +324,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         IsOwnFleet = isOwnFleet,
                         LoadCount = loadCount,
                         Tonnage = Math.Round(tons, 2),
-                        AvgPayload = loadCount > 0 ? Math.Round(tons / (double)loadCount, 2) : 0.0,
+                        AvgPayload = loadCount > 0 ? Math.Round(tons / loadCount, 2) : 0.0,
                         Kilometers = Math.Round(final_km, 1),
                         GrossRevenue = Math.Round(turnover, 2),
                         DieselLitres = Math.Round(dieselLiters, 1),

@@ -73,10 +73,10 @@ public partial class FuelDepotsController : ControllerBase
         // These codes are nullable, so text that does not parse is stored as NULL. The ST, TFFL
         // and DepotFlow codes fall back to 0 instead. For example, "abc" becomes NULL here but 0
         // for those.
-        int? xfDepotCodeInt = int.TryParse(request.XFuelsDepotCode, out int xfCode) ? xfCode : (int?)null;
+        int? xfDepotCodeInt = int.TryParse(request.XFuelsDepotCode, out int xfCode) ? xfCode : null;
         int tfflDepotCodeInt = int.TryParse(request.TfflDepotCode, out int tfCode) ? tfCode : 0;
         // Blank or non-numeric RPS depot text is stored as NULL rather than 0.
-        int? rpsDepotInt = int.TryParse(request.RpsDepot, out int rpsCode) ? rpsCode : (int?)null;
+        int? rpsDepotInt = int.TryParse(request.RpsDepot, out int rpsCode) ? rpsCode : null;
         int depotFlowDepotInt = int.TryParse(request.DepotFlowDepot, out int dfCode) ? dfCode : 0;
 
         // Booleans are stored as the strings "Y" or "N". Missing strings become "" after trimming,

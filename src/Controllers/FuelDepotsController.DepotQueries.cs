@@ -104,7 +104,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         [HttpGet]
         public async Task<IActionResult> GetFuelDepots()
         {
-            var body = new { sp = "sp_ObtenerDepositosCombustibles" as string };
+            var body = new { sp = "sp_ObtenerDepositosCombustibles" };
             using var _ = new SqlLoggingContext(HttpContext, Request.Path, body);
             try
             {

@@ -44,7 +44,7 @@ public partial class FuelDepotsController : ControllerBase
         var suppliersTask = await querySupplierResponse.Content.ReadAsStringAsync();
         var suppliers = ParseRows(suppliersTask);
         
-        var firstSupplier = ((IDictionary<string, object>)suppliers.First()!);
+        var firstSupplier = suppliers.First()!;
         var supplierName = firstSupplier["supplierName"] as string ?? "";
         
         var queryInvoices = new HttpRequestMessage(HttpMethod.Get, $"{baseUrl}/api/invoice_details?sup_id={supplierCode}&from=01-01-2023");
@@ -66,7 +66,7 @@ public partial class FuelDepotsController : ControllerBase
 
         foreach (var supplierData in suppliers)
         {
-            var sd = (IDictionary<string, object>)supplierData!;
+            var sd = supplierData!;
             int oCode = Convert.ToInt32(sd["ocode"]);
             
             var queryMissing = new HttpRequestMessage(HttpMethod.Get, $"{baseUrl}/api/invoice_missing/{oCode}");
@@ -83,7 +83,7 @@ public partial class FuelDepotsController : ControllerBase
             var localInvoiceCodesSet = localInvoices.ToHashSet();
 
             var missingLocal = missingTally
-                .Where(x => localInvoiceCodesSet.Contains(Convert.ToInt32(((IDictionary<string, object>)x!)["INVOICECODE"])))
+                .Where(x => localInvoiceCodesSet.Contains(Convert.ToInt32(x!["INVOICECODE"])))
                 .ToList();
 
             if (missingLocal.Any())

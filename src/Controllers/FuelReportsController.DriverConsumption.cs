@@ -194,8 +194,8 @@ public partial class FuelReportsController : ControllerBase
 
             // Example: 450 L over 1500 km gives 30.00 L/100km and 3.33 km/L; both are 0 when the
             // divisor is zero.
-            decimal truckL100 = truckKms > 0 ? (truckLiters / (decimal)truckKms) * 100m : 0m;
-            decimal truckKml = truckLiters > 0 ? ((decimal)truckKms / truckLiters) : 0m;
+            decimal truckL100 = truckKms > 0 ? (truckLiters / truckKms) * 100m : 0m;
+            decimal truckKml = truckLiters > 0 ? (truckKms / truckLiters) : 0m;
             truckStats[reg] = (truckLiters, truckKms, Math.Round(truckL100, 2), Math.Round(truckKml, 2));
         }
 
@@ -227,8 +227,8 @@ public partial class FuelReportsController : ControllerBase
 
                 foreach (var vehicle in stat.Vehicles)
                 {
-                    decimal vL100 = vehicle.Value.Kms > 0 ? (vehicle.Value.Liters / (decimal)vehicle.Value.Kms) * 100m : 0m;
-                    decimal vKml = vehicle.Value.Liters > 0 ? ((decimal)vehicle.Value.Kms / vehicle.Value.Liters) : 0m;
+                    decimal vL100 = vehicle.Value.Kms > 0 ? (vehicle.Value.Liters / vehicle.Value.Kms) * 100m : 0m;
+                    decimal vKml = vehicle.Value.Liters > 0 ? (vehicle.Value.Kms / vehicle.Value.Liters) : 0m;
 
                     decimal truckAvgL100 = 0m;
                     decimal truckAvgKml = 0m;
@@ -275,9 +275,9 @@ public partial class FuelReportsController : ControllerBase
 
                 // Rounded only when stored, so the totals stay exact while summing.
                 decimal avgPrice = stat.Liters > 0 ? stat.Cost / stat.Liters : 0m;
-                decimal kml = stat.Liters > 0 ? ((decimal)stat.Kms / stat.Liters) : 0m;
-                decimal l100km = stat.Kms > 0 ? (stat.Liters / (decimal)stat.Kms) * 100m : 0m;
-                decimal cpkm = stat.Kms > 0 ? (stat.Cost / (decimal)stat.Kms) : 0m;
+                decimal kml = stat.Liters > 0 ? (stat.Kms / stat.Liters) : 0m;
+                decimal l100km = stat.Kms > 0 ? (stat.Liters / stat.Kms) * 100m : 0m;
+                decimal cpkm = stat.Kms > 0 ? (stat.Cost / stat.Kms) : 0m;
 
                 drivers.Add(new DriverConsumptionSummaryDto
                 {
@@ -285,7 +285,7 @@ public partial class FuelReportsController : ControllerBase
                     FullName = driverObj.FullName?.ToString() ?? "",
                     DriverNames = driverObj.DriverNames?.ToString() ?? "",
                     DriverSurname = driverObj.DriverSurname?.ToString() ?? "",
-                    EmployeeTypeCode = driverObj.EmployeeTypeCode != null ? Convert.ToInt32(driverObj.EmployeeTypeCode) : (int?)null,
+                    EmployeeTypeCode = driverObj.EmployeeTypeCode != null ? Convert.ToInt32(driverObj.EmployeeTypeCode) : null,
                     EmployeeTypeName = driverObj.EmployeeTypeName?.ToString() ?? "",
                     CellNumber = driverObj.CellNumber?.ToString() ?? "",
                     LicenseNo = driverObj.LicenseNo?.ToString() ?? "",
@@ -310,10 +310,10 @@ public partial class FuelReportsController : ControllerBase
         drivers = drivers.OrderByDescending(d => d.TotalOrders).ThenBy(d => d.FullName).ToList();
 
         // Calculate summary metrics
-        decimal avgKml = totalFleetLiters > 0 ? ((decimal)totalFleetKms / totalFleetLiters) : 0m;
+        decimal avgKml = totalFleetLiters > 0 ? (totalFleetKms / totalFleetLiters) : 0m;
         // Fleet averages use only the filtered drivers' totals, not the truck totals.
-        decimal avgL100 = totalFleetKms > 0 ? (totalFleetLiters / (decimal)totalFleetKms) * 100m : 0m;
-        decimal avgCostPerKm = totalFleetKms > 0 ? (totalFleetCost / (decimal)totalFleetKms) : 0m;
+        decimal avgL100 = totalFleetKms > 0 ? (totalFleetLiters / totalFleetKms) * 100m : 0m;
+        decimal avgCostPerKm = totalFleetKms > 0 ? (totalFleetCost / totalFleetKms) : 0m;
 
         var report = new DriverConsumptionReportResponse
         {

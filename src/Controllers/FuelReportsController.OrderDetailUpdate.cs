@@ -177,8 +177,8 @@ public partial class FuelReportsController : ControllerBase
         // Consumption is reported only for full fills (type other than 1) with positive litres and
         // distance. For example, 450 km on 45 L gives 10 km/L and 10 L/100km; a top-up shows 0 for
         // both.
-        decimal kmL = isFullFill && liters > 0 && distanceKm > 0 ? ((decimal)distanceKm / liters) : 0m;
-        decimal l100 = isFullFill && distanceKm > 0 && liters > 0 ? ((liters / (decimal)distanceKm) * 100m) : 0m;
+        decimal kmL = isFullFill && liters > 0 && distanceKm > 0 ? (distanceKm / liters) : 0m;
+        decimal l100 = isFullFill && distanceKm > 0 && liters > 0 ? ((liters / distanceKm) * 100m) : 0m;
 
         string updatedDocket = (dto.DocketNo ?? oldDocket).Trim();
         string driverNo = isCompletedOrInvoiced ? oldDriverNo : (dto.DriverNumber ?? oldDriverNo).Trim();

@@ -143,7 +143,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 string model = row.Model?.ToString() ?? "";
                 // Convert.ToInt32 throws if the group code value cannot be converted to an
                 // integer, which fails the whole request.
-                int? groupCode = row.OperationGroupCode != null ? Convert.ToInt32(row.OperationGroupCode) : (int?)null;
+                int? groupCode = row.OperationGroupCode != null ? Convert.ToInt32(row.OperationGroupCode) : null;
                 string groupName = row.OperationGroupName?.ToString() ?? "";
                 
                 int orders = row.TotalOrders != null ? Convert.ToInt32(row.TotalOrders) : 0;
@@ -151,9 +151,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 decimal cost = row.TotalCost != null ? Convert.ToDecimal(row.TotalCost) : 0;
 
                 // Compute distance
-                int? priorOdo = row.StartOdo != null ? Convert.ToInt32(row.StartOdo) : (int?)null;
-                int? endOdo = row.EndOdo != null ? Convert.ToInt32(row.EndOdo) : (int?)null;
-                int? fallbackStartOdo = row.FallbackStartOdo != null ? Convert.ToInt32(row.FallbackStartOdo) : (int?)null;
+                int? priorOdo = row.StartOdo != null ? Convert.ToInt32(row.StartOdo) : null;
+                int? endOdo = row.EndOdo != null ? Convert.ToInt32(row.EndOdo) : null;
+                int? fallbackStartOdo = row.FallbackStartOdo != null ? Convert.ToInt32(row.FallbackStartOdo) : null;
 
                 // The last reading before the range is preferred over the first reading inside it,
                 // so fuel bought in the range is matched with the distance driven since the
@@ -184,9 +184,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // Each ratio is 0 when its divisor is 0 rather than failing. For example, 300
                     // L and 1500 km give 20 L/100km, 5 km/L and a cost per km of cost / 1500.
                     decimal avgPricePerLiter = liters > 0 ? (cost / liters) : 0m;
-                    decimal kmL = liters > 0 ? ((decimal)distanceKm / liters) : 0m;
-                    decimal l100km = distanceKm > 0 ? ((liters / (decimal)distanceKm) * 100.0m) : 0m;
-                    decimal costPerKm = distanceKm > 0 ? (cost / (decimal)distanceKm) : 0m;
+                    decimal kmL = liters > 0 ? (distanceKm / liters) : 0m;
+                    decimal l100km = distanceKm > 0 ? ((liters / distanceKm) * 100.0m) : 0m;
+                    decimal costPerKm = distanceKm > 0 ? (cost / distanceKm) : 0m;
 
                     // Only the output values are rounded to 2 places. Totals are accumulated from
                     // the unrounded values, so the fleet sums can differ slightly from the sum of
@@ -214,12 +214,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
 
             // Compute aggregates
-            decimal averageKmL = totalLitersSummary > 0 ? ((decimal)totalKilometersSummary / totalLitersSummary) : 0m;
+            decimal averageKmL = totalLitersSummary > 0 ? (totalKilometersSummary / totalLitersSummary) : 0m;
             // Fleet averages are computed from the summed totals, not by averaging each vehicle's
             // ratio. A vehicle with litres but no measurable distance still adds its litres, which
             // raises the fleet L/100km.
-            decimal averageL100km = totalKilometersSummary > 0 ? ((totalLitersSummary / (decimal)totalKilometersSummary) * 100.0m) : 0m;
-            decimal averageCostPerKm = totalKilometersSummary > 0 ? (totalCostSummary / (decimal)totalKilometersSummary) : 0m;
+            decimal averageL100km = totalKilometersSummary > 0 ? ((totalLitersSummary / totalKilometersSummary) * 100.0m) : 0m;
+            decimal averageCostPerKm = totalKilometersSummary > 0 ? (totalCostSummary / totalKilometersSummary) : 0m;
 
             var response = new VehicleConsumptionReportResponse
             {

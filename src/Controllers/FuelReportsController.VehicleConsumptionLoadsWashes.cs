@@ -250,15 +250,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 string regNo = ((string)(row.RegistrationNo?.ToString() ?? ""));
                 string make = ((string)(row.Make?.ToString() ?? ""));
                 string model = ((string)(row.Model?.ToString() ?? ""));
-                int? vehGroupCode = row.OperationGroupCode != null ? Convert.ToInt32(row.OperationGroupCode) : (int?)null;
+                int? vehGroupCode = row.OperationGroupCode != null ? Convert.ToInt32(row.OperationGroupCode) : null;
                 string operationsGroupName = ((string)(row.OperationGroupName?.ToString() ?? ""));
                 int orders = row.TotalOrders != null ? Convert.ToInt32(row.TotalOrders) : 0;
                 decimal liters = row.TotalLiters != null ? Convert.ToDecimal(row.TotalLiters) : 0;
                 decimal cost = row.TotalCost != null ? Convert.ToDecimal(row.TotalCost) : 0;
 
                 // Effective Start Odo
-                int? effectiveStart = (row.StartOdo != null) ? Convert.ToInt32(row.StartOdo) : (row.FallbackStartOdo != null ? Convert.ToInt32(row.FallbackStartOdo) : (int?)null);
-                int? effectiveEnd = (row.EndOdo != null) ? Convert.ToInt32(row.EndOdo) : (int?)null;
+                int? effectiveStart = (row.StartOdo != null) ? Convert.ToInt32(row.StartOdo) : (row.FallbackStartOdo != null ? Convert.ToInt32(row.FallbackStartOdo) : null);
+                int? effectiveEnd = (row.EndOdo != null) ? Convert.ToInt32(row.EndOdo) : null;
 
                 int km = 0;
                 // Distance is counted only when the end reading is above the start reading. A
@@ -292,13 +292,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Each ratio returns 0 instead of dividing by zero, so 0 can mean either no data
                 // or a true zero.
                 decimal p = liters > 0 ? cost / liters : 0;
-                decimal kml = liters > 0 ? (decimal)km / liters : 0;
-                decimal l100km = km > 0 ? liters / (decimal)km * 100 : 0;
-                decimal cpk = km > 0 ? cost / (decimal)km : 0;
+                decimal kml = liters > 0 ? km / liters : 0;
+                decimal l100km = km > 0 ? liters / km * 100 : 0;
+                decimal cpk = km > 0 ? cost / km : 0;
                 // Net efficiency is 0 when the allowances take up all the fuel. It is not reported
                 // as infinite km per litre.
-                decimal netl100km = km > 0 && currentNetL > 0 ? currentNetL / (decimal)km * 100 : 0;
-                decimal netkml = currentNetL > 0 && km > 0 ? (decimal)km / currentNetL : 0;
+                decimal netl100km = km > 0 && currentNetL > 0 ? currentNetL / km * 100 : 0;
+                decimal netkml = currentNetL > 0 && km > 0 ? km / currentNetL : 0;
 
                 grandActiveVehicles++;
                 grandTotalLiters += liters;
@@ -348,12 +348,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // Fleet averages divide totals by totals, so they are weighted by distance and fuel
             // rather than being a mean of per-vehicle ratios. A vehicle with 1000 km on 100 L and
             // another with 100 km on 50 L give 1100 / 150 ≈ 7.33 km/L, not the mean of 10 and 2.
-            var grandAvgKmL = grandTotalLiters > 0 ? (decimal)grandTotalKm / grandTotalLiters : 0;
-            var grandAvgL100km = grandTotalKm > 0 ? grandTotalLiters / (decimal)grandTotalKm * 100 : 0;
-            var grandAvgCostPerKm = grandTotalKm > 0 ? grandTotalCost / (decimal)grandTotalKm : 0;
+            var grandAvgKmL = grandTotalLiters > 0 ? grandTotalKm / grandTotalLiters : 0;
+            var grandAvgL100km = grandTotalKm > 0 ? grandTotalLiters / grandTotalKm * 100 : 0;
+            var grandAvgCostPerKm = grandTotalKm > 0 ? grandTotalCost / grandTotalKm : 0;
             // As per vehicle, these averages return 0 when there is no distance or no net fuel.
-            var grandNetL100 = grandTotalKm > 0 && grandTotalNettLiters > 0 ? grandTotalNettLiters / (decimal)grandTotalKm * 100 : 0;
-            var grandNetKmL = grandTotalNettLiters > 0 && grandTotalKm > 0 ? (decimal)grandTotalKm / grandTotalNettLiters : 0;
+            var grandNetL100 = grandTotalKm > 0 && grandTotalNettLiters > 0 ? grandTotalNettLiters / grandTotalKm * 100 : 0;
+            var grandNetKmL = grandTotalNettLiters > 0 && grandTotalKm > 0 ? grandTotalKm / grandTotalNettLiters : 0;
 
             var response = new VehicleConsumptionLoadsWashesReportResponse
             {

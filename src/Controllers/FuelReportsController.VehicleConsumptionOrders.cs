@@ -148,8 +148,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         int currentDist = (odoReading > 0 && odoReading >= baselineOdo) ? (odoReading - baselineOdo) : distanceKm;
                         if (currentDist > 0 && accumulatedLiters > 0.0m)
                         {
-                            kmL = (decimal)currentDist / accumulatedLiters;
-                            l100km = (accumulatedLiters / (decimal)currentDist) * 100.0m;
+                            kmL = currentDist / accumulatedLiters;
+                            l100km = (accumulatedLiters / currentDist) * 100.0m;
                         }
 
                         // A full fill without a reading keeps the old baseline and its litres, so

@@ -27,7 +27,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             using var conn = (MySqlConnection)_dbConnectionFactory.CreateConnection();
             await conn.OpenAsync();
-            using var tran = (MySqlTransaction)await conn.BeginTransactionAsync();
+            using var tran = await conn.BeginTransactionAsync();
 
             try
             {
