@@ -737,13 +737,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         .GroupBy(t => t.RegNo, StringComparer.OrdinalIgnoreCase)
                         .Select(tg => 
                         {
-                            var pl = tg.ToList();
-                            var mm = rawLoads.FirstOrDefault(l => string.Equals(l.RegNo, tg.Key, StringComparison.OrdinalIgnoreCase));
+                            var truckTrips = tg.ToList();
+                            var truckLoad = rawLoads.FirstOrDefault(l => string.Equals(l.RegNo, tg.Key, StringComparison.OrdinalIgnoreCase));
 
-                            decimal tDist = pl.Sum(t => t.DistanceKm);
-                            decimal tLit = pl.Sum(t => t.Liters);
-                            decimal tCost = pl.Sum(t => t.FuelCost);
-                            int tMatched = pl.Count(t => t.Liters > 0);
+                            decimal tDist = truckTrips.Sum(t => t.DistanceKm);
+                            decimal tLit = truckTrips.Sum(t => t.Liters);
+                            decimal tCost = truckTrips.Sum(t => t.FuelCost);
+                            int tMatched = truckTrips.Count(t => t.Liters > 0);
 
                             decimal tKmL = tLit > 0 ? (tDist / tLit) : 0m;
                             decimal tL100 = tDist > 0 ? (tLit * 100m / tDist) : 0m;
@@ -776,7 +776,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             // The driver is the name seen most often on this truck's trips for the
                             // route. On a tie, the name first seen in trip order wins, because
                             // grouping keeps first-seen order and the descending sort is stable.
-                            var driverGroup = pl.Where(x => !string.IsNullOrWhiteSpace(x.DriverName))
+                            var driverGroup = truckTrips.Where(x => !string.IsNullOrWhiteSpace(x.DriverName))
                                 .GroupBy(x => x.DriverName)
                                 .OrderByDescending(g => g.Count())
                                 .FirstOrDefault();
@@ -784,10 +784,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             return new TruckBenchmarkDto
                             {
                                 RegNo = tg.Key,
-                                FleetNo = pl.FirstOrDefault()?.FleetNo ?? mm?.FleetNo ?? "",
-                                DriverName = driverGroup?.Key ?? mm?.DriverName ?? "Assigned Fleet Driver",
-                                VehGroup = mm?.VehGroup ?? "",
-                                TripsCount = pl.Count,
+                                FleetNo = truckTrips.FirstOrDefault()?.FleetNo ?? truckLoad?.FleetNo ?? "",
+                                DriverName = driverGroup?.Key ?? truckLoad?.DriverName ?? "Assigned Fleet Driver",
+                                VehGroup = truckLoad?.VehGroup ?? "",
+                                TripsCount = truckTrips.Count,
                                 MatchedTripsCount = tMatched,
                                 TotalDistanceKm = Math.Round(tDist, 1),
                                 TotalLiters = Math.Round(tLit, 1),
