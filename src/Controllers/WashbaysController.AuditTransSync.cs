@@ -70,14 +70,14 @@ public partial class WashbaysController : ControllerBase
             if (cinvNo == "0") cinvNo = "";
 
             string subCode = Convert.ToString(order.SUBCODE).Trim();
-            // A blank, "999999" or "0" sub-account is treated as the traiter fleet (fleetType 1);
+            // A blank, "999999" or "0" sub-account is treated as the own fleet (fleetType 1);
             // any other value is fleetType 2. The fleet type picks the GL code.
-            bool isTraiterFleet = string.IsNullOrWhiteSpace(subCode) || string.Equals(subCode, "999999", StringComparison.OrdinalIgnoreCase) || string.Equals(subCode, "0", StringComparison.OrdinalIgnoreCase);
-            int fleetType = isTraiterFleet ? 1 : 2;
+            bool isOwnFleet = string.IsNullOrWhiteSpace(subCode) || string.Equals(subCode, "999999", StringComparison.OrdinalIgnoreCase) || string.Equals(subCode, "0", StringComparison.OrdinalIgnoreCase);
+            int fleetType = isOwnFleet ? 1 : 2;
 
-            // Traiter-fleet orders only get a DI once they carry a customer invoice number; other
+            // Own-fleet orders only get a DI once they carry a customer invoice number; other
             // fleets can post on the invoiced flag alone. A cancelled order always loses its DI.
-            if (!isCancelled && (!isTraiterFleet || !string.IsNullOrWhiteSpace(cinvNo)))
+            if (!isCancelled && (!isOwnFleet || !string.IsNullOrWhiteSpace(cinvNo)))
             {
                 // Either the invoiced flag or a present invoice number is enough to post;
                 // otherwise any existing DI is removed.

@@ -37,10 +37,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }
 
                 string subcode = (string)Convert.ToString(order.SUBCODE ?? "").Trim();
-                // A subcode of "999999" or "0" marks the order as serialised, which switches the
+                // A subcode of "999999" or "0" marks the order as own-fleet work, which switches the
                 // invoice to the OWASHBAY series and the "OWI" fallback prefix instead of
                 // WASHBAY/"AWI".
-                bool isSerialised = string.Equals(subcode, "999999", StringComparison.OrdinalIgnoreCase) || string.Equals(subcode, "0");
+                bool isOwnFleet = string.Equals(subcode, "999999", StringComparison.OrdinalIgnoreCase) || string.Equals(subcode, "0");
 
                 string invoiceNo = (string)Convert.ToString(order.CINVNO ?? "").Trim();
                 // An existing invoice number is reused, so invoicing an order a second time
@@ -48,8 +48,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // yet numbered.
                 if (string.IsNullOrWhiteSpace(invoiceNo) || invoiceNo == "0")
                 {
-                    var seriesId = isSerialised ? "OWASHBAY" : "WASHBAY";
-                    var fallbackPrefix = isSerialised ? "OWI" : "AWI";
+                    var seriesId = isOwnFleet ? "OWASHBAY" : "WASHBAY";
+                    var fallbackPrefix = isOwnFleet ? "OWI" : "AWI";
                     var prefix = await GetInvoicePrefixAsync(conn, seriesId, fallbackPrefix);
                     try
                     {

@@ -113,9 +113,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         string subCode = Convert.ToString(request.SubCode ?? currentRow.SUBCODE ?? "").Trim();
                         // The subcode "999999" or "0" routes numbering to the OWASHBAY series with
                         // the "OWI" default prefix. Every other subcode uses WASHBAY with "AWI".
-                        bool isOwasSub = string.Equals(subCode, "999999", StringComparison.OrdinalIgnoreCase) || subCode == "0";
-                        string sysSln = isOwasSub ? "OWASHBAY" : "WASHBAY";
-                        string defaultPrefix = isOwasSub ? "OWI" : "AWI";
+                        bool isOwnFleet = string.Equals(subCode, "999999", StringComparison.OrdinalIgnoreCase) || subCode == "0";
+                        string sysSln = isOwnFleet ? "OWASHBAY" : "WASHBAY";
+                        string defaultPrefix = isOwnFleet ? "OWI" : "AWI";
 
                         string prefixSource = await GetInvoicePrefixAsync(conn, sysSln, defaultPrefix);
                         if (_documentSequenceService != null)
