@@ -311,7 +311,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             return await connection.QuerySingleAsync<string>(sql, order);
         }
 
-        private async Task CreateServiceOrderLine(IDbConnection _context, string serviceOrderNo, int operationNo, string description, decimal qty, decimal unitPrice, int taxCode, string repster, bool isCredit, string regNo)
+        private async Task CreateServiceOrderLine(IDbConnection connection, string serviceOrderNo, int operationNo, string description, decimal qty, decimal unitPrice, int taxCode, string repster, bool isCredit, string regNo)
         {
             // Operation numbers: 107 = Cash Admin Charge, 108 = Credit Admin Charge
             string sql = @"INSERT INTO serviceline (orderno, opno, description,qty, unitprice, repster, taxcode, costgroup, taxrate)
@@ -319,7 +319,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         (select top 1 costgroup from truckinfo where registrationo = @REG),
                         @TaxRate)";
 
-            await _context.ExecuteAsync(sql, new
+            await connection.ExecuteAsync(sql, new
             {
                 Ono = serviceOrderNo,
                 Opno = operationNo,
@@ -382,7 +382,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// <summary>
         /// Inserts a payment record for the invoice.
         /// </summary>
-        private async Task InsertPayment(IDbConnection _context, Payment payment)
+        private async Task InsertPayment(IDbConnection connection, Payment payment)
         {
             string sql = @"
                 INSERT INTO payment (
@@ -392,7 +392,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     @JobCardNo, @UserId, @PaymentMethod, @Amount, @ReceiptNumber, @IsService, @ServiceCharge, @ServiceOrderNo, @IsClosed, @LSONo
                 )";
 
-            await _context.ExecuteAsync(sql, payment);
+            await connection.ExecuteAsync(sql, payment);
         }
 
         // =====================================================================
