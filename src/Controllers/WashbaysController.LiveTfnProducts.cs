@@ -41,8 +41,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 else
                 {
                     // Fallback to all depots if customer number parameter is unsupported
-                    string url2 = $"{auth.Value.BaseUrl}/api/Depots?api-version=3";
-                    using var fallbackReq = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, url2);
+                    string fallbackUrl = $"{auth.Value.BaseUrl}/api/Depots?api-version=3";
+                    using var fallbackReq = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, fallbackUrl);
                     fallbackReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.Value.AccessToken);
                     var fallbackResp = await httpClient.SendAsync(fallbackReq);
                     if (fallbackResp.IsSuccessStatusCode)
