@@ -162,7 +162,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // ── Aggregate per vehicle per operation ──────────────────
                 // Merges lines of one vehicle whose group, site or customer map to the same operation
-                var summaryList2 = summaryList
+                var vehicleOpsRows = summaryList
                     .GroupBy(x => new { x.Vehicle, x.Operation, x.Category })
                     .Select(g => new VehicleOpsRowDto
                     {
@@ -183,11 +183,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     .ToList();
 
                 // ── Category totals ──────────────────────────────────────
-                var jaldazoRows = summaryList2.Where(x => x.Category == "IDWALA").ToList();
+                var jaldazoRows = vehicleOpsRows.Where(x => x.Category == "IDWALA").ToList();
                 // Rows are totalled only if their category is exactly "IDWALA" or "OTHER"; any
                 // other category value from the classifier would appear in the cross tab and
                 // operation summary but in neither total.
-                var otherRows  = summaryList2.Where(x => x.Category == "OTHER").ToList();
+                var otherRows  = vehicleOpsRows.Where(x => x.Category == "OTHER").ToList();
 
                 // ActualKm prefers the odometer difference when it is positive, the start reading
                 // is above zero and the gap is under 50000, else falls back to TOTALKILO,
@@ -224,7 +224,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // totalRevenue falls back to 1 when revenue is zero or negative, which avoids
                 // division by zero; shares are then raw revenue times 100. Example: 2500 of 10000
                 // gives 25.00.
-                var operationSummary = summaryList2
+                var operationSummary = vehicleOpsRows
                     .GroupBy(x => new { x.Category, x.Operation })
                     .Select(g =>
                     {
@@ -257,10 +257,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 };
 
                 // ── Cross tab ────────────────────────────────────────────
-                var distinctOps = summaryList2.Select(x => x.Operation).Distinct().OrderBy(x => x).ToList();
+                var distinctOps = vehicleOpsRows.Select(x => x.Operation).Distinct().OrderBy(x => x).ToList();
                 // Vehicles are keyed by the display name from the query, so two registrations
                 // sharing a fleet number merge into one cross-tab row.
-                var vehicles    = summaryList2.Select(x => x.Vehicle).Distinct().OrderBy(x => x).ToList();
+                var vehicles    = vehicleOpsRows.Select(x => x.Vehicle).Distinct().OrderBy(x => x).ToList();
 
                 var crossTab = vehicles.Select(v =>
                 {
@@ -273,7 +273,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // FirstOrDefault takes one record per vehicle and operation; if the same
                         // pair appears under two categories, only the first revenue is counted in
                         // the row.
-                        var rec     = summaryList2.FirstOrDefault(x => x.Vehicle == v && x.Operation == op);
+                        var rec     = vehicleOpsRows.FirstOrDefault(x => x.Vehicle == v && x.Operation == op);
                         var revenue = rec?.Revenue ?? 0;
                         row[op]     = revenue;
                         rowTotal   += revenue;
