@@ -208,7 +208,7 @@ public partial class WashbayInvoicingService : IWashbayInvoicingService
 
                 // The returned value is built locally from the invoice number and suffix, not read
                 // from the token response.
-                var result2 = new { doc = $"{(invoiceNo ?? "").Trim()}/{(orderInvoiceToSuffix ?? "").Trim()}" };
+                var tokenResult = new { doc = $"{(invoiceNo ?? "").Trim()}/{(orderInvoiceToSuffix ?? "").Trim()}" };
                 var json = JsonSerializer.Serialize(new object[]
                 {
                     mysql.Database ?? "",
@@ -238,7 +238,7 @@ public partial class WashbayInvoicingService : IWashbayInvoicingService
                     mysql.StateChange -= OnItermcoCompanyMySqlStateChange;
                 }
 
-                return result2.doc;
+                return tokenResult.doc;
             }
 
             string customerCodeForContext = "";
