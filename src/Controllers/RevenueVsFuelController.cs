@@ -1380,7 +1380,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 var sortedLoads = loads.OrderByDescending(l => l.LoadedDate).ThenByDescending(l => l.LoadConNo).ToList();
 
                 // 3. Fetch Fuel orders
-                var priorOdoSql2 = @"
+                var priorOdoDieselSql = @"
                 SELECT ODOREADING 
                 FROM dieseltrans 
                 WHERE (HORSEREGNO = @RegNo OR (@FleetNo <> '' AND FLEETNO = @FleetNo))
@@ -1390,7 +1390,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 ORDER BY ORDERDATE DESC, CASE WHEN ODOREADING > 0 THEN ODOREADING ELSE 99999999 END DESC, ORDERTIME DESC, ODERNO DESC
                 LIMIT 1";
 
-                var priorOdoDiesel = await connection.ExecuteScalarAsync<int?>(priorOdoSql2, new { RegNo = cleanReg, FleetNo = cleanFleet, StartDate = start });
+                var priorOdoDiesel = await connection.ExecuteScalarAsync<int?>(priorOdoDieselSql, new { RegNo = cleanReg, FleetNo = cleanFleet, StartDate = start });
 
                 var fuelSql = @"
                 SELECT 
