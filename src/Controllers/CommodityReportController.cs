@@ -61,16 +61,16 @@ namespace Talnomex.Dashboard.Backend.Controllers
             using IDbConnection connection = _dbConnectionFactory.CreateConnection();
 
             // 2. Fetch active commodities directly from commodities table that are tied to at least one contract
-            string query1 = @"
+            string contractCommoditiesSql = @"
                 SELECT DISTINCT TRIM(cm.NAME) AS Name
                 FROM commodities cm
                 JOIN contracts c ON c.COMMODITIESNO = cm.NO
                 WHERE cm.NAME IS NOT NULL AND TRIM(cm.NAME) != ''
                 ORDER BY Name ASC";
-            var contractCommodityNames = (await connection.QueryAsync<string>(query1)).ToList();
+            var contractCommodityNames = (await connection.QueryAsync<string>(contractCommoditiesSql)).ToList();
 
             // 3. Fetch Loads in the selected period, resolving commodity from contract or direct load assignment
-            string query2 = @"
+            string loadsSql = @"
                 SELECT 
                     DATE_FORMAT(l.LOADEDDATE, '%Y-%m') AS MonthKey,
                     TRIM(COALESCE(cm1.NAME, cm2.NAME, 'Unspecified Commodity')) AS CommodityName,
@@ -83,7 +83,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 WHERE COALESCE(l.CANCEL, 'N') != 'Y'
                   AND l.LOADEDDATE >= @StartDate AND l.LOADEDDATE <= @EndDate";
 
-            var loads = (await connection.QueryAsync<LoadItemDto>(query2, new { StartDate = sDate, EndDate = eDate })).ToList();
+            var loads = (await connection.QueryAsync<LoadItemDto>(loadsSql, new { StartDate = sDate, EndDate = eDate })).ToList();
 
             // 4. Group active commodity names (combine database fetches and active ones in selected period)
             var allCommodityNamesSet = new HashSet<string>(contractCommodityNames, StringComparer.OrdinalIgnoreCase);
@@ -242,7 +242,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         }
 
         /// <summary>
-        /// One load row from the database, in the shape that query2 returns.
+        /// One load row from the database, in the shape that loadsSql returns.
         /// </summary>
         public class LoadItemDto
         {
