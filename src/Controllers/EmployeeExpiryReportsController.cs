@@ -483,17 +483,17 @@ public class EmployeeExpiryReportsController : ControllerBase
                     WHERE m1.MEDICALEXPDATE IS NOT NULL AND m1.MEDICALEXPDATE > '1990-01-01'";
 
             var (filters, parameters) = BuildBaseFilters(siteCode, companyCode, employeeTypeCode, suspended);
-            var query3 = query + filters;
+            var medicalQuery = query + filters;
 
             // A subTypeId of zero or less means every medical type. A positive value restricts the
             // rows to that medical CODE, as listed by the lookups.
             if (subTypeId.HasValue && subTypeId.Value > 0)
             {
-                query3 += " AND m1.MEDICALCODE = @SubTypeId";
+                medicalQuery += " AND m1.MEDICALCODE = @SubTypeId";
                 parameters.Add("SubTypeId", subTypeId.Value);
             }
 
-            var items = await conn.QueryAsync<EmployeeExpiryRowDto>(query3, parameters);
+            var items = await conn.QueryAsync<EmployeeExpiryRowDto>(medicalQuery, parameters);
             result.AddRange(items);
 
             // Also include the primary records from the drivers table for drivers without medical certificate rows
@@ -580,15 +580,15 @@ public class EmployeeExpiryReportsController : ControllerBase
                     WHERE di.DRIVERINDUCTIONEXPDATE IS NOT NULL AND di.DRIVERINDUCTIONEXPDATE > '1990-01-01'";
 
             var (filters, parameters) = BuildBaseFilters(siteCode, companyCode, employeeTypeCode, suspended);
-            var query4 = query + filters;
+            var inductionQuery = query + filters;
 
             if (subTypeId.HasValue && subTypeId.Value > 0)
             {
-                query4 += " AND di.INDUCTIONO = @SubTypeId";
+                inductionQuery += " AND di.INDUCTIONO = @SubTypeId";
                 parameters.Add("SubTypeId", subTypeId.Value);
             }
 
-            var items = await conn.QueryAsync<EmployeeExpiryRowDto>(query4, parameters);
+            var items = await conn.QueryAsync<EmployeeExpiryRowDto>(inductionQuery, parameters);
             result.AddRange(items);
         }
 
@@ -635,15 +635,15 @@ public class EmployeeExpiryReportsController : ControllerBase
                     WHERE dtm.EXPDATE IS NOT NULL AND dtm.EXPDATE > '1990-01-01'";
 
             var (filters, parameters) = BuildBaseFilters(siteCode, companyCode, employeeTypeCode, suspended);
-            var query5 = query + filters;
+            var trainingQuery = query + filters;
 
             if (subTypeId.HasValue && subTypeId.Value > 0)
             {
-                query5 += " AND dtm.TRAININGNO = @SubTypeId";
+                trainingQuery += " AND dtm.TRAININGNO = @SubTypeId";
                 parameters.Add("SubTypeId", subTypeId.Value);
             }
 
-            var items = await conn.QueryAsync<EmployeeExpiryRowDto>(query5, parameters);
+            var items = await conn.QueryAsync<EmployeeExpiryRowDto>(trainingQuery, parameters);
             result.AddRange(items);
         }
 
@@ -776,15 +776,15 @@ public class EmployeeExpiryReportsController : ControllerBase
                     WHERE dmc.FOLLOWUPDATE IS NOT NULL AND dmc.FOLLOWUPDATE > '1990-01-01'";
 
             var (filters, parameters) = BuildBaseFilters(siteCode, companyCode, employeeTypeCode, suspended);
-            var query8 = query + filters;
+            var illnessQuery = query + filters;
 
             if (subTypeId.HasValue && subTypeId.Value > 0)
             {
-                query8 += " AND dmc.MEDICALCONDITION = @SubTypeId";
+                illnessQuery += " AND dmc.MEDICALCONDITION = @SubTypeId";
                 parameters.Add("SubTypeId", subTypeId.Value);
             }
 
-            var items = await conn.QueryAsync<EmployeeExpiryRowDto>(query8, parameters);
+            var items = await conn.QueryAsync<EmployeeExpiryRowDto>(illnessQuery, parameters);
             result.AddRange(items);
         }
 
