@@ -86,8 +86,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             if (string.IsNullOrWhiteSpace(cinvNo) || cinvNo == "0")
             {
                 var tranType = isOwnFleet ? "OWASHBAY" : "WASHBAY";
-                var t = isOwnFleet ? "OWI" : "AWI";
-                var wbPrefix = await GetInvoicePrefixAsync(connection, tranType, t);
+                var defaultPrefix = isOwnFleet ? "OWI" : "AWI";
+                var wbPrefix = await GetInvoicePrefixAsync(connection, tranType, defaultPrefix);
                 if (_documentSequenceService != null)
                 {
                     // If the sequence service throws, the number becomes the prefix plus the order
