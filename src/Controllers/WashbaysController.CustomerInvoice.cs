@@ -36,13 +36,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     return BadRequest(new { message = $"Washbay order #{orderNo} is cancelled and cannot be invoiced." });
                 }
 
-                string subcode = (string)Convert.ToString(order.SUBCODE ?? "").Trim();
+                string subcode = Convert.ToString(order.SUBCODE ?? "").Trim();
                 // A subcode of "999999" or "0" marks the order as own-fleet work, which switches the
                 // invoice to the OWASHBAY series and the "OWI" fallback prefix instead of
                 // WASHBAY/"AWI".
                 bool isOwnFleet = string.Equals(subcode, "999999", StringComparison.OrdinalIgnoreCase) || string.Equals(subcode, "0");
 
-                string invoiceNo = (string)Convert.ToString(order.CINVNO ?? "").Trim();
+                string invoiceNo = Convert.ToString(order.CINVNO ?? "").Trim();
                 // An existing invoice number is reused, so invoicing an order a second time
                 // rewrites the amounts but keeps its number; a blank or "0" value counts as not
                 // yet numbered.
