@@ -414,13 +414,11 @@ public partial class WashbaysController : ControllerBase
                 {
                     // A null string inside the array is parsed as an empty object.
                     var nested = firstResult.GetString() ?? "{}";
-                    var payload = System.Text.Json.JsonSerializer.Deserialize<ExternalWashbayApiResponse>(nested, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                    return payload;
+                    return System.Text.Json.JsonSerializer.Deserialize<ExternalWashbayApiResponse>(nested, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 }
                 else if (firstResult.ValueKind == JsonValueKind.Object)
                 {
-                    var payload = System.Text.Json.JsonSerializer.Deserialize<ExternalWashbayApiResponse>(firstResult.GetRawText(), new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                    return payload;
+                    return System.Text.Json.JsonSerializer.Deserialize<ExternalWashbayApiResponse>(firstResult.GetRawText(), new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 }
             }
             return System.Text.Json.JsonSerializer.Deserialize<ExternalWashbayApiResponse>(jsonString, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
