@@ -219,8 +219,7 @@ namespace Talnomex.Dashboard.Backend.Services
                                         decimal? peerInvVat = peerRow.CINVVAT != null ? (decimal?)Convert.ToDecimal(peerRow.CINVVAT) : null;
                                         decimal? peerInvIncl = peerRow.CINVINCL != null ? (decimal?)Convert.ToDecimal(peerRow.CINVINCL) : null;
 
-                                        var resultOk = await CompleteIntercompanySettlementAndEmailAsync(orderNo, peerInvNo, peerInvDec, resolvedSupp, "APIUSER", conn, peerInvDate, peerInvVat, peerInvIncl);
-                                        return resultOk;
+                                        return await CompleteIntercompanySettlementAndEmailAsync(orderNo, peerInvNo, peerInvDec, resolvedSupp, "APIUSER", conn, peerInvDate, peerInvVat, peerInvIncl);
                                     }
                                 }
                                 catch (Exception dbEx)
@@ -295,8 +294,7 @@ namespace Talnomex.Dashboard.Backend.Services
                                             decimal? invVatApi = ReadJsonNullableDecimal(item, "invoiceVat");
                                             decimal? invInclApi = ReadJsonNullableDecimal(item, "invoiceIncl");
 
-                                            var resultOk = await CompleteIntercompanySettlementAndEmailAsync(orderNo, invNo, settleAmt, resolvedSupp, "APIUSER", conn, invDateApi, invVatApi, invInclApi);
-                                            return resultOk;
+                                            return await CompleteIntercompanySettlementAndEmailAsync(orderNo, invNo, settleAmt, resolvedSupp, "APIUSER", conn, invDateApi, invVatApi, invInclApi);
                                         }
                                     }
                                 }
