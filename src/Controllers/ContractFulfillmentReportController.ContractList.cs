@@ -145,7 +145,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // This splits planned loads in proportion to the own-fleet tonnage share.
                         // For example, 50 planned loads with 600 of 1000 target tons gives 30 own
                         // loads.
-                        row.OwnPlannedLoads = (int)Math.Round((decimal)row.PlannedLoads * (row.OwnFleetTargetTons / row.TargetTonnage));
+                        row.OwnPlannedLoads = (int)Math.Round(row.PlannedLoads * (row.OwnFleetTargetTons / row.TargetTonnage));
                     }
                 }
 
@@ -209,7 +209,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     row.SubsFleetDeliveredTons = (decimal)(actuals.SubsOffloadedTons ?? 0.0m);
 
                     // Compute PacingHealth and runrate
-                    row.RealizedAvgPayload = row.OffloadedLoads > 0 ? Math.Round(row.DeliveredTons / (decimal)row.OffloadedLoads, 2) : (row.AvgTonsPerLoad > 0 ? row.AvgTonsPerLoad : 34.0m);
+                    row.RealizedAvgPayload = row.OffloadedLoads > 0 ? Math.Round(row.DeliveredTons / row.OffloadedLoads, 2) : (row.AvgTonsPerLoad > 0 ? row.AvgTonsPerLoad : 34.0m);
 
                     // Today is clamped into the contract period so that past and future contracts
                     // still get finite day counts.

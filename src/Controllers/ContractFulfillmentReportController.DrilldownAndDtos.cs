@@ -249,7 +249,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             /// Example: 300 t remaining over 12 days gives 25.0 t per day.
             /// </summary>
             public decimal RequiredDailyTonsPace => HasFulfillment && DaysRemaining > 0
-                ? Math.Round(RemainingTons / (decimal)DaysRemaining, 1) : 0;
+                ? Math.Round(RemainingTons / DaysRemaining, 1) : 0;
             public decimal AvgLoadsPerDay { get; set; }
             public decimal AvgTonsPerDay { get; set; }
             public decimal AvgTonsPerLoad { get; set; } = 34.0m;
