@@ -187,7 +187,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         decimal ownMargin = ownTotalSupplierAmount - ownRevenue;
                         // This rounds to 4 decimals. For example, 10750.00 over 500 liters gives
                         // 21.5000. No liters yields 0.
-                        decimal ownRate = ownLiters > 0 ? Math.Round((decimal)ownTotalSupplierAmount / ownLiters, 4) : 0;
+                        decimal ownRate = ownLiters > 0 ? Math.Round(ownTotalSupplierAmount / ownLiters, 4) : 0;
                         // An order counts only when a loaded cost price exists and is above zero,
                         // and its recorded rate differs from it by more than 0.0001. The same test
                         // is used for subs below and in both detail endpoints.
