@@ -1080,7 +1080,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                     
                                     if (totalSegmentKm > 0 && currentAccumulatedLiters > 0)
                                     {
-                                        rowKmL = Math.Round((double)totalSegmentKm / currentAccumulatedLiters, 2);
+                                        rowKmL = Math.Round(totalSegmentKm / currentAccumulatedLiters, 2);
                                     }
 
                                     // A full fill without an odometer keeps the old baseline and
@@ -1143,8 +1143,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         decimal totalDieselCostVal = items.Sum(i => i.DieselCost);
                         int totalKmCalc = items.Sum(i => i.TotalKm);
 
-                        decimal groupCostPerKm = totalKmCalc > 0 ? Math.Round(totalDieselCostVal / (decimal)totalKmCalc, 2) : 0m;
-                        double groupFuelConsumption = (totalLiters > 0 && totalKmCalc > 0) ? Math.Round((double)totalKmCalc / totalLiters, 2) : 0;
+                        decimal groupCostPerKm = totalKmCalc > 0 ? Math.Round(totalDieselCostVal / totalKmCalc, 2) : 0m;
+                        double groupFuelConsumption = (totalLiters > 0 && totalKmCalc > 0) ? Math.Round(totalKmCalc / totalLiters, 2) : 0;
 
                         vehicleGroups.Add(new DetailDieselVehicleGroupDto
                         {
@@ -1456,7 +1456,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             int totalSegmentKm = (endOdo > 0 && endOdo > lastFullFillOdoVal) ? (endOdo - lastFullFillOdoVal) : distance;
                             if (totalSegmentKm > 0 && currentAccumulatedLiters > 0)
                             {
-                                consumption = Math.Round((double)totalSegmentKm / currentAccumulatedLiters, 2);
+                                consumption = Math.Round(totalSegmentKm / currentAccumulatedLiters, 2);
                             }
                             if (endOdo > 0)
                             {
