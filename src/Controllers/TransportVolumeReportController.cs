@@ -312,8 +312,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             int totalLoads = groupedByClient.Sum(c => c.totalLoads);
             // Grand totals are built from the rounded client figures, so they match the sum of the
             // displayed client rows.
-            decimal totalLoadedTons = groupedByClient.Sum(c => (decimal)c.totalLoadedTons);
-            decimal totalOffloadedTons = groupedByClient.Sum(c => (decimal)c.totalOffloadedTons);
+            decimal totalLoadedTons = groupedByClient.Sum(c => c.totalLoadedTons);
+            decimal totalOffloadedTons = groupedByClient.Sum(c => c.totalOffloadedTons);
             decimal totalVarianceTons = totalOffloadedTons - totalLoadedTons;
             decimal averageTonsPerLoad = totalLoads > 0 ? totalLoadedTons / totalLoads : 0m;
 
