@@ -63,8 +63,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // A supplied period above zero always wins. Otherwise the current period is used
                 // only when that side is invoiced. An uninvoiced side with no period stores null.
-                int? finalCInvPeriod = (request.CInvPeriod.HasValue && request.CInvPeriod.Value > 0) ? request.CInvPeriod.Value : (cInvoiced == "Y" ? currentPeriod : (int?)null);
-                int? finalSInvPeriod = (request.SInvPeriod.HasValue && request.SInvPeriod.Value > 0) ? request.SInvPeriod.Value : (sInvoiced == "Y" ? currentPeriod : (int?)null);
+                int? finalCInvPeriod = (request.CInvPeriod.HasValue && request.CInvPeriod.Value > 0) ? request.CInvPeriod.Value : (cInvoiced == "Y" ? currentPeriod : null);
+                int? finalSInvPeriod = (request.SInvPeriod.HasValue && request.SInvPeriod.Value > 0) ? request.SInvPeriod.Value : (sInvoiced == "Y" ? currentPeriod : null);
 
                 // 3. Enforce Unique Docket (Wash Bay Tag / Order No)
                 if (!string.IsNullOrWhiteSpace(request.Docket))

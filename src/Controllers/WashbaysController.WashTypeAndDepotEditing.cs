@@ -136,17 +136,17 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Normalize flags
                 var suspended = (request.Suspended?.Trim()?.ToUpperInvariant() == "Y" || request.Suspended?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
                 // Blank optional text fields are stored as NULL, and other values are trimmed.
-                var pastelInvItem = string.IsNullOrWhiteSpace(request.PastelInvItem) ? (string?)null : request.PastelInvItem.Trim();
-                var contactPerson = string.IsNullOrWhiteSpace(request.ContactPerson) ? (string?)null : request.ContactPerson.Trim();
-                var tel = string.IsNullOrWhiteSpace(request.Tel) ? (string?)null : request.Tel.Trim();
-                var fax = string.IsNullOrWhiteSpace(request.Fax) ? (string?)null : request.Fax.Trim();
-                var email = string.IsNullOrWhiteSpace(request.Email) ? (string?)null : request.Email.Trim();
-                var inventoryGl = string.IsNullOrWhiteSpace(request.InventoryGl) ? (string?)null : request.InventoryGl.Trim();
+                var pastelInvItem = string.IsNullOrWhiteSpace(request.PastelInvItem) ? null : request.PastelInvItem.Trim();
+                var contactPerson = string.IsNullOrWhiteSpace(request.ContactPerson) ? null : request.ContactPerson.Trim();
+                var tel = string.IsNullOrWhiteSpace(request.Tel) ? null : request.Tel.Trim();
+                var fax = string.IsNullOrWhiteSpace(request.Fax) ? null : request.Fax.Trim();
+                var email = string.IsNullOrWhiteSpace(request.Email) ? null : request.Email.Trim();
+                var inventoryGl = string.IsNullOrWhiteSpace(request.InventoryGl) ? null : request.InventoryGl.Trim();
                 var stOnlineLink = (request.StOnlineLink?.Trim()?.ToUpperInvariant() == "Y" || request.StOnlineLink?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
                 var stAutoCreate = (request.StAutoCreate?.Trim()?.ToUpperInvariant() == "Y" || request.StAutoCreate?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
                 var ownDepot = (request.OwnDepot?.Trim()?.ToUpperInvariant() == "Y" || request.OwnDepot?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
-                var stSupplier = string.IsNullOrWhiteSpace(request.StSupplier) ? (string?)null : request.StSupplier.Trim();
-                var stDepotCode = string.IsNullOrWhiteSpace(request.StDepotCode) ? (string?)null : request.StDepotCode.Trim();
+                var stSupplier = string.IsNullOrWhiteSpace(request.StSupplier) ? null : request.StSupplier.Trim();
+                var stDepotCode = string.IsNullOrWhiteSpace(request.StDepotCode) ? null : request.StDepotCode.Trim();
                 // TfnLink is a second name for the same flag. Either field set to "Y" or "true"
                 // turns the tfn link on.
                 var tfnOnlineLink = (request.TfnOnlineLink?.Trim()?.ToUpperInvariant() == "Y" || request.TfnOnlineLink?.Trim()?.ToLowerInvariant() == "true" || request.TfnLink?.Trim()?.ToUpperInvariant() == "Y" || request.TfnLink?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
@@ -245,17 +245,17 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // Normalize flags
                 var suspended = (request.Suspended?.Trim()?.ToUpperInvariant() == "Y" || request.Suspended?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
-                var pastelInvItem = string.IsNullOrWhiteSpace(request.PastelInvItem) ? (string?)null : request.PastelInvItem.Trim();
-                var contactPerson = string.IsNullOrWhiteSpace(request.ContactPerson) ? (string?)null : request.ContactPerson.Trim();
-                var tel = string.IsNullOrWhiteSpace(request.Tel) ? (string?)null : request.Tel.Trim();
-                var fax = string.IsNullOrWhiteSpace(request.Fax) ? (string?)null : request.Fax.Trim();
-                var email = string.IsNullOrWhiteSpace(request.Email) ? (string?)null : request.Email.Trim();
-                var inventoryGl = string.IsNullOrWhiteSpace(request.InventoryGl) ? (string?)null : request.InventoryGl.Trim();
+                var pastelInvItem = string.IsNullOrWhiteSpace(request.PastelInvItem) ? null : request.PastelInvItem.Trim();
+                var contactPerson = string.IsNullOrWhiteSpace(request.ContactPerson) ? null : request.ContactPerson.Trim();
+                var tel = string.IsNullOrWhiteSpace(request.Tel) ? null : request.Tel.Trim();
+                var fax = string.IsNullOrWhiteSpace(request.Fax) ? null : request.Fax.Trim();
+                var email = string.IsNullOrWhiteSpace(request.Email) ? null : request.Email.Trim();
+                var inventoryGl = string.IsNullOrWhiteSpace(request.InventoryGl) ? null : request.InventoryGl.Trim();
                 var stOnlineLink = (request.StOnlineLink?.Trim()?.ToUpperInvariant() == "Y" || request.StOnlineLink?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
                 var stAutoCreate = (request.StAutoCreate?.Trim()?.ToUpperInvariant() == "Y" || request.StAutoCreate?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
                 var ownDepot = (request.OwnDepot?.Trim()?.ToUpperInvariant() == "Y" || request.OwnDepot?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
-                var stSupplier = string.IsNullOrWhiteSpace(request.StSupplier) ? (string?)null : request.StSupplier.Trim();
-                var stDepotCode = string.IsNullOrWhiteSpace(request.StDepotCode) ? (string?)null : request.StDepotCode.Trim();
+                var stSupplier = string.IsNullOrWhiteSpace(request.StSupplier) ? null : request.StSupplier.Trim();
+                var stDepotCode = string.IsNullOrWhiteSpace(request.StDepotCode) ? null : request.StDepotCode.Trim();
                 var tfnOnlineLink = (request.TfnOnlineLink?.Trim()?.ToUpperInvariant() == "Y" || request.TfnOnlineLink?.Trim()?.ToLowerInvariant() == "true" || request.TfnLink?.Trim()?.ToUpperInvariant() == "Y" || request.TfnLink?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
                 var tfnAutoCreate = (request.TfnAutoCreate?.Trim()?.ToUpperInvariant() == "Y" || request.TfnAutoCreate?.Trim()?.ToLowerInvariant() == "true") ? "Y" : "N";
                 var tfnDepotCode = string.IsNullOrWhiteSpace(request.TfnDepotCode) ? "" : request.TfnDepotCode.Trim();
