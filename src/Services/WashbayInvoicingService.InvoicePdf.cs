@@ -350,7 +350,7 @@ public partial class WashbayInvoicingService : IWashbayInvoicingService
                             {
                                 // A null wash type name falls back to a generic label. The SQL
                                 // COALESCE already covers a missing washtypes row.
-                                string washTypeName = Convert.ToString(((dynamic)wt).WashTypeName ?? "Wash Service");
+                                string washTypeName = Convert.ToString(wt.WashTypeName ?? "Wash Service");
                                 // The last row takes whatever remains, so the rows add up exactly
                                 // to totalExcl. For R100.00 over 3 rows, the amounts are 33.33,
                                 // 33.33 and 33.34.
