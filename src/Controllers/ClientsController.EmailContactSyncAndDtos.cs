@@ -65,8 +65,7 @@ public partial class ClientsController : ControllerBase
 
             // The legacy columns are rebuilt from what was just stored rather than from the
             // payload. The returned values are the truncated strings actually written.
-            var synced = await SyncLegacyClientEmailColumnsFromAddressBookAsync(connection, debCode);
-            return synced;
+            return await SyncLegacyClientEmailColumnsFromAddressBookAsync(connection, debCode);
         }
 
         return (fallbackInvoiceEmail ?? string.Empty, fallbackStatementEmail ?? string.Empty, fallbackGeneralEmail ?? string.Empty);

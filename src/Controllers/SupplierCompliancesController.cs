@@ -431,8 +431,7 @@ public class SupplierCompliancesController : ControllerBase
             });
         }
 
-        var getResult = await GetSubcontractorCompliances(subCode);
-        return getResult;
+        return await GetSubcontractorCompliances(subCode);
     }
 
     [HttpPost("subcontractor/{subCode}/upload")]
@@ -581,8 +580,7 @@ public class SupplierCompliancesController : ControllerBase
             overrideUserCode: userCode
         );
 
-        var getResult = await GetSubcontractorCompliances(subCode);
-        return getResult;
+        return await GetSubcontractorCompliances(subCode);
     }
 
     [HttpGet("document/{autoNo}")]
@@ -748,8 +746,7 @@ public class SupplierCompliancesController : ControllerBase
             overrideUserCode: userCode
         );
 
-        var getResult = await GetSubcontractorCompliances(subCode);
-        return getResult;
+        return await GetSubcontractorCompliances(subCode);
     }
 
     [HttpPost("subcontractor/{subCode}/unsuspend")]

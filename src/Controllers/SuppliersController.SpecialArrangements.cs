@@ -164,8 +164,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // The original code is passed, and GetSpecialArrangements trims it again, so the
                 // response is the refreshed list for the account.
-                var panelResult = await GetSpecialArrangements(code);
-                return panelResult;
+                return await GetSpecialArrangements(code);
             }
             catch (Exception ex)
             {
@@ -208,8 +207,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 await _auditService.LogAsync("SubcontractorSpecialArrangement", $"{cleanCode}_{contractNo}", "DELETE",
                     HttpContext, null, null, $"Deleted special arrangement for contract #{contractNo} (start date {startDate:yyyy-MM-dd}) on subcontractor {cleanCode}.");
 
-                var panelResult = await GetSpecialArrangements(code);
-                return panelResult;
+                return await GetSpecialArrangements(code);
             }
             catch (Exception ex)
             {
