@@ -48,9 +48,9 @@ public partial class CustomerReceiptsController : ControllerBase
             string invNo = Convert.ToString(inv.TranNo ?? line.InvoiceNo).Trim();
             string invTranType = Convert.ToString(inv.TranType ?? "DI").Trim().ToUpperInvariant();
             string invAccount = Convert.ToString(inv.Account ?? fallbackAccount).Trim();
-            int invSysType = Convert.ToInt32((object?)inv.SystemType ?? (object)(defaultSysType));
-            int invOrderNo = Convert.ToInt32((object?)inv.LoadDieselOrder ?? (object)(0));
-            int invRefPeriod = Convert.ToInt32((object?)inv.TranPeriod ?? (object)(0));
+            int invSysType = Convert.ToInt32((object?)inv.SystemType ?? defaultSysType);
+            int invOrderNo = Convert.ToInt32((object?)inv.LoadDieselOrder ?? 0);
+            int invRefPeriod = Convert.ToInt32((object?)inv.TranPeriod ?? 0);
             // When the invoice has no period, the reference period is built from its date as
             // yyyymm. Example: 2024-03-15 gives 202403.
             if (invRefPeriod <= 0 && inv.TranDate != null)
@@ -62,20 +62,20 @@ public partial class CustomerReceiptsController : ControllerBase
             // CI and CD rows are creditor invoices. For these the payment is posted as a debit,
             // and the original total is credit minus debit.
             bool isCreditorInvoice = invTranType == "CI" || invTranType == "CD";
-            decimal invDebit    = Convert.ToDecimal((object?)inv.DebitAmount  ?? (object)(0));
-            decimal invCredit   = Convert.ToDecimal((object?)inv.CreditAmount ?? (object)(0));
-            decimal invSubtotal = Convert.ToDecimal((object?)inv.Subtotal     ?? (object)(0));
-            decimal invVat      = Convert.ToDecimal((object?)inv.VatAmount    ?? (object)(0));
+            decimal invDebit    = Convert.ToDecimal((object?)inv.DebitAmount  ?? 0);
+            decimal invCredit   = Convert.ToDecimal((object?)inv.CreditAmount ?? 0);
+            decimal invSubtotal = Convert.ToDecimal((object?)inv.Subtotal     ?? 0);
+            decimal invVat      = Convert.ToDecimal((object?)inv.VatAmount    ?? 0);
             // If the natural-side amount is zero, the original total falls back to subtotal plus
             // VAT.
             decimal origTotal = isCreditorInvoice
                 ? (invCredit != 0 ? invCredit - invDebit : invSubtotal + invVat)
                 : (invDebit != 0 ? invDebit - invCredit : invSubtotal + invVat);
 
-            decimal oldPay  = Convert.ToDecimal((object?)inv.PayAmount  ?? (object)0);
-            decimal oldDisc = Convert.ToDecimal((object?)inv.DiscAmount ?? (object)0);
-            decimal oldWo   = Convert.ToDecimal((object?)inv.WriteOff   ?? (object)0);
-            decimal oldCn   = Convert.ToDecimal((object?)inv.CnAmount   ?? (object)0);
+            decimal oldPay  = Convert.ToDecimal((object?)inv.PayAmount  ?? 0);
+            decimal oldDisc = Convert.ToDecimal((object?)inv.DiscAmount ?? 0);
+            decimal oldWo   = Convert.ToDecimal((object?)inv.WriteOff   ?? 0);
+            decimal oldCn   = Convert.ToDecimal((object?)inv.CnAmount   ?? 0);
 
             // Negative amounts are clamped to zero before rounding to cents, so a line can never
             // reverse earlier allocations.
