@@ -775,7 +775,7 @@ SELECT `Cost_Price`, `Price_KMS`
                             logInType: "taltevan",
                             onlyDeposited: true);
 
-                        var amt = (decimal)0.0M;
+                        var amt = 0.0M;
                         // The first deposited invoice amount is used if any exists. Otherwise the
                         // PO gross total is used.
                         if (invoices.Count>0)

@@ -571,7 +571,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                             INSERT INTO st_depots (autono, depotname, suppliercode)
                                             VALUES (@AutoNo, @DepotName, @SupplierCode)
                                             ON DUPLICATE KEY UPDATE depotname = VALUES(depotname);",
-                                                    new { AutoNo = (int)code, DepotName = (string)name, SupplierCode = (string)supplierCode }, depotTx
+                                                    new { AutoNo = code, DepotName = name, SupplierCode = supplierCode }, depotTx
                                                 );
                                                 depotsInTx++;
 
@@ -609,7 +609,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                                             STDPRICE = VALUES(STDPRICE),
                                                             COSTPRICE = VALUES(COSTPRICE),
                                                             PRICECONFIRMED = 'Y';",
-                                                                new { DepotCode = (int)code, FuelType = (int)fuelTypeId, StdPrice = (decimal)pricePerLitre, CostPrice = (decimal)costPrice }, depotTx);
+                                                                new { DepotCode = code, FuelType = fuelTypeId, StdPrice = pricePerLitre, CostPrice = costPrice }, depotTx);
                                                         }
                                                     }
                                                 }
@@ -660,7 +660,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                             WHERE (st_supplier = @SupplierCode AND st_depotcode = @RemoteCode)
                                                OR TRIM(LOWER(DEPOTNAME)) = TRIM(LOWER(@DepotName))
                                             LIMIT 1;",
-                                                    new { SupplierCode = (string)washbaySupplierCode, RemoteCode = (int)code, DepotName = (string)name }
+                                                    new { SupplierCode = washbaySupplierCode, RemoteCode = code, DepotName = name }
                                                 );
 
                                                 if (localDepotCode > 0)
@@ -675,11 +675,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                                 WHERE DEPOTCODE = @ExistingCode;",
                                                         new 
                                                         { 
-                                                            ExistingCode = (int)localDepotCode, 
-                                                            SupplierCode = (string)washbaySupplierCode, 
-                                                            RemoteCode = (int)code, 
-                                                            Tel = (string)tel, 
-                                                            Email = (string)email 
+                                                            ExistingCode = localDepotCode, 
+                                                            SupplierCode = washbaySupplierCode, 
+                                                            RemoteCode = code, 
+                                                            Tel = tel, 
+                                                            Email = email 
                                                         }
                                                     );
                                                 }
@@ -696,7 +696,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                                     (@DepotName, @Tel, @Email, @Contact, 'N', 
                                                      'Y', 'Y', @SupplierCode, @RemoteCode{wbExtraVals});
                                                 SELECT LAST_INSERT_ID();",
-                                                        new { DepotName = (string)name, Tel = (string)tel, Email = (string)email, Contact = (string)contact, SupplierCode = (string)washbaySupplierCode, RemoteCode = (int)code }
+                                                        new { DepotName = name, Tel = tel, Email = email, Contact = contact, SupplierCode = washbaySupplierCode, RemoteCode = code }
                                                     );
                                                 }
 
@@ -724,7 +724,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                                             FROM washbay_washtypes_link
                                                             WHERE depotcode = @DepotCode AND supplier_washtype = @SupplierWt
                                                             LIMIT 1;",
-                                                                    new { DepotCode = (int)localDepotCode, SupplierWt = (int)washTypeId });
+                                                                    new { DepotCode = localDepotCode, SupplierWt = washTypeId });
                                                             }
                                                             catch { /* Ignore */ }
                                                         }
@@ -753,13 +753,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                                                     int exists = await conn.ExecuteScalarAsync<int>(@"
                                                                 SELECT COUNT(*) FROM washbay_washtypes_link
                                                                 WHERE depotcode = @DepotCode AND washtype = @LocalWt;",
-                                                                        new { DepotCode = (int)localDepotCode, LocalWt = (int)localWtId });
+                                                                        new { DepotCode = localDepotCode, LocalWt = localWtId });
                                                                     if (exists == 0)
                                                                     {
                                                                         await conn.ExecuteAsync(@"
                                                                     INSERT INTO washbay_washtypes_link (depotcode, washtype, suppliercode, supplier_washtype, supplier_depotcode)
                                                                     VALUES (@DepotCode, @LocalWt, @SuppCode, @SupplierWt, @SupplierDepot);",
-                                                                            new { DepotCode = (int)localDepotCode, LocalWt = (int)localWtId, SuppCode = (string)washbaySupplierCode, SupplierWt = (int)washTypeId, SupplierDepot = (int)code });
+                                                                            new { DepotCode = localDepotCode, LocalWt = localWtId, SuppCode = washbaySupplierCode, SupplierWt = washTypeId, SupplierDepot = code });
                                                                     }
                                                                 }
                                                             }
@@ -796,12 +796,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                                             PRICECONFIRMED = 'Y';",
                                                                 new 
                                                                 { 
-                                                                    DepotCode = (int)localDepotCode, 
-                                                                    WashType = (int)washTypeId, 
-                                                                    CostPrice = (decimal)costPrice, 
-                                                                    StdPrice = (decimal)stdPrice,
-                                                                    DebSubPrice = (decimal)debSubPrice,
-                                                                    SpecialPrice = (decimal)specialPrice
+                                                                    DepotCode = localDepotCode, 
+                                                                    WashType = washTypeId, 
+                                                                    CostPrice = costPrice, 
+                                                                    StdPrice = stdPrice,
+                                                                    DebSubPrice = debSubPrice,
+                                                                    SpecialPrice = specialPrice
                                                                 });
                                                         }
                                                     }
@@ -879,9 +879,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         success = true,
                         message = "Sync complete! " + syncStatus,
-                        syncedDepots = (int)syncedDepots,
-                        syncedWashbays = (int)syncedWashbays,
-                        syncedContracts = (int)syncedContracts
+                        syncedDepots = syncedDepots,
+                        syncedWashbays = syncedWashbays,
+                        syncedContracts = syncedContracts
                     });
                 }
             }
