@@ -534,8 +534,7 @@ SELECT `Cost_Price`, `Price_KMS`
                 using var rdr = await cmd.ExecuteReaderAsync();
                 if (await rdr.ReadAsync())
                 {
-                    var cost = rdr.IsDBNull(rdr.GetOrdinal("Cost_Price")) ? 0m : rdr.GetDecimal("Cost_Price");
-                    return cost;
+                    return rdr.IsDBNull(rdr.GetOrdinal("Cost_Price")) ? 0m : rdr.GetDecimal("Cost_Price");
                 }
             }
             catch { /* ignore fallback issues */ }

@@ -371,14 +371,13 @@ namespace Talnomex.Dashboard.Backend.Services
                     status = CASE WHEN status = 'POSTED' THEN 'POSTED' ELSE @Status END
                 WHERE id IN @Ids;";
 
-            var rows = await conn.ExecuteAsync(sql, new 
+            return await conn.ExecuteAsync(sql, new 
             { 
                 Ids = ids, 
                 Marker = newMarker, 
                 User = string.IsNullOrWhiteSpace(user) ? "OPERATOR" : user, 
                 Status = status 
             });
-            return rows;
         }
 
         public async Task<bool> UpdateStatusAsync(long id, string status, string user)
@@ -411,8 +410,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     marker_changed_at = NOW()
                 WHERE id IN @Ids;";
 
-            var rows = await conn.ExecuteAsync(sql, new { Ids = ids, Status = status.ToUpperInvariant(), User = string.IsNullOrWhiteSpace(user) ? "OPERATOR" : user });
-            return rows;
+            return await conn.ExecuteAsync(sql, new { Ids = ids, Status = status.ToUpperInvariant(), User = string.IsNullOrWhiteSpace(user) ? "OPERATOR" : user });
         }
 
         /// <summary>
@@ -679,8 +677,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     marker_changed_at = NOW()
                 WHERE id IN @Ids;";
 
-            var rows = await conn.ExecuteAsync(sql, new { Ids = ids, SystemType = systemType, User = string.IsNullOrWhiteSpace(user) ? "OPERATOR" : user.Trim() });
-            return rows;
+            return await conn.ExecuteAsync(sql, new { Ids = ids, SystemType = systemType, User = string.IsNullOrWhiteSpace(user) ? "OPERATOR" : user.Trim() });
         }
 
         public async Task<IEnumerable<SystemTypeLookupDto>> GetSystemTypesAsync()
