@@ -32,14 +32,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
         {
             // Fallback used by every price type except 0: standard price, else cost price, else
             // zero.
-            var wiki = stdPrice > 0 ? stdPrice : costPrice > 0 ? costPrice : 0m;
+            var fallbackPrice = stdPrice > 0 ? stdPrice : costPrice > 0 ? costPrice : 0m;
             return priceType switch
             {
                 0 => costPrice > 0 ? costPrice : 0m,
-                1 => wiki,
-                2 => debSubPrice > 0 ? debSubPrice : wiki,
-                3 => specialPrice > 0 ? specialPrice : wiki,
-                _ => wiki
+                1 => fallbackPrice,
+                2 => debSubPrice > 0 ? debSubPrice : fallbackPrice,
+                3 => specialPrice > 0 ? specialPrice : fallbackPrice,
+                _ => fallbackPrice
             };
         }
 
