@@ -256,9 +256,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                     foreach (var lo in localOrders)
                     {
-                        int oderNo = Convert.ToInt32(lo.ODERNO ?? 0);
-                        if (oderNo > 0 && !orderByNoMap.ContainsKey(oderNo))
-                            orderByNoMap[oderNo] = lo;
+                        int orderNo = Convert.ToInt32(lo.ODERNO ?? 0);
+                        if (orderNo > 0 && !orderByNoMap.ContainsKey(orderNo))
+                            orderByNoMap[orderNo] = lo;
 
                         int stSubNo = 0;
                         // stsuborderno is parsed as text. A non-numeric value leaves it at 0, so
