@@ -53,11 +53,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // that is only whitespace counts as missing and falls back, mirroring the
                         // COALESCE/NULLIF in the join above.
                         string pCode = Convert.ToString(p.washbay_supplier_code ?? "")?.Trim() ?? "";
-                        string pCode2 = pCode == "" ? Convert.ToString(p.supplier_code ?? "")?.Trim() ?? "" : pCode;
+                        string effectiveCode = pCode == "" ? Convert.ToString(p.supplier_code ?? "")?.Trim() ?? "" : pCode;
                         string pName = Convert.ToString(p.partner_name ?? "")?.Trim() ?? "";
                         string sName = Convert.ToString(p.supplier_name ?? "")?.Trim() ?? "";
                         string displayName = await ResolvePartnerDisplayNameAsync(pName, "", sName, remoteCompanyCache);
-                        string sCode = pCode2;
+                        string sCode = effectiveCode;
                         string sNameLocal = sName;
                         // The supplier name is appended only when it adds information: if it is
                         // blank or equals the resolved display name (ignoring case), the label
