@@ -43,14 +43,14 @@ public partial class IntercompanyOrderIntakeController : ControllerBase
         {
             currentEmail = userCode.ToString().Trim().ToUpper();
         }
-        else if (Request.Headers.TryGetValue("X-User-Email", out var h) && !string.IsNullOrWhiteSpace(h))
+        else if (Request.Headers.TryGetValue("X-User-Email", out var userEmailHeader) && !string.IsNullOrWhiteSpace(userEmailHeader))
         {
-            currentEmail = h.ToString().Trim().ToUpper();
+            currentEmail = userEmailHeader.ToString().Trim().ToUpper();
         }
         
-        if (Request.Headers.TryGetValue("X-User-Name", out var h2) && !string.IsNullOrWhiteSpace(h2))
+        if (Request.Headers.TryGetValue("X-User-Name", out var userNameHeader) && !string.IsNullOrWhiteSpace(userNameHeader))
         {
-            currentName = h2.ToString().Trim();
+            currentName = userNameHeader.ToString().Trim();
         }
 
         return (currentEmail, currentName);
