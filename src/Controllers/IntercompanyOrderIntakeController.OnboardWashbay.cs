@@ -82,7 +82,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                 }
 
-                (bool Ok, string Error, string BaseUrl, List<RemoteSupplierWashbayTx> Transactions) remoteRows =
+                (bool Ok, string Error, string RemoteSubCode, List<RemoteSupplierWashbayTx> Transactions) remoteRows =
                     await GetSupplierWashbayTransactionsAsync(partnerRow, localCName, minDate, maxDate);
                 // Fetch failures are returned as a bad request with the error the fetch produced.
                 if (!remoteRows.Ok)
@@ -502,7 +502,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         Id = Convert.ToInt32(partnerRow.id),
                         PartnerName = partnerDisplayName,
                         SupplierCode = slaveHost,
-                        BaseUrl = remoteRows.BaseUrl
+                        BaseUrl = remoteRows.RemoteSubCode
                     },
                     StartDate = minDate.ToString("yyyy-MM-dd"),
                     EndDate = maxDate.ToString("yyyy-MM-dd"),

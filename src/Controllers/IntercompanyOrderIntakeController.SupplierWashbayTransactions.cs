@@ -16,7 +16,7 @@ public partial class IntercompanyOrderIntakeController : ControllerBase
     /// orders. The code is filled only on the database path and is empty for the API path and on
     /// failure. On failure the list is still returned and may be empty.
     /// </summary>
-    private async Task<(bool success, string error, string baseUrl, List<RemoteSupplierWashbayTx> transactions)> GetSupplierWashbayTransactionsAsync(
+    private async Task<(bool success, string error, string remoteSubCode, List<RemoteSupplierWashbayTx> transactions)> GetSupplierWashbayTransactionsAsync(
         dynamic partner,
         string localCompanyName,
         DateTime fromDate,
