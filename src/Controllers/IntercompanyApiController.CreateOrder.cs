@@ -143,7 +143,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     int exemptLineCount = MenuLabelsService.CountCwExemptLines(DateTime.Now);
                     var statusOfLine = "";
                     var exitCaptureFlag = body.exitCaptureOrder != 0 ? 1 : 0;
-                    var voucherNummertektekst = "";
+                    var voucherNumberText = "";
                     var voucher = await MenuLabelsService.BuildVoucherPayload(conn, body, summary);
                     var vatSnapshot = await MenuLabelsService.LoadShopifyStoreVatSnapshot(conn);
 
