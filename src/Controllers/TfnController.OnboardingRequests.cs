@@ -2,7 +2,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 {
     /// <summary>
     /// Request bodies of the onboarding preview and of creating orders from TFN transactions. They
-    /// stand here because TfnController.18.cs, which declares the same shapes, is out of the build.
+    /// stand here because TfnController.OnboardingCreateOrders.cs, which declares the same shapes, is out of the build.
     /// </summary>
     public partial class TfnController
     {
