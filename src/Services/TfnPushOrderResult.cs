@@ -7,7 +7,7 @@ namespace Talnomex.Dashboard.Backend.Services;
 public class TfnPushOrderResult
 {
     public bool Success { get; set; }
-    /// <summary>The same flag as Success, under the name the order push of TfnService.3 sets.</summary>
+    /// <summary>The same flag as Success, under the name the order push of TfnService.OrderPodAndStockApi.cs sets.</summary>
     public bool IsSuccess { get => Success; set => Success = value; }
     public int StatusCode { get; set; }
     public string OrderNumber { get; set; } = string.Empty;
