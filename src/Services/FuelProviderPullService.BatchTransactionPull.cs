@@ -81,7 +81,7 @@ public partial class FuelProviderPullService : IFuelProviderPullService
             var client = await _httpClientFactory.GetOrRefreshClientAsync();
             var allSavedPtIds = new List<string>();
 
-            // Phase 1 & 2: Incremental pull + badge_out flush
+            // Incremental pull + badge_out flush
             while (result.TotalFetched < _options.MaxRecordsPerRun)
             {
                 var remaining = _options.MaxRecordsPerRun - result.TotalFetched;
@@ -170,7 +170,7 @@ public partial class FuelProviderPullService : IFuelProviderPullService
                 }
             }
 
-            // Phase 3.5: Storage Cleanup
+            // Storage Cleanup
             if (_options.CleanupEnabled)
             {
                 try
@@ -191,7 +191,7 @@ public partial class FuelProviderPullService : IFuelProviderPullService
                 }
             }
 
-            // Phase 4: Log run
+            // Log run
             var finishTime = DateTime.UtcNow;
             await LogRunAsync(conn, new
             {
