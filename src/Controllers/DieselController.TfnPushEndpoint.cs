@@ -45,8 +45,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // response is returned as is.
                 if (fuelu2Enabled && !tfnEnabled)
                 {
-                    var fuelu2Result = await PushOrderToFuelU2(id);
-                    return fuelu2Result;
+                    return await PushOrderToFuelU2(id);
                 }
 
                 result = await PushDieselOrderToTfnAsync(connection, id, order, depot);

@@ -1213,8 +1213,7 @@ public class ScanAgentController : ControllerBase
     {
         try
         {
-            var val = await conn.ExecuteScalarAsync<int>(sql);
-            return val;
+            return await conn.ExecuteScalarAsync<int>(sql);
         }
         catch { return 0; }
     }

@@ -90,8 +90,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     if (openOrders > 0)
                         result.Errors.Add("FMS Fuel System (apino = 2) credentials or client account rows (apiserverschild) are not configured.");
 
-                    var red = await FinalizePullRunAsync(db, result, "FMS Fuel System", triggerType, triggeredBy, startedAt, clientNos);
-                    return red;
+                    return await FinalizePullRunAsync(db, result, "FMS Fuel System", triggerType, triggeredBy, startedAt, clientNos);
                 }
 
                 // ApiRandOne is the current Unix time in seconds, for example "1700000000". It is
@@ -129,8 +128,7 @@ namespace Talnomex.Dashboard.Backend.Services
                         var failMsg = $"FMS token request failed (HTTP {(int)resp.StatusCode}): {TruncateText(text, 240)}";
                         result.Errors.Add(failMsg);
                         await LogApiErrorAsync("fms_api_errors", tokenUrl, "POST", (int)resp.StatusCode, "AUTH_FAIL", failMsg, null, text, triggeredBy);
-                        var red = await FinalizePullRunAsync(db, result, "FMS Fuel System", triggerType, triggeredBy, startedAt, clientNos);
-                        return red;
+                        return await FinalizePullRunAsync(db, result, "FMS Fuel System", triggerType, triggeredBy, startedAt, clientNos);
                     }
                 }
 
@@ -142,8 +140,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     var tokenFail = $"FMS token authentication rejected: {TruncateText(text, 240)}";
                     result.Errors.Add(tokenFail);
                     await LogApiErrorAsync("fms_api_errors", tokenUrl, "POST", 401, "INVALID_TOKEN_RESP", tokenFail, null, text, triggeredBy);
-                    var red = await FinalizePullRunAsync(db, result, "FMS Fuel System", triggerType, triggeredBy, startedAt, clientNos);
-                    return red;
+                    return await FinalizePullRunAsync(db, result, "FMS Fuel System", triggerType, triggeredBy, startedAt, clientNos);
                 }
 
                 // The fallback supplier is resolved once per run. It is used only when neither the
@@ -389,8 +386,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 result.Errors.Add("Unexpected FMS pull error: " + ex.Message);
             }
 
-            var finalRes = await FinalizePullRunAsync(db, result, "FMS Fuel System", triggerType, triggeredBy, startedAt, clientNos);
-            return finalRes;
+            return await FinalizePullRunAsync(db, result, "FMS Fuel System", triggerType, triggeredBy, startedAt, clientNos);
         }
     }
 }

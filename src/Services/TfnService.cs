@@ -142,8 +142,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokenResult.AccessToken);
 
                 var response = await _httpClient.SendAsync(request);
-                var rawJson = await response.Content.ReadAsStringAsync();
-                return rawJson;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (Exception ex)
             {
