@@ -14,7 +14,7 @@ public partial class FuelProviderPullService : IFuelProviderPullService
     /// </summary>
     private async Task<bool> CancelOrderRemotelyAsync(
             System.Data.IDbConnection connection,
-            dynamic q1,
+            dynamic matchedOrder,
             FuelProviderPullResultDto result,
             string providerKey,
             int apiNo,
@@ -24,13 +24,13 @@ public partial class FuelProviderPullService : IFuelProviderPullService
             string remoteStatus,
             DateTime? cancelDateRaw)
         {
-            // q1 is the matched local order row; missing flags count as "N".
-            int matchedOrderNo = Convert.ToInt32(q1.ODERNO);
+            // matchedOrder is the matched local order row; missing flags count as "N".
+            int matchedOrderNo = Convert.ToInt32(matchedOrder.ODERNO);
 
             // Idempotency: already cancelled/invoiced/self-invoiced in our DB → nothing to do.
-            string alreadyCancel = Convert.ToString(q1.CANCELORDER ?? "N").Trim().ToUpperInvariant();
-            string alreadyInv = Convert.ToString(q1.INVOICED ?? "N").Trim().ToUpperInvariant();
-            string alreadySInv = Convert.ToString(q1.SINVOICED ?? "N").Trim().ToUpperInvariant();
+            string alreadyCancel = Convert.ToString(matchedOrder.CANCELORDER ?? "N").Trim().ToUpperInvariant();
+            string alreadyInv = Convert.ToString(matchedOrder.INVOICED ?? "N").Trim().ToUpperInvariant();
+            string alreadySInv = Convert.ToString(matchedOrder.SINVOICED ?? "N").Trim().ToUpperInvariant();
             if (alreadyCancel == "Y" || alreadyInv == "Y" || alreadySInv == "Y")
             {
                 return false;
@@ -41,8 +41,8 @@ public partial class FuelProviderPullService : IFuelProviderPullService
                 ? cancelDateRaw.Value.Date
                 : DateTime.Today;
 
-            string subCode = Convert.ToString(q1.SUBCODE ?? "").Trim();
-            decimal originalOrderAmount = Convert.ToDecimal(q1.ORDERAMOUNT ?? 0m);
+            string subCode = Convert.ToString(matchedOrder.SUBCODE ?? "").Trim();
+            decimal originalOrderAmount = Convert.ToDecimal(matchedOrder.ORDERAMOUNT ?? 0m);
             // Sub code 999999 marks the own fleet, whose order balance is left untouched.
             bool isOwnFleet = string.Equals(subCode, "999999", StringComparison.OrdinalIgnoreCase);
 
@@ -69,7 +69,7 @@ public partial class FuelProviderPullService : IFuelProviderPullService
                     },
                     transaction: cancelTran);
 
-                // Zero rows means the order was cancelled or invoiced by another path after q1 was
+                // Zero rows means the order was cancelled or invoiced by another path after matchedOrder was
                 // read; the WHERE guards re-check the flags inside the transaction, so the balance
                 // is never released twice.
                 if (updated <= 0)

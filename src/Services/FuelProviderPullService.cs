@@ -16,31 +16,31 @@ namespace Talnomex.Dashboard.Backend.Services
         /// logged. With strict fields set, the provider's fill date, odometer, unit cost and total
         /// must all be present.
         /// </summary>
-        private async System.Threading.Tasks.Task<string?> SettleDispensedOrderAsync(System.Data.IDbConnection connection, dynamic q1, FuelProviderPullResultDto result, string providerKey, int apiNo, string providerDisplayName, string remoteRef, string? supplierCode, string creInvNoRaw, string? pastelRefOverride, decimal dispensedLitres, decimal? apiUnitCost, decimal? apiTotalCost, int? apiOdo, DateTime? apiFillDate, bool strictApiFields = false)
+        private async System.Threading.Tasks.Task<string?> SettleDispensedOrderAsync(System.Data.IDbConnection connection, dynamic matchedOrder, FuelProviderPullResultDto result, string providerKey, int apiNo, string providerDisplayName, string remoteRef, string? supplierCode, string creInvNoRaw, string? pastelRefOverride, decimal dispensedLitres, decimal? apiUnitCost, decimal? apiTotalCost, int? apiOdo, DateTime? apiFillDate, bool strictApiFields = false)
         {
-            int matchedOrderNo = Convert.ToInt32(q1.ODERNO);
-            int orderDepotCode = Convert.ToInt32(q1.DEPOTCODE ?? 0);
-            decimal depotPrice = Convert.ToDecimal(q1.DEPOTPRICE ?? 0m);
-            decimal existingOrderCostPrice = Convert.ToDecimal(q1.ORDERCOSTPRICE ?? 0m);
-            decimal originalOrderAmount = Convert.ToDecimal(q1.ORDERAMOUNT ?? 0m);
-            string subCode = Convert.ToString(q1.SUBCODE ?? "")?.Trim() ?? "";
-            string horseRegNo = Convert.ToString(q1.HORSEREGNO ?? "")?.Trim() ?? "";
+            int matchedOrderNo = Convert.ToInt32(matchedOrder.ODERNO);
+            int orderDepotCode = Convert.ToInt32(matchedOrder.DEPOTCODE ?? 0);
+            decimal depotPrice = Convert.ToDecimal(matchedOrder.DEPOTPRICE ?? 0m);
+            decimal existingOrderCostPrice = Convert.ToDecimal(matchedOrder.ORDERCOSTPRICE ?? 0m);
+            decimal originalOrderAmount = Convert.ToDecimal(matchedOrder.ORDERAMOUNT ?? 0m);
+            string subCode = Convert.ToString(matchedOrder.SUBCODE ?? "")?.Trim() ?? "";
+            string horseRegNo = Convert.ToString(matchedOrder.HORSEREGNO ?? "")?.Trim() ?? "";
             int odoFromOrder = 0;
             // The odometer on the order is read defensively; a value that cannot convert leaves it
             // at zero instead of failing the whole settlement.
-            try { odoFromOrder = Convert.ToInt32(q1.ODOREADING ?? 0); } catch { }
-            string existingSinvoiced = Convert.ToString(q1.SINVOICED ?? "N")?.Trim().ToUpperInvariant() ?? "N";
-            string existingInvoiced = Convert.ToString(q1.INVOICED ?? "N")?.Trim().ToUpperInvariant() ?? "N";
-            bool wasAlreadyCancelled = string.Equals(Convert.ToString(q1.CANCELORDER ?? "N")?.Trim(), "Y", StringComparison.OrdinalIgnoreCase);
+            try { odoFromOrder = Convert.ToInt32(matchedOrder.ODOREADING ?? 0); } catch { }
+            string existingSinvoiced = Convert.ToString(matchedOrder.SINVOICED ?? "N")?.Trim().ToUpperInvariant() ?? "N";
+            string existingInvoiced = Convert.ToString(matchedOrder.INVOICED ?? "N")?.Trim().ToUpperInvariant() ?? "N";
+            bool wasAlreadyCancelled = string.Equals(Convert.ToString(matchedOrder.CANCELORDER ?? "N")?.Trim(), "Y", StringComparison.OrdinalIgnoreCase);
 
-            decimal oilAmount = Convert.ToDecimal(q1.OILAMOUNT ?? 0m);
-            decimal oilExcl = Convert.ToDecimal(q1.OILEXCL ?? 0m);
-            decimal oilVat = Convert.ToDecimal(q1.OILVAT ?? 0m);
-            decimal handlingFeeSub = Convert.ToDecimal(q1.HANDELINGFEESUB ?? 0m);
-            decimal handlingFeeVat = Convert.ToDecimal(q1.HANDELINGFEEVAT ?? 0m);
-            decimal handlingFeeTotal = Convert.ToDecimal(q1.HANDELINGFEETOTAL ?? 0m);
+            decimal oilAmount = Convert.ToDecimal(matchedOrder.OILAMOUNT ?? 0m);
+            decimal oilExcl = Convert.ToDecimal(matchedOrder.OILEXCL ?? 0m);
+            decimal oilVat = Convert.ToDecimal(matchedOrder.OILVAT ?? 0m);
+            decimal handlingFeeSub = Convert.ToDecimal(matchedOrder.HANDELINGFEESUB ?? 0m);
+            decimal handlingFeeVat = Convert.ToDecimal(matchedOrder.HANDELINGFEEVAT ?? 0m);
+            decimal handlingFeeTotal = Convert.ToDecimal(matchedOrder.HANDELINGFEETOTAL ?? 0m);
 
-            int costGroup = Convert.ToInt32(q1.COSTGROUP ?? 0);
+            int costGroup = Convert.ToInt32(matchedOrder.COSTGROUP ?? 0);
 
             // In strict mode the provider's fill date must be present, and a missing value throws.
             // Otherwise a missing date, or one in the year 2000 or earlier, falls back to the
@@ -223,7 +223,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 }
 
                 // ---- DEBTOR INVOICE ('DI' / 'ODIESEL') POSTING ----
-                string generatedInvNo = (Convert.ToString(q1.invoicenumber ?? q1.INVOICENUMBER ?? "") ?? "").Trim();
+                string generatedInvNo = (Convert.ToString(matchedOrder.invoicenumber ?? matchedOrder.INVOICENUMBER ?? "") ?? "").Trim();
                 // A stored invoice number of "0" is treated as not yet assigned.
                 if (generatedInvNo == "0") generatedInvNo = string.Empty;
 
