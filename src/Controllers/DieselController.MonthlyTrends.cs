@@ -69,7 +69,7 @@ public partial class DieselController : ControllerBase
 
         using var connection = _dbConnectionFactory.CreateConnection();
 
-        var queryS2 = @"
+        var query = @"
             SELECT 
                 d.HORSEREGNO,
                 d.ORDERDATE,
@@ -87,20 +87,20 @@ public partial class DieselController : ControllerBase
               AND d.ORDERDATE <= @SeriesEnd
               AND t.CRNUMBER = '999999'
               AND t.FLEETNO IS NOT NULL AND t.FLEETNO <> ''";
-        var parameters2 = new DynamicParameters();
+        var parameters = new DynamicParameters();
         // The query has no lower date bound so that readings before the first month in the series
         // are still available as a starting baseline for that month.
-        parameters2.Add("SeriesEnd", seriesEndDate);
+        parameters.Add("SeriesEnd", seriesEndDate);
 
         if (operation != null)
         {
-            queryS2 += " AND t.VEHGROUP = @Operation";
-            parameters2.Add("Operation", operation.Value);
+            query += " AND t.VEHGROUP = @Operation";
+            parameters.Add("Operation", operation.Value);
         }
 
-        queryS2 += " ORDER BY d.HORSEREGNO, d.ORDERDATE ASC, d.ORDERTIME ASC, d.ODERNO ASC";
+        query += " ORDER BY d.HORSEREGNO, d.ORDERDATE ASC, d.ORDERTIME ASC, d.ODERNO ASC";
 
-        var transactions = await connection.QueryAsync(queryS2, parameters2);
+        var transactions = await connection.QueryAsync(query, parameters);
 
         // Group transactions and readings by truck
         var historyByTruck = new Dictionary<string, List<dynamic>>(StringComparer.OrdinalIgnoreCase);
