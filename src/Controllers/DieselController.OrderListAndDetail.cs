@@ -28,7 +28,7 @@ public partial class DieselController : ControllerBase
             var srv = await conn.QueryFirstOrDefaultAsync<dynamic>("SELECT * FROM apiservers WHERE apino = 6 LIMIT 1;");
             if (srv != null)
             {
-                var u = Convert.ToString((dynamic)srv?.apiurl ?? "")?.Trim() ?? "";
+                var u = Convert.ToString(srv?.apiurl ?? "")?.Trim() ?? "";
                 // A stored URL pointing at a loopback host is ignored, so the built-in URL stays
                 // in use.
                 if (!string.IsNullOrWhiteSpace(u)
@@ -38,8 +38,8 @@ public partial class DieselController : ControllerBase
                     apiUrl = u.TrimEnd('/');
                 }
 
-                var encK = Convert.ToString((dynamic)srv?.apikey ?? "") ?? "";
-                var encP = Convert.ToString((dynamic)srv?.apipassword ?? "") ?? "";
+                var encK = Convert.ToString(srv?.apikey ?? "") ?? "";
+                var encP = Convert.ToString(srv?.apipassword ?? "") ?? "";
                 var k = DecryptCredentialSafe(encK);
                 var p = DecryptCredentialSafe(encP);
                 // The decrypted key is preferred; the decrypted password is used only when the key
