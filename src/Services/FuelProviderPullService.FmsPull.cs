@@ -278,12 +278,12 @@ namespace Talnomex.Dashboard.Backend.Services
                             if (existing is null) continue;
 
                             // Guard flags
-                            string invVal = Convert.ToString(existing?.SINVOICED ?? "N")?.Trim().ToUpperInvariant() == "Y" ? "Y" : "N";
-                            string invVal2 = Convert.ToString(existing?.INVOICED ?? "N")?.Trim().ToUpperInvariant() == "Y" ? "Y" : "N";
+                            string supplierInvoicedFlag = Convert.ToString(existing?.SINVOICED ?? "N")?.Trim().ToUpperInvariant() == "Y" ? "Y" : "N";
+                            string invoicedFlag = Convert.ToString(existing?.INVOICED ?? "N")?.Trim().ToUpperInvariant() == "Y" ? "Y" : "N";
 
                             // An order is skipped only when both invoice flags are 'Y'. One open
                             // flag still lets the fill be settled.
-                            if (invVal == "Y" && invVal2 == "Y") continue;
+                            if (supplierInvoicedFlag == "Y" && invoicedFlag == "Y") continue;
 
                             // CANCELORDER Guard
                             string cancelOrder = Convert.ToString(existing?.CANCELORDER ?? "N")?.Trim().ToUpperInvariant() == "Y" ? "Y" : "N";
