@@ -822,16 +822,16 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         try
                         {
-                            var targetCust2 = customerNumber.Trim();
-                            var shortCust2 = targetCust2.Contains('/') ? targetCust2.Split('/', StringSplitOptions.None).Last().Trim() : targetCust2;
-                            var suffixPattern2 = "%/" + shortCust2;
+                            var targetCust = customerNumber.Trim();
+                            var shortCust = targetCust.Contains('/') ? targetCust.Split('/', StringSplitOptions.None).Last().Trim() : targetCust;
+                            var suffixPattern = "%/" + shortCust;
 
                             await connection.ExecuteAsync(@"
                             UPDATE apiserverschild
                             SET lastrundate = @MaxDate
                             WHERE apiserverno = 1
                               AND (TRIM(apiaccountno) = @Cust OR TRIM(apiaccountno) = @ShortCust OR TRIM(apiaccountno) LIKE @Suffix);",
-                                new { MaxDate = maxDate, Cust = targetCust2, ShortCust = shortCust2, Suffix = suffixPattern2 });
+                                new { MaxDate = maxDate, Cust = targetCust, ShortCust = shortCust, Suffix = suffixPattern });
                         }
                         catch { }
                     }
