@@ -319,9 +319,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         }
                         // The load consignment number is tried as a second payment key. This
                         // lookup runs only when the load has an invoice number.
-                        if (payByInvoice.TryGetValue(loadConNo, out var clPays2))
+                        if (payByInvoice.TryGetValue(loadConNo, out var clPaysByLoadCon))
                         {
-                            childPays.AddRange(clPays2);
+                            childPays.AddRange(clPaysByLoadCon);
                         }
                     }
 
