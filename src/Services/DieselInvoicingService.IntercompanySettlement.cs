@@ -40,13 +40,13 @@ public partial class DieselInvoicingService : IDieselInvoicingService
         // caller-supplied connection is never disposed by this method.
         using var ownedConnection = externalConn == null ? _dbConnectionFactory.CreateConnection() : null;
         IDbConnection? conn = externalConn ?? ownedConnection;
-        bool wasOpenedLinux = false;
+        bool openedOwnConnection = false;
         if (conn!.State != ConnectionState.Open)
         {
             conn.Open();
             // Only a connection this method created is closed in finally; an external connection
             // that arrived closed is opened here but left open.
-            wasOpenedLinux = externalConn == null;
+            openedOwnConnection = externalConn == null;
         }
 
         // A transaction is begun only when the caller supplies none; every commit and rollback
@@ -568,7 +568,7 @@ public partial class DieselInvoicingService : IDieselInvoicingService
         }
         finally
         {
-            if (wasOpenedLinux && conn!.State == ConnectionState.Open)
+            if (openedOwnConnection && conn!.State == ConnectionState.Open)
             {
                 try { conn.Close(); } catch { }
             }
