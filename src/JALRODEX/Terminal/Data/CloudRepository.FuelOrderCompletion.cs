@@ -447,7 +447,7 @@ namespace JALRODEX.Terminal.Data
                     orderDetails,
                     depotSettings,
                     depotSettings.EnableYardAccess,
-                    depotSettings.EnableYardAccess ? gateLimit : (DateTime?)null
+                    depotSettings.EnableYardAccess ? gateLimit : null
                 );
 
                 int copies = depotSettings.SlipPrintCount > 0 ? depotSettings.SlipPrintCount : 1;

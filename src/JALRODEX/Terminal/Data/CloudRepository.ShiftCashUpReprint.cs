@@ -135,7 +135,7 @@ namespace JALRODEX.Terminal.Data
         string openedBy = Convert.ToString(shiftRow.opened_by ?? "WASHBAY").Trim();
         // Closed-by falls back to opened-by, which itself defaults to "WASHBAY".
         string closedBy = Convert.ToString(shiftRow.closed_by ?? openedBy).Trim();
-        DateTime? openedAt = shiftRow.opened_at != null ? Convert.ToDateTime(shiftRow.opened_at) : (DateTime?)null;
+        DateTime? openedAt = shiftRow.opened_at != null ? Convert.ToDateTime(shiftRow.opened_at) : null;
         // A missing close time falls back to the reprint time, while a missing open time stays
         // null.
         DateTime? closedAt = shiftRow.closed_at != null ? Convert.ToDateTime(shiftRow.closed_at) : DateTime.Now;

@@ -68,7 +68,7 @@ public partial class CloudRepository
                 {
                     itemResult.Success = true;
                     itemResult.DuplicateIgnored = true;
-                    itemResult.LiveOrderNo = existingLog.LiveOrderNo == null ? null : (int?)Convert.ToInt32(existingLog.LiveOrderNo);
+                    itemResult.LiveOrderNo = existingLog.LiveOrderNo == null ? null : Convert.ToInt32(existingLog.LiveOrderNo);
                     itemResult.LiveInvoiceNo = (string)existingLog.LiveInvoiceNo;
                     itemResult.LiveReceiptNo = (string)existingLog.LiveReceiptNo;
                     itemResult.MatchedExistingCloudApproval = string.Equals((string)existingLog.MatchedApproval, "Y", StringComparison.OrdinalIgnoreCase);
