@@ -238,7 +238,7 @@ public partial class CustomerReportsController : ControllerBase
                 Email = Convert.ToString(r.Email),
                 CreditLimit = Convert.ToDecimal(r.CreditLimit ?? 0),
                 Acc = Convert.ToString(r.Acc),
-                AgeGroup = r.AgeGroup == null ? (int?)null : Convert.ToInt32(r.AgeGroup),
+                AgeGroup = r.AgeGroup == null ? null : Convert.ToInt32(r.AgeGroup),
                 AgeGroupDescription = Convert.ToString(r.AgeGroupDescription),
                 CurrentAmount = cur,
                 ThirtyDays = days30,

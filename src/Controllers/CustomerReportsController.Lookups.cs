@@ -60,8 +60,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         Period = periodNum,
                         Label = FormatPeriodLabel(periodNum),
-                        MinDate = p.MinDate == null ? (DateTime?)null : Convert.ToDateTime(p.MinDate),
-                        MaxDate = p.MaxDate == null ? (DateTime?)null : Convert.ToDateTime(p.MaxDate),
+                        MinDate = p.MinDate == null ? null : Convert.ToDateTime(p.MinDate),
+                        MaxDate = p.MaxDate == null ? null : Convert.ToDateTime(p.MaxDate),
                         TransactionCount = Convert.ToInt32(p.TransactionCount)
                     });
                 }

@@ -131,9 +131,9 @@ public partial class DieselController : ControllerBase
             decimal totalCost = r.TotalCost != null ? Convert.ToDecimal(r.TotalCost) : 0;
             int totalOrders = r.TotalOrders != null ? Convert.ToInt32(r.TotalOrders) : 0;
             
-            int? startOdo = r.StartOdo != null ? Convert.ToInt32(r.StartOdo) : (int?)null;
-            int? fallbackStartOdo = r.FallbackStartOdo != null ? Convert.ToInt32(r.FallbackStartOdo) : (int?)null;
-            int? endOdo = r.EndOdo != null ? Convert.ToInt32(r.EndOdo) : (int?)null;
+            int? startOdo = r.StartOdo != null ? Convert.ToInt32(r.StartOdo) : null;
+            int? fallbackStartOdo = r.FallbackStartOdo != null ? Convert.ToInt32(r.FallbackStartOdo) : null;
+            int? endOdo = r.EndOdo != null ? Convert.ToInt32(r.EndOdo) : null;
 
             // The reading before the period is preferred, so distance covers travel since the last
             // fill-up before the start; the first reading inside the period is used only when the
@@ -159,7 +159,7 @@ public partial class DieselController : ControllerBase
 
             // A truck can have kilometres but no litres in the period, or litres but no
             // kilometres. Each ratio is guarded by its own divisor and stays 0 otherwise.
-            if (totalLiters > 0) kmL = (decimal)totalKilometers / totalLiters;
+            if (totalLiters > 0) kmL = totalKilometers / totalLiters;
             if (totalKilometers > 0)
             {
                 rKm = totalCost / totalKilometers;
@@ -195,7 +195,7 @@ public partial class DieselController : ControllerBase
         // Fleet averages are ratios of the summed totals, not means of the per-truck ratios, so
         // trucks with more litres or kilometres weigh more. For example, 1000 km on 100 L plus 500
         // km on 100 L gives 1500 / 200 = 7.5.
-        if (fleetTotalLiters > 0) fleetAvgKmL = (decimal)fleetTotalKilometers / fleetTotalLiters;
+        if (fleetTotalLiters > 0) fleetAvgKmL = fleetTotalKilometers / fleetTotalLiters;
         if (fleetTotalKilometers > 0)
         {
             fleetAvgRKm = fleetTotalCost / fleetTotalKilometers;

@@ -217,7 +217,7 @@ public partial class DieselController : ControllerBase
 
             // Each ratio is zero when its divisor is zero, so months with no litres or no
             // kilometres report 0 rather than failing.
-            decimal kmPerLiter = totalLiters > 0m ? (decimal)totalKilometers / totalLiters : 0m;
+            decimal kmPerLiter = totalLiters > 0m ? totalKilometers / totalLiters : 0m;
             decimal costPerKm = totalKilometers > 0 ? totalCost / totalKilometers : 0m;
             // This is litres per kilometre; multiplied by 100 it would give litres per 100 km.
             decimal litersPerKm = totalKilometers > 0 ? totalLiters / totalKilometers : 0m;

@@ -141,13 +141,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // defaults to "N" or "". Dapper dynamic rows expose their columns as
                 // IDictionary<string, object>, which is what makes this test work.
                 var depots = depotsRaw.Select(d => new {
-                    tfnOnlineLink = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("tfnOnlineLink")) ? (object?)(d.tfnOnlineLink?.ToString()?.Trim().ToUpper()) ?? "N" : (object?)"N",
-                    tfnDepotCode = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("tfnDepotCode")) ? (object?)(d.tfnDepotCode?.ToString()?.Trim()) ?? "" : (object?)"",
-                    tfnSupplierCode = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("tfnSupplierCode")) ? (object?)(d.tfnSupplierCode?.ToString()?.Trim()) ?? "" : (object?)"",
-                    stOnlineLink = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("stOnlineLink")) ? (object?)(d.stOnlineLink?.ToString()?.Trim().ToUpper()) ?? "N" : (object?)"N",
-                    fuelu2Link = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("fuelu2Link")) ? (object?)(d.fuelu2Link?.ToString()?.Trim().ToUpper()) ?? "N" : (object?)"N",
-                    fuelu2Depot = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("fuelu2Depot")) ? (object?)(d.fuelu2Depot?.ToString()?.Trim()) ?? "" : (object?)"",
-                    fuelu2Supplier = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("fuelu2Supplier")) ? (object?)(d.fuelu2Supplier?.ToString()?.Trim()) ?? "" : (object?)"",
+                    tfnOnlineLink = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("tfnOnlineLink")) ? (object?)(d.tfnOnlineLink?.ToString()?.Trim().ToUpper()) ?? "N" : "N",
+                    tfnDepotCode = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("tfnDepotCode")) ? (object?)(d.tfnDepotCode?.ToString()?.Trim()) ?? "" : "",
+                    tfnSupplierCode = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("tfnSupplierCode")) ? (object?)(d.tfnSupplierCode?.ToString()?.Trim()) ?? "" : "",
+                    stOnlineLink = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("stOnlineLink")) ? (object?)(d.stOnlineLink?.ToString()?.Trim().ToUpper()) ?? "N" : "N",
+                    fuelu2Link = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("fuelu2Link")) ? (object?)(d.fuelu2Link?.ToString()?.Trim().ToUpper()) ?? "N" : "N",
+                    fuelu2Depot = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("fuelu2Depot")) ? (object?)(d.fuelu2Depot?.ToString()?.Trim()) ?? "" : "",
+                    fuelu2Supplier = ((d is IDictionary<string, object>) && ((IDictionary<string, object>)d).ContainsKey("fuelu2Supplier")) ? (object?)(d.fuelu2Supplier?.ToString()?.Trim()) ?? "" : "",
                     code = (object?)(d.code?.ToString()) ?? "",
                     name = (object?)(d.name?.ToString()) ?? ""
                 });

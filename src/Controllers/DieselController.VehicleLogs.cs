@@ -154,8 +154,8 @@ public partial class DieselController : ControllerBase
                 // A full fill closes the block
                 if (isFullFill && currentBlockKm > 0 && currentBlockLiters > 0)
                 {
-                    kmL = (decimal)currentBlockKm / currentBlockLiters;
-                    literKm = currentBlockLiters / (decimal)currentBlockKm;
+                    kmL = currentBlockKm / currentBlockLiters;
+                    literKm = currentBlockLiters / currentBlockKm;
 
                     // Reset block
                     lastReadingInRunningBlock = (lastKnownReading > 0) ? lastKnownReading : prevEndKilos;
@@ -170,8 +170,8 @@ public partial class DieselController : ControllerBase
 
                 if (isFullFill && currentBlockKm > 0 && liters > 0)
                 {
-                    kmL = (decimal)currentBlockKm / liters;
-                    literKm = liters / (decimal)currentBlockKm;
+                    kmL = currentBlockKm / liters;
+                    literKm = liters / currentBlockKm;
                 }
             }
 

@@ -636,7 +636,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     var surplus = rev - dieselCost;
                     
                     // Calculate avg day surplus over the selected period
-                    decimal avgDaySurplus = daysInPeriod > 0 ? Math.Round(surplus / (decimal)daysInPeriod, 2) : 0m;
+                    decimal avgDaySurplus = daysInPeriod > 0 ? Math.Round(surplus / daysInPeriod, 2) : 0m;
 
                     // Fuel consumption calculation
                     var fuelCons = dieselLit > 0 && distKm > 0 ? (double)Math.Round(distKm / dieselLit, 2) : 0.0;
@@ -683,7 +683,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         // The monthly surplus budget is prorated by days in the window. Example:
                         // 31000 in a 31-day month over 10 days gives 10000.
-                        var calc = monthlyBudgetSurplus > 0 ? Math.Round((monthlyBudgetSurplus / (decimal)daysInMonth) * (decimal)daysInPeriod, 2) : 0m;
+                        var calc = monthlyBudgetSurplus > 0 ? Math.Round((monthlyBudgetSurplus / daysInMonth) * daysInPeriod, 2) : 0m;
                         budgetTarget = calc;
                     }
 
@@ -826,7 +826,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         maintenanceTimeSpentFormatted = FormatDuration(spentMinutes);
 
                         // Estimated Durations
-                        var estStartAt = item.EstStartAt ?? item.StartAt ?? (item.ScheduleDate != default(DateTime) ? item.ScheduleDate : (DateTime?)null);
+                        var estStartAt = item.EstStartAt ?? item.StartAt ?? (item.ScheduleDate != default(DateTime) ? item.ScheduleDate : null);
                         var estEndAt = item.EstEndAt;
 
                         if (estEndAt.HasValue)
@@ -949,7 +949,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // Group consumption is total km over total litres, not an average of truck
                         // figures. Example: 2000 km/500 L and 1000 km/500 L give 3.0.
                         var gFc = gLit > 0 && gKm > 0 ? (double)Math.Round(gKm / gLit, 2) : 0.0;
-                        var gAvgDaySurplus = daysInPeriod > 0 ? Math.Round(gSurplus / (decimal)daysInPeriod, 2) : 0m;
+                        var gAvgDaySurplus = daysInPeriod > 0 ? Math.Round(gSurplus / daysInPeriod, 2) : 0m;
 
                         var gBudgetTarget = g.Sum(r => r.IsOwnFleet ? (r.BudgetSurplusTarget ?? 0m) : 0m);
                         var gMonthlyBudget = g.Sum(r => r.IsOwnFleet ? (r.MonthlyBudgetSurplus ?? 0m) : 0m);
@@ -1467,7 +1467,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 var totalKm = orders.Sum(o => o.DistanceKm);
                 // Average consumption is total odometer distance over all litres, including litres
                 // from orders that had no distance. Example: 3000 km over 1000 L gives 3.0.
-                double totalFc = totalLiters > 0 && totalKm > 0 ? Math.Round((double)totalKm / totalLiters, 2) : 0.0;
+                double totalFc = totalLiters > 0 && totalKm > 0 ? Math.Round(totalKm / totalLiters, 2) : 0.0;
 
                 return Ok(new
                 {
@@ -1840,7 +1840,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 decimal fullMonthBudgetSurplus = selectedMonthTrend?.MonthlyBudgetSurplus ?? 0m;
                 decimal proRatedBudgetSurplus = daysInMonth > 0
-                    ? Math.Round((fullMonthBudgetSurplus / (decimal)daysInMonth) * (decimal)daysElapsed, 2)
+                    ? Math.Round((fullMonthBudgetSurplus / daysInMonth) * daysElapsed, 2)
                     : 0m;
 
                 decimal currentSurplus = selectedMonthTrend?.NetSurplus ?? 0m;

@@ -106,7 +106,7 @@ namespace Talnomex.Dashboard.Backend.Controllers {
                     // 3. Resolve fields
                     DateTime? offloadedDate = (request.OffloadedDate.HasValue && request.OffloadedDate.Value > DateTime.MinValue)
                         ? request.OffloadedDate.Value
-                        : (DateTime?)null;
+                        : null;
 
                     // Mass precedence: the explicit mass, then gross minus tare when positive,
                     // then the billed tonnage. Example: gross 50.2 and tare 16.0 give 34.2.

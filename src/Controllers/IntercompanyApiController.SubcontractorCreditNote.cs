@@ -35,7 +35,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     return NotFound(new { success = false, message = "Load reference '" + request.CorderNo + "' was not found in host system." });
 
                 int clientLoadConNo = Convert.ToInt32(loadCon.LOADCONNO);
-                string jwtSupplierCode = Convert.ToString((object?)(auth.jwtPayload as dynamic)?.supplier_code ?? "")?.Trim() ?? "";
+                string jwtSupplierCode = Convert.ToString((object?)auth.jwtPayload?.supplier_code ?? "")?.Trim() ?? "";
                 string loadGcSubCode = Convert.ToString((object?)loadCon.SUBCODE ?? "")?.Trim() ?? "";
                 string carrierSubCode = !string.IsNullOrWhiteSpace(jwtSupplierCode)
                     ? jwtSupplierCode

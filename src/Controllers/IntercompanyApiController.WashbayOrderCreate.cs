@@ -296,7 +296,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // Provision missing records in subcontractor portal's own tables
                 await VehicleProvisioningHelper.EnsureSubcontractorVehicleExistsAsync(
-                    conn, horseReg, fleetNo, subCode, null, debVehGroup > 0 ? (int?)debVehGroup : null);
+                    conn, horseReg, fleetNo, subCode, null, debVehGroup > 0 ? debVehGroup : null);
                 foreach (var tReg in inputTrailers)
                 {
                     await VehicleProvisioningHelper.EnsureSubcontractorTrailerExistsAsync(

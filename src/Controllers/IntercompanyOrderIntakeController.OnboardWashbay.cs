@@ -232,7 +232,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
 
                     bool alreadyExists = existingInvoice != null;
-                    int existingOrderNo = alreadyExists ? Convert.ToInt32((dynamic)existingInvoice!.ORDERNO) : 0;
+                    int existingOrderNo = alreadyExists ? Convert.ToInt32(existingInvoice!.ORDERNO) : 0;
                     string existingInvoiced = alreadyExists ? (Convert.ToString(existingInvoice!.CInvoiced ?? "N")?.Trim() ?? "N") : "N";
                     string existingSInvoiced = alreadyExists ? (Convert.ToString(existingInvoice!.SInvoiced ?? "N")?.Trim() ?? "N") : "N";
 

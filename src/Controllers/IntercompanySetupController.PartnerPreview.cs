@@ -327,7 +327,7 @@ public partial class IntercompanySetupController : ControllerBase
                             // 150-row limit.
                             if (depotsDict.TryGetValue(depotCode, out var existingObj))
                             {
-                                var existingDepot = (dynamic)existingObj;
+                                var existingDepot = existingObj;
                                 var products = (List<dynamic>)existingDepot.products;
 
                                 int fuelTypeId = Convert.ToInt32(r.fuelTypeId);

@@ -98,7 +98,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             // Keyed by truck registration. Each truck resolves to a pair (slot A, slot B); a slot
             // with no mapping is an empty string, not null.
             var truckTrailersLookup = truckTrailersList.GroupBy(t => (string)t.TruckRegNo)
-                .ToDictionary(g => (string)g.Key, g => {
+                .ToDictionary(g => g.Key, g => {
                     string tA = "";
                     string tB = "";
                     

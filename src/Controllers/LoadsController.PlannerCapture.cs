@@ -229,7 +229,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     // Fixed Rate (Straterate = Y) logic directly uses distance and price card kmsPrice
                     effectiveKms = (int)Math.Round(contractDistance);
-                    kmsTotal = Math.Round((decimal)effectiveKms * kmsPrice, 2);
+                    kmsTotal = Math.Round(effectiveKms * kmsPrice, 2);
                 }
                 else if (!isNonContract && kmsPrice > 0)
                 {
@@ -237,7 +237,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     if (currentKms > 0 && offloadKms > 0 && offloadKms > currentKms)
                     {
                         effectiveKms = offloadKms - currentKms;
-                        kmsTotal = Math.Round((decimal)effectiveKms * kmsPrice, 2);
+                        kmsTotal = Math.Round(effectiveKms * kmsPrice, 2);
                     }
                     else
                     {
@@ -543,12 +543,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     CommoditiesNo = request.CommoditiesNo != null && request.CommoditiesNo.Value > 0 ? request.CommoditiesNo.Value : ((!isNonContract && contract != null) ? Convert.ToInt32(((dynamic?)contract)?.COMMODITIESNO ?? 0) : 0),
                     LoadCityNo = request.LoadCityNo != null && request.LoadCityNo.Value > 0 ? request.LoadCityNo.Value : ((!isNonContract && contract != null) ? Convert.ToInt32(((dynamic?)contract)?.LOADCITYNO ?? 0) : 0),
                     LoadingNo = request.LoadingNo != null && request.LoadingNo.Value > 0 ? request.LoadingNo.Value : ((!isNonContract && contract != null) ? Convert.ToInt32(((dynamic?)contract)?.LOADINGNO ?? 0) : 0),
-                    LoadingNo2 = request.LoadingNo2 != null && request.LoadingNo2.Value > 0 ? request.LoadingNo2 : (int?)null,
-                    LoadingNo3 = request.LoadingNo3 != null && request.LoadingNo3.Value > 0 ? request.LoadingNo3 : (int?)null,
+                    LoadingNo2 = request.LoadingNo2 != null && request.LoadingNo2.Value > 0 ? request.LoadingNo2 : null,
+                    LoadingNo3 = request.LoadingNo3 != null && request.LoadingNo3.Value > 0 ? request.LoadingNo3 : null,
                     OffloadCityNo = request.OffloadCityNo != null && request.OffloadCityNo.Value > 0 ? request.OffloadCityNo.Value : ((!isNonContract && contract != null) ? Convert.ToInt32(((dynamic?)contract)?.OFFLOADCITYNO ?? 0) : 0),
                     OffloadingNo = request.OffloadingNo != null && request.OffloadingNo.Value > 0 ? request.OffloadingNo.Value : ((!isNonContract && contract != null) ? Convert.ToInt32(((dynamic?)contract)?.OFFLOADINGNO ?? 0) : 0),
-                    OffloadingNo2 = request.OffloadingNo2 != null && request.OffloadingNo2.Value > 0 ? request.OffloadingNo2 : (int?)null,
-                    OffloadingNo3 = request.OffloadingNo3 != null && request.OffloadingNo3.Value > 0 ? request.OffloadingNo3 : (int?)null,
+                    OffloadingNo2 = request.OffloadingNo2 != null && request.OffloadingNo2.Value > 0 ? request.OffloadingNo2 : null,
+                    OffloadingNo3 = request.OffloadingNo3 != null && request.OffloadingNo3.Value > 0 ? request.OffloadingNo3 : null,
                     InvRate = straterate,
                     InvLoading = invloading,
                     InvOffloading = invoffloading,

@@ -170,7 +170,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // An empty list would expand to "IN ()", which MySQL rejects, so each list falls
                 // back to a single placeholder that matches no real order or invoice. This keeps
                 // the OR valid when only one side has values.
-                auditParams.Add("Orders", orderNos.Count > 0 ? (object)orderNos : new System.Collections.Generic.List<int> { -1 });
+                auditParams.Add("Orders", orderNos.Count > 0 ? orderNos : new System.Collections.Generic.List<int> { -1 });
                 auditParams.Add("Invoices", invoiceNos.Count > 0 ? invoiceNos : new System.Collections.Generic.List<string> { "__NONE__" });
 
                 string auditQuery = @"

@@ -302,7 +302,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         AutoNo = Convert.ToInt32(p.AutoNo),
                         PaymentNo = p.PaymentNo?.ToString()?.Trim() ?? "",
-                        PaymentDate = p.PaymentDate != null ? Convert.ToDateTime(p.PaymentDate) : (DateTime?)null,
+                        PaymentDate = p.PaymentDate != null ? Convert.ToDateTime(p.PaymentDate) : null,
                         Amount = Math.Abs(Convert.ToDecimal(p.Amount ?? 0)),
                         Reference = p.Reference?.ToString()?.Trim() ?? "",
                         PaymentType = isClientView ? "Debtors Receipt" : "Creditors Remittance"
@@ -369,7 +369,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 var item = new LoadReconciliationItemDto
                 {
                     LoadConNo = (int)Convert.ToInt32(load.LoadConNo),
-                    LoadDate = load.LoadDate != null ? Convert.ToDateTime(load.LoadDate) : (DateTime?)null,
+                    LoadDate = load.LoadDate != null ? Convert.ToDateTime(load.LoadDate) : null,
                     EntityCode = load.EntityCode?.ToString()?.Trim() ?? "",
                     EntityName = load.EntityName?.ToString()?.Trim() ?? "",
                     RegNo = load.RegNo?.ToString()?.Trim() ?? "",
@@ -383,7 +383,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     LoadVatAmount = Convert.ToDecimal(load.LoadVatAmount ?? 0),
                     LoadAmountIncl = Convert.ToDecimal(load.LoadAmountIncl ?? 0),
                     InvoiceNo = load.InvoiceNo?.ToString()?.Trim() ?? "",
-                    InvoiceDate = load.InvoiceDate != null ? Convert.ToDateTime(load.InvoiceDate) : (DateTime?)null,
+                    InvoiceDate = load.InvoiceDate != null ? Convert.ToDateTime(load.InvoiceDate) : null,
                     InvoiceAmountExcl = Convert.ToDecimal(load.InvoiceAmountExcl ?? 0),
                     InvoiceVatAmount = Convert.ToDecimal(load.InvoiceVatAmount ?? 0),
                     InvoiceAmountIncl = Convert.ToDecimal(load.InvoiceAmountIncl ?? 0)

@@ -261,7 +261,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             EntityType = r.EntityType as string ?? "",
                             EntityCode = r.EntityCode as string ?? "",
                             InvoiceNo = invNo,
-                            PaymentDate = r.InvoiceSalesSettDate == null ? (DateTime?)null : Convert.ToDateTime(r.InvoiceSalesSettDate),
+                            PaymentDate = r.InvoiceSalesSettDate == null ? null : Convert.ToDateTime(r.InvoiceSalesSettDate),
                             Amount = r.PaymentAmount == null ? 0m : Convert.ToDecimal(r.PaymentAmount),
                             TotalSalesAmount = r.TotalSalesAmount == null ? 0m : Convert.ToDecimal(r.TotalSalesAmount)
                         });
@@ -278,7 +278,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 foreach (var row in rawLoads)
                 {
                     string loadConNo = Convert.ToString(row.LoadConNo) ?? "";
-                    DateTime? loadDate = row.LoadDate == null ? (DateTime?)null : Convert.ToDateTime(row.LoadDate);
+                    DateTime? loadDate = row.LoadDate == null ? null : Convert.ToDateTime(row.LoadDate);
                     string orderNo = row.OrderNo as string ?? "";
                     string compCode = row.CompCode as string ?? "";
                     string compName = row.CompName as string ?? compCode;
@@ -406,7 +406,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 {
                     int autoNo = r.AutoNo == null ? 0 : Convert.ToInt32(r.AutoNo);
                     string conNum = r.ConNumber as string ?? "";
-                    DateTime? cnDate = r.CnDate == null ? (DateTime?)null : Convert.ToDateTime(r.CnDate);
+                    DateTime? cnDate = r.CnDate == null ? null : Convert.ToDateTime(r.CnDate);
                     string compCode = r.DebCode as string ?? "";
                     string subCrNum = r.SubCrNumber as string ?? "";
                     string invNo = r.OriginalInvoiceNo as string ?? "";
@@ -459,7 +459,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     int autoNo = r.AutoNo == null ? 0 : Convert.ToInt32(r.AutoNo);
                     string clCode = r.ClientCode as string ?? "";
                     string receipt = r.ReceiptReferenceNo as string ?? "";
-                    DateTime? payDate = r.PaymentDate == null ? (DateTime?)null : Convert.ToDateTime(r.PaymentDate);
+                    DateTime? payDate = r.PaymentDate == null ? null : Convert.ToDateTime(r.PaymentDate);
                     decimal amt = r.Amount == null ? 0m : Convert.ToDecimal(r.Amount);
 
                     if (lowSearch != null)
@@ -605,7 +605,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             {
                 int id = row.IntID == null ? 0 : Convert.ToInt32(row.IntID);
                 string txNo = row.TransactionNo as string ?? "";
-                DateTime? txDate = row.TransactionDate == null ? (DateTime?)null : Convert.ToDateTime(row.TransactionDate);
+                DateTime? txDate = row.TransactionDate == null ? null : Convert.ToDateTime(row.TransactionDate);
                 string fleetCode = row.FleetCode as string ?? "";
                 string fleetNumber = row.FleetNumber as string ?? fleetCode;
                 string vehReg = row.VehicleReg as string ?? "";
@@ -733,7 +733,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             foreach (var r in creditsRaw)
             {
                 int intId = r.IntID == null ? 0 : Convert.ToInt32(r.IntID);
-                DateTime? cnDate = r.DeliveryDate == null ? (DateTime?)null : Convert.ToDateTime(r.DeliveryDate);
+                DateTime? cnDate = r.DeliveryDate == null ? null : Convert.ToDateTime(r.DeliveryDate);
                 string dNoteNo = r.DebitNoteNo as string ?? "";
                 string depotCode = r.DepotCode as string ?? "";
                 string invNo = r.OriginalInvoiceNo as string ?? "";
@@ -773,7 +773,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             {
                 string depotCode = r.DepotCode as string ?? "";
                 string refNo = r.ReferenceNo as string ?? "";
-                DateTime? payDate = r.Date == null ? (DateTime?)null : Convert.ToDateTime(r.Date);
+                DateTime? payDate = r.Date == null ? null : Convert.ToDateTime(r.Date);
                 decimal amt = r.Amount == null ? 0m : Convert.ToDecimal(r.Amount);
 
                 if (lowSearch != null)

@@ -237,7 +237,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         ToDateUtilization = toDateUtilization,
                         Status = status,
                         AddedBy = Convert.ToString(b.AddedBy ?? "") ?? string.Empty,
-                        DateAdded = b.DateAdded != null ? Convert.ToDateTime(b.DateAdded) : (DateTime?)null
+                        DateAdded = b.DateAdded != null ? Convert.ToDateTime(b.DateAdded) : null
                     });
                 }
 

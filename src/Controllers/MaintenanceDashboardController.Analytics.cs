@@ -201,7 +201,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // Cost per kilometre divides each section's cost by the fleet-wide kilometre
                     // total. For example, 12,000 over 48,000 km gives 0.25. When the total is 0
                     // the result is 0.0, so no division by zero happens.
-                    double costPerKilo = totalKilometers > 0 ? (double)(cost / (decimal)totalKilometers) : 0.0;
+                    double costPerKilo = totalKilometers > 0 ? (double)(cost / totalKilometers) : 0.0;
 
                     return new
                     {

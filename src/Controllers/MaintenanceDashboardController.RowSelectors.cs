@@ -45,9 +45,9 @@ public partial class MaintenanceDashboardController : ControllerBase
             int year = p.Item1;
             int month = p.Item2;
             // A month missing from a dictionary counts as zero cost, distance or hours.
-            dynamic cost = costDict.TryGetValue(p, out var costValue) ? costValue : (object)0m;
-            dynamic km = kmDict.TryGetValue(p, out var kmValue) ? kmValue : (object)0d;
-            dynamic hours = hoursDict.TryGetValue(p, out var hoursValue) ? hoursValue : (object)0d;
+            dynamic cost = costDict.TryGetValue(p, out var costValue) ? costValue : 0m;
+            dynamic km = kmDict.TryGetValue(p, out var kmValue) ? kmValue : 0d;
+            dynamic hours = hoursDict.TryGetValue(p, out var hoursValue) ? hoursValue : 0d;
             // Months with no distance report 0 cost per km instead of dividing by zero.
             double costPerKm = km > 0 ? (double)(cost / (decimal)km) : 0d;
             int daysInMonth = DateTime.DaysInMonth(year, month);

@@ -260,7 +260,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         string label = $"{monthNames[my.Month - 1]} {my.Year}";
                         
                         object curKm = kmDict.ContainsKey(my) ? kmDict[my] : 0.0;
-                        object curCost = costDict.ContainsKey(my) ? costDict[my] : (object)Convert.ToDecimal(0);
+                        object curCost = costDict.ContainsKey(my) ? costDict[my] : Convert.ToDecimal(0);
 
                         return new
                         {
@@ -283,8 +283,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         return new
                         {
                             VehicleType = row.ContainsKey("VehicleType") ? row["VehicleType"] : "Unknown",
-                            TotalCost = row.ContainsKey("TotalCost") ? row["TotalCost"] : (object)0m,
-                            JobCount = row.ContainsKey("JobCount") ? row["JobCount"] : (object)0
+                            TotalCost = row.ContainsKey("TotalCost") ? row["TotalCost"] : 0m,
+                            JobCount = row.ContainsKey("JobCount") ? row["JobCount"] : 0
                         };
                     }).ToList();
 

@@ -171,7 +171,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         else if (incident == "Y" && accident == "N" && ncr == "Y") { aiType = 3; aiTypeName = "INCIDENT / NCR"; }
                         else if (incident == "N" && accident == "Y" && ncr == "Y") { aiType = 4; aiTypeName = "ACCIDENT / NCR"; }
 
-                        int? causeCode = x.CauseCode != null ? Convert.ToInt32(x.CauseCode) : (int?)null;
+                        int? causeCode = x.CauseCode != null ? Convert.ToInt32(x.CauseCode) : null;
                         string causeName = x.CauseName?.ToString() ?? "UNSPECIFIED CAUSE";
 
                         decimal cost = 0;
@@ -185,7 +185,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             CauseCode = causeCode,
                             CauseName = causeName,
                             NcrNo = ncrNo,
-                            AiDate = x.AiDate != null ? Convert.ToDateTime(x.AiDate) : (DateTime?)null,
+                            AiDate = x.AiDate != null ? Convert.ToDateTime(x.AiDate) : null,
                             AiType = aiType,
                             AiTypeName = aiTypeName,
                             DebCode = x.DebCode?.ToString(),

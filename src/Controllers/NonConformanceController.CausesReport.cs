@@ -188,7 +188,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                         // A missing cause stays null in the detail item but becomes code 0 in the
                         // summary and cause counts.
-                        int? causeCode = r.CauseCode != null ? Convert.ToInt32(r.CauseCode) : (int?)null;
+                        int? causeCode = r.CauseCode != null ? Convert.ToInt32(r.CauseCode) : null;
                         string causeName = r.CauseName?.ToString() ?? "UNSPECIFIED CAUSE";
                         string subC = r.SubCode?.ToString() ?? "";
                         string subN = r.SubName?.ToString();

@@ -321,8 +321,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // files with 3 closed and cost 1000 give OpenCount 1, AvgCostPerAi 250.00
                         // and ResolutionRatePct 75.0.
                         s.OpenCount = s.AiCount - s.CoCount;
-                        s.AvgCostPerAi = s.AiCount > 0 ? Math.Round(s.Cost / (decimal)s.AiCount, 2) : 0m;
-                        s.ResolutionRatePct = s.AiCount > 0 ? Math.Round((decimal)s.CoCount / (decimal)s.AiCount * 100m, 1) : 0m;
+                        s.AvgCostPerAi = s.AiCount > 0 ? Math.Round(s.Cost / s.AiCount, 2) : 0m;
+                        s.ResolutionRatePct = s.AiCount > 0 ? Math.Round(s.CoCount / (decimal)s.AiCount * 100m, 1) : 0m;
                     }
 
                     // Distinct unique file report lists for UI Grid (prevents duplicates)
@@ -356,8 +356,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                     // Rounded to one decimal place; with no records the rate and average are 0
                     // rather than dividing by zero.
-                    decimal resolutionPct = totalRecords > 0 ? Math.Round((decimal)totalClosed / (decimal)totalRecords * 100m, 1) : 0m;
-                    decimal avgCostPerRecord = totalRecords > 0 ? Math.Round(totalCost / (decimal)totalRecords, 2) : 0m;
+                    decimal resolutionPct = totalRecords > 0 ? Math.Round(totalClosed / (decimal)totalRecords * 100m, 1) : 0m;
+                    decimal avgCostPerRecord = totalRecords > 0 ? Math.Round(totalCost / totalRecords, 2) : 0m;
 
                     // Query main Company Info block for the print layout header
                     var company = await connection.QueryFirstOrDefaultAsync<dynamic>(@"

@@ -186,7 +186,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                     // AiDate is MAX over the group, so this is the most recent entry for that
                     // combination as of dAsOf.
-                    DateTime? date = row.AiDate != null ? Convert.ToDateTime(row.AiDate) : (DateTime?)null;
+                    DateTime? date = row.AiDate != null ? Convert.ToDateTime(row.AiDate) : null;
                     int days = 0;
                     if (date != null)
                     {

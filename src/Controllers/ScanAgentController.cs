@@ -929,7 +929,7 @@ public class ScanAgentController : ControllerBase
                 catch { /* Ignore if column missing */ }
 
                 var expiryDate = (defaultExpDays.HasValue && defaultExpDays.Value > 0)
-                    ? (DateTime?)DateTime.Today.AddDays(defaultExpDays.Value)
+                    ? DateTime.Today.AddDays(defaultExpDays.Value)
                     : (DateTime?)null;
 
                 effectiveSliNumber = await conn.ExecuteScalarAsync<int>(@"

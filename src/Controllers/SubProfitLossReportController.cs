@@ -369,7 +369,7 @@ public class SubProfitLossReportController : ControllerBase
                     return new ClientProfitLossRowDto
                     {
                         DebCode = g.Key,
-                        ClientName = (string)(first.ClientName ?? (string?)g.Key),
+                        ClientName = (string)(first.ClientName ?? g.Key),
                         ContractCount = g.Select(l => (int)(l.ContractNo ?? 0)).Distinct().Count(),
                         TotalLoads = g.Count(),
                         CustomerTons = cgTons,
@@ -398,7 +398,7 @@ public class SubProfitLossReportController : ControllerBase
                     return new SubcontractorProfitLossRowDto
                     {
                         SubCode = g.Key,
-                        SubName = (string)(first.SubName ?? (string?)g.Key),
+                        SubName = (string)(first.SubName ?? g.Key),
                         ContractCount = g.Select(l => (int)(l.ContractNo ?? 0)).Distinct().Count(),
                         TotalLoads = g.Count(),
                         CustomerTons = cgCustTons,

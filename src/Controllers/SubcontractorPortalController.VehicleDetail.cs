@@ -202,8 +202,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 loadsData.Add(new
                 {
                     loadconNo = row.LoadconNo,
-                    loadedDate = row.LoadedDate == null ? (string?)null : ((DateTime)row.LoadedDate).ToString("yyyy-MM-dd"),
-                    offloadedDate = row.OffloadedDate == null ? (string?)null : ((DateTime)row.OffloadedDate).ToString("yyyy-MM-dd"),
+                    loadedDate = row.LoadedDate == null ? null : ((DateTime)row.LoadedDate).ToString("yyyy-MM-dd"),
+                    offloadedDate = row.OffloadedDate == null ? null : ((DateTime)row.OffloadedDate).ToString("yyyy-MM-dd"),
                     driverName = Convert.ToString(row.Driver ?? "-"),
                     contractNo = row.ContractNo,
                     contractName = (string)(row.ContractName ?? ""),
@@ -266,7 +266,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     double liters = Convert.ToDouble(row.Liters ?? 0);
                     if (liters > 0)
                     {
-                        kmPerL = Math.Round((double)diffKm / liters, 2);
+                        kmPerL = Math.Round(diffKm / liters, 2);
                     }
                 }
 
@@ -292,8 +292,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 dieselData.Add(new
                 {
                     orderNo = row.OrderNo,
-                    orderDate = row.OrderDate == null ? (string?)null : ((DateTime)row.OrderDate).ToString("yyyy-MM-dd"),
-                    invoiceDate = row.InvoiceDate == null ? (string?)null : ((DateTime)row.InvoiceDate).ToString("yyyy-MM-dd"),
+                    orderDate = row.OrderDate == null ? null : ((DateTime)row.OrderDate).ToString("yyyy-MM-dd"),
+                    invoiceDate = row.InvoiceDate == null ? null : ((DateTime)row.InvoiceDate).ToString("yyyy-MM-dd"),
                     liters = rowLiters,
                     price = Convert.ToDecimal(row.Price ?? 0),
                     totalAmount = rowCost,
@@ -354,7 +354,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 washbayData.Add(new
                 {
                     orderNo = row.OrderNo,
-                    orderDate = row.OrderDate == null ? (string?)null : ((DateTime)row.OrderDate).ToString("yyyy-MM-dd"),
+                    orderDate = row.OrderDate == null ? null : ((DateTime)row.OrderDate).ToString("yyyy-MM-dd"),
                     depotName = Convert.ToString(row.DepotName ?? "Depot"),
                     washType = Convert.ToString(row.WashType ?? "Wash / Service"),
                     docket = Convert.ToString(row.Docket ?? ""),

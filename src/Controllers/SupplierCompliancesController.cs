@@ -67,7 +67,7 @@ public class SupplierCompliancesController : ControllerBase
             Compulsary = req.Compulsary == "Y" ? "Y" : "N",
             ExpRequired = req.ExpRequired == "Y" ? "Y" : "N",
             SupervisorAccess = req.SupervisorAccess == "Y" ? "Y" : "N",
-            DefaultExpiry = req.DefaultExpiry > 0 ? req.DefaultExpiry : (int?)null
+            DefaultExpiry = req.DefaultExpiry > 0 ? req.DefaultExpiry : null
         });
 
         await _auditService.LogAsync(
@@ -122,7 +122,7 @@ public class SupplierCompliancesController : ControllerBase
             Compulsary = req.Compulsary == "Y" ? "Y" : "N",
             ExpRequired = req.ExpRequired == "Y" ? "Y" : "N",
             SupervisorAccess = req.SupervisorAccess == "Y" ? "Y" : "N",
-            DefaultExpiry = req.DefaultExpiry > 0 ? req.DefaultExpiry : (int?)null
+            DefaultExpiry = req.DefaultExpiry > 0 ? req.DefaultExpiry : null
         });
 
         await _auditService.LogAsync(

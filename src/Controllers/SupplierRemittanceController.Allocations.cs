@@ -562,7 +562,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 SubName = subName,
                 SubTypes = subTypes,
                 SubTypeName = ResolveSubTypeName(subTypes),
-                RemittanceNo = effectiveRemitNo > 0 ? effectiveRemitNo : (int?)null,
+                RemittanceNo = effectiveRemitNo > 0 ? effectiveRemitNo : null,
                 DueDate = effectiveDueDate,
                 Status = status,
                 IsLocked = isLocked,

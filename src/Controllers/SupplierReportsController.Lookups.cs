@@ -61,8 +61,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         {
                             Period = periodNum,
                             Label = FormatPeriodLabel(periodNum),
-                            MinDate = p.MinDate != null ? Convert.ToDateTime(p.MinDate) : (DateTime?)null,
-                            MaxDate = p.MaxDate != null ? Convert.ToDateTime(p.MaxDate) : (DateTime?)null,
+                            MinDate = p.MinDate != null ? Convert.ToDateTime(p.MinDate) : null,
+                            MaxDate = p.MaxDate != null ? Convert.ToDateTime(p.MaxDate) : null,
                             TransactionCount = Convert.ToInt32(p.TransactionCount)
                         });
                     }
@@ -122,7 +122,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             SubTypes = Convert.ToInt32(s.SubTypes ?? 0),
                             Suspended = Convert.ToString(s.Suspended) ?? "N",
                             CreditLimit = Convert.ToDecimal(s.CreditLimit ?? 0),
-                            GroupNo = s.GroupNo == null ? (int?)null : Convert.ToInt32(s.GroupNo),
+                            GroupNo = s.GroupNo == null ? null : Convert.ToInt32(s.GroupNo),
                             GroupName = Convert.ToString(s.GroupName)
                         };
 

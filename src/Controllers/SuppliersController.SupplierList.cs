@@ -382,7 +382,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                         continue;
                                     }
 
-                                    if (string.Equals(group.EXPREQUIRED as string, "Y", StringComparison.OrdinalIgnoreCase))
+                                    if (string.Equals(group.EXPREQUIRED, "Y", StringComparison.OrdinalIgnoreCase))
                                     {
                                         DateTime? dvalue = (DateTime?)latestDocForGroup.EXPIRYDATE;
                                         // When expiry is needed but the newest record has no

@@ -183,7 +183,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             }
 
             TimeSpan ts = DateTime.Now - queryDate;
-            DateTime? endDate = ts.TotalDays > 6 ? (DateTime?)DateTime.Now.AddDays(1) : null;
+            DateTime? endDate = ts.TotalDays > 6 ? DateTime.Now.AddDays(1) : null;
 
             apiDetails = await _tfnService.GetTransactionsWithUtilisedOrdersDetailsAsync(environment, username, password, customerNumber, queryDate, endDate);
             rawJson = apiDetails.rawJson;

@@ -89,7 +89,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 IMPORTTYPEREC = (int)Convert.ToInt32(item.ImportTypeRec),
                 LoadconsField = (string?)Convert.ToString(item.LoadconsField),
                 FieldType = (string?)Convert.ToString(item.FieldType) ?? "",
-                ExcelColumn = (string?)ColNoToExcelColumn((int)Convert.ToInt32(item.ColNo)), // แปลง Col No เป็น Excel Column (A, B, C...)
+                ExcelColumn = ColNoToExcelColumn((int)Convert.ToInt32(item.ColNo)), // แปลง Col No เป็น Excel Column (A, B, C...)
                 ExcelHeader = (string?)Convert.ToString(item.ExcelHeader)
             }).ToList();
 

@@ -365,7 +365,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     var output = await connection.QueryAsync("SHOW COLUMNS FROM loadcons;");
                     // The SHOW COLUMNS path sorts after upper-casing, because its output order
                     // follows the table definition rather than the name.
-                    distinctFields = output.Select(c => ((string)((dynamic)c).Field).ToUpper()).Distinct().OrderBy(f => f).ToList();
+                    distinctFields = output.Select(c => ((string)c.Field).ToUpper()).Distinct().OrderBy(f => f).ToList();
                 }
 
                 return Ok(distinctFields);

@@ -26,7 +26,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
             string name       = request.Name.Trim();
             // A missing, zero or negative ParentNo all become null, so "no parent" is always null
             // in the SQL below and never 0 or a negative number.
-            int? parentNo     = (request.ParentNo.HasValue && request.ParentNo.Value > 0) ? request.ParentNo.Value : (int?)null;
+            int? parentNo     = (request.ParentNo.HasValue && request.ParentNo.Value > 0) ? request.ParentNo.Value : null;
             // Type matching ignores case and surrounding spaces; both singular and plural route
             // spellings map to the same branch.
             string normalized = (type ?? "").Trim().ToLowerInvariant();

@@ -122,11 +122,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 }
                 else
                 {
-                    creditExcl = (decimal)(request.CreditAmountExcl ?? 0);
+                    creditExcl = request.CreditAmountExcl ?? 0;
                     creditVat = invoiceHasNoVat ? 0.00m : (request.CreditVat ?? Math.Round(creditExcl * (effectiveVatPerc / 100.0m), 2));
                     // A caller-supplied CreditTotal is taken as is and is not checked against
                     // CreditAmountExcl plus CreditVat.
-                    creditTotal = (decimal)(request.CreditTotal ?? (creditExcl + creditVat));
+                    creditTotal = request.CreditTotal ?? (creditExcl + creditVat);
                 }
 
                 // Validation: Prevent zero-credits
@@ -348,7 +348,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     await conn.ExecuteAsync(updateAuditTransSql, new {
                         CreditTotal = creditTotal,
                         FullPaid = fullPaidFlag,
-                        InvoiceNo = (string)request.InvoiceNo.Trim()
+                        InvoiceNo = request.InvoiceNo.Trim()
                     }, tran);
                 }
                 catch { }

@@ -370,7 +370,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         subtotal = subtotal,
                         vat = vat,
                         total = total,
-                        supplierInvNo = hasSupplierInv ? suppInvNo : (string?)null
+                        supplierInvNo = hasSupplierInv ? suppInvNo : null
                     });
                 }
 

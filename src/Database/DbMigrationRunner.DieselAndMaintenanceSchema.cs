@@ -204,7 +204,7 @@ Map: {GoogleMapsLink}",
              QR: "N", Order: 130),
 
             // 14. Custom User Template
-            (Code: "CUSTOM", Name: "Custom Template", Group: "CUSTOM", Col: (string?)null,
+            (Code: "CUSTOM", Name: "Custom Template", Group: "CUSTOM", Col: null,
              Body: @"Account : {Account}
 Customer : {Customer}
 Diesel Order : {ExternalOrderNo}

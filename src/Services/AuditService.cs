@@ -86,8 +86,8 @@ namespace Talnomex.Dashboard.Backend.Services
                     var ipAddress = httpContext?.Items["ClientIpAddress"]?.ToString() ?? httpContext?.Connection?.RemoteIpAddress?.ToString();
 
                     // 5. Serialize pre/post values safely
-                    string? preJson = preChangeValues == null ? (string?)null : (preChangeValues as string ?? System.Text.Json.JsonSerializer.Serialize(preChangeValues));
-                    string? postJson = postChangeValues == null ? (string?)null : (postChangeValues as string ?? System.Text.Json.JsonSerializer.Serialize(postChangeValues));
+                    string? preJson = preChangeValues == null ? null : (preChangeValues as string ?? System.Text.Json.JsonSerializer.Serialize(preChangeValues));
+                    string? postJson = postChangeValues == null ? null : (postChangeValues as string ?? System.Text.Json.JsonSerializer.Serialize(postChangeValues));
 
                     // 6. Mask/Redact sensitive keys to avoid exposing passwords, API keys, etc.
                     string redactedPreJson = RedactSensitiveJson(preJson);

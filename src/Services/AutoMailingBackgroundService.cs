@@ -274,7 +274,7 @@ public class AutoMailingBackgroundService : BackgroundService
                                     new { UserCode = userCode, ReportId = reportId, Company = company });
 
                                 failuresToday = Convert.ToInt32(logInfo?.FailCount ?? 0);
-                                DateTime? lastAttempt = logInfo?.LastAttempt != null ? Convert.ToDateTime(logInfo.LastAttempt) : (DateTime?)null;
+                                DateTime? lastAttempt = logInfo?.LastAttempt != null ? Convert.ToDateTime(logInfo.LastAttempt) : null;
 
                                 // Only one or two earlier failures inside the last 15 minutes
                                 // cause a skip. With no failures, or three or more, the schedule

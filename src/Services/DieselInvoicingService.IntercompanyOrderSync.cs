@@ -491,7 +491,7 @@ namespace Talnomex.Dashboard.Backend.Services
                                     decimal peerDepotPrice = ro.TryGetProperty("depotPrice", out var dpEl) ? dpEl.GetDecimal() : 0m;
                                     decimal peerInvoiceAmount = ro.TryGetProperty("invoiceAmount", out var iaEl) ? iaEl.GetDecimal() : 0m;
                                     decimal peerOrderAmount = ro.TryGetProperty("orderAmount", out var oaEl) ? oaEl.GetDecimal() : 0m;
-                                    int? peerOdoReading = ro.TryGetProperty("odoReading", out var odEl) && odEl.ValueKind == System.Text.Json.JsonValueKind.Number ? odEl.GetInt32() : (int?)null;
+                                    int? peerOdoReading = ro.TryGetProperty("odoReading", out var odEl) && odEl.ValueKind == System.Text.Json.JsonValueKind.Number ? odEl.GetInt32() : null;
                                     string peerKwsOrder = ro.TryGetProperty("kwsOrder", out var kwsEl) ? kwsEl.GetString() : "";
                                     string peerDriverNumber = ro.TryGetProperty("driverNumber", out var drvEl) ? drvEl.GetString() : "";
                                     string peerTelegramSlipPath = ro.TryGetProperty("telegramSlipPath", out var tsEl) ? tsEl.GetString() : "";

@@ -49,7 +49,7 @@ namespace Talnomex.Dashboard.Backend.Services
                                 ScanType = r.SCANTYPE != null ? Convert.ToInt32(r.SCANTYPE) : entityType,
                                 EntityKey = Convert.ToString(r.LOADCONNO),
                                 FileDisplayName = Convert.ToString(r.FILEDISPLAYNAME ?? string.Format("Load_{0}.pdf", r.LOADCONNO)),
-                                ScanDate = r.SCANDATE != null ? Convert.ToDateTime(r.SCANDATE) : (DateTime?)null,
+                                ScanDate = r.SCANDATE != null ? Convert.ToDateTime(r.SCANDATE) : null,
                                 FileSize = r.FileSize != null ? Convert.ToInt64(r.FileSize) : 0L
                             });
                         }
@@ -68,7 +68,7 @@ namespace Talnomex.Dashboard.Backend.Services
                             ScanType = r.SCANTYPE != null ? Convert.ToInt32(r.SCANTYPE) : entityType,
                             EntityKey = Convert.ToString(r.EMPCODE),
                             FileDisplayName = Convert.ToString(r.FILEDISPLAYNAME ?? string.Format("Driver_{0}.pdf", r.EMPCODE)),
-                            ScanDate = r.SCANDATE != null ? Convert.ToDateTime(r.SCANDATE) : (DateTime?)null,
+                            ScanDate = r.SCANDATE != null ? Convert.ToDateTime(r.SCANDATE) : null,
                             FileSize = r.FileSize != null ? Convert.ToInt64(r.FileSize) : 0L
                         });
                     }
@@ -84,7 +84,7 @@ namespace Talnomex.Dashboard.Backend.Services
                             ScanType = r.SCANTYPE != null ? Convert.ToInt32(r.SCANTYPE) : entityType,
                             EntityKey = Convert.ToString(r.SUBCODE),
                             FileDisplayName = Convert.ToString(r.FILEDISPLAYNAME ?? string.Format("Sub_{0}.pdf", r.SUBCODE)),
-                            ScanDate = r.SCANDATE != null ? Convert.ToDateTime(r.SCANDATE) : (DateTime?)null,
+                            ScanDate = r.SCANDATE != null ? Convert.ToDateTime(r.SCANDATE) : null,
                             FileSize = r.FileSize != null ? Convert.ToInt64(r.FileSize) : 0L
                         });
                     }
@@ -100,7 +100,7 @@ namespace Talnomex.Dashboard.Backend.Services
                             ScanType = r.SCANTYPE != null ? Convert.ToInt32(r.SCANTYPE) : entityType,
                             EntityKey = Convert.ToString(r.REGNO),
                             FileDisplayName = Convert.ToString(r.FILEDISPLAYNAME ?? string.Format("Veh_{0}.pdf", r.REGNO)),
-                            ScanDate = r.SCANDATE != null ? Convert.ToDateTime(r.SCANDATE) : (DateTime?)null,
+                            ScanDate = r.SCANDATE != null ? Convert.ToDateTime(r.SCANDATE) : null,
                             FileSize = r.FileSize != null ? Convert.ToInt64(r.FileSize) : 0L
                         });
                     }

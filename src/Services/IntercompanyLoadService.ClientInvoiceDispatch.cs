@@ -208,7 +208,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     FleetNo = Convert.ToString(localLoad.FLEETNO ?? "") ?? "",
                     InvoicePdfBase64 = invoicePdfBytes != null
                         ? Convert.ToBase64String(invoicePdfBytes)
-                        : (string?)null,
+                        : null,
                     InvoicePdfFileName = invoiceNo.Trim() + "_TaxInvoice.pdf",
                     Documents = attachedDocuments
                 };

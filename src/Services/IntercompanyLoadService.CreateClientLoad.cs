@@ -142,7 +142,7 @@ namespace Talnomex.Dashboard.Backend.Services
                         TrailerA = request.TrailerA?.Trim() ?? "",
                         TrailerB = request.TrailerB?.Trim() ?? "",
                         LoadedDate = request.LoadedDate > DateTime.MinValue ? request.LoadedDate.Date : DateTime.Today,
-                        OffloadedDate = request.OffloadedDate > DateTime.MinValue ? request.OffloadedDate : (DateTime?)null,
+                        OffloadedDate = request.OffloadedDate > DateTime.MinValue ? request.OffloadedDate : null,
                         LoadWaybill = request.LoadWaybill?.Trim() ?? "",
                         OffloadWaybill = request.OffloadWaybill?.Trim() ?? "",
                         DocketNo = request.DocketNo?.Trim() ?? "",
@@ -324,7 +324,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 decimal sinvVat = Math.Round(sinvSubt * (vatPerc / 100m), 2);
                 decimal sinvTotal = sinvSubt + sinvVat;
 
-                DateTime? offloadedDate = request.OffloadedDate > DateTime.MinValue ? request.OffloadedDate : (DateTime?)null;
+                DateTime? offloadedDate = request.OffloadedDate > DateTime.MinValue ? request.OffloadedDate : null;
                 // Both the loaded and the offloaded flags depend only on whether an offload date
                 // is given. A load with only a loaded date is stored with LOADED = 'N'.
                 string isClientLoaded = request.OffloadedDate > DateTime.MinValue ? "Y" : "N";

@@ -39,8 +39,8 @@ namespace Talnomex.Dashboard.Backend.Services
             {
                 StockCode = stockRow?.STOCKCODE?.ToString() ?? "",
                 StockDesc = stockRow?.STOCKDESC?.ToString() ?? "",
-                Category = (stockRow?.CATEGORY != null) ? Convert.ToInt32(stockRow.CATEGORY) : (int?)null,
-                SystemType = (stockRow?.SYSTEMTYPE != null) ? Convert.ToInt32(stockRow.SYSTEMTYPE) : (int?)null,
+                Category = (stockRow?.CATEGORY != null) ? Convert.ToInt32(stockRow.CATEGORY) : null,
+                SystemType = (stockRow?.SYSTEMTYPE != null) ? Convert.ToInt32(stockRow.SYSTEMTYPE) : null,
                 GlCode = stockRow?.GLCODE?.ToString(),
                 ServiceItem = (stockRow?.SERVICEITEM)?.ToString()?.Equals("Y", StringComparison.OrdinalIgnoreCase) == true,
                 Suspended = stockRow?.SUSPENDED?.ToString()?.Equals("Y", StringComparison.OrdinalIgnoreCase) == true,
@@ -148,7 +148,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 // serials at the same site and warehouse, e.g. STOCKQTY 5 with 4 serials is out of
                 // sync. Non-serialized items always pass. Comparison is exact, so a fractional
                 // quantity such as 5.5 can never match.
-                bool isSynced = !isSerialized || ((decimal)stockQ == (decimal)activeSerialsCount);
+                bool isSynced = !isSerialized || (stockQ == activeSerialsCount);
                 if (!isSynced) allChecksValid = false;
 
                 // Fetch preferred supplier, otherwise any supplier of the site
@@ -166,7 +166,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     SiteName = siteName,
                     Warehouse = wh,
                     WarehouseName = whName,
-                    Location = bRow.LOCATION != null ? Convert.ToInt32(bRow.LOCATION) : (int?)null,
+                    Location = bRow.LOCATION != null ? Convert.ToInt32(bRow.LOCATION) : null,
                     StockQty = stockQ,
                     MinLevel = Convert.ToDecimal(bRow.MINLEVEL),
                     MaxLevel = Convert.ToDecimal(bRow.MAXLEVEL),
@@ -174,8 +174,8 @@ namespace Talnomex.Dashboard.Backend.Services
                     JobCardQty = jobQ,
                     RequestQty = reqQ,
                     AvailableQty = availQ,
-                    PreferredSupplierId = prefCost != null ? Convert.ToInt32(prefCost.SUPPLIER_ID) : (int?)null,
-                    PreferredSupplierCost = prefCost != null ? Convert.ToDecimal(prefCost.PURCHASE_COST) : (decimal?)null,
+                    PreferredSupplierId = prefCost != null ? Convert.ToInt32(prefCost.SUPPLIER_ID) : null,
+                    PreferredSupplierCost = prefCost != null ? Convert.ToDecimal(prefCost.PURCHASE_COST) : null,
                     ActiveSerialsCount = activeSerialsCount,
                     IsSerialSyncValid = isSynced,
                     AvailableSerialNumbers = serials

@@ -548,7 +548,7 @@ namespace Talnomex.Dashboard.Backend.Services
                   AND (CINVOICED != 'Y' OR CINVOICED IS NULL)
                 ORDER BY LOADEDDATE DESC, LOADCONNO DESC LIMIT 1;", new { RegNo = truckReg });
 
-            int? targetLoadconNo = activeLoad != null ? Convert.ToInt32(activeLoad.LOADCONNO) : (int?)null;
+            int? targetLoadconNo = activeLoad != null ? Convert.ToInt32(activeLoad.LOADCONNO) : null;
 
             var aiDriverEnabled2 = await _geminiService.IsAiFeatureEnabledAsync(db, AiIngestionFeature.LoadsFromDriver);
             if (!aiDriverEnabled2)

@@ -139,7 +139,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 creatorName = creator.SLNNAME?.ToString() ?? captureBy;
                 // A stored chat id of zero or below is treated as not paired, so the phone mapping
                 // lookup below still runs for it.
-                chatId = (creator.telegram_chat_id != null && Convert.ToInt64(creator.telegram_chat_id) > 0) ? Convert.ToInt64(creator.telegram_chat_id) : (long?)null;
+                chatId = (creator.telegram_chat_id != null && Convert.ToInt64(creator.telegram_chat_id) > 0) ? Convert.ToInt64(creator.telegram_chat_id) : null;
 
                 // Attempt Phone Auto-Pairing if not paired
                 if (chatId == null)
