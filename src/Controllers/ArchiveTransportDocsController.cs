@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Talnomex.Dashboard.Backend.Services;
 using System;
@@ -48,6 +49,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// Start the asynchronous archive job.
         /// </summary>
         [HttpPost("start")]
+        [Authorize(Roles = "staff")]
         public async Task<IActionResult> StartArchive([FromBody] StartArchiveRequest request)
         {
             if (request == null || string.IsNullOrWhiteSpace(request.CutoffDate) || !DateTime.TryParse(request.CutoffDate, out var parsedDate))
@@ -55,9 +57,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 return BadRequest(new { error = "Valid CutoffDate (YYYY-MM-DD) must be specified." });
             }
 
-            // Get user details from headers
-            string userCode = HttpContext.Request.Headers["X-User-Code"].ToString();
-            string userName = HttpContext.Request.Headers["X-User-Name"].ToString();
+            // Get user details from the signed-in session; the audit entry looks up the name for the code
+            string userCode = User.Identity?.Name ?? string.Empty;
+            string userName = userCode;
 
             if (string.IsNullOrWhiteSpace(userCode))
             {

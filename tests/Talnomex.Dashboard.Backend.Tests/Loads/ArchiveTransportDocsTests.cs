@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
@@ -23,7 +24,7 @@ public class ArchiveTransportDocsTests(TestApp app)
         Directory.CreateDirectory("/tmp/talnomex-ftp/loads");
         await File.WriteAllTextAsync($"/tmp/talnomex-ftp/loads/{oldScan}.pdf", "%PDF old");
         await File.WriteAllTextAsync($"/tmp/talnomex-ftp/loads/{newScan}.pdf", "%PDF new");
-        var client = app.CreateClient();
+        var client = CustomerReceiptsTests.StaffClient(app);
 
         using var preview = JsonDocument.Parse(await client.GetStringAsync("/api/archivetransportdocs/preview?cutoffDate=2025-12-31"));
         Assert.Equal(1, preview.RootElement.GetProperty("totalScans").GetInt32());
@@ -44,5 +45,12 @@ public class ArchiveTransportDocsTests(TestApp app)
         Assert.True(File.Exists($"/tmp/talnomex-ftp/loads/{newScan}.pdf"));
         await using var check = app.Db();
         Assert.Equal("Y", await check.ExecuteScalarAsync<string>("SELECT archived FROM scancsloads WHERE AUTONO = @oldScan", new { oldScan }));
+    }
+
+    [Fact]
+    public async Task Starting_the_archive_needs_a_signed_in_user()
+    {
+        var response = await app.CreateClient().PostAsJsonAsync("/api/archivetransportdocs/start", new { cutoffDate = "2020-01-01" });
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
 }
