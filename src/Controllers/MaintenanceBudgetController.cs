@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Dapper;
 using Talnomex.Dashboard.Backend.Database;
@@ -250,6 +251,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         }
 
         [HttpPost]
+        [Authorize(Roles = "staff")]
         public async Task<IActionResult> SaveBudget([FromBody] SaveBudgetRequest request)
         {
             try
@@ -273,7 +275,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 using var connection = _dbConnectionFactory.CreateConnection();
 
-                string? userKey = !string.IsNullOrWhiteSpace(request.AddedBy) ? request.AddedBy.Trim() : HttpContext?.Request?.Headers["X-User-Code"].FirstOrDefault() ?? HttpContext?.Request?.Headers["X-User-Email"].FirstOrDefault() ?? "ADMIN";
+                string? userKey = User.Identity?.Name;
 
                 if (!await this.CheckUserCanManageBudgetAsync(connection, userKey))
                 {
