@@ -389,16 +389,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
         }
 
         [HttpDelete("{period}")]
+        [Authorize(Roles = "staff")]
         public async Task<IActionResult> DeleteBudget(int period, [FromQuery] string? userKey = null)
         {
             try
             {
                 using var connection = _dbConnectionFactory.CreateConnection();
 
-                // Standard Active User Reference Auto-Resolution Pipeline
-                string currentUserKey = !string.IsNullOrWhiteSpace(userKey) 
-                    ? userKey.Trim() 
-                    : HttpContext?.Request?.Headers["X-User-Code"].FirstOrDefault() ?? HttpContext?.Request?.Headers["X-User-Email"].FirstOrDefault() ?? "ADMIN";
+                // The user is the signed-in session's
+                string currentUserKey = User.Identity?.Name ?? string.Empty;
 
                 if (!await this.CheckUserCanDeleteBudgetAsync(connection, currentUserKey))
                 {

@@ -49,25 +49,29 @@ public class MaintenanceBudgetTests(TestApp app)
         await using (var db = app.Db())
             await db.ExecuteAsync(@"DELETE FROM maintbudget; DELETE FROM workemail;
                 INSERT INTO maintbudget (period, budget) VALUES (202503, 500);
-                INSERT INTO workemail (SLNCODE, access_setup_maint_budget, access_delete_maint_budget) VALUES ('NOSET', 0, NULL), ('NODEL', 1, 0);");
-        var client = app.CreateClient();
+                INSERT INTO workemail (SLNCODE, access_setup_maint_budget, access_delete_maint_budget) VALUES ('NOSET', 0, NULL), ('NODEL', 1, 0), ('MBDEL', 1, 1);");
+        var client = SignedIn("MBDEL");
         var noSet = SignedIn("NOSET");
 
         Assert.Equal(HttpStatusCode.BadRequest, (await noSet.PostAsJsonAsync("/api/maintenance-budget", new { period = 202513, budget = 1m })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await noSet.PostAsJsonAsync("/api/maintenance-budget", new { period = 202503, budget = -1m })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await noSet.PostAsJsonAsync("/api/maintenance-budget", new { period = 202503, budget = 1m, addedBy = "NOSET" })).StatusCode);
         // Deleting falls back to the right to set budgets.
-        Assert.Equal(HttpStatusCode.Forbidden, (await client.DeleteAsync("/api/maintenance-budget/202503?userKey=NOSET")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await client.DeleteAsync("/api/maintenance-budget/202503?userKey=NODEL")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await noSet.DeleteAsync("/api/maintenance-budget/202503")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await SignedIn("NODEL").DeleteAsync("/api/maintenance-budget/202503")).StatusCode);
 
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync("/api/maintenance-budget/202503")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync("/api/maintenance-budget/202503")).StatusCode);
     }
 
     [Fact]
-    public async Task Saving_a_budget_needs_a_signed_in_user()
+    public async Task Saving_or_deleting_a_budget_needs_a_signed_in_user()
     {
-        var response = await app.CreateClient().PostAsJsonAsync("/api/maintenance-budget", new { period = 202504, budget = 10m });
-        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM maintbudget; INSERT INTO maintbudget (period, budget) VALUES (202504, 10);");
+        var client = app.CreateClient();
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/maintenance-budget", new { period = 202504, budget = 20m })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.DeleteAsync("/api/maintenance-budget/202504")).StatusCode);
     }
 }
