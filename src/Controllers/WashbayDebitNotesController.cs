@@ -1,9 +1,11 @@
 using Dapper;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Security.Claims;
 using System.Threading.Tasks;
 using Talnomex.Dashboard.Backend.Database;
 using Talnomex.Dashboard.Backend.Services;
@@ -29,18 +31,18 @@ namespace Talnomex.Dashboard.Backend.Controllers
             string userCode = "SYSTEM";
             string userName = "System";
 
-            if (Request.Headers.TryGetValue("X-User-Code", out var headerCode) && !string.IsNullOrWhiteSpace(headerCode))
+            if (User.FindFirst(ClaimTypes.Name)?.Value is string codeClaim && !string.IsNullOrWhiteSpace(codeClaim))
             {
-                userCode = headerCode.ToString().Trim().ToUpper();
+                userCode = codeClaim.Trim().ToUpper();
             }
-            else if (Request.Headers.TryGetValue("X-User-Email", out var email) && !string.IsNullOrWhiteSpace(email))
+            else if (User.FindFirst(ClaimTypes.Email)?.Value is string emailClaim && !string.IsNullOrWhiteSpace(emailClaim))
             {
-                userCode = email.ToString().Trim().ToUpper();
+                userCode = emailClaim.Trim().ToUpper();
             }
 
-            if (Request.Headers.TryGetValue("X-User-Name", out var headerName) && !string.IsNullOrWhiteSpace(headerName))
+            if (User.Identity?.Name is string nameClaim && !string.IsNullOrWhiteSpace(nameClaim))
             {
-                userName = headerName.ToString().Trim();
+                userName = nameClaim.Trim();
             }
 
             return (userCode, userName);
@@ -405,6 +407,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         }
 
         [HttpPost("process")]
+        [Authorize(Roles = "staff")]
         public async Task<IActionResult> ProcessDebitNote([FromBody] ProcessDebitNoteRequest request)
         {
             if (request == null)

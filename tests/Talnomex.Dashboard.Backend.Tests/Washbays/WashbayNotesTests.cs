@@ -73,7 +73,7 @@ public class WashbayNotesTests(TestApp app)
     public async Task A_debit_note_adds_to_an_invoice_and_is_reprinted()
     {
         var autoNo = await InvoiceAsync("WBINV-D");
-        var client = app.CreateClient();
+        var client = CustomerReceiptsTests.StaffClient(app);
         var request = new { selectionType = 0, account = "WBSUB2", tranDate = "2025-03-21", tranPeriod = 202503, reason1 = "Extra rinse",
             lines = new[] { new { autoNo, tranNo = "WBINV-D", loadDieselOrder = 1, dnAmount = 57.5m, subtotal = 50m, vatAmount = 7.5m } } };
 
@@ -87,13 +87,26 @@ public class WashbayNotesTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_debit_note_is_booked_under_the_signed_in_user()
+    {
+        var autoNo = await InvoiceAsync("WBINV-U");
+        var request = new { selectionType = 0, account = "WBSUB2", tranDate = "2025-03-21", tranPeriod = 202503, reason1 = "Extra rinse",
+            lines = new[] { new { autoNo, tranNo = "WBINV-U", loadDieselOrder = 1, dnAmount = 23m, subtotal = 20m, vatAmount = 3m } } };
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().PostAsJsonAsync("/api/washbay-debit-notes/process", request)).StatusCode);
+        var done = await (await CustomerReceiptsTests.StaffClient(app).PostAsJsonAsync("/api/washbay-debit-notes/process", request)).Content.ReadFromJsonAsync<JsonElement>();
+        await using var db = app.Db();
+        Assert.Equal("CASH1", await db.ExecuteScalarAsync<string>("SELECT TRANUSER FROM audittrans WHERE TRANNO = @no", new { no = done.GetProperty("debitNoteNo").GetString() }));
+    }
+
+    [Fact]
     public async Task Supplier_credit_and_debit_notes_show_their_amount_against_the_linked_invoice()
     {
         await using (var db = app.Db())
             await db.ExecuteAsync(@"DELETE FROM audittrans WHERE ACCOUNT = 'WBSUP3';
                 INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, SUBTOTAL, VATAMOUNT, DEBITAMOUNT, CREDITAMOUNT, SYSTEMTYPE, LOADDIESELORDER)
                 VALUES ('CI', 'WBSI-3', 'WBSUP3', '2025-03-10', 202503, 400, 60, 0, 460, 7, 1);");
-        var client = app.CreateClient();
+        var client = CustomerReceiptsTests.StaffClient(app);
         int autoNo;
         await using (var db = app.Db())
             autoNo = await db.ExecuteScalarAsync<int>("SELECT AUTONO FROM audittrans WHERE TRANNO = 'WBSI-3'");
