@@ -73,6 +73,11 @@ public partial class IntercompanyLoadService : IIntercompanyLoadService
 
             if (credRow != null)
             {
+                string secret = Convert.ToString(credRow.api_secret_raw ?? "").Trim();
+                if (!string.IsNullOrEmpty(secret) && !string.Equals(secret, (partner?.ApiSecret ?? "").Trim(), StringComparison.Ordinal))
+                {
+                    return (false, $"Access Denied: The API secret for the external credential in '{targetDb}' does not match.", null);
+                }
                 string subCode = Convert.ToString(credRow.sub_code ?? "").Trim();
                 return (true, "Token verified via external credentials.", string.IsNullOrWhiteSpace(subCode) ? null : subCode);
             }

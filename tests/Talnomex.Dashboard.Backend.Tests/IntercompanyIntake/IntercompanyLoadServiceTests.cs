@@ -152,4 +152,22 @@ public class IntercompanyLoadServiceTests(TestApp app) : IAsyncLifetime
         Assert.Equal($"Access Denied: The pairing token for database '{PartnerDb}' has been revoked or deactivated.", revoked.Message);
         Assert.False(unknown.IsLinked);
     }
+
+    [Fact]
+    public async Task An_external_credential_opens_the_clients_contracts_only_with_its_secret()
+    {
+        await using (var partner = app.Db(PartnerDb))
+            await partner.ExecuteAsync("INSERT INTO external_api_credentials (sub_code, client_name, api_key, api_secret_raw) VALUES ('ICCARR', 'Our carrier', 'ext-loads-1', 'ext-secret-1');");
+        await using var db = app.Db();
+        await db.ExecuteAsync("UPDATE intercompany_partners SET api_key = 'ext-loads-1', api_secret = 'old-secret' WHERE client_code = 'ICCLI1';");
+        using var scope = app.Services.CreateScope();
+        var service = Service(scope.ServiceProvider);
+
+        var wrongSecret = await service.GetClientContractsAsync("ICCLI1");
+        await db.ExecuteAsync("UPDATE intercompany_partners SET api_secret = 'ext-secret-1' WHERE client_code = 'ICCLI1';");
+        var rightSecret = await service.GetClientContractsAsync("ICCLI1");
+
+        Assert.Empty(wrongSecret.Contracts);
+        Assert.Equal("Coal run", Assert.Single(rightSecret.Contracts).ContractName);
+    }
 }
