@@ -7,9 +7,38 @@ namespace Talnomex.Dashboard.Backend.Services
 {
     public static class CryptoHelper
     {
-        private static readonly byte[] MasterKey = Encoding.UTF8.GetBytes("REPLACE_WITH_32_BYTE_MASTER_KEY!");
+        private static readonly byte[] MasterKey = LoadMasterKey();
         private static readonly byte[] MasterIV = Encoding.UTF8.GetBytes("REPLACE_16B_IV!!");
         private const string EncPrefix = "ENC:";
+
+        // The key is the UTF-8 bytes of TALNOMEX_MASTER_KEY (16, 24 or 32 bytes) when it is set;
+        // otherwise 32 random bytes kept in App_Data/master.key, made on first use, so stored values
+        // stay readable after a restart. If that file cannot be read or written, the key lives
+        // only in memory.
+        private static byte[] LoadMasterKey()
+        {
+            var configured = Environment.GetEnvironmentVariable("TALNOMEX_MASTER_KEY");
+            if (!string.IsNullOrWhiteSpace(configured))
+            {
+                return Encoding.UTF8.GetBytes(configured);
+            }
+            try
+            {
+                var keyPath = Path.Combine(AppContext.BaseDirectory, "App_Data", "master.key");
+                if (File.Exists(keyPath))
+                {
+                    return Convert.FromBase64String(File.ReadAllText(keyPath).Trim());
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(keyPath)!);
+                var generated = RandomNumberGenerator.GetBytes(32);
+                File.WriteAllText(keyPath, Convert.ToBase64String(generated));
+                return generated;
+            }
+            catch
+            {
+                return RandomNumberGenerator.GetBytes(32);
+            }
+        }
 
         public static string Encrypt(string? plainText)
         {
