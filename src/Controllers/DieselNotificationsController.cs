@@ -52,7 +52,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         SUM(CASE WHEN status = 'SENT' OR status = 'DELIVERED' THEN 1 ELSE 0 END) AS SuccessCount,
                         SUM(CASE WHEN status = 'FAILED' THEN 1 ELSE 0 END) AS FailedCount
                     FROM diesel_notification_log
-                    WHERE (companydb = @CurrentDb OR @CurrentDb LIKE CONCAT('%', REPLACE(companydb, '_db', ''), '%'))
+                    WHERE (companydb = @CurrentDb OR REPLACE(companydb, '_db', '') = REPLACE(@CurrentDb, '_db', ''))
                       AND billing_period = @BillingPeriod;";
 
                 var summary = await conn.QueryFirstOrDefaultAsync(sql, new { CurrentDb = currentDb, BillingPeriod = targetMonth });
@@ -114,7 +114,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 var whereClauses = new List<string> 
                 { 
-                    "(companydb = @CurrentDb OR @CurrentDb LIKE CONCAT('%', REPLACE(companydb, '_db', ''), '%'))" 
+                    "(companydb = @CurrentDb OR REPLACE(companydb, '_db', '') = REPLACE(@CurrentDb, '_db', ''))" 
                 };
                 
                 var parameters = new DynamicParameters();

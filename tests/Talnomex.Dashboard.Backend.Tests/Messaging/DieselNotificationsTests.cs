@@ -111,6 +111,20 @@ public class DieselNotificationsTests(TestApp app)
     }
 
     [Fact]
+    public async Task The_logs_and_summary_leave_out_another_company_whose_base_name_is_part_of_ours()
+    {
+        await SetUpCompanyAsync("SMS", "META");
+        var other = TestApp.DatabaseName.Split('_')[0] + "_db";
+        await using (var db = app.Db("stdbserver"))
+            await db.ExecuteAsync(@"INSERT INTO diesel_notification_log (companydb, channel, recipient_cell, message_body, cost_amount, status, sent_datetime, billing_period)
+                VALUES (@other, 'SMS', '0820000002', 'Other company', 0.30, 'SENT', NOW(), @period)", new { other, period = DateTime.UtcNow.ToString("yyyy-MM") });
+        var client = app.CreateClient();
+
+        Assert.Equal(0, (await JsonAsync(await client.GetAsync("/api/notifications/diesel/logs"))).GetProperty("totalCount").GetInt32());
+        Assert.Equal(0, (await JsonAsync(await client.GetAsync("/api/notifications/diesel/summary"))).GetProperty("totalMessages").GetInt32());
+    }
+
+    [Fact]
     public async Task Config_lists_the_channels_companyinfo_enables()
     {
         await SetUpCompanyAsync("SMS", "META");
