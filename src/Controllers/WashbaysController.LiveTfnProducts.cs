@@ -119,8 +119,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COALESCE(s.supplierapiaccess, 'N') AS SupplierApiAccess,
                         0 AS ApiType,
                         COALESCE(NULLIF(ip.api_url, ''), '') AS Url,
-                        COALESCE(NULLIF(ip.api_key, ''), NULLIF(eac.api_key, ''), '') AS Username,
-                        COALESCE(NULLIF(ip.api_secret, ''), NULLIF(eac.api_secret_raw, ''), '') AS Password
+                        CASE WHEN COALESCE(NULLIF(ip.api_key, ''), NULLIF(eac.api_key, ''), '') <> '' THEN '********' ELSE '' END AS Username,
+                        CASE WHEN COALESCE(NULLIF(ip.api_secret, ''), NULLIF(eac.api_secret_raw, ''), '') <> '' THEN '********' ELSE '' END AS Password
                     FROM subgeneralinfo s
                     LEFT JOIN intercompany_partners ip 
                         ON (TRIM(ip.washbay_supplier_code) = TRIM(s.CRNUMBER) OR TRIM(ip.supplier_code) = TRIM(s.CRNUMBER) OR TRIM(ip.client_code) = TRIM(s.CRNUMBER) OR TRIM(ip.partner_name) = TRIM(s.CRNUMBER) OR TRIM(ip.partner_name) = TRIM(s.CRNAME)) AND ip.is_active = 'Y'

@@ -97,4 +97,19 @@ public class IntercompanyWashbayTests(TestApp app)
         await using var sisterCheck = app.Db();
         Assert.Equal(("APICO", 250m), await sisterCheck.QuerySingleAsync<(string, decimal)>("SELECT SUBCODE, AMOUNT FROM washbaytrans WHERE ORDERNO = @remoteNo AND DEPOTCODE = 9105", new { remoteNo }));
     }
+
+    [Fact]
+    public async Task The_processing_suppliers_list_shows_a_partners_api_key_and_secret_masked()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"
+                DELETE FROM intercompany_partners WHERE partner_name = 'Proc Wash'; DELETE FROM subgeneralinfo WHERE CRNUMBER = 'WBPROC';
+                INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, SUBTYPES, SUSPENDED, supplierapiaccess) VALUES ('WBPROC', 'Proc Wash', 2, 'N', 'Y');
+                INSERT INTO intercompany_partners (partner_name, washbay_supplier_code, api_url, api_key, api_secret) VALUES ('Proc Wash', 'WBPROC', 'https://proc.example', 'proc-key', 'proc-secret');");
+
+        var list = await app.CreateClient().GetFromJsonAsync<JsonElement>("/api/washbays/processing/suppliers");
+        var supplier = list.EnumerateArray().Single(s => s.GetProperty("SupplierCode").GetString() == "WBPROC");
+        Assert.Equal(("https://proc.example", "********", "********"),
+            (supplier.GetProperty("Url").GetString(), supplier.GetProperty("Username").GetString(), supplier.GetProperty("Password").GetString()));
+    }
 }
