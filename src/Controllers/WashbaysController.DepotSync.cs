@@ -49,6 +49,14 @@ public partial class WashbaysController : ControllerBase
                 : storedBaseUrl;
 
             bool useStoredCredentials = string.Equals(baseUrl, storedBaseUrl, StringComparison.OrdinalIgnoreCase);
+            // Any other address than the stored one must be an http(s) URL on a host outside this machine and its network.
+            if (!useStoredCredentials &&
+                (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var baseUri) ||
+                 (baseUri.Scheme != Uri.UriSchemeHttps && baseUri.Scheme != Uri.UriSchemeHttp) ||
+                 Services.TfnService.IsDisallowedInternalHost(baseUri.Host)))
+            {
+                return BadRequest(new { success = false, message = "Disallowed or invalid TFN API URL." });
+            }
 
             string username = !string.IsNullOrWhiteSpace(requestParams?.Username) 
                 ? requestParams.Username.Trim() 

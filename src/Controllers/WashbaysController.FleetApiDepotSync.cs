@@ -24,6 +24,13 @@ namespace Talnomex.Dashboard.Backend.Controllers {
                 string.IsNullOrWhiteSpace(password)) {
                 return BadRequest(new { success = false, message = "Missing fleet depot API connection settings." });
             }
+            // Any other address than the configured one must be an http(s) URL on a host outside this machine and its network.
+            if (!useConfiguredCredentials &&
+                (!Uri.TryCreate(address, UriKind.Absolute, out var addressUri) ||
+                 (addressUri.Scheme != Uri.UriSchemeHttps && addressUri.Scheme != Uri.UriSchemeHttp) ||
+                 Services.TfnService.IsDisallowedInternalHost(addressUri.Host))) {
+                return BadRequest(new { success = false, message = "Disallowed or invalid fleet depot API address." });
+            }
 
             // Categories derived from AuxType:
             //   BW = Blocking Wiper  (-2)

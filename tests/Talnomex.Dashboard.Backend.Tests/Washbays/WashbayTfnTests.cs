@@ -63,6 +63,21 @@ public class WashbayTfnTests(TestApp app)
     }
 
     [Fact]
+    public async Task The_washbay_depot_sync_refuses_a_local_address_other_than_the_stored_one()
+    {
+        var store = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
+        store.Add("Tfn/users", new JsonObject { ["username"] = "wb-local", ["password"] = "pw" });
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM apiservers WHERE apino = 1;
+            INSERT INTO apiservers (apino, apiurl, apiuser, apipassword, apiaccount) VALUES (1, 'https://api.tfn.co.za', 'wb-tfn', 'pw', '01/9105');");
+        var client = await WashbayOrderTests.SignedInAsync(app);
+
+        var response = await client.PostAsJsonAsync("/api/washbays/sync-depots", new { baseUrl = app.StubsUrl + "/Tfn", username = "wb-local", password = "pw" });
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.DoesNotContain(store.List("Tfn/tokens"), t => t["username"]?.ToString() == "wb-local");
+    }
+
+    [Fact]
     public async Task A_TFN_depot_is_priced_from_TFNs_price_of_its_wash_product()
     {
         var store = app.Stubs.Services.GetRequiredService<ExternalApis.Store>();
