@@ -75,6 +75,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 return BadRequest(new { error = $"Maintenance Amount (R {request.MaintAmount:N2}) does not match Already Allocated Maintenance (R {sumMaintAllocated:N2}). Still To Allocate must be R 0.00." });
             }
 
+            // Unallocated credits consumed by this receipt can fund no more than it allocates
+            decimal sumConsumed = Math.Round((request.ConsumedUnallocatedItems ?? new List<ConsumedUnallocatedItemDto>()).Where(x => x.AutoNo > 0 && x.ConsumedAmount > 0.005m).Sum(x => x.ConsumedAmount), 2);
+            if (sumConsumed - (sumLoadsAllocated + sumDieselAllocated + sumMaintAllocated) > 0.02m)
+            {
+                return BadRequest(new { error = $"Consumed Unallocated (R {sumConsumed:N2}) exceeds the Allocated Total (R {sumLoadsAllocated + sumDieselAllocated + sumMaintAllocated:N2})." });
+            }
+
             // Resolve user and dates
             var userCode = GetCurrentUserCode();
             var receiptDate = request.ReceiptDate != default(DateTime) ? request.ReceiptDate.Date : DateTime.Today;
@@ -138,6 +145,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         await InsertUpfrontLineAsync(request.MaintUpfrontPayment, request.MaintAccountCode ?? request.ClientCode, 3, request.MaintLedgerSide);
 
                         // 3. Save leftover balances back to unalltrans & remove unallocated transactions that were fully used
+                        // (only those of the receipt's own accounts)
+                        var receiptAccounts = new[] { request.ClientCode, request.DieselAccountCode, request.MaintAccountCode }
+                            .Where(a => !string.IsNullOrWhiteSpace(a)).Select(a => a.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                         foreach (var consumed in request.ConsumedUnallocatedItems ?? new List<ConsumedUnallocatedItemDto>())
                         {
                             if (consumed.AutoNo <= 0 || consumed.ConsumedAmount <= 0.005m) continue;
@@ -146,10 +156,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
                             var currentUnalloc = await conn.QueryFirstOrDefaultAsync<dynamic>(@"
                         SELECT AUTONO, COALESCE(DEBITAMOUNT, 0) AS DebitAmount, COALESCE(CREDITAMOUNT, 0) AS CreditAmount
                         FROM unalltrans
-                        WHERE AUTONO = @AutoNo
-                        FOR UPDATE;", new { AutoNo = consumed.AutoNo }, tran);
+                        WHERE AUTONO = @AutoNo AND TRIM(ACCOUNT) IN @Accounts
+                        FOR UPDATE;", new { AutoNo = consumed.AutoNo, Accounts = receiptAccounts }, tran);
 
-                            if (currentUnalloc != null)
+                            if (currentUnalloc == null)
+                            {
+                                tran.Rollback();
+                                return BadRequest(new { error = $"Unallocated item '{consumed.TranNo}' was not found on this receipt's accounts." });
+                            }
+                            else
                             {
                                 decimal initialDebit = Convert.ToDecimal(currentUnalloc.DebitAmount ?? 0);
                                 decimal initialCredit = Convert.ToDecimal(currentUnalloc.CreditAmount ?? 0);

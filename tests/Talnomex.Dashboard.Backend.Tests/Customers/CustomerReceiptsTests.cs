@@ -69,6 +69,31 @@ public class CustomerReceiptsTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_receipt_consumes_only_its_own_accounts_unallocated_credit_up_to_what_it_allocates()
+    {
+        var invoice = await SeedInvoiceAsync();
+        int own, other;
+        await using (var db = app.Db())
+        {
+            own = await db.ExecuteScalarAsync<int>("INSERT INTO unalltrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, DEBITAMOUNT, CREDITAMOUNT, SYSTEMTYPE) VALUES ('DE', 'DDR00005', 'RC1', '2026-03-01', 202603, 0, 300, 1); SELECT LAST_INSERT_ID();");
+            other = await db.ExecuteScalarAsync<int>("INSERT INTO unalltrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, DEBITAMOUNT, CREDITAMOUNT, SYSTEMTYPE) VALUES ('DE', 'DDR00006', 'RC2', '2026-03-01', 202603, 0, 300, 1); SELECT LAST_INSERT_ID();");
+        }
+        var client = StaffClient(app);
+        object Receipt(int autoNo, decimal consumed) => new
+        {
+            clientCode = "RC1", receiptDate = "2026-03-15", receiptAmount = 700, loadsAmount = 1000,
+            loadAllocations = new[] { new { autoNo = invoice, invoiceNo = "RI1", payAmount = 1000 } },
+            consumedUnallocatedItems = new[] { new { autoNo, consumedAmount = consumed } }
+        };
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/customer-receipts/update", Receipt(other, 300))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/customer-receipts/update", Receipt(own, 1300))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/customer-receipts/update", Receipt(own, 300))).StatusCode);
+        await using var check = app.Db();
+        Assert.Equal(new[] { other }, await check.QueryAsync<int>("SELECT AUTONO FROM unalltrans"));
+    }
+
+    [Fact]
     public async Task A_reversed_unallocated_receipt_nets_off_the_clients_unallocated_balance()
     {
         await SeedInvoiceAsync();
