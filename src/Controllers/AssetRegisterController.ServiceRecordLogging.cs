@@ -55,6 +55,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
             using var tx = connection.BeginTransaction();
             try
             {
+                // A service sent without a date counts as today's, for the history row and the
+                // asset update alike.
+                dto.DateService ??= DateTime.Today;
+
                 // 1. Insert into vehservicehistory
                 const string insertSql = @"
                     INSERT INTO vehservicehistory (
@@ -147,12 +151,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 currentKilos = dto.KilosService.Value;
                             }
 
-                            // Unlike the next values, LASTSERVICEKM and LASTSERVICEDATE are
-                            // written even when null, so a request without a reading or date
-                            // clears them.
+                            // LASTSERVICEDATE is always written; like the next distance,
+                            // LASTSERVICEKM keeps the stored value when the request has no reading.
                             const string updateAssetSql = @"
                                 UPDATE truckinfo SET
-                                    LASTSERVICEKM = @LastKm,
+                                    LASTSERVICEKM = COALESCE(@LastKm, LASTSERVICEKM),
                                     LASTSERVICEDATE = @LastDate,
                                     NEXTSERVICEKM = COALESCE(@NextKm, NEXTSERVICEKM),
                                     NEXTSERVICEDATE = COALESCE(@NextDate, NEXTSERVICEDATE),
@@ -213,7 +216,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                             const string updateAssetSql = @"
                                 UPDATE trailerainfo SET
-                                    LASTSERVICEKM = @LastKm,
+                                    LASTSERVICEKM = COALESCE(@LastKm, LASTSERVICEKM),
                                     LASTSERVICEDATE = @LastDate,
                                     NEXTSERVICEKM = COALESCE(@NextKm, NEXTSERVICEKM),
                                     NEXTSERVICEDATE = COALESCE(@NextDate, NEXTSERVICEDATE),

@@ -105,6 +105,22 @@ public class AssetRegisterTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_service_logged_without_a_date_or_reading_dates_the_truck_today_and_keeps_its_last_distance()
+    {
+        await ResetAsync(@"DELETE FROM vehservicehistory;
+            INSERT INTO truckinfo (REGISTRATIONO, FLEETNO, SERVICEINTERVAL, SERVICEINTERVALTIME, SERVICEINTERVALPERIOD, CURRENTKILOS, LASTSERVICEKM, LASTSERVICEDATE)
+            VALUES ('ND1GP', 'N1', 15000, 6, 'Month', 125000, 110000, '2025-06-01');");
+        var logged = await app.CreateClient().PostAsJsonAsync($"{Api}/vehicles/nd1gp/service-history", new { dateService = (string?)null, kilosService = (int?)null, serviceTypeCode = 1, updateAssetNextService = true });
+        Assert.Equal(HttpStatusCode.OK, logged.StatusCode);
+
+        await using var db = app.Db();
+        var truck = await db.QuerySingleAsync("SELECT LASTSERVICEDATE, LASTSERVICEKM, NEXTSERVICEDATE FROM truckinfo WHERE REGISTRATIONO = 'ND1GP'");
+        Assert.Equal(DateTime.Today, (DateTime)truck.LASTSERVICEDATE);
+        Assert.Equal(110000, (int)truck.LASTSERVICEKM);
+        Assert.Equal(DateTime.Today.AddMonths(6), (DateTime)truck.NEXTSERVICEDATE);
+    }
+
+    [Fact]
     public async Task A_yearly_interval_set_through_service_info_moves_the_next_service_date_by_years()
     {
         await ResetAsync("DELETE FROM vehservicehistory; INSERT INTO truckinfo (REGISTRATIONO, FLEETNO, CRNUMBER) VALUES ('YR1GP', 'Y1', '999999');");
