@@ -189,13 +189,13 @@ public partial class ClientsController : ControllerBase
     }
 
     /// <summary>Syncs clientlinkgroup (legacy) and client_age_analysis_links (modern) for the client.</summary>
-    private async Task SyncClientAgeGroups(IDbConnection connection, string debCode, List<int>? linkedGroupIds, int? defaultGroupId)
+    private async Task SyncClientAgeGroups(IDbConnection connection, string debCode, List<int>? linkedGroupIds, int? defaultGroupId, IDbTransaction? tx = null)
     {
         // 1. Clear existing links in both tables
-        await connection.ExecuteAsync("DELETE FROM client_age_analysis_links WHERE TRIM(deb_code) = @Code;", new { Code = debCode });
+        await connection.ExecuteAsync("DELETE FROM client_age_analysis_links WHERE TRIM(deb_code) = @Code;", new { Code = debCode }, tx);
         // Both link tables are cleared before inserting, so an empty or null group list leaves the
         // client with no links at all.
-        await connection.ExecuteAsync("DELETE FROM clientlinkgroup WHERE TRIM(DEB_CODE) = @Code;", new { Code = debCode });
+        await connection.ExecuteAsync("DELETE FROM clientlinkgroup WHERE TRIM(DEB_CODE) = @Code;", new { Code = debCode }, tx);
 
         if (linkedGroupIds == null || !linkedGroupIds.Any()) return;
 
@@ -216,7 +216,7 @@ public partial class ClientsController : ControllerBase
             await connection.ExecuteAsync(@"
                     INSERT INTO client_age_analysis_links (deb_code, group_id, is_default, linked_by)
                     VALUES (@DebCode, @GroupId, @IsDefault, 'SYSTEM');",
-                new { DebCode = debCode, GroupId = gId, IsDefault = isDef ? 1 : 0 });
+                new { DebCode = debCode, GroupId = gId, IsDefault = isDef ? 1 : 0 }, tx);
 
             // Failures inserting into clientlinkgroup are swallowed, so the loop still writes the
             // remaining client_age_analysis_links rows.
@@ -225,7 +225,7 @@ public partial class ClientsController : ControllerBase
                 await connection.ExecuteAsync(@"
                         INSERT INTO clientlinkgroup (DEB_CODE, GROUPNO, DEFAGE)
                         VALUES (@DebCode, @GroupId, @DefAge);",
-                    new { DebCode = debCode, GroupId = gId, DefAge = isDef ? "Y" : "N" });
+                    new { DebCode = debCode, GroupId = gId, DefAge = isDef ? "Y" : "N" }, tx);
             }
             catch
             {

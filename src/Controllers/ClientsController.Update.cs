@@ -41,6 +41,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // audit trail untouched.
                 if (preChangeValues == null) return NotFound(new { message = $"Client '{debCode}' was not found." });
 
+                // The clients update, the clients_info upsert and the age-group sync share one
+                // transaction, so a failure in any of them leaves none of them written.
+                if (conn.State != ConnectionState.Open) conn.Open();
+                using var tx = conn.BeginTransaction();
+
                 // 1. Update clients table
                 var updateSql = @"
                     UPDATE clients SET
@@ -118,7 +123,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     AltServerUser = request.AltServerUser ?? string.Empty,
                     AltServerPassword = request.AltServerPassword ?? string.Empty,
                     ServerSystem = request.ServerSystem ?? string.Empty
-                });
+                }, tx);
 
                 // 2. Update clients_info table
                 var infoSql = @"
@@ -260,7 +265,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     AltServerPassword = request.AltServerPassword ?? string.Empty,
                     ServerSystem = request.ServerSystem ?? string.Empty,
                     SageOnlineImport = request.SageOnlineImport == "Y" ? "Y" : "N"
-                });
+                }, tx);
 
                 // 3. Sync Linked Age Groups
                 var linkedIds = request.LinkedAgeGroups != null && request.LinkedAgeGroups.Any()
@@ -276,7 +281,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // This runs after both table writes, so the age-group sync acts on a client whose
                 // main and info rows are already saved.
-                await SyncClientAgeGroups(conn, debCode, linkedIds, defaultId);
+                await SyncClientAgeGroups(conn, debCode, linkedIds, defaultId, tx);
+                tx.Commit();
 
                 // 4. Sync Email Contacts
                 if (request.EmailContacts != null)

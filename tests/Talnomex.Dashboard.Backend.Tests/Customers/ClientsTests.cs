@@ -56,6 +56,19 @@ public class ClientsTests(TestApp app)
     }
 
     [Fact]
+    public async Task An_update_whose_info_row_cannot_be_saved_leaves_the_client_as_it_was()
+    {
+        await ResetAsync("CL150");
+        var client = app.CreateClient();
+        await client.PostAsJsonAsync("/api/clients", new { debCode = "CL150", debName = "Karoo Five", creditLimit = 1000 });
+
+        var longName = "The Trustees for the time being of the Karoo Five Family Trust trading as Karoo Five Grain and Livestock Transport";
+        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PutAsJsonAsync("/api/clients/CL150", new { debName = longName, creditLimit = 5000 })).StatusCode);
+        await using var db = app.Db();
+        Assert.Equal(1000m, await db.ExecuteScalarAsync<decimal>("SELECT CREDITLIMIT FROM clients WHERE DEB_CODE = 'CL150'"));
+    }
+
+    [Fact]
     public async Task Replacing_an_account_code_moves_the_client_and_its_links()
     {
         var groupId = await ResetAsync("CL200", "CL201", "CL202");
