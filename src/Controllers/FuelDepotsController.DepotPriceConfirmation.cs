@@ -79,6 +79,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     WHERE DEPOTCODE = @DepotId 
                       AND fueltype = @FuelTypeId 
                       AND AUTONO != @PriceId 
+                      AND (FROMDATE <= @NewStartDate OR FROMDATE IS NULL)
                       AND (TODATE >= @NewStartDate OR YEAR(TODATE) = 9999 OR TODATE IS NULL)";
                 
                 // The target row is excluded so it is not closed by its own rollover. Open-ended
@@ -86,10 +87,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // confirmation writes.
                 var overlapping = await connection.QueryAsync<dynamic>(overlapSql, new { DepotId = depotId, FuelTypeId = fuelTypeId, PriceId = priceId, NewStartDate = fromDate.Date }, transaction);
                 
-                // Every other row for this depot and fuel type that is still open or ends on or
-                // after the new start is closed the day before. For a new price starting on the
-                // 10th, each of those rows ends on the 9th. This includes any row that itself
-                // starts later.
+                // Every other row for this depot and fuel type that starts on or before the new
+                // start and is still open or ends on or after it is closed the day before. For a
+                // new price starting on the 10th, each of those rows ends on the 9th. A row that
+                // starts later keeps its own dates.
                 foreach (var prev in overlapping.ToList())
                 {
                     int prevPriceId = Convert.ToInt32(prev.AutoNo);

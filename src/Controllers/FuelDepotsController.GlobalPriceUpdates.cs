@@ -41,7 +41,8 @@ public partial class FuelDepotsController : ControllerBase
                 var findSql = @"
                         SELECT AUTONO AS AutoNo, DEPOTCODE AS DepotCode, fueltype AS FuelTypeId, FROMDATE AS FromDate, TODATE AS ToDate
                         FROM depot_price_list
-                        WHERE DEPOTCODE = @DepotCode AND (TODATE >= @StartDate OR YEAR(TODATE) = 9999 OR TODATE IS NULL)";
+                        WHERE DEPOTCODE = @DepotCode AND (TODATE >= @StartDate OR YEAR(TODATE) = 9999 OR TODATE IS NULL)
+                          AND (FROMDATE <= @StartDate OR FROMDATE IS NULL)";
                 var activeRows = (await connection.QueryAsync(findSql, new
                 {
                     DepotCode = item.DepotCode,

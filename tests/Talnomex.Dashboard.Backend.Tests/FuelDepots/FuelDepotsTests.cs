@@ -107,6 +107,23 @@ public class FuelDepotsTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_later_starting_price_keeps_its_dates_when_an_earlier_price_is_confirmed_or_batch_updated()
+    {
+        await using var db = app.Db();
+        int later = await db.ExecuteScalarAsync<int>(@"DELETE FROM depot_price_list WHERE DEPOTCODE = 9409;
+            INSERT INTO depot_price_list (DEPOTCODE, fueltype, FROMDATE, TODATE, STDPRICE, PRICECONFIRMED) VALUES (9409, 1, '2031-03-01', '9999-12-31', 23, 'Y'); SELECT LAST_INSERT_ID();");
+        int earlier = await db.ExecuteScalarAsync<int>("INSERT INTO depot_price_list (DEPOTCODE, fueltype, FROMDATE, TODATE, STDPRICE, PRICECONFIRMED) VALUES (9409, 1, '2031-02-10', '9999-12-31', 22, 'N'); SELECT LAST_INSERT_ID();");
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", app.Services.GetRequiredService<ISessionTokenService>().CreateStaffToken("FDU", "fdu@example.com", TestApp.DatabaseName));
+
+        (await client.PostAsync($"/api/fueldepots/confirm-depot-price?priceId={earlier}&depotId=9409", null)).EnsureSuccessStatusCode();
+        Assert.Equal(new DateTime(9999, 12, 31), await db.ExecuteScalarAsync<DateTime>("SELECT TODATE FROM depot_price_list WHERE AUTONO = @later", new { later }));
+        (await client.PostAsJsonAsync("/api/fueldepots/global-prices/batch-update", new { startDate = "2031-02-20", items = new[] { new { depotCode = 9409, fuelTypeId = 1, newStd = 22.5m } } })).EnsureSuccessStatusCode();
+        Assert.Equal(new DateTime(9999, 12, 31), await db.ExecuteScalarAsync<DateTime>("SELECT TODATE FROM depot_price_list WHERE AUTONO = @later", new { later }));
+        Assert.Equal(new DateTime(2031, 2, 19), await db.ExecuteScalarAsync<DateTime>("SELECT TODATE FROM depot_price_list WHERE AUTONO = @earlier", new { earlier }));
+    }
+
+    [Fact]
     public async Task Tffl_depot_list_is_synced_from_the_provider()
     {
         await using var db = app.Db();
