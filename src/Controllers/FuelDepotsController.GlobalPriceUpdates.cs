@@ -42,10 +42,11 @@ public partial class FuelDepotsController : ControllerBase
                         SELECT AUTONO AS AutoNo, DEPOTCODE AS DepotCode, fueltype AS FuelTypeId, FROMDATE AS FromDate, TODATE AS ToDate
                         FROM depot_price_list
                         WHERE DEPOTCODE = @DepotCode AND (TODATE >= @StartDate OR YEAR(TODATE) = 9999 OR TODATE IS NULL)
-                          AND (FROMDATE <= @StartDate OR FROMDATE IS NULL)";
+                          AND (FROMDATE <= @StartDate OR FROMDATE IS NULL) AND fueltype = @FuelTypeId";
                 var activeRows = (await connection.QueryAsync(findSql, new
                 {
                     DepotCode = item.DepotCode,
+                    FuelTypeId = item.FuelTypeId > 0 ? item.FuelTypeId : 1,
                     StartDate = startDate.Date
                 }, transaction)).ToList();
 

@@ -124,6 +124,19 @@ public class FuelDepotsTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_batch_price_update_closes_only_the_open_price_of_each_items_fuel_type()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM depot_price_list WHERE DEPOTCODE = 9410;
+            INSERT INTO depot_price_list (DEPOTCODE, fueltype, FROMDATE, TODATE, STDPRICE, PRICECONFIRMED) VALUES (9410, 1, '2031-01-01', '9999-12-31', 20, 'Y'), (9410, 2, '2031-01-01', '9999-12-31', 24, 'Y');");
+        var items = new[] { new { depotCode = 9410, fuelTypeId = 1, newStd = 21m }, new { depotCode = 9410, fuelTypeId = 2, newStd = 25m } };
+
+        (await app.CreateClient().PostAsJsonAsync("/api/fueldepots/global-prices/batch-update", new { startDate = "2031-02-01", items })).EnsureSuccessStatusCode();
+        var ends = await db.QueryAsync<DateTime>("SELECT TODATE FROM depot_price_list WHERE DEPOTCODE = 9410 ORDER BY fueltype, FROMDATE");
+        Assert.Equal(new[] { new DateTime(2031, 1, 31), new DateTime(9999, 12, 31), new DateTime(2031, 1, 31), new DateTime(9999, 12, 31) }, ends);
+    }
+
+    [Fact]
     public async Task Tffl_depot_list_is_synced_from_the_provider()
     {
         await using var db = app.Db();
