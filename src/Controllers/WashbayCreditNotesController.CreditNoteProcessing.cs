@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Dapper;
 
@@ -15,6 +16,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
         /// SelectionType: 0 = client (debtor) invoices, 1 = supplier (creditor) invoices
         /// </summary>
         [HttpPost("process")]
+        [Authorize(Roles = "staff")]
         public async Task<IActionResult> ProcessCreditNote([FromBody] ProcessCreditNoteRequest request)
         {
             if (request == null)

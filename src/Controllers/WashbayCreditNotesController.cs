@@ -6,6 +6,7 @@ using Talnomex.Dashboard.Backend.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Claims;
 using System.Threading.Tasks;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
@@ -32,18 +33,18 @@ namespace Talnomex.Dashboard.Backend.Controllers
             string userCode = "SYSTEM";
             string userName = "System";
 
-            if (Request.Headers.TryGetValue("X-User-Code", out var codeHeader) && !string.IsNullOrWhiteSpace(codeHeader))
+            if (User.FindFirst(ClaimTypes.Name)?.Value is string codeClaim && !string.IsNullOrWhiteSpace(codeClaim))
             {
-                userCode = codeHeader.ToString().Trim().ToUpper();
+                userCode = codeClaim.Trim().ToUpper();
             }
-            else if (Request.Headers.TryGetValue("X-User-Email", out var emailHeader) && !string.IsNullOrWhiteSpace(emailHeader))
+            else if (User.FindFirst(ClaimTypes.Email)?.Value is string emailClaim && !string.IsNullOrWhiteSpace(emailClaim))
             {
-                userCode = emailHeader.ToString().Trim().ToUpper();
+                userCode = emailClaim.Trim().ToUpper();
             }
 
-            if (Request.Headers.TryGetValue("X-User-Name", out var nameHeader) && !string.IsNullOrWhiteSpace(nameHeader))
+            if (User.Identity?.Name is string nameClaim && !string.IsNullOrWhiteSpace(nameClaim))
             {
-                userName = nameHeader.ToString().Trim();
+                userName = nameClaim.Trim();
             }
 
             return (userCode, userName);

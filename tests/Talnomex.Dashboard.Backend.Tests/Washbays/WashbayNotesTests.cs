@@ -24,9 +24,10 @@ public class WashbayNotesTests(TestApp app)
     public async Task A_credit_note_credits_an_invoice_and_is_reprinted_but_not_beyond_its_balance()
     {
         var autoNo = await InvoiceAsync("WBINV-C");
-        var client = app.CreateClient();
+        var client = CustomerReceiptsTests.StaffClient(app);
         var line = new { autoNo, tranNo = "WBINV-C", loadDieselOrder = 1, cnAmount = 115m, subtotal = 100m, vatAmount = 15m };
         var request = new { selectionType = 0, account = "WBSUB2", tranDate = "2025-03-20", tranPeriod = 202503, reason1 = "Double wash billed", lines = new[] { line } };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().PostAsJsonAsync("/api/washbay-credit-notes/process", request)).StatusCode);
 
         var done = await (await client.PostAsJsonAsync("/api/washbay-credit-notes/process", request)).Content.ReadFromJsonAsync<JsonElement>();
         var noteNo = done.GetProperty("creditNoteNo").GetString();
@@ -46,7 +47,7 @@ public class WashbayNotesTests(TestApp app)
         var line = new { autoNo, tranNo = "WBINV-P", loadDieselOrder = 1, cnAmount = 115m, subtotal = 520m, vatAmount = 78m };
         var request = new { selectionType = 0, account = "WBSUB2", tranDate = "2025-03-20", tranPeriod = 202503, reason1 = "Part credit", lines = new[] { line } };
 
-        var done = await (await app.CreateClient().PostAsJsonAsync("/api/washbay-credit-notes/process", request)).Content.ReadFromJsonAsync<JsonElement>();
+        var done = await (await CustomerReceiptsTests.StaffClient(app).PostAsJsonAsync("/api/washbay-credit-notes/process", request)).Content.ReadFromJsonAsync<JsonElement>();
         await using var db = app.Db();
         var note = await db.QuerySingleAsync("SELECT SUBTOTAL, VATAMOUNT FROM audittrans WHERE TRANNO = @no", new { no = done.GetProperty("creditNoteNo").GetString() });
         Assert.Equal(100m, (decimal)note.SUBTOTAL);
