@@ -89,6 +89,11 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         return Conflict(new { error = $"A client with Account Code '{cleanCode}' already exists." });
                     }
 
+                    // The clients row, the clients_info row and the age-group links share one
+                    // transaction, so a failure in any of them leaves no part of the client written.
+                    if (connection.State != ConnectionState.Open) connection.Open();
+                    using var tx = connection.BeginTransaction();
+
                     string insertClientsSql = @"
                     INSERT INTO clients (
                         DEB_CODE, DEB_NAME, SUSPENDED, CREDITLIMIT, ORDERBALANCE, INVOICEBALANCE,
@@ -147,7 +152,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         AltServerUser = request.AltServerUser ?? string.Empty,
                         AltServerPassword = request.AltServerPassword ?? string.Empty,
                         ServerSystem = request.ServerSystem ?? string.Empty
-                    });
+                    }, tx);
 
                     string insertInfoSql = @"
                     INSERT INTO clients_info (
@@ -236,7 +241,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         AltServerPassword = request.AltServerPassword ?? string.Empty,
                         ServerSystem = request.ServerSystem ?? string.Empty,
                         SageOnlineImport = request.SageOnlineImport == "Y" ? "Y" : "N"
-                    });
+                    }, tx);
 
                     // A non-empty LinkedAgeGroups list takes precedence over LinkedAgeGroupIds.
                     // For example, groups {3, not default} and {7, default} give linked ids [3, 7]
@@ -255,7 +260,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                     // This runs after both client rows exist, using the cleaned code. A null list
                     // of ids is passed through unchanged.
-                    await SyncClientAgeGroups(connection, cleanCode, prepLinkedIds, prepDefaultId);
+                    await SyncClientAgeGroups(connection, cleanCode, prepLinkedIds, prepDefaultId, tx);
+                    tx.Commit();
 
                     // Save Email Contacts
                     if (request.EmailContacts != null)

@@ -56,9 +56,9 @@ public class ClientsTests(TestApp app)
     }
 
     [Fact]
-    public async Task An_update_whose_info_row_cannot_be_saved_leaves_the_client_as_it_was()
+    public async Task A_create_or_update_whose_info_row_cannot_be_saved_leaves_the_client_as_it_was()
     {
-        await ResetAsync("CL150");
+        await ResetAsync("CL150", "CL151");
         var client = app.CreateClient();
         await client.PostAsJsonAsync("/api/clients", new { debCode = "CL150", debName = "Karoo Five", creditLimit = 1000 });
 
@@ -66,6 +66,9 @@ public class ClientsTests(TestApp app)
         Assert.Equal(HttpStatusCode.InternalServerError, (await client.PutAsJsonAsync("/api/clients/CL150", new { debName = longName, creditLimit = 5000 })).StatusCode);
         await using var db = app.Db();
         Assert.Equal(1000m, await db.ExecuteScalarAsync<decimal>("SELECT CREDITLIMIT FROM clients WHERE DEB_CODE = 'CL150'"));
+
+        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsJsonAsync("/api/clients", new { debCode = "CL151", debName = longName })).StatusCode);
+        Assert.Equal(0, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM clients WHERE DEB_CODE = 'CL151'"));
     }
 
     [Fact]
