@@ -1,4 +1,5 @@
 using Dapper;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Primitives;
 using Talnomex.Dashboard.Backend.Database;
@@ -8,6 +9,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
 {
     [ApiController]
     [Route("api/notifications")]
+    [Authorize]
     public class NotificationsController : ControllerBase
     {
         private readonly DbConnectionFactory _dbConnectionFactory;
@@ -19,6 +21,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
         private string GetCallerUserCode()
         {
+            if (!string.IsNullOrWhiteSpace(User?.Identity?.Name))
+                return User.Identity.Name.Trim();
             if (Request.Headers.TryGetValue("X-User-Code", out StringValues userCode) && !string.IsNullOrWhiteSpace(userCode))
                 return userCode.ToString().Trim();
             if (Request.Headers.TryGetValue("X-User-Email", out StringValues email) && !string.IsNullOrWhiteSpace(email))

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Talnomex.Dashboard.Backend.Services;
 
 namespace Talnomex.Dashboard.Backend.Tests.Platform;
 
@@ -82,10 +83,11 @@ public class AutoMailingTests(TestApp app)
                 INSERT INTO audittrans (ACCOUNT, TRANTYPE, TRANPERIOD, DEBITAMOUNT, CREDITAMOUNT, SYSTEMTYPE) VALUES
                     ('AGE1', 'DI', @Period, 1000, 0, 1), ('AGE1', 'DI', @TwoBack, 400, 0, 1), ('AGE1', 'DR', @Period, 0, 173, 1);", new { Period = period, TwoBack = twoBack });
         var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new("Bearer", app.Services.GetRequiredService<ISessionTokenService>().CreateStaffToken("AM3", "am3@example.com", TestApp.DatabaseName));
 
         await client.PostAsJsonAsync("/api/automailing/send-test", new { reportSystemId = 214, userCode = "AM3", company = "ALL", deliverInAppNotice = true });
 
-        var report = JsonDocument.Parse(await client.GetStringAsync("/api/notifications/reports?userCode=AM3")).RootElement.GetProperty("data")[0];
+        var report = JsonDocument.Parse(await client.GetStringAsync("/api/notifications/reports")).RootElement.GetProperty("data")[0];
         var text = PdfText.Extract(await client.GetByteArrayAsync($"/api/notifications/reports/{report.GetProperty("Id").GetInt32()}/pdf"));
         Assert.Contains("Aged Client", text);
         Assert.Contains("827.00", text);
