@@ -531,12 +531,24 @@ public class MobileTrackingController : ControllerBase
         using var connection = _dbConnectionFactory.CreateConnection();
 
         var currentUser = await connection.QueryFirstOrDefaultAsync<dynamic>(
-            @"SELECT SLNCODE, EMAIL, SLNNAME FROM workemail
+            @"SELECT SLNCODE, EMAIL, SLNNAME, cellnumber FROM workemail
                 WHERE SLNCODE = @UserCode OR EMAIL = @Email LIMIT 1;",
             new { UserCode = userCode, Email = string.IsNullOrWhiteSpace(email) ? null : email });
 
         string driverUserCode = currentUser?.SLNCODE ?? userCode ?? "UNKNOWN";
         string driverName = currentUser?.SLNNAME ?? userCode ?? "";
+        string driverCell = currentUser?.cellnumber ?? "";
+
+        // Only the trip's own driver may pause it (matched as driver/active-trip matches the driver)
+        int ownTrips = await connection.ExecuteScalarAsync<int>(
+            @"SELECT COUNT(*) FROM loadcons lc
+                WHERE lc.LOADCONNO = @LoadConNo
+                  AND (UPPER(TRIM(lc.DRIVER)) = UPPER(TRIM(@UserCode))
+                       OR UPPER(TRIM(lc.DRIVER)) = UPPER(TRIM(@UserName))
+                       OR lc.DRIVER IN (SELECT DRIVERNO FROM drivers
+                                        WHERE (CELLNO = @Cell AND @Cell != '') OR UPPER(TRIM(FULLNAMES)) = UPPER(TRIM(@UserName)) OR UPPER(TRIM(DRIVERNO)) = UPPER(TRIM(@UserCode))));",
+            new { LoadConNo = dto.LoadConNo, UserCode = driverUserCode, UserName = driverName, Cell = driverCell });
+        if (ownTrips == 0) return NotFound(new { message = "Trip not found for this driver." });
 
         // Determine controller from loadcons record
         string controller = await connection.QueryFirstOrDefaultAsync<string>(
@@ -589,9 +601,9 @@ public class MobileTrackingController : ControllerBase
         var sql = @"
                 UPDATE mobile_shift_pause_requests
                 SET status = 'RESUMED', resumed_at = NOW()
-                WHERE load_con_no = @LoadConNo AND status IN ('PENDING', 'APPROVED') AND resumed_at IS NULL;";
+                WHERE load_con_no = @LoadConNo AND driver_user_code = @UserCode AND status IN ('PENDING', 'APPROVED') AND resumed_at IS NULL;";
 
-        int count = await connection.ExecuteAsync(sql, new { LoadConNo = dto.LoadConNo });
+        int count = await connection.ExecuteAsync(sql, new { LoadConNo = dto.LoadConNo, UserCode = userCode });
 
         return Ok(new { success = true, count = count, message = "Trip resumed. Live tracking is active." });
     }

@@ -78,4 +78,22 @@ public class MobileTrackingTests(TestApp app)
         await client.PostAsJsonAsync($"{Api}/resume-trip", new { loadConNo = 701 });
         Assert.True((await client.GetFromJsonAsync<JsonElement>($"{Api}/driver/active-trip")).GetProperty("is_tracking_authorized").GetBoolean());
     }
+
+    [Fact]
+    public async Task Another_driver_can_neither_pause_nor_resume_the_trip()
+    {
+        var driver = await DriverAsync(trackOnlyActiveTrips: true, requireApproval: false);
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"INSERT INTO loadcons (LOADCONNO, REGNO, DRIVER, LOADEDDATE, COMPLETED, CANCEL) VALUES (702, 'TRK7GP', 'DRV7', NOW(), 'N', 'N');
+                DELETE FROM workemail WHERE SLNCODE = 'DRV8'; INSERT INTO workemail (SLNCODE, EMAIL, SLNNAME, access_mobile_gps_tracking) VALUES ('DRV8', 'drv8@example.com', 'Sipho', 1);");
+        var other = app.CreateClient();
+        other.DefaultRequestHeaders.Add("X-Session-Token", app.Services.GetRequiredService<ISessionTokenService>().CreateStaffToken("DRV8", "drv8@example.com", TestApp.DatabaseName));
+
+        Assert.Equal(HttpStatusCode.NotFound, (await other.PostAsJsonAsync($"{Api}/pause-request", new { loadConNo = 702, reason = "Rest" })).StatusCode);
+        Assert.False((await driver.GetFromJsonAsync<JsonElement>($"{Api}/driver/active-trip")).GetProperty("is_paused").GetBoolean());
+
+        await driver.PostAsJsonAsync($"{Api}/pause-request", new { loadConNo = 702, reason = "Rest" });
+        await other.PostAsJsonAsync($"{Api}/resume-trip", new { loadConNo = 702 });
+        Assert.True((await driver.GetFromJsonAsync<JsonElement>($"{Api}/driver/active-trip")).GetProperty("is_paused").GetBoolean());
+    }
 }
