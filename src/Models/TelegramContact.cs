@@ -13,5 +13,8 @@ namespace Talnomex.Dashboard.Backend.Models
 
         [JsonPropertyName("last_name")]
         public string? LastName { get; set; }
+
+        [JsonPropertyName("user_id")]
+        public long? UserId { get; set; }
     }
 }

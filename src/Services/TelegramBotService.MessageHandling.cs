@@ -16,9 +16,9 @@ namespace Talnomex.Dashboard.Backend.Services
             string text = message.Text?.Trim() ?? string.Empty;
 
             // -------------------------------------------------------------------------
-            // 1. CONTACT SHARING (Link Controller Phone to workemail.cellnumber)
+            // 1. CONTACT SHARING (Link Controller Phone to workemail.cellnumber), only the sender's own contact card
             // -------------------------------------------------------------------------
-            if (message.Contact != null)
+            if (message.Contact != null && message.From != null && message.Contact.UserId == message.From.Id)
             {
                 string defaultDb = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;
                 var phone = message.Contact.PhoneNumber;

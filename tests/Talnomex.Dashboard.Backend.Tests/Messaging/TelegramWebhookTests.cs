@@ -53,6 +53,25 @@ public class TelegramWebhookTests(TestApp app)
     }
 
     [Fact]
+    public async Task Only_the_senders_own_contact_card_links_the_staff_profile()
+    {
+        await SetUpBotAsync();
+        object Contact(long userId) => new
+        {
+            update_id = 6,
+            message = new { message_id = 15, from = new { id = 5601 }, chat = new { id = 5601 }, contact = new { phone_number = "+27821112233", first_name = "Ann", user_id = userId } }
+        };
+        var client = app.CreateClient();
+        await using var db = app.Db();
+
+        await client.PostAsJsonAsync($"/api/telegram/webhook/{Db}", Contact(5602));
+        Assert.Null(await db.ExecuteScalarAsync<long?>("SELECT telegram_chat_id FROM workemail WHERE SLNCODE = 'C1'"));
+
+        await client.PostAsJsonAsync($"/api/telegram/webhook/{Db}", Contact(5601));
+        Assert.Equal(5601L, await db.ExecuteScalarAsync<long?>("SELECT telegram_chat_id FROM workemail WHERE SLNCODE = 'C1'"));
+    }
+
+    [Fact]
     public async Task A_claimed_truck_gets_its_fuel_voucher_and_status_and_can_be_signed_out_from_dispatch()
     {
         await SetUpBotAsync();
