@@ -128,7 +128,7 @@ namespace Talnomex.Dashboard.Backend.Services
             {
                 // Save to wwwroot disk
                 string fileExt = Path.GetExtension(fileName);
-                if (string.IsNullOrWhiteSpace(fileExt)) fileExt = ".jpg";
+                if (fileExt.ToLowerInvariant() is not (".jpg" or ".jpeg" or ".png" or ".pdf" or ".webp")) fileExt = ".jpg";
                 string docketFileName = $"docket_{targetedOrderNo}_{DateTime.UtcNow:yyyyMMdd_HHmmss}_{Guid.NewGuid().ToString("N").Substring(0,6)}{fileExt}";
                 var uploadPaths = new[]
                 {
@@ -273,7 +273,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 {
                     int wOrderNo = Convert.ToInt32(washbaySession.ORDERNO);
                     string fileExt = Path.GetExtension(fileName);
-                    if (string.IsNullOrWhiteSpace(fileExt)) fileExt = ".jpg";
+                    if (fileExt.ToLowerInvariant() is not (".jpg" or ".jpeg" or ".png" or ".pdf" or ".webp")) fileExt = ".jpg";
                     string slipFileName = $"washbay_{wOrderNo}_{DateTime.UtcNow:yyyyMMdd_HHmmss}_{Guid.NewGuid().ToString("N").Substring(0,6)}{fileExt}";
                     var uploadPaths = new[]
                     {
@@ -411,7 +411,7 @@ namespace Talnomex.Dashboard.Backend.Services
                 {
                     int ORDERNO = Convert.ToInt32(dieselSession.ODERNO);
                     string fileExt = Path.GetExtension(fileName);
-                    if (string.IsNullOrWhiteSpace(fileExt)) fileExt = ".jpg";
+                    if (fileExt.ToLowerInvariant() is not (".jpg" or ".jpeg" or ".png" or ".pdf" or ".webp")) fileExt = ".jpg";
                     string docketFileName = $"slip_{ORDERNO}_{DateTime.UtcNow:yyyyMMdd_HHmmss}_{Guid.NewGuid().ToString("N").Substring(0,6)}{fileExt}";
 
                     var uploadPaths = new[]

@@ -72,6 +72,19 @@ public class TelegramWebhookTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_fuel_slip_document_is_stored_under_an_image_or_pdf_extension_only()
+    {
+        await SetUpBotAsync();
+        await using var db = app.Db();
+        await db.ExecuteAsync("DELETE FROM diesel_slips; INSERT INTO dieseltrans (ODERNO, HORSEREGNO, ORDERLITER) VALUES (7402, 'DS1GP', 200)");
+        await new HttpClient().PostAsJsonAsync($"{app.StubsUrl}/_store/Telegram/files", new { file_id = "SLIP-5701", file_path = "documents/slip.html", content_base64 = "c2xpcA==" });
+
+        await app.CreateClient().PostAsJsonAsync($"/api/telegram/webhook/{Db}", new { update_id = 7, message = new { message_id = 16, from = new { id = 5701 }, chat = new { id = 5701 }, caption = "fuel order #7402", document = new { file_id = "SLIP-5701", file_name = "slip.html" } } });
+
+        Assert.EndsWith(".jpg", await db.ExecuteScalarAsync<string>("SELECT file_path FROM diesel_slips WHERE order_no = 7402"));
+    }
+
+    [Fact]
     public async Task A_claimed_truck_gets_its_fuel_voucher_and_status_and_can_be_signed_out_from_dispatch()
     {
         await SetUpBotAsync();
