@@ -98,16 +98,23 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         string referer = Request.Headers["Origin"].FirstOrDefault() ?? Request.Headers["Referer"].FirstOrDefault();
                         string pathBase = Request.PathBase.HasValue ? Request.PathBase.Value.TrimEnd('/') : "";
-                        string baseUrl = $"{Request.Scheme}://{Request.Host.Value}{pathBase}".TrimEnd('/');
+                        // The portal's address comes from the settings, never from the request's Host
+                        string baseUrl = (_configuration["SubcontractorPortal:BaseUrl"] ?? "").Trim().TrimEnd('/');
 
                         if (!string.IsNullOrWhiteSpace(referer) && Uri.TryCreate(referer, UriKind.Absolute, out var refUri)
                             && (refUri.Scheme == Uri.UriSchemeHttp || refUri.Scheme == Uri.UriSchemeHttps)
-                            && string.Equals(refUri.Host, Request.Host.Host, StringComparison.OrdinalIgnoreCase))
+                            && Uri.TryCreate(baseUrl, UriKind.Absolute, out var baseUri)
+                            && string.Equals(refUri.Host, baseUri.Host, StringComparison.OrdinalIgnoreCase))
                         {
                             baseUrl = $"{refUri.Scheme}://{refUri.Authority}{pathBase}".TrimEnd('/');
                         }
 
                         string resetLink = $"{baseUrl}/subcontractor/login?mode=set-new-password&email={Uri.EscapeDataString(request.Email.Trim())}&token={Uri.EscapeDataString(token)}";
+                        // Without a configured portal address the mail carries the token alone
+                        string resetButton = baseUrl.Length == 0 ? "" : $@"
+                                <p style='text-align: center; margin: 24px 0;'>
+                                    <a href='{resetLink}' style='display: inline-block; background: #0284c7; color: #ffffff; text-decoration: none; font-weight: bold; padding: 12px 28px; border-radius: 8px; font-size: 14px;'>Reset Password Now</a>
+                                </p>";
 
                         string subject = $"Sub Contractor Password Reset - {companyName}";
                         string htmlBody = $@"
@@ -121,10 +128,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                                 <div style='margin: 20px 0; padding: 16px; background: #f8fafc; border: 1px dashed #cbd5e1; border-radius: 10px; text-align: center;'>
                                     <div style='font-size: 11px; text-transform: uppercase; letter-spacing: 1px; color: #64748b; margin-bottom: 6px;'>Your Reset Token</div>
                                     <div style='font-size: 18px; font-weight: bold; font-family: monospace; letter-spacing: 1px; color: #0f172a;'>{System.Net.WebUtility.HtmlEncode(token)}</div>
-                                </div>
-                                <p style='text-align: center; margin: 24px 0;'>
-                                    <a href='{resetLink}' style='display: inline-block; background: #0284c7; color: #ffffff; text-decoration: none; font-weight: bold; padding: 12px 28px; border-radius: 8px; font-size: 14px;'>Reset Password Now</a>
-                                </p>
+                                </div>{resetButton}
                                 <p style='font-size: 12px; color: #64748b;'>This reset link and token will expire in 2 hours.</p>
                             </div>
                         </div>";

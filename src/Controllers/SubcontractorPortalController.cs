@@ -20,6 +20,7 @@ public partial class SubcontractorPortalController : ControllerBase
     private readonly ISessionTokenService _sessionTokenService;
     private readonly IGeminiDocumentExtractionService _geminiService;
     private readonly IWebHostEnvironment _env;
+    private readonly IConfiguration _configuration;
 
     /// <summary>
     /// 15 MiB, that is 15 × 1024 × 1024 = 15,728,640 bytes.
@@ -31,13 +32,15 @@ public partial class SubcontractorPortalController : ControllerBase
         ICompanySuspensionService companySuspensionService,
         ISessionTokenService sessionTokenService,
         IGeminiDocumentExtractionService geminiService,
-        IWebHostEnvironment env)
+        IWebHostEnvironment env,
+        IConfiguration configuration)
     {
         _dbConnectionFactory = dbConnectionFactory;
         _companySuspensionService = companySuspensionService;
         _sessionTokenService = sessionTokenService;
         _geminiService = geminiService;
         _env = env;
+        _configuration = configuration;
     }
 
     /// <summary>

@@ -79,6 +79,23 @@ public class SubcontractorPortalTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_reset_mail_does_not_link_to_the_host_the_request_names()
+    {
+        var email = $"p5{Guid.NewGuid():N}@portal.test";
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM companyinfo; INSERT INTO companyinfo (COMPANYNAME, MAILSERVER, MAILSERVERPORT, MAILSERVERSSL, emailaddress) VALUES ('Portal Haulage', '127.0.0.1', 2525, 'N', 'ops@portal.test');
+                INSERT INTO subsaccess (emailaddress, password, resetpassword) VALUES (@Email, 'x', 'N');", new { Email = email });
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Host = "portal.example";
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/subcontractor/auth/request-password-reset", new { email })).StatusCode);
+
+        var mail = Directory.GetFiles("/tmp/talnomex-smtp/new").Select(f => File.ReadAllText(f).ReplaceLineEndings("\n").Replace("=\n", "")).Single(m => m.Contains(email));
+        Assert.Contains("Your Reset Token", mail);
+        Assert.DoesNotContain("portal.example", mail);
+    }
+
+    [Fact]
     public async Task A_document_is_queued_only_for_the_subcontractors_own_load()
     {
         var client = await SignedInAsync("SUBP3", "p3@portal.test", "secret1");
