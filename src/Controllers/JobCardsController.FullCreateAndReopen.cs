@@ -63,7 +63,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 decimal totalMatCostExcl = 0, totalMatCostVat = 0;
                 decimal totalMatSellExcl = 0, totalMatSellVat = 0;
 
-                foreach (var item in request.Items)
+                foreach (var item in request.Items ?? new())
                 {
                     totalMatCostExcl += item.TotalExcl;
                     totalMatCostVat += item.TotalVat;

@@ -43,6 +43,18 @@ public class JobCardsTests(TestApp app)
     }
 
     [Fact]
+    public async Task Create_full_stores_a_card_sent_with_a_null_items_list_at_its_labour_totals()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM jobcards; DELETE FROM jobcarddetail; DELETE FROM jobcardtrailers;");
+
+        var created = await app.CreateClient().PostAsJsonAsync("/api/jobcards/create-full", new { header = new { TRUCKREGNO = "ABC123GP", JOBCARDDATE = "2026-03-10", TOTALMANCOST = 200m }, items = (object?)null });
+        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        await using (var db = app.Db())
+            Assert.Equal(200m, await db.ExecuteScalarAsync<decimal>("SELECT TOTALCOSTINCL FROM jobcards WHERE JOBCARDNO = 1"));
+    }
+
+    [Fact]
     public async Task A_completed_card_must_be_reopened_before_an_update_and_an_invoiced_card_stays_locked()
     {
         await using (var db = app.Db())
