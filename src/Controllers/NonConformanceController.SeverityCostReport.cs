@@ -154,6 +154,7 @@ public partial class NonConformanceController : ControllerBase
             var resultsList = results.ToList();
 
             var detailItems = new List<AiSeverityCostReportItemDto>();
+            var costKeyOf = new Dictionary<AiSeverityCostReportItemDto, string>();
             foreach (var r in resultsList)
             {
                 int autoNo = Convert.ToInt32(r.AutoNo);
@@ -203,11 +204,13 @@ public partial class NonConformanceController : ControllerBase
                     OrderNo = r.OrderNo?.ToString(),
                     InvoiceNo = r.InvoiceNo?.ToString()
                 });
+                costKeyOf[detailItems[^1]] = $"{autoNo}|{r.CostId}";
             }
 
             // Build Summaries
             var summaryDictionary = new Dictionary<string, AiSeverityCostSummaryGroupDto>(StringComparer.OrdinalIgnoreCase);
             var uniqueNcrNrsPerGroup = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+            var countedCostsPerGroup = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
             // Sequence number assigned in order of first appearance in the sorted rows, before the
             // summaries are re-sorted by severity and name.
             int autoNr = 1;
@@ -273,6 +276,7 @@ public partial class NonConformanceController : ControllerBase
                     };
                     summaryDictionary[uniqueKey] = summary;
                     uniqueNcrNrsPerGroup[uniqueKey] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    countedCostsPerGroup[uniqueKey] = new HashSet<string>();
                 }
 
                 // An incident appears once per joined cost line and distinct company, client,
@@ -286,7 +290,9 @@ public partial class NonConformanceController : ControllerBase
                         summary.CoCount += 1;
                 }
 
-                summary.Cost += d.Cost;
+                // Cost is added once per cost line in the group, so repeats of a line on other
+                // joined rows add nothing.
+                if (countedCostsPerGroup[uniqueKey].Add(costKeyOf[d])) summary.Cost += d.Cost;
             }
 
             // The AutoNr values therefore need not be in order after this sort.
@@ -307,10 +313,11 @@ public partial class NonConformanceController : ControllerBase
             int totalRecords = uniqueRecords.Count;
             int totalClosed = uniqueRecords.Count(x => x.ClosedOff == "Y");
             int totalOpen = totalRecords - totalClosed;
-            // Summed over all detail rows, not distinct incidents. SELECT DISTINCT with the cost
-            // line id keeps a cost line once when only the vehicle or employee joins repeat it.
-            decimal totalCost = detailItems.Sum(x => x.Cost);
-            // Averages divide total row cost by distinct incidents, with 2 decimals, and return 0
+            // Summed over one row per cost line, not distinct incidents, so a cost line repeated
+            // by the company, vehicle or employee joins adds its amount once.
+            var costLineRows = detailItems.GroupBy(x => costKeyOf[x]).Select(g => g.First()).ToList();
+            decimal totalCost = costLineRows.Sum(x => x.Cost);
+            // Averages divide total cost by distinct incidents, with 2 decimals, and return 0
             // when there are no incidents.
             decimal avgCostPerRecord = totalRecords > 0 ? Math.Round(totalCost / totalRecords, 2) : 0;
             decimal resolutionPct = totalRecords > 0 ? Math.Round((decimal)totalClosed / totalRecords * 100, 1) : 0;
@@ -320,10 +327,10 @@ public partial class NonConformanceController : ControllerBase
             int fatalityCount = uniqueRecords.Count(x => x.AiType == 2);
             int multipleFatalitiesCount = uniqueRecords.Count(x => x.AiType == 3);
 
-            decimal minorCost = detailItems.Where(x => x.AiType == 0).Sum(x => x.Cost);
-            decimal majorCost = detailItems.Where(x => x.AiType == 1).Sum(x => x.Cost);
-            decimal fatalityCost = detailItems.Where(x => x.AiType == 2).Sum(x => x.Cost);
-            decimal multipleFatalitiesCost = detailItems.Where(x => x.AiType == 3).Sum(x => x.Cost);
+            decimal minorCost = costLineRows.Where(x => x.AiType == 0).Sum(x => x.Cost);
+            decimal majorCost = costLineRows.Where(x => x.AiType == 1).Sum(x => x.Cost);
+            decimal fatalityCost = costLineRows.Where(x => x.AiType == 2).Sum(x => x.Cost);
+            decimal multipleFatalitiesCost = costLineRows.Where(x => x.AiType == 3).Sum(x => x.Cost);
 
             int minorClosed = uniqueRecords.Count(x => x.AiType == 0 && x.ClosedOff == "Y");
             int majorClosed = uniqueRecords.Count(x => x.AiType == 1 && x.ClosedOff == "Y");

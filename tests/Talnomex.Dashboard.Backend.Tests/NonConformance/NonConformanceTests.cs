@@ -168,6 +168,22 @@ public class NonConformanceTests(TestApp app)
     }
 
     [Fact]
+    public async Task Severity_cost_report_counts_a_cost_line_once_when_the_record_has_two_companies()
+    {
+        await ResetAsync();
+        var client = app.CreateClient();
+        int id = await CreateAsync(client, new { title = "Jack-knife", aiDate = "2024-07-08", aiType = 1, ncrAccident = "Y" });
+        await JsonAsync(await client.PostAsJsonAsync($"{Api}/{id}/costs", new { costType = 1, description = "Recovery", amountExcl = 700 }));
+        await JsonAsync(await client.PostAsJsonAsync($"{Api}/{id}/companies", new { subCode = "999999" }));
+        await JsonAsync(await client.PostAsJsonAsync($"{Api}/{id}/companies", new { subCode = "123456" }));
+
+        var report = await JsonAsync(await client.GetAsync($"{Api}/severity-cost-report?dateFrom=2024-07-01&dateTo=2024-07-31"));
+        Assert.Equal(700m, report.GetProperty("totals").GetProperty("totalCost").GetDecimal());
+        Assert.Equal(700m, report.GetProperty("totals").GetProperty("majorCost").GetDecimal());
+        Assert.Equal(700m, Assert.Single(report.GetProperty("summaries").EnumerateArray()).GetProperty("avgCostPerAi").GetDecimal());
+    }
+
+    [Fact]
     public async Task Register_report_groups_by_cause_with_open_and_closed_counts()
     {
         await ResetAsync();
