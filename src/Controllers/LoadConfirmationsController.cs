@@ -213,7 +213,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 
                 if (hasBuilderLayout)
                 {
-                    pdfBytes = await _documentPdfService.GenerateLoadconPdfAsync(id, overrideConfig: null, templateId: templateId);
+                    pdfBytes = await _documentPdfService.GenerateLoadconPdfAsync(id, overrideConfig: null, templateId: templateId, templateOverride: templateOverride);
                 }
                 else
                 {

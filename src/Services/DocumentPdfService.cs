@@ -134,10 +134,10 @@ namespace Talnomex.Dashboard.Backend.Services
                 ToDecimal(adj.amount_excl), ToDecimal(adj.vat_amount));
         }
 
-        public async Task<byte[]> GenerateLoadconPdfAsync(int loadconNo, DocumentLayoutConfig? overrideConfig = null, int? templateId = null)
+        public async Task<byte[]> GenerateLoadconPdfAsync(int loadconNo, DocumentLayoutConfig? overrideConfig = null, int? templateId = null, string? templateOverride = null)
         {
             using var conn = _dbConnectionFactory.CreateConnection();
-            var layout = overrideConfig ?? await LoadLayoutAsync(conn, "LOADCON", templateId);
+            var layout = overrideConfig ?? await LoadLayoutAsync(conn, "LOADCON", templateId, templateOverride);
             var rows = await QueryRowsAsync(conn, @"
                 SELECT l.LOADCONNO AS loadconNo, l.CORDERNO AS orderNo, l.DOCKETNO AS docketNo,
                        l.REGNO AS vehicleReg, l.FLEETNO AS fleetNo, l.DRIVER AS driver, l.TRAILERA AS trailerA, l.TRAILERB AS trailerB,
@@ -240,9 +240,9 @@ namespace Talnomex.Dashboard.Backend.Services
                 LIMIT 1;", new { TemplateId = templateId, Name = name, Type = (documentType ?? "INVOICE").Trim().ToUpperInvariant() });
         }
 
-        private static async Task<DocumentLayoutConfig> LoadLayoutAsync(IDbConnection conn, string documentType, int? templateId)
+        private static async Task<DocumentLayoutConfig> LoadLayoutAsync(IDbConnection conn, string documentType, int? templateId, string? preferredTemplateNameOrId = null)
         {
-            var json = await FindLayoutJsonAsync(conn, documentType, templateId, null);
+            var json = await FindLayoutJsonAsync(conn, documentType, templateId, preferredTemplateNameOrId);
             return (string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<DocumentLayoutConfig>(json))
                 ?? DocumentLayoutConfig.GetDefault(documentType);
         }

@@ -26,7 +26,7 @@ namespace Talnomex.Dashboard.Backend.Services
         /// </summary>
         Task<byte[]> GenerateInvoicePdfAsync(string invoiceNo, DocumentLayoutConfig? overrideConfig = null, int? templateId = null);
         Task<byte[]> GenerateTransportDocumentPdfAsync(string docType, string docNo, int? templateId = null);
-        Task<byte[]> GenerateLoadconPdfAsync(int loadconNo, DocumentLayoutConfig? overrideConfig = null, int? templateId = null);
+        Task<byte[]> GenerateLoadconPdfAsync(int loadconNo, DocumentLayoutConfig? overrideConfig = null, int? templateId = null, string? templateOverride = null);
         Task<byte[]> GenerateJobcardPdfAsync(int jobcardNo, DocumentLayoutConfig? overrideConfig = null, int? templateId = null);
         /// <summary>
         /// Statement start and end dates are optional.

@@ -50,6 +50,20 @@ public class LoadConfirmationsTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_pdf_download_prints_the_builder_layout_of_the_template_it_names()
+    {
+        await SeedAsync(null);
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"
+                INSERT INTO document_templates (template_code, name, template_type, content, is_default, is_active, layout_config) VALUES
+                    ('LC-D', 'Standard LC', 'LOADCON', '<p>x</p>', 'Y', 'Y', '{""documentType"":""LOADCON"",""header"":{""customTitle"":""STANDARD CONSIGNMENT""}}'),
+                    ('LC-M', 'Mill layout', 'LOADCON', '<p>y</p>', 'N', 'Y', '{""documentType"":""LOADCON"",""header"":{""customTitle"":""MILL DELIVERY NOTE""}}');");
+
+        var text = PdfText.Extract(await app.CreateClient().GetByteArrayAsync("/api/loadconfirmations/7301/pdf?templateOverride=Mill%20layout"));
+        Assert.Contains("MILL DELIVERY NOTE", text);
+    }
+
+    [Fact]
     public async Task A_load_confirmation_is_mailed_with_its_pdf_or_handed_back_as_a_mailto_link_without_a_mail_server()
     {
         await SeedAsync(null);
