@@ -157,23 +157,33 @@ public partial class LoadsController : ControllerBase
     {
         using var connection = _dbConnectionFactory.CreateConnection();
 
-        if (item.LOADCONNO == 0)
+        // The named lock is held until the insert is done, so concurrent creates read the lowest key one at a time.
+        if (connection.State != System.Data.ConnectionState.Open) connection.Open();
+        await connection.ExecuteAsync("SELECT GET_LOCK('loadcons_loadconno', 30)");
+        try
         {
-            // Generate a negative surrogate key below the current lowest LOADCONNO.
-            string maxSql = "SELECT MIN(LOADCONNO) FROM loadcons";
-            int minId = await connection.ExecuteScalarAsync<int>(maxSql);
-            item.LOADCONNO = Math.Min(minId, 0) - 1;
-        }
+            if (item.LOADCONNO == 0)
+            {
+                // Generate a negative surrogate key below the current lowest LOADCONNO.
+                string maxSql = "SELECT MIN(LOADCONNO) FROM loadcons";
+                int minId = await connection.ExecuteScalarAsync<int>(maxSql);
+                item.LOADCONNO = Math.Min(minId, 0) - 1;
+            }
 
-        // Auto-provision missing external subcontractor truck for legacy Logistics POST compatibility
-        await VehicleProvisioningHelper.EnsureSubcontractorVehicleExistsAsync(connection,
-            item.REGNO, item.FLEETNO, item.SUBCODE);
-        
-        string sql = @"
+            // Auto-provision missing external subcontractor truck for legacy Logistics POST compatibility
+            await VehicleProvisioningHelper.EnsureSubcontractorVehicleExistsAsync(connection,
+                item.REGNO, item.FLEETNO, item.SUBCODE);
+
+            string sql = @"
                 INSERT INTO loadcons (LOADCONNO, CONTRACTNO, ALLOCATED, LOADED, OFFLOADED, RECEIVED, LOADEDDATE, OFFLOADEDDATE, REGNO, CONTROLLER, FLEETNO, CINVTONS, CINVRATE, CINVSUBT, CINVTOTAL, DRIVER, TRAILERA, TRAILERB, SUBCODE, COMPLETED, CANCEL, BATCHIMPORT, INVVAT, CORDERNO, CANCELBY, CANCELREASON)
                 VALUES (@LOADCONNO, @CONTRACTNO, @ALLOCATED, @LOADED, @OFFLOADED, @RECEIVED, @LOADEDDATE, @OFFLOADEDDATE, @REGNO, @CONTROLLER, @FLEETNO, @CINVTONS, @CINVRATE, @CINVSUBT, @CINVTOTAL, @DRIVER, @TRAILERA, @TRAILERB, @SUBCODE, @COMPLETED, 'N', 'N', 'N', @CORDERNO, '', '');";
 
-        await connection.ExecuteAsync(sql, item);
+            await connection.ExecuteAsync(sql, item);
+        }
+        finally
+        {
+            await connection.ExecuteAsync("SELECT RELEASE_LOCK('loadcons_loadconno')");
+        }
         
         await _auditService.LogAsync("Load", item.LOADCONNO.ToString(), "CREATE", HttpContext, 
             postChangeValues: item, details: $"Created load #{item.LOADCONNO} for vehicle {(item.FLEETNO ?? item.REGNO)}");

@@ -139,6 +139,20 @@ public class LoadsTests(TestApp app)
     }
 
     [Fact]
+    public async Task Loads_created_at_the_same_time_without_an_id_each_get_their_own_key()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+
+        var responses = await Task.WhenAll(Enumerable.Range(1, 6).Select(i =>
+            client.PostAsJsonAsync("/api/loads", new { regNo = $"LT7{i}GP", fleetNo = $"LT7{i}", loadedDate = "2026-05-04", completed = "N" })));
+
+        Assert.All(responses, r => Assert.Equal(HttpStatusCode.Created, r.StatusCode));
+        await using var db = app.Db();
+        Assert.Equal(6, await db.ExecuteScalarAsync<int>("SELECT COUNT(DISTINCT LOADCONNO) FROM loadcons WHERE REGNO LIKE 'LT7_GP'"));
+    }
+
+    [Fact]
     public async Task Moving_a_load_reprices_it_for_the_new_date_and_shifts_its_slots()
     {
         await SeedAsync();
