@@ -388,8 +388,8 @@ public class AutoMailingController : ControllerBase
             await conn.ExecuteAsync(
                 @"
                     DELETE FROM automailing 
-                    WHERE SLNCODE = @OldUser AND REPORTSYSTEM = @OldReport AND COMPANY = @OldCompany 
-                      AND PERIODNO = @OldPeriodNo AND PERIODTYPE = @OldPeriodType",
+                    WHERE SLNCODE = @OldUser AND REPORTSYSTEM = @OldReport AND COALESCE(COMPANY, '') = @OldCompany 
+                      AND COALESCE(PERIODNO, 1) = @OldPeriodNo AND COALESCE(PERIODTYPE, 1) = @OldPeriodType",
                 new { OldUser = dto.OriginalUserCode, OldReport = dto.OriginalReportSystemId, OldCompany = dto.OriginalCompany, OldPeriodNo = dto.OriginalPeriodNo, OldPeriodType = dto.OriginalPeriodType });
 
             DateTime nextDate = dto.NextDate ?? DateTime.Today;
@@ -416,8 +416,8 @@ public class AutoMailingController : ControllerBase
         var rows = await conn.ExecuteAsync(
             @"
                 DELETE FROM automailing 
-                WHERE SLNCODE = @UserCode AND REPORTSYSTEM = @ReportId AND COMPANY = @Company 
-                  AND PERIODNO = @PeriodNo AND PERIODTYPE = @PeriodType",
+                WHERE SLNCODE = @UserCode AND REPORTSYSTEM = @ReportId AND COALESCE(COMPANY, '') = @Company 
+                  AND COALESCE(PERIODNO, 1) = @PeriodNo AND COALESCE(PERIODTYPE, 1) = @PeriodType",
             new { UserCode = userCode, ReportId = reportSystemId, Company = company, PeriodNo = periodNo, PeriodType = periodType });
 
         return Ok(new { success = rows > 0, message = "Schedule removed successfully." });

@@ -497,14 +497,14 @@ public class AutoMailingBackgroundService : BackgroundService
                                 var lastDateCol = autoMailingCols.Contains("LASTDATE") ? "LASTDATE = CURRENT_DATE()," : "";
                                 var changeDateCol = autoMailingCols.Contains("CHANGEDATE") ? "CHANGEDATE = CURRENT_DATE()," : "";
 
-                                // Matches on all five key columns so that only this schedule row
-                                // moves. Missing LASTDATE or CHANGEDATE columns are simply left
-                                // out of the SET list.
+                                // Matches on all five key columns, read as the due query read them
+                                // (nulls coalesced), so that only this schedule row moves. Missing
+                                // LASTDATE or CHANGEDATE columns are simply left out of the SET list.
                                 string nextDateSql = $@"
-                                        UPDATE automailing 
+                                        UPDATE automailing a
                                         SET {lastDateCol} {changeDateCol} NEXTDATE = @NextDate
-                                        WHERE SLNCODE = @UserCode AND REPORTSYSTEM = @ReportId AND COMPANY = @Company 
-                                          AND PERIODNO = @PeriodNo AND PERIODTYPE = @PeriodType";
+                                        WHERE {userCodeExpr} = @UserCode AND {reportSysExpr} = @ReportId AND {companyExpr} = @Company 
+                                          AND {periodNoExpr} = @PeriodNo AND {periodTypeExpr} = @PeriodType";
 
                                 await conn.ExecuteAsync(nextDateSql, new
                                 {

@@ -73,6 +73,27 @@ public class AutoMailingTests(TestApp app)
     }
 
     [Fact]
+    public async Task The_daemon_moves_on_a_schedule_whose_company_is_null()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM automailing; DELETE FROM automailing_logs; DELETE FROM companyinfo; ALTER TABLE automailing MODIFY COMPANY VARCHAR(20) NULL;
+            INSERT INTO companyinfo (companyname, AUTOMAILSYSTEM) VALUES ('Mailing Haulage', 'Y');
+            INSERT INTO automailing (SLNCODE, REPORTSYSTEM, COMPANY, PERIODNO, PERIODTYPE, NEXTDATE, RUNTIME, USERNOTICE)
+                VALUES ('AM4', 214, NULL, 2, 1, CURRENT_DATE() - INTERVAL 1 DAY, '00:00:00', 'Y');");
+        try
+        {
+            var daemon = app.Services.GetServices<IHostedService>().Single(s => s.GetType().Name == "AutoMailingBackgroundService");
+            await (Task)daemon.GetType().GetMethod("ProcessDueSchedulesAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(daemon, null)!;
+
+            Assert.Equal(DateTime.Today.AddDays(2), await db.ExecuteScalarAsync<DateTime>("SELECT NEXTDATE FROM automailing WHERE SLNCODE = 'AM4'"));
+        }
+        finally
+        {
+            await db.ExecuteAsync("DELETE FROM automailing; ALTER TABLE automailing MODIFY COMPANY VARCHAR(20) NOT NULL;");
+        }
+    }
+
+    [Fact]
     public async Task The_customer_age_analysis_ages_a_receipt_without_a_reference_in_its_own_period_only()
     {
         int period = DateTime.Today.Year * 100 + DateTime.Today.Month, twoBack = DateTime.Today.AddMonths(-2).Year * 100 + DateTime.Today.AddMonths(-2).Month;
