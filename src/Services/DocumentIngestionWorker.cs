@@ -69,9 +69,9 @@ public class DocumentIngestionWorker : BackgroundService
             if (stoppingToken.IsCancellationRequested) break;
 
             long queueId = (long)item.id;
-            // The cast throws if loadconno is null. That happens outside the try, so it ends the
-            // whole batch and the cycle-level catch logs it.
-            int loadconNo = (int)item.loadconno;
+            // A null loadconno stays null: the item is read like one whose load has no loadcons
+            // row, and billed without a load number.
+            int? loadconNo = (int?)item.loadconno;
             string filePath = (string)(item.raw_file_path ?? string.Empty);
             string fileName = (string)(item.original_filename ?? "doc.pdf");
             string source = (string)(item.source ?? "SUB_PORTAL");

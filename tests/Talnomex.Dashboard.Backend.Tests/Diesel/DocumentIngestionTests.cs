@@ -117,6 +117,21 @@ public class DocumentIngestionTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_queued_scan_without_a_load_number_is_read_and_does_not_block_the_queue()
+    {
+        await SetupAsync("Y", 88004, "N");
+        var path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}_ticket.txt");
+        await File.WriteAllTextAsync(path, "Off Net Mass: 31.250\n");
+        long id;
+        await using (var db = app.Db())
+            id = await db.ExecuteScalarAsync<long>("INSERT INTO document_ingestion_queue (source, loadconno, original_filename, raw_file_path, status) VALUES ('SCAN_AGENT', NULL, 'ticket.txt', @Path, 'PENDING_SCAN'); SELECT LAST_INSERT_ID();", new { Path = path });
+
+        var row = await WaitForWorkerAsync(id);
+        Assert.Equal("PENDING_VERIFICATION", (string)row.status);
+        Assert.Equal(31.250m, (decimal)row.calculated_invoice_mass);
+    }
+
+    [Fact]
     public void A_two_page_pdf_is_billed_as_two_pages()
     {
         var pdf = Encoding.Latin1.GetBytes("%PDF-1.4\n1 0 obj\n<< /Type /Pages /Kids [2 0 R 3 0 R] /Count 2 >>\nendobj\n2 0 obj\n<< /Type /Page /Parent 1 0 R >>\nendobj\n3 0 obj\n<< /Type /Page /Parent 1 0 R >>\nendobj\n");
