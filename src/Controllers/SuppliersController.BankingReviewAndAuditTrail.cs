@@ -29,11 +29,15 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         return StatusCode(403, new ApiResponse<string>("You do not have permission to approve banking details changes. Please contact your system administrator."));
                     }
 
+                    if (connection.State != ConnectionState.Open) connection.Open();
+                    using var transaction = connection.BeginTransaction();
+
                     // Retrieve pending request
-                    var checkSql = "SELECT * FROM supplier_bank_approvals WHERE id = @Id AND status = 'PENDING' LIMIT 1";
+                    var checkSql = "SELECT * FROM supplier_bank_approvals WHERE id = @Id AND status = 'PENDING' LIMIT 1 FOR UPDATE";
                     // Only a row still in PENDING qualifies. An id that was already approved or
-                    // rejected returns 404, the same as a missing id.
-                    var approval = await connection.QueryFirstOrDefaultAsync<dynamic>(checkSql, new { Id = id });
+                    // rejected returns 404, the same as a missing id. The row stays locked until
+                    // the commit, so a second reviewer waits here and then finds it decided.
+                    var approval = await connection.QueryFirstOrDefaultAsync<dynamic>(checkSql, new { Id = id }, transaction);
                     if (approval == null)
                     {
                         return NotFound(new ApiResponse<string>("Pending banking approval request not found or already processed."));
@@ -67,7 +71,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         BranchCode = newBranchCode,
                         AccountNo = newAccountNo,
                         Code = crNumber.Trim()
-                    });
+                    }, transaction);
 
                     // 2. Update workflow approval status
                     var updateApprovalSql = @"
@@ -77,17 +81,17 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         reviewed_at = @Now,
                         review_notes = @Notes
                     WHERE id = @Id;";
-                    // The request is re-marked by id alone, without re-checking status =
-                    // 'PENDING'. The supplier update, this update and the audit write are separate
-                    // statements with no transaction, so a failure part-way can leave the supplier
-                    // changed while the request is still PENDING.
+                    // The request is re-marked by id alone; the row locked above can't be decided
+                    // by another reviewer before the commit. The supplier update and this update
+                    // commit together; the audit write follows on its own.
                     await connection.ExecuteAsync(updateApprovalSql, new
                     {
                         User = currentUserCode,
                         Now = DateTime.UtcNow,
                         Notes = request?.Notes ?? "Approved by manager",
                         Id = id
-                    });
+                    }, transaction);
+                    transaction.Commit();
 
                     // 3. Log Audit Trail
                     await _auditService.LogAsync(
@@ -124,11 +128,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         return StatusCode(403, new ApiResponse<string>("You do not have permission to review banking details. Please contact your system administrator."));
                     }
 
+                    if (connection.State != ConnectionState.Open) connection.Open();
+                    using var transaction = connection.BeginTransaction();
+
                     // Retrieve pending request
-                    var checkSql = "SELECT * FROM supplier_bank_approvals WHERE id = @Id AND status = 'PENDING' LIMIT 1";
-                    // The same pending-only lookup as approve, so a request can be decided once at
-                    // most by either endpoint.
-                    var approval = await connection.QueryFirstOrDefaultAsync<dynamic>(checkSql, new { Id = id });
+                    var checkSql = "SELECT * FROM supplier_bank_approvals WHERE id = @Id AND status = 'PENDING' LIMIT 1 FOR UPDATE";
+                    // The same locked pending-only lookup as approve, so a request can be decided
+                    // once at most by either endpoint.
+                    var approval = await connection.QueryFirstOrDefaultAsync<dynamic>(checkSql, new { Id = id }, transaction);
                     if (approval == null)
                     {
                         return NotFound(new ApiResponse<string>("Pending banking approval request not found or already processed."));
@@ -152,7 +159,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         Now = DateTime.UtcNow,
                         Notes = request.Notes ?? "Rejected by manager",
                         Id = id
-                    });
+                    }, transaction);
+                    transaction.Commit();
 
                     // Log Audit Trail
                     await _auditService.LogAsync(

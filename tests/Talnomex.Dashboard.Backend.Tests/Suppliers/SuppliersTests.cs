@@ -75,6 +75,29 @@ public class SuppliersTests(TestApp app)
     }
 
     [Fact]
+    public async Task Two_reviewers_deciding_one_banking_request_at_once_decide_it_once()
+    {
+        await ResetSupplierAsync(app, "SUPT4");
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM workemail WHERE SLNCODE IN ('BANKMGR', 'BANKMGR2');
+            INSERT INTO workemail (SLNCODE, SLNNAME, access_approve_banking_details) VALUES ('BANKMGR', 'Manager', 1), ('BANKMGR2', 'Second Manager', 1);
+            INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, SUBTYPES) VALUES ('SUPT4', 'Review Haulage', 0);");
+
+        for (var i = 0; i < 10; i++)
+        {
+            var id = await db.ExecuteScalarAsync<int>(@"UPDATE subgeneralinfo SET ACCOUNTNO = 'OLD' WHERE CRNUMBER = 'SUPT4';
+                INSERT INTO supplier_bank_approvals (crnumber, new_bankname, new_accountno, status, requested_at) VALUES ('SUPT4', 'FNB', 'NEW', 'PENDING', NOW());
+                SELECT LAST_INSERT_ID();");
+            var answers = await Task.WhenAll(
+                Staff("BANKMGR").PostAsJsonAsync($"/api/suppliers/banking-approvals/{id}/approve", new { notes = "ok" }),
+                Staff("BANKMGR2").PostAsJsonAsync($"/api/suppliers/banking-approvals/{id}/reject", new { notes = "no" }));
+            Assert.Single(answers, a => a.StatusCode == HttpStatusCode.OK);
+            var status = await db.ExecuteScalarAsync<string>("SELECT status FROM supplier_bank_approvals WHERE id = @Id", new { Id = id });
+            Assert.Equal(status == "APPROVED" ? "NEW" : "OLD", await db.ExecuteScalarAsync<string>("SELECT ACCOUNTNO FROM subgeneralinfo WHERE CRNUMBER = 'SUPT4'"));
+        }
+    }
+
+    [Fact]
     public async Task A_depot_price_arrangement_is_replaced_not_repeated_and_charges_cost_plus_the_custom_price()
     {
         await SuppliersTests.ResetSupplierAsync(app, "SUPT3");
