@@ -162,7 +162,7 @@ WHERE ODERNO = @OrderNo",
                     eb.TRANTYPE AS TranType,
                     (SELECT COUNT(*) FROM dieseltrans dt WHERE dt.BatchNumber = eb.BATCHNUMBER) AS OrderCount
                 FROM exportbatchfile eb
-                ORDER BY eb.BATCHNUMBER DESC
+                ORDER BY CAST(eb.BATCHNUMBER AS UNSIGNED) DESC
                 LIMIT 100");
         return batches;
     }

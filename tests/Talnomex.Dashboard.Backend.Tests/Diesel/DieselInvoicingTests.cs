@@ -38,6 +38,18 @@ public class DieselInvoicingTests(TestApp app)
     }
 
     [Fact]
+    public async Task The_export_batch_history_lists_batch_10_before_batch_9()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM exportbatchfile WHERE EXPORTBYCODE = 'BATCHT';
+                INSERT INTO exportbatchfile (BATCHNUMBER, BATCHDATE, EXPORTBYCODE, TRANTYPE) VALUES ('9', '2026-03-01', 'BATCHT', 'DIESEL'), ('10', '2026-03-02', 'BATCHT', 'DIESEL');");
+
+        using var batches = JsonDocument.Parse(await app.CreateClient().GetStringAsync("/api/invoices/accounting/export-batches"));
+        var numbers = batches.RootElement.EnumerateArray().Where(b => b.GetProperty("exportByCode").GetString() == "BATCHT").Select(b => b.GetProperty("batchNumber").GetString());
+        Assert.Equal(new[] { "10", "9" }, numbers);
+    }
+
+    [Fact]
     public async Task The_order_details_name_each_dropdown_entry()
     {
         await using (var db = app.Db())
