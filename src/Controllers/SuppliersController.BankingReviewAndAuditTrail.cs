@@ -104,7 +104,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         details: $"Approved banking details for account '{crNumber}'. Bank: {newBankName}, Account: {newAccountNo}."
                     );
 
-                    return Ok(new ApiResponse<string>($"Banking details for account '{crNumber}' approved and activated successfully."));
+                    return Ok(ApiResponse<string>.Success(crNumber, $"Banking details for account '{crNumber}' approved and activated successfully."));
                 }
             }
             catch (Exception ex)
@@ -171,7 +171,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         details: $"Rejected banking details change for account '{crNumber}'. Reason: {request.Notes}"
                     );
 
-                    return Ok(new ApiResponse<string>($"Banking details change for account '{crNumber}' rejected."));
+                    return Ok(ApiResponse<string>.Success(crNumber, $"Banking details change for account '{crNumber}' rejected."));
                 }
             }
             catch (Exception ex)

@@ -91,7 +91,8 @@ public class SuppliersTests(TestApp app)
             var answers = await Task.WhenAll(
                 Staff("BANKMGR").PostAsJsonAsync($"/api/suppliers/banking-approvals/{id}/approve", new { notes = "ok" }),
                 Staff("BANKMGR2").PostAsJsonAsync($"/api/suppliers/banking-approvals/{id}/reject", new { notes = "no" }));
-            Assert.Single(answers, a => a.StatusCode == HttpStatusCode.OK);
+            var decided = Assert.Single(answers, a => a.StatusCode == HttpStatusCode.OK);
+            Assert.True(JsonDocument.Parse(await decided.Content.ReadAsStringAsync()).RootElement.GetProperty("success").GetBoolean());
             var status = await db.ExecuteScalarAsync<string>("SELECT status FROM supplier_bank_approvals WHERE id = @Id", new { Id = id });
             Assert.Equal(status == "APPROVED" ? "NEW" : "OLD", await db.ExecuteScalarAsync<string>("SELECT ACCOUNTNO FROM subgeneralinfo WHERE CRNUMBER = 'SUPT4'"));
         }
