@@ -37,6 +37,42 @@ namespace Talnomex.Dashboard.Backend.Database
                     Console.WriteLine($"[VERIFY] BACKEND BUILD ID: {buildId}");
                     
 
+                    const string cmmEntriesSql = @"
+                        CREATE TABLE IF NOT EXISTS cmm_entries (
+                            id INT AUTO_INCREMENT PRIMARY KEY,
+                            wo_no VARCHAR(255) NOT NULL,
+                            sub_item_code VARCHAR(255) NULL,
+                            insp_date VARCHAR(255) NULL,
+                            qty INT NULL DEFAULT 0,
+                            qty_inspected INT NULL DEFAULT 0,
+                            qty_passed INT NULL DEFAULT 0,
+                            qty_failed INT NULL DEFAULT 0,
+                            qty_rejected INT NULL DEFAULT 0,
+                            qty_reworked INT NULL DEFAULT 0,
+                            qty_returned INT NULL DEFAULT 0,
+                            qty_accepted INT NULL DEFAULT 0,
+                            qty_used_as_it_is INT NULL DEFAULT 0,
+                            qty_used_on_deviation INT NULL DEFAULT 0,
+                            qty_scrap INT NULL DEFAULT 0,
+                            qty_held INT NULL DEFAULT 0,
+                            remarks TEXT NULL,
+                            status VARCHAR(50) NULL,
+                            result VARCHAR(50) NULL,
+                            verified_by VARCHAR(255) NULL,
+                            verified_at DATETIME NULL,
+                            verified_by_name VARCHAR(255) NULL,
+                            verified_by_designation VARCHAR(255) NULL,
+                            created_at DATETIME DEFAULT CURRENT_TIMESTAMP,
+                            updated_at DATETIME DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+                            INDEX idx_cmm_entries_wo_no (wo_no),
+                            UNIQUE KEY uk_cmm_entries_wo_no_sub_item_code (wo_no, sub_item_code)
+                        );
+                    ";
+                    // The marker check below reads cmm_entries, so a fresh database gets it first.
+                    // When cmm_entries already exists, this statement changes nothing. Its columns
+                    // and unique key come only from the steps below.
+                    await connection.ExecuteAsync(cmmEntriesSql);
+
                     // This counts the marker rows. If the unique key on (wo_no, sub_item_code) is
                     // in place, repeated marker inserts can leave at most one.
                     var count = await connection.ExecuteScalarAsync<int>(
@@ -168,41 +204,6 @@ namespace Talnomex.Dashboard.Backend.Database
                         );
                     ";
                     await connection.ExecuteAsync(ipWoQcApprovalsSql);
-
-                    const string cmmEntriesSql = @"
-                        CREATE TABLE IF NOT EXISTS cmm_entries (
-                            id INT AUTO_INCREMENT PRIMARY KEY,
-                            wo_no VARCHAR(255) NOT NULL,
-                            sub_item_code VARCHAR(255) NULL,
-                            insp_date VARCHAR(255) NULL,
-                            qty INT NULL DEFAULT 0,
-                            qty_inspected INT NULL DEFAULT 0,
-                            qty_passed INT NULL DEFAULT 0,
-                            qty_failed INT NULL DEFAULT 0,
-                            qty_rejected INT NULL DEFAULT 0,
-                            qty_reworked INT NULL DEFAULT 0,
-                            qty_returned INT NULL DEFAULT 0,
-                            qty_accepted INT NULL DEFAULT 0,
-                            qty_used_as_it_is INT NULL DEFAULT 0,
-                            qty_used_on_deviation INT NULL DEFAULT 0,
-                            qty_scrap INT NULL DEFAULT 0,
-                            qty_held INT NULL DEFAULT 0,
-                            remarks TEXT NULL,
-                            status VARCHAR(50) NULL,
-                            result VARCHAR(50) NULL,
-                            verified_by VARCHAR(255) NULL,
-                            verified_at DATETIME NULL,
-                            verified_by_name VARCHAR(255) NULL,
-                            verified_by_designation VARCHAR(255) NULL,
-                            created_at DATETIME DEFAULT CURRENT_TIMESTAMP,
-                            updated_at DATETIME DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
-                            INDEX idx_cmm_entries_wo_no (wo_no),
-                            UNIQUE KEY uk_cmm_entries_wo_no_sub_item_code (wo_no, sub_item_code)
-                        );
-                    ";
-                    // When cmm_entries already exists, this statement changes nothing. Its columns
-                    // and unique key come only from the steps above.
-                    await connection.ExecuteAsync(cmmEntriesSql);
 
                     const string qapReleaseQtySql = @"
                         CREATE TABLE IF NOT EXISTS qap_release_qty (

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dapper;
+using MySqlConnector;
+using Talnomex.Dashboard.Backend.Database;
 
 namespace Talnomex.Dashboard.Backend.Tests.Platform;
 
@@ -41,5 +43,16 @@ public class CompanyInfoTests(TestApp app)
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/loadconfirmations/1/render")).StatusCode);
         var order = await client.PostAsJsonAsync("/api/jobcards/create-purchase-order", new { accountCode = "S01", lines = new[] { new { stockDescription = "Filter", stockQty = 1m, stockUnitPrice = 10m, vatPerc = 15m } } });
         Assert.Equal(HttpStatusCode.OK, order.StatusCode);
+    }
+
+    [Fact]
+    public async Task The_start_migration_makes_its_tables_in_an_empty_company_database()
+    {
+        string fresh = TestApp.DatabaseName + "_fresh";
+        await using (var server = new MySqlConnection(TestApp.ServerConnection))
+            await server.ExecuteAsync($"DROP DATABASE IF EXISTS `{fresh}`; CREATE DATABASE `{fresh}`;");
+        await DbMigrationRunner.MigrateAsync(app.ConnectionString(fresh));
+        await using var db = app.Db(fresh);
+        Assert.Equal(2, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name IN ('cmm_entries', 'process_qc_actions')"));
     }
 }
