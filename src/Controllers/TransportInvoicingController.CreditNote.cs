@@ -366,9 +366,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     }
                 }
 
-                // Everything above this line is rolled back on any exception, but the
-                // inter-company dispatch below runs after commit, so a dispatch failure surfaces
-                // as a 500 and a rollback attempt on a transaction that has already committed.
+                // Everything above this line is rolled back on any exception. The inter-company
+                // dispatch below runs after commit, so a dispatch failure for one load is only
+                // logged: the credit stays issued and the remaining loads still dispatch.
                 tran.Commit();
 
                 // Dispatch inter-company credit notes to linked subsidiaries (after commit)
@@ -388,15 +388,22 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         decimal propVat = affectedLoads.Count == 1 ? creditVat : Convert.ToDecimal(loadPost.CINVVAT ?? creditVat);
                         decimal propTotal = affectedLoads.Count == 1 ? creditTotal : Convert.ToDecimal(loadPost.CINVTOTAL ?? creditTotal);
 
-                        var intercoResult = await _intercompanyLoadService.DispatchClientCreditNoteAsync(
-                            parentLoadNo, creditDocNo, request.InvoiceNo, creditDate, isFullCredit ? "FULL" : "PARTIAL",
-                            propQty, propRate, propExcl, propVat, propTotal, request.Reason ?? "Customer Credit Note");
-
-                        // Only loads with a linked sister company are reported back; unlinked
-                        // results are dropped.
-                        if (intercoResult.IsLinked)
+                        try
                         {
-                            intercompanyResults.Add(intercoResult);
+                            var intercoResult = await _intercompanyLoadService.DispatchClientCreditNoteAsync(
+                                parentLoadNo, creditDocNo, request.InvoiceNo, creditDate, isFullCredit ? "FULL" : "PARTIAL",
+                                propQty, propRate, propExcl, propVat, propTotal, request.Reason ?? "Customer Credit Note");
+
+                            // Only loads with a linked sister company are reported back; unlinked
+                            // results are dropped.
+                            if (intercoResult.IsLinked)
+                            {
+                                intercompanyResults.Add(intercoResult);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine($"[Intercompany Dispatch Error] Credit Note Load #{parentLoadNo}: {ex.Message}");
                         }
                     }
                 }
