@@ -453,8 +453,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 foreach (var line in allocatedLines)
                 {
                     var inv = await connection.QueryFirstOrDefaultAsync<dynamic>(
-                        "SELECT autono, balancedue, debitamount, creditamount, dnamount FROM audittrans WHERE autono = @AutoNo;",
-                        new { AutoNo = line.AutoNo },
+                        "SELECT autono, balancedue, debitamount, creditamount, dnamount FROM audittrans WHERE autono = @AutoNo AND account = @Account AND trantype = @InvType AND systemtype = 7;",
+                        new { AutoNo = line.AutoNo, Account = request.Account.Trim(), InvType = request.SelectionType == 1 ? "CI" : "DI" },
                         transaction);
 
                     if (inv == null)

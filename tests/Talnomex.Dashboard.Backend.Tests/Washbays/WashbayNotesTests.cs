@@ -88,6 +88,19 @@ public class WashbayNotesTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_debit_note_is_refused_against_another_accounts_invoice()
+    {
+        var autoNo = await InvoiceAsync("WBINV-O");
+        var client = CustomerReceiptsTests.StaffClient(app);
+        object Note(string account, decimal dnAmount) => new { selectionType = 0, account, tranDate = "2025-03-21", tranPeriod = 202503, reason1 = "Extra rinse",
+            lines = new[] { new { autoNo, tranNo = "WBINV-O", dnAmount } } };
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/washbay-debit-notes/process", Note("WBSUB9", 23m))).StatusCode);
+        await using var db = app.Db();
+        Assert.Equal(0m, await db.ExecuteScalarAsync<decimal>("SELECT COALESCE(DNAMOUNT, 0) FROM audittrans WHERE AUTONO = @autoNo", new { autoNo }));
+    }
+
+    [Fact]
     public async Task A_debit_note_is_booked_under_the_signed_in_user()
     {
         var autoNo = await InvoiceAsync("WBINV-U");
