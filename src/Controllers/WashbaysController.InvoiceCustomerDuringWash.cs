@@ -214,8 +214,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 if (servType == "Credit" && !request.creditAccountYes)
                 {
                     await connection.ExecuteAsync(
-                        "UPDATE job SET jobstatus = 5 WHERE jobno = @JobNo",
-                        new { JobNo = createdJobCardNo }
+                        "UPDATE job SET jobstatus = 5 WHERE jobno = @JobNo AND jobnotype = @JobNoType",
+                        new { JobNo = createdJobCardNo, JobNoType = jobCard.jobnotype }
                     );
                 }
             }
@@ -241,8 +241,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 // Close the job card immediately for cash payments
                 await connection.ExecuteAsync(
-                    "UPDATE job SET jobstatus = 5 WHERE jobno = @JobNo",
-                    new { JobNo = createdJobCardNo }
+                    "UPDATE job SET jobstatus = 5 WHERE jobno = @JobNo AND jobnotype = @JobNoType",
+                    new { JobNo = createdJobCardNo, JobNoType = jobCard.jobnotype }
                 );
             }
 
@@ -335,8 +335,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
         private async Task<string> CreateJobCard(IDbConnection connection, job jobCardData)
         {
-            // Calculate the next job number based on the jobnotype
-            if (jobCardData.jobnotype != 1)
+            // Calculate the next job number based on the jobnotype; an LPO job (type 1) keeps a given
+            // number and is numbered only when it comes with the placeholder "0"
+            if (jobCardData.jobnotype != 1 || jobCardData.jobno == "0")
             {
                 string calcSql = @"SELECT ISNULL(MAX(CAST(jobno AS INT)), 0) + 1 FROM job WHERE jobnotype = @jobnotype;";
                 var nextNo = await connection.ExecuteScalarAsync<int>(calcSql, new { jobnotype = jobCardData.jobnotype });
