@@ -80,11 +80,15 @@ public class WashbayTests(TerminalApp app)
     [Fact]
     public async Task AnOfflineWashCompletedTwiceIsInvoicedOnce()
     {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"INSERT INTO washtypes VALUES (35, 'Bakkie Wash');
+            INSERT INTO washbay_pricelist (WASHTYPE, DEPOTCODE, FROMDATE, COSTPRICE, STDPRICE, DEBSUBPRICE) VALUES (35, 12, '2020-01-01', 100, 200, 190);");
+        await app.PostAsync("/api/sync/trigger?forceSnapshot=true", new { }, app.SiteClient());
         var settings = app.Services.GetRequiredService<AppsServerSyncSettings>();
         settings.SimulateOfflineMode = true;
         try
         {
-            var job = (await app.PostAsync("/api/washbay/authorize-non-order", new { subCode = "CASH", horseRegNo = "WB 35-GP", washTypeIds = new[] { 1 }, bayNumber = 1 })).Body;
+            var job = (await app.PostAsync("/api/washbay/authorize-non-order", new { subCode = "CASH", horseRegNo = "WB 35-GP", washTypeIds = new[] { 35 }, bayNumber = 1 })).Body;
             var complete = new { jobId = job.GetProperty("jobId").GetInt32(), orderNo = job.GetProperty("orderNo").GetInt32(), paymentMethod = "CASH", amountTendered = 600, driverName = "Bo" };
             Assert.Equal(200, (await app.PostAsync("/api/washbay/complete", complete)).Status);
             Assert.Equal(400, (await app.PostAsync("/api/washbay/complete", complete)).Status);
@@ -93,5 +97,28 @@ public class WashbayTests(TerminalApp app)
         {
             settings.SimulateOfflineMode = false;
         }
+    }
+
+    [Fact]
+    public async Task AWashTypeWithNoActiveTariffIsRefusedNotSwappedForAnother()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"INSERT INTO washtypes VALUES (36, 'Bus Wash'), (37, 'Tanker Wash');
+            INSERT INTO washbay_pricelist (WASHTYPE, DEPOTCODE, FROMDATE, COSTPRICE, STDPRICE, DEBSUBPRICE) VALUES (36, 12, '2020-01-01', 100, 200, 190);");
+        var request = new { subCode = "CASH", horseRegNo = "WB 37-GP", washTypeIds = new[] { 37 }, bayNumber = 1 };
+        Assert.Equal(400, (await app.PostAsync("/api/washbay/authorize-non-order", request)).Status);
+
+        await app.PostAsync("/api/sync/trigger?forceSnapshot=true", new { }, app.SiteClient());
+        var settings = app.Services.GetRequiredService<AppsServerSyncSettings>();
+        settings.SimulateOfflineMode = true;
+        try
+        {
+            Assert.Equal(400, (await app.PostAsync("/api/washbay/authorize-non-order", request)).Status);
+        }
+        finally
+        {
+            settings.SimulateOfflineMode = false;
+        }
+        Assert.Equal(0, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM washbaytrans WHERE HORSEREGNO = 'WB 37-GP'"));
     }
 }

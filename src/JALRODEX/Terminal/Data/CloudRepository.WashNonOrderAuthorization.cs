@@ -26,7 +26,7 @@ public partial class CloudRepository
         {
             if (allTariffs.Any())
             {
-                selectedTariffs = allTariffs.Take(1).ToList();
+                throw new InvalidOperationException("None of the selected Wash Types has an active tariff at this depot.");
             }
             else
             {

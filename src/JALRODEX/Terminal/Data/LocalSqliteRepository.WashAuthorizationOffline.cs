@@ -231,10 +231,9 @@ public partial class LocalSqliteRepository
         // 1. Fetch local tariffs
         var tariffs = await GetWashTariffsAsync();
         // Tariffs are matched by id alone; ids that are not cached are dropped silently, and if
-        // none match, the first cached tariff is priced instead, so the job can carry a wash type
-        // the caller never chose.
+        // none match, the request is refused rather than priced as another wash type.
         var selected = tariffs.Where(t => request.WashTypeIds.Contains(t.WashTypeId)).ToList();
-        if (selected.Count == 0) selected = tariffs.Take(1).ToList(); // fallback to first cached tariff
+        if (selected.Count == 0) throw new InvalidOperationException("None of the selected Wash Types has an active tariff at this depot.");
 
         // 2. Compute price and debtor lookup in offline cache
         var subCode = string.IsNullOrWhiteSpace(request.SubCode) ? "999999" : request.SubCode.Trim();
