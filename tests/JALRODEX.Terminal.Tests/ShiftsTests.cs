@@ -76,4 +76,12 @@ public class ShiftsTests(TerminalApp app)
         Assert.Equal((500m, 8300m, "Y"), tank);
         Assert.Equal(70200, Assert.Single(await db.QueryAsync<int>("SELECT CLOSINGREADING FROM dieselcontrolpumps WHERE SHIFTNO = @shiftNo", new { shiftNo })));
     }
+
+    [Fact]
+    public async Task AFuelDeliveryIntakeCalculatesTheLitresReceivedFromTheDips()
+    {
+        var (status, body) = await app.PostAsync("/api/shifts/fuel-intake", new { tankNumber = 9, litersReceived = 5000, preDeliveryDip = 8000, postDeliveryDip = 12950 });
+        Assert.Equal(200, status);
+        Assert.Equal(4950m, body.GetProperty("calculatedLitersReceived").GetDecimal());
+    }
 }

@@ -62,7 +62,7 @@ public partial class CloudRepository
             litersReceived = request.LitersReceived,
             preDipCm = request.PreDeliveryDip,
             postDipCm = request.PostDeliveryDip,
-            calculatedLitersReceived = request.PostDeliveryDip - request.PreDeliveryDip - request.LitersReceived,
+            calculatedLitersReceived = request.PostDeliveryDip - request.PreDeliveryDip,
             deliveryTimestamp = DateTime.Now,
             message = "Fuel delivery intake offloaded and stock ledger updated successfully."
         };
