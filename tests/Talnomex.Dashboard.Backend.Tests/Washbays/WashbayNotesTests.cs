@@ -92,10 +92,11 @@ public class WashbayNotesTests(TestApp app)
     {
         var autoNo = await InvoiceAsync("WBINV-O");
         var client = CustomerReceiptsTests.StaffClient(app);
-        object Note(string account, decimal dnAmount) => new { selectionType = 0, account, tranDate = "2025-03-21", tranPeriod = 202503, reason1 = "Extra rinse",
-            lines = new[] { new { autoNo, tranNo = "WBINV-O", dnAmount } } };
+        // The line names WBSUB2's invoice on a note for another account.
+        var note = new { selectionType = 0, account = "WBSUB9", tranDate = "2025-03-21", tranPeriod = 202503, reason1 = "Extra rinse",
+            lines = new[] { new { autoNo, tranNo = "WBINV-O", dnAmount = 23m } } };
 
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/washbay-debit-notes/process", Note("WBSUB9", 23m))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/washbay-debit-notes/process", note)).StatusCode);
         await using var db = app.Db();
         Assert.Equal(0m, await db.ExecuteScalarAsync<decimal>("SELECT COALESCE(DNAMOUNT, 0) FROM audittrans WHERE AUTONO = @autoNo", new { autoNo }));
     }
