@@ -1,5 +1,6 @@
 using Dapper;
 using JALRODEX.Terminal.Core.Models;
+using JALRODEX.Terminal.Data;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace JALRODEX.Terminal.Tests;
@@ -120,5 +121,22 @@ public class WashbayTests(TerminalApp app)
             settings.SimulateOfflineMode = false;
         }
         Assert.Equal(0, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM washbaytrans WHERE HORSEREGNO = 'WB 37-GP'"));
+    }
+
+    [Fact]
+    public async Task AWashCompletionThatFailsPartWayLeavesTheOrderQueuedForAnotherTry()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"INSERT INTO washtypes VALUES (38, 'Horse Wash');
+            INSERT INTO washbay_pricelist (WASHTYPE, DEPOTCODE, FROMDATE, COSTPRICE, STDPRICE, DEBSUBPRICE) VALUES (38, 12, '2020-01-01', 100, 200, 190);");
+        var job = (await app.PostAsync("/api/washbay/authorize-non-order", new { subCode = "CASH", horseRegNo = "WB 38-GP", washTypeIds = new[] { 38 }, bayNumber = 1 })).Body;
+        var cloud = app.Services.GetRequiredService<CloudRepository>();
+        // A name longer than the authorization's attendant column fails the last update, after the invoice and receipt.
+        var request = new CompleteWashOrderRequest { JobId = job.GetProperty("jobId").GetInt32(), OrderNo = job.GetProperty("orderNo").GetInt32(), PaymentMethod = "CASH", AmountTendered = 230, DriverName = "Bo", AttendantName = "Nomvula Thandiwe Mokoena-Dlamini (Night Shift Washbay B)" };
+        await Assert.ThrowsAnyAsync<Exception>(() => cloud.CompleteWashOrderAsync(request, skipThermalPrint: true));
+
+        request.AttendantName = "Bay One";
+        Assert.True((await cloud.CompleteWashOrderAsync(request, skipThermalPrint: true)).Success);
+        Assert.Equal(1, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM truckstop_shift_payments WHERE system_module = 'WASHBAY' AND orderno = @OrderNo", new { request.OrderNo }));
     }
 }
