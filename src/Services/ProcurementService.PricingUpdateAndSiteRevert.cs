@@ -84,8 +84,12 @@ namespace Talnomex.Dashboard.Backend.Services
             if (request.StdPrice.HasValue || request.DedPrice.HasValue || request.SpePrice.HasValue || request.CostPrice.HasValue)
             {
                 // Each call adds a new confirmed row rather than updating one, so earlier
-                // confirmed rows for the same item, site and warehouse stay in the table. A price
-                // that was not supplied is stored as 0, not left at its earlier value.
+                // confirmed rows for the same item, site and warehouse stay in the table. A selling
+                // price that was not supplied keeps the newest confirmed one of the same site (0 when
+                // there is none).
+                var stored = await connection.QueryFirstOrDefaultAsync<dynamic>(
+                    "SELECT STDPRICE, DEDPRICE, SPEPRICE FROM stockprices WHERE STOCKCODE = @StockCode AND COALESCE(SITECODE, 0) = @SiteCode AND CONFIRMED = 'Y' ORDER BY AUTONO DESC LIMIT 1;",
+                    new { StockCode = stockCode.Trim(), SiteCode = request.SiteCode });
                 const string insertSql = @"
                     INSERT INTO stockprices (
                         STOCKCODE, PRICEDATE, COSTPRICE, STDPRICE, DEDPRICE, SPEPRICE,
@@ -99,9 +103,9 @@ namespace Talnomex.Dashboard.Backend.Services
                 {
                     StockCode = stockCode.Trim(),
                     Cost = request.CostPrice ?? 0m,
-                    StdPrice = request.StdPrice ?? 0m,
-                    DedPrice = request.DedPrice ?? 0m,
-                    SpePrice = request.SpePrice ?? 0m,
+                    StdPrice = request.StdPrice ?? (decimal?)stored?.STDPRICE ?? 0m,
+                    DedPrice = request.DedPrice ?? (decimal?)stored?.DEDPRICE ?? 0m,
+                    SpePrice = request.SpePrice ?? (decimal?)stored?.SPEPRICE ?? 0m,
                     SiteCode = request.SiteCode,
                     Warehouse = request.Warehouse,
                     User = user

@@ -120,6 +120,21 @@ public class ProcurementTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_cost_only_price_update_keeps_the_site_selling_prices()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("INSERT INTO stockmain (STOCKCODE, STOCKDESC, STOCKSTDPERC) VALUES ('PS-PRK', 'Grease', 25)");
+        var client = app.CreateClient();
+
+        await client.PutAsJsonAsync("/api/procurement/pricing/PS-PRK", new { siteCode = 4, stdPrice = 20, dedPrice = 18, spePrice = 16 });
+        await client.PutAsJsonAsync("/api/procurement/pricing/PS-PRK", new { siteCode = 4, costPrice = 11 });
+        var resolved = JsonDocument.Parse(await client.GetStringAsync("/api/procurement/pricing/resolved/PS-PRK?siteCode=4")).RootElement;
+
+        Assert.Equal(20m, resolved.GetProperty("stdPrice").GetDecimal());
+        Assert.Equal(18m, resolved.GetProperty("dedPrice").GetDecimal());
+    }
+
+    [Fact]
     public async Task Delivery_history_is_searched_by_supplier_name()
     {
         await using (var db = app.Db())
