@@ -145,14 +145,14 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 SUM(M.filledKM) fact,
                 SUM(M.CV_KILOMETERS) plan
               from Transport.dbo.RFM_VIEW_KontrActExpCalc_ViewList M with (nolock)
-              join ag
-                on (@agrnum is null and ag.CODE = M.DEB_CODE)
-                or (@agrnum is not null and ag.AGRNUM = M.agrnum)
              where M.CV_DATE >= '2023-01-01'
                and M.CV_DATE <= @to
                and M.CV_DATE >= @from
-               and M.CV_DATE >= ag.STARTDATE
-               and M.CV_DATE <= ag.ENDDATE
+               and exists (select 1 from ag
+                where ((@agrnum is null and ag.CODE = M.DEB_CODE)
+                    or (@agrnum is not null and ag.AGRNUM = M.agrnum))
+                  and M.CV_DATE >= ag.STARTDATE
+                  and M.CV_DATE <= ag.ENDDATE)
              group by 
                 CONVERT(DATE, CONCAT(CAST(YEAR(M.CV_DATE) AS CHAR(4)), '-', CAST(MONTH(M.CV_DATE) AS CHAR(2)), '-01'))
              order by yearMonth;";
