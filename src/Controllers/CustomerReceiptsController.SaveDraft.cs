@@ -37,6 +37,21 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
                 if (accounts.Count > 0)
                 {
+                    // The invoice tables' temporary payments of the earlier draft are cleared with it
+                    var draftInvoices = (await conn.QueryAsync<string>(@"
+                        SELECT DISTINCT TRIM(TRANNO)
+                        FROM audittrans
+                        WHERE TRIM(ACCOUNT) IN @Accounts
+                          AND COALESCE(REMITTANCENO, 0) = 0
+                          AND (COALESCE(TPAYAMOUNT, 0) != 0 OR COALESCE(TDISCAMOUNT, 0) != 0 OR COALESCE(TWRITEOFF, 0) != 0);",
+                        new { Accounts = accounts }, tran)).ToList();
+                    if (draftInvoices.Count > 0)
+                    {
+                        await conn.ExecuteAsync("UPDATE loadcons SET CTPAYMENT = 0.00 WHERE TRIM(CINVOICENO) IN @Inv;", new { Inv = draftInvoices }, tran);
+                        await conn.ExecuteAsync("UPDATE multiloadinvoices SET CTPAYMENT = 0.00 WHERE TRIM(INVOICENO) IN @Inv;", new { Inv = draftInvoices }, tran);
+                        await conn.ExecuteAsync("UPDATE dieseltrans SET CTPAIDAMOUNT = 0.00 WHERE TRIM(INVOICENUMBER) IN @Inv OR TRIM(CRE_INVNO) IN @Inv;", new { Inv = draftInvoices }, tran);
+                    }
+
                     await conn.ExecuteAsync(@"
                         UPDATE audittrans
                         SET TPAYAMOUNT = 0.00,

@@ -121,6 +121,18 @@ public class CustomerReceiptsTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_draft_saved_without_an_earlier_allocation_clears_its_invoice_payment()
+    {
+        var invoice = await SeedInvoiceAsync();
+        var client = StaffClient(app);
+
+        await client.PostAsJsonAsync("/api/customer-receipts/save", new { clientCode = "RC1", loadAllocations = new[] { new { autoNo = invoice, invoiceNo = "RI1", payAmount = 250 } } });
+        (await client.PostAsJsonAsync("/api/customer-receipts/save", new { clientCode = "RC1" })).EnsureSuccessStatusCode();
+        await using var db = app.Db();
+        Assert.Equal(0m, await db.ExecuteScalarAsync<decimal>("SELECT CTPAYMENT FROM loadcons WHERE CINVOICENO = 'RI1'"));
+    }
+
+    [Fact]
     public async Task A_till_receipt_is_found_with_its_items_and_payments()
     {
         await using (var db = app.Db())
