@@ -36,8 +36,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 : tokenPartnerCompany;
 
             string remoteSubName = "";
-            // These defaults stay in force when the sub row is missing, fails to load, or has null
-            // price columns. The default type is Market with no custom price.
+            // These defaults stay in force when the sub row is missing or has null price columns.
+            // The default type is Market with no custom price.
             int subPriceType = 1; // Default Market
             decimal subCustomPrice = 0;
             bool isSubLinked = false;
@@ -79,10 +79,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         effectiveSubCode = ""; 
                     }
                 }
-                catch
-                {
-                    // Ignore exceptions and let default be market/standard
-                }
+                catch { return StatusCode(500, new { success = false, error = "Failed to load sub arrangement." }); }
             }
             else
             {
