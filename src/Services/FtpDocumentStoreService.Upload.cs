@@ -17,8 +17,8 @@ public partial class FtpDocumentStoreService : IFtpDocumentStoreService
 {
     /// <summary>
     /// Saves the PDF to the scan table for entityType, then writes it to the local scan folder and
-    /// sends it over FTP. Each of the three steps fails on its own and is only logged, so the
-    /// response reports success whenever the input is non-empty, even if nothing was stored.
+    /// sends it over FTP. A failed database insert returns Success = false; a failed local or FTP
+    /// copy is only logged.
     /// </summary>
     public async Task<DocumentFileResponse> UploadDocumentAsync(
         string entityKey,
@@ -27,8 +27,7 @@ public partial class FtpDocumentStoreService : IFtpDocumentStoreService
         byte[] fileBytes,
         string displayName)
     {
-        // Null or empty input is the only case that returns Success = false; nothing is written
-        // anywhere.
+        // Null or empty input returns Success = false; nothing is written anywhere.
         if (fileBytes == null || fileBytes.Length == 0)
         {
             return new DocumentFileResponse { Success = false, Message = "Cannot upload empty file." };
@@ -98,8 +97,10 @@ public partial class FtpDocumentStoreService : IFtpDocumentStoreService
             }
             catch (Exception dbEx)
             {
-                // A database failure does not stop the local or FTP copies.
+                // A database failure ends the upload with Success = false; no local or FTP copy is
+                // written.
                 _logger.LogError(dbEx, "Error saving document attachment to DB for entityKey {EntityKey}", entityKey);
+                return new DocumentFileResponse { Success = false, Message = "Document could not be saved to the database." };
             }
 
             // ---- 2. Write to local scan folder + FTP transfers ----

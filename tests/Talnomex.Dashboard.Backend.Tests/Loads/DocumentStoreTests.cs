@@ -43,6 +43,18 @@ public class DocumentStoreTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_vehicle_document_whose_row_cannot_be_saved_is_reported_as_failed()
+    {
+        var client = app.CreateClient();
+        var upload = await client.PostAsync("/api/documents/upload", new MultipartFormDataContent
+            { { new ByteArrayContent("%PDF-1.4 licence"u8.ToArray()), "file", "disc.pdf" }, { new StringContent("BX12CDGP-TRAILER-LINK-A"), "entityKey" }, { new StringContent("6"), "entityType" } });
+
+        Assert.Equal(HttpStatusCode.BadRequest, upload.StatusCode);
+        await using var db = app.Db();
+        Assert.Equal(0, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM scancsvehicles WHERE REGNO LIKE 'BX12CDGP%'"));
+    }
+
+    [Fact]
     public async Task Deleting_a_checklist_document_leaves_the_load_scan_with_the_same_number()
     {
         int autoNo;
