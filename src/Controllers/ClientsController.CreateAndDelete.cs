@@ -89,8 +89,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         return Conflict(new { error = $"A client with Account Code '{cleanCode}' already exists." });
                     }
 
-                    // The clients row, the clients_info row and the age-group links share one
-                    // transaction, so a failure in any of them leaves no part of the client written.
+                    // The clients row, the clients_info row, the age-group links and the e-mail
+                    // contacts share one transaction, so a failure in any of them leaves no part of
+                    // the client written.
                     if (connection.State != ConnectionState.Open) connection.Open();
                     using var tx = connection.BeginTransaction();
 
@@ -261,7 +262,6 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // This runs after both client rows exist, using the cleaned code. A null list
                     // of ids is passed through unchanged.
                     await SyncClientAgeGroups(connection, cleanCode, prepLinkedIds, prepDefaultId, tx);
-                    tx.Commit();
 
                     // Save Email Contacts
                     if (request.EmailContacts != null)
@@ -269,8 +269,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         // This runs only when EmailContacts is non-null, so an omitted list leaves
                         // no contact rows. The statement, invoice and general e-mail fields are
                         // passed as well as the list.
-                        await SyncClientEmailContactsAsync(connection, cleanCode, request.EmailContacts, request.StatementEmail, request.InvoiceEmail, request.GeneralEmail);
+                        await SyncClientEmailContactsAsync(connection, cleanCode, request.EmailContacts, request.StatementEmail, request.InvoiceEmail, request.GeneralEmail, tx);
                     }
+                    tx.Commit();
 
                     // Audit Log for creation
                     await _auditService.LogAsync(

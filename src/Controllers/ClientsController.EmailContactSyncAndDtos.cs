@@ -16,7 +16,8 @@ public partial class ClientsController : ControllerBase
         List<ClientEmailContactDto> contacts,
         string? fallbackStatementEmail,
         string? fallbackInvoiceEmail,
-        string? fallbackGeneralEmail)
+        string? fallbackGeneralEmail,
+        IDbTransaction? tx = null)
     {
         var normalized = new List<ClientEmailContactDto>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -48,10 +49,10 @@ public partial class ClientsController : ControllerBase
 
         // Without the contact table, nothing is written here. The caller's fallback values are
         // returned as given, with null turned into empty.
-        if (await HasClientEmailContactsTableAsync(connection))
+        if (await HasClientEmailContactsTableAsync(connection, tx))
         {
             // Replace-all strategy: delete existing rows for that client and insert the current UI payload.
-            await connection.ExecuteAsync(@"DELETE FROM client_email_contacts WHERE TRIM(deb_code) = @Code;", new { Code = debCode });
+            await connection.ExecuteAsync(@"DELETE FROM client_email_contacts WHERE TRIM(deb_code) = @Code;", new { Code = debCode }, tx);
             // Rows are inserted one by one in the normalised order, which the later ORDER BY id
             // read relies on.
             foreach (var row in normalized)
@@ -60,12 +61,12 @@ public partial class ClientsController : ControllerBase
                         INSERT INTO client_email_contacts
                             (deb_code, contact_name, email, role_label, recipient_type, is_default_invoice)
                         VALUES
-                            (@DebCode, @ContactName, @Email, @RoleLabel, @RecipientType, @IsDefaultInvoice);", row);
+                            (@DebCode, @ContactName, @Email, @RoleLabel, @RecipientType, @IsDefaultInvoice);", row, tx);
             }
 
             // The legacy columns are rebuilt from what was just stored rather than from the
             // payload. The returned values are the truncated strings actually written.
-            return await SyncLegacyClientEmailColumnsFromAddressBookAsync(connection, debCode);
+            return await SyncLegacyClientEmailColumnsFromAddressBookAsync(connection, debCode, tx);
         }
 
         return (fallbackInvoiceEmail ?? string.Empty, fallbackStatementEmail ?? string.Empty, fallbackGeneralEmail ?? string.Empty);
@@ -74,7 +75,8 @@ public partial class ClientsController : ControllerBase
     /// <summary>Rebuilds legacy clients_info email columns from the normalized contact book.</summary>
     private static async Task<(string invoiceEmail, string statementEmail, string generalEmail)> SyncLegacyClientEmailColumnsFromAddressBookAsync(
         IDbConnection connection,
-        string debCode)
+        string debCode,
+        IDbTransaction? tx = null)
     {
         // The SQL applies the same defaults as the normalisation step, so rows written elsewhere
         // with blank fields classify the same way. ORDER BY id keeps insertion order, which sets
@@ -87,7 +89,7 @@ public partial class ClientsController : ControllerBase
                     UPPER(COALESCE(NULLIF(TRIM(is_default_invoice), ''), 'Y')) AS IsDefaultInvoice
                 FROM client_email_contacts
                 WHERE TRIM(deb_code) = @Code
-                ORDER BY id ASC;", new { Code = debCode })).ToList();
+                ORDER BY id ASC;", new { Code = debCode }, tx)).ToList();
 
         // The invoice column takes the TO rows marked as default invoice. When there are none, it
         // falls back to TO rows labelled "Invoices". CC rows never reach this column.
@@ -103,7 +105,7 @@ public partial class ClientsController : ControllerBase
                 SELECT DEB_STATEMENT_EMAIL AS StatementEmail, DEB_GENERAL_EMAIL AS GeneralEmail
                 FROM clients_info
                 WHERE TRIM(DEB_CODE) = @Code
-                LIMIT 1;", new { Code = debCode });
+                LIMIT 1;", new { Code = debCode }, tx);
 
         var joinedInvoice = string.Join(";", invoiceEmails);
         // With no "Statements" rows in the contact book, the value already in clients_info is kept
@@ -119,9 +121,9 @@ public partial class ClientsController : ControllerBase
 
         // Truncate at the last ';' before the column cap so over-long joined
         // values don't make the UPDATE below fail.
-        var maxInvoiceLen = await GetColumnMaxLenAsync(connection, "clients_info", "DEB_INVOICE_EMAIL", 500);
-        var maxStatementLen = await GetColumnMaxLenAsync(connection, "clients_info", "DEB_STATEMENT_EMAIL", 500);
-        var maxGeneralLen = await GetColumnMaxLenAsync(connection, "clients_info", "DEB_GENERAL_EMAIL", 500);
+        var maxInvoiceLen = await GetColumnMaxLenAsync(connection, "clients_info", "DEB_INVOICE_EMAIL", 500, tx);
+        var maxStatementLen = await GetColumnMaxLenAsync(connection, "clients_info", "DEB_STATEMENT_EMAIL", 500, tx);
+        var maxGeneralLen = await GetColumnMaxLenAsync(connection, "clients_info", "DEB_GENERAL_EMAIL", 500, tx);
 
         var safeInvoice = TruncateAtDelimiter(joinedInvoice, maxInvoiceLen);
         var safeStatement = TruncateAtDelimiter(joinedStatement, maxStatementLen);
@@ -135,7 +137,7 @@ public partial class ClientsController : ControllerBase
                     DEB_STATEMENT_EMAIL = @Stmt,
                     DEB_GENERAL_EMAIL = @Gen
                 WHERE TRIM(DEB_CODE) = @Code;",
-            new { Code = debCode, Inv = safeInvoice, Stmt = safeStatement, Gen = safeGeneral });
+            new { Code = debCode, Inv = safeInvoice, Stmt = safeStatement, Gen = safeGeneral }, tx);
 
         // These are the same strings as those stored, so the caller can report them without
         // re-reading.
@@ -148,7 +150,7 @@ public partial class ClientsController : ControllerBase
     /// column metadata cannot be read (e.g. the account lacks SELECT on information_schema)
     /// so the truncation still defaults to a safe cap.
     /// </summary>
-    private static async Task<int> GetColumnMaxLenAsync(IDbConnection connection, string tableName, string columnName, int fallback)
+    private static async Task<int> GetColumnMaxLenAsync(IDbConnection connection, string tableName, string columnName, int fallback, IDbTransaction? tx = null)
     {
         try
         {
@@ -158,7 +160,7 @@ public partial class ClientsController : ControllerBase
                     WHERE TABLE_SCHEMA = DATABASE()
                       AND LOWER(TABLE_NAME) = LOWER(@Tbl)
                       AND UPPER(COLUMN_NAME) = UPPER(@Col)
-                    LIMIT 1;", new { Tbl = tableName, Col = columnName });
+                    LIMIT 1;", new { Tbl = tableName, Col = columnName }, tx);
             // A NULL (non-character column) or non-positive length falls back to the given cap.
             // Larger lengths are clamped to 2000, so a TEXT column reporting 65535 is treated as
             // 2000.

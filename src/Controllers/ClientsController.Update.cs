@@ -41,8 +41,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // audit trail untouched.
                 if (preChangeValues == null) return NotFound(new { message = $"Client '{debCode}' was not found." });
 
-                // The clients update, the clients_info upsert and the age-group sync share one
-                // transaction, so a failure in any of them leaves none of them written.
+                // The clients update, the clients_info upsert, the age-group sync and the e-mail
+                // contact sync share one transaction, so a failure in any of them leaves none of
+                // them written.
                 if (conn.State != ConnectionState.Open) conn.Open();
                 using var tx = conn.BeginTransaction();
 
@@ -282,7 +283,6 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // This runs after both table writes, so the age-group sync acts on a client whose
                 // main and info rows are already saved.
                 await SyncClientAgeGroups(conn, debCode, linkedIds, defaultId, tx);
-                tx.Commit();
 
                 // 4. Sync Email Contacts
                 if (request.EmailContacts != null)
@@ -290,11 +290,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // The returned tuple is ordered invoice, statement, general, which is not the
                     // order the values are passed in. The request is overwritten so the diffs and
                     // the audit's post-change values show the emails the sync settled on.
-                    var emails = await SyncClientEmailContactsAsync(conn, debCode, request.EmailContacts, request.StatementEmail, request.InvoiceEmail, request.GeneralEmail);
+                    var emails = await SyncClientEmailContactsAsync(conn, debCode, request.EmailContacts, request.StatementEmail, request.InvoiceEmail, request.GeneralEmail, tx);
                     request.InvoiceEmail = emails.Item1;
                     request.StatementEmail = emails.Item2;
                     request.GeneralEmail = emails.Item3;
                 }
+                tx.Commit();
 
                 // Detailed Logging with Diffs
                 var changedFields = new List<string>();

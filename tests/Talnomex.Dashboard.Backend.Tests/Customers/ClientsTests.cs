@@ -72,6 +72,24 @@ public class ClientsTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_create_or_update_whose_email_contacts_cannot_be_saved_leaves_the_client_as_it_was()
+    {
+        await ResetAsync("CL160", "CL161");
+        var client = app.CreateClient();
+        var ann = new { email = "ap@karoo6.example", contactName = "Ann" };
+        await client.PostAsJsonAsync("/api/clients", new { debCode = "CL160", debName = "Karoo Six", creditLimit = 1000, emailContacts = new[] { ann } });
+
+        var team = new { email = "fin@karoo6.example", contactName = "Annelie van der Merwe (Accounts Payable), Johannes Pretorius (Creditors Controller), Thandiwe Nkosi (Financial Manager, Head Office)" };
+        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PutAsJsonAsync("/api/clients/CL160", new { debName = "Karoo Six", creditLimit = 5000, emailContacts = new object[] { team, ann } })).StatusCode);
+        await using var db = app.Db();
+        Assert.Equal(1000m, await db.ExecuteScalarAsync<decimal>("SELECT CREDITLIMIT FROM clients WHERE DEB_CODE = 'CL160'"));
+        Assert.Equal("ap@karoo6.example", await db.ExecuteScalarAsync<string>("SELECT email FROM client_email_contacts WHERE deb_code = 'CL160'"));
+
+        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsJsonAsync("/api/clients", new { debCode = "CL161", debName = "Karoo Seven", emailContacts = new[] { team } })).StatusCode);
+        Assert.Equal(0, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM clients WHERE DEB_CODE = 'CL161'"));
+    }
+
+    [Fact]
     public async Task Replacing_an_account_code_moves_the_client_and_its_links()
     {
         var groupId = await ResetAsync("CL200", "CL201", "CL202");
