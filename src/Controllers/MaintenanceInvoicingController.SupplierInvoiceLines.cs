@@ -26,6 +26,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 // Every query matches on the trimmed number, so stray spaces in the query string
                 // do not cause a miss.
                 var invNo = invoiceNo.Trim();
+                // A supplier code, when given, narrows every source to that supplier's invoice, as
+                // two suppliers may use the same invoice number.
+                var acc = (supplierCode ?? string.Empty).Trim();
+                int hasAcc = acc.Length > 0 ? 1 : 0;
 
                 // 1. CHECK INSTALLED FLEET INVOICING (STOCKTRANSMISC - PATHWAY A)
                 var miscLines = (await conn.QueryAsync<InvoiceItemLineDto>(
@@ -48,8 +52,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                            'PART' AS Category
                     FROM stocktransmisc
                     WHERE TRANNO = @InvNo
+                      AND (@HasAcc = 0 OR ACCOUNTCODE = @Acc)
                     ORDER BY AUTONO ASC;",
-                    new { InvNo = invNo })).ToList();
+                    new { InvNo = invNo, HasAcc = hasAcc, Acc = acc })).ToList();
 
                 // When this table has lines, later tables are never queried, even if they hold
                 // lines for the same invoice number.
@@ -72,8 +77,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                            'PART' AS Category
                     FROM stocktrans
                     WHERE TRANNO = @InvNo
+                      AND (@HasAcc = 0 OR ACCOUNTCODE = @Acc)
                     ORDER BY AUTONO ASC;",
-                    new { InvNo = invNo })).ToList();
+                    new { InvNo = invNo, HasAcc = hasAcc, Acc = acc })).ToList();
 
                 if (shopLines.Count > 0)
                     return Ok(new { success = true, source = "stocktrans", items = shopLines });
@@ -83,8 +89,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     @"SELECT a.LOADDIESELORDER AS LinkedOrderOrJob, a.SUBTOTAL, a.VATAMOUNT, a.CREDITAMOUNT, a.DEBITAMOUNT, a.REASON, a.SYSTEMTYPE
                     FROM audittrans a
                     WHERE a.TRANNO = @InvNo AND a.TRANTYPE IN ('CI', 'CIN')
+                      AND (@HasAcc = 0 OR a.ACCOUNT = @Acc)
                     LIMIT 1;",
-                    new { InvNo = invNo });
+                    new { InvNo = invNo, HasAcc = hasAcc, Acc = acc });
 
                 // A missing audit row or a null link both give 0, which skips the order and job
                 // card lookups. The same linked number is tried first as a purchase order and then

@@ -133,4 +133,17 @@ public class MaintenanceInvoicingTests(TestApp app)
         foreach (var (kind, no) in new[] { ("credit", "CN-9"), ("debit", "DN-9") })
             Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"{Api}/supplier-{kind}-note", new { supplierCode = "S1", originalInvoiceNo = "PAPER-1", docNo = no, docDate = "2026-12-05", finPeriod = 202612, amountExcl = 100m, vatAmount = 15m, reason = "Paper invoice" })).StatusCode);
     }
+
+    [Fact]
+    public async Task Invoice_lines_asked_with_a_supplier_code_are_that_suppliers_only()
+    {
+        await SeedAsync(@"INSERT INTO stocktransmisc (TRANTYPE, TRANNO, ACCOUNTCODE, STOCKDESCRIPTION, SUBTOTAL) VALUES ('CI', 'INV7', 'S1', 'Brake pads', 100), ('CI', 'INV7', 'S2', 'Tyre', 900);
+            INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, SUBTOTAL, VATAMOUNT, REASON) VALUES ('CI', 'INV8', 'S1', 100, 15, 'Brake service'), ('CI', 'INV8', 'S2', 900, 135, 'Tyre service');");
+        var client = app.CreateClient();
+
+        var misc = await client.GetFromJsonAsync<JsonElement>($"{Api}/supplier-invoice-lines?invoiceNo=INV7&supplierCode=S2");
+        Assert.Equal("Tyre", Assert.Single(misc.GetProperty("items").EnumerateArray()).GetProperty("description").GetString());
+        var audit = await client.GetFromJsonAsync<JsonElement>($"{Api}/supplier-invoice-lines?invoiceNo=INV8&supplierCode=S2");
+        Assert.Equal(900m, Assert.Single(audit.GetProperty("items").EnumerateArray()).GetProperty("amountExcl").GetDecimal());
+    }
 }
