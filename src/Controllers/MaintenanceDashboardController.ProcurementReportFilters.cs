@@ -89,7 +89,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         var rows = await connection.QueryAsync<dynamic>($"SELECT `{idCol}` AS Id, `{nameCol}` AS Name FROM servicetype ORDER BY `{nameCol}` ASC");
                         foreach (var r in rows)
                         {
-                            serviceTypes.Add(new { id = SafeInt(r.Id), name = SafeStr(r.Name) });
+                            // A textual code that is not a number (e.g. "OIL") is returned as it is,
+                            // since it cannot be read as an integer id.
+                            serviceTypes.Add(new { id = r.Id is string code && !int.TryParse(code, out _) ? (object)code : SafeInt(r.Id), name = SafeStr(r.Name) });
                         }
                     }
                 }

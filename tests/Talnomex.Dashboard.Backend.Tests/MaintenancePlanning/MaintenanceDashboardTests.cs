@@ -115,4 +115,18 @@ public class MaintenanceDashboardTests(TestApp app)
         Assert.Equal(new[] { "Henred", "VOLVO" }, result.GetProperty("makes").EnumerateArray().Select(m => m.GetString()));
         Assert.Equal(new[] { "Major", "Minor" }, result.GetProperty("serviceTypes").EnumerateArray().Select(s => s.GetProperty("name").GetString()));
     }
+
+    [Fact]
+    public async Task The_procurement_report_filters_list_service_types_keyed_by_a_text_code()
+    {
+        string co = TestApp.DatabaseName + "_stcode";
+        await app.CreateCompanyDatabaseAsync(co);
+        await using (var db = app.Db(co))
+            await db.ExecuteAsync("DROP TABLE servicetype; CREATE TABLE servicetype (CODE VARCHAR(10) PRIMARY KEY, DESCRIPTION VARCHAR(100)); INSERT INTO servicetype VALUES ('OIL', 'Oil change')");
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Add("X-Company-Database", co);
+
+        var result = await client.GetFromJsonAsync<JsonElement>("/api/maintenancedashboard/procurement-report-filters");
+        Assert.Equal("OIL", Assert.Single(result.GetProperty("serviceTypes").EnumerateArray()).GetProperty("id").GetString());
+    }
 }
