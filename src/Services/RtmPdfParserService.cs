@@ -802,10 +802,10 @@ namespace Talnomex.Dashboard.Backend.Services
             if (normalized.Contains("CONTRACTNO") || normalized.Contains("CONTRACTNUM")) return "ContractNo";
             if (normalized.Contains("CONTRACT")) return "ContractName";
             if (normalized.Contains("COMMODITY") || normalized.Contains("CARGO") || normalized.Contains("PRODUCT")) return "Commodity";
-            if (normalized.Contains("LOADDATE") || normalized.Contains("LOADINGDATE")) return "LoadingDate";
             if (normalized.Contains("OFFLOADDATE") || normalized.Contains("OFFLOADINGDATE")) return "OffloadingDate";
-            if (normalized.Contains("LOADWAYBILL") || normalized.Contains("LOADINGWAYBILL")) return "LoadingWaybill";
+            if (normalized.Contains("LOADDATE") || normalized.Contains("LOADINGDATE")) return "LoadingDate";
             if (normalized.Contains("OFFLOADWAYBILL") || normalized.Contains("OFFLOADINGWAYBILL")) return "OffloadingWaybill";
+            if (normalized.Contains("LOADWAYBILL") || normalized.Contains("LOADINGWAYBILL")) return "LoadingWaybill";
             if (normalized.Contains("LOAD") || normalized.Contains("DISPATCH") || normalized.Contains("ORIGIN")) return "LoadingPoint";
             if (normalized.Contains("OFFLOAD") || normalized.Contains("DELIVER") || normalized.Contains("DEST")) return "OffloadingPoint";
             if (normalized.Contains("UNITPRICE") || normalized.Contains("RATE") || normalized.Contains("COST")) return "UnitPrice";

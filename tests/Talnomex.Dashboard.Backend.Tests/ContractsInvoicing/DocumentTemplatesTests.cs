@@ -37,4 +37,14 @@ public class DocumentTemplatesTests(TestApp app)
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/document-templates/{second}")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/document-templates", new { name = "No type" })).StatusCode);
     }
+
+    [Fact]
+    public async Task Offloading_placeholders_map_to_the_offloading_fields()
+    {
+        var form = new MultipartFormDataContent { { new StringContent("Delivered {{OffloadingDate}} on waybill {{OffloadingWaybill}}"), "file", "pod.txt" } };
+        var parsed = await (await app.CreateClient().PostAsync("/api/document-templates/import-parse", form)).Content.ReadFromJsonAsync<JsonElement>();
+
+        Assert.Equal(new[] { "OffloadingDate", "OffloadingWaybill" },
+            parsed.GetProperty("extractedFields").EnumerateArray().Select(f => f.GetProperty("suggestedDbField").GetString()));
+    }
 }
