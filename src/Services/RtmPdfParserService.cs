@@ -806,8 +806,8 @@ namespace Talnomex.Dashboard.Backend.Services
             if (normalized.Contains("LOADDATE") || normalized.Contains("LOADINGDATE")) return "LoadingDate";
             if (normalized.Contains("OFFLOADWAYBILL") || normalized.Contains("OFFLOADINGWAYBILL")) return "OffloadingWaybill";
             if (normalized.Contains("LOADWAYBILL") || normalized.Contains("LOADINGWAYBILL")) return "LoadingWaybill";
-            if (normalized.Contains("LOAD") || normalized.Contains("DISPATCH") || normalized.Contains("ORIGIN")) return "LoadingPoint";
             if (normalized.Contains("OFFLOAD") || normalized.Contains("DELIVER") || normalized.Contains("DEST")) return "OffloadingPoint";
+            if (normalized.Contains("LOAD") || normalized.Contains("DISPATCH") || normalized.Contains("ORIGIN")) return "LoadingPoint";
             if (normalized.Contains("UNITPRICE") || normalized.Contains("RATE") || normalized.Contains("COST")) return "UnitPrice";
             if (normalized.Contains("LINETAX") || normalized.Contains("TAX")) return "LineTax";
             if (normalized.Contains("PRICEEXCL") || normalized.Contains("EXCL")) return "PriceExcl";

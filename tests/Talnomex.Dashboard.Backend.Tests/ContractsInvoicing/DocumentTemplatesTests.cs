@@ -47,4 +47,13 @@ public class DocumentTemplatesTests(TestApp app)
         Assert.Equal(new[] { "OffloadingDate", "OffloadingWaybill" },
             parsed.GetProperty("extractedFields").EnumerateArray().Select(f => f.GetProperty("suggestedDbField").GetString()));
     }
+
+    [Fact]
+    public async Task An_offloading_point_placeholder_maps_to_the_offloading_point()
+    {
+        var form = new MultipartFormDataContent { { new StringContent("Deliver to {{OffloadPoint}}"), "file", "pod.txt" } };
+        var parsed = await (await app.CreateClient().PostAsync("/api/document-templates/import-parse", form)).Content.ReadFromJsonAsync<JsonElement>();
+
+        Assert.Equal("OffloadingPoint", parsed.GetProperty("extractedFields")[0].GetProperty("suggestedDbField").GetString());
+    }
 }
