@@ -796,8 +796,8 @@ namespace Talnomex.Dashboard.Backend.Services
             if (normalized.Contains("DOCKET")) return "DocketNo";
             if (normalized.Contains("REG") || normalized.Contains("FLEET") || normalized.Contains("VEHICLE")) return "VehicleReg";
             if (normalized.Contains("ODO") || normalized.Contains("ODOMETER")) return "OdoReading";
-            if (normalized.Contains("DEB") || normalized.Contains("CLIENT") || normalized.Contains("CUSTOMER")) return "DebName";
             if (normalized.Contains("DEBCODE") || normalized.Contains("CLIENTCODE")) return "DebCode";
+            if (normalized.Contains("DEB") || normalized.Contains("CLIENT") || normalized.Contains("CUSTOMER")) return "DebName";
             if (normalized.Contains("CONTROLLER")) return "ControllerName";
             if (normalized.Contains("CONTRACTNO") || normalized.Contains("CONTRACTNUM")) return "ContractNo";
             if (normalized.Contains("CONTRACT")) return "ContractName";

@@ -56,4 +56,13 @@ public class DocumentTemplatesTests(TestApp app)
 
         Assert.Equal("OffloadingPoint", parsed.GetProperty("extractedFields")[0].GetProperty("suggestedDbField").GetString());
     }
+
+    [Fact]
+    public async Task A_client_code_placeholder_maps_to_the_debtor_code()
+    {
+        var form = new MultipartFormDataContent { { new StringContent("Account {{ClientCode}}"), "file", "inv.txt" } };
+        var parsed = await (await app.CreateClient().PostAsync("/api/document-templates/import-parse", form)).Content.ReadFromJsonAsync<JsonElement>();
+
+        Assert.Equal("DebCode", parsed.GetProperty("extractedFields")[0].GetProperty("suggestedDbField").GetString());
+    }
 }
