@@ -543,7 +543,7 @@ namespace Talnomex.Dashboard.Backend.Services
             var activeLoad = await conn.QueryFirstOrDefaultAsync<dynamic>(@"
                 SELECT LOADCONNO, REGNO, LOADED, OFFLOADED, FILESCANNED, DOCKETNO, SUBCODE 
                 FROM loadcons 
-                WHERE (REGNO = @RegNo OR @RegNo = '') 
+                WHERE (REGNO = @RegNo AND @RegNo != '') 
                   AND CANCEL != 'Y' 
                   AND (CINVOICED != 'Y' OR CINVOICED IS NULL)
                 ORDER BY LOADEDDATE DESC, LOADCONNO DESC LIMIT 1;", new { RegNo = truckReg });

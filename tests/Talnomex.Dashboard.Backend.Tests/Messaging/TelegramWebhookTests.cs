@@ -85,6 +85,20 @@ public class TelegramWebhookTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_document_from_a_driver_without_a_truck_session_is_not_put_on_another_trucks_load()
+    {
+        await SetUpBotAsync();
+        await using var db = app.Db();
+        await db.ExecuteAsync("DELETE FROM loadcons WHERE LOADCONNO = 7303; INSERT INTO loadcons (LOADCONNO, REGNO, LOADED, FILESCANNED, LOADEDDATE) VALUES (7303, 'LD1GP', 'N', 'N', NOW() + INTERVAL 1 DAY)");
+        await new HttpClient().PostAsJsonAsync($"{app.StubsUrl}/_store/Telegram/files", new { file_id = "POD-5703", file_path = "photos/pod.jpg", content_base64 = "/9j/4AAQ" });
+
+        await app.CreateClient().PostAsJsonAsync($"/api/telegram/webhook/{Db}", new { update_id = 8, message = new { message_id = 17, from = new { id = 5703 }, chat = new { id = 5703 }, photo = new[] { new { file_id = "POD-5703", width = 640, height = 480 } } } });
+
+        Assert.Contains("No active open load matched", (await SentToAsync("Telegram/messages", 5703)).Last().GetProperty("text").GetString());
+        Assert.Equal("N", await db.ExecuteScalarAsync<string>("SELECT FILESCANNED FROM loadcons WHERE LOADCONNO = 7303"));
+    }
+
+    [Fact]
     public async Task A_claimed_truck_gets_its_fuel_voucher_and_status_and_can_be_signed_out_from_dispatch()
     {
         await SetUpBotAsync();
