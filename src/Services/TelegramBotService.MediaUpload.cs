@@ -402,9 +402,10 @@ namespace Talnomex.Dashboard.Backend.Services
                     dieselSession = await conn.QueryFirstOrDefaultAsync<dynamic>(@"
                         SELECT ODERNO, HORSEREGNO, ORDERLITER, KWSORDER, ODOREADING
                         FROM dieseltrans
-                        WHERE (telegram_slip_uploaded != 'Y' OR telegram_slip_uploaded IS NULL)
+                        WHERE HORSEREGNO = @RegNo AND @RegNo != ''
+                          AND (telegram_slip_uploaded != 'Y' OR telegram_slip_uploaded IS NULL)
                           AND ORDERDATE >= DATE_SUB(NOW(), INTERVAL 7 DAY)
-                        ORDER BY ORDERDATE DESC, ODERNO DESC LIMIT 1;");
+                        ORDER BY ORDERDATE DESC, ODERNO DESC LIMIT 1;", new { RegNo = truckReg });
                 }
 
                 if (dieselSession != null)

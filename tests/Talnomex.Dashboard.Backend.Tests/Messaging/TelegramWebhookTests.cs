@@ -99,6 +99,20 @@ public class TelegramWebhookTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_fuel_slip_from_a_driver_without_a_truck_session_or_order_confirms_no_other_trucks_order()
+    {
+        await SetUpBotAsync();
+        await using var db = app.Db();
+        await db.ExecuteAsync("DELETE FROM diesel_slips; INSERT INTO dieseltrans (ODERNO, HORSEREGNO, ORDERLITER, ORDERDATE) VALUES (7404, 'FS1GP', 300, NOW())");
+        await new HttpClient().PostAsJsonAsync($"{app.StubsUrl}/_store/Telegram/files", new { file_id = "SLIP-5704", file_path = "photos/slip.jpg", content_base64 = "/9j/4AAQ" });
+
+        await app.CreateClient().PostAsJsonAsync($"/api/telegram/webhook/{Db}", new { update_id = 9, message = new { message_id = 18, from = new { id = 5704 }, chat = new { id = 5704 }, caption = "fuel slip", photo = new[] { new { file_id = "SLIP-5704", width = 640, height = 480 } } } });
+
+        Assert.Null(await db.ExecuteScalarAsync<string>("SELECT CRCONFIRM FROM dieseltrans WHERE ODERNO = 7404"));
+        Assert.Equal(0, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM diesel_slips"));
+    }
+
+    [Fact]
     public async Task A_claimed_truck_gets_its_fuel_voucher_and_status_and_can_be_signed_out_from_dispatch()
     {
         await SetUpBotAsync();
