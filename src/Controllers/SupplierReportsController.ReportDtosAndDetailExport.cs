@@ -422,15 +422,16 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     // The running balance is summed in ascending date order, while the rows come
                     // back newest first. The opening row is dated the day before the start date,
                     // so it sorts first in the sum and seeds the balance. Rows that share a date
-                    // and period are ordered by Source, so equal-date movements accumulate in a
-                    // fixed order rather than in arbitrary order.
+                    // and period are ordered by Source and then by number, and the ROWS frame
+                    // sums each row only up to itself, so equal-date movements accumulate one by
+                    // one in the order they are listed.
                     query += @"
                     SELECT 
                         AutoNo, TranDate, Period, LoadDieselOrder, SystemType, Subtotal, VatAmount, DebitAmount, CreditAmount,
-                        SUM(NetAmount) OVER (ORDER BY TranDate ASC, Period ASC, Source ASC) as RunningBalance,
+                        SUM(NetAmount) OVER (ORDER BY TranDate ASC, Period ASC, Source ASC, CAST(AutoNo AS UNSIGNED) ASC ROWS BETWEEN UNBOUNDED PRECEDING AND CURRENT ROW) as RunningBalance,
                         Source, TranType, DocTypeName, TranNo, LinkedInvNo, Reason, TranUser, SystemName
                     FROM HistoryBase
-                    ORDER BY TranDate DESC, Period DESC, Source DESC";
+                    ORDER BY TranDate DESC, Period DESC, Source DESC, CAST(AutoNo AS UNSIGNED) DESC";
                 }
                 else
                 {

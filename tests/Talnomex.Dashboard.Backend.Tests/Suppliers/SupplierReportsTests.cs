@@ -51,4 +51,16 @@ public class SupplierReportsTests(TestApp app)
         var activity = JsonDocument.Parse(await client.GetStringAsync("/api/reports/suppliers/detail/export?crNumber=MS9&period=202611")).RootElement;
         Assert.Equal(new[] { -100m, -115m, 230m }, activity.EnumerateArray().Select(r => r.GetProperty("NetAmount").GetDecimal()));
     }
+
+    [Fact]
+    public async Task The_history_export_runs_the_balance_row_by_row_through_movements_of_one_date()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM audittrans WHERE ACCOUNT = 'MS8'; DELETE FROM unalltrans WHERE ACCOUNT = 'MS8';
+                INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, SUBTOTAL, VATAMOUNT, CREDITAMOUNT, DEBITAMOUNT, SYSTEMTYPE) VALUES
+                    ('CI', 'MS8-I1', 'MS8', '2026-11-10', 202611, 100, 0, 100, 0, 4), ('CI', 'MS8-I2', 'MS8', '2026-11-10', 202611, 200, 0, 200, 0, 4);");
+
+        var history = JsonDocument.Parse(await app.CreateClient().GetStringAsync("/api/reports/suppliers/detail/export?crNumber=MS8&mode=history&startDate=2026-11-01&endDate=2026-11-30")).RootElement;
+        Assert.Equal(new[] { ("MS8-I2", 300m), ("MS8-I1", 100m), ("", 0m) }, history.EnumerateArray().Select(r => (r.GetProperty("TranNo").GetString(), r.GetProperty("RunningBalance").GetDecimal())));
+    }
 }
