@@ -39,30 +39,12 @@ public class DocumentTemplatesTests(TestApp app)
     }
 
     [Fact]
-    public async Task Offloading_placeholders_map_to_the_offloading_fields()
+    public async Task Offloading_and_debtor_code_placeholders_map_to_their_own_fields()
     {
-        var form = new MultipartFormDataContent { { new StringContent("Delivered {{OffloadingDate}} on waybill {{OffloadingWaybill}}"), "file", "pod.txt" } };
+        var form = new MultipartFormDataContent { { new StringContent("Delivered {{OffloadingDate}} on waybill {{OffloadingWaybill}} to {{OffloadPoint}} for {{ClientCode}}"), "file", "pod.txt" } };
         var parsed = await (await app.CreateClient().PostAsync("/api/document-templates/import-parse", form)).Content.ReadFromJsonAsync<JsonElement>();
 
-        Assert.Equal(new[] { "OffloadingDate", "OffloadingWaybill" },
+        Assert.Equal(new[] { "OffloadingDate", "OffloadingWaybill", "OffloadingPoint", "DebCode" },
             parsed.GetProperty("extractedFields").EnumerateArray().Select(f => f.GetProperty("suggestedDbField").GetString()));
-    }
-
-    [Fact]
-    public async Task An_offloading_point_placeholder_maps_to_the_offloading_point()
-    {
-        var form = new MultipartFormDataContent { { new StringContent("Deliver to {{OffloadPoint}}"), "file", "pod.txt" } };
-        var parsed = await (await app.CreateClient().PostAsync("/api/document-templates/import-parse", form)).Content.ReadFromJsonAsync<JsonElement>();
-
-        Assert.Equal("OffloadingPoint", parsed.GetProperty("extractedFields")[0].GetProperty("suggestedDbField").GetString());
-    }
-
-    [Fact]
-    public async Task A_client_code_placeholder_maps_to_the_debtor_code()
-    {
-        var form = new MultipartFormDataContent { { new StringContent("Account {{ClientCode}}"), "file", "inv.txt" } };
-        var parsed = await (await app.CreateClient().PostAsync("/api/document-templates/import-parse", form)).Content.ReadFromJsonAsync<JsonElement>();
-
-        Assert.Equal("DebCode", parsed.GetProperty("extractedFields")[0].GetProperty("suggestedDbField").GetString());
     }
 }
