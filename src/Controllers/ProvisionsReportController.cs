@@ -276,8 +276,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COUNT(CASE WHEN CCREDITAMOUNT > 0 AND CCREDITDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as CliCnCount,
                         SUM(CASE WHEN CCREDITAMOUNT > 0 AND CCREDITDATE BETWEEN @StartDate AND @EndDate THEN CCREDITAMOUNT ELSE 0 END) as CliCnAmt,
                         -- Clients Provision
-                        COUNT(CASE WHEN (COALESCE(INVOICED, 'N') != 'Y' OR INVOICENUMBER IS NULL OR INVOICENUMBER = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as CliProvCount,
-                        SUM(CASE WHEN (COALESCE(INVOICED, 'N') != 'Y' OR INVOICENUMBER IS NULL OR INVOICENUMBER = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(ORDERAMOUNT, 0) ELSE 0 END) as CliProvAmt,
+                        COUNT(CASE WHEN (COALESCE(INVOICED, 'N') != 'Y' OR INVOICENUMBER IS NULL OR INVOICENUMBER = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE <= @EndDate THEN 1 END) as CliProvCount,
+                        SUM(CASE WHEN (COALESCE(INVOICED, 'N') != 'Y' OR INVOICENUMBER IS NULL OR INVOICENUMBER = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE <= @EndDate THEN COALESCE(ORDERAMOUNT, 0) ELSE 0 END) as CliProvAmt,
 
                         -- Suppliers Invoiced
                         COUNT(CASE WHEN (SINVOICED = 'Y' OR (CRE_INVNO IS NOT NULL AND CRE_INVNO != '')) AND (CRE_DATE BETWEEN @StartDate AND @EndDate OR (CRE_DATE IS NULL AND INVOICEDATE BETWEEN @StartDate AND @EndDate)) THEN 1 END) as SupInvCount,
@@ -286,10 +286,10 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COUNT(CASE WHEN SCREDITAMOUNT > 0 AND SCREDITDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as SupCnCount,
                         SUM(CASE WHEN SCREDITAMOUNT > 0 AND SCREDITDATE BETWEEN @StartDate AND @EndDate THEN SCREDITAMOUNT ELSE 0 END) as SupCnAmt,
                         -- Suppliers Provision
-                        COUNT(CASE WHEN (COALESCE(SINVOICED, 'N') != 'Y' AND (CRE_INVNO IS NULL OR CRE_INVNO = '')) AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as SupProvCount,
-                        SUM(CASE WHEN (COALESCE(SINVOICED, 'N') != 'Y' AND (CRE_INVNO IS NULL OR CRE_INVNO = '')) AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(ORDERCOSTPRICE, 0) ELSE 0 END) as SupProvAmt
+                        COUNT(CASE WHEN (COALESCE(SINVOICED, 'N') != 'Y' AND (CRE_INVNO IS NULL OR CRE_INVNO = '')) AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE <= @EndDate THEN 1 END) as SupProvCount,
+                        SUM(CASE WHEN (COALESCE(SINVOICED, 'N') != 'Y' AND (CRE_INVNO IS NULL OR CRE_INVNO = '')) AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE <= @EndDate THEN COALESCE(ORDERCOSTPRICE, 0) ELSE 0 END) as SupProvAmt
                     FROM dieseltrans
-                    WHERE (ORDERDATE BETWEEN @StartDate AND @EndDate 
+                    WHERE (ORDERDATE <= @EndDate 
                            OR INVOICEDATE BETWEEN @StartDate AND @EndDate 
                            OR CRE_DATE BETWEEN @StartDate AND @EndDate 
                            OR CCREDITDATE BETWEEN @StartDate AND @EndDate 
@@ -314,17 +314,17 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COUNT(CASE WHEN CINVOICED = 'Y' AND CINVNO IS NOT NULL AND CINVNO != '' AND CINVDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as CliInvCount,
                         SUM(CASE WHEN CINVOICED = 'Y' AND CINVNO IS NOT NULL AND CINVNO != '' AND CINVDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(CINVEXCL, 0) ELSE 0 END) as CliInvAmt,
                         -- Clients Provision
-                        COUNT(CASE WHEN (COALESCE(CINVOICED, 'N') != 'Y' OR CINVNO IS NULL OR CINVNO = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as CliProvCount,
-                        SUM(CASE WHEN (COALESCE(CINVOICED, 'N') != 'Y' OR CINVNO IS NULL OR CINVNO = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(DEPOTPRICE, 0) ELSE 0 END) as CliProvAmt,
+                        COUNT(CASE WHEN (COALESCE(CINVOICED, 'N') != 'Y' OR CINVNO IS NULL OR CINVNO = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE <= @EndDate THEN 1 END) as CliProvCount,
+                        SUM(CASE WHEN (COALESCE(CINVOICED, 'N') != 'Y' OR CINVNO IS NULL OR CINVNO = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE <= @EndDate THEN COALESCE(DEPOTPRICE, 0) ELSE 0 END) as CliProvAmt,
 
                         -- Suppliers Invoiced
                         COUNT(CASE WHEN SINVOICED = 'Y' AND SINVNO IS NOT NULL AND SINVNO != '' AND SINVDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as SupInvCount,
                         SUM(CASE WHEN SINVOICED = 'Y' AND SINVNO IS NOT NULL AND SINVNO != '' AND SINVDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(SINVEXCL, 0) ELSE 0 END) as SupInvAmt,
                         -- Suppliers Provision
-                        COUNT(CASE WHEN (COALESCE(SINVOICED, 'N') != 'Y' OR SINVNO IS NULL OR SINVNO = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as SupProvCount,
-                        SUM(CASE WHEN (COALESCE(SINVOICED, 'N') != 'Y' OR SINVNO IS NULL OR SINVNO = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(ORDERCOSTPRICE, 0) ELSE 0 END) as SupProvAmt
+                        COUNT(CASE WHEN (COALESCE(SINVOICED, 'N') != 'Y' OR SINVNO IS NULL OR SINVNO = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE <= @EndDate THEN 1 END) as SupProvCount,
+                        SUM(CASE WHEN (COALESCE(SINVOICED, 'N') != 'Y' OR SINVNO IS NULL OR SINVNO = '') AND COALESCE(CANCELORDER, 'N') != 'Y' AND ORDERDATE <= @EndDate THEN COALESCE(ORDERCOSTPRICE, 0) ELSE 0 END) as SupProvAmt
                     FROM washbaytrans
-                    WHERE (ORDERDATE BETWEEN @StartDate AND @EndDate 
+                    WHERE (ORDERDATE <= @EndDate 
                            OR CINVDATE BETWEEN @StartDate AND @EndDate 
                            OR SINVDATE BETWEEN @StartDate AND @EndDate)
                     GROUP BY Fleet, Timeframe;",
@@ -345,17 +345,17 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         COUNT(CASE WHEN CINVOICEDATE IS NOT NULL AND CINVOICEDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as CliInvCount,
                         SUM(CASE WHEN CINVOICEDATE IS NOT NULL AND CINVOICEDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(TOTALSELLEXCL, 0) ELSE 0 END) as CliInvAmt,
                         -- Clients Provision
-                        COUNT(CASE WHEN CINVOICEDATE IS NULL AND COALESCE(JOBCARDCANCEL, 'N') != 'Y' AND JOBCARDDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as CliProvCount,
-                        SUM(CASE WHEN CINVOICEDATE IS NULL AND COALESCE(JOBCARDCANCEL, 'N') != 'Y' AND JOBCARDDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(TOTALSELLEXCL, 0) ELSE 0 END) as CliProvAmt,
+                        COUNT(CASE WHEN CINVOICEDATE IS NULL AND COALESCE(JOBCARDCANCEL, 'N') != 'Y' AND JOBCARDDATE <= @EndDate THEN 1 END) as CliProvCount,
+                        SUM(CASE WHEN CINVOICEDATE IS NULL AND COALESCE(JOBCARDCANCEL, 'N') != 'Y' AND JOBCARDDATE <= @EndDate THEN COALESCE(TOTALSELLEXCL, 0) ELSE 0 END) as CliProvAmt,
 
                         -- Suppliers (Cost) Invoiced
                         COUNT(CASE WHEN CINVOICEDATE IS NOT NULL AND CINVOICEDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as SupInvCount,
                         SUM(CASE WHEN CINVOICEDATE IS NOT NULL AND CINVOICEDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(TOTALCOSTEXCL, 0) ELSE 0 END) as SupInvAmt,
                         -- Suppliers Provision
-                        COUNT(CASE WHEN CINVOICEDATE IS NULL AND COALESCE(JOBCARDCANCEL, 'N') != 'Y' AND JOBCARDDATE BETWEEN @StartDate AND @EndDate THEN 1 END) as SupProvCount,
-                        SUM(CASE WHEN CINVOICEDATE IS NULL AND COALESCE(JOBCARDCANCEL, 'N') != 'Y' AND JOBCARDDATE BETWEEN @StartDate AND @EndDate THEN COALESCE(TOTALCOSTEXCL, 0) ELSE 0 END) as SupProvAmt
+                        COUNT(CASE WHEN CINVOICEDATE IS NULL AND COALESCE(JOBCARDCANCEL, 'N') != 'Y' AND JOBCARDDATE <= @EndDate THEN 1 END) as SupProvCount,
+                        SUM(CASE WHEN CINVOICEDATE IS NULL AND COALESCE(JOBCARDCANCEL, 'N') != 'Y' AND JOBCARDDATE <= @EndDate THEN COALESCE(TOTALCOSTEXCL, 0) ELSE 0 END) as SupProvAmt
                     FROM jobcards
-                    WHERE (JOBCARDDATE BETWEEN @StartDate AND @EndDate 
+                    WHERE (JOBCARDDATE <= @EndDate 
                            OR CINVOICEDATE BETWEEN @StartDate AND @EndDate)
                     GROUP BY Fleet, Timeframe;",
                     dateParams);

@@ -35,4 +35,26 @@ public class ProvisionsReportTests(TestApp app)
         var item = Assert.Single(drill.RootElement.GetProperty("items").EnumerateArray());
         Assert.Equal(("62", "Subs Fleet", "Provision"), (item.GetProperty("orderNo").GetString(), item.GetProperty("fleetType").GetString(), item.GetProperty("statusLabel").GetString()));
     }
+
+    [Fact]
+    public async Task Older_uninvoiced_diesel_washbay_and_jobcard_orders_are_not_current_provisions()
+    {
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"DELETE FROM loadcons; DELETE FROM audittrans; DELETE FROM dieseltrans; DELETE FROM washbaytrans; DELETE FROM jobcards;
+                INSERT INTO dieseltrans (ODERNO, ORDERDATE, SUBCODE, INVOICED, CANCELORDER, ORDERAMOUNT, ORDERCOSTPRICE) VALUES
+                (71, '2026-03-04', 'SUB1', 'N', 'N', 500, 450), (72, '2026-02-12', 'SUB1', 'N', 'N', 300, 270);
+                INSERT INTO washbaytrans (ORDERNO, ORDERDATE, SUBCODE, CINVOICED, SINVOICED, CANCELORDER, DEPOTPRICE, ORDERCOSTPRICE) VALUES (81, '2026-02-10', 'SUB1', 'N', 'N', 'N', 200, 150);
+                INSERT INTO jobcards (JOBCARDNO, JOBCARDDATE, ACCOUNTCODE, JOBCARDCANCEL, TOTALSELLEXCL, TOTALCOSTEXCL) VALUES (91, '2026-01-20', 'SUB1', 'N', 120, 100);");
+        }
+
+        using var summary = JsonDocument.Parse(await app.CreateClient().GetStringAsync($"{Api}/summary?startDate=2026-03-01&endDate=2026-03-31"));
+        decimal Provision(string section, string rowKey, string side) => summary.RootElement.GetProperty("sections").EnumerateArray()
+            .Single(s => s.GetProperty("sectionKey").GetString() == section).GetProperty("rows").EnumerateArray()
+            .Single(r => r.GetProperty("rowKey").GetString() == rowKey).GetProperty(side).GetProperty("provisionAmount").GetDecimal();
+        Assert.Equal((300m, 270m), (Provision("DIESEL", "SUB_NOT_CURRENT", "clients"), Provision("DIESEL", "SUB_NOT_CURRENT", "suppliers")));
+        Assert.Equal((200m, 150m), (Provision("WASHBAY", "SUB_NOT_CURRENT", "clients"), Provision("WASHBAY", "SUB_NOT_CURRENT", "suppliers")));
+        Assert.Equal((120m, 100m), (Provision("MAINTENANCE", "SUB_NOT_CURRENT", "clients"), Provision("MAINTENANCE", "SUB_NOT_CURRENT", "suppliers")));
+        Assert.Equal(500m, Provision("DIESEL", "SUB_CURRENT", "clients"));
+    }
 }
