@@ -299,8 +299,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 SUM(M.filledKM) as fact
               from Transport.dbo.RFM_VIEW_KontrActExpCalc_ViewList M with (nolock)
               join ag
-                on (@agrnum is null and ag.CODE = M.DEB_CODE)
-                or (@agrnum is not null and ag.AGRNUM = M.agrnum)
+                on ag.AGRNUM = M.agrnum
              where M.CV_DATE >= '2023-01-01'
                and M.CV_DATE <= @maxDate
                and M.CV_DATE >= @minDate
