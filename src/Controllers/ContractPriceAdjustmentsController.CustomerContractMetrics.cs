@@ -223,7 +223,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 SUM(M.CV_KILOMETERS) plan
               from Transport.dbo.RFM_VIEW_KontrActExpCalc_ViewList M with (nolock)
               join ag
-                on ag.CODE = M.DEB_CODE
+                on ag.AGRNUM = M.agrnum
              where M.CV_DATE >= '2023-01-01'
                and M.CV_DATE <= @to
                and M.CV_DATE >= @from
