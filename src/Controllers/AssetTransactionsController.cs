@@ -248,16 +248,18 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             var totalDebit = dto.Lines?.Sum(l => l.Debit) ?? 0m;
             var totalCredit = dto.Lines?.Sum(l => l.Credit) ?? 0m;
+            if (string.Equals(dto.Status, "Posted", StringComparison.OrdinalIgnoreCase) && Math.Abs(totalDebit - totalCredit) > 0.01m)
+                return BadRequest(new { Message = $"Cannot post out-of-balance journal. Debits (R {totalDebit:N2}) must equal Credits (R {totalCredit:N2}). Difference: R {Math.Abs(totalDebit - totalCredit):N2}." });
 
             var sqlInsert = @"
                 INSERT INTO asset_financial_journals (
                     JournalNo, JournalDate, Period, FinancialYear, RegNo, FleetNo,
                     AssetType, Reference, Description, JournalType, TotalDebit, TotalCredit,
-                    Status, CreatedBy, CreatedAt
+                    Status, PostedBy, PostedDate, CreatedBy, CreatedAt
                 ) VALUES (
                     @JournalNo, @JournalDate, @Period, @FinancialYear, @RegNo, @FleetNo,
                     @AssetType, @Reference, @Description, @JournalType, @TotalDebit, @TotalCredit,
-                    @Status, @CreatedBy, CURRENT_TIMESTAMP()
+                    @Status, IF(@Status = 'Posted', @CreatedBy, NULL), IF(@Status = 'Posted', CURRENT_TIMESTAMP(), NULL), @CreatedBy, CURRENT_TIMESTAMP()
                 );
                 SELECT LAST_INSERT_ID();";
 

@@ -10,10 +10,10 @@ public class AssetTransactionsTests(TestApp app)
 {
     private const string Api = "/api/asset-transactions";
 
-    private static object Journal(decimal debit, decimal credit) => new
+    private static object Journal(decimal debit, decimal credit, string? status = null) => new
     {
         journalDate = "2026-03-10", period = 3, financialYear = 2026, regNo = "jnl1gp", journalType = "Depreciation",
-        totalDebit = debit, totalCredit = credit,
+        totalDebit = debit, totalCredit = credit, status,
         lines = new[] { new { lineNo = 1, glAccount = "5000", debit, credit = 0m }, new { lineNo = 2, glAccount = "6000", debit = 0m, credit } }
     };
 
@@ -37,6 +37,21 @@ public class AssetTransactionsTests(TestApp app)
         Assert.Equal(90m, list.GetProperty("summary").GetProperty("totalDebit").GetDecimal());
         var detail = await client.GetFromJsonAsync<JsonElement>($"{Api}/financial-journals/{id}");
         Assert.Equal(2, detail.GetProperty("lines").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task A_journal_created_as_posted_must_balance_and_names_who_posted_it()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM asset_financial_journal_lines; DELETE FROM asset_financial_journals;");
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Add("X-User-Code", "CLERK1");
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Api}/financial-journals", Journal(100, 90, "Posted"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"{Api}/financial-journals", Journal(90, 90, "Posted"))).StatusCode);
+
+        await using (var db = app.Db())
+            Assert.Equal("Posted CLERK1 1", await db.ExecuteScalarAsync<string>("SELECT GROUP_CONCAT(CONCAT_WS(' ', Status, PostedBy, PostedDate IS NOT NULL)) FROM asset_financial_journals"));
     }
 
     [Fact]
