@@ -342,6 +342,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
 
             var totalDebit = dto.Lines?.Sum(l => l.Debit) ?? 0m;
             var totalCredit = dto.Lines?.Sum(l => l.Credit) ?? 0m;
+            if (string.Equals(dto.Status, "Posted", StringComparison.OrdinalIgnoreCase) && Math.Abs(totalDebit - totalCredit) > 0.01m)
+                return BadRequest(new { Message = $"Cannot post out-of-balance journal. Debits (R {totalDebit:N2}) must equal Credits (R {totalCredit:N2}). Difference: R {Math.Abs(totalDebit - totalCredit):N2}." });
+            var userCode = Request.Headers["X-User-Code"].FirstOrDefault() ?? "ADMIN";
 
             var sqlUpdateHeader = @"
                 UPDATE asset_financial_journals SET
@@ -356,7 +359,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     JournalType = @JournalType,
                     TotalDebit = @TotalDebit,
                     TotalCredit = @TotalCredit,
-                    Status = @Status
+                    Status = @Status,
+                    PostedBy = IF(@Status = 'Posted', @PostedBy, NULL),
+                    PostedDate = IF(@Status = 'Posted', CURRENT_TIMESTAMP(), NULL)
                 WHERE AutoNo = @Id";
 
             await connection.ExecuteAsync(sqlUpdateHeader, new
@@ -373,7 +378,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 JournalType = string.IsNullOrWhiteSpace(dto.JournalType) ? "Standard" : dto.JournalType.Trim(),
                 TotalDebit = totalDebit,
                 TotalCredit = totalCredit,
-                Status = string.Equals(dto.Status, "Posted", StringComparison.OrdinalIgnoreCase) ? "Posted" : "Draft"
+                Status = string.Equals(dto.Status, "Posted", StringComparison.OrdinalIgnoreCase) ? "Posted" : "Draft",
+                PostedBy = userCode
             });
 
             // Clean old lines then re-insert

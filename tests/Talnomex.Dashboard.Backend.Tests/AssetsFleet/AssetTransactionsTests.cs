@@ -55,6 +55,25 @@ public class AssetTransactionsTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_draft_updated_to_posted_must_balance_and_names_who_posted_it()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("DELETE FROM asset_financial_journal_lines; DELETE FROM asset_financial_journals;");
+        var client = app.CreateClient();
+        client.DefaultRequestHeaders.Add("X-User-Code", "CLERK2");
+        var created = await (await client.PostAsJsonAsync($"{Api}/financial-journals", Journal(100, 90))).Content.ReadFromJsonAsync<JsonElement>();
+        int id = created.GetProperty("journalId").GetInt32();
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync($"{Api}/financial-journals/{id}", Journal(100, 90, "Posted"))).StatusCode);
+        await using (var db = app.Db())
+            Assert.Equal("Draft", await db.ExecuteScalarAsync<string>("SELECT Status FROM asset_financial_journals"));
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"{Api}/financial-journals/{id}", Journal(90, 90, "Posted"))).StatusCode);
+
+        await using (var db = app.Db())
+            Assert.Equal("Posted CLERK2 1", await db.ExecuteScalarAsync<string>("SELECT CONCAT_WS(' ', Status, PostedBy, PostedDate IS NOT NULL) FROM asset_financial_journals"));
+    }
+
+    [Fact]
     public async Task Shift_handovers_are_listed_with_their_distance_and_defects()
     {
         await using (var db = app.Db())
