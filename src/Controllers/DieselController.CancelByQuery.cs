@@ -74,7 +74,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     var depotFlowUID = dieselTrans.DepotFlowUID;
                     string? adjustmentUID = null;
 
-                    var rps = _rps.CancelRpsService(depotFlowUID, tungstenBalance);
+                    result = _rps.CancelRpsService(depotFlowUID, tungstenBalance);
                     await _rps.CancelDepotFlowServiceAsync(depotFlowUID);
                     await _rps.CancelDieselTransServiceAsync(dieselTrans.UID, cancelUser);
 
