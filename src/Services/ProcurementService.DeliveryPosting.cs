@@ -165,7 +165,7 @@ namespace Talnomex.Dashboard.Backend.Services
                     await connection.ExecuteAsync(stockSql, new
                     {
                         StockCode = line.StockCode.Trim(),
-                        SiteCode = request.SiteCode > 0 ? request.SiteCode : 1,
+                        SiteCode = request.SiteCode > 0 ? request.SiteCode : (int)po.SITECODE,
                         Warehouse = line.WarehouseNo > 0 ? line.WarehouseNo : 1,
                         Location = line.Location,
                         ReceivedQty = line.ReceivedQty
@@ -204,7 +204,7 @@ namespace Talnomex.Dashboard.Backend.Services
                             await connection.ExecuteAsync(serialSql, new
                             {
                                 StockCode = line.StockCode.Trim(),
-                                SiteCode = request.SiteCode > 0 ? request.SiteCode : 1,
+                                SiteCode = request.SiteCode > 0 ? request.SiteCode : (int)po.SITECODE,
                                 Warehouse = line.WarehouseNo > 0 ? line.WarehouseNo : 1,
                                 Location = line.Location,
                                 SerialNumber = serial.Trim(),
@@ -234,7 +234,7 @@ namespace Talnomex.Dashboard.Backend.Services
                             UnitCost = line.UnitPrice,
                             DocNo = $"GRN-{delNo}",
                             Account = (string)po.ACCOUNTCODE,
-                            SiteCode = request.SiteCode > 0 ? request.SiteCode : 1,
+                            SiteCode = request.SiteCode > 0 ? request.SiteCode : (int)po.SITECODE,
                             Warehouse = line.WarehouseNo > 0 ? line.WarehouseNo : 1,
                             Description = $"Goods Received against PO #{request.OrderNo} (Ref: {request.SuppRefNo})"
                         }, transaction);

@@ -147,6 +147,24 @@ public class ProcurementTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_delivery_without_a_site_puts_its_stock_at_the_orders_site()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync("INSERT INTO purchorder (ORDERNO, ACCOUNTCODE, ORDERDATE, SITECODE) VALUES (9703, 'PS-SITE', '2026-07-01', 3)");
+
+        await app.CreateClient().PostAsJsonAsync("/api/procurement/deliveries", new
+        {
+            orderNo = 9703, suppRefNo = "PS-SITE-WB", delDate = "2026-07-02", siteCode = 0,
+            lines = new[] { new { stockCode = "PS-SITE", receivedQty = 2, unitPrice = 5, vatPerc = 15, warehouseNo = 1 } }
+        });
+
+        await using var check = app.Db();
+        Assert.Equal(3, await check.ExecuteScalarAsync<int>("SELECT SITECODE FROM purchdelivery WHERE ORDERNO = 9703"));
+        Assert.Equal(new[] { 3 }, await check.QueryAsync<int>("SELECT SITECODE FROM stock WHERE STOCKCODE = 'PS-SITE'"));
+        Assert.Equal(new[] { 3 }, await check.QueryAsync<int>("SELECT SITECODE FROM stocktrans WHERE STOCKCODE = 'PS-SITE'"));
+    }
+
+    [Fact]
     public async Task A_cancelled_order_no_longer_holds_its_job_card_back_from_being_invoiced()
     {
         await using (var db = app.Db())
