@@ -453,9 +453,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
             public string? UserCode { get; set; }
             public string? InvoiceNo { get; set; }
             public DateTime? InvoiceDate { get; set; }
-            public decimal TotalExcl { get; set; }
-            public decimal VatAmount { get; set; }
-            public decimal TotalIncl { get; set; }
+            public decimal? TotalExcl { get; set; }
+            public decimal? VatAmount { get; set; }
+            public decimal? TotalIncl { get; set; }
             public List<InvoiceItemLineDto>? Lines { get; set; }
         }
 

@@ -37,9 +37,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
             origRequest.InvoiceNo = string.IsNullOrWhiteSpace(request?.InvoiceNo) ? (string)hold.invoice_no : request.InvoiceNo.Trim();
             origRequest.InvoiceDate = request?.InvoiceDate ?? (DateTime?)hold.invoice_date;
             origRequest.SupplierCode = (string)hold.supplier_code;
-            origRequest.TotalExcl = request?.TotalExcl ?? 0m;
-            origRequest.VatAmount = request?.VatAmount ?? 0m;
-            origRequest.TotalIncl = request?.TotalIncl ?? 0m;
+            origRequest.TotalExcl = request?.TotalExcl ?? (decimal)hold.invoice_total_excl;
+            origRequest.VatAmount = request?.VatAmount ?? (decimal)hold.invoice_total_vat;
+            origRequest.TotalIncl = request?.TotalIncl ?? (decimal)hold.invoice_total_incl;
 
             if (request?.Lines != null && request.Lines.Count > 0)
             {

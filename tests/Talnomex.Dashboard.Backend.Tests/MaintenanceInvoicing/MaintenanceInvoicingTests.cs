@@ -55,6 +55,25 @@ public class MaintenanceInvoicingTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_hold_fix_that_only_corrects_the_invoice_number_keeps_the_held_totals()
+    {
+        await SeedAsync();
+        var client = app.CreateClient();
+        var held = await (await client.PostAsJsonAsync($"{Api}/invoice-order", new { orderNo = 1, invoiceNo = "INV-600", invoiceDate = "2026-12-01", totalExcl = 450m, vatAmount = 67.5m, totalIncl = 517.5m }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        int holdId = held.GetProperty("holdId").GetInt32();
+
+        var fix = await (await client.PutAsJsonAsync($"{Api}/holds/{holdId}/fix", new { userCode = "U1", invoiceNo = "INV-601" })).Content.ReadFromJsonAsync<JsonElement>();
+
+        Assert.Equal(57.5m, fix.GetProperty("variance").GetDecimal());
+        await using var db = app.Db();
+        var row = await db.QuerySingleAsync("SELECT invoice_no, invoice_total_excl, invoice_total_incl FROM maintenance_invoice_holds WHERE id = @holdId", new { holdId });
+        Assert.Equal("INV-601", (string)row.invoice_no);
+        Assert.Equal(450m, (decimal)row.invoice_total_excl);
+        Assert.Equal(517.5m, (decimal)row.invoice_total_incl);
+    }
+
+    [Fact]
     public async Task Credit_and_debit_notes_count_against_their_invoice_and_a_note_needs_its_period()
     {
         await SeedAsync(@"INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, TRANDATE, TRANPERIOD, SUBTOTAL, VATAMOUNT, CREDITAMOUNT, SYSTEMTYPE) VALUES ('CI', 'INV-7', 'S1', '2026-12-01', 202612, 1000, 150, 1150, 4);");
