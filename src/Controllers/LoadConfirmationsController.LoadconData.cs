@@ -183,6 +183,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 OffloadingDate = offloadDate,
 
                 Tons = tons,
+                LoadGross = Convert.ToDecimal(d.TryGetValue("LOADGROSS", out var gross) ? gross ?? 0 : 0),
+                LoadTare = Convert.ToDecimal(d.TryGetValue("LOADTARE", out var tare) ? tare ?? 0 : 0),
                 Rate = ratePerTon,
                 SubcontractorRate = subPrice,
                 SubcontractorTotal = subTotal,
@@ -289,6 +291,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             sb.Replace("{{Commodity}}", Text(d.Commodity));
             sb.Replace("{{CommodityCode}}", Text(d.CommodityCode));
             sb.Replace("{{QtyTons}}", FormatNumber(d.Tons));
+            sb.Replace("{{LoadGross}}", FormatNumber(d.LoadGross));
+            sb.Replace("{{LoadTare}}", FormatNumber(d.LoadTare));
             sb.Replace("{{UnitPrice}}", FormatCurrency(d.Rate));
             sb.Replace("{{AgreedRate}}", FormatCurrency(d.Rate));
             sb.Replace("{{TotalExcl}}", FormatCurrency(d.TotalExcl));

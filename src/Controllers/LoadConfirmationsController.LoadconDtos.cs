@@ -93,6 +93,8 @@ namespace Talnomex.Dashboard.Backend.Controllers {
         /// was never filled in.
         /// </summary>
         public decimal Tons { get; set; }
+        public decimal LoadGross { get; set; }
+        public decimal LoadTare { get; set; }
         public decimal Rate { get; set; }
         public decimal SubcontractorRate { get; set; }
         public decimal SubcontractorTotal { get; set; }

@@ -582,8 +582,8 @@ namespace Talnomex.Dashboard.Backend.Services
       <tr>
         <td class=""p-2 font-medium"">{{Commodity}}</td>
         <td class=""p-2 text-center font-mono"">{{LoadingWaybill}}</td>
-        <td class=""p-2 text-right font-mono"">54.20</td>
-        <td class=""p-2 text-right font-mono"">15.54</td>
+        <td class=""p-2 text-right font-mono"">{{LoadGross}}</td>
+        <td class=""p-2 text-right font-mono"">{{LoadTare}}</td>
         <td class=""p-2 text-right font-mono font-bold text-emerald-900"">{{QtyTons}}</td>
       </tr>
     </tbody>

@@ -47,4 +47,19 @@ public class DocumentTemplatesTests(TestApp app)
         Assert.Equal(new[] { "OffloadingDate", "OffloadingWaybill", "OffloadingPoint", "DebCode" },
             parsed.GetProperty("extractedFields").EnumerateArray().Select(f => f.GetProperty("suggestedDbField").GetString()));
     }
+
+    [Fact]
+    public async Task A_generated_delivery_note_prints_the_loads_own_gross_and_tare()
+    {
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"DELETE FROM loadcons WHERE LOADCONNO = 7355; DELETE FROM document_templates WHERE template_code = 'DN-7355';
+                INSERT INTO loadcons (LOADCONNO, REGNO, CINVTONS, LOADGROSS, LOADTARE) VALUES (7355, 'DN55GP', 22.2, 34.2, 12);
+                INSERT INTO document_templates (template_code, name, template_type, content, is_active) VALUES ('DN-7355', 'Delivery note', 'DELIVERY_NOTE', @Html, 'Y');",
+                new { Html = Talnomex.Dashboard.Backend.Services.RtmPdfParserService.GenerateDeliveryNoteTemplateHtml() });
+
+        var rendered = (await app.CreateClient().GetFromJsonAsync<JsonElement>("/api/loadconfirmations/7355/render?templateOverride=DN-7355")).GetProperty("renderedHtml").GetString();
+
+        Assert.Contains(@"font-mono"">34.20</td>", rendered);
+        Assert.Contains(@"font-mono"">12</td>", rendered);
+    }
 }
