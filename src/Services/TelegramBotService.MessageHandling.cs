@@ -96,6 +96,16 @@ namespace Talnomex.Dashboard.Backend.Services
             }
 
             // -------------------------------------------------------------------------
+            // 5.4 /signout / /unclaim COMMAND (before any pending conversational state)
+            // -------------------------------------------------------------------------
+            if (text.StartsWith("/signout", StringComparison.OrdinalIgnoreCase) ||
+                text.StartsWith("/logout", StringComparison.OrdinalIgnoreCase) ||
+                text.StartsWith("/unclaim", StringComparison.OrdinalIgnoreCase))
+            {
+                return await HandleSignOutCommandAsync(companyDb, chatId, message.From);
+            }
+
+            // -------------------------------------------------------------------------
             // 5.5 CONVERSATIONAL STATE HANDLING (Awaiting ODO Reading or Docket Photo)
             // -------------------------------------------------------------------------
             string activeDb = string.IsNullOrWhiteSpace(companyDb) ? _dbConnectionFactory.DatabaseName : companyDb;
@@ -137,16 +147,6 @@ namespace Talnomex.Dashboard.Backend.Services
                     string entityId = (string)(pretripState.entity_id ?? "");
                     return await HandlePreTripTextMessageAsync(phone, botToken, chatId, text, stateAction, entityId, message);
                 }
-            }
-
-            // -------------------------------------------------------------------------
-            // 6. /signout / /unclaim COMMAND
-            // -------------------------------------------------------------------------
-            if (text.StartsWith("/signout", StringComparison.OrdinalIgnoreCase) ||
-                text.StartsWith("/logout", StringComparison.OrdinalIgnoreCase) ||
-                text.StartsWith("/unclaim", StringComparison.OrdinalIgnoreCase))
-            {
-                return await HandleSignOutCommandAsync(companyDb, chatId, message.From);
             }
 
             // -------------------------------------------------------------------------

@@ -218,6 +218,23 @@ public class TelegramWebhookTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_driver_in_the_middle_of_a_pre_trip_or_fuel_reply_can_still_sign_out()
+    {
+        await SetUpBotAsync();
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM pretrip_inspections WHERE id = 9402; INSERT INTO pretrip_inspections (id, regno, status) VALUES (9402, 'SO1GP', 'IN_PROGRESS');
+            INSERT INTO telegram_truck_sessions (regno, telegram_chat_id, driver_name) VALUES ('SO1GP', 9906, 'Dan'), ('SO2GP', 9907, 'Sam');
+            INSERT INTO telegram_user_states (chat_id, company_db, state_action, entity_id, created_at, expires_at) VALUES
+                (9906, @Db, 'PRETRIP_TRAILER_A', '9402', NOW(), NOW() + INTERVAL 1 HOUR), (9907, @Db, 'FUEL_CONFIRM_AWAITING_ODO_DOCKET', '7203', NOW(), NOW() + INTERVAL 1 HOUR)", new { Db });
+
+        await app.CreateClient().PostAsJsonAsync($"/api/telegram/webhook/{Db}", Message(9906, "/signout"));
+        await app.CreateClient().PostAsJsonAsync($"/api/telegram/webhook/{Db}", Message(9907, "/signout"));
+
+        Assert.Equal(0, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM telegram_truck_sessions WHERE telegram_chat_id IN (9906, 9907)"));
+        Assert.Null(await db.ExecuteScalarAsync<string>("SELECT trailer_reg_1 FROM pretrip_inspections WHERE id = 9402"));
+    }
+
+    [Fact]
     public async Task A_subcontractor_load_is_dispatched_to_the_subcontractor_desk_chat()
     {
         await SetUpBotAsync();
