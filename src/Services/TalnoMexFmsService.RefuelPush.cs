@@ -183,7 +183,7 @@ namespace Talnomex.Dashboard.Backend.Services
 
             var resp = await httpClient.PostAsync(
                 dataUrl,
-                new StringContent(pushPayload, Encoding.UTF8, "text/xml"));
+                new StringContent(pushPayload, Encoding.UTF8, "application/json"));
 
             var resultBody = await resp.Content.ReadAsStringAsync();
 
