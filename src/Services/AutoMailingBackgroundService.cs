@@ -579,11 +579,13 @@ public class AutoMailingBackgroundService : BackgroundService
                     }
 
                     // At most five invoice groups per cycle, newest first by highest AUTONO. A
-                    // backlog therefore drains five a minute.
+                    // backlog therefore drains five a minute. Rows with a subcode that is never
+                    // emailed are not taken, so they cannot fill the batch.
                     var pending = await conn.QueryAsync<dynamic>(@"
                             SELECT InvoiceNo, OrderNo, Subcode 
                             FROM autoemaildiesel 
                             WHERE SentStatus = 'PENDING' 
+                              AND Subcode NOT IN ('999999', '0') AND TRIM(Subcode) <> ''
                             GROUP BY InvoiceNo, OrderNo, Subcode
                             ORDER BY MAX(AUTONO) DESC 
                             LIMIT 5;");
@@ -602,7 +604,7 @@ public class AutoMailingBackgroundService : BackgroundService
                                 string invoiceNo = Convert.ToString(item.InvoiceNo);
                                 string subcode = Convert.ToString(item.Subcode);
                                 // Subcodes 999999 and 0, and blank ones, are never emailed. Their
-                                // rows stay pending.
+                                // rows stay pending, and the query above leaves them out.
                                 if (!string.Equals(subcode, "999999", StringComparison.OrdinalIgnoreCase) && subcode != "0" && !string.IsNullOrWhiteSpace(subcode))
                                 {
                                     await dieselInvoicingService.SendDieselSubcontractorInvoiceEmailAsync(orderNo, invoiceNo, subcode, null);
@@ -647,11 +649,12 @@ public class AutoMailingBackgroundService : BackgroundService
                     }
 
                     // Up to five distinct pending rows with no ordering, so which five are taken
-                    // is not fixed.
+                    // is not fixed. As for diesel, never-emailed subcodes are not taken.
                     var pending = await conn.QueryAsync<dynamic>(@"
                             SELECT DISTINCT InvoiceNo, OrderNo, Subcode 
                             FROM autoemailwashbay 
                             WHERE SentStatus = 'PENDING' 
+                              AND Subcode NOT IN ('999999', '0') AND TRIM(Subcode) <> ''
                             LIMIT 5;");
                     var pendingList = pending.ToList();
                     if (pendingList.Count > 0)

@@ -94,6 +94,22 @@ public class AutoMailingTests(TestApp app)
     }
 
     [Fact]
+    public async Task The_daemon_mails_an_older_diesel_invoice_behind_five_newer_ones_that_are_never_mailed()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"DELETE FROM automailing; DELETE FROM companyinfo; DELETE FROM autoemaildiesel; DELETE FROM dieseltrans WHERE ODERNO BETWEEN 9501 AND 9506;
+            INSERT INTO companyinfo (companyname, AUTOMAILSYSTEM) VALUES ('Mailing Haulage', 'Y');
+            INSERT INTO dieseltrans (ODERNO, ORDERDATE) VALUES (9501, '2026-08-01'), (9502, '2026-08-02'), (9503, '2026-08-02'), (9504, '2026-08-02'), (9505, '2026-08-02'), (9506, '2026-08-02');
+            INSERT INTO autoemaildiesel (invoiceno, orderno, subcode, SentStatus) VALUES ('DI9501', 9501, 'S100', 'PENDING'),
+                ('DI9502', 9502, '999999', 'PENDING'), ('DI9503', 9503, '0', 'PENDING'), ('DI9504', 9504, '', 'PENDING'), ('DI9505', 9505, '999999', 'PENDING'), ('DI9506', 9506, NULL, 'PENDING');");
+        var daemon = app.Services.GetServices<IHostedService>().Single(s => s.GetType().Name == "AutoMailingBackgroundService");
+
+        await (Task)daemon.GetType().GetMethod("ProcessDueSchedulesAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(daemon, null)!;
+
+        Assert.Equal("NO_EMAIL", await db.ExecuteScalarAsync<string>("SELECT SentStatus FROM autoemaildiesel WHERE invoiceno = 'DI9501'"));
+    }
+
+    [Fact]
     public async Task The_customer_age_analysis_ages_a_receipt_without_a_reference_in_its_own_period_only()
     {
         int period = DateTime.Today.Year * 100 + DateTime.Today.Month, twoBack = DateTime.Today.AddMonths(-2).Year * 100 + DateTime.Today.AddMonths(-2).Month;
