@@ -139,4 +139,33 @@ public class WashbayTests(TerminalApp app)
         Assert.True((await cloud.CompleteWashOrderAsync(request, skipThermalPrint: true)).Success);
         Assert.Equal(1, await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM truckstop_shift_payments WHERE system_module = 'WASHBAY' AND orderno = @OrderNo", new { request.OrderNo }));
     }
+
+    [Fact]
+    public async Task AnOfflineWashCompletionThatFailsAfterItsPaymentLeavesTheOrderQueuedForAnotherTry()
+    {
+        await using var db = app.Db();
+        await db.ExecuteAsync(@"INSERT INTO washtypes VALUES (39, 'Trailer Wash');
+            INSERT INTO washbay_pricelist (WASHTYPE, DEPOTCODE, FROMDATE, COSTPRICE, STDPRICE, DEBSUBPRICE) VALUES (39, 12, '2020-01-01', 100, 200, 190);");
+        await app.PostAsync("/api/sync/trigger?forceSnapshot=true", new { }, app.SiteClient());
+        await using var local = await app.Services.GetRequiredService<LocalSqliteDatabase>().OpenConnectionAsync();
+        var settings = app.Services.GetRequiredService<AppsServerSyncSettings>();
+        settings.SimulateOfflineMode = true;
+        try
+        {
+            var job = (await app.PostAsync("/api/washbay/authorize-non-order", new { subCode = "CASH", horseRegNo = "WB 39-GP", washTypeIds = new[] { 39 }, bayNumber = 1 })).Body;
+            var complete = new { jobId = job.GetProperty("jobId").GetInt32(), orderNo = job.GetProperty("orderNo").GetInt32(), paymentMethod = "CASH", amountTendered = 230, driverName = "Bo" };
+            // The slip history write fails, as on a full disk, after the order and payment rows are written.
+            await local.ExecuteAsync("CREATE TRIGGER wash_slip_write_fails BEFORE INSERT ON local_completed_wash_slips BEGIN SELECT RAISE(ABORT, 'disk I/O error'); END;");
+            Assert.Equal(400, (await app.PostAsync("/api/washbay/complete", complete)).Status);
+            await local.ExecuteAsync("DROP TRIGGER wash_slip_write_fails;");
+
+            Assert.Equal(200, (await app.PostAsync("/api/washbay/complete", complete)).Status);
+            Assert.Equal(1, await local.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM local_depot_payments WHERE order_no = @orderNo", new { complete.orderNo }));
+        }
+        finally
+        {
+            await local.ExecuteAsync("DROP TRIGGER IF EXISTS wash_slip_write_fails;");
+            settings.SimulateOfflineMode = false;
+        }
+    }
 }

@@ -104,6 +104,10 @@ namespace JALRODEX.Terminal.Data
             job.CompletedAt = DateTime.Now;
 
             string nowStr = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            // Every write from here to the outbox item shares one transaction, which the using
+            // rolls back on any failure before the commit, so the job stays queued for another try.
+            // Commands on this connection join it without being handed it.
+            using var tx = await conn.BeginTransactionAsync();
             await conn.ExecuteAsync(@"
             UPDATE local_wash_queue
             SET status = 'COMPLETED', completed = 'Y', temp_invoice_no = @TempInv, json_data = @Json, updated_at = @Now
@@ -258,6 +262,7 @@ namespace JALRODEX.Terminal.Data
                 request.OrderNo = job.OrderNo;
                 await EnqueueOutboxItemInternalAsync(conn, "WASHBAY", "WASH_COMPLETE", job.OrderNo, tempInvoiceNo, request);
             }
+            await tx.CommitAsync();
 
             return result;
         }
