@@ -380,13 +380,16 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     {
                         decimal propQty = Convert.ToDecimal(loadPost.CINVTONS ?? auditQty);
                         decimal propRate = Convert.ToDecimal(loadPost.CINVRATE ?? auditRate);
-                        // A single load receives the exact credit figures. With several loads,
-                        // each load's original invoiced amounts are sent instead, so for a partial
-                        // credit the per-load sums can exceed the credit issued. Null columns fall
-                        // back to the whole-credit values.
-                        decimal propExcl = affectedLoads.Count == 1 ? creditExcl : Convert.ToDecimal(loadPost.CINVSUBT ?? creditExcl);
-                        decimal propVat = affectedLoads.Count == 1 ? creditVat : Convert.ToDecimal(loadPost.CINVVAT ?? creditVat);
-                        decimal propTotal = affectedLoads.Count == 1 ? creditTotal : Convert.ToDecimal(loadPost.CINVTOTAL ?? creditTotal);
+                        // A single load receives the exact credit figures. With several loads, a
+                        // full credit sends each load's original invoiced amounts (null columns
+                        // fall back to the whole-credit values), while a partial credit sends each
+                        // load its even share as in step 6, the last load taking the rounding
+                        // remainder, so the per-load sums equal the credit issued.
+                        bool lastLoad = affectedLoads.IndexOf(loadPost) == affectedLoads.Count - 1;
+                        Func<decimal, decimal> share = amount => lastLoad ? amount - Math.Round(amount / affectedLoads.Count, 2) * (affectedLoads.Count - 1) : Math.Round(amount / affectedLoads.Count, 2);
+                        decimal propExcl = affectedLoads.Count == 1 ? creditExcl : isFullCredit ? Convert.ToDecimal(loadPost.CINVSUBT ?? creditExcl) : share(creditExcl);
+                        decimal propVat = affectedLoads.Count == 1 ? creditVat : isFullCredit ? Convert.ToDecimal(loadPost.CINVVAT ?? creditVat) : share(creditVat);
+                        decimal propTotal = affectedLoads.Count == 1 ? creditTotal : isFullCredit ? Convert.ToDecimal(loadPost.CINVTOTAL ?? creditTotal) : share(creditTotal);
 
                         try
                         {

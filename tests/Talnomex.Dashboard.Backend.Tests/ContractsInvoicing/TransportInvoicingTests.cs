@@ -156,6 +156,29 @@ public class TransportInvoicingTests(TestApp app)
     }
 
     [Fact]
+    public async Task A_partial_credit_sends_the_sister_company_only_the_credit_issued_shared_over_its_loads()
+    {
+        string partnerDb = TestApp.DatabaseName + "_tinpartner";
+        await SeedAsync();
+        await app.CreateCompanyDatabaseAsync(partnerDb);
+        await using (var partner = app.Db(partnerDb))
+            await partner.ExecuteAsync(@"INSERT INTO intercompany_tokens (token_label, token_value, supplier_code, scope) VALUES ('Our carrier', 'pair-tin-1', 'ICCARR', 'loads');
+                INSERT INTO loadcons (LOADCONNO, CONTRACTNO, SUBCODE, SINVOICED, SINVOICENO) VALUES (601, '900', 'ICCARR', 'Y', 'SI-601'), (602, '900', 'ICCARR', 'Y', 'SI-602');");
+        var client = app.CreateClient();
+        var res = await client.PostAsJsonAsync($"{Base}/invoice-consolidated", new { loadconNos = new[] { 74001, 74002 }, debCode = "TIN01", invoiceDate = "2026-03-31" });
+        string invoiceNo = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("invoiceNo").GetString()!;
+        await using (var db = app.Db())
+            await db.ExecuteAsync(@"UPDATE loadcons SET LINKEDLOADCON = LOADCONNO - 73400 WHERE LOADCONNO IN (74001, 74002);
+                DELETE FROM intercompany_partners WHERE client_code = 'TIN01';
+                INSERT INTO intercompany_partners (partner_name, client_code, connection_mode, target_database, api_key) VALUES ('Sister Client', 'TIN01', 'DIRECT_DB', @partnerDb, 'pair-tin-1');", new { partnerDb });
+
+        (await client.PostAsJsonAsync($"{Base}/credit-note", new { invoiceNo, creditType = "PARTIAL", creditAmountExcl = 1000 })).EnsureSuccessStatusCode();
+
+        await using var check = app.Db(partnerDb);
+        Assert.Equal(new[] { 575m, 575m }, await check.QueryAsync<decimal>("SELECT SCREDITAMOUNT FROM loadcons ORDER BY LOADCONNO")); // R1150 incl. over two loads
+    }
+
+    [Fact]
     public async Task Uninvoiced_loads_up_to_a_date_include_loads_later_on_that_day()
     {
         await SeedAsync();
