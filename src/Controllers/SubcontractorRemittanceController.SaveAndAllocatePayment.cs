@@ -121,6 +121,18 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 var selectedLoadIds = allocatedLoads.Select(l => l.LoadConNo).ToList();
                 if (selectedLoadIds.Any())
                 {
+                    // Only loads of this subcontractor that are unassigned or already on this remittance may be taken
+                    var takenLoads = await conn.ExecuteScalarAsync<int>(@"
+                        SELECT COUNT(*) FROM loadcons 
+                        WHERE LOADCONNO IN @SelectedIds AND (COALESCE(REMITTANCE, 0) NOT IN (0, @RemitNo) OR COALESCE(SUBCODE, '') <> @SubCode) FOR UPDATE;",
+                        new { RemitNo = remitNo, SelectedIds = selectedLoadIds, request.SubCode }, transaction: tx);
+
+                    if (takenLoads > 0)
+                    {
+                        tx.Rollback();
+                        return BadRequest(new { error = "One or more selected loads belong to another remittance or sub-contractor." });
+                    }
+
                     await conn.ExecuteAsync(@"
                         UPDATE loadcons 
                         SET REMITTANCE = 0, STPAYMENT = 0 
@@ -151,6 +163,17 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     .Concat(allocatedMaint.Select(m => m.AutoNo)).ToList();
                 if (selectedAuditTrIds.Any())
                 {
+                    var takenEntries = await conn.ExecuteScalarAsync<int>(@"
+                        SELECT COUNT(*) FROM audittrans 
+                        WHERE AUTONO IN @SelectedIds AND COALESCE(REMITTANCENO, 0) NOT IN (0, @RemitNo) FOR UPDATE;",
+                        new { RemitNo = remitNo, SelectedIds = selectedAuditTrIds }, transaction: tx);
+
+                    if (takenEntries > 0)
+                    {
+                        tx.Rollback();
+                        return BadRequest(new { error = "One or more selected diesel or maintenance invoices already belong to another remittance." });
+                    }
+
                     await conn.ExecuteAsync(@"
                         UPDATE audittrans 
                         SET REMITTANCENO = 0, TPAYAMOUNT = 0 

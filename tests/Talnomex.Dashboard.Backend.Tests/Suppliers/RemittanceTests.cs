@@ -87,4 +87,35 @@ public class RemittanceTests(TestApp app)
         var header = JsonDocument.Parse(await client.GetStringAsync($"/api/subcontractor-remittance/{remitNo}")).RootElement;
         Assert.Equal("Y", header.GetProperty("Completed").GetString());
     }
+
+    [Fact]
+    public async Task A_subcontractor_remittance_refuses_loads_and_invoices_of_another_remittance_or_subcontractor()
+    {
+        await SuppliersTests.ResetSupplierAsync(app, "SUBR2");
+        int lockedNo, dieselNo;
+        await using (var db = app.Db())
+        {
+            lockedNo = await db.ExecuteScalarAsync<int>(@"DELETE FROM loadcons WHERE LOADCONNO IN (88021, 88022); DELETE FROM audittrans WHERE ACCOUNT = 'D-SUBR2';
+                DELETE FROM subsremittance WHERE SUBCODE = 'SUBR2'; INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, SUBTYPES) VALUES ('SUBR2', 'Second Haulage', 0);
+                INSERT INTO subsremittance (SUBCODE, COMPLETED, PAYTOTAL) VALUES ('SUBR2', 'Y', 2300); SELECT LAST_INSERT_ID();");
+            dieselNo = await db.ExecuteScalarAsync<int>(@"INSERT INTO loadcons (LOADCONNO, SUBCODE, SINVOICED, SINVTOTAL, CANCEL, REMITTANCE, STPAYMENT) VALUES
+                    (88021, 'SUBR2', 'Y', 2000, 'N', @L, 2000), (88022, 'SUBR3', 'Y', 1500, 'N', 0, 0);
+                INSERT INTO audittrans (TRANTYPE, TRANNO, ACCOUNT, DEBITAMOUNT, SYSTEMTYPE, BALANCEDUE, REMITTANCENO, TPAYAMOUNT) VALUES ('CI', 'SR2D-1', 'D-SUBR2', 300, 2, 300, @L, 300);
+                SELECT LAST_INSERT_ID();", new { L = lockedNo });
+        }
+        var client = app.CreateClient();
+
+        foreach (var payload in new object[]
+        {
+            new { subCode = "SUBR2", loads = new[] { new { loadConNo = 88021, isAllocated = true, paymentAmount = 2000 } } },
+            new { subCode = "SUBR2", loads = new[] { new { loadConNo = 88022, isAllocated = true, paymentAmount = 1500 } } },
+            new { subCode = "SUBR2", dieselInvoices = new[] { new { autoNo = dieselNo, tranNo = "SR2D-1", isAllocated = true, paymentAmount = 300 } } }
+        })
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/subcontractor-remittance/save", payload)).StatusCode);
+
+        await using var check = app.Db();
+        Assert.Equal(new[] { lockedNo, 0 }, await check.QueryAsync<int>("SELECT REMITTANCE FROM loadcons WHERE LOADCONNO IN (88021, 88022) ORDER BY LOADCONNO"));
+        Assert.Equal(lockedNo, await check.ExecuteScalarAsync<int>("SELECT REMITTANCENO FROM audittrans WHERE AUTONO = @dieselNo", new { dieselNo }));
+        Assert.Equal(1, await check.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM subsremittance WHERE SUBCODE = 'SUBR2'"));
+    }
 }
