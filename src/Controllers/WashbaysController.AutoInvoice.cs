@@ -14,8 +14,9 @@ namespace Talnomex.Dashboard.Backend.Controllers
     {
         /// <summary>
         /// Invoices one wash-bay order end to end. Failures before the order row is updated return
-        /// Success = false with nothing written; after the update, the balance and e-mail steps
-        /// swallow their own errors, so a success result does not prove they ran.
+        /// Success = false with nothing written; the order update, its ledger rows and the customer
+        /// balance are written in one transaction, so a failed balance update throws and leaves the
+        /// order uninvoiced. Only the e-mail step swallows its own error.
         /// </summary>
         private async Task<AutoInvoiceResult> ExecuteAutoInvoiceAsync(IDbConnection connection, int orderNo, string userCode, string? customCInvNo = null, string? customSInvNo = null)
         {
@@ -173,6 +174,8 @@ namespace Talnomex.Dashboard.Backend.Controllers
             decimal sVat = Math.Round(sExcl * (sVatPerc / 100m), 2);
             decimal sIncl = sExcl + sVat;
 
+            if (connection.State != ConnectionState.Open) connection.Open();
+            using var transaction = connection.BeginTransaction();
             // Cost price fields are overwritten with the supplier excl amount so order and invoice
             // cost stay equal to what was billed by the supplier.
             await connection.ExecuteAsync(
@@ -218,29 +221,25 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     SVatPerc = sVatPerc,
                     SupplierCode = supplierCode,
                     OrderNo = orderNo
-                }
+                }, transaction
             );
 
             // Audit and archive run after the update so they capture the invoiced state of the
             // row.
-            await SyncWashbayAuditTransAsync(connection, orderNo, userCode);
-            await ArchiveWashbayOrderToHistAsync(connection, null, orderNo, null);
+            await SyncWashbayAuditTransAsync(connection, orderNo, userCode, transaction);
+            await ArchiveWashbayOrderToHistAsync(connection, transaction, orderNo, null);
 
             if (!isOwnFleet && !string.IsNullOrWhiteSpace(subCode))
             {
-                try
-                {
-                    // Adds the VAT-inclusive amount, so running this twice for the same order adds
-                    // it twice. TRIM matches codes stored with padding.
-                    await connection.ExecuteAsync(
-                        @"
-                        UPDATE subgeneralinfo 
-                        SET CurrentBalance = CurrentBalance + @Amount 
-                        WHERE TRIM(CRNUMBER) = @SubCode;",
-                        new { Amount = cIncl, SubCode = subCode }
-                    );
-                }
-                catch { }
+                // Adds the VAT-inclusive amount, so running this twice for the same order adds
+                // it twice. TRIM matches codes stored with padding.
+                await connection.ExecuteAsync(
+                    @"
+                    UPDATE subgeneralinfo 
+                    SET CurrentBalance = CurrentBalance + @Amount 
+                    WHERE TRIM(CRNUMBER) = @SubCode;",
+                    new { Amount = cIncl, SubCode = subCode }, transaction
+                );
 
                 try
                 {
@@ -248,7 +247,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                         @"
                         INSERT INTO autoemailwashbay (InvoiceNo, OrderNo, Subcode)
                         VALUES (@InvoiceNo, @OrderNo, @Subcode);",
-                        new { InvoiceNo = cinvNo, OrderNo = orderNo, Subcode = subCode }
+                        new { InvoiceNo = cinvNo, OrderNo = orderNo, Subcode = subCode }, transaction
                     );
                 }
                 catch { }
@@ -259,6 +258,7 @@ namespace Talnomex.Dashboard.Backend.Controllers
                     _ = Task.Run(() => Task.CompletedTask);
                 }
             }
+            transaction.Commit();
 
             result.Success = true;
             result.CInvNo = cinvNo;

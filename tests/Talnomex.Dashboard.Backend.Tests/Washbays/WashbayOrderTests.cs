@@ -81,6 +81,36 @@ public class WashbayOrderTests(TestApp app)
     }
 
     [Fact]
+    public async Task An_auto_invoice_whose_balance_update_fails_is_reported_and_leaves_the_order_to_be_invoiced_again()
+    {
+        await using (var db = app.Db())
+        {
+            await db.ExecuteAsync(@"DELETE FROM washbay_depots WHERE DEPOTCODE = 9110; DELETE FROM subgeneralinfo WHERE CRNUMBER = 'WBSUB10';
+                INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (9110, 'Locked Wash');
+                INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, CURRENTBALANCE) VALUES ('WBSUB10', 'Locked Haulage', 50);
+                DROP TRIGGER IF EXISTS wb_balance_locked;");
+            // Stands in for a lock wait timeout on the customer's row.
+            await db.ExecuteAsync(@"CREATE TRIGGER wb_balance_locked BEFORE UPDATE ON subgeneralinfo FOR EACH ROW
+                IF NEW.CRNUMBER = 'WBSUB10' THEN SIGNAL SQLSTATE 'HY000' SET MYSQL_ERRNO = 1205, MESSAGE_TEXT = 'Lock wait timeout exceeded'; END IF;");
+        }
+        var client = await SignedInAsync(app);
+        var orderNo = await CreateOrderAsync(client, new { horseRegNo = "LK10GP", orderDate = "2025-03-15", depotCode = 9110, amount = 100, orderCostPrice = 80, subCode = "WBSUB10" });
+
+        try
+        {
+            Assert.False((await client.PostAsJsonAsync($"/api/washbays/transactions/{orderNo}/auto-invoice", new { })).IsSuccessStatusCode);
+        }
+        finally
+        {
+            await using var db = app.Db();
+            await db.ExecuteAsync("DROP TRIGGER IF EXISTS wb_balance_locked;");
+        }
+        (await client.PostAsJsonAsync($"/api/washbays/transactions/{orderNo}/auto-invoice", new { })).EnsureSuccessStatusCode();
+        await using var check = app.Db();
+        Assert.Equal(165m, await check.ExecuteScalarAsync<decimal>("SELECT CURRENTBALANCE FROM subgeneralinfo WHERE CRNUMBER = 'WBSUB10'"));
+    }
+
+    [Fact]
     public async Task A_cancelled_order_is_archived_and_can_no_longer_be_invoiced()
     {
         await using (var db = app.Db())
