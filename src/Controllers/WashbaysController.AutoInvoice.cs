@@ -229,10 +229,13 @@ namespace Talnomex.Dashboard.Backend.Controllers
             await SyncWashbayAuditTransAsync(connection, orderNo, userCode, transaction);
             await ArchiveWashbayOrderToHistAsync(connection, transaction, orderNo, null);
 
-            if (!isOwnFleet && !string.IsNullOrWhiteSpace(subCode))
+            // An order invoiced on both sides before this run is a re-run: its balance and e-mail
+            // were booked the first time and are not repeated.
+            bool alreadyInvoiced = string.Equals(Convert.ToString(order.CINVOICED ?? "N"), "Y", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(Convert.ToString(order.SINVOICED ?? "N"), "Y", StringComparison.OrdinalIgnoreCase);
+            if (!isOwnFleet && !alreadyInvoiced && !string.IsNullOrWhiteSpace(subCode))
             {
-                // Adds the VAT-inclusive amount, so running this twice for the same order adds
-                // it twice. TRIM matches codes stored with padding.
+                // Adds the VAT-inclusive amount. TRIM matches codes stored with padding.
                 await connection.ExecuteAsync(
                     @"
                     UPDATE subgeneralinfo 
