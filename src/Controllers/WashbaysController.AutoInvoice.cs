@@ -235,11 +235,12 @@ namespace Talnomex.Dashboard.Backend.Controllers
                 && string.Equals(Convert.ToString(order.SINVOICED ?? "N"), "Y", StringComparison.OrdinalIgnoreCase);
             if (!isOwnFleet && !alreadyInvoiced && !string.IsNullOrWhiteSpace(subCode))
             {
-                // Adds the VAT-inclusive amount. TRIM matches codes stored with padding.
+                // Adds the VAT-inclusive amount; a customer with no balance yet starts from zero.
+                // TRIM matches codes stored with padding.
                 await connection.ExecuteAsync(
                     @"
                     UPDATE subgeneralinfo 
-                    SET CurrentBalance = CurrentBalance + @Amount 
+                    SET CurrentBalance = COALESCE(CurrentBalance, 0) + @Amount 
                     WHERE TRIM(CRNUMBER) = @SubCode;",
                     new { Amount = cIncl, SubCode = subCode }, transaction
                 );

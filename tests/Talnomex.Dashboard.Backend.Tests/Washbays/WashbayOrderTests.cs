@@ -111,19 +111,19 @@ public class WashbayOrderTests(TestApp app)
     }
 
     [Fact]
-    public async Task An_auto_invoice_run_again_with_a_corrected_supplier_number_books_the_balance_and_e_mail_once()
+    public async Task An_auto_invoice_run_again_with_a_corrected_supplier_number_books_the_balance_from_none_and_e_mail_once()
     {
         await using (var db = app.Db())
             await db.ExecuteAsync(@"DELETE FROM washbay_depots WHERE DEPOTCODE = 9111; DELETE FROM subgeneralinfo WHERE CRNUMBER = 'WBSUB11';
                 INSERT INTO washbay_depots (DEPOTCODE, DEPOTNAME) VALUES (9111, 'Rerun Wash');
-                INSERT INTO subgeneralinfo (CRNUMBER, CRNAME, CURRENTBALANCE) VALUES ('WBSUB11', 'Rerun Haulage', 50);");
+                INSERT INTO subgeneralinfo (CRNUMBER, CRNAME) VALUES ('WBSUB11', 'Rerun Haulage');");
         var client = await SignedInAsync(app);
         var orderNo = await CreateOrderAsync(client, new { horseRegNo = "RR11GP", orderDate = "2025-03-16", depotCode = 9111, amount = 100, orderCostPrice = 80, subCode = "WBSUB11" });
 
         (await client.PostAsJsonAsync($"/api/washbays/transactions/{orderNo}/auto-invoice", new { })).EnsureSuccessStatusCode();
         (await client.PostAsJsonAsync($"/api/washbays/transactions/{orderNo}/auto-invoice", new { sInvNo = $"RR-S{orderNo}" })).EnsureSuccessStatusCode();
         await using var check = app.Db();
-        Assert.Equal(165m, await check.ExecuteScalarAsync<decimal>("SELECT CURRENTBALANCE FROM subgeneralinfo WHERE CRNUMBER = 'WBSUB11'"));
+        Assert.Equal(115m, await check.ExecuteScalarAsync<decimal?>("SELECT CURRENTBALANCE FROM subgeneralinfo WHERE CRNUMBER = 'WBSUB11'"));
         Assert.Equal(1, await check.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM autoemailwashbay WHERE OrderNo = @orderNo", new { orderNo }));
     }
 
